@@ -1,0 +1,18 @@
+namespace Sellaren.Core.Boards.Mach2000;
+
+/// <summary>Where a Mach 2000 game keeps its money, which inputs play it, its coins and its price of play.</summary>
+public sealed record Mach2000AutoplayMap
+{
+    public required IReadOnlyList<Mach2000RamCell> Credit { get; init; }
+    public IReadOnlyList<Mach2000RamCell> Bank { get; init; } = [];
+    public required int Start { get; init; }
+    public IReadOnlyList<int> Holds { get; init; } = [];
+    public IReadOnlyList<int> OtherButtons { get; init; } = [];
+    public int Collect { get; init; } = -1;
+    public int CashOut { get; init; }
+    public IReadOnlyList<int> TubePence { get; init; } = [];
+    /// <summary>The coins the player can put in: the coin line mask and what the coin is worth.</summary>
+    public IReadOnlyList<(byte Line, int Pence)> Coins { get; init; } = [];
+
+    public required int PriceOfPlayPence { get; init; }
+}

@@ -1,0 +1,17 @@
+namespace Sellaren.Core.Boards.Mach2000;
+
+/// <summary>One Mach 2000 money counter in RAM, least significant byte first, worth <c>UnitPence</c> a count.</summary>
+public sealed record Mach2000RamCell(int Address, int UnitPence = 1, int Bytes = 2, bool Bcd = false)
+{
+    /// <summary>The counter's value in pence; a counter reaching past the RAM reads 0.</summary>
+    public int Read(ReadOnlySpan<byte> ram) => (int)(RamCells.Read(ram, Address, Bytes, Bcd, true) * UnitPence);
+
+    /// <summary>The pence the cells hold together.</summary>
+    public static int Sum(IReadOnlyList<Mach2000RamCell> cells, ReadOnlySpan<byte> ram)
+    {
+        ArgumentNullException.ThrowIfNull(cells);
+        var total = 0;
+        foreach (var cell in cells) total += cell.Read(ram);
+        return total;
+    }
+}
