@@ -6,7 +6,7 @@ namespace Sellaren.Core.Buttons;
 /// </summary>
 /// <remarks>
 /// Boards name the same button in their own words - a Proconn "left spin"
-/// is its first hold, an MPS2 "show panel hold" is the hold itself - so
+/// is its first hold, an ACE video "show panel hold" is the hold itself - so
 /// those words are kept as other names of the button they are.
 /// </remarks>
 public enum CabinetButton

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Sellaren.Core.Devices.Fitment;
 
 /// <summary>
@@ -9,9 +7,8 @@ namespace Sellaren.Core.Devices.Fitment;
 /// <remarks>
 /// Each board's catalogue names its devices in its own words - a Scorpion 1
 /// "coil port" and an MPU4 "reel" are both reels - so those words are kept
-/// as other names of the kind they are. A fitment stores the kind by name.
+/// as other names of the kind they are.
 /// </remarks>
-[JsonConverter(typeof(JsonStringEnumConverter<DeviceKind>))]
 public enum DeviceKind
 {
     /// <summary>A stepper reel: its coils and its index opto.</summary>

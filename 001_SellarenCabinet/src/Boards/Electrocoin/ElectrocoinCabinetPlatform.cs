@@ -167,7 +167,7 @@ public sealed class ElectrocoinCabinetPlatform : ICabinetPlatform
             CoinMech = machine.CoinMech,
             TakenCoins =
             [
-                .. System.Enum.GetValues<CoinDenomination>()
+                .. System.Enum.GetValues<CoinDenomination>().Distinct()
                     .Where(coin => machine.Profile.AllCoinLooms().Any(loom => loom.LightOn(coin))),
             ],
             Battery = new ElectrocoinBattery(machine),

@@ -18,7 +18,7 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
     /// DipBanks.
     /// </summary>
     private static readonly DeviceKind[] CarriedKinds = [DeviceKind.CoinMech, DeviceKind.Tube, DeviceKind.Reels,
-        DeviceKind.Lamps, DeviceKind.Leds, DeviceKind.Autoplay];
+        DeviceKind.Lamps, DeviceKind.Leds, DeviceKind.DipBank];
 
     /// <summary>
     /// Private so that Instance stays the only catalogue.

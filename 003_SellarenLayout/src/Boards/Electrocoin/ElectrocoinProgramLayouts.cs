@@ -500,7 +500,7 @@ namespace Sellaren.Layout.Boards.Electrocoin
             // at x 92, y 576.
             double x = 4, y = Math.Max(0, canvasHeight - 24);
 
-            foreach (var coin in Enum.GetValues<CoinDenomination>())
+            foreach (var coin in Enum.GetValues<CoinDenomination>().Distinct())
             {
                 // A coin is added only when no drawn button takes it and at least one loom of the
                 // machine accepts it.

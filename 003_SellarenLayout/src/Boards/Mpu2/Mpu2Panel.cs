@@ -72,7 +72,7 @@ public static class Mpu2Panel
         20 => CoinDenomination.P20,
         50 => CoinDenomination.P50,
         100 => CoinDenomination.P100,
-        200 => CoinDenomination.P200,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 
@@ -84,7 +84,7 @@ public static class Mpu2Panel
         CoinDenomination.P20 => 20,
         CoinDenomination.P50 => 50,
         CoinDenomination.P100 => 100,
-        CoinDenomination.P200 => 200,
+        CoinDenomination.TwoPounds => 200,
         _ => 0,
     };
 }

@@ -66,8 +66,8 @@ public static class Mpu4Panel
     /// </summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Penny5, 10 => CoinDenomination.Pound1, 20 => CoinDenomination.Pound2,
-        50 => CoinDenomination.Pound5, 100 => CoinDenomination.Pound10, 200 => CoinDenomination.Pound20,
+        5 => CoinDenomination.Penny5, 10 => CoinDenomination.TenPence, 20 => CoinDenomination.Pound2,
+        50 => CoinDenomination.FiftyPence, 100 => CoinDenomination.Pound10, 200 => CoinDenomination.Pound20,
         _ => null,
     };
 
@@ -76,8 +76,8 @@ public static class Mpu4Panel
     /// </summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Penny5 => 5, CoinDenomination.Pound1 => 10, CoinDenomination.Pound2 => 20,
-        CoinDenomination.Pound5 => 50, CoinDenomination.Pound10 => 100, CoinDenomination.Pound20 => 200,
+        CoinDenomination.Penny5 => 5, CoinDenomination.TenPence => 10, CoinDenomination.Pound2 => 20,
+        CoinDenomination.FiftyPence => 50, CoinDenomination.Pound10 => 100, CoinDenomination.Pound20 => 200,
         _ => CoinDenominations.IsForeign(coin) ? CoinDenominations.Pence(coin) : 0,
     };
 

@@ -26,7 +26,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         DeviceKind.Slide,
         DeviceKind.ParallelLines,
         DeviceKind.CoilPort,
-        DeviceKind.Motor
+        DeviceKind.Lamps
     ];
 
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         DeviceKind.CoilPort => ["coilPort"],
         DeviceKind.Slide => ["slide"],
         DeviceKind.ParallelLines => ["parallelLines"],
-        DeviceKind.Motor => ["multiplexed"],
+        DeviceKind.Lamps => ["multiplexed"],
         _ => []
     };
 
@@ -172,7 +172,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
             var baseline = defaults.First(device.Kind) ?? GenericSpec(device.Kind);
             var connection = device.ToConnection();
 
-            // Motor falls to the last arm and is read as a lamp bank, matching ToJson.
+            // The lamp bank falls to the last arm, matching ToJson.
             object settings = device.Kind switch
             {
                 DeviceKind.CoilPort => DeviceSettingsJson.ReadReel(
@@ -199,7 +199,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         DeviceKind.CoilPort => Scorpion1Fitment.Reel(0, 1, 3),
         DeviceKind.Slide => Scorpion1Fitment.Slide(0, 20),
         DeviceKind.ParallelLines => Scorpion1Fitment.CoinMech(Scorpion1Fitment.StandardCoins),
-        DeviceKind.Motor => Scorpion1Fitment.Lamps(),
+        DeviceKind.Lamps => Scorpion1Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Scorpion 1 does not carry this kind.")
     };
 

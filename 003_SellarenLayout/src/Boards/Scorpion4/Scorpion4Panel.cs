@@ -43,7 +43,7 @@ public static class Scorpion4Panel
     public static int? Pence(CoinDenomination coin) => coin switch
     {
         CoinDenomination.Pound5 => 5,
-        CoinDenomination.Pound => 10,
+        CoinDenomination.TenPence => 10,
         CoinDenomination.Pound2 => 20,
         CoinDenomination.Pound50 => 50,
         CoinDenomination.Pound1 => 100,
@@ -55,7 +55,7 @@ public static class Scorpion4Panel
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
         5 => CoinDenomination.Pound5,
-        10 => CoinDenomination.Pound,
+        10 => CoinDenomination.TenPence,
         20 => CoinDenomination.Pound2,
         50 => CoinDenomination.Pound50,
         100 => CoinDenomination.Pound1,

@@ -15,7 +15,7 @@ public sealed class SplusDeviceCatalogue : IDeviceCatalogue
     /// <summary>
     /// Kinds lists every DeviceKind. Those without an interface below get no points.
     /// </summary>
-    private static readonly DeviceKind[] CarriedKinds = Enum.GetValues<DeviceKind>();
+    private static readonly DeviceKind[] CarriedKinds = Enum.GetValues<DeviceKind>().Distinct().ToArray();
     private SplusDeviceCatalogue() { }
     public static SplusDeviceCatalogue Instance { get; } = new();
 
