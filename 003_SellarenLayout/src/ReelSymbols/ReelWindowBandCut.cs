@@ -1,5 +1,4 @@
 using Sellaren.Core.Reels;
-using Sellaren.Layout.Compilation;
 
 namespace Sellaren.Layout.ReelSymbols;
 
@@ -40,7 +39,7 @@ public static class ReelWindowBandCut
                 "This machine's reel band is not known, so there are no symbols to fit pictures to. The band picture draws the reel whole.");
         }
 
-        if (request.Mode != ReelOverlayMode.Symbols)
+        if (request.Mode != ReelBandCutMode.FitToSymbols)
         {
             throw new InvalidOperationException(
                 "This machine's band comes from its program, so its stops cannot be made symbols of their own.");

@@ -49,7 +49,7 @@ public sealed class AceVideoCabinetPlatform : RamBatteryCabinetPlatform<AceVideo
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = ReelBands.Placeholder(reels: 3, steps: 16, fullSpeedSteps: 6),
+            ReelBands = ReelBands.Placeholder(reels: 3, symbols: 16, stepsPerSymbol: 6),
             ControlInput = element => AceVideoPanel.Input(element, profile),
             ButtonInput = button => AceVideoPanel.Input(button, profile),
             CoinPence = coin =>

@@ -53,7 +53,7 @@ public sealed class AstraCabinetPlatform : RamBatteryCabinetPlatform<AstraBoardS
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = ReelBands.Placeholder(Math.Max(3, board.Reels.Count), steps: 16, fullSpeedSteps: 6),
+            ReelBands = ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 16, stepsPerSymbol: 6),
             StripBands = (theme, reelCount, reel) => ReelStripTheme.BandsFor(theme, reelCount, reel, StepsPerTurn(board, reel)),
             ControlInput = element => Input(element, start),
             ButtonInput = button => button == CabinetButton.None ? start : null,

@@ -61,8 +61,8 @@ public sealed class MarianCabinetPlatform : ICabinetPlatform
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), TileHeight: 20,
-                                                         StripLength: strip),
+            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 20,
+                                                         stepsPerSymbol: strip),
             StripBands = (theme, reelCount, reel) => Layout.Import.ReelStripTheme.BandsFor(theme, reelCount, reel, 240),
 
             ControlInput = element => int.TryParse(element.Input, NumberStyles.None, CultureInfo.InvariantCulture, out var control) && control < 40 ? control : null,

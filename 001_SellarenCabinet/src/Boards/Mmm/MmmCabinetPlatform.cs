@@ -64,8 +64,8 @@ public sealed class MmmCabinetPlatform : ICabinetPlatform
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), TileHeight: 24,
-                                                         StripLength: 4),
+            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 24,
+                                                         stepsPerSymbol: 4),
             StripBands = (theme, reelCount, reel) => Layout.Import.ReelStripTheme.BandsFor(theme, reelCount, reel, 96),
 
             ControlInput = element => int.TryParse(element.Input, NumberStyles.None, CultureInfo.InvariantCulture, out var control) && control < 64 ? control : null,

@@ -48,7 +48,7 @@ public sealed class Mps2CabinetPlatform : RamBatteryCabinetPlatform<Mps2BoardSet
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), TileHeight: 20, StripLength: 10),
+            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 20, stepsPerSymbol: 10),
             StripBands = (theme, reelCount, reel) => Layout.Import.ReelStripTheme.BandsFor(theme, reelCount, reel, 200),
 
             ControlInput = element => Mps2Panel.Input(element, profile),

@@ -66,7 +66,7 @@ public sealed class SummitVideoCabinetPlatform : ICabinetPlatform
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = ReelBands.Placeholder(reels: 3, symbols: 16, homePosition: 6),
+            ReelBands = ReelBands.Placeholder(reels: 3, symbols: 16, stepsPerSymbol: 6),
 
             ControlInput = element => int.TryParse(
                 element.Input,
