@@ -26,7 +26,4 @@ public sealed class CcTalkBus
 
     /// <summary>Every device fitted, in the order above.</summary>
     public IReadOnlyList<CcTalkDevice> Devices { get; }
-
-    /// <summary>The device answering on an address, or null.</summary>
-    public CcTalkDevice? At(int address) => Devices.FirstOrDefault(d => d.Address == address);
 }

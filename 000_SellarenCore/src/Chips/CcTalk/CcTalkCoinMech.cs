@@ -4,17 +4,11 @@ namespace Sellaren.Core.Chips.CcTalk;
 
 /// <summary>
 /// A ccTalk coin mech: a coin offered by its channel code is accepted unless
-/// the board has inhibited the mech or the channel has no value, and goes
-/// into the mech's event buffer for the board to poll.
+/// the board has inhibited the mech or the channel has no value.
 /// </summary>
 public sealed class CcTalkCoinMech(CcTalkCoinMechConfiguration configuration, IReadOnlyDictionary<int, int> penceByCode)
     : CcTalkDevice(configuration.Address, configuration.Manufacturer, 0, configuration.DesKey), ICoinAcceptor
 {
-    /// <summary>How many credit events the buffer keeps, as ccTalk's buffered-credit reply does.</summary>
-    public const int BufferLength = 5;
-
-    private readonly List<(int Code, long Cycles)> _buffer = new();
-
     /// <summary>The mech as fitted.</summary>
     public CcTalkCoinMechConfiguration Configuration { get; } = configuration;
 
@@ -24,11 +18,8 @@ public sealed class CcTalkCoinMech(CcTalkCoinMechConfiguration configuration, IR
     /// <summary>Whether the board has inhibited the mech.</summary>
     public bool Inhibited { get; set; }
 
-    /// <summary>The event counter: one more for every coin accepted, wrapping from 255 to 1.</summary>
-    public byte EventCounter { get; private set; }
-
-    /// <summary>The latest accepted coins' codes and the cycle each arrived at, newest first.</summary>
-    public IReadOnlyList<(int Code, long Cycles)> Buffer => _buffer;
+    /// <summary>The cycle count the last coin arrived at.</summary>
+    public long LastCoinCycles { get; private set; }
 
     /// <summary>Offers a coin by channel code at a CPU cycle count; false when it is returned.</summary>
     public bool InsertCoin(int code, long cycles)
@@ -37,13 +28,7 @@ public sealed class CcTalkCoinMech(CcTalkCoinMechConfiguration configuration, IR
         {
             return false;
         }
-        _buffer.Insert(0, (code, cycles));
-        if (_buffer.Count > BufferLength)
-        {
-            _buffer.RemoveAt(BufferLength);
-        }
-        EventCounter = (byte)(EventCounter == 255 ? 1 : EventCounter + 1);
-        CommandsHandled++;
+        LastCoinCycles = cycles;
         CoinAccepted?.Invoke(pence);
         return true;
     }

@@ -42,14 +42,4 @@ public sealed class CcTalkHopper(CcTalkHopperConfiguration configuration)
         PayoutRunning = CoinsRemaining > 0;
         return true;
     }
-
-    /// <summary>An emergency stop: the coins still owed are dropped and reported.</summary>
-    public int Stop()
-    {
-        CommandsHandled++;
-        var unpaid = CoinsRemaining;
-        CoinsRemaining = 0;
-        PayoutRunning = false;
-        return unpaid;
-    }
 }
