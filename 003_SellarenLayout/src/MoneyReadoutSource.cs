@@ -1,0 +1,8 @@
+namespace Sellaren.Layout;
+
+/// <summary>Which money a readout shows.</summary>
+public enum MoneyReadoutSource
+{
+    Credit,
+    Bank,
+}
