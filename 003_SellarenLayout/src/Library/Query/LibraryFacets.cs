@@ -116,7 +116,7 @@ public static class LibraryFacets
     /// </summary>
     public static IReadOnlyList<FacetGroup> ComputeAll(
         IReadOnlyList<LibraryCard> queried, FacetSelection selection, bool showAllMakers = false) =>
-        [.. Enum.GetValues<LibraryFacet>().Select(f => Compute(queried, selection, f, showAllMakers))];
+        [.. Enum.GetValues<LibraryFacet>().Distinct().Select(f => Compute(queried, selection, f, showAllMakers))];
 
     /// <summary>The reconciliation's label for a jackpot key, when one generation words its
     /// table differently from another — a filter match may land on a different layout's

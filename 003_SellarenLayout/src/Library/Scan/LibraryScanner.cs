@@ -71,7 +71,7 @@ public sealed class LibraryScanner
         {
             // One note, not a failure per file: the library is visibly empty and the reason is this
             // line. Not recorded — nothing ran.
-            return new LibraryScanReport { StartedUtc = started, FinishedUtc = started, StoreReadOnly = true };
+            return new LibraryScanReport { StartedUtc = started, FinishedUtc = started, StoreReadOnly = true, Folder = string.Empty };
         }
         // A full scan walks every root, so it gathers maker folders from its own walk and needs no
         // seeding from the stored entries.
@@ -410,6 +410,8 @@ public sealed class LibraryScanner
                 MarkedMissing = marked,
                 Purged = purged,
                 Cancelled = cancelled,
+                // A full scan covers every root and names no one folder; a rescan sets its own.
+                Folder = string.Empty,
             };
         }
 

@@ -64,7 +64,7 @@ public static class LibraryCorrections
                 decisions
                     .Where(d => string.Equals(d.Subject, subject, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(d => d.SetName, StringComparer.OrdinalIgnoreCase)
-                    .Select(d => KeyValuePair.Create(d.SetName, d.State == LibraryMatchDecisionState.Confirmed ? "right" : "wrong"))
+                    .Select(d => KeyValuePair.Create(d.SetName, d.State == MatchDecisionState.Confirmed ? "right" : "wrong"))
                     .ToList(),
                 edits
                     .Where(e => string.Equals(e.Subject, subject, StringComparison.OrdinalIgnoreCase))
