@@ -28,13 +28,13 @@ public static class BundleExtensions
         path.EndsWith(Legacy, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Every layout bundle in a folder, primary spelling entries first, legacy ones after.</summary>
-    public static IEnumerable<string> EnumerateBundleFiles(string directory) =>
+    public static IEnumerable<string> EnumerateBundleFiles(this string directory) =>
         Directory.EnumerateFiles(directory, "*" + Primary)
             .Concat(Directory.EnumerateFiles(directory, "*" + Legacy));
 
     /// <summary>
     /// Every layout bundle in a folder, as an array.
     /// </summary>
-    public static string[] GetBundleFiles(string directory) =>
+    public static string[] GetBundleFiles(this string directory) =>
         [.. EnumerateBundleFiles(directory)];
 }

@@ -41,6 +41,6 @@ public sealed record ReelRowLampGrid
     public int CellCount => Columns * DrawnRows;
 
     /// <summary>The grid shapes on offer, as (columns, rows).</summary>
-    public static IReadOnlyList<(int, int)> Shapes { get; } =
+    public static IReadOnlyList<(int Columns, int Rows)> Shapes { get; } =
         [(2, 1), (3, 1), (1, 2), (2, 2), (3, 2), (1, 3), (2, 3)];
 }

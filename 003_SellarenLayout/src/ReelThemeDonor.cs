@@ -65,7 +65,7 @@ public static class ReelThemeDonor
 
             anyThemed ??= bundle;
 
-            var rom = bundle.GameRom(profile: null);
+            var rom = bundle.GameRom(variantId: null);
 
             // A bundle with no game ROM can still fill the family, cabinet and any-theme slots.
             if (sameRom is null && rom is not null

@@ -133,7 +133,7 @@ public static class BoardChange
         string newName, out string? refusal)
     {
         refusal = null;
-        byte[]? image = current.GameRom(manifest: null);
+        byte[]? image = current.GameRom(variantId: null);
         if (image is null)
         {
             refusal = "The layout carries no program ROM for " + newName + " to start from, so the board was not changed.";

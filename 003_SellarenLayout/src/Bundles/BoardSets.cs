@@ -191,7 +191,7 @@ public static class BoardSets
     private static readonly FrozenDictionary<string, Func<string, bool>> ImplicitAssetRules =
         new Dictionary<string, Func<string, bool>>(StringComparer.Ordinal)
         {
-            ["pluto6"] = BundleEntries.IsSymbolArtworkName,
+            ["pluto6"] = Boards.Pluto6.Format.BundleEntries.IsSymbolArtworkName,
         }.ToFrozenDictionary(StringComparer.Ordinal);
 
     /// <summary>
@@ -262,7 +262,7 @@ public static class BoardSets
         // formats empty and pick the shorter offer. Two filters named A and B give " (A or B)".
         var name = ProgramLayouts.For(board);
         var formats = name?.ImageFilters is { Count: > 0 } filters
-            ? $" ({string.Join(" or ", filters.Select(f => f.Name))})"
+            ? $" ({string.Join(" or ", filters.Select(f => f.Description))})"
             : string.Empty;
         // The comparison with true sends both a null result and false to the offer that does not
         // mention File > Open.

@@ -28,16 +28,16 @@ public static class ImageFileCheck
 		{
 			// Image.Load picks the decoder from the bytes themselves, so a PNG saved under a .jpg
 			// name is judged as a PNG.
-			using var image = Image.Load(bytes);
+			using var image = Image.Load(bytes, out var format);
 
-			if (image.Metadata.DecodedImageFormat is PngFormat or JpegFormat or BmpFormat)
+			if (format is PngFormat or JpegFormat or BmpFormat)
 			{
 				return null;
 			}
 
-			// DecodedImageFormat can be null, and the message then says "picture" instead of a
+			// The format can be null, and the message then says "picture" instead of a
 			// format name.
-			return $"{fileName} is a {image.Metadata.DecodedImageFormat?.Name ?? "picture"} file. Use a PNG, JPEG or BMP image.";
+			return $"{fileName} is a {format?.Name ?? "picture"} file. Use a PNG, JPEG or BMP image.";
 		}
 		catch (Exception ex) when (ex is UnknownImageFormatException or InvalidImageContentException or NotSupportedException)
 		{

@@ -13,7 +13,7 @@ public static class LitMaskPicture
     /// RGBA with Preserve keeps the alpha channel and leaves the colour under fully see-through
     /// pixels as it was, so the alpha that Apply leaves is written out as it stands.
     /// </summary>
-    private static readonly PngEncoder PngRgbaEncoder = new() { ColorType = PngColorType.RgbWithAlpha, TransparentColorMode = TransparentColorMode.Preserve };
+    private static readonly PngEncoder PngRgbaEncoder = new() { ColorType = PngColorType.RgbWithAlpha, TransparentColorMode = PngTransparentColorMode.Preserve };
 
     public static (byte[] Png, LitMaskResult Result) Mask(byte[] litImage, byte[] unlitImage, LitMaskSettings settings, bool fromSolid)
     {

@@ -89,6 +89,11 @@ public static class VirtualKeys
     public const int CloseBracket = 221;
     public const int LeftOfDigitRow = 192;
 
+    /// <summary>The same codes and flags under the names the chord rules give them.</summary>
+    public const int None = NoModifiers, Alt = Menu, Win = Windows;
+    public const int D0 = Number0, D9 = Number9, NumPad0 = NumberPad0, NumPad9 = NumberPad9;
+    public const int Oem3 = LeftOfDigitRow, Oem4 = OpenBracket, Oem6 = CloseBracket, OemComma = Comma;
+
     /// <summary>Whether a key is a modifier alone, so it cannot name a key on its own and the capture
     /// keeps waiting for the one that does.</summary>
     public static bool IsModifier(int key) => key is ShiftKey or ControlKey or MenuKey

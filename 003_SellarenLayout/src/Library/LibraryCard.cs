@@ -114,6 +114,9 @@ public sealed record LibraryCard
 
     public DateTime? AddedUtc { get; init; }
 
+    /// <summary>Whether the machine came into the library after its folder was first scanned.</summary>
+    public bool IsRecent => AddedUtc is not null;
+
     public bool HasArchive { get; init; }
 
     public required string SearchText { get; init; }

@@ -36,5 +36,5 @@ public sealed record LibraryVersion
 	public long CloudRomBytes => Layouts.Max(l => l.CloudRomBytes);
 
 	/// <summary>Two or more copies, counting archive copies only when asked.</summary>
-	public bool IsDuplicate(bool includeArchive) => Layouts.Count(l => includeArchive || !l.IsArchive) >= 2;
+	public bool IsDuplicate(bool countZips = false) => Layouts.Count(l => countZips || !l.IsArchive) >= 2;
 }

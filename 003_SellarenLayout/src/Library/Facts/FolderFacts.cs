@@ -50,7 +50,7 @@ public sealed partial record FolderFacts(
             {
                 // Strict greater-than keeps the earliest segment's label when two segments carry
                 // the same band, and the label only ever changes together with the jackpot.
-                if (jackpot is null || band.PoundsInt > jackpot.Value) { jackpot = band.PoundsInt; label = band.Label; }
+                if (jackpot is null || band.Pence > jackpot.Value) { jackpot = band.Pence; label = band.Label; }
             }
 
             if (stake is null)

@@ -15,9 +15,9 @@ static partial class NameTokens
     /// The highest pound figure in a name, as pence and as text. Figures marked
     /// as drift, and figures that do not come to a value, are skipped.
     /// </summary>
-    public static (int Pence, string Text, bool Token)? Jackpot(string text)
+    public static (int Pence, string Label, bool Token)? Jackpot(string text)
     {
-        (int Pence, string Text, bool Token)? best = null;
+        (int Pence, string Label, bool Token)? best = null;
 
         foreach (Match m in Pound().Matches(text))
         {

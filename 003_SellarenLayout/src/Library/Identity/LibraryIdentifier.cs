@@ -240,7 +240,7 @@ public sealed class LibraryIdentifier
             var folder = Path.GetDirectoryName(entry.Path) ?? string.Empty;
             // The probe never hydrates, so choosing the folder downloads nothing. One ROM not
             // found moves the lookup of every ROM to the set folder.
-            if (names.Any(n => _locator.Locate(folder, n, hydrate: false).Kind == RomLocationKind.NotFound)
+            if (names.Any(n => _locator.Locate(folder, n, allowHydration: false).Kind == RomLocationKind.NotFound)
                 && SetFolder.ProgramFolder(entry.Path) is { } alt)
             {
                 folder = alt;

@@ -27,10 +27,10 @@ public static class LibraryShelves
 		// Ids are formatted with the invariant culture, so shelf 12 is always "user:12", with the
 		// list query "shelf:12", whatever the locale.
 		return new LibraryShelf(
-			id: UserIdPrefix + shelf.Id.ToString(CultureInfo.InvariantCulture),
-			name: shelf.Name,
+			Id: UserIdPrefix + shelf.Id.ToString(CultureInfo.InvariantCulture),
+			Label: shelf.Name,
 			// A list is found by its id; a filter runs its own query.
-			query: list ? "shelf:" + shelf.Id.ToString(CultureInfo.InvariantCulture) : shelf.Query)
+			Query: list ? "shelf:" + shelf.Id.ToString(CultureInfo.InvariantCulture) : shelf.Query)
 		{
 			UserShelfId = shelf.Id,
 			Kind = shelf.Kind,
