@@ -197,7 +197,7 @@ public sealed class Pluto6Cabinet : IBoardHostExtension, IPluto6EngineHost
 					alert = string.Join(" ", new[] { alert }.Concat(setWarnings).Where(text => text is not null));
 				}
 				return new BoardHost.BoardBuild(
-					new CabinetBoot(new Pluto6EngineBoard(engine), Recovered: true, Alert: alert),
+					new CabinetBoot(new Pluto6EngineBoard(engine), Restored: true, BatteryNotice: alert),
 					Pluto6EngineWiring.Create(engine),
 					extension);
 			},

@@ -309,7 +309,7 @@ public sealed class SessionFloorSeat : FloorSeat
         {
             var booted = _platform.Boot(_request.Set, image, SampleRate);
             board = booted.Board;
-            warm = booted.Warm;
+            warm = booted.Restored;
         }
         catch (NotSupportedException)
         {
@@ -323,7 +323,7 @@ public sealed class SessionFloorSeat : FloorSeat
         if (restored && wiring.Battery.Restore(image!) == null) warm = true;
         if (_request.BatteryPath is { } path) wiring.Battery.LoadCompanions(path);
 
-        var session = new CabinetSession(board, wiring, Effects: null, ColdStart: !warm);
+        var session = new CabinetSession(board, wiring, audio: null, coldStart: !warm);
         session.RestControls(_request.Bundle.Manifest.Elements.OfType<ButtonElement>());
         return session;
     }

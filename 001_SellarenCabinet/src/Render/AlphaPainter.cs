@@ -83,21 +83,21 @@ internal sealed class AlphaPainter(RenderContext context, TextPainter text) : IE
                     cellBox.X + cellBox.Width * 0.6f, cellBox.Y, cellBox.Width * 0.4f, cellBox.Height);
 
                 _text.Text(layer, shown[index].ToString(), left, ink, font, px,
-                    centreX: true, textAlign: SixLabors.Fonts.HorizontalAlignment.Center,
-                    verticalAlign: SixLabors.Fonts.VerticalAlignment.Center,
-                    singleLine: false, fit: true);
+                    bold: true, horizontal: SixLabors.Fonts.HorizontalAlignment.Center,
+                    vertical: SixLabors.Fonts.VerticalAlignment.Center,
+                    wrap: true, fit: true);
                 _text.Text(layer, shown[++index].ToString(), right, ink, font, px,
-                    centreX: true, textAlign: SixLabors.Fonts.HorizontalAlignment.Center,
-                    verticalAlign: SixLabors.Fonts.VerticalAlignment.Center,
-                    singleLine: false, fit: true);
+                    bold: true, horizontal: SixLabors.Fonts.HorizontalAlignment.Center,
+                    vertical: SixLabors.Fonts.VerticalAlignment.Center,
+                    wrap: true, fit: true);
             }
             else if (!char.IsWhiteSpace(shown[index]))
             {
                 // Whitespace characters are skipped, leaving the glass showing in their cells.
                 _text.Text(layer, shown[index].ToString(), cellBox, ink, font, px,
-                    centreX: true, textAlign: SixLabors.Fonts.HorizontalAlignment.Center,
-                    verticalAlign: SixLabors.Fonts.VerticalAlignment.Center,
-                    singleLine: false, fit: true);
+                    bold: true, horizontal: SixLabors.Fonts.HorizontalAlignment.Center,
+                    vertical: SixLabors.Fonts.VerticalAlignment.Center,
+                    wrap: true, fit: true);
             }
         }
     }

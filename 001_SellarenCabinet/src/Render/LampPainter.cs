@@ -253,7 +253,7 @@ internal sealed class LampPainter : IElementPainter
                 ApplyOverlay(layer);
                 var figureColour = lit ? RenderColour.Parse(lamp.OnTextColour, Black) : RenderColour.Parse(lamp.OffTextColour, Black);
                 rd.Text(layer, caption, local, figureColour, lamp.FontFamily is { Length: > 0 } legendFace ? legendFace : "Segoe UI",
-                    captionSize, internalLegend: false, HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
+                    captionSize, bold: false, HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
                 return;
             }
             if (boxed)
@@ -277,7 +277,7 @@ internal sealed class LampPainter : IElementPainter
                 var inner = Inset(local, thickness + rc.Px(filled ? 0 : 2));
                 rd.Text(layer, caption, inner, lit ? captionColour : offColour,
                     lamp.FontFamily is { Length: > 0 } face ? face : "Consolas",
-                    captionSize, internalLegend: true,
+                    captionSize, bold: true,
                     HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
                 return;
             }

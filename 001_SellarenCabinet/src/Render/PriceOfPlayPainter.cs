@@ -70,7 +70,7 @@ internal sealed class PriceOfPlayPainter : IElementPainter
         _text.Text(
             canvas, text, box, RenderColour.Parse(price.Colour, CaptionInk),
             price.FontFamily, _context.Px(price.FontSize), price.Bold, align,
-            SixLabors.Fonts.VerticalAlignment.Center, wrap: false, outline: false);
+            SixLabors.Fonts.VerticalAlignment.Center, wrap: false);
     }
 
     /// <summary>
@@ -106,8 +106,8 @@ internal sealed class PriceOfPlayPainter : IElementPainter
         float top = field.Y + ((field.Height - ((CostSize + PlaySize) * scale)) / 2);
         var ink = RenderColour.Parse(price.StickerTextColour, White);
 
-        _text.Text(canvas, cost, new RectangleF(field.X, top, field.Width, CostSize * scale), ink, StickerFace, CostSize * scale, true, SixLabors.Fonts.HorizontalAlignment.Center, SixLabors.Fonts.VerticalAlignment.Center, wrap: false, outline: false);
-        _text.Text(canvas, price.PlayLabel, new RectangleF(field.X, top + (CostSize * scale), field.Width, PlaySize * scale), ink, StickerFace, PlaySize * scale, true, SixLabors.Fonts.HorizontalAlignment.Center, SixLabors.Fonts.VerticalAlignment.Center, wrap: false, outline: false);
+        _text.Text(canvas, cost, new RectangleF(field.X, top, field.Width, CostSize * scale), ink, StickerFace, CostSize * scale, true, SixLabors.Fonts.HorizontalAlignment.Center, SixLabors.Fonts.VerticalAlignment.Center, wrap: false);
+        _text.Text(canvas, price.PlayLabel, new RectangleF(field.X, top + (CostSize * scale), field.Width, PlaySize * scale), ink, StickerFace, PlaySize * scale, true, SixLabors.Fonts.HorizontalAlignment.Center, SixLabors.Fonts.VerticalAlignment.Center, wrap: false);
     }
 
     private float Advance(string line, float size)

@@ -100,7 +100,7 @@ internal sealed class PrizeCardPainter : IElementPainter
             _text.Text(canvas, caption,
                 new RectangleF(left, top, unitWidth * unit, captionHeight * unit),
                 RenderColour.Parse(card.CaptionColour, CaptionInk), null, CaptionSize * unit,
-                bold: true, align: HorizontalAlignment.Center, vertical: VerticalAlignment.Center);
+                bold: true, horizontal: HorizontalAlignment.Center, vertical: VerticalAlignment.Center);
             // Step past the caption and one row gap, both in natural units times the factor.
             top += (captionHeight + RowGap) * unit;
         }
@@ -137,7 +137,7 @@ internal sealed class PrizeCardPainter : IElementPainter
             else
             {
                 _text.Text(canvas, symbol, image, RenderColour.Parse(card.CaptionColour, CaptionInk), null,
-                           NameSize * unit, bold: true, align: HorizontalAlignment.Center,
+                           NameSize * unit, bold: true, horizontal: HorizontalAlignment.Center,
                            vertical: VerticalAlignment.Top, wrap: true);
             }
             // A stroke one unit wide on a path inset by half a unit covers exactly the ring
@@ -160,7 +160,7 @@ internal sealed class PrizeCardPainter : IElementPainter
                 Math.Max(AwardMinWidth, Advance(row.Award, AwardSize)) * unit, height * unit);
             _text.Text(canvas, row.Award, awardBox,
                 RenderColour.Parse(card.AwardColour, AwardInk), null, AwardSize * unit,
-                bold: true, align: HorizontalAlignment.Left, vertical: VerticalAlignment.Center);
+                bold: true, horizontal: HorizontalAlignment.Left, vertical: VerticalAlignment.Center);
         }
     }
 

@@ -35,8 +35,8 @@ public sealed class Ace100CabinetPlatform : ICabinetPlatform
             battery = null;
         }
         // Still counts as resuming when the saved battery was refused but the set carries its own.
-        return new CabinetBoot(a.CreateAce100Board(restartAfterClearedRam: true, battery, sampleRate),
-            WasResuming: battery is not null || a.Battery is not null, Note: note);
+        return new CabinetBoot(a.CreateAce100Board(audio: true, battery, sampleRate),
+            Restored: battery is not null || a.Battery is not null, BatteryNotice: note);
     }
 
     /// <summary>

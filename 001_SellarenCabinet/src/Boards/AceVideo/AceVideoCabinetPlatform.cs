@@ -23,7 +23,7 @@ public sealed class AceVideoCabinetPlatform : RamBatteryCabinetPlatform<AceVideo
     protected override int RamSize => 256;
 
     protected override AceVideoBoard CreateBoard(AceVideoBoardSet set, byte[]? battery, int sampleRate)
-        => set.CreateAceVideoBoard(battery, restoreFirst: true, sampleRate);
+        => set.CreateAceVideoBoard(battery, audio: true, sampleRate);
 
     protected override byte[]? SetRam(AceVideoBoardSet set) => set.Battery;
 

@@ -36,9 +36,9 @@ public sealed class Adder5CabinetPlatform : ICabinetPlatform
         }
 
         return new CabinetBoot(
-            adder.CreateAdder5Board(restoreNvram: true, battery, sampleRate),
+            adder.CreateAdder5Board(audio: true, battery, sampleRate),
             Restored: battery is not null || adder.Battery is not null,
-            Warning: replaced);
+            BatteryNotice: replaced);
     }
 
     public CabinetWiring Wire(IBoardSet set, IBoard board)

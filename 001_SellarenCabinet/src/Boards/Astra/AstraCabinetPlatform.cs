@@ -23,7 +23,7 @@ public sealed class AstraCabinetPlatform : RamBatteryCabinetPlatform<AstraBoardS
     protected override int RamSize => 65536;
 
     protected override AstraBoard CreateBoard(AstraBoardSet set, byte[]? battery, int sampleRate)
-        => set.CreateAstraBoard(restoreNvram: true, battery, sampleRate);
+        => set.CreateAstraBoard(audio: true, battery, sampleRate);
 
     protected override byte[]? SetRam(AstraBoardSet set) => set.Battery;
 

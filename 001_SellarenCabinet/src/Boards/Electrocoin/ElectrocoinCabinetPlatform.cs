@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using Sellaren.Cabinet.Boards.Electrocoin.CabinetView;
 using Sellaren.Cabinet.Punters;
 using Sellaren.Core;
 using Sellaren.Core.Boards;

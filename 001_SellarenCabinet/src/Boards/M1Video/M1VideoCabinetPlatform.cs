@@ -47,7 +47,7 @@ public sealed class M1VideoCabinetPlatform : ICabinetPlatform
         }
         // The flag is true when a correct-length save survived or the set carries its own battery;
         // diagnosis stays null unless a save was dropped.
-        return new CabinetBoot(m1.CreateM1VideoBoard(romLoaded: true, battery: battery, sampleRate: sampleRate), battery is not null || m1.Battery is not null, diagnosis);
+        return new CabinetBoot(m1.CreateM1VideoBoard(audio: true, battery: battery, sampleRate: sampleRate), battery is not null || m1.Battery is not null, diagnosis);
     }
 
     /// <inheritdoc/>

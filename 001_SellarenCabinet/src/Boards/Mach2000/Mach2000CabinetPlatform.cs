@@ -27,7 +27,7 @@ public sealed class Mach2000CabinetPlatform : RamBatteryCabinetPlatform<Mach2000
 
     /// <inheritdoc/>
     protected override Mach2000Board CreateBoard(Mach2000BoardSet set, byte[]? battery, int sampleRate) =>
-        set.CreateMach2000Board(romLoaded: true, battery: battery, sampleRate: sampleRate);
+        set.CreateMach2000Board(audio: true, battery: battery, sampleRate: sampleRate);
 
     /// <inheritdoc/>
     protected override byte[]? SetRam(Mach2000BoardSet set) => set.Battery;

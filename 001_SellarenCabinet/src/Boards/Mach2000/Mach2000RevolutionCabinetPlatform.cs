@@ -35,7 +35,7 @@ public sealed class Mach2000RevolutionCabinetPlatform : RamBatteryCabinetPlatfor
 
     /// <inheritdoc/>
     protected override Mach2000RevolutionBoard CreateBoard(Mach2000RevolutionBoardSet set, byte[]? battery, int sampleRate) =>
-        set.CreateRevolutionBoard(romLoaded: true, battery: battery, sampleRate: sampleRate);
+        set.CreateRevolutionBoard(audio: true, battery: battery, sampleRate: sampleRate);
 
     /// <inheritdoc/>
     protected override CabinetWiring Wire(Mach2000RevolutionBoardSet set, Mach2000RevolutionBoard board) => WireBoard(set, board);

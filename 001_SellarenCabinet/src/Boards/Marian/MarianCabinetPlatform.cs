@@ -40,8 +40,8 @@ public sealed class MarianCabinetPlatform : ICabinetPlatform
         }
         // The second argument is true when a saved battery survived the size check or the set
         // carries its own image.
-        return new CabinetBoot(marian.CreateMarianBoard(simulateReelTiming: true, battery, sampleRate),
-            battery is not null || marian.Battery is not null, Notice: notice);
+        return new CabinetBoot(marian.CreateMarianBoard(audio: true, battery, sampleRate),
+            battery is not null || marian.Battery is not null, BatteryNotice: notice);
     }
 
     public CabinetWiring Wire(IBoardSet set, IBoard board) => CabinetMoney.Apply(WireBoard((MarianBoardSet)set, (MarianBoard)board), this, set, board);

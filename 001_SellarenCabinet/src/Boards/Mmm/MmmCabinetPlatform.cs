@@ -40,8 +40,8 @@ public sealed class MmmCabinetPlatform : ICabinetPlatform
         }
         // The second argument is true when a saved battery survived the size check or the set
         // carries its own image.
-        return new CabinetBoot(mmm.CreateMmmBoard(simulateReelTiming: true, battery, sampleRate),
-            battery is not null || mmm.Battery is not null, Notice: notice);
+        return new CabinetBoot(mmm.CreateMmmBoard(audio: true, battery, sampleRate),
+            battery is not null || mmm.Battery is not null, BatteryNotice: notice);
     }
 
     /// <summary>

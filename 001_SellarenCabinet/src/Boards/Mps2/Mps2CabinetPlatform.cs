@@ -24,7 +24,7 @@ public sealed class Mps2CabinetPlatform : RamBatteryCabinetPlatform<Mps2BoardSet
     protected override int RamSize => 2048;
 
     protected override Mps2Board CreateBoard(Mps2BoardSet set, byte[]? battery, int sampleRate)
-        => set.CreateMps2Board(simulateReelTiming: true, battery, sampleRate);
+        => set.CreateMps2Board(audio: true, battery, sampleRate);
 
     protected override CabinetWiring Wire(Mps2BoardSet set, Mps2Board board) => WireBoard(set, board);
 

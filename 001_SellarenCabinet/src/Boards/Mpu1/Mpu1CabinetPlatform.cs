@@ -34,7 +34,7 @@ public sealed class Mpu1CabinetPlatform : ICabinetPlatform
             problem = $"The saved battery is {battery.Length} bytes, not the board's {128}; starting from the set's own.";
             battery = null;
         }
-        Mpu1Board board = mpu1.CreateMpu1Board(station: true, battery: battery, sampleRate: sampleRate);
+        Mpu1Board board = mpu1.CreateMpu1Board(audio: true, battery: battery, sampleRate: sampleRate);
         // Restored is true whenever the set carries its own image, even after a wrong-sized save
         // was dropped.
         return new CabinetBoot(board, Restored: battery is not null || mpu1.Battery is not null, problem);

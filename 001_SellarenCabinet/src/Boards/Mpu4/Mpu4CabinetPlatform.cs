@@ -58,7 +58,7 @@ public sealed class Mpu4CabinetPlatform : ICabinetPlatform
 			// battery.
 			battery = null;
 		}
-		IBoard board = mpu4.CreateMpu4Board(door: true, battery, sampleRate);
+		IBoard board = mpu4.CreateMpu4Board(audio: true, battery, sampleRate);
 		return new(board, Restored: battery != null || mpu4.Battery != null, BatteryNotice: notice);
 	}
 

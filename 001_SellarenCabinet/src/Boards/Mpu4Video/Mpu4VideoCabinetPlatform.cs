@@ -45,7 +45,7 @@ public sealed class Mpu4VideoCabinetPlatform : ICabinetPlatform
 				? "starting cold." : "starting from the set's own.");
 			battery = null;
 		}
-		IBoard board = mpu4.CreateMpu4VideoBoard(door: true, battery, withBall: false);
+		IBoard board = mpu4.CreateMpu4VideoBoard(audio: true, battery, dataLogger: false);
 		return new(board, Restored: battery != null || mpu4.Battery != null, BatteryNotice: notice);
 	}
 

@@ -49,7 +49,7 @@ public sealed class SplusCabinetPlatform : ICabinetPlatform
         // Restored is also true when the set carries its own battery, even if the saved one was
         // just rejected.
         return new CabinetBoot(
-            splus.CreateSplusBoard(bootInX1: true, battery, sampleRate),
+            splus.CreateSplusBoard(audio: true, battery, sampleRate),
             Restored: battery is not null || splus.Battery is not null,
             why);
     }

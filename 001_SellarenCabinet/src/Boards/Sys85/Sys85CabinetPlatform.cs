@@ -30,7 +30,7 @@ public sealed class Sys85CabinetPlatform : RamBatteryCabinetPlatform<Sys85BoardS
 
     /// <inheritdoc />
     protected override Sys85Board CreateBoard(Sys85BoardSet set, byte[]? battery, int sampleRate)
-        => set.CreateSys85Board(warm: true, battery, sampleRate);
+        => set.CreateSys85Board(audio: true, battery, sampleRate);
 
     /// <inheritdoc />
     protected override byte[] SetRam(Sys85BoardSet set) => set.Battery;
