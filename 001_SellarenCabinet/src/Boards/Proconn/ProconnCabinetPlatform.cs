@@ -13,7 +13,7 @@ public sealed class ProconnCabinetPlatform : RamBatteryCabinetPlatform<ProconnBo
 {
     public static DisplayMap Displays { get; } = new(new Dictionary<int, SegmentSource>
     {
-        [0] = new SegmentSource(Halffield: 0, FrameOffset: 8)
+        [0] = new SegmentSource(Offset: 0, Count: 8)
     });
 
     public override string Board => "proconn";

@@ -23,13 +23,13 @@ public sealed class PyramidCabinetPlatform : ICabinetPlatform
     private static readonly IReadOnlySet<string> NoViews = FrozenSet.ToFrozenSet(Array.Empty<string>(), StringComparer.Ordinal);
 
     /// <summary>
-    /// Display 0 is read raw at frame offset 2. Display 1 is read at offset 0 and rendered through
-    /// the alpha seven-segment font.
+    /// Display 0 is read raw: two digits from LED 0. Display 1 is the board's alpha text rendered
+    /// through the alpha seven-segment font.
     /// </summary>
     public static DisplayMap Displays { get; } = new(new Dictionary<int, SegmentSource>
     {
-        [0] = new SegmentSource(Halffield: 0, FrameOffset: 2),
-        [1] = new SegmentSource(Halffield: 0, FrameOffset: 0, Font: text =>
+        [0] = new SegmentSource(Offset: 0, Count: 2),
+        [1] = new SegmentSource(Offset: 0, Count: 0, AlphaFont: text =>
             AlphaSevenSegmentFont.Text(text, 14))
     });
 
