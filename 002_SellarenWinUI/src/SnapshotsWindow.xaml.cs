@@ -140,36 +140,4 @@ namespace Sellaren.WinUI
 
         async void OnSaveStateDelete(object sender, RoutedEventArgs e) => await _saveStates.DeleteSelectedAsync();
     }
-
-    public sealed class SnapshotRow
-    {
-        public string Name { get; }
-        public string Captured { get; }
-
-        public SnapshotRow(BatterySnapshot snapshot)
-        {
-            Name = snapshot.Name;
-            // This text is computed once, so "captured" times only update when the rows are
-            // rebuilt.
-            Captured = RelativeTime.Format(snapshot.CapturedAt);
-        }
-    }
-
-    public sealed class SaveStateRow
-    {
-        public string Name { get; }
-        public string Captured { get; }
-        public string Detail { get; }
-
-        public SaveStateRow(SaveState state)
-        {
-            Name = state.Name;
-            Captured = RelativeTime.Format(state.CapturedAt);
-            // A RamUsed of zero or less shows as battery only. A RamUsed of 1048576 shows
-            // "1,048,576 bytes of RAM captured" under en-US grouping.
-            Detail = state.RamUsed > 0
-                ? $"{state.RamUsed.ToString("N0", CultureInfo.CurrentCulture)} bytes of RAM captured"
-                : "battery footprint only";
-        }
-    }
 }

@@ -1,0 +1,89 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using WinRT;
+
+namespace Sellaren.WinUI;
+
+/// <summary>
+/// What the XAML compiler generates from SpoilersWindow.xaml: the named elements, InitializeComponent, and
+/// Connect, which the loader calls for each element that carries a connection id (ids run in document order).
+/// </summary>
+partial class SpoilersWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+{
+    private TextBlock RibbonText;
+    private TextBlock RecentWinsText;
+    private TextBlock CurrentRunText;
+    private TextBlock LongestLossText;
+    private TextBlock NotPinnedText;
+    private Grid CompensatorGrid;
+    private TextBlock PayoutVsTargetText;
+    private TextBlock LedgerText;
+    private TextBlock JackpotCountdownText;
+    private TextBlock SmallWinCountdownText;
+    private TextBlock TemperatureText;
+    private TextBlock MoodText;
+    private TextBlock MoodCaption;
+    private TextBlock IntentText;
+
+    private bool _contentLoaded;
+
+    /// <summary>Loads SpoilersWindow.xaml into this window once.</summary>
+    public void InitializeComponent()
+    {
+        if (_contentLoaded) return;
+        _contentLoaded = true;
+        Application.LoadComponent(this, new System.Uri("ms-appx:///SpoilersWindow.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+    }
+
+    public void Connect(int connectionId, object target)
+    {
+        switch (connectionId)
+        {
+        case 2:
+            RibbonText = target.As<TextBlock>();
+            break;
+        case 3:
+            RecentWinsText = target.As<TextBlock>();
+            break;
+        case 4:
+            CurrentRunText = target.As<TextBlock>();
+            break;
+        case 5:
+            LongestLossText = target.As<TextBlock>();
+            break;
+        case 6:
+            NotPinnedText = target.As<TextBlock>();
+            break;
+        case 7:
+            CompensatorGrid = target.As<Grid>();
+            break;
+        case 8:
+            PayoutVsTargetText = target.As<TextBlock>();
+            break;
+        case 9:
+            LedgerText = target.As<TextBlock>();
+            break;
+        case 10:
+            JackpotCountdownText = target.As<TextBlock>();
+            break;
+        case 11:
+            SmallWinCountdownText = target.As<TextBlock>();
+            break;
+        case 12:
+            TemperatureText = target.As<TextBlock>();
+            break;
+        case 13:
+            MoodText = target.As<TextBlock>();
+            break;
+        case 14:
+            MoodCaption = target.As<TextBlock>();
+            break;
+        case 15:
+            IntentText = target.As<TextBlock>();
+            break;
+        }
+        this._contentLoaded = true;
+    }
+
+    public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target) => null;
+}
