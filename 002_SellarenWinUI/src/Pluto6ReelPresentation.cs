@@ -21,7 +21,7 @@ internal sealed class Pluto6ReelPresentation
             var settings = _settings;
             // The settings are read on every get, so a changed setting shows without rebinding.
             return settings != null && settings.ReelSettleBounce
-                && settings.VisualEffectsQuality != VisualEffectsQuality.None;
+                && settings.VisualEffectsQuality != VisualEffectsQuality.Off;
         }
     }
 
