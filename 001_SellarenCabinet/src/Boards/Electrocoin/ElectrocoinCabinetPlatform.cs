@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using Sellaren.Cabinet.Boards.Electrocoin.CabinetView;
 using Sellaren.Cabinet.Punters;
 using Sellaren.Core;
 using Sellaren.Core.Boards;
@@ -167,7 +166,7 @@ public sealed class ElectrocoinCabinetPlatform : ICabinetPlatform
             CoinMech = machine.CoinMech,
             TakenCoins =
             [
-                .. System.Enum.GetValues<CoinDenomination>()
+                .. System.Enum.GetValues<CoinDenomination>().Distinct()
                     .Where(coin => machine.Profile.AllCoinLooms().Any(loom => loom.LightOn(coin))),
             ],
             Battery = new ElectrocoinBattery(machine),

@@ -24,7 +24,7 @@ public sealed class Mps2CabinetPlatform : RamBatteryCabinetPlatform<Mps2BoardSet
     protected override int RamSize => 2048;
 
     protected override Mps2Board CreateBoard(Mps2BoardSet set, byte[]? battery, int sampleRate)
-        => set.CreateMps2Board(simulateReelTiming: true, battery, sampleRate);
+        => set.CreateMps2Board(audio: true, battery, sampleRate);
 
     protected override CabinetWiring Wire(Mps2BoardSet set, Mps2Board board) => WireBoard(set, board);
 
@@ -48,7 +48,7 @@ public sealed class Mps2CabinetPlatform : RamBatteryCabinetPlatform<Mps2BoardSet
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), TileHeight: 20, StripLength: 10),
+            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 20, stepsPerSymbol: 10),
             StripBands = (theme, reelCount, reel) => Layout.Import.ReelStripTheme.BandsFor(theme, reelCount, reel, 200),
 
             ControlInput = element => Mps2Panel.Input(element, profile),
