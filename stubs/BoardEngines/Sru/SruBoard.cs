@@ -1,0 +1,25 @@
+// Stand-in: the SRU board's emulation (its CPU, chips and program) is an engine this project
+// does not rebuild; the board keeps its state and runs no program (see StandInReelBoard).
+using Sellaren.Core.Devices.Hoppers;
+namespace Sellaren.Core.Boards.Sru;
+
+/// <summary>An SRU board, as a stand-in that keeps its state and runs no program.</summary>
+public sealed class SruBoard : StandInReelBoard<SruConfiguration>
+{
+    public SruBoard(SruConfiguration configuration)
+        : base(configuration, new StandInShape
+        {
+            ClockHz = 3_000_000,
+            RamBytes = 256,
+            SwitchColumns = 4,
+            Reels = configuration.Reels,
+            StepsPerTurn = 96,
+            InitialRam = configuration.InitialRam,
+            Switches = configuration.Switches,
+            Fitment = configuration.Fitment,
+            SampleRate = configuration.SampleRate,
+            ReelPositions = null,
+        })
+    {
+    }
+}
