@@ -1,0 +1,25 @@
+namespace Sellaren.Core.Boards.Scorpion1.Binding;
+
+/// <summary>The names of a Scorpion 1 board's connection points.</summary>
+public static class Scorpion1Connections
+{
+    /// <summary>Each reel's drive coils, reels one to 4.</summary>
+    public static IReadOnlyList<string> ReelCoils { get; } = BoardDevices.Points("reel", 4);
+
+    /// <summary>Each reel's index opto, reels one to 4.</summary>
+    public static IReadOnlyList<string> ReelOptos { get; } = BoardDevices.Points("opto", 4);
+
+    /// <summary>The triacs that drive the payout slides and motors.</summary>
+    public static IReadOnlyList<string> Triacs { get; } = BoardDevices.Points("triac", 8, 0);
+
+    /// <summary>Coin line <paramref name="line"/>'s point.</summary>
+    public static string CoinPoint(int line) => "coin" + line.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The coin line a point names; false for a point that is not one.</summary>
+    public static bool TryParseCoin(string? point, out int line)
+    {
+        if (BoardDevices.TryParse(point, "coin", out line) && line is >= 0 and < 8) return true;
+        line = -1;
+        return false;
+    }
+}
