@@ -1,0 +1,21 @@
+namespace Sellaren.Core.Boards.Pyramid;
+
+/// <summary>What a Pyramid board is built with: its program, its reels and switches.</summary>
+public sealed record PyramidConfiguration
+{
+    public required byte[] ProgramImage { get; init; }
+    /// <summary>How many reels the cabinet has.</summary>
+    public int Reels { get; init; }
+
+    /// <summary>The resting switch levels, one byte a column.</summary>
+    public byte[] Switches { get; init; }
+
+    /// <summary>The RAM the board powers up with; null for a cold start.</summary>
+    public byte[]? InitialRam { get; init; }
+
+    /// <summary>Whether the board's sound is rendered.</summary>
+    public bool Audio { get; init; }
+
+    /// <summary>The sample rate sound is rendered at.</summary>
+    public int SampleRate { get; init; } = 48_000;
+}
