@@ -182,8 +182,8 @@ public sealed class BoardAudio(long clockHz, int sampleRate)
 
     public int SampleRate { get; } = sampleRate > 0 ? sampleRate : 48_000;
 
-    /// <summary>The output level, 0 to 1.</summary>
-    public double Gain { get; set; } = 1.0;
+    /// <summary>The mixer gain a sound chip plays at, in permille.</summary>
+    public int Gain(SoundChip chip) => chip?.GainPermille ?? 0;
 
     internal void Advance(long cycles) => _cycles += cycles;
 
@@ -197,4 +197,13 @@ public sealed class BoardAudio(long clockHz, int sampleRate)
         _samplesRead += count;
         return count;
     }
+}
+
+/// <summary>One sound chip of a stand-in board, as its mixer knows it: a name and a gain.</summary>
+public sealed class SoundChip(string name, int gainPermille = 1000)
+{
+    public string Name { get; } = name;
+
+    /// <summary>The chip's mixer gain, in permille.</summary>
+    public int GainPermille { get; set; } = gainPermille;
 }
