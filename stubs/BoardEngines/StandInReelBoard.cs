@@ -37,6 +37,7 @@ public abstract class StandInReelBoard<TConfiguration> : ICoinBoard
     private readonly byte[] _resting;
     private readonly List<StandInReel> _reels;
     private readonly List<Hopper> _hoppers;
+    private readonly Dictionary<string, Hopper> _hoppersById = new(StringComparer.Ordinal);
     private readonly List<(int Column, byte Mask, long Until)> _pulses = [];
 
     protected StandInReelBoard(TConfiguration configuration, StandInShape shape)
@@ -60,8 +61,14 @@ public abstract class StandInReelBoard<TConfiguration> : ICoinBoard
             i < reelSpecs.Count
                 ? new StandInReel(reelSpecs[i].PositionsPerRevolution, reelSpecs[i].InitialPosition)
                 : new StandInReel(shape.StepsPerTurn, shape.ReelPositions is { } p && i < p.Count ? p[i] : 0))];
-        _hoppers = [.. (fitment?.OfKind(DeviceKind.Hopper).Select(d => d.Settings).OfType<HopperSettings>() ?? [])
-            .Select((settings, i) => new Hopper(settings, i))];
+        _hoppers = [];
+        foreach (var spec in fitment?.OfKind(DeviceKind.Hopper) ?? [])
+        {
+            if (spec.Settings is not HopperSettings settings) continue;
+            var hopper = new Hopper(settings, _hoppers.Count);
+            _hoppers.Add(hopper);
+            _hoppersById.TryAdd(spec.Id, hopper);
+        }
         CoinMech = fitment?.First(DeviceKind.CoinMech)?.Settings is CoinMechSettings mech ? new CoinMech(mech) : null;
         Meters = new MeterBank(new MeterBankSettings(shape.Meters, shape.ClockHz / 50));
         Audio = new BoardAudio(shape.ClockHz, shape.SampleRate);
@@ -97,6 +104,9 @@ public abstract class StandInReelBoard<TConfiguration> : ICoinBoard
     public MeterBank Meters { get; }
     public MeterBank MeterBank => Meters;
     public BoardAudio Audio { get; }
+
+    /// <summary>The hopper the fitment names <paramref name="id"/>, or null.</summary>
+    protected Hopper? HopperById(string id) => _hoppersById.GetValueOrDefault(id);
 
     /// <summary>Puts RAM back from a saved image; bytes past the RAM are ignored.</summary>
     public void LoadRam(ReadOnlySpan<byte> image)
