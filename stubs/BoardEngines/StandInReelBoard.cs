@@ -115,7 +115,7 @@ public abstract class StandInReelBoard<TConfiguration> : ICoinBoard
         image[..Math.Min(image.Length, Ram.Length)].CopyTo(Ram);
     }
 
-    public bool InsertCoin(int pence) => CoinMech?.Insert(pence, Cycles) ?? false;
+    public virtual bool InsertCoin(int pence) => CoinMech?.Insert(pence, Cycles) ?? false;
 
     public int Step()
     {

@@ -277,7 +277,7 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
         // The whole panel: the player buttons, with Start on the profile's own switch, then
         // the service buttons from the left again; latched buttons and input 97 sit a row lower.
         var x0 = 20d;
-        var buttons = Scorpion5Panel.PlayerButtons.Select(b => b.Button == ButtonFunction.Start ? b with { Input = profile.StartInput } : b)
+        var buttons = Scorpion5Panel.PlayerButtons.Select(b => b.Button == Sellaren.Core.Buttons.CabinetButton.Play ? b with { Input = profile.StartInput } : b)
             .Concat(Scorpion5Panel.ServiceButtons).ToArray();
         foreach (var panel in buttons)
         {
