@@ -192,19 +192,3 @@ public sealed record Mpu5Profile
         };
     }
 }
-
-/// <summary>One meter on a secondary display strip: a fixed label and the value it keeps.</summary>
-public sealed record Mpu5SecMeterProfile(string Label, uint Value);
-
-/// <summary>When, and how many times, the game plays itself.</summary>
-public sealed record Mpu5AutoplayProfile
-{
-    /// <summary>Which input DIP is the on/off switch.</summary>
-    public int SwitchDip { get; init; } = 1;
-
-    public int NthCoin { get; init; } = 3;
-
-    public int SpinsMin { get; init; } = 1;
-
-    public int SpinsMax { get; init; } = 1;
-}
