@@ -3,6 +3,9 @@ namespace Sellaren.Core.Boards.Sys5;
 /// <summary>Seats a player at the System 5 board, playing by the game's autoplay map.</summary>
 public static class Sys5Autoplay
 {
+    /// <summary>Cycles between the player's steps: 10 ms of the 8 MHz board.</summary>
+    public const long TickCycles = 80_000;
+
     public static BoardAutoplaySeat<BoardAutoplayer> Seat(ICoinBoard board, Sys5AutoplayMap map, ulong seed, bool countCredit = false)
     {
         ArgumentNullException.ThrowIfNull(board);
