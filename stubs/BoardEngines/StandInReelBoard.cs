@@ -195,15 +195,15 @@ public sealed class BoardAudio(long clockHz, int sampleRate)
     /// <summary>The mixer gain a sound chip plays at, in permille.</summary>
     public int Gain(SoundChip chip) => chip?.GainPermille ?? 0;
 
-    internal void Advance(long cycles) => _cycles += cycles;
+    /// <summary>Moves the output on by <paramref name="cycles"/> board cycles.</summary>
+    public void Advance(long cycles) => _cycles += cycles;
 
     /// <summary>Fills <paramref name="buffer"/> with the samples made since the last read; returns how many.</summary>
-    public int ReadAudio(short[] buffer)
+    public int ReadAudio(Span<short> buffer)
     {
-        ArgumentNullException.ThrowIfNull(buffer);
         var made = clockHz > 0 ? (long)(_cycles * (double)SampleRate / clockHz) : 0;
         var count = (int)Math.Min(buffer.Length, Math.Max(0, made - _samplesRead));
-        Array.Clear(buffer, 0, count);
+        buffer[..count].Clear();
         _samplesRead += count;
         return count;
     }
