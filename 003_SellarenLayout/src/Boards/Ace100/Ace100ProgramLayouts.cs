@@ -22,12 +22,12 @@ public sealed class Ace100ProgramLayouts : IProgramLayouts
     /// </summary>
     private const double Width = 760, Height = 420;
 
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("Ace System 100 game set (*.gam)", "*.gam"),
     ];
 
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("Ace System 100 program image (*.bin;*.p1)", "*.bin;*.p1"),
     ];
@@ -63,7 +63,7 @@ public sealed class Ace100ProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <summary>Builds a plain layout from a game set or a program image, importing the layout a game set names.</summary>
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is read as a bare program image; the synthesised set lets

@@ -53,12 +53,12 @@ public sealed class AceSys1ProgramLayouts : IProgramLayouts
     /// <inheritdoc />
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } = [("System 1 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("System 1 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } = [("System 1 program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("System 1 program image (*.bin)", "*.bin")];
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Status) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

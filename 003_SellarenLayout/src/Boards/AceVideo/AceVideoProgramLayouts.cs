@@ -55,7 +55,7 @@ public bool RebindsPrograms => false;
     /// <exception cref="ProgramLayoutException">
     /// The file could not be opened as an ACE Video game set or program image.
     /// </exception>
-    public (LayoutBundle Layout, string Warning) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         // Rejects a null, empty or blank path before any file is touched.
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
@@ -284,6 +284,6 @@ public bool RebindsPrograms => false;
         }
     }
 
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } = [("ACE Video game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } = [("ACE Video joined program and graphics image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("ACE Video game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("ACE Video joined program and graphics image (*.bin)", "*.bin")];
 }

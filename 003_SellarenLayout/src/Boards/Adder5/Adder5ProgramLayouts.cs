@@ -12,9 +12,9 @@ namespace Sellaren.Layout.Boards.Adder5;
 /// <summary>The Adder 5 reel slot.</summary>
 public sealed class Adder5ProgramLayouts : IProgramLayouts
 {
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("Adder 5 game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("Adder 5 program image (*.bin)", "*.bin")];
 
     public string BoardKey => "adder5";
@@ -37,7 +37,7 @@ public sealed class Adder5ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

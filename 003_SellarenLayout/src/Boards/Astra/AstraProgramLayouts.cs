@@ -1,6 +1,5 @@
 using System.Globalization;
 using Sellaren.Core.Hardware;
-using Sellaren.Core.Machine;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
@@ -31,11 +30,11 @@ public sealed class AstraProgramLayouts : IProgramLayouts
     public string BoardKey => "astra";
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("Astra System A1 game set (*.gam)", "*.gam")];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("Astra System A1 program image (*.bin;*.u1)", "*.bin;*.u1")];
 
     /// <inheritdoc />
@@ -56,7 +55,7 @@ public sealed class AstraProgramLayouts : IProgramLayouts
     /// <inheritdoc />
     /// <remarks>A game in a linked group is built as a single game, then composed with its
     /// group and shown on its own player's glass.</remarks>
-    public (LayoutBundle Bundle, string Diagnostic) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

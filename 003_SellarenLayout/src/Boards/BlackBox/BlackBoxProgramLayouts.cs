@@ -22,13 +22,13 @@ public sealed class BlackBoxProgramLayouts : IProgramLayouts
     public string BoardKey => "blackbox";
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("BLACKBOX game set (*.gam)", "*.gam"),
     ];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("BLACKBOX program image (*.bin)", "*.bin"),
     ];
@@ -48,7 +48,7 @@ public sealed class BlackBoxProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Any path that is not a .gam is taken as a bare program image.

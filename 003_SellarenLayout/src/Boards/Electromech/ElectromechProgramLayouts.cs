@@ -38,7 +38,7 @@ public sealed class ElectromechProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Notes) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 
@@ -220,6 +220,6 @@ public sealed class ElectromechProgramLayouts : IProgramLayouts
         }
     }
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("ELECTRO game set (*.gam)", "*.gam")];
 }

@@ -20,13 +20,13 @@ public sealed class Igts2000ProgramLayouts : IProgramLayouts
     public string BoardKey => "igts2000";
 
     /// <summary>The .gam filter.</summary>
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("IGT S2000 game set (*.gam)", "*.gam")
     ];
 
     /// <summary>The bare program picker's filter (the board's whole image).</summary>
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("IGT S2000 joined image (*.bin)", "*.bin")];
 
     public bool ClaimsProgram(string path) =>
@@ -43,7 +43,7 @@ public sealed class Igts2000ProgramLayouts : IProgramLayouts
     /// coin slot when it has none for the set's coin, or the plain starter layout when the
     /// set has no layout or it cannot be read; a bare whole image is synthesised as a game
     /// of its own and gets the plain starter layout.</summary>
-    public (LayoutBundle Bundle, string? Notice) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Any path that is not a .gam is treated as a bare joined image.

@@ -19,12 +19,12 @@ public sealed class ImpactProgramLayouts : IProgramLayouts
 
     public string BoardKey => "impact";
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("IMPACT game set (*.gam)", "*.gam"),
     ];
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("IMPACT program image (*.bin;*.hex)", "*.bin;*.hex"),
     ];
@@ -46,7 +46,7 @@ public sealed class ImpactProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Message) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // The .gam is optional: a bare program image builds the plain starter.

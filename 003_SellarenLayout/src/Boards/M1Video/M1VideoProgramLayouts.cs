@@ -11,8 +11,8 @@ namespace Sellaren.Layout.Boards.M1Video;
 public sealed class M1VideoProgramLayouts : IProgramLayouts
 {
     public string BoardKey => "m1video";
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = [("M1VIDEO game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = [("M1VIDEO program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("M1VIDEO game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("M1VIDEO program image (*.bin)", "*.bin")];
 
     public bool ClaimsProgram(string path)
         => string.Equals(Path.GetExtension(path), ".gam", StringComparison.OrdinalIgnoreCase) && ClaimsGamSystem(GamFile.ReadSystem(path));
@@ -28,7 +28,7 @@ public sealed class M1VideoProgramLayouts : IProgramLayouts
     // The starter layout's canvas size.
     private const double Width = 940, Height = 640;
 
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // This one test decides how both the program and the board set are loaded, and which note

@@ -16,11 +16,11 @@ public sealed class M1abProgramLayouts : IProgramLayouts
 {
     public string BoardKey => "m1ab";
 
-    public IReadOnlyList<(string Filter, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("M1A/B game set (*.gam)", "*.gam")];
 
     /// <summary>A raw program image: a file with no .gam to say which board it belongs to.</summary>
-    public IReadOnlyList<(string Filter, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("M1A/B program image (*.bin)", "*.bin")];
 
     /// <summary>A .gam whose System= line names <c>M1AB</c>.</summary>
@@ -37,7 +37,7 @@ public sealed class M1abProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

@@ -38,13 +38,13 @@ public static class Mach2000KnownRamMaps
             "AED09273EC51B682BE8CC8D971E44194C9954343",
             new Mach2000AutoplayProfile
             {
-                Credit = [new Mach2000CellProfile(0x0101, 0x0A, Unpaid: true)],
+                Credit = [new Mach2000CellProfile(0x0101, 0x0A, Bcd: true)],
                 Bank =
                 [
-                    new Mach2000CellProfile(0x0106, 10, Unpaid: false),
-                    new Mach2000CellProfile(0x0108, 10, Unpaid: false),
-                    new Mach2000CellProfile(0x010A, 50, Unpaid: false),
-                    new Mach2000CellProfile(0x010C, 100, Unpaid: false),
+                    new Mach2000CellProfile(0x0106, 10, Bcd: false),
+                    new Mach2000CellProfile(0x0108, 10, Bcd: false),
+                    new Mach2000CellProfile(0x010A, 50, Bcd: false),
+                    new Mach2000CellProfile(0x010C, 100, Bcd: false),
                 ],
                 Start = 0,
                 Holds = [3, 4, 5],

@@ -49,7 +49,7 @@ public sealed class Mach2000ProgramLayouts : IProgramLayouts
     /// program image, and a note on how it was built. A .gam's own .fml decoration is imported
     /// where it can be; a bare image gets the plain layout.
     /// </summary>
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that BareProgram does not recognise as a .gam is read as a bare program image.
@@ -320,12 +320,12 @@ public sealed class Mach2000ProgramLayouts : IProgramLayouts
         string programPath, string destinationPath, ProgramLayoutContext context) =>
         throw new ProgramLayoutException("MACH2000A layouts cannot be rebound to another game set yet.");
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("MACH2000A game set (*.gam)", "*.gam"),
     ];
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("MACH2000A program image (*.bin)", "*.bin"),
     ];

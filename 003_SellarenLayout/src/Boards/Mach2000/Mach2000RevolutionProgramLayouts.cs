@@ -31,7 +31,7 @@ public sealed class Mach2000RevolutionProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle, string) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is treated as an already joined program image.
@@ -195,7 +195,7 @@ public sealed class Mach2000RevolutionProgramLayouts : IProgramLayouts
         }
     }
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } = [("MACH2000E game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("MACH2000E game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } = [("MACH2000E joined program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("MACH2000E joined program image (*.bin)", "*.bin")];
 }

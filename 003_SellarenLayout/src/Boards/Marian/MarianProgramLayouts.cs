@@ -56,7 +56,7 @@ public sealed class MarianProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Notes) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         // A null, empty or blank path throws before anything is opened.
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
@@ -255,9 +255,9 @@ public sealed class MarianProgramLayouts : IProgramLayouts
         return elements;
     }
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = new[]
         { ("MARIAN game set (*.gam)", "*.gam") };
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = new[]
         { ("MARIAN program image (*.bin;*.ic5)", "*.bin;*.ic5") };
 }

@@ -38,7 +38,7 @@ public sealed class MmmProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Summary) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Any path that is not a .gam is treated as a bare program image.
@@ -118,10 +118,10 @@ public sealed class MmmProgramLayouts : IProgramLayouts
     }
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; }
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; }
         = [("MMM game set (*.gam)", "*.gam")];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; }
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; }
         = [("MMM program image (*.bin)", "*.bin")];
 }

@@ -79,7 +79,7 @@ public sealed class Mps2ProgramLayouts : IProgramLayouts
     /// A bare image is one program in no set: the plain glass, and DIPs off until Machine &gt;
     /// Configuration sets them.
     /// </summary>
-    public (LayoutBundle Layout, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         bool bare = !BareProgram.IsGam(programPath);
@@ -205,10 +205,10 @@ public sealed class Mps2ProgramLayouts : IProgramLayouts
         string destinationPath, ProgramLayoutContext context) =>
         throw new ProgramLayoutException("MPS2 layouts cannot be rebound to another game set yet.");
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         new[] { ("MPS2 game set (*.gam)", "*.gam") };
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         new[] { ("MPS2 program image (*.bin)", "*.bin") };
 
     /// <summary>

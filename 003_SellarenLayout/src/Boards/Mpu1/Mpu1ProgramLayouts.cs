@@ -20,10 +20,10 @@ public sealed class Mpu1ProgramLayouts : IProgramLayouts
     public string BoardKey => "mpu1";
 
     /// <inheritdoc />
-    public IReadOnlyList<(string DisplayName, string Pattern)> ProgramFilters { get; } = [("MPU1 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("MPU1 game set (*.gam)", "*.gam")];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string DisplayName, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("MPU1 program image (*.p1;*.bin)", "*.p1;*.bin")];
 
     /// <inheritdoc />
@@ -45,7 +45,7 @@ public sealed class Mpu1ProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Message) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         bool isGame = BareProgram.IsGam(programPath);

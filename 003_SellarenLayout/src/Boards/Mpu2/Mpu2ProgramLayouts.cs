@@ -46,7 +46,7 @@ public sealed class Mpu2ProgramLayouts : IProgramLayouts
     /// <summary>MPU2 layouts don't change program yet.</summary>
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string? Notes) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         // Throws on a null, empty or whitespace path before anything is opened.
@@ -338,9 +338,9 @@ public sealed class Mpu2ProgramLayouts : IProgramLayouts
         }
     }
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("MPU2 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("MPU2 program image (*.bin;*.p1)", "*.bin;*.p1")];
 }

@@ -27,11 +27,11 @@ public sealed class Mpu3ProgramLayouts : IProgramLayouts
     public string BoardKey { get; } = "mpu3";
 
     /// <inheritdoc/>
-    public IReadOnlyList<(string Filter, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("MPU3 game set (*.gam)", "*.gam")];
 
     /// <inheritdoc/>
-    public IReadOnlyList<(string Filter, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("MPU3 program image (*.bin;*.p1)", "*.bin;*.p1")];
 
     /// <inheritdoc/>
@@ -48,7 +48,7 @@ public sealed class Mpu3ProgramLayouts : IProgramLayouts
     public bool RebindsPrograms { get; } = false;
 
     /// <inheritdoc/>
-    public (LayoutBundle Layout, string Message) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

@@ -126,11 +126,11 @@ public sealed class Mpu4ProgramLayouts : IProgramLayouts
     }
 
     /// <inheritdoc/>
-    public IReadOnlyList<(string Label, string Extensions)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("MPU4 game set (*.gam)", "*.gam")];
 
     /// <inheritdoc/>
-    public IReadOnlyList<(string Label, string Extensions)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("MPU4 program (*.hex;*.bin;*.p1;*.p2)", "*.hex;*.bin;*.p1;*.p2")];
 
     /// <inheritdoc/>
@@ -140,7 +140,7 @@ public sealed class Mpu4ProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc/>
-    public (LayoutBundle Bundle, string Notes) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

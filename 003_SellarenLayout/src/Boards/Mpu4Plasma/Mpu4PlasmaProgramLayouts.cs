@@ -30,10 +30,10 @@ public sealed class Mpu4PlasmaProgramLayouts : IProgramLayouts
 
     public string BoardKey => "mpu4plasma";
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("MPU4 Plasma game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("MPU4 Plasma joined program image (*.bin)", "*.bin")];
 
     /// <summary>A .gam set whose system is this board's.</summary>
@@ -50,7 +50,7 @@ public sealed class Mpu4PlasmaProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string? Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

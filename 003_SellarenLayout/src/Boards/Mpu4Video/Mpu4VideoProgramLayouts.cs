@@ -50,16 +50,16 @@ public sealed class Mpu4VideoProgramLayouts : IProgramLayouts
     /// </summary>
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } = [("MPU4 Video game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("MPU4 Video game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } = [("MPU4 Video joined program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("MPU4 Video joined program image (*.bin)", "*.bin")];
 
     /// <remarks>
     /// A .gam module whose set carries a layout gets that layout's glass and images. <paramref name="context"/>'s
     /// font files supply the faces the glass is typeset in. A layout the importer cannot read leaves the plain
     /// glass and is named in the notes that come back.
     /// </remarks>
-    public (LayoutBundle Bundle, string Notes) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

@@ -66,7 +66,7 @@ public sealed class Mpu5ProgramLayouts : IProgramLayouts
     /// composed with the other units of the group; when one of them cannot be loaded, the set
     /// runs alone.
     /// </summary>
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Only a game set can belong to a linked group; the group is found by its unit sets.
@@ -433,10 +433,10 @@ public sealed class Mpu5ProgramLayouts : IProgramLayouts
         }
     }
     /// The open filters an MPU5 set is found under.
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = [("MPU5 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("MPU5 game set (*.gam)", "*.gam")];
 
     /// The open filters an MPU5 program image is found under.
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("MPU5 program image (*.bin;*.hex;*.p1)", "*.bin;*.hex;*.p1"),
     ];

@@ -23,12 +23,12 @@ public sealed class PclMaxiProgramLayouts : IProgramLayouts
 
     public string BoardKey => PclMaxiBoardSet.BoardKey;
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = new[]
     {
         ("PCL Maxi game set (*.gam)", "*.gam"),
     };
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = new[]
     {
         ("PCL Maxi program image (*.bin)", "*.bin"),
     };
@@ -49,7 +49,7 @@ public sealed class PclMaxiProgramLayouts : IProgramLayouts
     public bool BuildsStarters => true;
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string? Note) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath,
         ProgramLayoutContext context)
     {

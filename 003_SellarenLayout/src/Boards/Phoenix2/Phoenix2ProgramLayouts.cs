@@ -23,10 +23,10 @@ public sealed class Phoenix2ProgramLayouts : IProgramLayouts
     public string BoardKey => "phoenix2";
     const double Width = 940, Height = 560;
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         new[] { ("PHOENIX2 game set (*.gam)", "*.gam") };
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         new[] { ("PHOENIX2 program image (*.bin)", "*.bin") };
 
     /// <summary>A .gam is claimed by its SYSTEM line (a plain text read): PHOENIX2 here, PCL Maxi
@@ -47,7 +47,7 @@ public sealed class Phoenix2ProgramLayouts : IProgramLayouts
     /// <summary>A starter for a .gam or a program image alone: the game set's factory entries
     /// ride along as the layout's other-entries, and the profile is generated. An image has no
     /// sound ROM and an open price key, set in Machine > Configuration (ADR-020).</summary>
-    public (LayoutBundle Bundle, string? Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is taken as a program image on its own, and a .gam is

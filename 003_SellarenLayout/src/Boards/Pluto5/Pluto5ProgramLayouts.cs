@@ -14,9 +14,9 @@ public sealed class Pluto5ProgramLayouts : IProgramLayouts
 {
     public string BoardKey => "pluto5";
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = new[]
     { ("Pluto 5 game set (*.gam)", "*.gam") };
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = new[]
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = new[]
     { ("Pluto 5 program image (*.bin)", "*.bin") };
     /// <summary>
     /// Both the extension and the set's stated system must match. This reads the file.
@@ -37,7 +37,7 @@ public sealed class Pluto5ProgramLayouts : IProgramLayouts
     /// These are the inputs shown when the profile's automatic player lists none.
     /// </summary>
     static readonly int[] OtherInputs = [36, 55, 61, 63];
-    public (LayoutBundle Bundle, string Note) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

@@ -37,8 +37,8 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 
     private static readonly string[] Extensions = [".s19", ".mot"];
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
 
     public bool BuildsStarters => true;
     public bool RebindsPrograms => true;
@@ -59,7 +59,7 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 
     // A starter layout built from a program image: the parts the game drives,
     // in a grid on a cabinet-sized canvas.
-    public (LayoutBundle Bundle, string Status) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

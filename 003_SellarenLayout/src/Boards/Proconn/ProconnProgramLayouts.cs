@@ -37,11 +37,11 @@ public sealed class ProconnProgramLayouts : IProgramLayouts
     public bool ClaimsImage(ReadOnlySpan<byte> image, string fileName) => ProconnBoardSet.StartsLikeProgram(image);
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("PROCONN game set (*.gam)", "*.gam")];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("PROCONN program image (*.bin)", "*.bin")];
 
     /// <inheritdoc />
@@ -51,7 +51,7 @@ public sealed class ProconnProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Message) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

@@ -40,19 +40,19 @@ public sealed class PyramidProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <summary>The filters for a picked <c>.gam</c>.</summary>
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("PHOENIX game set (*.gam)", "*.gam"),
     ];
 
     /// <summary>The filters for a picked program image, a <c>.bin</c> next to one.</summary>
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("PHOENIX program image (*.bin)", "*.bin"),
     ];
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Status) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 

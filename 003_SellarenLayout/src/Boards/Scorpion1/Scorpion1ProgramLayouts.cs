@@ -24,7 +24,7 @@ public sealed class Scorpion1ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 
@@ -184,7 +184,7 @@ public sealed class Scorpion1ProgramLayouts : IProgramLayouts
     /// <summary>A coin's standard key, given once: a coin with no denomination, or whose key is already taken, gets none.</summary>
     private static Func<CoinDenomination?, KeyChord?> StandardKey(ISet<int> taken) => coin => coin is { } c && taken.Add(StandardCoinKeys.For(c)) ? new KeyChord(StandardCoinKeys.For(c)) : null;
 
-    public IReadOnlyList<(string Label, string Filter)> ProgramFilters { get; } = [("Scorpion 1 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Scorpion 1 game set (*.gam)", "*.gam")];
     /// <summary>The set's program image on its own.</summary>
-    public IReadOnlyList<(string Label, string Filter)> ImageFilters { get; } = [("Scorpion 1 program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Scorpion 1 program image (*.bin)", "*.bin")];
 }

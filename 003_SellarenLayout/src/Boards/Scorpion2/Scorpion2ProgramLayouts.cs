@@ -12,9 +12,9 @@ namespace Sellaren.Layout.Boards.Scorpion2;
 /// </summary>
 public sealed class Scorpion2ProgramLayouts : IProgramLayouts
 {
-    public IReadOnlyList<(string Description, string Patterns)> ProgramFilters { get; } = [("Scorpion 2 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Scorpion 2 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string Description, string Patterns)> ImageFilters { get; } = [("Scorpion 2 program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Scorpion 2 program image (*.bin)", "*.bin")];
 
     public string BoardKey => "scorpion2";
     private const double Width = 940, Height = 900;
@@ -44,7 +44,7 @@ public sealed class Scorpion2ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam game set is treated as a bare program image.

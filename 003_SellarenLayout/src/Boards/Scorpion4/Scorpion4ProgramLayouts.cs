@@ -95,7 +95,7 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
     public bool RebindsPrograms => false;
 
     /// <inheritdoc />
-    public (LayoutBundle Bundle, string Summary) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath,
         ProgramLayoutContext context)
     {
@@ -701,13 +701,13 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
         };
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("Scorpion 4 game set (*.gam)", "*.gam"),
     ];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
     [
         ("Scorpion 4 program image (*.bin)", "*.bin"),
     ];

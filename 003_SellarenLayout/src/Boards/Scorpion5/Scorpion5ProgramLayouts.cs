@@ -40,15 +40,15 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } = [("Scorpion 5 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Scorpion 5 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } = [("Scorpion 5 program image (*.bin;*.hex;*.p1)", "*.bin;*.hex;*.p1")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Scorpion 5 program image (*.bin;*.hex;*.p1)", "*.bin;*.hex;*.p1")];
 
     /// <summary>A starter layout for an image or a set the importer has no layout for.</summary>
     /// <param name="programPath">The set (.gam) or program image (.bin/.hex/.p1) opened.</param>
     /// <param name="context">What was decided upstream; <see cref="ProgramLayoutContext.Empty"/>
     /// when the caller has not looked the program up.</param>
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         var bare = !BareProgram.IsGam(programPath);

@@ -37,7 +37,7 @@ public sealed class SpaceProgramLayouts : IProgramLayouts
     public bool BuildsStarters => true;
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string? Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a game set is treated as a bare program image.
@@ -210,9 +210,9 @@ public sealed class SpaceProgramLayouts : IProgramLayouts
         }
     }
 
-    public IReadOnlyList<(string Label, string Extensions)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("spACE game set (*.gam)", "*.gam")];
     /// <summary>The bare program image the spACE board runs from.</summary>
-    public IReadOnlyList<(string Label, string Extensions)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("spACE program image (*.bin)", "*.bin")];
 }

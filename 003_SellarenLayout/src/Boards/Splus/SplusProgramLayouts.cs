@@ -25,10 +25,10 @@ public sealed class SplusProgramLayouts : IProgramLayouts
     public bool BuildsStarters => true;
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } = [("S-Plus game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } = [("S-Plus program image (*.bin)", "*.bin")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("S-Plus game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("S-Plus program image (*.bin)", "*.bin")];
 
-    public (LayoutBundle Bundle, string Summary) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is taken as a bare program image, so both the set and the

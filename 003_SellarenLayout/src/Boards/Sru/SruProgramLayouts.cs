@@ -40,14 +40,14 @@ public sealed class SruProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("SRU game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("SRU card image (*.bin)", "*.bin")];
 
     /// A .gam builds its set's starter, with the layout the set names imported from its folder.
     /// A bare program image goes in too, as a plain starter.
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         // A null, empty or whitespace path is refused here, before any file is touched.
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

@@ -15,7 +15,7 @@ public static class SruRomCard
 
     /// The ROMs laid end to end, and the index g16 takes on them (3 for up to three ROMs, 4 for four,
     /// 6 for more).
-    public static (byte[] Bytes, int G16) Build(IReadOnlyList<byte[]> files)
+    public static (byte[] Image, int Kilobytes) Build(IReadOnlyList<byte[]> files)
     {
         ArgumentNullException.ThrowIfNull(files);
 

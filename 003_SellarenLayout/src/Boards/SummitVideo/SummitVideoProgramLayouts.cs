@@ -60,7 +60,7 @@ public sealed class SummitVideoProgramLayouts : IProgramLayouts
     /// `.gam` this registry claims has its layout imported over the starter, with the fonts it is
     /// lettered in packed beside it when they are found.
     /// </summary>
-    public (LayoutBundle Bundle, string Summary) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // A .gam only counts here when its System is SUMMITVIDEO. Any other .gam is treated as a
@@ -204,7 +204,7 @@ public sealed class SummitVideoProgramLayouts : IProgramLayouts
         return list;
     }
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
     [
         ("Push-Over (MAME pushover.zip)", "*.zip"), ("Push-Over program ROM (po40.bin)", "po40.bin"),
         ("SUMMITVIDEO game set (*.gam)", "*.gam"),

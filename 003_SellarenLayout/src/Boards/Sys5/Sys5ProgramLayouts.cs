@@ -19,9 +19,9 @@ public sealed class Sys5ProgramLayouts : IProgramLayouts
 
     public string BoardKey => "sys5";
 
-    public IReadOnlyList<(string Name, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("System 5 game set (*.gam)", "*.gam")];
-    public IReadOnlyList<(string Name, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("System 5 program image (*.bin)", "*.bin")];
     public bool ClaimsProgram(string path) =>
         string.Equals(Path.GetExtension(path), ".gam", StringComparison.OrdinalIgnoreCase)
@@ -34,7 +34,7 @@ public sealed class Sys5ProgramLayouts : IProgramLayouts
     public bool BuildsStarters => true;
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Provenance) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

@@ -26,10 +26,10 @@ public sealed class Sys80ProgramLayouts : IProgramLayouts
 
     public string BoardKey => "sys80";
 
-    public IReadOnlyList<(string Name, string Patterns)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("System 80 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string Name, string Patterns)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("System 80 card image (*.bin)", "*.bin")];
 
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class Sys80ProgramLayouts : IProgramLayouts
     public bool BuildsStarters => true;
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Notice) StarterFor(string programPath,
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath,
         ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

@@ -34,7 +34,7 @@ public sealed class Sys83ProgramLayouts : IProgramLayouts
     /// .gam names an FML layout found beside it, that layout is imported instead. The panel
     /// buttons and coins it leaves out are added beside it.
     /// </summary>
-    public (LayoutBundle Bundle, string Message) StarterFor(string programPath, ProgramLayoutContext? context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext? context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is read as a bare program image.
@@ -239,9 +239,9 @@ public sealed class Sys83ProgramLayouts : IProgramLayouts
             return new KeyChord(StandardCoinKeys.For(denomination));
         };
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("System 83 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("System 83 program image (*.bin;*.p1)", "*.bin;*.p1")];
 }

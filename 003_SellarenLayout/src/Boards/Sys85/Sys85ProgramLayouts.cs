@@ -15,10 +15,10 @@ public sealed partial class Sys85ProgramLayouts : IProgramLayouts
 
     public string BoardKey => "sys85";
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("System 85 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("System 85 program image (*.bin;*.p1)", "*.bin;*.p1")];
 
     /// <summary>
@@ -35,7 +35,7 @@ public sealed partial class Sys85ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Summary) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         // Anything that is not a .gam is loaded as a program image.
