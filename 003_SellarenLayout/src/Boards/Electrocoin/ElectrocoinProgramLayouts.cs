@@ -684,7 +684,7 @@ namespace Sellaren.Layout.Boards.Electrocoin
                 Cabinet = profile.Cabinet,
                 // Only the game ROM's binding moves; every other binding keeps its checksum.
                 Roms = source.Manifest.Roms.Select(binding =>
-                    binding.Role == CabinetRomRole.GameRom ? binding with { Sha256 = newSha } : binding).ToList()
+                    binding.Role == RomRole.GameRom ? binding with { Sha256 = newSha } : binding).ToList()
             };
 
             var rebound = LayoutBundle.Rebuild(
