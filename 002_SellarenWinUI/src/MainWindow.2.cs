@@ -426,7 +426,7 @@ namespace Sellaren.WinUI
                     return;
                 }
                 // Stock Windows fonts are always present and are never offered.
-                string[] used = UsedFontFamilies.Used(bundle.Manifest)
+                string[] used = Sellaren.Core.Layout.LayoutFontFamilies.Used(bundle.Manifest)
                     .Where(family => !StockWindowsFonts.Contains(family))
                     .ToArray();
                 if (used.Length == 0)
