@@ -45,7 +45,7 @@ internal sealed partial class LayoutDesigner
     private void AddFontFamilyEditor(string value, Action<string> commit)
     {
         var items = new List<string> { "(default)" };
-        items.AddRange(Sellaren.Core.Themes.InstalledFontFamilies.Names);
+        items.AddRange(InstalledFontFamilies.Names);
         if (!string.IsNullOrEmpty(value) && !items.Contains(value, StringComparer.OrdinalIgnoreCase))
             items.Insert(1, value);   // keep a saved family that is not in the installed list
         var combo = new ComboBox { Header = "Font family", ItemsSource = items, IsEditable = true, HorizontalAlignment = HorizontalAlignment.Stretch };

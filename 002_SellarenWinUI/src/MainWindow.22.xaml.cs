@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         public Image image = null!;
         public BitmapImage onImage = null!;
         public BitmapImage offImage = null!;
-        public GlowHandle? buttonGlow;
+        public CabinetEffects.GlowHandle? buttonGlow;
 
         internal void OnSlotPressed(object sender, PointerRoutedEventArgs e)
         {

@@ -359,7 +359,7 @@ public sealed record Pluto5ReelOptoProfile
     {
         ArgumentNullException.ThrowIfNull(records);
         var named = new Dictionary<int, Pluto5ReelOptoProfile>();
-        foreach (var record in records.Where(r => r.Type is FmlElement.Reel))
+        foreach (var record in records.Where(r => r.Type is FmlStreamReader.Types.Reel))
         {
             var reel = (int)record.Int(5);
             // The first record for a reel wins. Reels outside 0 to reels-1 are ignored.
