@@ -4,7 +4,6 @@ using Sellaren.Core.Boards;
 using Sellaren.Core.Buttons;
 using Sellaren.Core.Devices.CoinMechs;
 using Sellaren.Core.Devices.Meters;
-using Sellaren.Core.Devices.Motors;
 using Sellaren.Core.Money;
 using Sellaren.Layout;
 

@@ -2,7 +2,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Sellaren.Core.JsonModel;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.WinUI.Interop;

@@ -15,7 +15,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Sellaren.Cabinet;
-using Sellaren.Core.Save;
 using Sellaren.Layout;
 using Sellaren.Layout.Actions;
 using Sellaren.Layout.Audivision;

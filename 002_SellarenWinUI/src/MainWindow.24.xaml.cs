@@ -25,7 +25,6 @@ using Microsoft.Win32;
 using Microsoft.Windows.ApplicationModel.WindowsAppRuntime;
 using Sellaren.Layout.Rendering;
 using Sellaren.Core;
-using Sellaren.Core.Utilities;
 
 namespace Sellaren.WinUI
 {

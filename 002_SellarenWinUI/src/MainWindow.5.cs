@@ -16,7 +16,6 @@ using Sellaren.Cabinet.Artwork.Domain;
 using Sellaren.Cabinet.Emulation;
 using Sellaren.Cabinet.Emulation.Domain;
 using Sellaren.Cabinet.Roms.Domain.Presets;
-using Sellaren.Core.Io;
 using Sellaren.Core.Storage;
 using Sellaren.Layout;
 using Sellaren.Layout.Art;

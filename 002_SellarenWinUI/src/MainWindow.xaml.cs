@@ -20,7 +20,6 @@ using WinRT.Interop;
 using Sellaren.Cabinet;
 using Sellaren.Controls;
 using Sellaren.Core.Boards.Electrocoin;
-using Sellaren.Core.Managers;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;

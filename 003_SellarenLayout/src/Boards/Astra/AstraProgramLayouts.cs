@@ -1,6 +1,4 @@
 using System.Globalization;
-using Sellaren.Core.Hardware;
-using Sellaren.Core.Machine;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;

@@ -1,4 +1,3 @@
-using Sellaren.Core.Actions;
 using Sellaren.Core.Boards;
 using Sellaren.Core.Boards.Igts2000;
 using Sellaren.Core.Buttons;

@@ -1,6 +1,5 @@
 using Sellaren.Core.Boards;
 using Sellaren.Core.Boards.Marian;
-using Sellaren.Core.Io;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
 

@@ -1,6 +1,5 @@
 using SixLabors.ImageSharp;
 using Sellaren.Core.Buttons;
-using Sellaren.Core.Machine;
 
 namespace Sellaren.Layout.Boards.Mpu4;
 

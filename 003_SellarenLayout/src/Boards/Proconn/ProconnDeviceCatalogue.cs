@@ -1,7 +1,6 @@
 using Sellaren.Core.Boards.Proconn;
 using Sellaren.Core.Boards.Proconn.Binding;
 using Sellaren.Core.Devices.CoinMechs;
-using Sellaren.Core.Devices.Dips;
 using Sellaren.Core.Devices.Fitment;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using Sellaren.Core.Boards.Scorpion2;
 using Sellaren.Core.Boards.Scorpion2.Binding;
-using Sellaren.Core.Cabinet;
 using Sellaren.Core.Devices.CoinMechs;
 using Sellaren.Core.Devices.Fitment;
 using Sellaren.Core.Devices.Hoppers;

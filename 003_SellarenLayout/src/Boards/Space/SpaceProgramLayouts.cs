@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using Sellaren.Core.Boards.Space;
 using Sellaren.Core.Buttons;
-using Sellaren.Core.Circuit;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Fonts;

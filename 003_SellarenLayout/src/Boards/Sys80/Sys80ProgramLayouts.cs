@@ -1,7 +1,6 @@
 using System.Globalization;
 using Sellaren.Core.Boards.Sys80;
 using Sellaren.Core.Buttons;
-using Sellaren.Core.TouchScreen;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Fonts;
 using Sellaren.Layout.Import;
