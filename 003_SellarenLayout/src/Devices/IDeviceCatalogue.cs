@@ -22,16 +22,16 @@ public interface IDeviceCatalogue
     /// <summary>The sockets a kind offers on an interface; none for an interface it does not offer.</summary>
     IReadOnlyList<ConnectionPoint> Points(DeviceKind kind, string iface);
 
-    /// <summary>A freshly fitted device of a kind on an interface, with the set's default settings.</summary>
-    DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set);
+    /// <summary>A freshly fitted device of a kind on an interface, with the set's default settings (the board's own with no set).</summary>
+    DeviceFitment Default(DeviceKind kind, string iface, IBoardSet? set);
 
-    /// <summary>The devices the set carries when its layout stores no fitment.</summary>
-    CabinetFitment DefaultFitment(IBoardSet set);
+    /// <summary>The devices the set (or, with none, the board) carries when its layout stores no fitment.</summary>
+    CabinetFitment DefaultFitment(IBoardSet? set);
 
     /// <summary>Why one device cannot be fitted to this cabinet, or null when it can.</summary>
     FitmentIssue? Validate(DeviceFitment device);
 
     /// <summary>A stored fitment as the board's own device values.</summary>
     /// <exception cref="System.IO.InvalidDataException">A device the board cannot carry.</exception>
-    BoardFitment Resolve(CabinetFitment fitment, IBoardSet set);
+    BoardFitment Resolve(CabinetFitment fitment, IBoardSet? set);
 }
