@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Sellaren.Core.Runtime;
 
 namespace Sellaren.Layout;
 

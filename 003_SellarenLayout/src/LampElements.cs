@@ -9,11 +9,14 @@ namespace Sellaren.Layout;
 ///   on the figure's colour where the figure is opaque and shows through where it is not.
 ///
 ///   Mask — the figure is a stencil for the lamp, which keeps its own colour.
+///
+///   Multiply is Tint: the lamp's colour multiplied by the figure's.
 /// </summary>
 public enum LampOverlayMode
 {
     Tint,
     Mask,
+    Multiply = Tint,
 }
 
 /// <summary>

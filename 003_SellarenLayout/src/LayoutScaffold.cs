@@ -1,4 +1,3 @@
-using Sellaren.Core.Hardware;
 
 namespace Sellaren.Layout;
 

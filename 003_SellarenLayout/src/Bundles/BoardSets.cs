@@ -43,9 +43,7 @@ using Sellaren.Layout.Boards.Sys80;
 using Sellaren.Layout.Boards.Sys83;
 using Sellaren.Layout.Boards.Sys85;
 using Sellaren.Layout.Boards.Space;
-using Sellaren.Layout.Boards.Summit;
 using Sellaren.Layout.Boards.SummitVideo;
-using Sellaren.Layout.Boards.Sys89;
 using Sellaren.Layout.ReelSymbols;
 
 namespace Sellaren.Layout.Bundles;

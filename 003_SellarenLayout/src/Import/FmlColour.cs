@@ -11,6 +11,18 @@ namespace Sellaren.Layout.Import;
 /// </remarks>
 public static class FmlColour
 {
+    /// <summary>The alpha byte of an opaque packed ARGB colour.</summary>
+    public const uint AlphaMask = 0xFF000000;
+
+    /// <summary>The face behind LED digits where the file gives none: black.</summary>
+    public const uint Background0 = 0x000000;
+
+    /// <summary>A lit LED segment where the file gives no colour: the red of <see cref="SegmentLedStyle.Red"/>.</summary>
+    public const uint Lamp = 0xFF3B1E;
+
+    /// <summary>An unlit LED segment where the file gives no colour, the dark of the same preset.</summary>
+    public const uint LampOff = 0x3A1410;
+
     /// <summary>
     /// A Delphi TColor value as a manifest colour, or null for a value that
     /// is not a colour (a system colour is negative).

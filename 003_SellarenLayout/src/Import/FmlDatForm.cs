@@ -394,7 +394,7 @@ internal static class FmlDatForm
                     y += p.Height;
                 }
                 using var stream = new MemoryStream();
-                band.SaveAsBmp(stream, new BmpEncoder { BitsPerPixel = BmpBitsPerPixel.Pixel24 });
+                band.SaveAsBmp(stream, new SixLabors.ImageSharp.Formats.Bmp.BmpEncoder { BitsPerPixel = BmpBitsPerPixel.Pixel24 });
                 return Add(stream.ToArray());
             }
             catch (Exception ex) when (ex is UnknownImageFormatException or InvalidImageContentException or NotSupportedException)

@@ -44,7 +44,7 @@ public sealed record FmlImport(
     /// <summary>Every recognised component, with the parsed spec a later pass reconstructs its behaviour
     /// from — Conditions, (Un)Lockables, the Conditional Display Unlock, Payline trios, coin/pound/tilt/
     /// reset, the attendant call, entry fee. Empty for an <c>fml1</c> (condition-editor) scene.</summary>
-    public IReadOnlyList<FmlComponent> Components { get; init; } = [];
+    public IReadOnlyList<FmlComponent> Components { get; set; } = [];
 
     /// <summary>Short summary of an <c>.fms</c> sidecar found beside the import (correlated Animation rank
     /// histograms, misc params) — <c>null</c> when there was none.</summary>

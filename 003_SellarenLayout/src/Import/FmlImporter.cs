@@ -4,7 +4,6 @@ using Sellaren.Core.Machines;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Fonts;
 using Sellaren.Layout.Import.Fml;
-using Sellaren.Layout.Serialization;
 
 namespace Sellaren.Layout.Import;
 
@@ -444,6 +443,9 @@ public sealed partial class FmlImporter
 
 	/// <summary>Whether a control does anything: closes an input, or takes money.</summary>
 	private static bool Works(ButtonElement b) => b.Input is not null || TakesMoney(b);
+
+	/// <summary>Whether a control takes money: a coin or a note, by denomination or by pence.</summary>
+	private static bool TakesMoney(ButtonElement b) => b.Coin is not null || b.CoinPence is not null || b.Note is not null || b.NotePence is not null;
 
 	/// <summary>What a control does, for telling a second copy of one already on the face from a different control.</summary>
 	private static string Function(ButtonElement b) => TakesMoney(b)

@@ -39,7 +39,7 @@ public sealed class SplusFmlBinding(int mechPence, int? spinInput = null) : IFml
     /// <summary>
     /// All 48 digits share channel 0, with the bit equal to the digit number.
     /// </summary>
-    public (int port, int bit)? Digit(int number) => number is < 0 or >= 48 ? null : (DigitChannel, number);
+    public (int, int)? Digit(int number) => number is < 0 or >= 48 ? null : (DigitChannel, number);
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);
 

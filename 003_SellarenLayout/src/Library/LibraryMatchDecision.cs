@@ -2,7 +2,6 @@ namespace Sellaren.Layout.Library;
 
 using System;
 using System.Text.Json;
-using Sellaren.Core.Gam;
 using Sellaren.Layout.Bundles;
 
 /// <summary>One hit's answer: pinned to the set the operator chose, or ruled out.</summary>

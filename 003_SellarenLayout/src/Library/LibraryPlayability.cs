@@ -1,4 +1,3 @@
-using Sellaren.Core.Gam.Introspection;
 using Sellaren.Layout.Bundles;
 
 namespace Sellaren.Layout.Library;
