@@ -77,5 +77,5 @@ public static class ElementDefaults
         NoOutline = true,
     };
 
-    private static PrizeCardRow BlankRow() => new() { Symbols = new(new[] { "", "", "" }), Award = "£0" };
+    private static PrizeCardRow BlankRow() => new() { Symbols = ["", "", ""], Award = "£0" };
 }

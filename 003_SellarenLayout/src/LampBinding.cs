@@ -7,7 +7,7 @@ namespace Sellaren.Layout;
 // lamp by name or drive an LED output directly.
 public sealed record LampBinding
 {
-    public LampBinding(int Port, int Bit)
+    public LampBinding(int Port, int Bit = 0)
     {
         // The uint cast makes negative bits fail too, so −1 is compared as 4294967295.
         if ((uint)Bit > 7)
@@ -39,6 +39,12 @@ public sealed record LampBinding
     // The LED output number this binding drives directly, or null when it drives by
     // port/bit (or by name).
     public int? Led { get; init; }
+
+    /// <summary>
+    /// Derived from Led, so it is not written to JSON.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsLed => Led != null;
 
     public static LampBinding Named(string name)
     {

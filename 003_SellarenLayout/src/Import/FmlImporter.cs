@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Sellaren.Core.Machines;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Fonts;
 using Sellaren.Layout.Import.Fml;

@@ -54,7 +54,7 @@ public static class LibraryFacets
         {
             // Counts are "if you picked this, N cards match" — so each value is counted
             // against the *other* dimensions, not the current ones.
-            bool other = selection.Matches(card, excluding: facet);
+            bool other = selection.Matches(card, except: facet);
             foreach (var key in FacetSelection.ValuesOf(card, facet))
             {
                 // Adding 0 still records the key, so a value carried only by cards that fail the
