@@ -1,6 +1,6 @@
-using Sellaren.Layout.Boards.Pluto6.Format;
-
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 public static class BoardRoster
 {

@@ -1,6 +1,6 @@
-using Sellaren.Layout.Boards.Pluto6.Format;
-
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// An element's axis-aligned bounds, immutable: the placement reasoner asks "where will this be if I accept?" and "does anything already sit there?", and

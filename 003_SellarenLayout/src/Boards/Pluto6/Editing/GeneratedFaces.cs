@@ -1,7 +1,8 @@
 using Sellaren.Core.Boards.Pluto6;
-using Sellaren.Layout.Boards.Pluto6.Format;
 
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 public static class GeneratedFaces
 {

@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Sellaren.Layout.Boards.Pluto6.Format;
 using System.Linq;
 
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// A mutable view of one layout's elements, held while the editor changes it.

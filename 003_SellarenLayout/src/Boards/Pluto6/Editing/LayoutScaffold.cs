@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sellaren.Layout.Boards.Pluto6.Format;
 
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// Builds a first-run layout from what a bare ROM provides, rather than asking for one.

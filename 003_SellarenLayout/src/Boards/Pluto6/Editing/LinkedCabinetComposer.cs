@@ -1,6 +1,6 @@
-using Sellaren.Layout.Boards.Pluto6.Format;
-
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// Assembles one linked-cabinet design from a station layout, its top box master, and the

@@ -1,6 +1,6 @@
-using Sellaren.Layout.Boards.Pluto6.Format;
-
 namespace Sellaren.Layout.Boards.Pluto6.Editing;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// Grows and shrinks the player roster of an existing linked-cabinet layout.

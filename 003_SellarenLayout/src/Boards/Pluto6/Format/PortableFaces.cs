@@ -1,4 +1,3 @@
-using Sellaren.Core.Layout;
 
 namespace Sellaren.Layout.Boards.Pluto6.Format;
 

@@ -1,4 +1,3 @@
-using Sellaren.Core.Layout;
 using Sellaren.Layout.Fonts;
 
 namespace Sellaren.Layout.Boards.Pluto6.Format;

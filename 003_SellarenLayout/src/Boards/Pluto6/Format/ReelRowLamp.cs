@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Sellaren.Core.Layout;
 
 namespace Sellaren.Layout.Boards.Pluto6.Format;
 

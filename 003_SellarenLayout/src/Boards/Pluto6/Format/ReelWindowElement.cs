@@ -200,7 +200,7 @@ public sealed record ReelWindowElement : LayoutElement
         // list, so later changes to it do not reach this record.
         return this with
         {
-            RowLamps = new EquatableReadOnlyList<ReelRowLamp>(lamps.ToArray()),
+            RowLamps = new EquatableList<ReelRowLamp>(lamps.ToArray()),
             TopRowLamp = null,
             MiddleRowLamp = null,
             BottomRowLamp = null,
