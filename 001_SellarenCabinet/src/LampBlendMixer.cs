@@ -13,7 +13,7 @@ public static partial class LampBlendMixer
     /// cells of one line, may each light the same lamp.</summary>
     public readonly record struct Line(double Level, Argb Colour);
 
-    public readonly record struct Mixed(double Brightness, Argb Colour);
+    public record struct Mixed(double Brightness, Argb Colour);
 
     /// <summary>
     /// Mixes <paramref name="lines"/>, then takes the colour the group's
