@@ -176,7 +176,7 @@ public interface ICabinetPlatform
 
     /// <summary>A port's boot. By default the cabinet runs on a host of its
     /// own and cannot be booted here.</summary>
-    CabinetBoot Boot(IBoardSet set, byte[] battery, int sampleRate) =>
+    CabinetBoot Boot(IBoardSet set, byte[] battery, int sampleRate = 48_000) =>
         throw new NotSupportedException("The " + Board + " cabinet runs on a host of its own.");
 
     /// <summary>Wires a cabinet onto a port's emulation. By default the
