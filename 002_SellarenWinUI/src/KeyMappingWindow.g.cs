@@ -11,8 +11,8 @@ namespace Sellaren.WinUI;
 partial class KeyMappingWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
     private TextBlock StatusText;
-    private StackPanel RowHost;
     private TextBlock SubtitleText;
+    private StackPanel RowHost;
 
     private bool _contentLoaded;
 
@@ -32,10 +32,10 @@ partial class KeyMappingWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompo
             StatusText = target.As<TextBlock>();
             break;
         case 3:
-            RowHost = target.As<StackPanel>();
+            SubtitleText = target.As<TextBlock>();
             break;
         case 4:
-            SubtitleText = target.As<TextBlock>();
+            RowHost = target.As<StackPanel>();
             break;
         }
         this._contentLoaded = true;

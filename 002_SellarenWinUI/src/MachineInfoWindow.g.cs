@@ -10,8 +10,8 @@ namespace Sellaren.WinUI;
 /// </summary>
 partial class MachineInfoWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
-    private TextBlock MachineInfoSubtitle;
     private Grid MachineProfileDetails;
+    private TextBlock MachineInfoSubtitle;
 
     private bool _contentLoaded;
 
@@ -28,10 +28,10 @@ partial class MachineInfoWindow : Window, global::Microsoft.UI.Xaml.Markup.IComp
         switch (connectionId)
         {
         case 2:
-            MachineInfoSubtitle = target.As<TextBlock>();
+            MachineProfileDetails = target.As<Grid>();
             break;
         case 3:
-            MachineProfileDetails = target.As<Grid>();
+            MachineInfoSubtitle = target.As<TextBlock>();
             break;
         }
         this._contentLoaded = true;

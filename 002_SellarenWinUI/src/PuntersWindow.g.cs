@@ -48,29 +48,29 @@ partial class PuntersWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponen
             MachineList = target.As<ListView>();
             break;
         case 6:
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(target.As<Button>())).Click += this.OnPlayThisClick;
-            break;
-        case 7:
             EmptyText = target.As<TextBlock>();
             break;
-        case 8:
+        case 7:
             PuntersBox = target.As<NumberBox>();
             ((global::Microsoft.UI.Xaml.Controls.NumberBox)(this.PuntersBox)).ValueChanged += this.OnPuntersBoxValueChanged;
             break;
-        case 9:
+        case 8:
             SpeedBox = target.As<ComboBox>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)(this.SpeedBox)).SelectionChanged += this.OnSpeedBoxSelectionChanged;
             break;
-        case 10:
+        case 9:
             StartButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.StartButton)).Click += this.OnStartClick;
             break;
-        case 11:
+        case 10:
             StopButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.StopButton)).Click += this.OnStopClick;
             break;
-        case 12:
+        case 11:
             KeepOpenCheck = target.As<CheckBox>();
+            break;
+        case 12:
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(target.As<Button>())).Click += this.OnPlayThisClick;
             break;
         }
         this._contentLoaded = true;

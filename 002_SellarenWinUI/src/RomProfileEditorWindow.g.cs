@@ -10,7 +10,13 @@ namespace Sellaren.WinUI;
 /// </summary>
 partial class RomProfileEditorWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
-    private TextBlock ProfileSubtitle;
+    private InfoBar StatusInfoBar;
+    private Button EditButton;
+    private Button RevertButton;
+    private Button HelpButton;
+    private Button CloseButton;
+    private Button OkButton;
+    private Button CancelButton;
     private TextBox NameBox;
     private TextBox ModelNameBox;
     private TextBox FamilyBox;
@@ -44,40 +50,6 @@ partial class RomProfileEditorWindow : Window, global::Microsoft.UI.Xaml.Markup.
     private TextBox DipLabel5Box;
     private TextBox DipLabel6Box;
     private TextBox DipLabel7Box;
-    private TextBox LampHold1PortBox;
-    private TextBox LampHold1BitBox;
-    private TextBox LampHold2PortBox;
-    private TextBox LampHold2BitBox;
-    private TextBox LampHold3PortBox;
-    private TextBox LampHold3BitBox;
-    private TextBox LampCollectPortBox;
-    private TextBox LampCollectBitBox;
-    private TextBox LampCancelPortBox;
-    private TextBox LampCancelBitBox;
-    private TextBox LampStartPortBox;
-    private TextBox LampStartBitBox;
-    private TextBox LampAutoPortBox;
-    private TextBox LampAutoBitBox;
-    private TextBox LampNudges3PortBox;
-    private TextBox LampNudges3BitBox;
-    private TextBox LampNudges2PortBox;
-    private TextBox LampNudges2BitBox;
-    private TextBox LampNudges1PortBox;
-    private TextBox LampNudges1BitBox;
-    private TextBox LampBankCollectPortBox;
-    private TextBox LampBankCollectBitBox;
-    private TextBox LampInsertCoinPortBox;
-    private TextBox LampInsertCoinBitBox;
-    private TextBox CoinTenPPortBox;
-    private TextBox CoinTenPBitMaskBox;
-    private TextBox CoinTwentyPPortBox;
-    private TextBox CoinTwentyPBitMaskBox;
-    private TextBox CoinFiftyPPortBox;
-    private TextBox CoinFiftyPBitMaskBox;
-    private TextBox CoinOnePoundPortBox;
-    private TextBox CoinOnePoundBitMaskBox;
-    private TextBox CoinTwentyPTokenPortBox;
-    private TextBox CoinTwentyPTokenBitMaskBox;
     private ComboBox SecPolicyBox;
     private ToggleSwitch HasDataPakSwitch;
     private ToggleSwitch SecResetDrainsReceiverSwitch;
@@ -89,14 +61,6 @@ partial class RomProfileEditorWindow : Window, global::Microsoft.UI.Xaml.Markup.
     private ToggleSwitch CasinoGameEnableOnCoinSwitch;
     private ToggleSwitch Issa933CompensatorBatteryWipeSwitch;
     private TextBox CashAuditMeterBaseBox;
-    private TextBox CoilPhase0Box;
-    private TextBox CoilPhase1Box;
-    private TextBox CoilPhase2Box;
-    private TextBox CoilPhase3Box;
-    private TextBox CoilPhase4Box;
-    private TextBox CoilPhase5Box;
-    private TextBox CoilPhase6Box;
-    private TextBox CoilPhase7Box;
     private TextBox AuditCashInBox;
     private TextBox AuditCashOutBox;
     private TextBox AuditTokensInBox;
@@ -131,13 +95,49 @@ partial class RomProfileEditorWindow : Window, global::Microsoft.UI.Xaml.Markup.
     private ToggleSwitch GeorgeMachineAutoHoldsNoHoldOfferSwitch;
     private ToggleSwitch GeorgeDeclineHoldsWithCancelSwitch;
     private TextBox GeorgeHoldPromptCellBox;
-    private InfoBar StatusInfoBar;
-    private Button EditButton;
-    private Button RevertButton;
-    private Button HelpButton;
-    private Button CloseButton;
-    private Button OkButton;
-    private Button CancelButton;
+    private TextBox CoilPhase0Box;
+    private TextBox CoilPhase1Box;
+    private TextBox CoilPhase2Box;
+    private TextBox CoilPhase3Box;
+    private TextBox CoilPhase4Box;
+    private TextBox CoilPhase5Box;
+    private TextBox CoilPhase6Box;
+    private TextBox CoilPhase7Box;
+    private TextBox CoinTwentyPTokenPortBox;
+    private TextBox CoinTwentyPTokenBitMaskBox;
+    private TextBox CoinOnePoundPortBox;
+    private TextBox CoinOnePoundBitMaskBox;
+    private TextBox CoinFiftyPPortBox;
+    private TextBox CoinFiftyPBitMaskBox;
+    private TextBox CoinTwentyPPortBox;
+    private TextBox CoinTwentyPBitMaskBox;
+    private TextBox CoinTenPPortBox;
+    private TextBox CoinTenPBitMaskBox;
+    private TextBox LampInsertCoinPortBox;
+    private TextBox LampInsertCoinBitBox;
+    private TextBox LampBankCollectPortBox;
+    private TextBox LampBankCollectBitBox;
+    private TextBox LampNudges1PortBox;
+    private TextBox LampNudges1BitBox;
+    private TextBox LampNudges2PortBox;
+    private TextBox LampNudges2BitBox;
+    private TextBox LampNudges3PortBox;
+    private TextBox LampNudges3BitBox;
+    private TextBox LampAutoPortBox;
+    private TextBox LampAutoBitBox;
+    private TextBox LampStartPortBox;
+    private TextBox LampStartBitBox;
+    private TextBox LampCancelPortBox;
+    private TextBox LampCancelBitBox;
+    private TextBox LampCollectPortBox;
+    private TextBox LampCollectBitBox;
+    private TextBox LampHold3PortBox;
+    private TextBox LampHold3BitBox;
+    private TextBox LampHold2PortBox;
+    private TextBox LampHold2BitBox;
+    private TextBox LampHold1PortBox;
+    private TextBox LampHold1BitBox;
+    private TextBlock ProfileSubtitle;
 
     private bool _contentLoaded;
 
@@ -154,395 +154,395 @@ partial class RomProfileEditorWindow : Window, global::Microsoft.UI.Xaml.Markup.
         switch (connectionId)
         {
         case 2:
-            ProfileSubtitle = target.As<TextBlock>();
-            break;
-        case 3:
-            NameBox = target.As<TextBox>();
-            break;
-        case 4:
-            ModelNameBox = target.As<TextBox>();
-            break;
-        case 5:
-            FamilyBox = target.As<TextBox>();
-            break;
-        case 6:
-            JackpotBox = target.As<TextBox>();
-            break;
-        case 7:
-            CabinetBox = target.As<ComboBox>();
-            break;
-        case 8:
-            SoundRomBox = target.As<TextBox>();
-            break;
-        case 9:
-            ElcIdBox = target.As<TextBox>();
-            break;
-        case 10:
-            BuildStampBox = target.As<TextBox>();
-            break;
-        case 11:
-            CatalogueIdBox = target.As<TextBox>();
-            break;
-        case 12:
-            RunsInSellarenSwitch = target.As<ToggleSwitch>();
-            break;
-        case 13:
-            StepsPerRevolutionBox = target.As<TextBox>();
-            break;
-        case 14:
-            HomeWindowStepsBox = target.As<TextBox>();
-            break;
-        case 15:
-            ReelRenderSymbolOffsetBox = target.As<TextBox>();
-            break;
-        case 16:
-            ReelsRehomeAtBootSwitch = target.As<ToggleSwitch>();
-            break;
-        case 17:
-            RestoreReelsToHomeAtBootSwitch = target.As<ToggleSwitch>();
-            break;
-        case 18:
-            MultiStepCoilDecodeSwitch = target.As<ToggleSwitch>();
-            break;
-        case 19:
-            HopperFloatCoinsBox = target.As<TextBox>();
-            break;
-        case 20:
-            BankUnitTenPBox = target.As<TextBox>();
-            break;
-        case 21:
-            PayoutSlideUnitTenPBox = target.As<TextBox>();
-            break;
-        case 22:
-            SynthesiseCashMetersSwitch = target.As<ToggleSwitch>();
-            break;
-        case 23:
-            CoinLockoutEnabledSwitch = target.As<ToggleSwitch>();
-            break;
-        case 24:
-            CoinLockoutCreditCellBox = target.As<TextBox>();
-            break;
-        case 25:
-            CoinLockoutMaxCreditBox = target.As<TextBox>();
-            break;
-        case 26:
-            PercentageFixedSwitch = target.As<ToggleSwitch>();
-            ((global::Microsoft.UI.Xaml.Controls.ToggleSwitch)(this.PercentageFixedSwitch)).Toggled += this.OnPercentageFixedToggled;
-            break;
-        case 27:
-            ForcedPercentCombo = target.As<ComboBox>();
-            break;
-        case 28:
-            DipLabel0Box = target.As<TextBox>();
-            break;
-        case 29:
-            DipLabel1Box = target.As<TextBox>();
-            break;
-        case 30:
-            DipLabel2Box = target.As<TextBox>();
-            break;
-        case 31:
-            DipLabel3Box = target.As<TextBox>();
-            break;
-        case 32:
-            DipLabel4Box = target.As<TextBox>();
-            break;
-        case 33:
-            DipLabel5Box = target.As<TextBox>();
-            break;
-        case 34:
-            DipLabel6Box = target.As<TextBox>();
-            break;
-        case 35:
-            DipLabel7Box = target.As<TextBox>();
-            break;
-        case 36:
-            LampHold1PortBox = target.As<TextBox>();
-            break;
-        case 37:
-            LampHold1BitBox = target.As<TextBox>();
-            break;
-        case 38:
-            LampHold2PortBox = target.As<TextBox>();
-            break;
-        case 39:
-            LampHold2BitBox = target.As<TextBox>();
-            break;
-        case 40:
-            LampHold3PortBox = target.As<TextBox>();
-            break;
-        case 41:
-            LampHold3BitBox = target.As<TextBox>();
-            break;
-        case 42:
-            LampCollectPortBox = target.As<TextBox>();
-            break;
-        case 43:
-            LampCollectBitBox = target.As<TextBox>();
-            break;
-        case 44:
-            LampCancelPortBox = target.As<TextBox>();
-            break;
-        case 45:
-            LampCancelBitBox = target.As<TextBox>();
-            break;
-        case 46:
-            LampStartPortBox = target.As<TextBox>();
-            break;
-        case 47:
-            LampStartBitBox = target.As<TextBox>();
-            break;
-        case 48:
-            LampAutoPortBox = target.As<TextBox>();
-            break;
-        case 49:
-            LampAutoBitBox = target.As<TextBox>();
-            break;
-        case 50:
-            LampNudges3PortBox = target.As<TextBox>();
-            break;
-        case 51:
-            LampNudges3BitBox = target.As<TextBox>();
-            break;
-        case 52:
-            LampNudges2PortBox = target.As<TextBox>();
-            break;
-        case 53:
-            LampNudges2BitBox = target.As<TextBox>();
-            break;
-        case 54:
-            LampNudges1PortBox = target.As<TextBox>();
-            break;
-        case 55:
-            LampNudges1BitBox = target.As<TextBox>();
-            break;
-        case 56:
-            LampBankCollectPortBox = target.As<TextBox>();
-            break;
-        case 57:
-            LampBankCollectBitBox = target.As<TextBox>();
-            break;
-        case 58:
-            LampInsertCoinPortBox = target.As<TextBox>();
-            break;
-        case 59:
-            LampInsertCoinBitBox = target.As<TextBox>();
-            break;
-        case 60:
-            CoinTenPPortBox = target.As<TextBox>();
-            break;
-        case 61:
-            CoinTenPBitMaskBox = target.As<TextBox>();
-            break;
-        case 62:
-            CoinTwentyPPortBox = target.As<TextBox>();
-            break;
-        case 63:
-            CoinTwentyPBitMaskBox = target.As<TextBox>();
-            break;
-        case 64:
-            CoinFiftyPPortBox = target.As<TextBox>();
-            break;
-        case 65:
-            CoinFiftyPBitMaskBox = target.As<TextBox>();
-            break;
-        case 66:
-            CoinOnePoundPortBox = target.As<TextBox>();
-            break;
-        case 67:
-            CoinOnePoundBitMaskBox = target.As<TextBox>();
-            break;
-        case 68:
-            CoinTwentyPTokenPortBox = target.As<TextBox>();
-            break;
-        case 69:
-            CoinTwentyPTokenBitMaskBox = target.As<TextBox>();
-            break;
-        case 70:
-            SecPolicyBox = target.As<ComboBox>();
-            break;
-        case 71:
-            HasDataPakSwitch = target.As<ToggleSwitch>();
-            break;
-        case 72:
-            SecResetDrainsReceiverSwitch = target.As<ToggleSwitch>();
-            break;
-        case 73:
-            MatrixSenseIdleLowPort6Bit5Switch = target.As<ToggleSwitch>();
-            break;
-        case 74:
-            IssC331DipWiringSwitch = target.As<ToggleSwitch>();
-            break;
-        case 75:
-            IssA983KeyWiringSwitch = target.As<ToggleSwitch>();
-            break;
-        case 76:
-            AutoPayoutDipSwitch = target.As<ToggleSwitch>();
-            break;
-        case 77:
-            CasinoGameEnableLowSwitch = target.As<ToggleSwitch>();
-            break;
-        case 78:
-            CasinoGameEnableOnCoinSwitch = target.As<ToggleSwitch>();
-            break;
-        case 79:
-            Issa933CompensatorBatteryWipeSwitch = target.As<ToggleSwitch>();
-            break;
-        case 80:
-            CashAuditMeterBaseBox = target.As<TextBox>();
-            break;
-        case 81:
-            CoilPhase0Box = target.As<TextBox>();
-            break;
-        case 82:
-            CoilPhase1Box = target.As<TextBox>();
-            break;
-        case 83:
-            CoilPhase2Box = target.As<TextBox>();
-            break;
-        case 84:
-            CoilPhase3Box = target.As<TextBox>();
-            break;
-        case 85:
-            CoilPhase4Box = target.As<TextBox>();
-            break;
-        case 86:
-            CoilPhase5Box = target.As<TextBox>();
-            break;
-        case 87:
-            CoilPhase6Box = target.As<TextBox>();
-            break;
-        case 88:
-            CoilPhase7Box = target.As<TextBox>();
-            break;
-        case 89:
-            AuditCashInBox = target.As<TextBox>();
-            break;
-        case 90:
-            AuditCashOutBox = target.As<TextBox>();
-            break;
-        case 91:
-            AuditTokensInBox = target.As<TextBox>();
-            break;
-        case 92:
-            AuditTokensOutBox = target.As<TextBox>();
-            break;
-        case 93:
-            AuditRefillsBox = target.As<TextBox>();
-            break;
-        case 94:
-            PriceCreditCellBox = target.As<TextBox>();
-            break;
-        case 95:
-            FlatTopPriceTableBox = target.As<TextBox>();
-            break;
-        case 96:
-            HopperLevelCellBox = target.As<TextBox>();
-            break;
-        case 97:
-            GeorgeSpinTriggerBox = target.As<TextBox>();
-            break;
-        case 98:
-            GeorgeHoldsOfferedBox = target.As<TextBox>();
-            break;
-        case 99:
-            GeorgeHoldsOfferedValueBox = target.As<TextBox>();
-            break;
-        case 100:
-            GeorgeHoldsOfferedIsNonZeroCountSwitch = target.As<ToggleSwitch>();
-            break;
-        case 101:
-            GeorgeBankBox = target.As<TextBox>();
-            break;
-        case 102:
-            GeorgeBankIs16BitSwitch = target.As<ToggleSwitch>();
-            break;
-        case 103:
-            GeorgeBankDisplayCellBox = target.As<TextBox>();
-            break;
-        case 104:
-            GeorgeCreditLoBox = target.As<TextBox>();
-            break;
-        case 105:
-            GeorgeCreditHiBox = target.As<TextBox>();
-            break;
-        case 106:
-            GeorgeWinLineBox = target.As<TextBox>();
-            break;
-        case 107:
-            GeorgeWinLineNoWinBox = target.As<TextBox>();
-            break;
-        case 108:
-            GeorgeWinFromSymbolsSwitch = target.As<ToggleSwitch>();
-            break;
-        case 109:
-            GeorgeNudgeStateBox = target.As<TextBox>();
-            break;
-        case 110:
-            GeorgeNudgesRemainingBox = target.As<TextBox>();
-            break;
-        case 111:
-            GeorgeHoldNudgeReelMaskBox = target.As<TextBox>();
-            break;
-        case 112:
-            GeorgeConfirmHoldsViaReelMaskSwitch = target.As<ToggleSwitch>();
-            break;
-        case 113:
-            GeorgeLastDisplayedBox = target.As<TextBox>();
-            break;
-        case 114:
-            GeorgeAutoplayFlagBox = target.As<TextBox>();
-            break;
-        case 115:
-            GeorgeNudgeOfferFromLampSwitch = target.As<ToggleSwitch>();
-            break;
-        case 116:
-            GeorgeHoldOfferFromLampSwitch = target.As<ToggleSwitch>();
-            break;
-        case 117:
-            GeorgeNudgesViaLampOnlySwitch = target.As<ToggleSwitch>();
-            break;
-        case 118:
-            GeorgeNudgeTakeCellBox = target.As<TextBox>();
-            break;
-        case 119:
-            GeorgeNudgeTakeValueBox = target.As<TextBox>();
-            break;
-        case 120:
-            GeorgeMachineAutoHoldsNoHoldOfferSwitch = target.As<ToggleSwitch>();
-            break;
-        case 121:
-            GeorgeDeclineHoldsWithCancelSwitch = target.As<ToggleSwitch>();
-            break;
-        case 122:
-            GeorgeHoldPromptCellBox = target.As<TextBox>();
-            break;
-        case 123:
             StatusInfoBar = target.As<InfoBar>();
             break;
-        case 124:
+        case 3:
             EditButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.EditButton)).Click += this.OnEditClick;
             break;
-        case 125:
+        case 4:
             RevertButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.RevertButton)).Click += this.OnRevertClick;
             break;
-        case 126:
+        case 5:
             HelpButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.HelpButton)).Click += this.OnHelpClick;
             break;
-        case 127:
+        case 6:
             CloseButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.CloseButton)).Click += this.OnCloseClick;
             break;
-        case 128:
+        case 7:
             OkButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.OkButton)).Click += this.OnOkClick;
             break;
-        case 129:
+        case 8:
             CancelButton = target.As<Button>();
             ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.CancelButton)).Click += this.OnCancelClick;
+            break;
+        case 9:
+            NameBox = target.As<TextBox>();
+            break;
+        case 10:
+            ModelNameBox = target.As<TextBox>();
+            break;
+        case 11:
+            FamilyBox = target.As<TextBox>();
+            break;
+        case 12:
+            JackpotBox = target.As<TextBox>();
+            break;
+        case 13:
+            CabinetBox = target.As<ComboBox>();
+            break;
+        case 14:
+            SoundRomBox = target.As<TextBox>();
+            break;
+        case 15:
+            ElcIdBox = target.As<TextBox>();
+            break;
+        case 16:
+            BuildStampBox = target.As<TextBox>();
+            break;
+        case 17:
+            CatalogueIdBox = target.As<TextBox>();
+            break;
+        case 18:
+            RunsInSellarenSwitch = target.As<ToggleSwitch>();
+            break;
+        case 19:
+            StepsPerRevolutionBox = target.As<TextBox>();
+            break;
+        case 20:
+            HomeWindowStepsBox = target.As<TextBox>();
+            break;
+        case 21:
+            ReelRenderSymbolOffsetBox = target.As<TextBox>();
+            break;
+        case 22:
+            ReelsRehomeAtBootSwitch = target.As<ToggleSwitch>();
+            break;
+        case 23:
+            RestoreReelsToHomeAtBootSwitch = target.As<ToggleSwitch>();
+            break;
+        case 24:
+            MultiStepCoilDecodeSwitch = target.As<ToggleSwitch>();
+            break;
+        case 25:
+            HopperFloatCoinsBox = target.As<TextBox>();
+            break;
+        case 26:
+            BankUnitTenPBox = target.As<TextBox>();
+            break;
+        case 27:
+            PayoutSlideUnitTenPBox = target.As<TextBox>();
+            break;
+        case 28:
+            SynthesiseCashMetersSwitch = target.As<ToggleSwitch>();
+            break;
+        case 29:
+            CoinLockoutEnabledSwitch = target.As<ToggleSwitch>();
+            break;
+        case 30:
+            CoinLockoutCreditCellBox = target.As<TextBox>();
+            break;
+        case 31:
+            CoinLockoutMaxCreditBox = target.As<TextBox>();
+            break;
+        case 32:
+            PercentageFixedSwitch = target.As<ToggleSwitch>();
+            ((global::Microsoft.UI.Xaml.Controls.ToggleSwitch)(this.PercentageFixedSwitch)).Toggled += this.OnPercentageFixedToggled;
+            break;
+        case 33:
+            ForcedPercentCombo = target.As<ComboBox>();
+            break;
+        case 34:
+            DipLabel0Box = target.As<TextBox>();
+            break;
+        case 35:
+            DipLabel1Box = target.As<TextBox>();
+            break;
+        case 36:
+            DipLabel2Box = target.As<TextBox>();
+            break;
+        case 37:
+            DipLabel3Box = target.As<TextBox>();
+            break;
+        case 38:
+            DipLabel4Box = target.As<TextBox>();
+            break;
+        case 39:
+            DipLabel5Box = target.As<TextBox>();
+            break;
+        case 40:
+            DipLabel6Box = target.As<TextBox>();
+            break;
+        case 41:
+            DipLabel7Box = target.As<TextBox>();
+            break;
+        case 42:
+            SecPolicyBox = target.As<ComboBox>();
+            break;
+        case 43:
+            HasDataPakSwitch = target.As<ToggleSwitch>();
+            break;
+        case 44:
+            SecResetDrainsReceiverSwitch = target.As<ToggleSwitch>();
+            break;
+        case 45:
+            MatrixSenseIdleLowPort6Bit5Switch = target.As<ToggleSwitch>();
+            break;
+        case 46:
+            IssC331DipWiringSwitch = target.As<ToggleSwitch>();
+            break;
+        case 47:
+            IssA983KeyWiringSwitch = target.As<ToggleSwitch>();
+            break;
+        case 48:
+            AutoPayoutDipSwitch = target.As<ToggleSwitch>();
+            break;
+        case 49:
+            CasinoGameEnableLowSwitch = target.As<ToggleSwitch>();
+            break;
+        case 50:
+            CasinoGameEnableOnCoinSwitch = target.As<ToggleSwitch>();
+            break;
+        case 51:
+            Issa933CompensatorBatteryWipeSwitch = target.As<ToggleSwitch>();
+            break;
+        case 52:
+            CashAuditMeterBaseBox = target.As<TextBox>();
+            break;
+        case 53:
+            AuditCashInBox = target.As<TextBox>();
+            break;
+        case 54:
+            AuditCashOutBox = target.As<TextBox>();
+            break;
+        case 55:
+            AuditTokensInBox = target.As<TextBox>();
+            break;
+        case 56:
+            AuditTokensOutBox = target.As<TextBox>();
+            break;
+        case 57:
+            AuditRefillsBox = target.As<TextBox>();
+            break;
+        case 58:
+            PriceCreditCellBox = target.As<TextBox>();
+            break;
+        case 59:
+            FlatTopPriceTableBox = target.As<TextBox>();
+            break;
+        case 60:
+            HopperLevelCellBox = target.As<TextBox>();
+            break;
+        case 61:
+            GeorgeSpinTriggerBox = target.As<TextBox>();
+            break;
+        case 62:
+            GeorgeHoldsOfferedBox = target.As<TextBox>();
+            break;
+        case 63:
+            GeorgeHoldsOfferedValueBox = target.As<TextBox>();
+            break;
+        case 64:
+            GeorgeHoldsOfferedIsNonZeroCountSwitch = target.As<ToggleSwitch>();
+            break;
+        case 65:
+            GeorgeBankBox = target.As<TextBox>();
+            break;
+        case 66:
+            GeorgeBankIs16BitSwitch = target.As<ToggleSwitch>();
+            break;
+        case 67:
+            GeorgeBankDisplayCellBox = target.As<TextBox>();
+            break;
+        case 68:
+            GeorgeCreditLoBox = target.As<TextBox>();
+            break;
+        case 69:
+            GeorgeCreditHiBox = target.As<TextBox>();
+            break;
+        case 70:
+            GeorgeWinLineBox = target.As<TextBox>();
+            break;
+        case 71:
+            GeorgeWinLineNoWinBox = target.As<TextBox>();
+            break;
+        case 72:
+            GeorgeWinFromSymbolsSwitch = target.As<ToggleSwitch>();
+            break;
+        case 73:
+            GeorgeNudgeStateBox = target.As<TextBox>();
+            break;
+        case 74:
+            GeorgeNudgesRemainingBox = target.As<TextBox>();
+            break;
+        case 75:
+            GeorgeHoldNudgeReelMaskBox = target.As<TextBox>();
+            break;
+        case 76:
+            GeorgeConfirmHoldsViaReelMaskSwitch = target.As<ToggleSwitch>();
+            break;
+        case 77:
+            GeorgeLastDisplayedBox = target.As<TextBox>();
+            break;
+        case 78:
+            GeorgeAutoplayFlagBox = target.As<TextBox>();
+            break;
+        case 79:
+            GeorgeNudgeOfferFromLampSwitch = target.As<ToggleSwitch>();
+            break;
+        case 80:
+            GeorgeHoldOfferFromLampSwitch = target.As<ToggleSwitch>();
+            break;
+        case 81:
+            GeorgeNudgesViaLampOnlySwitch = target.As<ToggleSwitch>();
+            break;
+        case 82:
+            GeorgeNudgeTakeCellBox = target.As<TextBox>();
+            break;
+        case 83:
+            GeorgeNudgeTakeValueBox = target.As<TextBox>();
+            break;
+        case 84:
+            GeorgeMachineAutoHoldsNoHoldOfferSwitch = target.As<ToggleSwitch>();
+            break;
+        case 85:
+            GeorgeDeclineHoldsWithCancelSwitch = target.As<ToggleSwitch>();
+            break;
+        case 86:
+            GeorgeHoldPromptCellBox = target.As<TextBox>();
+            break;
+        case 87:
+            CoilPhase0Box = target.As<TextBox>();
+            break;
+        case 88:
+            CoilPhase1Box = target.As<TextBox>();
+            break;
+        case 89:
+            CoilPhase2Box = target.As<TextBox>();
+            break;
+        case 90:
+            CoilPhase3Box = target.As<TextBox>();
+            break;
+        case 91:
+            CoilPhase4Box = target.As<TextBox>();
+            break;
+        case 92:
+            CoilPhase5Box = target.As<TextBox>();
+            break;
+        case 93:
+            CoilPhase6Box = target.As<TextBox>();
+            break;
+        case 94:
+            CoilPhase7Box = target.As<TextBox>();
+            break;
+        case 95:
+            CoinTwentyPTokenPortBox = target.As<TextBox>();
+            break;
+        case 96:
+            CoinTwentyPTokenBitMaskBox = target.As<TextBox>();
+            break;
+        case 97:
+            CoinOnePoundPortBox = target.As<TextBox>();
+            break;
+        case 98:
+            CoinOnePoundBitMaskBox = target.As<TextBox>();
+            break;
+        case 99:
+            CoinFiftyPPortBox = target.As<TextBox>();
+            break;
+        case 100:
+            CoinFiftyPBitMaskBox = target.As<TextBox>();
+            break;
+        case 101:
+            CoinTwentyPPortBox = target.As<TextBox>();
+            break;
+        case 102:
+            CoinTwentyPBitMaskBox = target.As<TextBox>();
+            break;
+        case 103:
+            CoinTenPPortBox = target.As<TextBox>();
+            break;
+        case 104:
+            CoinTenPBitMaskBox = target.As<TextBox>();
+            break;
+        case 105:
+            LampInsertCoinPortBox = target.As<TextBox>();
+            break;
+        case 106:
+            LampInsertCoinBitBox = target.As<TextBox>();
+            break;
+        case 107:
+            LampBankCollectPortBox = target.As<TextBox>();
+            break;
+        case 108:
+            LampBankCollectBitBox = target.As<TextBox>();
+            break;
+        case 109:
+            LampNudges1PortBox = target.As<TextBox>();
+            break;
+        case 110:
+            LampNudges1BitBox = target.As<TextBox>();
+            break;
+        case 111:
+            LampNudges2PortBox = target.As<TextBox>();
+            break;
+        case 112:
+            LampNudges2BitBox = target.As<TextBox>();
+            break;
+        case 113:
+            LampNudges3PortBox = target.As<TextBox>();
+            break;
+        case 114:
+            LampNudges3BitBox = target.As<TextBox>();
+            break;
+        case 115:
+            LampAutoPortBox = target.As<TextBox>();
+            break;
+        case 116:
+            LampAutoBitBox = target.As<TextBox>();
+            break;
+        case 117:
+            LampStartPortBox = target.As<TextBox>();
+            break;
+        case 118:
+            LampStartBitBox = target.As<TextBox>();
+            break;
+        case 119:
+            LampCancelPortBox = target.As<TextBox>();
+            break;
+        case 120:
+            LampCancelBitBox = target.As<TextBox>();
+            break;
+        case 121:
+            LampCollectPortBox = target.As<TextBox>();
+            break;
+        case 122:
+            LampCollectBitBox = target.As<TextBox>();
+            break;
+        case 123:
+            LampHold3PortBox = target.As<TextBox>();
+            break;
+        case 124:
+            LampHold3BitBox = target.As<TextBox>();
+            break;
+        case 125:
+            LampHold2PortBox = target.As<TextBox>();
+            break;
+        case 126:
+            LampHold2BitBox = target.As<TextBox>();
+            break;
+        case 127:
+            LampHold1PortBox = target.As<TextBox>();
+            break;
+        case 128:
+            LampHold1BitBox = target.As<TextBox>();
+            break;
+        case 129:
+            ProfileSubtitle = target.As<TextBlock>();
             break;
         }
         this._contentLoaded = true;

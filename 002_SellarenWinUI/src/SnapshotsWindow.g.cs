@@ -13,19 +13,19 @@ partial class SnapshotsWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompon
 {
     private Grid RootGrid;
     private TextBlock HeaderText;
-    private Button SaveButton;
-    private Button RenameButton;
-    private Button DeleteButton;
-    private Button RestoreButton;
-    private ListView SnapshotList;
-    private TextBlock EmptyText;
+    private TextBlock StatusLine;
+    private ListView SaveStateList;
+    private TextBlock SaveStateEmptyText;
     private Button SaveStateSaveButton;
     private Button SaveStateRenameButton;
     private Button SaveStateDeleteButton;
     private Button SaveStateRestoreButton;
-    private ListView SaveStateList;
-    private TextBlock SaveStateEmptyText;
-    private TextBlock StatusLine;
+    private ListView SnapshotList;
+    private TextBlock EmptyText;
+    private Button SaveButton;
+    private Button RenameButton;
+    private Button DeleteButton;
+    private Button RestoreButton;
 
     private bool _contentLoaded;
 
@@ -48,55 +48,55 @@ partial class SnapshotsWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompon
             HeaderText = target.As<TextBlock>();
             break;
         case 4:
-            SaveButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveButton)).Click += this.OnSaveCurrent;
+            StatusLine = target.As<TextBlock>();
             break;
         case 5:
-            RenameButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.RenameButton)).Click += this.OnRename;
-            break;
-        case 6:
-            DeleteButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.DeleteButton)).Click += this.OnDelete;
-            break;
-        case 7:
-            RestoreButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.RestoreButton)).Click += this.OnRestore;
-            break;
-        case 8:
-            SnapshotList = target.As<ListView>();
-            ((global::Microsoft.UI.Xaml.UIElement)(this.SnapshotList)).DoubleTapped += this.OnListDoubleTapped;
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)(this.SnapshotList)).SelectionChanged += this.OnSelectionChanged;
-            break;
-        case 12:
-            EmptyText = target.As<TextBlock>();
-            break;
-        case 13:
-            SaveStateSaveButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateSaveButton)).Click += this.OnSaveStateSaveCurrent;
-            break;
-        case 14:
-            SaveStateRenameButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateRenameButton)).Click += this.OnSaveStateRename;
-            break;
-        case 15:
-            SaveStateDeleteButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateDeleteButton)).Click += this.OnSaveStateDelete;
-            break;
-        case 16:
-            SaveStateRestoreButton = target.As<Button>();
-            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateRestoreButton)).Click += this.OnSaveStateRestore;
-            break;
-        case 17:
             SaveStateList = target.As<ListView>();
             ((global::Microsoft.UI.Xaml.UIElement)(this.SaveStateList)).DoubleTapped += this.OnSaveStateListDoubleTapped;
             ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)(this.SaveStateList)).SelectionChanged += this.OnSaveStateSelectionChanged;
             break;
-        case 22:
+        case 6:
             SaveStateEmptyText = target.As<TextBlock>();
             break;
+        case 11:
+            SaveStateSaveButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateSaveButton)).Click += this.OnSaveStateSaveCurrent;
+            break;
+        case 12:
+            SaveStateRenameButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateRenameButton)).Click += this.OnSaveStateRename;
+            break;
+        case 13:
+            SaveStateDeleteButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateDeleteButton)).Click += this.OnSaveStateDelete;
+            break;
+        case 14:
+            SaveStateRestoreButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveStateRestoreButton)).Click += this.OnSaveStateRestore;
+            break;
+        case 15:
+            SnapshotList = target.As<ListView>();
+            ((global::Microsoft.UI.Xaml.UIElement)(this.SnapshotList)).DoubleTapped += this.OnListDoubleTapped;
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)(this.SnapshotList)).SelectionChanged += this.OnSelectionChanged;
+            break;
+        case 16:
+            EmptyText = target.As<TextBlock>();
+            break;
+        case 20:
+            SaveButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.SaveButton)).Click += this.OnSaveCurrent;
+            break;
+        case 21:
+            RenameButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.RenameButton)).Click += this.OnRename;
+            break;
+        case 22:
+            DeleteButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.DeleteButton)).Click += this.OnDelete;
+            break;
         case 23:
-            StatusLine = target.As<TextBlock>();
+            RestoreButton = target.As<Button>();
+            ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)(this.RestoreButton)).Click += this.OnRestore;
             break;
         }
         this._contentLoaded = true;
@@ -110,25 +110,24 @@ partial class SnapshotsWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompon
     {
         switch (connectionId)
         {
-        case 9:
-            return TemplateBindings<SnapshotRow>.Attach(target.As<FrameworkElement>(), SnapshotRowBindings);
-        case 18:
-            return TemplateBindings<SaveStateRow>.Attach(target.As<FrameworkElement>(), SaveStateRowBindings);
+        case 7:
+            return TemplateBindings<SaveStateRow>.Attach(target.As<FrameworkElement>(), connectionId, SaveStateRowBindings);
+        case 17:
+            return TemplateBindings<SnapshotRow>.Attach(target.As<FrameworkElement>(), connectionId, SnapshotRowBindings);
         }
         return null;
     }
 
-    private static readonly (int Id, System.Action<TextBlock, SnapshotRow> Apply)[] SnapshotRowBindings =
+    private static readonly (int Id, System.Action<FrameworkElement, SaveStateRow> Apply)[] SaveStateRowBindings =
     [
-        (10, (element, row) => element.Text = row.Name),
-        (11, (element, row) => element.Text = row.Captured),
+        (8, (element, row) => ((TextBlock)element).Text = row.Captured),
+        (9, (element, row) => ((TextBlock)element).Text = row.Name),
+        (10, (element, row) => ((TextBlock)element).Text = row.Detail),
     ];
 
-    private static readonly (int Id, System.Action<TextBlock, SaveStateRow> Apply)[] SaveStateRowBindings =
+    private static readonly (int Id, System.Action<FrameworkElement, SnapshotRow> Apply)[] SnapshotRowBindings =
     [
-        (19, (element, row) => element.Text = row.Captured),
-        (20, (element, row) => element.Text = row.Name),
-        (21, (element, row) => element.Text = row.Detail),
+        (18, (element, row) => ((TextBlock)element).Text = row.Name),
+        (19, (element, row) => ((TextBlock)element).Text = row.Captured),
     ];
-
 }

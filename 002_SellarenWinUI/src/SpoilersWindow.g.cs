@@ -11,9 +11,6 @@ namespace Sellaren.WinUI;
 partial class SpoilersWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
     private TextBlock RibbonText;
-    private TextBlock RecentWinsText;
-    private TextBlock CurrentRunText;
-    private TextBlock LongestLossText;
     private TextBlock NotPinnedText;
     private Grid CompensatorGrid;
     private TextBlock PayoutVsTargetText;
@@ -24,6 +21,9 @@ partial class SpoilersWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompone
     private TextBlock MoodText;
     private TextBlock MoodCaption;
     private TextBlock IntentText;
+    private TextBlock RecentWinsText;
+    private TextBlock CurrentRunText;
+    private TextBlock LongestLossText;
 
     private bool _contentLoaded;
 
@@ -43,43 +43,43 @@ partial class SpoilersWindow : Window, global::Microsoft.UI.Xaml.Markup.ICompone
             RibbonText = target.As<TextBlock>();
             break;
         case 3:
-            RecentWinsText = target.As<TextBlock>();
-            break;
-        case 4:
-            CurrentRunText = target.As<TextBlock>();
-            break;
-        case 5:
-            LongestLossText = target.As<TextBlock>();
-            break;
-        case 6:
             NotPinnedText = target.As<TextBlock>();
             break;
-        case 7:
+        case 4:
             CompensatorGrid = target.As<Grid>();
             break;
-        case 8:
+        case 5:
             PayoutVsTargetText = target.As<TextBlock>();
             break;
-        case 9:
+        case 6:
             LedgerText = target.As<TextBlock>();
             break;
-        case 10:
+        case 7:
             JackpotCountdownText = target.As<TextBlock>();
             break;
-        case 11:
+        case 8:
             SmallWinCountdownText = target.As<TextBlock>();
             break;
-        case 12:
+        case 9:
             TemperatureText = target.As<TextBlock>();
             break;
-        case 13:
+        case 10:
             MoodText = target.As<TextBlock>();
             break;
-        case 14:
+        case 11:
             MoodCaption = target.As<TextBlock>();
             break;
-        case 15:
+        case 12:
             IntentText = target.As<TextBlock>();
+            break;
+        case 13:
+            RecentWinsText = target.As<TextBlock>();
+            break;
+        case 14:
+            CurrentRunText = target.As<TextBlock>();
+            break;
+        case 15:
+            LongestLossText = target.As<TextBlock>();
             break;
         }
         this._contentLoaded = true;

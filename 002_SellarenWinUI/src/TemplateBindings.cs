@@ -6,26 +6,28 @@ using WinRT;
 namespace Sellaren.WinUI;
 
 /// <summary>
-/// The bindings object the XAML compiler makes for a data template whose text elements use x:Bind:
-/// the loader connects the template's bound elements to it, and the list hands it each item to
-/// show, whose members it writes into those elements.
+/// The bindings object the XAML compiler makes for a data template whose elements use x:Bind: the
+/// loader connects the template's bound elements to it, and the list hands it each item to show,
+/// whose members it writes into those elements.
 /// </summary>
 internal sealed class TemplateBindings<T> : IComponentConnector, IDataTemplateComponent, IDataTemplateExtension
     where T : class
 {
-    private readonly (int Id, Action<TextBlock, T> Apply)[] _bindings;
-    private readonly Dictionary<int, TextBlock> _elements = new();
+    private readonly (int Id, Action<FrameworkElement, T> Apply)[] _bindings;
+    private readonly Dictionary<int, FrameworkElement> _elements = new();
     private T? _item;
 
-    private TemplateBindings((int Id, Action<TextBlock, T> Apply)[] bindings) => _bindings = bindings;
+    private TemplateBindings((int Id, Action<FrameworkElement, T> Apply)[] bindings) => _bindings = bindings;
 
     /// <summary>
     /// Makes the bindings for one realised template root, following its data context until the
     /// list takes over through <see cref="IDataTemplateComponent"/>.
     /// </summary>
-    public static TemplateBindings<T> Attach(FrameworkElement root, (int Id, Action<TextBlock, T> Apply)[] bindings)
+    public static TemplateBindings<T> Attach(FrameworkElement root, int rootId, (int Id, Action<FrameworkElement, T> Apply)[] bindings)
     {
         TemplateBindings<T> result = new(bindings);
+        // The root may be bound itself, as when the whole template is one bound element.
+        result._elements[rootId] = root;
         result.Show(root.DataContext);
         root.DataContextChanged += (_, args) => result.Show(args.NewValue);
         DataTemplate.SetExtensionInstance(root, result);
@@ -33,7 +35,7 @@ internal sealed class TemplateBindings<T> : IComponentConnector, IDataTemplateCo
         return result;
     }
 
-    public void Connect(int connectionId, object target) => _elements[connectionId] = target.As<TextBlock>();
+    public void Connect(int connectionId, object target) => _elements[connectionId] = target.As<FrameworkElement>();
 
     public IComponentConnector GetBindingConnector(int connectionId, object target) => null;
 
@@ -71,7 +73,7 @@ internal sealed class TemplateBindings<T> : IComponentConnector, IDataTemplateCo
         if (_item is null) return;
         foreach (var (id, apply) in _bindings)
         {
-            if (_elements.TryGetValue(id, out TextBlock? element)) apply(element, _item);
+            if (_elements.TryGetValue(id, out FrameworkElement? element)) apply(element, _item);
         }
     }
 }
