@@ -4,7 +4,7 @@ namespace Sellaren.WinUI;
 
 /// <summary>
 /// Asks Windows Error Reporting to keep a small dump of any crash of this executable in the data
-/// folder's <c>crashdumps</c> folder, so a native fail-fast that leaves nothing in crash.log still
+/// folder's <c>CrashDumps</c> folder, so a native fail-fast that leaves nothing in crash.log still
 /// leaves something to read.
 /// </summary>
 internal static class WerCrashDumps
@@ -18,7 +18,7 @@ internal static class WerCrashDumps
     private const int KeptDumps = 5;
 
     /// <summary>The dump folder for this data folder.</summary>
-    public static string Folder => Path.Combine(SellarenStorage.DataDirectory, "crashdumps");
+    public static string Folder => Path.Combine(SellarenStorage.DataDirectory, "CrashDumps");
 
     /// <summary>
     /// Writes the per-account LocalDumps settings for this executable. Best-effort: a registry that
