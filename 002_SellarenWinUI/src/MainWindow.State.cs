@@ -10,6 +10,7 @@ using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Editing;
 using Sellaren.Layout.Gallery;
+using Sellaren.Layout.Import;
 using Sellaren.Layout.Library;
 using Sellaren.Layout.Library.Query;
 using Sellaren.WinUI.Controls;
@@ -102,7 +103,7 @@ public sealed partial class MainWindow
     private int? _startupPercentLinkIndex;
     private bool? _startupReportSelectedPercentage;
     private string? _startupLoadError;
-    private (string Name, string Problem)? _startupNewerLayout;
+    private (string Name, LayoutReadProblem Problem)? _startupNewerLayout;
     private string? _pendingProgramOpen;
     private string? _pendingLegacyConversion;
     private NewLayoutLaunch? _pendingNewLayout;

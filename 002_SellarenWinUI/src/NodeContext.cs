@@ -28,7 +28,7 @@ internal sealed class NodeContext
     public bool Dirty { get; set; }
 
     /// <summary>The master of a linked layout, which shows its stations beside its own readouts.</summary>
-    public bool IsMasterBox { get; init; }
+    public bool IsMasterBox { get; set; }
 
     /// <summary>This node's stats panel; a station's is made when the club is laid out.</summary>
     public DiagnosticsPanel? StatsPanel { get; set; }
