@@ -4,6 +4,9 @@ using Microsoft.UI.Xaml.Controls;
 using Sellaren.Core.Boards.Electrocoin;
 namespace Sellaren.WinUI;
 
+// Inside the namespace, so the board's cabinet style wins over the Sellaren.Cabinet namespace.
+using Cabinet = Sellaren.Core.Boards.Electrocoin.Cabinet;
+
 /// <summary>
 /// The read-only machine reference window: the build-profile rows and the
 /// effective DIP settings, refreshed whenever the window is activated.

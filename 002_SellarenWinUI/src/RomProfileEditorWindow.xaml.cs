@@ -16,6 +16,9 @@ using Windows.Foundation;
 
 namespace Sellaren.WinUI;
 
+// Inside the namespace, so the board's cabinet style wins over the Sellaren.Cabinet namespace.
+using Cabinet = Sellaren.Core.Boards.Electrocoin.Cabinet;
+
 public sealed partial class RomProfileEditorWindow : Window
 {
     private readonly ElectrocoinCabinet _host;
