@@ -143,7 +143,7 @@ public static class FmlButtonRoles
         // One copy is settled and the other is kept to compare against.
         var before = manifest.Elements.ToArray();
         var elements = manifest.Elements.ToArray();
-        StandardStartKey.Settle(elements, null);
+        StandardStartKey.Settle(elements, (int?)null);
         return elements.SequenceEqual(before) ? manifest : manifest with { Elements = elements };
     }
 }
