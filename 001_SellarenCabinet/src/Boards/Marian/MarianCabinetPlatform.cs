@@ -40,8 +40,8 @@ public sealed class MarianCabinetPlatform : ICabinetPlatform
         }
         // The second argument is true when a saved battery survived the size check or the set
         // carries its own image.
-        return new CabinetBoot(marian.CreateMarianBoard(simulateReelTiming: true, battery, sampleRate),
-            battery is not null || marian.Battery is not null, Notice: notice);
+        return new CabinetBoot(marian.CreateMarianBoard(audio: true, battery, sampleRate),
+            battery is not null || marian.Battery is not null, BatteryNotice: notice);
     }
 
     public CabinetWiring Wire(IBoardSet set, IBoard board) => CabinetMoney.Apply(WireBoard((MarianBoardSet)set, (MarianBoard)board), this, set, board);
@@ -61,8 +61,8 @@ public sealed class MarianCabinetPlatform : ICabinetPlatform
         {
             RomName = set.Name,
             ModelName = set.Name,
-            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), TileHeight: 20,
-                                                         StripLength: strip),
+            ReelBands = Core.Reels.ReelBands.Placeholder(Math.Max(3, board.Reels.Count), symbols: 20,
+                                                         stepsPerSymbol: strip),
             StripBands = (theme, reelCount, reel) => Layout.Import.ReelStripTheme.BandsFor(theme, reelCount, reel, 240),
 
             ControlInput = element => int.TryParse(element.Input, NumberStyles.None, CultureInfo.InvariantCulture, out var control) && control < 40 ? control : null,
