@@ -268,11 +268,11 @@ internal static class CrashBreadcrumb
             Pid: _pid,
             Rom: _rom,
             StartedUtc: _startedUtc,
-            UpdatedUtc: DateTime.UtcNow.ToString("o"),
-            SinceUiBeatMs: sinceUiBeatMs,
-            Recent: exceptions,
-            CurrentStep: StartupTimeline.Process.FirstFrameDrawn ? null : StartupTimeline.Process.CurrentStep,
-            RecentStacks: stacks.Length == 0 ? null : stacks,
+            LastAliveUtc: DateTime.UtcNow.ToString("o"),
+            MsSinceUiBeat: sinceUiBeatMs,
+            RecentExceptions: exceptions,
+            StartupStep: StartupTimeline.Process.FirstFrameDrawn ? null : StartupTimeline.Process.CurrentStep,
+            RecentExceptionStacks: stacks.Length == 0 ? null : stacks,
             Engine: _engine.Length == 0 ? null : _engine);
 
         var json = JsonSerializer.Serialize(session, JsonOptions);
@@ -350,7 +350,7 @@ internal static class CrashBreadcrumb
                 // A torn file gives no start time, so liveness here rests on the pid and
                 // executable name alone.
                 if (writerPid is int deadOrAlive && SessionBreadcrumbFiles.IsLive(
-                    deadOrAlive, prior: null, executableName,
+                    deadOrAlive, startedUtc: null, executableName,
                     pid => SessionBreadcrumbFiles.Probe(pid)))
                 {
                     return;
