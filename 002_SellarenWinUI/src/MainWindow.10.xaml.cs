@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         // Uses the same Opens test that added the board to the caption, so a layout that shows a
         // board label cannot be opened.
         Button open = new() { Content = "Open", Padding = new Thickness(10, 2, 10, 3), IsEnabled = LibraryPlayability.Opens(layout) };
-        open.Click += (_, _) => OpenFromWallAsync(card, layout);
+        open.Click += (_, _) => OpenLibraryLayoutAsync(layout, card);
         Grid.SetColumn(open, 2);
         head.Children.Add(open);
         stack.Children.Add(head);

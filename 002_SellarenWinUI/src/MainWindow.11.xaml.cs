@@ -488,7 +488,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
 
     private async void OnMenuDevLogging(object sender, RoutedEventArgs e)
     {
-        await ShowLoggingDialogAsync();
+        await EditLoggingAsync();
         FocusKeySink();
     }
 

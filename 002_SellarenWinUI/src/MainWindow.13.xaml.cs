@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
     {
         // These handlers fire and forget; the returned tasks are discarded.
         AddAppKey(VirtualKey.O, VirtualKeyModifiers.Control, () => { _ = OpenAsync(); });
-        AddAppKey(VirtualKey.N, VirtualKeyModifiers.Control, () => { _ = NewAsync(); });
+        AddAppKey(VirtualKey.N, VirtualKeyModifiers.Control, () => { _ = NewLayoutAsync(); });
     }
 
     /// <summary>

@@ -363,7 +363,7 @@ namespace Sellaren.WinUI
             {
                 return;
             }
-            await ShowRewindDialogAsync();
+            await RewindAsync();
             // Keyboard focus goes back to the key sink once the dialog is done.
             FocusKeySink();
         }

@@ -711,7 +711,7 @@ namespace Sellaren.WinUI
 
         private async void OnMenuHelpCheckUpdates(object sender, RoutedEventArgs e)
         {
-            await CheckForUpdatesInteractiveAsync();
+            await CheckForUpdatesAsync();
         }
     }
 }

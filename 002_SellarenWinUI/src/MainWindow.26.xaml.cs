@@ -37,7 +37,7 @@ namespace Sellaren.WinUI;
 
 public sealed partial class MainWindow : Window, ILayoutDesignerHost
 {
-    private async void RestoreShippedLayouts_Click(object sender, RoutedEventArgs e)
+    private async void OnMenuDevRestoreShippedLayouts(object sender, RoutedEventArgs e)
     {
         var target = LayoutsLocation.Resolve();
         var shipped = ShippedLayoutRestore.ListShipped(ShippedLayoutRestore.ShippedFolder);
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         FocusKeySink();
     }
 
-    private async void HelpAbout_Click(object sender, RoutedEventArgs e)
+    private async void OnMenuHelpAbout(object sender, RoutedEventArgs e)
     {
         var body = new TextBlock { TextWrapping = TextWrapping.Wrap };
         body.Inlines.Add(new Run { Text = AppVersionInfo.DisplayLine, FontWeight = FontWeights.SemiBold });
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         await dialog.ShowAsync();
     }
 
-    private async void RestoreSetRam_Click(object sender, RoutedEventArgs e)
+    private async void OnMenuMachineRestoreSetRam(object sender, RoutedEventArgs e)
     {
         // With no set RAM there is nothing to restore, so no prompt is shown.
         if (!ActiveHost.HasSetRam)

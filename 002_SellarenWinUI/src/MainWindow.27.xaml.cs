@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         if (_kioskMode) return;
         if (IsClub)
         {
-            await SaveAsClubAsync();
+            await SaveAs();
             return;
         }
         if (_openedProgramPath is not null) { await SaveProgramStarterAsAsync(); return; }

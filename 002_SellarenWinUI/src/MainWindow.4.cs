@@ -104,7 +104,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         root.Children.Add(topRight);
 
         root.Tapped += (_, _) => SelectWallCard(card, root);
-        root.DoubleTapped += (_, _) => OpenFromWallAsync(card, card.Default);
+        root.DoubleTapped += (_, _) => OpenLibraryLayoutAsync(card.Default, card);
 
         // A card speaks its description in a tooltip.
         ToolTipService.SetToolTip(root, card.Opens

@@ -263,7 +263,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
     }
 
     // ------------------------------------------------------- Native menus
-    private void OnMenuFileNew(object sender, RoutedEventArgs e) => _ = NewAsync();
+    private void OnMenuFileNew(object sender, RoutedEventArgs e) => _ = NewLayoutAsync();
     /// <summary>
     /// These file commands run without being awaited; their tasks are discarded.
     /// </summary>

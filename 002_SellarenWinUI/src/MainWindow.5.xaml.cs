@@ -315,7 +315,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         UpdateGroupingMenuState();
     }
 
-    private async void OnMenuDevCliCommands(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => await ShowCliCommandsDialogAsync();
+    private async void OnMenuDevCliCommands(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => await ShowCliCommandsAsync();
 
     // The headless CLI recipes, ready to paste into PowerShell, filled in for the loaded machine.
     private string BuildCliCommandsText()

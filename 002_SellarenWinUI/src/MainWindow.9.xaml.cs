@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         }
 
         // The task is discarded, so the click handler returns without waiting for the open.
-        open.Click += (_, _) => _ = OpenFromWallAsync(card, entry);
+        open.Click += (_, _) => _ = OpenLibraryLayoutAsync(entry, card);
         actions.Children.Add(open);
         var favourite = new Button { Content = card.IsFavourite ? "Unfavourite" : "Favourite", IsEnabled = writable };
         favourite.Click += (_, _) =>

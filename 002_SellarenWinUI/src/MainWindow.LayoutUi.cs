@@ -712,7 +712,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        await this.ShowSoakDialogAsync();
+        await this.ShowSoakTestDialogAsync();
     }
 
     private static Sellaren.Core.Boards.Electrocoin.Machine BuildSoakMachine(
