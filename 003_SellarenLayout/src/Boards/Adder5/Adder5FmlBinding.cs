@@ -73,7 +73,7 @@ public sealed class Adder5FmlBinding : IFmlBoardBinding
         _main.BindButton(record, button, input, coinPence);
 
     /// <inheritdoc/>
-    public (int Top, int Bottom)? Digit(int number) => _main.Digit(number);
+    public (int, int)? Digit(int number) => _main.Digit(number);
 
     /// <inheritdoc/>
     public int? ReelStopKey(int reel, int stop) => _main.ReelStopKey(reel, stop);

@@ -114,7 +114,7 @@ public sealed class M1abFmlBinding : IFmlBoardBinding
         };
     }
 
-    public (int Index, int Bank)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <summary>A file's colour with its alpha byte made opaque.</summary>
     private static string Opaque(uint argb) => FmlColour.FromColour32(argb | 0xFF000000);

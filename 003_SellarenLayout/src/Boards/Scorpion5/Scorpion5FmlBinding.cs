@@ -107,7 +107,7 @@ public sealed class Scorpion5FmlBinding : IFmlBoardBinding
             : button with { Input = null, Coin = null, CoinPence = null };
     }
 
-    public (int Type, int Number)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is >= 0 and < 32 ? (1, number) : null;
 
     public int? ReelStopKey(int reel, int stop)
