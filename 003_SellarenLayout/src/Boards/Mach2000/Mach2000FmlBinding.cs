@@ -5,7 +5,7 @@ namespace Sellaren.Layout.Boards.Mach2000;
 
 /// <summary>
 /// The FML binding for the Mach 2000/VFD 2 board: lamps 0-127 in eight-bit latches, bit 0
-/// first (<c>LampBinding.Hi</c> is the latch index); dot matrix records drawn from display RAM;
+/// first (<c>LampBinding.Port</c> is the latch index); dot matrix records drawn from display RAM;
 /// coin inputs priced by <see cref="Mach2000Panel"/>; reels of 400 steps a turn.
 /// </summary>
 public sealed class Mach2000FmlBinding : IFmlBoardBinding
@@ -18,7 +18,7 @@ public sealed class Mach2000FmlBinding : IFmlBoardBinding
 
     /// <inheritdoc />
     public LampBinding? Lamp(int number) =>
-        number is < 0 or >= 128 ? null : new LampBinding(Hi: number / 8, Bit: number % 8);
+        number is < 0 or >= 128 ? null : new LampBinding(Port: number / 8, Bit: number % 8);
 
     /// <summary>The board's dot matrix records ($10) as RAM matrices; every other record is not
     /// a board element.</summary>
