@@ -8,14 +8,6 @@ using VirtualKey = Windows.System.VirtualKey;
 using VirtualKeyModifiers = Windows.System.VirtualKeyModifiers;
 using Sellaren.Cabinet;
 using Sellaren.Core;
-using Sellaren.Core.Background;
-using Sellaren.Core.Update;
-using Sellaren.Core.Library.Catalogue;
-using Sellaren.Core.Library.Formats;
-using Sellaren.Core.Library.Metadata;
-using Sellaren.Core.Library.Output;
-using Sellaren.Core.Library.Rename;
-using Sellaren.Core.Library.Workshop;
 using Sellaren.Layout.Gamelist;
 using Sellaren.Layout.Library;
 using Sellaren.Layout.Library.Catalogue;
@@ -127,7 +119,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         // Uses the same Opens test that added the board to the caption, so a layout that shows a
         // board label cannot be opened.
         Button open = new() { Content = "Open", Padding = new Thickness(10, 2, 10, 3), IsEnabled = LibraryPlayability.Opens(layout) };
-        open.Click += (_, _) => OpenFromWallAsync(card, layout);
+        open.Click += (_, _) => OpenLibraryLayoutAsync(layout, card);
         Grid.SetColumn(open, 2);
         head.Children.Add(open);
         stack.Children.Add(head);
