@@ -31,7 +31,7 @@ public static class LayoutFontFiles
         var beside = FilesIn(folder).Select(file => (File: file, Names: FontFileNames.ReadFile(file))).ToList();
         var entries = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         var missing = new List<string>();
-        foreach (var family in UsedFontFamilies.Used(manifest).Where(f => !StockWindowsFonts.Contains(f)))
+        foreach (var family in Core.Layout.LayoutFontFamilies.Used(manifest).Where(f => !StockWindowsFonts.Contains(f)))
         {
             var files = beside.Where(f => string.Equals(f.Names?.Family, family, StringComparison.OrdinalIgnoreCase)).Select(f => f.File).ToList();
             if (files.Count == 0 && filesForFamily is not null)

@@ -9,7 +9,7 @@ namespace Sellaren.Layout.Boards.Pluto6.Editing;
 /// The chosen value is written onto the record the program's image came
 /// from.
 /// </summary>
-public sealed class ReelAlignmentAction : IEditAction
+public sealed class ReelAlignmentAction : Layout.Editing.IUndoableEdit
 {
     private readonly ProgramRecordStore _store;
     private readonly string _imageSha256;

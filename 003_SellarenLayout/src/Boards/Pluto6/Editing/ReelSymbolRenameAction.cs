@@ -10,7 +10,7 @@ namespace Sellaren.Layout.Boards.Pluto6.Editing;
 /// The rename is written onto the record the program's image came from, and
 /// the reel theme kept under the old symbol name moves to the new one.
 /// </summary>
-public sealed class ReelSymbolRenameAction : IEditAction
+public sealed class ReelSymbolRenameAction : Layout.Editing.IUndoableEdit
 {
     private readonly LayoutEditModel _model;
     private readonly ProgramRecordStore _store;

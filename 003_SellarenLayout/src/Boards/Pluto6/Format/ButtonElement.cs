@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 public sealed record ButtonElement : LayoutElement
 {
     /// <summary>Which button - the same locator <see cref="ButtonLayout" /> uses, written the same way: "player1_start", "coin2", "test".</summary>
-    public required string Input { get; init; } = "";
+    public string Input { get; init; } = "";
 
     // A coin's value. Both absent, or a switch's purpose rather than a credit.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

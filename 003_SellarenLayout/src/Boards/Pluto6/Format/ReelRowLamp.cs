@@ -35,7 +35,7 @@ public sealed record ReelRowLamp
     /// The blend bindings of the lamp, when any are set.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public IReadOnlyList<LampBlend>? Blend { get; init; }
+    public IReadOnlyList<LampBlendBinding>? Blend { get; init; }
 
     /// <summary>
     /// A matrix of lamps replacing the single bulb, composited by the row into one image.

@@ -115,7 +115,7 @@ public sealed class PfmeElementMapper
                 ReelIndex = plan.ReelIndex,
                 Rows = new EquatableList<PrizeCardRow>(plan.Rows.Select(r => new PrizeCardRow
                 {
-                    Symbols = new EquatableArray<string>(r.Symbols.ToArray()),
+                    Symbols = new EquatableList<string>(r.Symbols.ToArray()),
                     Award = r.Award,
                 }).ToList()),
                 Caption = plan.Caption,
