@@ -59,7 +59,7 @@ public sealed class Ace100FmlBinding : IFmlBoardBinding
     /// <summary>
     /// All four digits share port 0, one channel per digit.
     /// </summary>
-    public (int Port, int Channel)? Digit(int number) => number is >= 0 and < DigitCount ? (LedChannel, number) : null;
+    public (int, int)? Digit(int number) => number is >= 0 and < DigitCount ? (LedChannel, number) : null;
 
     /// <summary>The key of a reel stop.</summary>
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

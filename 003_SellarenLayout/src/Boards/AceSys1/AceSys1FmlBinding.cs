@@ -52,7 +52,7 @@ public sealed class AceSys1FmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Bank, int Position)? Digit(int number) => number is < 0 or >= 16 ? null : (0, number);
+    public (int, int)? Digit(int number) => number is < 0 or >= 16 ? null : (0, number);
 
     /// <inheritdoc />
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

@@ -45,7 +45,7 @@ public sealed class AceVideoFmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Player, int Digit)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <inheritdoc />
     public int? ReelStopKey(int reel, int stop) => null;

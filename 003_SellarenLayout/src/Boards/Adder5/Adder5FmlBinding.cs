@@ -42,7 +42,7 @@ public sealed class Adder5FmlBinding : IFmlBoardBinding
     public IReadOnlyCollection<int> ExtraCommonU32 => _main.ExtraCommonU32;
 
     /// <inheritdoc/>
-    public IReadOnlyDictionary<(int Type, int Index), int> ExtraSpecific => _specific;
+    public IReadOnlyDictionary<(int, int), int> ExtraSpecific => _specific;
 
     /// <summary>The orientation property (1) each of a layout's video screens declares, in record order.</summary>
     public static IReadOnlyList<int> ScreenOrientations(byte[] decoded)
@@ -73,7 +73,7 @@ public sealed class Adder5FmlBinding : IFmlBoardBinding
         _main.BindButton(record, button, input, coinPence);
 
     /// <inheritdoc/>
-    public (int Top, int Bottom)? Digit(int number) => _main.Digit(number);
+    public (int, int)? Digit(int number) => _main.Digit(number);
 
     /// <inheritdoc/>
     public int? ReelStopKey(int reel, int stop) => _main.ReelStopKey(reel, stop);

@@ -211,7 +211,7 @@ public sealed class AstraFmlBinding : IFmlBoardBinding
     }
 
     /// Digits 0-31, each at its own number on the digit channel.
-    public (int channel, int number)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number >= 0 && number < 32 ? (DigitChannel, number) : null;
 
     /// The theme key of a reel stop; stops run 0-99.

@@ -134,7 +134,7 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
     /// <summary>
     /// Seven-segment digits: 0-3 on the bank channel, 4-5 on the credit channel.
     /// </summary>
-    public (int Channel, int Digit)? Digit(int number)
+    public (int, int)? Digit(int number)
     {
         // Digit 4 is credit digit 0 and digit 5 is credit digit 1; any other number has no
         // display.

@@ -103,7 +103,7 @@ public sealed class EpochFmlBinding : IFmlBoardBinding
     }
 
     /// <summary>The seven-segment plane and 0-15 segment code behind a board digit number.</summary>
-    public (int Plane, int Segment)? Digit(int number) => number is >= 0 and < 16 ? (0, number) : null;
+    public (int, int)? Digit(int number) => number is >= 0 and < 16 ? (0, number) : null;
 
     /// <summary>The display element a .set display block renders with, or null for a type the board has none for.</summary>
     public LayoutElement? BoardElement(FmlRecord record)

@@ -108,7 +108,7 @@ public sealed class Igts2000FmlBinding : IFmlBoardBinding
         => FmlColour.FromColour32((record.SpecificColour(property) ?? fallback) | 0xff000000);
 
     /// <summary>Digit n is position n of the VFD's channel; there are 56.</summary>
-    public (int Channel, int Position)? Digit(int number) => number is < 0 or >= 56
+    public (int, int)? Digit(int number) => number is < 0 or >= 56
         ? null
         : (DigitChannel, number);
 

@@ -129,7 +129,7 @@ public sealed class ImpactFmlBinding : IFmlBoardBinding
     /// <summary>
     /// All sixteen digits sit on port 0, one bit per digit.
     /// </summary>
-    public (int Port, int Bit)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is >= 0 and < 16 ? (0, number) : null;
 
     /// <summary>The theme element the given stop of a reel is painted as.</summary>

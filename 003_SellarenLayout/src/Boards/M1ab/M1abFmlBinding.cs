@@ -86,7 +86,7 @@ public sealed class M1abFmlBinding : IFmlBoardBinding
         };
     }
 
-    public IReadOnlyDictionary<(int Type, int Parameter), int> ExtraSpecific => ExtraTyped;
+    public IReadOnlyDictionary<(int, int), int> ExtraSpecific => ExtraTyped;
 
     /// <summary>
     /// A dot-matrix display as one grid element: its pitch read from its first parameter and
@@ -114,7 +114,7 @@ public sealed class M1abFmlBinding : IFmlBoardBinding
         };
     }
 
-    public (int Index, int Bank)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <summary>A file's colour with its alpha byte made opaque.</summary>
     private static string Opaque(uint argb) => FmlColour.FromColour32(argb | 0xFF000000);

@@ -54,7 +54,7 @@ public sealed class Mach2000FmlBinding : IFmlBoardBinding
     }
 
     /// <summary>No digit mux mapping on this board.</summary>
-    public (int Mux, int Bit)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <inheritdoc />
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

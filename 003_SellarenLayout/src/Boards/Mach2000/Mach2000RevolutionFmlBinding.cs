@@ -27,7 +27,7 @@ public sealed class Mach2000RevolutionFmlBinding : IFmlBoardBinding
     public ButtonElement BindButton(ButtonElement button, int? input, int? coinPence) =>
         _inner.BindButton(button, input, coinPence);
 
-    public (int Register, int Shift)? Digit(int number) => _inner.Digit(number);
+    public (int, int)? Digit(int number) => _inner.Digit(number);
 
     public int? ReelStopKey(int reel, int stop) => _inner.ReelStopKey(reel, stop);
 

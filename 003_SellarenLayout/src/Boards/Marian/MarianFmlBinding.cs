@@ -42,7 +42,7 @@ public sealed class MarianFmlBinding : IFmlBoardBinding
         return MarianBoard.Coins.Where(c => c.Pence > 0 && c.Input == input).Select(c => (int?)c.Pence).FirstOrDefault();
     }
 
-    public (int Byte, int Bit)? Digit(int number)
+    public (int, int)? Digit(int number)
         => number is >= 0 and < 16 ? (number / 8, number % 8) : null;
 
     /// <summary>The key for a reel stop, as the shared reel-strip theme gives it.</summary>

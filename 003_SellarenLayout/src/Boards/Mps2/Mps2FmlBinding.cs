@@ -38,7 +38,7 @@ public sealed class Mps2FmlBinding : IFmlBoardBinding {
     }
 
     /// <summary>The device and bit a digit is on: sixteen digits on the one device.</summary>
-    public (int Device, int Bit)? Digit(int number)
+    public (int, int)? Digit(int number)
         => number is < 0 or >= 16 ? null : (0, number);
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

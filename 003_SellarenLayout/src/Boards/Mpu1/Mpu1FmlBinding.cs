@@ -63,7 +63,7 @@ public sealed class Mpu1FmlBinding : IFmlBoardBinding
         return slot is >= 0 and < 4 ? CoinLines[slot] : null;
     }
 
-    public (int Cabinet, int Panel)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);
 

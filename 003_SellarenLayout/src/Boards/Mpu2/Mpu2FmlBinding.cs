@@ -59,7 +59,7 @@ public sealed class Mpu2FmlBinding : IFmlBoardBinding
         return button with { Input = input.Value.ToString(CultureInfo.InvariantCulture) };
     }
 
-    public (int Byte, int Bit)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);
 

@@ -52,7 +52,7 @@ public sealed class Mpu3FmlBinding : IFmlBoardBinding
     /// <summary>
     /// All eight digits sit on strobe 0, one bit each.
     /// </summary>
-    public (int Strobe, int Bit)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is >= 0 and < 8 ? (0, number) : null;
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

@@ -152,7 +152,7 @@ public sealed class Mpu4FmlBinding : IFmlBoardBinding
     public bool LampDigits => true;
 
     /// <summary>Digit n is lamp bank 1, bit n.</summary>
-    public (int Bank, int Bit)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is < 0 or >= 8 ? null : (1, number);
 
     /// <summary>

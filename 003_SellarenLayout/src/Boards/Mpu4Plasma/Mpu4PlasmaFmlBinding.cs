@@ -34,7 +34,7 @@ public sealed class Mpu4PlasmaFmlBinding : Sellaren.Layout.Import.IFmlBoardBindi
 
     public IReadOnlyCollection<int> ExtraCommonU32 => _mpu4.ExtraCommonU32;
     public bool LampDigits => _mpu4.LampDigits;
-    public (int Segment, int Bank)? Digit(int number) => _mpu4.Digit(number);
+    public (int, int)? Digit(int number) => _mpu4.Digit(number);
     public int? ReelStopKey(int reel, int stop) => _mpu4.ReelStopKey(reel, stop);
     public int StepsPerStop(int stops) => _mpu4.StepsPerStop(stops);
     public int ReelOffset(FmlRecord record, bool reversed) => _mpu4.ReelOffset(record, reversed);

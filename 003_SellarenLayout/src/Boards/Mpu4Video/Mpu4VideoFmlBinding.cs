@@ -43,7 +43,7 @@ public sealed class Mpu4VideoFmlBinding(string? coinMech) : IFmlBoardBinding
 
     public bool LampDigits => _mpu4.LampDigits;
 
-    public (int Tens, int Units)? Digit(int number) => _mpu4.Digit(number);
+    public (int, int)? Digit(int number) => _mpu4.Digit(number);
 
     public int? ReelStopKey(int reel, int stop) => _mpu4.ReelStopKey(reel, stop);
 

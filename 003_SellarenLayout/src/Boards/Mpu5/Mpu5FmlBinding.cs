@@ -107,7 +107,7 @@ public sealed class Mpu5FmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Row, int Column)? Digit(int number) => number switch
+    public (int, int)? Digit(int number) => number switch
     {
         >= 0 and < 8 => (1, number),
         >= 8 => (2 + (number - 8) / 8, (number - 8) % 8),

@@ -45,7 +45,7 @@ public sealed class PclMaxiFmlBinding : IFmlBoardBinding
     }
 
     /// <summary>Digits 0 and 1 on the drive channel: the units digit first.</summary>
-    public (int Channel, int Bit)? Digit(int number) => number is < 0 or >= 2 ? null : (LedChannel, number);
+    public (int, int)? Digit(int number) => number is < 0 or >= 2 ? null : (LedChannel, number);
 
     /// <summary>The key of a reel's stop in the strip theme.</summary>
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

@@ -74,7 +74,7 @@ public sealed class Phoenix2FmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Channel, int Number)? Digit(int number) => number is >= 0 and <= 1
+    public (int, int)? Digit(int number) => number is >= 0 and <= 1
         ? (LedChannel, number)
         : (((int Channel, int Number)?)null);
 

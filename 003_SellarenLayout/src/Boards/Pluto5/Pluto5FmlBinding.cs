@@ -62,7 +62,7 @@ public sealed class Pluto5FmlBinding : IFmlBoardBinding {
     // path is indistinguishable from a real one.
     public static byte LineFor(NoteDenomination note) => NoteLines.FirstOrDefault(n => n.Note == note).Bit;
 
-    public (int Channel, int Bit)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is < 0 or >= 16 ? null : (1, number);
 
     // Reel stops are theme entries, so they share ReelStripTheme's addressing.

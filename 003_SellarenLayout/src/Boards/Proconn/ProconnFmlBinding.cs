@@ -119,7 +119,7 @@ public sealed class ProconnFmlBinding(string? coinMech = null) : IFmlBoardBindin
 	/// <summary>
 	/// Digits 0-7, all on the one LED channel.
 	/// </summary>
-	public (int Channel, int Index)? Digit(int number) =>
+	public (int, int)? Digit(int number) =>
 		number is < 0 or >= 8 ? null : (LedChannel, number);
 
 	/// <summary>

@@ -34,7 +34,7 @@ public sealed class PyramidFmlBinding : IFmlBoardBinding
     /// Digit 0 is column 1 bit 0. Digits 1-2 are column 0 bits 0-1. Digits 3-15 are column 1 bits
     /// 1-13, so digit 5 is (1, 3).
     /// </summary>
-    public (int Column, int Bit)? Digit(int number) => number switch
+    public (int, int)? Digit(int number) => number switch
     {
         0 => (1, 0),
         1 or 2 => (0, number - 1),

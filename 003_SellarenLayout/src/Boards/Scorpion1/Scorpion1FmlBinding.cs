@@ -63,7 +63,7 @@ public sealed class Scorpion1FmlBinding(IReadOnlyList<(int Line, int Pence)> coi
         };
     }
 
-    public (int Group, int Mask)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <summary>
     /// Stops 0–99 only; a negative reel or stop gives null.

@@ -78,7 +78,7 @@ public sealed class Scorpion2FmlBinding : IFmlBoardBinding
         return record.Type == DotMatrixType ? FmlDotGrids.DotMatrix(record) : null;
     }
 
-    public (int Segment, int Common)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <summary>
     /// Stops run 0-99, and any reel from 0 up is accepted.

@@ -40,7 +40,7 @@ public sealed class Scorpion5FmlBinding : IFmlBoardBinding
 
     public IReadOnlyCollection<int> ExtraCommonU32 => ExtraU32;
 
-    public IReadOnlyDictionary<(int Type, int Number), int> ExtraSpecific => ExtraTyped;
+    public IReadOnlyDictionary<(int, int), int> ExtraSpecific => ExtraTyped;
 
     /// <summary>
     /// Lamps 0..255 pack eight to a byte, so lamp 77 binds to byte 9, bit 5; anything else is
@@ -107,7 +107,7 @@ public sealed class Scorpion5FmlBinding : IFmlBoardBinding
             : button with { Input = null, Coin = null, CoinPence = null };
     }
 
-    public (int Type, int Number)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is >= 0 and < 32 ? (1, number) : null;
 
     public int? ReelStopKey(int reel, int stop)

@@ -85,7 +85,7 @@ public sealed class SpaceFmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Port, int Bits)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is < 0 or >= 32 ? null : (LedChannel, number);
 
     /// <inheritdoc />

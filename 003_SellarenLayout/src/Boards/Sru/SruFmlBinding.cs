@@ -63,7 +63,7 @@ public sealed class SruFmlBinding : IFmlBoardBinding
 
     /// <summary>The LED channel and digit for FML display digit <paramref name="number"/>, 0 or 1;
     /// <c>null</c> out of range.</summary>
-    public (int Group, int Digit)? Digit(int number) => number < 0 || number >= 2 ? null : (LedChannel, number);
+    public (int, int)? Digit(int number) => number < 0 || number >= 2 ? null : (LedChannel, number);
     /// <summary>The key for a reel's stop.</summary>
     public int? ReelStopKey(int reel, int stop) => Import.ReelStripTheme.StopKey(reel, stop);
     /// <summary>The steps between stops on a reel of <see cref="ReelStepsPerTurn"/> steps.</summary>

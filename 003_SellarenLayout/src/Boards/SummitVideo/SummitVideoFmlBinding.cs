@@ -110,7 +110,7 @@ public sealed class SummitVideoFmlBinding : IFmlBoardBinding
     /// <summary>
     /// This board has no digits or reels, so these three return nothing and zero steps.
     /// </summary>
-    public (int Rom, int Index)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     public int? ReelStopKey(int reel, int stop) => null;
 

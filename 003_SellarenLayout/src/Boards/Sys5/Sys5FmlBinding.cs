@@ -109,7 +109,7 @@ public sealed class Sys5FmlBinding : IFmlBoardBinding
     }
 
     /// <summary>A digit 0..15, on byte 0 with the number as its line.</summary>
-    public (int Byte, int Line)? Digit(int number)
+    public (int, int)? Digit(int number)
         => number is >= 0 and < 16 ? (0, number) : null;
 
     /// <summary>The key for a reel's stop, as the reel strip theme gives it.</summary>

@@ -51,7 +51,7 @@ public sealed class Sys80FmlBinding(IReadOnlyList<(int Input, int Pence)> coins)
             : button with { Input = null, Key = null };
     }
 
-    public (int Channel, int Segment)? Digit(int number) =>
+    public (int, int)? Digit(int number) =>
         number is < 0 or >= 16 ? null : (LedChannel, number);
 
     public int? ReelStopKey(int reel, int stop) => ReelStripTheme.StopKey(reel, stop);

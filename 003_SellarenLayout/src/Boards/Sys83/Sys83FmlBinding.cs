@@ -98,7 +98,7 @@ public sealed class Sys83FmlBinding : IFmlBoardBinding
     }
 
     /// <inheritdoc />
-    public (int Channel, int Bit)? Digit(int number) => number is < 0 or >= 14 ? null : (0, number);
+    public (int, int)? Digit(int number) => number is < 0 or >= 14 ? null : (0, number);
 
     /// <inheritdoc />
     public int? ReelStopKey(int reel, int stop) => reel < 0 || stop < 0 || stop >= 100

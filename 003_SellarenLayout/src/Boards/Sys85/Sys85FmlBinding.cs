@@ -84,7 +84,7 @@ public sealed class Sys85FmlBinding : IFmlBoardBinding
     }
 
     /// <summary>No port on this cabinet: its digits are lamps.</summary>
-    public (int Port, int Mask)? Digit(int number) => null;
+    public (int, int)? Digit(int number) => null;
 
     /// <summary>
     /// Only stops 0 to 99 and non-negative reels have a key. Anything else gives null.
