@@ -74,11 +74,11 @@ public sealed record DiagnosticsReadings {
 
     /// <summary>The readings with the live wager and winnings pair seeded from a saved lifetime
     /// record. Only applies when a record is given and the keeping mode is
-    /// <see cref="LifetimeKeeping.Entrust"/>; everything else stays as read.</summary>
+    /// <see cref="LifetimeKeeping.BoardSeeds"/>; everything else stays as read.</summary>
     public DiagnosticsReadings SeededFrom(LifetimeRecord? saved)
     {
         // A missing record or any other keeping mode returns this same instance, not a copy.
-        if (saved is null || LifetimeKeeping != LifetimeKeeping.Entrust) return this;
+        if (saved is null || LifetimeKeeping != LifetimeKeeping.BoardSeeds) return this;
         var (wageredPence, winningsPence) = LifetimeRecord.LaunchSeed(saved,
             LiveWageredSeedPence, LiveWinningsSeedPence);
         // Only the seed pair changes; every other reading carries over through the record copy.

@@ -85,7 +85,7 @@ internal sealed class RenderFonts
 
     private static bool HasBold(FontFamily family)
     {
-        foreach (var style in family.GetAvailableStyles().Span)
+        foreach (var style in family.GetAvailableStyles())
         {
             if (style == FontStyle.Bold) { return true; }
         }
