@@ -39,6 +39,9 @@ public sealed class PlayTally
     private int? _lastMoney;
     private int? _moneyAtRestart;
 
+    /// <summary>Whether play has started, so the credit's falls are being counted as stakes.</summary>
+    public bool Counting => _started;
+
     /// <summary>Games played: credit falls taken for a stake.</summary>
     public int Games { get; private set; }
 

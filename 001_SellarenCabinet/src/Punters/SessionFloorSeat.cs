@@ -19,6 +19,8 @@ public sealed class SessionFloorSeat : FloorSeat
     private const int SampleRate = 48_000;
     /// <summary>Nothing happening for this long means the play has settled.</summary>
     private const long SettledQuietMs = 2_000;
+    /// <summary>How far the board may fall behind its pace before the pace is taken up afresh.</summary>
+    private const long MaxLagMs = 100;
 
     private readonly FloorSeatRequest _request;
     private readonly ICabinetPlatform _platform;
@@ -390,6 +392,29 @@ public sealed class SessionFloorSeat : FloorSeat
         => session.Board.ClockHz > 0
             ? session.Board.Cycles * 1_000 / session.Board.ClockHz
             : 0;
+
+    /// <summary>
+    /// Holds the board to <paramref name="speed"/> times real time: <paramref name="time"/> is the
+    /// board time and <paramref name="catchUp"/> the wall time the pace is measured from. A speed of
+    /// 0 or less runs flat out; a board fallen more than <see cref="MaxLagMs"/> behind is not raced
+    /// back, the pace is taken up again from where it stands.
+    /// </summary>
+    private static void Throttle(double speed, long nowMs, ref long time, ref long catchUp, Stopwatch stopwatch)
+    {
+        var wall = stopwatch.ElapsedMilliseconds;
+        // Board time played at this speed says where the wall clock should be by now.
+        var due = speed > 0 ? catchUp + (long)((nowMs - time) / speed) : wall;
+        if (due > wall)
+        {
+            Thread.Sleep((int)Math.Min(due - wall, MaxLagMs));
+            return;
+        }
+        if (wall - due > MaxLagMs || speed <= 0)
+        {
+            time = nowMs;
+            catchUp = wall;
+        }
+    }
 
     /// <summary>Advances the board one slice of its own clock, stepping it in lockstep when it has to be.</summary>
     private static void RunSlice(CabinetSession session)

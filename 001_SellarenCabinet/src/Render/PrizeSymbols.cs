@@ -32,7 +32,7 @@ internal sealed class PrizeSymbols
         var catalogue = BoardSets.ReelSymbols(_context.Manifest.Board);
         if (catalogue is not null)
         {
-            var symbols = new ReelSymbolState(_context.Manifest, _context.ProfileJson, reward: null);
+            var symbols = new ReelSymbolState(_context.Manifest, _context.ProfileJson, BundlePath: null);
             string path = catalogue.ArtworkPath(symbols, _context.Assets.Paths, reelIndex, name);
             result = _context.Assets.Picture(path);
         }

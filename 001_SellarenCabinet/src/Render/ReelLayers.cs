@@ -120,7 +120,7 @@ internal static class ReelLayers
         // always finds the same entry and two close depths never share one.
         if (!context.Derived.TryGetValue(key, out var ink))
         {
-            var layers = OpaqueBand.Build(bytes, brightness, stops);
+            var layers = OpaqueBand.Build(bytes, brightness, stops, glow: false);
             if (layers is not null)
             {
                 // Only the full-size strip is disposed; the resized clone is what gets cached and

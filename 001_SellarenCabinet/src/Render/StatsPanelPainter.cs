@@ -271,7 +271,7 @@ internal sealed class StatsPanelPainter : IElementPainter
             var picture = this.symbols.Picture(0, row.Symbols[i]);
             if (picture != null)
             {
-                RenderDraw.Picture(canvas, picture, pictureBox);
+                RenderDraw.Picture(canvas, picture, pictureBox, ImageFit.Stretch);
             }
             else
             {
