@@ -440,7 +440,7 @@ internal sealed partial class LayoutDesigner
         {
             // A picked value that is not one of the labels gives -1 and is ignored.
             int at = Array.IndexOf(labels, picked);
-            if (at >= 0) CommitIf(vm, s => s with { Rotation = VideoRotationChoices[at].Value });
+            if (at >= 0) CommitIf<VideoScreenElement>(vm, s => s with { Rotation = VideoRotationChoices[at].Value });
         });
         AddHint("Turns the picture before it is fitted, so a game drawn sideways for a "
             + "portrait monitor shows upright.");

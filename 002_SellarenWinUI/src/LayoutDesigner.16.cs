@@ -31,6 +31,10 @@ internal sealed partial class LayoutDesigner
     /// shows as a single edit.</summary>
     private sealed partial class ElementPanelEdits
     {
+        public LayoutDesigner ele;
+
+        public EditorElement vm;
+
         /// <summary>
         /// An empty colour box clears the colour rather than storing an empty string.
         /// </summary>

@@ -12,10 +12,8 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Win32;
-using Sellaren.App;
 using Sellaren.Core;
 using Sellaren.Layout;
-using Sellaren.Layout.Assets;
 using Sellaren.Layout.Editing;
 using Windows.ApplicationModel.DataTransfer;
 
@@ -25,6 +23,10 @@ internal sealed partial class LayoutDesigner
 {
     private sealed partial class xv
 {
+public LayoutDesigner eun;
+
+public EditorElement vm;
+
 internal void SetOverlayMode(Sellaren.Layout.LampOverlayMode mode)
 {
 										// Mode and opacity only change an overlay that already

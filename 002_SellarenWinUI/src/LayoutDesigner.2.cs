@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Sellaren.WinUI.Controls;
 using Sellaren.Layout;
-using Sellaren.Layout.Dialog;
 using Sellaren.Layout.Editing;
 using Windows.System;
 

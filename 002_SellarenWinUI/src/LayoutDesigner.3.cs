@@ -8,7 +8,6 @@ using Sellaren.WinUI.Rendering;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Sellaren.WinUI.Controls;
-using Sellaren.WinUI.Tools;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
@@ -21,7 +20,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Cabinet;
 using Sellaren.Layout;
-using Sellaren.Layout.Art;
 using Sellaren.Layout.Editing;
 using Sellaren.Layout.Linked;
 
@@ -249,12 +247,12 @@ internal sealed partial class LayoutDesigner {
 	void AddReelDiscRows(EditorElement vm, ReelElement reel)
 	{
 		AddImagePickerRow(vm, "Disc picture", reel.DiscImage, imageOnly: true, path =>
-			CommitIf(vm, source => source with { DiscImage = path }));
+			CommitIf<ReelElement>(vm, source => source with { DiscImage = path }));
 		AddHint("A photograph or scan of the printed disc, square and centred on its hub, turned about its centre by the reel's position. With no picture the disc shows a numbered face: each number is where that symbol of the strip must be printed, so it is also the guide for drawing the picture.");
 		AddDoubleEditor("Win line angle (degrees clockwise from the top)", reel.DiscPointerDegrees, 15, v =>
-			CommitIf(vm, source => source with { DiscPointerDegrees = DiscGeometry.Normalise(v) }));
+			CommitIf<ReelElement>(vm, source => source with { DiscPointerDegrees = DiscGeometry.Normalise(v) }));
 		AddCheckEditor("Symbols run anticlockwise", reel.DiscAnticlockwise, v =>
-			CommitIf(vm, source => source with { DiscAnticlockwise = v }));
+			CommitIf<ReelElement>(vm, source => source with { DiscAnticlockwise = v }));
 		AddHint("Anticlockwise describes the artwork; Reversed describes the motor, and turns the same disc the other way without changing the picture.");
 	}
 
@@ -267,83 +265,83 @@ internal sealed partial class LayoutDesigner {
 			case AlphaDisplayElement alpha:
 				// Cells pass through ClampCells, while the first cell shown is only held at 0 or
 				// more, with no upper limit here.
-				AddIntEditor("Cells", alpha.Cells, v => CommitIf(vm, source => source with { Cells = ClampCells(v) }));
-				AddIntEditor("First cell shown", alpha.CellOffset, v => CommitIf(vm, source => source with { CellOffset = Math.Max(0, v) }));
-				AddSliderEditor("Font size", alpha.FontSize, 8, 96, 1, v => CommitIf(vm, source => source with { FontSize = v }));
-				AddFontFamilyEditor(alpha.FontFamily, v => CommitIf(vm, source => source with { FontFamily = v }));
-				AddIntEditor("Character spacing (1/1000 em)", alpha.CharacterSpacing, v => CommitIf(vm, source => source with { CharacterSpacing = v }));
-				AddColourEditor("Glass colour (#AARRGGBB)", alpha.GlassColour, v => CommitIf(vm, source => source with { GlassColour = v }));
-				AddColourEditor("Border colour (#AARRGGBB)", alpha.BorderColour, v => CommitIf(vm, source => source with { BorderColour = v }));
-				AddColourEditor("Glow colour (#AARRGGBB)", alpha.GlowColour, v => CommitIf(vm, source => source with { GlowColour = v }));
-				AddSliderEditor("Corner radius", alpha.CornerRadius, 0, 24, 1, v => CommitIf(vm, source => source with { CornerRadius = v }));
+				AddIntEditor("Cells", alpha.Cells, v => CommitIf<AlphaDisplayElement>(vm, source => source with { Cells = ClampCells(v) }));
+				AddIntEditor("First cell shown", alpha.CellOffset, v => CommitIf<AlphaDisplayElement>(vm, source => source with { CellOffset = Math.Max(0, v) }));
+				AddSliderEditor("Font size", alpha.FontSize, 8, 96, 1, v => CommitIf<AlphaDisplayElement>(vm, source => source with { FontSize = v }));
+				AddFontFamilyEditor(alpha.FontFamily, v => CommitIf<AlphaDisplayElement>(vm, source => source with { FontFamily = v }));
+				AddIntEditor("Character spacing (1/1000 em)", alpha.CharacterSpacing, v => CommitIf<AlphaDisplayElement>(vm, source => source with { CharacterSpacing = v }));
+				AddColourEditor("Glass colour (#AARRGGBB)", alpha.GlassColour, v => CommitIf<AlphaDisplayElement>(vm, source => source with { GlassColour = v }));
+				AddColourEditor("Border colour (#AARRGGBB)", alpha.BorderColour, v => CommitIf<AlphaDisplayElement>(vm, source => source with { BorderColour = v }));
+				AddColourEditor("Glow colour (#AARRGGBB)", alpha.GlowColour, v => CommitIf<AlphaDisplayElement>(vm, source => source with { GlowColour = v }));
+				AddSliderEditor("Corner radius", alpha.CornerRadius, 0, 24, 1, v => CommitIf<AlphaDisplayElement>(vm, source => source with { CornerRadius = v }));
 				break;
 			case LampSegmentDisplayElement segmented:
 				// The editor shows the current number of digits; a commit resizes the list instead
 				// of rebuilding it, so existing bindings survive.
-				AddIntEditor("Digits", segmented.Digits.Count, v => CommitIf(vm, source => source with
+				AddIntEditor("Digits", segmented.Digits.Count, v => CommitIf<LampSegmentDisplayElement>(vm, source => source with
 				{
 					Digits = ResizeDigits(source.Digits, v),
 				}));
 				AddHint("Each digit's eight segments (a to g, then the point) bind to lamps, so what it shows is whatever the machine lights. Pick a digit, then bind its segments.");
 				AddLampSegmentDigitRows(vm, segmented);
-				AddColourEditor("Glass colour (#AARRGGBB)", segmented.GlassColour, v => CommitIf(vm, source => source with { GlassColour = v }));
-				AddColourEditor("Border colour (#AARRGGBB)", segmented.BorderColour, v => CommitIf(vm, source => source with { BorderColour = v }));
-				AddColourEditor("Glow colour (#AARRGGBB)", segmented.GlowColour, v => CommitIf(vm, source => source with { GlowColour = v }));
-				AddSliderEditor("Corner radius", segmented.CornerRadius, 0, 24, 1, v => CommitIf(vm, source => source with { CornerRadius = v }));
+				AddColourEditor("Glass colour (#AARRGGBB)", segmented.GlassColour, v => CommitIf<LampSegmentDisplayElement>(vm, source => source with { GlassColour = v }));
+				AddColourEditor("Border colour (#AARRGGBB)", segmented.BorderColour, v => CommitIf<LampSegmentDisplayElement>(vm, source => source with { BorderColour = v }));
+				AddColourEditor("Glow colour (#AARRGGBB)", segmented.GlowColour, v => CommitIf<LampSegmentDisplayElement>(vm, source => source with { GlowColour = v }));
+				AddSliderEditor("Corner radius", segmented.CornerRadius, 0, 24, 1, v => CommitIf<LampSegmentDisplayElement>(vm, source => source with { CornerRadius = v }));
 				break;
 			case MoneyReadoutElement money:
 				// Each commit builds a `with` copy of the record CommitIf hands in, so fields not
 				// edited here are kept from that record rather than from the values read when the
 				// pane was built.
-				AddCombo("Shows", Enum.GetValues<MoneyReadoutSource>(), money.Source, v => CommitIf(vm, value => value with { Source = v }));
+				AddCombo("Shows", Enum.GetValues<MoneyReadoutSource>(), money.Source, v => CommitIf<MoneyReadoutElement>(vm, value => value with { Source = v }));
 				// The notice sits straight under the source choice because it depends on which
 				// figure that choice reads.
 				AddMoneyUnknownNotice(vm, money);
-				AddSliderEditor("Font size", money.FontSize, 8, 96, 1, v => CommitIf(vm, value => value with { FontSize = v }));
-				AddFontFamilyEditor(money.FontFamily, v => CommitIf(vm, value => value with { FontFamily = v }));
-				AddColourEditor("Text colour (#AARRGGBB)", money.Colour, v => CommitIf(vm, value => value with { Colour = v }));
-				AddCombo("Align", Enum.GetValues<TextAlign>(), money.Align, v => CommitIf(vm, value => value with { Align = v }));
-				AddColourEditor("Background (#AARRGGBB)", money.BackgroundColour, v => CommitIf(vm, value => value with { BackgroundColour = v }));
-				AddColourEditor("Border colour (#AARRGGBB)", money.BorderColour, v => CommitIf(vm, value => value with { BorderColour = v }));
-				AddSliderEditor("Border thickness", money.BorderThickness, 0, 8, 1, v => CommitIf(vm, value => value with { BorderThickness = v }));
-				AddSliderEditor("Corner radius", money.CornerRadius, 0, 24, 1, v => CommitIf(vm, value => value with { CornerRadius = v }));
+				AddSliderEditor("Font size", money.FontSize, 8, 96, 1, v => CommitIf<MoneyReadoutElement>(vm, value => value with { FontSize = v }));
+				AddFontFamilyEditor(money.FontFamily, v => CommitIf<MoneyReadoutElement>(vm, value => value with { FontFamily = v }));
+				AddColourEditor("Text colour (#AARRGGBB)", money.Colour, v => CommitIf<MoneyReadoutElement>(vm, value => value with { Colour = v }));
+				AddCombo("Align", Enum.GetValues<TextAlign>(), money.Align, v => CommitIf<MoneyReadoutElement>(vm, value => value with { Align = v }));
+				AddColourEditor("Background (#AARRGGBB)", money.BackgroundColour, v => CommitIf<MoneyReadoutElement>(vm, value => value with { BackgroundColour = v }));
+				AddColourEditor("Border colour (#AARRGGBB)", money.BorderColour, v => CommitIf<MoneyReadoutElement>(vm, value => value with { BorderColour = v }));
+				AddSliderEditor("Border thickness", money.BorderThickness, 0, 8, 1, v => CommitIf<MoneyReadoutElement>(vm, value => value with { BorderThickness = v }));
+				AddSliderEditor("Corner radius", money.CornerRadius, 0, 24, 1, v => CommitIf<MoneyReadoutElement>(vm, value => value with { CornerRadius = v }));
 				break;
 			case MeterElement meter:
 				// The meter is shown counting from 1 but stored counting from 0, so typing 3
 				// stores 2 (after ClampMeter); the two offsets must change together.
-				AddIntEditor("Meter (1 is the first)", meter.Meter + 1, v => CommitIf(vm, value => value with { Meter = ClampMeter(v - 1) }));
-				AddIntEditor("Digit wheels", meter.Digits, v => CommitIf(vm, value => value with { Digits = ClampMeterDigits(v) }));
-				AddTextEditor("Legend", meter.Label, v => CommitIf(vm, value => value with { Label = v }));
-				AddSliderEditor("Font size", meter.FontSize, 8, 96, 1, v => CommitIf(vm, value => value with { FontSize = v }));
-				AddColourEditor("Digit colour (#AARRGGBB)", meter.Colour, v => CommitIf(vm, value => value with { Colour = v }));
-				AddColourEditor("Wheel background (#AARRGGBB)", meter.BackgroundColour, v => CommitIf(vm, value => value with { BackgroundColour = v }));
-				AddColourEditor("Border colour (#AARRGGBB)", meter.BorderColour, v => CommitIf(vm, value => value with { BorderColour = v }));
-				AddSliderEditor("Corner radius", meter.CornerRadius, 0, 24, 1, v => CommitIf(vm, value => value with { CornerRadius = v }));
+				AddIntEditor("Meter (1 is the first)", meter.Meter + 1, v => CommitIf<MeterElement>(vm, value => value with { Meter = ClampMeter(v - 1) }));
+				AddIntEditor("Digit wheels", meter.Digits, v => CommitIf<MeterElement>(vm, value => value with { Digits = ClampMeterDigits(v) }));
+				AddTextEditor("Legend", meter.Label, v => CommitIf<MeterElement>(vm, value => value with { Label = v }));
+				AddSliderEditor("Font size", meter.FontSize, 8, 96, 1, v => CommitIf<MeterElement>(vm, value => value with { FontSize = v }));
+				AddColourEditor("Digit colour (#AARRGGBB)", meter.Colour, v => CommitIf<MeterElement>(vm, value => value with { Colour = v }));
+				AddColourEditor("Wheel background (#AARRGGBB)", meter.BackgroundColour, v => CommitIf<MeterElement>(vm, value => value with { BackgroundColour = v }));
+				AddColourEditor("Border colour (#AARRGGBB)", meter.BorderColour, v => CommitIf<MeterElement>(vm, value => value with { BorderColour = v }));
+				AddSliderEditor("Corner radius", meter.CornerRadius, 0, 24, 1, v => CommitIf<MeterElement>(vm, value => value with { CornerRadius = v }));
 				break;
 			case PrizeCardElement card:
 				// The reel band and the reel id are committed as typed, with no range check here.
-				AddIntEditor("Reel band (symbol artwork)", card.ReelIndex, v => CommitIf(vm, value => value with { ReelIndex = v }));
-				AddTextEditor("Reel device (id)", card.Reel, v => CommitIf(vm, value => value with { Reel = v }));
-				AddCheckEditor("Live (follow the win plan)", card.Live, v => CommitIf(vm, value => value with { Live = v }));
+				AddIntEditor("Reel band (symbol artwork)", card.ReelIndex, v => CommitIf<PrizeCardElement>(vm, value => value with { ReelIndex = v }));
+				AddTextEditor("Reel device (id)", card.Reel, v => CommitIf<PrizeCardElement>(vm, value => value with { Reel = v }));
+				AddCheckEditor("Live (follow the win plan)", card.Live, v => CommitIf<PrizeCardElement>(vm, value => value with { Live = v }));
 				AddHint("Live takes the rows from the board's win plan where it supplies one, so the card shows what the settings pay now. The rows below are the fallback.");
-				AddTextEditor("Caption", card.Caption, v => CommitIf(vm, value => value with { Caption = v }));
-				AddCheckEditor("Show caption", card.ShowCaption, v => CommitIf(vm, value => value with { ShowCaption = v }));
+				AddTextEditor("Caption", card.Caption, v => CommitIf<PrizeCardElement>(vm, value => value with { Caption = v }));
+				AddCheckEditor("Show caption", card.ShowCaption, v => CommitIf<PrizeCardElement>(vm, value => value with { ShowCaption = v }));
 				AddPrizeRowsEditor(vm, card);
-				AddColourEditor("Card colour (#AARRGGBB)", card.PanelColour, v => CommitIf(vm, value => value with { PanelColour = v }));
-				AddColourEditor("Award colour (#AARRGGBB)", card.AwardColour, v => CommitIf(vm, value => value with { AwardColour = v }));
-				AddColourEditor("Caption colour (#AARRGGBB)", card.CaptionColour, v => CommitIf(vm, value => value with { CaptionColour = v }));
-				AddColourEditor("Border colour (#AARRGGBB)", card.BorderColour, v => CommitIf(vm, value => value with { BorderColour = v }));
-				AddSliderEditor("Corner radius", card.CornerRadius, 0, 32, 1, v => CommitIf(vm, value => value with { CornerRadius = v }));
+				AddColourEditor("Card colour (#AARRGGBB)", card.PanelColour, v => CommitIf<PrizeCardElement>(vm, value => value with { PanelColour = v }));
+				AddColourEditor("Award colour (#AARRGGBB)", card.AwardColour, v => CommitIf<PrizeCardElement>(vm, value => value with { AwardColour = v }));
+				AddColourEditor("Caption colour (#AARRGGBB)", card.CaptionColour, v => CommitIf<PrizeCardElement>(vm, value => value with { CaptionColour = v }));
+				AddColourEditor("Border colour (#AARRGGBB)", card.BorderColour, v => CommitIf<PrizeCardElement>(vm, value => value with { BorderColour = v }));
+				AddSliderEditor("Corner radius", card.CornerRadius, 0, 32, 1, v => CommitIf<PrizeCardElement>(vm, value => value with { CornerRadius = v }));
 				break;
 			case VideoScreenElement screen:
 				// The video source number is committed as typed, with no range check here.
-				AddIntEditor("Video source", screen.Source, v => CommitIf(vm, value => value with { Source = v }));
-				AddCombo("Fit", Enum.GetValues<ImageFit>(), screen.Fit, v => CommitIf(vm, value => value with { Fit = v }));
+				AddIntEditor("Video source", screen.Source, v => CommitIf<VideoScreenElement>(vm, value => value with { Source = v }));
+				AddCombo("Fit", Enum.GetValues<ImageFit>(), screen.Fit, v => CommitIf<VideoScreenElement>(vm, value => value with { Fit = v }));
 				AddVideoRotationRow(vm, screen);
-				AddColourEditor("Screen colour (#AARRGGBB)", screen.ScreenColour, v => CommitIf(vm, value => value with { ScreenColour = v }));
-				AddColourEditor("Bezel colour (#AARRGGBB)", screen.BezelColour, v => CommitIf(vm, value => value with { BezelColour = v }));
-				AddSliderEditor("Bezel thickness", screen.BezelThickness, 0, 24, 1, v => CommitIf(vm, value => value with { BezelThickness = v }));
-				AddSliderEditor("Corner radius", screen.CornerRadius, 0, 24, 1, v => CommitIf(vm, value => value with { CornerRadius = v }));
+				AddColourEditor("Screen colour (#AARRGGBB)", screen.ScreenColour, v => CommitIf<VideoScreenElement>(vm, value => value with { ScreenColour = v }));
+				AddColourEditor("Bezel colour (#AARRGGBB)", screen.BezelColour, v => CommitIf<VideoScreenElement>(vm, value => value with { BezelColour = v }));
+				AddSliderEditor("Bezel thickness", screen.BezelThickness, 0, 24, 1, v => CommitIf<VideoScreenElement>(vm, value => value with { BezelThickness = v }));
+				AddSliderEditor("Corner radius", screen.CornerRadius, 0, 24, 1, v => CommitIf<VideoScreenElement>(vm, value => value with { CornerRadius = v }));
 				break;
 		}
 	}

@@ -22,8 +22,6 @@ namespace Sellaren.WinUI;
 /// </summary>
 internal sealed partial class LayoutDesigner
 {
-    private bool _gridSnap;
-
     private void RegisterEditAccelerators()
     {
         const VirtualKey OpenBracket = (VirtualKey)219;
