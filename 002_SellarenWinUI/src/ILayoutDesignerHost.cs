@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -30,7 +29,7 @@ internal interface ILayoutDesignerHost
     ReelView PendingReelView { get; set; }
     LayoutDocument Document { get; set; }
     bool AutosaveDirty { get; set; }
-    DispatcherQueueTimer AutosaveTimer { get; set; }
+    Microsoft.UI.Dispatching.DispatcherQueueTimer AutosaveTimer { get; set; }
     string CurrentFilePath { get; }
     LayoutManifest BaselineManifest { get; set; }
     bool Dirty { get; set; }
@@ -49,7 +48,7 @@ internal interface ILayoutDesignerHost
     // The window and the named parts of its markup the designer works in.
     AppWindow AppWindow { get; }
     IntPtr Hwnd { get; }
-    DispatcherQueue DispatcherQueue { get; }
+    Microsoft.UI.Dispatching.DispatcherQueue DispatcherQueue { get; }
     Grid RootGrid { get; }
     Canvas EditOverlay { get; }
     Canvas CabinetCanvas { get; }

@@ -466,12 +466,12 @@ internal sealed partial class LayoutDesigner
         // Corners set two flags and edge midpoints one; an axis with neither flag keeps its
         // original edges.
         ElementBounds resized = ResizeDrag.Apply(original,
-            growsLeft: _resizeHandle is MainWindow.Handle.NW or MainWindow.Handle.SW or MainWindow.Handle.W,
-            growsRight: _resizeHandle is MainWindow.Handle.NE or MainWindow.Handle.E or MainWindow.Handle.SE,
-            growsUp: _resizeHandle is MainWindow.Handle.N or MainWindow.Handle.NE or MainWindow.Handle.NW,
-            growsDown: _resizeHandle is MainWindow.Handle.SE or MainWindow.Handle.S or MainWindow.Handle.SW,
+            west: _resizeHandle is MainWindow.Handle.NW or MainWindow.Handle.SW or MainWindow.Handle.W,
+            east: _resizeHandle is MainWindow.Handle.NE or MainWindow.Handle.E or MainWindow.Handle.SE,
+            north: _resizeHandle is MainWindow.Handle.N or MainWindow.Handle.NE or MainWindow.Handle.NW,
+            south: _resizeHandle is MainWindow.Handle.SE or MainWindow.Handle.S or MainWindow.Handle.SW,
             now.X - _resizeStartPointer.X, now.Y - _resizeStartPointer.Y,
-            minSize: 8, maintainAspect: shift ^ _maintainAspect);
+            minimumSize: 8, keepAspect: shift ^ _maintainAspect);
 
         PlaceMembers(resized);
         e.Handled = true;

@@ -39,7 +39,7 @@ internal sealed partial class LayoutDesigner
             {
                 // One member snaps its own bounds. A group snaps the box enclosing all members, in
                 // steps of 8.
-                var snapped = GridSnap.SnapBox(_resizeMembers.Length == 1
+                var snapped = Sellaren.Layout.Editing.GridSnap.SnapBox(_resizeMembers.Length == 1
                     ? Bounds(_resizeMembers[0].Element)
                     : ProportionalResize.Enclosing(_resizeMembers.Select(m => Bounds(m.Element)).ToList()), 8);
                 // If snapping rounds a side down to 0, the clamp keeps it at one grid step of 8,

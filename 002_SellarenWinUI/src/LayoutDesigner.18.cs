@@ -155,7 +155,7 @@ internal sealed partial class LayoutDesigner
             else
                 window = (canvasRect.X, canvasRect.Y, canvasRect.Width, canvasRect.Height);
             var element = ExtractedElement.Create(kind, key, litKey, new ElementBounds(window.left, window.top, window.width, window.height), elementBox, WorkingBoard);
-            AddElements(element);
+            AddElements([element]);
             CancelExtractMode();
             StatusText.Text =
                 (outline == null

@@ -177,7 +177,7 @@ internal sealed partial class LayoutDesigner
         // Low priority lets the focus change settle before the command runs. If the queue refuses
         // the work, the command runs at once so the keystroke is not lost.
         bool accepted = _host.DispatcherQueue.TryEnqueue(
-            DispatcherQueuePriority.Low,
+            Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
             () => command());
 
         if (!accepted)
@@ -394,10 +394,10 @@ internal sealed partial class LayoutDesigner
 
                 new MenuFlyoutSeparator(),
 
-                Item("Bring to Front",   any, () => RestackSelection(front: true)),
-                Item("Bring Forward",    any, () => RestackSelectionByOne(up: true)),
-                Item("Send Backward",    any, () => RestackSelectionByOne(up: false)),
-                Item("Send to Back",     any, () => RestackSelection(front: false)),
+                Item("Bring to Front",   any, () => RestackSelection(toFront: true)),
+                Item("Bring Forward",    any, () => RestackSelectionByOne(forward: true)),
+                Item("Send Backward",    any, () => RestackSelectionByOne(forward: false)),
+                Item("Send to Back",     any, () => RestackSelection(toFront: false)),
 
                 new MenuFlyoutSeparator(),
 

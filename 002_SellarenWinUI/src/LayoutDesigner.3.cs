@@ -81,7 +81,7 @@ internal sealed partial class LayoutDesigner {
 	readonly List<LampSpotAdorner> _spotAdorners = [];
 	IReadOnlyList<LinkedSeat> _focusSeats = Array.Empty<LinkedSeat>();
 	readonly Dictionary<MainWindow.Handle, CursorHandle> _handles = [];
-	(EditorElement, ElementBounds, MainWindow.Geom)[] _resizeMembers = [];
+	(EditorElement Element, ElementBounds, MainWindow.Geom)[] _resizeMembers = [];
 	readonly List<(string, Func<LayoutElement>)> _tools = [];
 
 	internal LayoutDesigner(ILayoutDesignerHost host) => _host = host;
@@ -246,7 +246,7 @@ internal sealed partial class LayoutDesigner {
 	/// </remarks>
 	void AddReelDiscRows(EditorElement vm, ReelElement reel)
 	{
-		AddImagePickerRow(vm, "Disc picture", reel.DiscImage, imageOnly: true, path =>
+		AddImagePickerRow(vm, "Disc picture", reel.DiscImage, allowClear: true, path =>
 			CommitIf<ReelElement>(vm, source => source with { DiscImage = path }));
 		AddHint("A photograph or scan of the printed disc, square and centred on its hub, turned about its centre by the reel's position. With no picture the disc shows a numbered face: each number is where that symbol of the strip must be printed, so it is also the guide for drawing the picture.");
 		AddDoubleEditor("Win line angle (degrees clockwise from the top)", reel.DiscPointerDegrees, 15, v =>

@@ -551,7 +551,7 @@ internal sealed partial class LayoutDesigner
             if (vm.Source is BackgroundElement background && background.LitImage is { } lit &&
                 _document.Assets.TryGetValue(lit, out var litPixels) && litPixels is not null)
             {
-                sources.Add(new ExtractSource("Lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, background.Fit, IsBackground: true, vm));
+                sources.Add(new ExtractSource("Lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, background.Fit, Anchorable: true, vm));
             }
         }
         return sources;
@@ -573,10 +573,10 @@ internal sealed partial class LayoutDesigner
             return false;
         }
 
-        off = new ExtractSource("background", pixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, IsBackground: true, Element: vm);
+        off = new ExtractSource("background", pixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, Anchorable: true, Backdrop: vm);
         if (bg.LitImage is { } lit && _document.Assets.TryGetValue(lit, out var litPixels) && litPixels is not null)
         {
-            on = new ExtractSource("lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, IsBackground: true, Element: vm);
+            on = new ExtractSource("lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, Anchorable: true, Backdrop: vm);
         }
         return true;
     }

@@ -425,7 +425,7 @@ internal sealed partial class LayoutDesigner
             grab.Click += (_, _) => ExtractIntoSlotUnderElementAsync(vm, only, extractApply);
             flyout.Items.Add(grab);
             var marquee = new MenuFlyoutItem { Text = "Draw a box..." };
-            marquee.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, only, c, extractApply, clickThrough: true));
+            marquee.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, only, c, extractApply, resizeToBox: true));
             flyout.Items.Add(marquee);
             return;
         }
@@ -438,7 +438,7 @@ internal sealed partial class LayoutDesigner
             grabItem.Click += (_, _) => ExtractIntoSlotUnderElementAsync(vm, captured, extractApply);
             grabMenu.Items.Add(grabItem);
             var marqueeItem = new MenuFlyoutItem { Text = captured.Label };
-            marqueeItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, captured, c, extractApply, clickThrough: true));
+            marqueeItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, captured, c, extractApply, resizeToBox: true));
             marqueeMenu.Items.Add(marqueeItem);
         }
         flyout.Items.Add(grabMenu);

@@ -71,12 +71,12 @@ internal sealed partial class LayoutDesigner
         // The crop is the element's bounds as they stand when the item is clicked. A grab of the
         // element's own box does not offer to save, while a drawn box does.
         grab.Click += (_, _) => _ = RunBothStatesExtractAsync(vm, off, on,
-            new Rect(vm.X, vm.Y, vm.Width, vm.Height), applyOff, applyOn, offerSave: false);
+            new Rect(vm.X, vm.Y, vm.Width, vm.Height), applyOff, applyOn, resizeToBox: false);
         flyout.Items.Add(grab);
 
         MenuFlyoutItem marquee = new MenuFlyoutItem { Text = "Draw a box..." };
         marquee.Click += (_, _) => BeginMarqueeExtract(vm, "on + off", crop =>
-            RunBothStatesExtractAsync(vm, off, on, crop, applyOff, applyOn, offerSave: true));
+            RunBothStatesExtractAsync(vm, off, on, crop, applyOff, applyOn, resizeToBox: true));
         flyout.Items.Add(marquee);
 
         flyout.Items.Add(new MenuFlyoutSeparator());
@@ -534,7 +534,7 @@ internal sealed partial class LayoutDesigner
             point.Y,
             this.CabinetCanvas.Width,
             this.CabinetCanvas.Height);
-        this.AddElements(element);
+        this.AddElements([element]);
         this.StatusText.Text = "Created a lamp bound to " + LampName(binding) + ".";
     }
 

@@ -124,10 +124,10 @@ internal sealed partial class LayoutDesigner
         };
         // Focus anywhere in the frame picks its line, without repainting the
         // panel around the control that took the focus.
-        frame.GotFocus += delegate { SelectLampLine(index, repaint: false); };
+        frame.GotFocus += delegate { SelectLampLine(index, bringIntoView: false); };
         // And a tap anywhere in it, even one a row's own control has handled.
         frame.AddHandler(UIElement.PointerPressedEvent,
-            new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => SelectLampLine(index, repaint: false)), true);
+            new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => SelectLampLine(index, bringIntoView: false)), true);
         PropertyHost.Children.Add(frame);
         _lampLineFrames.Add(frame);
     }
@@ -152,9 +152,10 @@ internal sealed partial class LayoutDesigner
         ToolTipService.SetToolTip(box,
             "Four numbers, such as 0.3, 0.6, 0.15, 0.5. Or drag the spot on the glass, which fills " +
             "these in.");
-        box.LostFocus += delegate { TextCommit(vm, Text(box), new LampSpotText()); };
+        var spotBox = new LampSpotBox { owner = this, box = box, vm = vm, index = index, label = label };
+        box.LostFocus += spotBox.OnLostFocus;
         // Enter commits without leaving the box; leaving it commits as well.
-        box.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) TextCommit(vm, Text(box), new LampSpotText()); };
+        box.KeyDown += spotBox.OnKeyDown;
         PropertyHost.Children.Add(box);
         _lampLineSpotBoxes.Add(box);
     }
@@ -174,7 +175,7 @@ internal sealed partial class LayoutDesigner
             // around the glass.
             CommitLine(vm, index, l => l with { Spot = LampPictureLines.StarterSpot });
             ShowLampLineSpot(index, LampPictureLines.StarterSpot);
-            SelectLampLine(index, repaint: false);
+            SelectLampLine(index, bringIntoView: false);
             StatusText.Text = $"Line {index + 1} has a small spot in the middle of the lamp. Drag it to " +
                               "where the bulb sits.";
         };

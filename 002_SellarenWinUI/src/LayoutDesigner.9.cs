@@ -29,20 +29,20 @@ internal sealed partial class LayoutDesigner
         // lamp.
         if (previous is not null && !ReferenceEquals(previous, preview))
         {
-            previous.Set(enabled: false, owningElementId: null, selectedLine: -1, showAllLines: false);
+            previous.Set(editing: false, lampId: null, line: -1, allLines: false);
         }
 
         _previewTarget = preview;
         EditorElement? lamp = SelectedLinedLamp();
         if (lamp is not null)
         {
-            preview.Set(enabled: true, owningElementId: lamp.Id, selectedLine: _selectedLampLine, showAllLines: _previewAllLampLines);
+            preview.Set(editing: true, lampId: lamp.Id, line: _selectedLampLine, allLines: _previewAllLampLines);
         }
         else
         {
             // With no lined lamp selected, the preview stays on only in edit mode, with no owner
             // and no line picked.
-            preview.Set(enabled: _editMode, owningElementId: null, selectedLine: -1, showAllLines: false);
+            preview.Set(editing: _editMode, lampId: null, line: -1, allLines: false);
         }
     }
 
@@ -217,7 +217,7 @@ internal sealed partial class LayoutDesigner
         {
             // The indexes line up because SpotDrawingMatches has just confirmed one mark per line,
             // and the shapes come from the same line list.
-            _spotAdorners[index].Arrange(shapes[index], overlayZoom, tolerance, selected: index == _selectedLampLine, accent);
+            _spotAdorners[index].Arrange(shapes[index], overlayZoom, tolerance, chosen: index == _selectedLampLine, accent);
         }
 
         if (_spotRadiusGrip is null || _spotFeatherGrip is null)

@@ -62,4 +62,54 @@ internal sealed partial class LayoutDesigner
 
     private UIElement FontChooser(string? family, Action<string> commit) =>
         Detached(() => AddFontFamilyEditor(family, commit));
+
+    /// <summary>The element and its frame from before the first keystroke of the edit being typed.</summary>
+    private (EditorElement Vm, MainWindow.Geom Before)? _typedEdit;
+
+    /// <summary>
+    /// Applies one keystroke of a typed frame edit (the name) straight to the element; the whole
+    /// run of keystrokes becomes one undo step at <see cref="EndUndoCoalesce"/>.
+    /// </summary>
+    private void ApplyStringPropertyChange(EditorElement vm, Action<EditorElement> apply)
+    {
+        // Typing into another element's box closes the edit before it.
+        if (_typedEdit is { } open && !ReferenceEquals(open.Vm, vm)) EndUndoCoalesce();
+        _typedEdit ??= (vm, Capture(vm));
+        apply(vm);
+    }
+
+    /// <summary>Closes the edit being typed as one undo step; nothing when none is open.</summary>
+    private void EndUndoCoalesce()
+    {
+        if (_typedEdit is not { } open) return;
+        _typedEdit = null;
+        PushGeometryChange([(open.Vm, open.Before)]);
+    }
+
+    /// <summary>
+    /// Sets one bounds property from its box. The box records the undo step around the call, so
+    /// this only writes the value.
+    /// </summary>
+    private static void ApplyDouble(EditorElement vm, string property, double value, Action<EditorElement, double> set) =>
+        set(vm, value);
+
+    /// <summary>Alpha displays hold 1 to 64 cells.</summary>
+    private static int ClampCells(int cells) => Math.Clamp(cells, 1, 64);
+
+    /// <summary>Meters count from 0; a negative meter is 0.</summary>
+    private static int ClampMeter(int meter) => Math.Max(0, meter);
+
+    /// <summary>A meter shows 1 to 12 digit wheels.</summary>
+    private static int ClampMeterDigits(int digits) => Math.Clamp(digits, 1, 12);
+
+    /// <summary>
+    /// The family a font combo's text stands for: "(default)" or an empty box is no family. Typed
+    /// text is trimmed, and takes an installed family's own spelling where one matches.
+    /// </summary>
+    private static string? FontFamilyFromSelection(string text, bool fromList)
+    {
+        var name = NullIfEmpty(text)?.Trim();
+        if (name is null || string.Equals(name, "(default)", StringComparison.OrdinalIgnoreCase)) return null;
+        return fromList ? name : InstalledFontFamilies.Names.FirstOrDefault(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name;
+    }
 }

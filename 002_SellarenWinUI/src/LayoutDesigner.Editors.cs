@@ -127,7 +127,7 @@ internal sealed partial class LayoutDesigner
                         v => CommitIf<ReelElement>(vm, s => s with { SymbolFit = v }));
                     AddImagePickerRow(vm, "Band picture", reel.BandImage, true,
                         v => CommitIf<ReelElement>(vm, s => s with { BandImage = v }));
-                    AddCombo("Draw with", Enum.GetValues<ReelArtwork>(), reel.Artwork,
+                    AddCombo("Draw with", Enum.GetValues<ReelArtwork>().Select(a => (ReelArtwork?)a), reel.Artwork,
                         v => CommitIf<ReelElement>(vm, s => s with { Artwork = v }));
                     AddReelBandStartRow(vm, reel);
                     AddReelThemeEditor();
@@ -177,7 +177,7 @@ internal sealed partial class LayoutDesigner
                     AddColourEditor("Colour (#AARRGGBB)", priceOfPlay.Colour, v => CommitIf<PriceOfPlayElement>(vm, s => s with { Colour = v }));
                     AddFontFamilyEditor(priceOfPlay.FontFamily, v => CommitIf<PriceOfPlayElement>(vm, s => s with { FontFamily = v }));
                     AddCombo("Weight", TextWeightChoice.PriceOfPlayChoices, TextWeightChoice.Of(priceOfPlay),
-                        v => CommitIf<PriceOfPlayElement>(vm, s => s with { Weight = TextWeightChoice.ValueOf(v) }));
+                        v => CommitIf<PriceOfPlayElement>(vm, s => TextWeightChoice.Apply(s, v)));
                     AddCombo("Align", Enum.GetValues<TextAlign>(), priceOfPlay.Align,
                         v => CommitIf<PriceOfPlayElement>(vm, s => s with { Align = v }));
                 }
@@ -412,7 +412,7 @@ internal sealed partial class LayoutDesigner
         // restores both. For example, a vertical 32x106 at (100, 50) becomes 106x32 at (63, 87),
         // and the centre stays at (116, 103).
         var edit = new FormatEdit(vm, reel, reel with { Orientation = orientation }, before, after);
-        ApplyFormatEdit(edit, raiseChanged: false);
+        ApplyFormatEdit(edit, useBefore: false);
         // The handles follow the new box straight away, since the edit was applied without raising
         // the changed notification.
         UpdateHandles();

@@ -222,7 +222,7 @@ internal sealed partial class LayoutDesigner
         // reverts the whole selection.
         foreach (var edit in edits)
         {
-            ApplyFormatEdit(edit, toSelect: false);
+            ApplyFormatEdit(edit, useBefore: false);
         }
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));
@@ -251,7 +251,7 @@ internal sealed partial class LayoutDesigner
         }
         foreach (var edit in edits)
         {
-            ApplyFormatEdit(edit, toSelect: false);
+            ApplyFormatEdit(edit, useBefore: false);
         }
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));

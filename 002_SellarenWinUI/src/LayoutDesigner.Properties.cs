@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Sellaren.Core.Themes;
 using Sellaren.Layout;
 using Sellaren.Layout.Editing;
 using WinRect = global::Windows.Foundation.Rect;
@@ -353,15 +352,15 @@ internal sealed partial class LayoutDesigner
         // own only if it was not already selected.
         if (additive && isFrameSized && ActiveView.UserZoom > 1)
         {
-            if (!_selected.Contains(vm)) SelectWithGroup(vm, add: false);
+            if (!_selected.Contains(vm)) SelectWithGroup(vm, additive: false);
         }
         else if (additive)
         {
-            SelectWithGroup(vm, add: true);
+            SelectWithGroup(vm, additive: true);
         }
         else if (!_selected.Contains(vm))
         {
-            SelectWithGroup(vm, add: false);
+            SelectWithGroup(vm, additive: false);
         }
         // else (already selected): keep the group so a multi-selection can be dragged together.
 
@@ -428,7 +427,7 @@ internal sealed partial class LayoutDesigner
             if (_gridSnap)
                 foreach (var vm in _selected)
                 {
-                    var b = GridSnap.SnapPosition(new ElementBounds(vm.X, vm.Y, vm.Width, vm.Height), 8);
+                    var b = Sellaren.Layout.Editing.GridSnap.SnapPosition(new ElementBounds(vm.X, vm.Y, vm.Width, vm.Height), 8);
                     if (!guidedX) vm.X = b.X;      // axes already met by a showing guide win
                     if (!guidedY) vm.Y = b.Y;
                 }
