@@ -139,7 +139,7 @@ namespace Sellaren.WinUI
             {
                 return;
             }
-            var file = await PickSkinImageAsync();
+            var file = await PickImageFileAsync();
             if (file is null)
             {
                 return;
@@ -201,15 +201,15 @@ namespace Sellaren.WinUI
             }
             if (IsPhotoSkinActive())
             {
-                var file = await PickSkinImageAsync();
+                var file = await PickImageFileAsync();
                 if (file is null) return;
-                var keyed = await ImportKeyedSpriteAsync(file);
+                var keyed = await ImportPictureAsync(file);
                 if (keyed is null) return;
                 StatusText.Text = "Choose the optional dark sprite, or cancel to leave the button transparent while off.";
-                var offFile = await PickSkinImageAsync();
+                var offFile = await PickImageFileAsync();
                 // The cast gives both branches one nullable tuple type. Null means no dark sprite
                 // was picked.
-                var off = offFile is null ? ((string, bool)?)null : await ImportKeyedSpriteAsync(offFile);
+                var off = offFile is null ? ((string, bool)?)null : await ImportPictureAsync(offFile);
                 // Cancelling the dark-sprite picker is allowed and leaves OffImage null. A dark
                 // file that was chosen but failed to import aborts the whole add instead.
                 if (offFile is not null && off is null) return;
@@ -233,15 +233,15 @@ namespace Sellaren.WinUI
             if (!_layoutOpen) return;
             if (IsPhotoSkinActive())
             {
-                var file = await PickSkinImageAsync();
+                var file = await PickImageFileAsync();
                 if (file is null) return;
-                var keyed = await ImportKeyedSpriteAsync(file);
+                var keyed = await ImportPictureAsync(file);
                 if (keyed is null) return;
                 StatusText.Text = "Choose the optional dark sprite, or cancel to leave the lamp transparent while off.";
-                var offFile = await PickSkinImageAsync();
+                var offFile = await PickImageFileAsync();
                 // Same rule as for buttons: the cast unifies the branch types, and null means no
                 // dark sprite.
-                var off = offFile is null ? ((string, bool)?)null : await ImportKeyedSpriteAsync(offFile);
+                var off = offFile is null ? ((string, bool)?)null : await ImportPictureAsync(offFile);
                 if (offFile is not null && off is null) return;
                 var (width, height) = SpriteStartSize(keyed.Value.Item1);
                 AddNewElement(new LampElement

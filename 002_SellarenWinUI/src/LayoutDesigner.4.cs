@@ -612,13 +612,13 @@ internal sealed partial class LayoutDesigner
             CancelExtractMode();
             return pending.Complete(box);
         }
-        return ExtractNewFromPhotoAsync(box);
+        return ExtractAsync(box, null);
     }
 
     private Task RunSlotExtractAsync(EditorElement target, ExtractSource source, Rect canvasRect,
         Func<LayoutElement, string, LayoutElement> applyImage, bool resizeToBox)
     {
-        return RunExtractAsync(target, canvasRect, resizeToBox, new[] { (source, applyImage) }, source.Label);
+        return ExtractIntoAsync(target, new[] { (source, applyImage) }, canvasRect, null, resizeToBox, source.Label);
     }
 
     // Without a lit twin only the off state is extracted; with one, both states are, and the lit
@@ -634,7 +634,7 @@ internal sealed partial class LayoutDesigner
             jobs.Add((on, applyOn));
         }
         // The masking step is passed only when a lit job exists.
-        return RunExtractAsync(target, canvasRect, resizeToBox, jobs, on is null ? "off (no lit twin set)" : "both states",
-            on is null ? null : MaskGrabbedLitAsync);
+        return ExtractIntoAsync(target, jobs, canvasRect, on is null ? null : MaskGrabbedLitAsync, resizeToBox,
+            on is null ? "off (no lit twin set)" : "both states");
     }
 }

@@ -202,7 +202,7 @@ namespace Sellaren.WinUI
                     _outlineClosedAt = Environment.TickCount64;
                     // The element is straight, however many bends the stroke took to go round it.
                     var bounds = ExtractOutline.Bounds(points);
-                    ExtractNewFromPhotoAsync(new Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height), points);
+                    ExtractAsync(new Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height), points);
                     return;
 
                 case OutlineStep.Cancelled:
@@ -331,7 +331,7 @@ namespace Sellaren.WinUI
             if (IsKioskRequested()) return;
             RootGrid.AllowDrop = true;
             RootGrid.DragOver += OnWindowDragOver;
-            RootGrid.Drop += OnWindowDrop;
+            RootGrid.Drop += OnGridDrop;
         }
 
         void OnWindowDragOver(object sender, DragEventArgs e)

@@ -376,7 +376,7 @@ internal sealed partial class LayoutDesigner
     {
         var nameLabel = new TextBlock { Text = currentPath != null ? System.IO.Path.GetFileName(currentPath) : "(none)", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 11, Opacity = 0.7 };
         var browse = new Button { Content = "Browse...", Padding = new Thickness(8, 4, 8, 4), MinWidth = 0 };
-        browse.Click += (_, _) => _ = BrowseForImageAsync(nameLabel, commit);
+        browse.Click += (_, _) => _ = ImportBackgroundAsync(nameLabel, commit);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(browse);
         if (extractApply != null) row.Children.Add(BuildExtractButton(vm, extractApply));

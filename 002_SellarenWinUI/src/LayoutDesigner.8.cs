@@ -352,7 +352,7 @@ internal sealed partial class LayoutDesigner
         var artworkNote = string.Empty;
         if (result.MembersHadArtwork)
         {
-            var (recut, note) = await RecutLampArtworkAsync(merged);
+            var (recut, note) = await RecutLampPicturesAsync(merged);
             // A null recut keeps the merged lamp as it came out of the merge, and the note is
             // still shown.
             merged = recut ?? merged;
@@ -390,7 +390,7 @@ internal sealed partial class LayoutDesigner
             // second's.
             for (var i = 0; i < parts.Count; i++)
             {
-                var (recut, note) = await RecutLampArtworkAsync(parts[i]);
+                var (recut, note) = await RecutLampPicturesAsync(parts[i]);
                 parts[i] = recut ?? parts[i];
                 artworkNote = note;
                 if (recut is null) break;

@@ -580,7 +580,7 @@ internal sealed partial class LayoutDesigner
             open.IsEnabled = false;
             try
             {
-                await ShowLitMaskDialogAsync(vm);
+                await MaskLitPictureAsync(vm);
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
