@@ -22,8 +22,6 @@ namespace Sellaren.WinUI;
 /// </summary>
 internal sealed partial class LayoutDesigner
 {
-    private bool _gridSnap;
-
     private void RegisterEditAccelerators()
     {
         const VirtualKey OpenBracket = (VirtualKey)219;
@@ -553,7 +551,7 @@ internal sealed partial class LayoutDesigner
             if (vm.Source is BackgroundElement background && background.LitImage is { } lit &&
                 _document.Assets.TryGetValue(lit, out var litPixels) && litPixels is not null)
             {
-                sources.Add(new ExtractSource("Lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, background.Fit, IsBackground: true, vm));
+                sources.Add(new ExtractSource("Lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, background.Fit, Anchorable: true, vm));
             }
         }
         return sources;
@@ -575,10 +573,10 @@ internal sealed partial class LayoutDesigner
             return false;
         }
 
-        off = new ExtractSource("background", pixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, IsBackground: true, Element: vm);
+        off = new ExtractSource("background", pixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, Anchorable: true, Backdrop: vm);
         if (bg.LitImage is { } lit && _document.Assets.TryGetValue(lit, out var litPixels) && litPixels is not null)
         {
-            on = new ExtractSource("lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, IsBackground: true, Element: vm);
+            on = new ExtractSource("lit twin", litPixels, vm.X, vm.Y, vm.Width, vm.Height, bg.Fit, Anchorable: true, Backdrop: vm);
         }
         return true;
     }
@@ -614,13 +612,13 @@ internal sealed partial class LayoutDesigner
             CancelExtractMode();
             return pending.Complete(box);
         }
-        return ExtractNewFromPhotoAsync(box);
+        return ExtractAsync(box, null);
     }
 
     private Task RunSlotExtractAsync(EditorElement target, ExtractSource source, Rect canvasRect,
         Func<LayoutElement, string, LayoutElement> applyImage, bool resizeToBox)
     {
-        return RunExtractAsync(target, canvasRect, resizeToBox, new[] { (source, applyImage) }, source.Label);
+        return ExtractIntoAsync(target, new[] { (source, applyImage) }, canvasRect, null, resizeToBox, source.Label);
     }
 
     // Without a lit twin only the off state is extracted; with one, both states are, and the lit
@@ -636,7 +634,7 @@ internal sealed partial class LayoutDesigner
             jobs.Add((on, applyOn));
         }
         // The masking step is passed only when a lit job exists.
-        return RunExtractAsync(target, canvasRect, resizeToBox, jobs, on is null ? "off (no lit twin set)" : "both states",
-            on is null ? null : MaskGrabbedLitAsync);
+        return ExtractIntoAsync(target, jobs, canvasRect, on is null ? null : MaskGrabbedLitAsync, resizeToBox,
+            on is null ? "off (no lit twin set)" : "both states");
     }
 }

@@ -17,12 +17,8 @@ using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;
-using Sellaren.Layout.Directional;
 using Sellaren.Layout.Editing;
-using Sellaren.Layout.Emulation;
-using Sellaren.Layout.Glyphs;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Releases;
 using Sellaren.WinUI.Rendering;
 using Sellaren.WinUI;
 using Windows.ApplicationModel.DataTransfer;
@@ -206,7 +202,7 @@ namespace Sellaren.WinUI
                     _outlineClosedAt = Environment.TickCount64;
                     // The element is straight, however many bends the stroke took to go round it.
                     var bounds = ExtractOutline.Bounds(points);
-                    ExtractNewFromPhotoAsync(new Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height), points);
+                    ExtractAsync(new Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height), points);
                     return;
 
                 case OutlineStep.Cancelled:
@@ -335,7 +331,7 @@ namespace Sellaren.WinUI
             if (IsKioskRequested()) return;
             RootGrid.AllowDrop = true;
             RootGrid.DragOver += OnWindowDragOver;
-            RootGrid.Drop += OnWindowDrop;
+            RootGrid.Drop += OnGridDrop;
         }
 
         void OnWindowDragOver(object sender, DragEventArgs e)

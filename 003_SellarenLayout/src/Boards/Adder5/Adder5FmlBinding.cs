@@ -42,7 +42,7 @@ public sealed class Adder5FmlBinding : IFmlBoardBinding
     public IReadOnlyCollection<int> ExtraCommonU32 => _main.ExtraCommonU32;
 
     /// <inheritdoc/>
-    public IReadOnlyDictionary<(int Type, int Index), int> ExtraSpecific => _specific;
+    public IReadOnlyDictionary<(int, int), int> ExtraSpecific => _specific;
 
     /// <summary>The orientation property (1) each of a layout's video screens declares, in record order.</summary>
     public static IReadOnlyList<int> ScreenOrientations(byte[] decoded)

@@ -86,7 +86,7 @@ public sealed class M1abFmlBinding : IFmlBoardBinding
         };
     }
 
-    public IReadOnlyDictionary<(int Type, int Parameter), int> ExtraSpecific => ExtraTyped;
+    public IReadOnlyDictionary<(int, int), int> ExtraSpecific => ExtraTyped;
 
     /// <summary>
     /// A dot-matrix display as one grid element: its pitch read from its first parameter and
