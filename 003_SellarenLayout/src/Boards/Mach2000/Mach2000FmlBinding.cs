@@ -18,7 +18,7 @@ public sealed class Mach2000FmlBinding : IFmlBoardBinding
 
     /// <inheritdoc />
     public LampBinding? Lamp(int number) =>
-        number is < 0 or >= 128 ? null : new LampBinding(Hi: number / 8, Bit: number % 8);
+        number is < 0 or >= 128 ? null : new LampBinding(Port: number / 8, Bit: number % 8);
 
     /// <summary>The board's dot matrix records ($10) as RAM matrices; every other record is not
     /// a board element.</summary>

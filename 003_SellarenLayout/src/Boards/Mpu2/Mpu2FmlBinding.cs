@@ -26,7 +26,7 @@ public sealed class Mpu2FmlBinding : IFmlBoardBinding
     {
         // 96 lamps fill bytes 0 to 11. Lamp 29, for example, is byte 3, bit 5.
         if (number < 0 || number >= 96) return null;
-        return new LampBinding(Byte: number / 8, Bit: number % 8);
+        return new LampBinding(Port: number / 8, Bit: number % 8);
     }
 
     /// <summary>
