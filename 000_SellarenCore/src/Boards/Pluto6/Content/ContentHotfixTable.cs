@@ -2,12 +2,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 
 namespace Sellaren.Core.Boards.Pluto6.Content;
 
 /// <summary>What a correction is written against.</summary>
-[JsonConverter(typeof(JsonStringEnumConverter<ContentHotfixKind>))]
 public enum ContentHotfixKind
 {
     /// <summary>A program record, keyed by its image digest.</summary>
@@ -23,9 +21,13 @@ public enum ContentHotfixKind
 public readonly record struct ContentHotfixResult(int Applied, string? Fingerprint);
 
 /// <summary>
-/// Published corrections to content: each names the kind and id of the document it is for and the
-/// values it sets there, by JSON pointer (<c>/plugs/stakeKey</c>). A correction can never reach
-/// a document other than the one its id names.
+/// Published corrections to content, in the form of the bundle heals table:
+/// <code>{"entries": [{"sha256": "…", "board": "pluto6", "scope": "program",
+///                     "set": {"plugs.stakeKey": 2}}]}</code>
+/// Each entry names the document it is for - a program record by its image digest (scope
+/// <c>program</c>), or a maintained layout by its id (scope <c>layout</c>, the id under
+/// <c>id</c>) - and the values it sets there by dotted path. A correction can never reach a
+/// document other than the one it names.
 /// </summary>
 public sealed class ContentHotfixTable
 {
@@ -41,8 +43,8 @@ public sealed class ContentHotfixTable
 
     /// <summary>
     /// Applies every correction of <paramref name="kind"/> for <paramref name="id"/> (ignoring case)
-    /// to <paramref name="root"/>, creating the objects a pointer passes through. A value already
-    /// as the correction says is not counted.
+    /// to <paramref name="root"/>, making the objects a path passes through. A value already as the
+    /// correction says is not counted.
     /// </summary>
     public ContentHotfixResult Apply(JsonObject root, ContentHotfixKind kind, string? id)
     {
@@ -57,12 +59,7 @@ public sealed class ContentHotfixTable
         foreach (var entry in _entries.Where(entry => entry.Kind == kind
             && string.Equals(entry.Id, id, StringComparison.OrdinalIgnoreCase)))
         {
-            var changed = 0;
-            foreach (var (pointer, value) in entry.Set)
-            {
-                changed += Set(root, pointer, value) ? 1 : 0;
-            }
-
+            var changed = entry.Set.Count(pair => Set(root, pair.Key, pair.Value));
             if (changed > 0)
             {
                 applied += changed;
@@ -73,24 +70,19 @@ public sealed class ContentHotfixTable
         return new ContentHotfixResult(applied, fingerprints.Count == 0 ? null : string.Join('+', fingerprints));
     }
 
-    /// <summary>
-    /// The corrections a bundle's heals carry for <paramref name="board"/>: the array under that
-    /// key of the heals document.
-    /// </summary>
-    /// <exception cref="JsonException">The document is not JSON, or an entry is malformed.</exception>
+    /// <summary>The corrections a heals table carries for <paramref name="board"/> (an entry names its board, else Electrocoin's).</summary>
+    /// <exception cref="JsonException">The text is not JSON, or an entry is malformed.</exception>
     public static ContentHotfixTable ParseHeals(string json, string board)
     {
         ArgumentNullException.ThrowIfNull(json);
         ArgumentNullException.ThrowIfNull(board);
-        return JsonNode.Parse(json) is JsonObject root && root[board] is JsonArray entries
-            ? new ContentHotfixTable(Read(entries))
-            : Empty;
+        return new ContentHotfixTable(Read(JsonNode.Parse(json), entry => (Text(entry, "board") ?? "electrocoin") == board));
     }
 
     /// <summary>
     /// The corrections in <paramref name="file"/>, else in every <c>*.json</c> of
-    /// <paramref name="folder"/> (name order), each file an array of corrections. A file that will
-    /// not read is reported to <paramref name="log"/> and skipped. Null when there is neither.
+    /// <paramref name="folder"/> (name order), each a table of the heals form. A file that will
+    /// not read is reported to <paramref name="log"/> and passed over. Null where there is neither.
     /// </summary>
     public static ContentHotfixTable? TryLoadFrom(string? file, Action<string>? log, string? folder)
     {
@@ -108,9 +100,7 @@ public sealed class ContentHotfixTable
         {
             try
             {
-                entries.AddRange(JsonNode.Parse(File.ReadAllText(path)) is JsonArray array
-                    ? Read(array)
-                    : throw new JsonException("a corrections file is an array of corrections"));
+                entries.AddRange(Read(JsonNode.Parse(File.ReadAllText(path)), _ => true));
             }
             catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException)
             {
@@ -121,72 +111,62 @@ public sealed class ContentHotfixTable
         return new ContentHotfixTable(entries);
     }
 
-    private static List<Entry> Read(JsonArray array)
+    private static List<Entry> Read(JsonNode? root, Func<JsonObject, bool> wanted)
     {
-        var entries = new List<Entry>(array.Count);
-        foreach (var node in array)
+        if (root?["entries"] is not JsonArray array)
         {
-            var entry = node?.Deserialize<Wire>(Options)
-                ?? throw new JsonException("A correction is null.");
-            if (string.IsNullOrWhiteSpace(entry.Id) || entry.Set is not { Count: > 0 } set)
+            throw new JsonException("A corrections table needs an \"entries\" list.");
+        }
+
+        var entries = new List<Entry>(array.Count);
+        foreach (var entry in array.OfType<JsonObject>().Where(wanted))
+        {
+            var kind = (Text(entry, "scope") ?? "program") switch
+            {
+                "program" => ContentHotfixKind.ProgramRecord,
+                "layout" => ContentHotfixKind.MaintainedLayout,
+                var other => throw new JsonException($"A correction's scope '{other}' is neither program nor layout."),
+            };
+            var id = kind == ContentHotfixKind.ProgramRecord ? Text(entry, "sha256") : Text(entry, "id");
+            if (string.IsNullOrWhiteSpace(id) || entry["set"] is not JsonObject { Count: > 0 } set)
             {
                 throw new JsonException("A correction names no document or sets nothing.");
             }
 
-            var canonical = JsonSerializer.Serialize(entry, Options);
-            var fingerprint = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(canonical)))[..12];
-            entries.Add(new Entry(entry.Kind, entry.Id, [.. set.Select(pair => (pair.Key, pair.Value))], fingerprint));
+            var fingerprint = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(entry.ToJsonString())))[..16];
+            entries.Add(new Entry(kind, id, [.. set.Select(pair => new KeyValuePair<string, JsonNode?>(pair.Key, pair.Value?.DeepClone()))], fingerprint));
         }
 
         return entries;
     }
 
-    /// <summary>Sets one value by JSON pointer; true when it changed the document.</summary>
-    private static bool Set(JsonObject root, string pointer, JsonNode? value)
+    private static string? Text(JsonObject entry, string name)
+        => entry[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
+
+    /// <summary>Sets the value at a dotted path, making the objects on the way; false where it already held that value.</summary>
+    private static bool Set(JsonObject root, string path, JsonNode? value)
     {
-        var segments = pointer.TrimStart('/').Split('/')
-            .Select(segment => segment.Replace("~1", "/").Replace("~0", "~"))
-            .ToArray();
-        JsonNode node = root;
-        for (var index = 0; index < segments.Length - 1; index++)
+        var parts = path.Split('.');
+        var current = root;
+        foreach (var part in parts[..^1])
         {
-            node = node switch
+            if (current[part] is not JsonObject next)
             {
-                JsonObject parent => parent[segments[index]] ??= new JsonObject(),
-                JsonArray list when int.TryParse(segments[index], out var at) && at >= 0 && at < list.Count
-                    => list[at] ?? throw new JsonException($"'{pointer}' passes through a null."),
-                _ => throw new JsonException($"'{pointer}' does not lead anywhere in the document."),
-            };
+                next = new JsonObject();
+                current[part] = next;
+            }
+
+            current = next;
         }
 
-        var last = segments[^1];
-        var current = node switch
-        {
-            JsonObject parent => parent[last],
-            JsonArray list when int.TryParse(last, out var at) && at >= 0 && at < list.Count => list[at],
-            _ => throw new JsonException($"'{pointer}' does not lead anywhere in the document."),
-        };
-        if (JsonNode.DeepEquals(current, value))
+        if (JsonNode.DeepEquals(current[parts[^1]], value))
         {
             return false;
         }
 
-        var copy = value?.DeepClone();
-        if (node is JsonObject target)
-        {
-            target[last] = copy;
-        }
-        else
-        {
-            ((JsonArray)node)[int.Parse(last)] = copy;
-        }
-
+        current[parts[^1]] = value?.DeepClone();
         return true;
     }
 
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
-
-    private sealed record Wire(ContentHotfixKind Kind, string Id, Dictionary<string, JsonNode?> Set);
-
-    private sealed record Entry(ContentHotfixKind Kind, string Id, IReadOnlyList<(string Pointer, JsonNode? Value)> Set, string Fingerprint);
+    private sealed record Entry(ContentHotfixKind Kind, string Id, IReadOnlyList<KeyValuePair<string, JsonNode?>> Set, string Fingerprint);
 }
