@@ -61,7 +61,7 @@ public sealed class Pluto6BoardSet : IBoardSet
     public bool Parallel { get; init; }
 
     /// <summary>The manifest behind the board set. Null where the set was not built from one.</summary>
-    public LayoutManifest? Manifest { get; private init; }
+    public Format.LayoutManifest? Manifest { get; private init; }
 
     /// <summary>The bundle the set was read from. Null where it was not read from one.</summary>
     public string? BundlePath { get; private init; }
@@ -173,12 +173,12 @@ public sealed class Pluto6BoardSet : IBoardSet
             : profileJson;
 
     /// <summary>Builds a board set from a manifest already read out of a bundle.</summary>
-    public static Pluto6BoardSet FromManifest(LayoutManifest manifest, string? bundlePath,
+    public static Pluto6BoardSet FromManifest(Format.LayoutManifest manifest, string? bundlePath,
         ProgramRecord? record, string? contentRoot = null)
     {
         ArgumentNullException.ThrowIfNull(manifest);
 
-        RomBinding host = manifest.HostBoard()
+        Format.RomBinding host = manifest.HostBoard()
             ?? throw new InvalidDataException($"The layout '{manifest.Name}' declares no game ROM.");
         // The ROM is looked up by its path and checked against the manifest's hash. A ROM that
         // cannot be found stops the load instead of yielding a board with nothing to run.

@@ -19,7 +19,7 @@ public sealed record Pluto6BundleSection
     /// A section built without an initializer still has an empty list of bindings, never a null
     /// one.
     /// </summary>
-    public Pluto6BundleSection() => Roms = Array.Empty<RomBinding>();
+    public Pluto6BundleSection() => Roms = Array.Empty<Format.RomBinding>();
 
     /// <summary>
     /// Copying is deliberately shallow: a copy shares the original's list and dictionary.
@@ -28,7 +28,7 @@ public sealed record Pluto6BundleSection
 
     /// <summary>Every program image the layout runs, and the board each one runs in.</summary>
     [JsonPropertyName("roms")]
-    public IReadOnlyList<RomBinding> Roms { get; init; }
+    public IReadOnlyList<Format.RomBinding> Roms { get; init; }
 
     /// <summary>The compact flash folder the boards read when a binding names none of its own.</summary>
     [JsonPropertyName("compactFlashPath")]
@@ -77,7 +77,7 @@ public sealed record Pluto6BundleSection
     /// <summary>
     /// Takes the Pluto 6 share out of a built manifest.
     /// </summary>
-    public static Pluto6BundleSection From(LayoutManifest manifest)
+    public static Pluto6BundleSection From(Format.LayoutManifest manifest)
     {
         ArgumentNullException.ThrowIfNull(manifest);
 
@@ -92,8 +92,8 @@ public sealed record Pluto6BundleSection
     }
 
     /// <summary>Rebuilds a manifest from this section under the given name.</summary>
-    public LayoutManifest ToManifest(string name) =>
-        new LayoutManifest
+    public Format.LayoutManifest ToManifest(string name) =>
+        new Format.LayoutManifest
         {
             Name = name,
             Roms = Roms,

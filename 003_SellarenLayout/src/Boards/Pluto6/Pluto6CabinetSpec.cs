@@ -7,9 +7,9 @@ using Sellaren.Core.Boards.Pluto6.Devices;
 using Sellaren.Core.Boards.Pluto6.Memory;
 using Sellaren.Core.Boards.Pluto6.Programs;
 using Sellaren.Core.Boards.Pluto6.Storage;
-using Sellaren.Layout.Boards.Pluto6.Format;
-
 namespace Sellaren.Layout.Boards.Pluto6;
+
+using Sellaren.Layout.Boards.Pluto6.Format;
 
 /// <summary>
 /// A Pluto 6 cabinet resolved from a layout: its name, its master board and its stations.

@@ -12,6 +12,10 @@ using Sellaren.Layout.Import;
 
 namespace Sellaren.Layout.Boards.Pluto6;
 
+using LayoutBundleWriter = Sellaren.Layout.Boards.Pluto6.Format.LayoutBundleWriter;
+using LayoutElement = Sellaren.Layout.Boards.Pluto6.Format.LayoutElement;
+using LayoutScaffold = Sellaren.Layout.Boards.Pluto6.Editing.LayoutScaffold;
+
 public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 {
     // A starter is a whole-cabinet canvas, taller than it is wide.
@@ -37,8 +41,8 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 
     private static readonly string[] Extensions = [".s19", ".mot"];
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Pluto 6 program (*.s19;*.mot)", "*.s19;*.mot")];
 
     public bool BuildsStarters => true;
     public bool RebindsPrograms => true;
@@ -59,7 +63,7 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 
     // A starter layout built from a program image: the parts the game drives,
     // in a grid on a cabinet-sized canvas.
-    public (LayoutBundle Bundle, string Status) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 
@@ -271,8 +275,8 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
             new(running.Assets, StringComparer.OrdinalIgnoreCase),
             new(running.Roms, StringComparer.OrdinalIgnoreCase),
             running.ProfileJson,
-            new(running.VariantProfiles),
-            new(running.OtherEntries, StringComparer.OrdinalIgnoreCase));
+            new Dictionary<string, string>(running.VariantProfiles),
+            new Dictionary<string, byte[]>(running.OtherEntries, StringComparer.OrdinalIgnoreCase));
     }
 
     // Rebinding mines the new program, which takes seconds, so it runs off the
@@ -350,7 +354,7 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
             new(source.Assets, StringComparer.OrdinalIgnoreCase),
             new(source.Roms, StringComparer.OrdinalIgnoreCase),
             store.TryGet(plan.ImageSha256, out var record) && record is not null ? ProgramRecordJson.Serialize(record) : null,
-            new(source.VariantProfiles),
+            new Dictionary<string, string>(source.VariantProfiles),
             entries);
 
         var report = Report(source.Manifest, plan, store);

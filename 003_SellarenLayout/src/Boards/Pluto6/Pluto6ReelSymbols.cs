@@ -133,15 +133,15 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
                     : catalogued ? catalogue.Program : digest[..Math.Min(16, digest.Length)];
 
                 groups.Add(new ReelSymbolGroup(
-                    title: programTitle,
-                    symbols: rows,
-                    id: digest,
-                    heading: BoardHeading(manifest, boardDigests, digest, programTitle, digests.Length),
-                    onThisMachine: onTheMachine,
+                    Title: programTitle,
+                    Symbols: rows,
+                    Id: digest,
+                    Heading: BoardHeading(manifest, boardDigests, digest, programTitle, digests.Length),
+                    CanRename: onTheMachine,
                     // The boards running this program, in switch order, so a shared program
                     // renamed from one of them is renamed in every one. A catalogued library
                     // the switches never booted has none — no drive, no device to write to.
-                    boards: boardDigests
+                    Boards: boardDigests
                         .Where(pair => string.Equals(pair.Value, digest, StringComparison.OrdinalIgnoreCase))
                         .Select(pair => pair.Key)
                         .OrderBy(board => board)
@@ -156,7 +156,7 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
     /// None when the cabinet runs a single program or no board runs this one.
     /// </summary>
     internal static string? BoardHeading(
-        LayoutManifest manifest, IReadOnlyDictionary<int, string> boardDigests,
+        Format.LayoutManifest manifest, IReadOnlyDictionary<int, string> boardDigests,
         string digest, string title, int programCount)
     {
         // A cabinet running one program needs no per-board heading.
@@ -199,7 +199,7 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
     /// host board when no image was found for it.</para>
     /// </summary>
     private static IReadOnlyDictionary<int, string> BoardDigests(ReelSymbolState state,
-        LayoutManifest bindings, ProgramRecord? carried, ProgramRecordStore store)
+        Format.LayoutManifest bindings, ProgramRecord? carried, ProgramRecordStore store)
     {
         var digests = new Dictionary<int, string>();
         foreach (var binding in bindings.Roms)
@@ -255,7 +255,7 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
     /// there the answer is that record's image. Otherwise the host board's image decides, and
     /// without one the carried record is all that is left.</para>
     /// </summary>
-    private static string? OwnDigest(LayoutManifest bindings,
+    private static string? OwnDigest(Format.LayoutManifest bindings,
         IReadOnlyDictionary<int, string> boardDigests, ProgramRecord? carried)
     {
         // The carried record wins whenever some board is running it, whichever board that is.
@@ -505,16 +505,16 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
                     .Select(symbol => symbol.Name)
                     .ToArray();
 
-                // DetectedChanged is set when a hand-entered strip exists alongside a detected
+                // CanReset is set when a hand-entered strip exists alongside a detected
                 // one.
                 cards.Add(new ReelStripCard(
-                    Index: reel,
-                    Origin: stored ? ReelStripOrigin.Stored : detected ? ReelStripOrigin.Detected : ReelStripOrigin.Derived,
-                    Stops: stops,
-                    Source: counts[reel],
-                    AddOptions: offer,
-                    Reusable: reusable,
-                    DetectedChanged: stored && detected));
+                    Reel: reel,
+                    Origin: stored ? ReelStripOrigin.HandEntered : detected ? ReelStripOrigin.Detected : ReelStripOrigin.NotDetected,
+                    Slots: stops,
+                    MachineStops: counts[reel],
+                    Choices: offer,
+                    AddedUnused: reusable,
+                    CanReset: stored && detected));
             }
             return cards;
         }
@@ -630,7 +630,7 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
             var targets = new List<(string Key, int Stop)>();
             int stops;
 
-            if (request.Mode == ReelBandCutMode.CurrentSymbols)
+            if (request.Mode == ReelBandCutMode.FitToSymbols)
             {
                 var names = ProgramReelStripEdit.EffectiveSymbols(record, reel);
                 if (names.Count == 0)

@@ -11,6 +11,8 @@ using Sellaren.Layout.Import;
 
 namespace Sellaren.Layout.Boards.Pluto6;
 
+using RomBinding = Sellaren.Layout.Boards.Pluto6.Format.RomBinding;
+
 /// <summary>
 /// Pluto 6's part of making an opened layout carry its own programs.
 /// </summary>

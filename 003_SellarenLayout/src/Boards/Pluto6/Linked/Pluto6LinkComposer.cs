@@ -7,6 +7,8 @@ using Sellaren.Layout.Boards.Pluto6.Import;
 
 namespace Sellaren.Layout.Boards.Pluto6.Linked;
 
+using RomBinding = Sellaren.Layout.Boards.Pluto6.Format.RomBinding;
+
 /// <summary>
 /// Builds a linked-bank manifest out of a station layout and an optional master layout.  The
 /// master's artwork sits in a top box across the full width.  The station's field is duplicated
@@ -67,7 +69,7 @@ public static class Pluto6LinkComposer
         // Board 0 is the master and seats are boards 1 to n. Element BoardIndex values below
         // follow the same numbering.
         if (masterRom is not null)
-            roms.Add(masterRom.Value with { Role = RomRole.Master, Board = 0 });
+            roms.Add(masterRom with { Role = RomRole.Master, Board = 0 });
         for (var board = 1; board <= stations; board++)
             roms.Add(new RomBinding
             {

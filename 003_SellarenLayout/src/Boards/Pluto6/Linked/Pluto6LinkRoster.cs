@@ -2,6 +2,8 @@ using Sellaren.Layout.Boards.Pluto6.Format;
 
 namespace Sellaren.Layout.Boards.Pluto6.Linked;
 
+using RomBinding = Sellaren.Layout.Boards.Pluto6.Format.RomBinding;
+
 /// <summary>
 /// Grows or shrinks a linked cabinet: the operator-driven path for "we have N
 /// stations now".
@@ -187,7 +189,7 @@ public static class Pluto6LinkRoster
             double target = stationsLeft + index * (first.Width + 20d);
             // The shift is measured from each station's own left edge, so the stations end up at
             // an even pitch even if they were uneven before.
-            shifts[stationGroups[index][0].BoardIndex] = target - Pluto6LinkComposer.BoundsOf(stationGroups[index]).Left;
+            shifts[stationGroups[index][0].BoardIndex] = target - Pluto6LinkComposer.BoundsOf(stationGroups[index]).MinX;
         }
 
         if (panelParts.Length > 0)

@@ -4,13 +4,14 @@ using System.IO;
 using System.Linq;
 using Sellaren.Core.Boards.Pluto6;
 using Sellaren.Core.Boards.Pluto6.Devices;
-using Sellaren.Core.Boards.Pluto6.Dispensing;
 using Sellaren.Core.Boards.Pluto6.Programs;
 using Sellaren.Layout.Boards.Pluto6.Editing;
 using Sellaren.Layout.Boards.Pluto6.Format;
 using Sellaren.Layout.Linked;
 
 namespace Sellaren.Layout.Boards.Pluto6.Linked;
+
+using RomBinding = Sellaren.Layout.Boards.Pluto6.Format.RomBinding;
 
 /// <summary>
 /// The linked cabinet, as an editor option. Two ordinary Pluto 6 layouts -
