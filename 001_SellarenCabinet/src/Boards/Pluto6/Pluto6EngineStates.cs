@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Sellaren.Core.Boards.Pluto6.Machine;
 using Sellaren.Core.State;
 using Sellaren.Cabinet.Boards.Pluto6.Engine;
 
