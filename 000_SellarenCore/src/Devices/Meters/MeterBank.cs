@@ -40,6 +40,9 @@ public sealed class MeterBank
         _onSince[meter] = -1;
     }
 
+    /// <summary>Sets every reading back to zero.</summary>
+    public void Clear() => Restore([]);
+
     /// <summary>Sets the readings back to saved ones; meters the saved list lacks read zero.</summary>
     public void Restore(IReadOnlyList<long> steps)
     {

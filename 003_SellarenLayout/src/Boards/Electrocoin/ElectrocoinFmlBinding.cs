@@ -134,7 +134,7 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
     /// <summary>
     /// Seven-segment digits: 0-3 on the bank channel, 4-5 on the credit channel.
     /// </summary>
-    public (int Channel, int Digit)? Digit(int number)
+    public (int, int)? Digit(int number)
     {
         // Digit 4 is credit digit 0 and digit 5 is credit digit 1; any other number has no
         // display.
@@ -163,5 +163,5 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
     public bool ReelPositionsRunBackwards => true;
 
     public int ReelOffset(FmlRecord record, bool reversed)
-        => FmlReelOffset.Of(record, reversed, modulo: -1);
+        => FmlReelOffset.Of(record, reversed, DrawTerm);
 }

@@ -85,7 +85,7 @@ public sealed class ElectrocoinLinkedLayouts : ILinkedLayouts
             return LinkedPairCheck.Refuse("Choose a single-machine layout (not a multi-player club) for each club node.");
 
         // A pair the catalogue does not know as compatible still builds, with a warning.
-        if (ClubAssembler.Compatibility(CatalogueId(master), CatalogueId(station)) != MachineCompatibility.Compatible)
+        if (ClubAssembler.Compatibility(CatalogueId(master), CatalogueId(station)) != ClubAssembler.ClubCompatibility.Linkable)
             return LinkedPairCheck.Warn(
                 "SELLAREN only models the box-to-station link for recognised master and station ROM pairs. " +
                 "These two ROMs are not a recognised pair, so the club will be built and will open, but " +

@@ -130,8 +130,10 @@ public sealed class ElectrocoinProfileReferences
         {
             // These attributes mark a file whose data is not fully present locally, so it is left
             // unread.
-            const FileAttributes Unreadable = FileAttributes.Offline | FileAttributes.RecallOnDataAccess
-                                              | FileAttributes.RecallOnOpen;
+            // (RecallOnDataAccess 0x400000 and RecallOnOpen 0x40000 are Windows' own bits, which the
+            // FileAttributes enum does not name.)
+            const FileAttributes Unreadable = FileAttributes.Offline | (FileAttributes)0x400000
+                                              | (FileAttributes)0x40000;
             // An error reading attributes counts as not local.
             return (File.GetAttributes(path) & Unreadable) == 0;
         }

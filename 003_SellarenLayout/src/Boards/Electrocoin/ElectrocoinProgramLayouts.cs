@@ -39,15 +39,15 @@ namespace Sellaren.Layout.Boards.Electrocoin
         public string BoardKey => "electrocoin";
 
         /// <inheritdoc />
-        public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+        public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
             [("Game ROM (*.rom;*.bin)", "*.rom;*.bin")];
 
         /// <inheritdoc />
-        public IReadOnlyList<(string Label, string Pattern)> StarterFilters { get; } =
+        public IReadOnlyList<(string Description, string Pattern)> StarterFilters { get; } =
             [("Electrocoin game set (*.gam)", "*.gam")];
 
         /// <inheritdoc />
-        public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+        public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
             [("Game ROM (*.rom;*.bin)", "*.rom;*.bin")];
 
         /// <inheritdoc />
@@ -205,7 +205,7 @@ namespace Sellaren.Layout.Boards.Electrocoin
         public bool BuildsStarterFrom(string path) => IsGameSet(path);
 
         /// <summary>A starter layout from a game set or, failing that, from a bare ROM.</summary>
-        public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+        public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
             ArgumentNullException.ThrowIfNull(context);

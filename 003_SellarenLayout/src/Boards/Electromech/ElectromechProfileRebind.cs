@@ -76,7 +76,7 @@ public static class ElectromechProfileRebind
         // A draft payout is added only when no kept payout already sits on its solenoid.
         payouts.AddRange(draft.Payouts.Where(d => payouts.All(p => p.Solenoid != d.Solenoid)));
 
-        int reels = now.Walk().Count(w => w.part.Kind == "Reel");
+        int reels = now.Walk().Count(w => w.Part.Kind == "Reel");
 
         var rebound = profile with
         {

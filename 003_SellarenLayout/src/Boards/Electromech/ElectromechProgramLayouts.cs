@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Core.Boards.Electromech;
+using Sellaren.Core.Boards.Electromech.Netlist;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
 
@@ -38,7 +39,7 @@ public sealed class ElectromechProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public (LayoutBundle Bundle, string Notes) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
 
@@ -220,6 +221,6 @@ public sealed class ElectromechProgramLayouts : IProgramLayouts
         }
     }
 
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("ELECTRO game set (*.gam)", "*.gam")];
 }
