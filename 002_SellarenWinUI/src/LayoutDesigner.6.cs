@@ -376,7 +376,7 @@ internal sealed partial class LayoutDesigner
     {
         var nameLabel = new TextBlock { Text = currentPath != null ? System.IO.Path.GetFileName(currentPath) : "(none)", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 11, Opacity = 0.7 };
         var browse = new Button { Content = "Browse...", Padding = new Thickness(8, 4, 8, 4), MinWidth = 0 };
-        browse.Click += (_, _) => _ = BrowseForImageAsync(nameLabel, commit);
+        browse.Click += (_, _) => _ = ImportBackgroundAsync(nameLabel, commit);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(browse);
         if (extractApply != null) row.Children.Add(BuildExtractButton(vm, extractApply));
@@ -425,7 +425,7 @@ internal sealed partial class LayoutDesigner
             grab.Click += (_, _) => ExtractIntoSlotUnderElementAsync(vm, only, extractApply);
             flyout.Items.Add(grab);
             var marquee = new MenuFlyoutItem { Text = "Draw a box..." };
-            marquee.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, only, c, extractApply, clickThrough: true));
+            marquee.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, only, c, extractApply, resizeToBox: true));
             flyout.Items.Add(marquee);
             return;
         }
@@ -438,7 +438,7 @@ internal sealed partial class LayoutDesigner
             grabItem.Click += (_, _) => ExtractIntoSlotUnderElementAsync(vm, captured, extractApply);
             grabMenu.Items.Add(grabItem);
             var marqueeItem = new MenuFlyoutItem { Text = captured.Label };
-            marqueeItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, captured, c, extractApply, clickThrough: true));
+            marqueeItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", c => RunSlotExtractAsync(vm, captured, c, extractApply, resizeToBox: true));
             marqueeMenu.Items.Add(marqueeItem);
         }
         flyout.Items.Add(grabMenu);
