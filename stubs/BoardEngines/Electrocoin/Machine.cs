@@ -39,6 +39,7 @@ public sealed class Machine : ICoinBoard
         if (gameRom.Length == 0) throw new ArgumentException("The game ROM is empty.", nameof(gameRom));
         _rom = gameRom;
         _pageB = pageB;
+        RomSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(gameRom)).ToLowerInvariant();
         Profile = profile;
         Options = options ?? ElectrocoinBoardOptions.Default;
         IsZ180 = profile.OxoReelCount > 0 || profile.OxoTurntablePositions > 0 || profile.OsrRealHardware;
@@ -64,6 +65,9 @@ public sealed class Machine : ICoinBoard
     public RomProfile Profile { get; private set; }
 
     public ElectrocoinBoardOptions Options { get; }
+
+    /// <summary>The game ROM's SHA-256, lower-case hex: what a saved state or battery is checked against.</summary>
+    public string RomSha256 { get; }
 
     /// <summary>The board's DIP switches, read at power-up.</summary>
     public DipSwitches DipSwitches { get; } = new();
