@@ -157,7 +157,7 @@ public abstract partial class EmulatorHost : IDisposable
     {
         get
         {
-            var line = BoardExtension?.Status ?? Wiring.StatusLine();
+            var line = _session.Task?.Status ?? BoardExtension?.Status ?? Wiring.StatusLine();
             return _notice is null ? line : line + "  -  " + _notice;
         }
     }
@@ -402,13 +402,20 @@ public abstract partial class EmulatorHost : IDisposable
     /// <summary>The board's time since power-on, in milliseconds.</summary>
     private double BoardMs() => Board.ClockHz > 0 ? Board.Cycles * 1000.0 / Board.ClockHz : 0;
 
+    /// <summary>Starts the task the machine's wiring names for a view, unless one is running.</summary>
+    public bool StartTask(string viewId)
+    {
+        lock (SyncRoot) return _session.StartTask(viewId);
+    }
+
     /// <summary>Resets the machine, as its reset line would, keeping its RAM.</summary>
     public void Reset()
     {
         lock (SyncRoot)
         {
+            var meters = CaptureMeterState();
             _session.Reset();
-            Rebase(CaptureMeterState());
+            Rebase(meters);
             _runFault = null;
         }
     }

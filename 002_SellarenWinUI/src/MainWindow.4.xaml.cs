@@ -523,7 +523,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         // remove it again.
         var info = SaveStateStore.Create(
             _host.BatteryPath, name, _host.RomSha, _host.RomName,
-            gamesPlayed: stats.GamesPlayed, stats: stats);
+            spinIndex: stats.GamesPlayed, stats: stats);
         byte[] blob = _host.CaptureSaveState();
         try
         {

@@ -66,6 +66,7 @@ public sealed partial class MainWindow
     /// store.</summary>
     private void AttachBoardHostEvents()
     {
+        AttachAutoplayStops(_host);
         // Without this return, the Electrocoin property below would throw on a node that carries
         // no cabinet.
         if (ElectrocoinOrNull is null)

@@ -11,7 +11,7 @@ public sealed partial class MainWindow
     /// <summary>Confirms, then clears the selected machine's RAM (reloading the RAM its set
     /// came with when the settings ask for it) and restarts it. Returns true when the RAM
     /// was cleared.</summary>
-    public async Task<bool> ConfirmAndClearRamAsync(XamlRoot? xamlRoot = null, bool returnFocusToSink = true)
+    public async Task<bool> ConfirmAndClearRamAsync(bool returnFocusToSink = true, XamlRoot? xamlRoot = null)
     {
         // The dialog promises a reload only when the settings ask for it and the host holds RAM
         // from its set. Otherwise it describes a full factory wipe.

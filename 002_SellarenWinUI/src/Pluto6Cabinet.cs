@@ -842,11 +842,11 @@ public sealed class Pluto6Cabinet : IBoardHostExtension, IPluto6EngineHost
 	internal IReadOnlyList<int> PlayerStationBoards => _engine.PlayerStationBoards;
 
 	/// <summary>
-	/// Asks for confirmation and clears the machine's RAM through the main window, without a reset after.
+	/// Asks for confirmation and clears the machine's RAM through the main window, leaving the focus in the asking window.
 	/// True when the machine was cleared; false when there is no main window or the operator said not to.
 	/// </summary>
 	internal async Task<bool> ClearMachineRamAsync(XamlRoot? xamlRoot) =>
-		MainWindow.Instance is { } main && await main.ConfirmAndClearRamAsync(resetAfter: false, xamlRoot);
+		MainWindow.Instance is { } main && await main.ConfirmAndClearRamAsync(returnFocusToSink: false, xamlRoot);
 
 	/// <summary>
 	/// Applies a plug fitting to every board given: records it in the open layout's section when the layout
