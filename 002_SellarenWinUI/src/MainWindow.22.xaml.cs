@@ -15,7 +15,6 @@ using Sellaren.Layout.Library;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Library;
 using Sellaren.WinUI.Rendering;
-using Sellaren.WinUI.Rendering.CabinetEffects;
 
 namespace Sellaren.WinUI;
 
@@ -28,7 +27,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
     {
         internal (SoakResult Result, string ReportFile) Run()
         {
-            var machine = BuildSoakMachine(ciy.rom, ciy.cit.cif._startupGamePageBRom, ciy.profile, config.Seed, ciy.dipByte);
+            var machine = BuildSoakMachine(ciy.rom, ciy.cit.owner._startupGamePageBRom, ciy.profile, config.Seed, ciy.dipByte);
             // The runner reports progress on the worker thread, so each update is queued onto the
             // window's dispatcher before it touches the progress bar and status text.
             var result = SoakRunner.Run(machine, ciy.sha, config, p => ciy.cit.dq.TryEnqueue(() =>

@@ -19,15 +19,7 @@ using Windows.ApplicationModel.Resources;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
 using Microsoft.Web.WebView2.Core;
-using Sellaren.App.Perf;
-using Sellaren.App.Sniper;
 using Sellaren.Core;
-using Sellaren.Mame.Debug;
-using Sellaren.WinUI.Dialogs;
-using Sellaren.WinUI.Emulation;
-using Sellaren.WinUI.Sharing;
-using Sellaren.WinUI.Tools;
-using Sellaren.WinUI.Views;
 
 namespace Sellaren.WinUI;
 
