@@ -11,7 +11,6 @@ using Sellaren.Layout;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Pluto6.Editing;
 using Sellaren.Layout.Boards.Pluto6.Format;
-using Sellaren.WinUI.Commands;
 using Sellaren.WinUI.Interop;
 using Sellaren.WinUI.PacDrive;
 using Sellaren.WinUI.Rendering;
@@ -805,10 +804,12 @@ public sealed class Pluto6Cabinet : IBoardHostExtension, IPluto6EngineHost
 	/// <remarks>machine describes, else 0.</remarks>
 	internal int ServiceBoard => KeyboardSeat ?? _engine.DescribeBoards()?.FirstOrDefault().Board ?? 0;
 
-	/// <summary>The ROM's file name and path, its digest and the compact flash root; null when the machine</summary>
-	/// <remarks>has no ROM path.</remarks>
-	internal (string GameName, string BiosFileName, string RomSha256, string CompactFlashRoot)? RomIdentity =>
-		_engine.RomPath.Length > 0 ? (Path.GetFileName(_engine.RomPath), _engine.RomPath, _engine.RomSha256, _engine.CompactFlashRoot) : null;
+	/// <summary>The ROM as the info window names it: a line saying which is loaded, its path, the head of its</summary>
+	/// <remarks>digest and the compact flash root; null when the machine has no ROM path.</remarks>
+	internal (string ReadyLine, string Path, string ShortSha256, string CompactFlashPath)? RomIdentity =>
+		_engine.RomPath.Length > 0
+			? (Path.GetFileName(_engine.RomPath) + " is loaded.", _engine.RomPath, _engine.RomSha256[..Math.Min(16, _engine.RomSha256.Length)], _engine.CompactFlashRoot)
+			: null;
 
 	/// <summary>The machine's boards and the cards they carry, as the plugs window lists them.</summary>
 	internal IReadOnlyList<(int Board, string CardSha256)> PlugFitmentBoards() => _engine.DescribeBoards();
