@@ -11,9 +11,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Sellaren.Layout;
 using Sellaren.Layout.Editing;
-using Sellaren.Layout.Tooling;
-using Sellaren.Layout.Validation;
-using Sellaren.Layout.Interaction;
 using Color = Windows.UI.Color;
 using Point = Windows.Foundation.Point;
 using Rect = Windows.Foundation.Rect;
@@ -158,7 +155,7 @@ internal sealed partial class LayoutDesigner
             else
                 window = (canvasRect.X, canvasRect.Y, canvasRect.Width, canvasRect.Height);
             var element = ExtractedElement.Create(kind, key, litKey, new ElementBounds(window.left, window.top, window.width, window.height), elementBox, WorkingBoard);
-            AddElements(element);
+            AddElements([element]);
             CancelExtractMode();
             StatusText.Text =
                 (outline == null

@@ -40,15 +40,15 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
 
     public bool RebindsPrograms => false;
 
-    public IReadOnlyList<(string, string)> ProgramFilters { get; } = [("Scorpion 5 game set (*.gam)", "*.gam")];
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } = [("Scorpion 5 game set (*.gam)", "*.gam")];
 
-    public IReadOnlyList<(string, string)> ImageFilters { get; } = [("Scorpion 5 program image (*.bin;*.hex;*.p1)", "*.bin;*.hex;*.p1")];
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } = [("Scorpion 5 program image (*.bin;*.hex;*.p1)", "*.bin;*.hex;*.p1")];
 
     /// <summary>A starter layout for an image or a set the importer has no layout for.</summary>
     /// <param name="programPath">The set (.gam) or program image (.bin/.hex/.p1) opened.</param>
     /// <param name="context">What was decided upstream; <see cref="ProgramLayoutContext.Empty"/>
     /// when the caller has not looked the program up.</param>
-    public (LayoutBundle Bundle, string Note) StarterFor(string programPath, ProgramLayoutContext context)
+    public (LayoutBundle Bundle, string MachineName) StarterFor(string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);
         var bare = !BareProgram.IsGam(programPath);
@@ -277,7 +277,7 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
         // The whole panel: the player buttons, with Start on the profile's own switch, then
         // the service buttons from the left again; latched buttons and input 97 sit a row lower.
         var x0 = 20d;
-        var buttons = Scorpion5Panel.PlayerButtons.Select(b => b.Button == ButtonFunction.Start ? b with { Input = profile.StartInput } : b)
+        var buttons = Scorpion5Panel.PlayerButtons.Select(b => b.Button == Sellaren.Core.Buttons.CabinetButton.Play ? b with { Input = profile.StartInput } : b)
             .Concat(Scorpion5Panel.ServiceButtons).ToArray();
         foreach (var panel in buttons)
         {
