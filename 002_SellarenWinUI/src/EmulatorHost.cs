@@ -345,7 +345,6 @@ public abstract partial class EmulatorHost : IDisposable
     }
 
     /// <summary>One pass under the lock: the queued changes, then a slice of the machine when it is stepping.</summary>
-    /// <remarks>A machine whose slice throws stops there with the fault; the window shows it.</remarks>
     internal void RunPass(bool step = true)
     {
         lock (SyncRoot)
@@ -366,10 +365,16 @@ public abstract partial class EmulatorHost : IDisposable
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                _runFault = "The machine stopped: " + ex.Message;
-                OpenLog.Write($"host: {RomName} stopped: {ex}");
+                Stop(ex);
             }
         }
+    }
+
+    /// <summary>Stops the machine where it failed; the window shows why as its fault.</summary>
+    private void Stop(Exception ex)
+    {
+        _runFault = "The machine stopped: " + ex.Message;
+        OpenLog.Write($"host: {RomName} stopped: {ex}");
     }
 
     /// <summary>Builds the frame the window reads next, and those of the stations this machine drives.</summary>
@@ -378,10 +383,18 @@ public abstract partial class EmulatorHost : IDisposable
         CabinetFrame frame;
         lock (SyncRoot)
         {
-            frame = _session.BuildFrame(_paused);
-            if (BoardExtension is { DrivesLinkedBoards: true })
+            try
             {
-                foreach (var member in _members) member._latest = member._session.BuildFrame(_paused);
+                frame = _session.BuildFrame(_paused);
+                if (BoardExtension is { DrivesLinkedBoards: true })
+                {
+                    foreach (var member in _members) member._latest = member._session.BuildFrame(_paused);
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Stop(ex);
+                return;
             }
         }
         if (Pace.IsBehind && Pace.LastWindowRatio is { } ratio)

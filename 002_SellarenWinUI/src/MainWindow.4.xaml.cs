@@ -242,7 +242,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
     {
         // The check is deferred at low priority, so focus is taken back only if the bar item still
         // holds it once the current input has settled.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             // With no XamlRoot there is no focus to inspect.
             if (_editMode || !_layoutOpen || RootGrid.XamlRoot == null)
