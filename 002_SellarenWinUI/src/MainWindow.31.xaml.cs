@@ -22,8 +22,6 @@ using Windows.Storage;
 using Windows.UI;
 using Sellaren.Core.Diagnostics;
 using Sellaren.Core.State;
-using Sellaren.Core.Telemetry;
-using Sellaren.Core.Tooling;
 using Sellaren.Cabinet;
 using Sellaren.Layout;
 using WinRT.Interop;
