@@ -80,10 +80,12 @@ public sealed partial class MainWindow
         StatusText.Text = outcome;
     }
 
-    /// <summary>Tells the window, on its own thread, when a node's autoplay stops itself on a limit.</summary>
+    /// <summary>Tells the window, on its own thread, when a node's autoplay stops itself on a limit, and
+    /// puts a program its board edited into the layout.</summary>
     private void AttachAutoplayStops(EmulatorHost host)
     {
         host.AutoplayStoppedOnGameLimit += () => OnGeorgeStoppedOnSpinLimit(host, "games");
         host.AutoplayStoppedOnDrift += () => OnGeorgeStoppedOnDrift(host);
+        host.BoardProgramEdited += edit => DispatcherQueue.TryEnqueue(async () => await ApplyBoardProgramEditAsync(edit));
     }
 }
