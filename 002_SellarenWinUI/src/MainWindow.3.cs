@@ -553,7 +553,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                 _lampIdentifyTimer.Start();
             }
 
-            private void OnLampIdentifyTick(DispatcherQueueTimer sender, object args)
+            private void OnLampIdentifyTick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
             {
                 _lampIdentifyBright = !_lampIdentifyBright;
                 SetLampIdentifyOpacity(_lampIdentifyBright ? 1 : 0.2);
@@ -604,11 +604,9 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                         if (ReferenceEquals(vm.Source, _selected))
                         {
                             button.Content = LampLabel(lamp);
-                            RebuildSelectionEditors();
+                            UpdatePropertyPanel();
                         }
-                        ApplyManifestChange(
-                            _ => AmendSelectedPlacement(_ => _workingManifest.WithLamp(vm.Id, lamp)),
-                            "Changed the element's lamp.");
+                        CommitLampBinding(vm, current.Lamp, lamp);
                     });
                 // A dropped grid lamp is committed for this element's board index, with the
                 // current lamp passed as the value being replaced.
@@ -635,11 +633,9 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                         if (ReferenceEquals(vm.Source, _selected))
                         {
                             button.Content = LampLabel(lamp);
-                            RebuildSelectionEditors();
+                            UpdatePropertyPanel();
                         }
-                        ApplyManifestChange(
-                            _ => AmendSelectedPlacement(_ => _workingManifest.WithLamp(vm.Id, lamp)),
-                            "Changed the element's lamp.");
+                        CommitLampBinding(vm, current.Lamp, lamp);
                     });
                 AcceptLampDrops(
                     AddRow("Lamp (glow)", button), vm.Source.BoardIndex,
@@ -665,7 +661,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                         if (ReferenceEquals(vm.Source, _selected))
                         {
                             button.Content = LampLabel(lamp);
-                            RebuildSelectionEditors();
+                            UpdatePropertyPanel();
                         }
                         pick(lamp);
                     });

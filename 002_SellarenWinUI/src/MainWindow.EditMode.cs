@@ -2,11 +2,6 @@ using System.Runtime.InteropServices;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Sellaren.Cabinet.Editing;
-using Sellaren.Cabinet.Gfx;
-using Sellaren.Cabinet.GL;
-using Sellaren.Cabinet.Machine;
-using Sellaren.Cabinet.Osd;
 using Sellaren.Layout;
 
 namespace Sellaren.WinUI;
