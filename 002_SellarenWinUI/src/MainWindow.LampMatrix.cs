@@ -156,12 +156,13 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Asks which lamp to bind: the board's named lamps, narrowed as the search is typed, or a
-    /// lamp reference or address typed whole. The pick is resolved the way a dropped lamp is.
+    /// reference typed whole (an address where the board names no lamps). The pick is resolved
+    /// the way a dropped lamp is.
     /// </summary>
     private async void ShowLampPicker(LampPickerRequest request, Action<LampBinding> pick)
     {
         var named = BoardNamedLamps(request.Board);
-        var search = new TextBox { PlaceholderText = "Lamp name, reference or address (port.bit)" };
+        var search = new TextBox { PlaceholderText = "Lamp name or reference, or an address such as 0x2A.3" };
         var list = new ListView { MaxHeight = 320, SelectionMode = ListViewSelectionMode.Single };
         void Fill() => list.ItemsSource = NamedLampList.Select(named, search.Text, litOnly: false, _host?.Platform.LampOrder)
             .Select(lamp => lamp.Key).ToList();
@@ -180,9 +181,7 @@ public sealed partial class MainWindow
         };
         if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) return;
         var reference = list.SelectedItem as string ?? search.Text;
-        var binding = LampDrop.TryParseAddress(reference, out var address) && address is not null
-            ? address
-            : LampDrop.Resolve(reference, named, text => BoardBindableLamp(request.Board, text));
+        var binding = LampDrop.Resolve(reference, named, text => BoardBindableLamp(request.Board, text));
         if (binding is null)
         {
             StatusText.Text = $"'{reference}' is not a lamp the machine can bind.";
