@@ -12,7 +12,6 @@ using Sellaren.WinUI.Controls;
 using Sellaren.Cabinet;
 using Sellaren.Layout;
 using Sellaren.Layout.Editing;
-using Sellaren.Core.Graphics;
 using Windows.Foundation;
 
 namespace Sellaren.WinUI;
@@ -102,7 +101,7 @@ internal sealed partial class LayoutDesigner
             {
                 _host.AddLampBindingRow(vm, RowLampLabel(reel, slot.Position), null,
                     lamp => CommitIf<ReelElement>(vm, source => source.WithRowLamps(
-                        source.EffectiveRowLamps.Append(new ReelRowLamp(slot.Position) with { Lamp = lamp }).ToList())));
+                        source.EffectiveRowLamps.Append(new ReelRowLamp { Position = slot.Position, Lamp = lamp }).ToList())));
                 continue;
             }
             // An index into EffectiveRowLamps. CommitRowLamp re-reads that list and ignores an
@@ -111,7 +110,7 @@ internal sealed partial class LayoutDesigner
             var row = lamps[at];
             // A disc has no grid (see ReelRowLamp.GridCellLamps), so its block is dropped
             // rather than offered a second set of bulbs the reel would ignore.
-            ReelRowGrid grid = reel.Style == ReelStyle.Disc ? null : row.Grid;
+            ReelRowLampGrid grid = reel.Style == ReelStyle.Disc ? null : row.Grid;
             string label = grid is null ? RowLampLabel(reel, row.Position)
                 : RowLampLabel(reel, row.Position) + ": " + RowLampGrids.CellLabel(0, grid.Columns, grid.DrawnRows);
             // For a grid row this binding is cell 0, so it shows row.Lamp only when cell 0 holds a
@@ -120,7 +119,7 @@ internal sealed partial class LayoutDesigner
                 lamp => CommitRowLamp(vm, at, current => current with { Lamp = lamp }));
             if (reel.Style != ReelStyle.Disc)
                 AddCombo<string>("Bulbs behind this symbol", RowLampGrids.ShapeChoices, RowLampGrids.ShapeOf(row),
-                    value => CommitRowLamp(vm, at, current => current with { Shape = RowLampGrids.ShapeName(value), Grid = current.Grid }));
+                    value => CommitRowLamp(vm, at, current => RowLampGrids.WithShape(current, value)));
             else if (row.Grid is not null)
                 AddHint("A disc cannot split a slot into patches, so this row's grid lights the whole slot from cell 1.");
             if (grid is not null)
@@ -135,7 +134,7 @@ internal sealed partial class LayoutDesigner
                     // across iterations, so a captured i would read its final value.
                     int cell = i;
                     _host.AddLampBindingRow(vm, "  " + RowLampGrids.CellLabel(cell, grid.Columns, grid.DrawnRows), cells[cell],
-                        lamp => CommitRowLamp(vm, at, current => current.WithGridCellLamp(cell, lamp)));
+                        lamp => CommitRowLamp(vm, at, current => RowLampGrids.WithCell(current, cell, lamp)));
                 }
             }
             // A 0.5 step lets the spinner reach half-position offsets such as the disc default of
@@ -162,7 +161,7 @@ internal sealed partial class LayoutDesigner
             var addLine = new Button { Content = "Add lamp line" };
             ToolTipService.SetToolTip(addLine, "Another lamp behind the same position, with its own colour: an RGB LED is three lines (red, green, blue), and the row is washed in the mix of the lines that are lit.");
             addLine.Click += (_, _) => CommitRowLamp(vm, at,
-                current => current with { Blend = (current.Blend ?? Array.Empty<LampBlend>()).Append(new LampBlend(null, null)).ToList() });
+                current => current with { Blend = (current.Blend ?? Array.Empty<LampBlend>()).Append(new LampBlend()).ToList() });
             var remove = new Button { Content = "Remove row lamp" };
             // Returning null makes CommitRowLamp remove the row.
             remove.Click += (_, _) => CommitRowLamp(vm, at, _ => null);
@@ -178,18 +177,18 @@ internal sealed partial class LayoutDesigner
             // A fresh window reel is the slot's bulb (offset 0); a disc at 0.5 gets the
             // window bulbs at 0 and 1 first, because a disc position 0 means the reel's
             // own slot and the default must not put three lamps behind one symbol.
-            var rows = reel.RowLamps!.ToList();
+            var rows = reel.EffectiveRowLamps.ToList();
             bool disc = reel.Style == ReelStyle.Disc;
             // The two extra bulbs are seeded only for an empty disc that passes both size checks.
             // For example, 4 columns and 3 rows give 4 + 2×3 = 10, which is within 32, so they are
             // added.
             if (disc && rows.Count == 0 && reel.Rows is { } rows0 && rows0.Rows >= 3 && rows0.Columns + 2 * rows0.Rows <= 32)
             {
-                rows.Add(new ReelRowLamp(0, Grid: new ReelRowGrid(1, 1, 0)));
-                rows.Add(new ReelRowLamp(1, Grid: new ReelRowGrid(1, 1, 0)));
+                rows.Add(new ReelRowLamp { Position = 0, Grid = new ReelRowLampGrid() });
+                rows.Add(new ReelRowLamp { Position = 1, Grid = new ReelRowLampGrid() });
             }
-            rows.Add(new ReelRowLamp(disc ? 0.5 : 0.0));
-            CommitIf<ReelElement>(vm, source => source with { RowLamps = rows });
+            rows.Add(new ReelRowLamp { Position = disc ? 0.5 : 0.0 });
+            CommitIf<ReelElement>(vm, source => source.WithRowLamps(rows));
         };
         PropertyHost.Children.Add(addLamp);
     }

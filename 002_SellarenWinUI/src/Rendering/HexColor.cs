@@ -42,6 +42,9 @@ internal static class HexColor
     public static SolidColorBrush Brush(string? hex, Color fallback)
         => new(Parse(hex, fallback));
 
+    /// <summary>The colour as #AARRGGBB, the form <see cref="Parse"/> reads back.</summary>
+    public static string ToHex(Color colour) => $"#{colour.A:X2}{colour.R:X2}{colour.G:X2}{colour.B:X2}";
+
     private static bool Hex(char hi, char lo, out byte value)
     {
         value = 0;
