@@ -285,10 +285,11 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         // only when the list is rebuilt.
         bool writable = _library is { IsReadOnly: false };
         MenuFlyout menu = new();
-        if (shelf.Kind == LibraryShelfKind.Arcade)
+        // A shelf the arcade saved carries its launch.
+        if (shelf.Launch is not null)
         {
             MenuFlyoutItem arcade = new() { Text = "Open in Arcade..." };
-            arcade.Click += (_, _) => OpenArcadeMenu();
+            arcade.Click += (_, _) => OpenArcadeMenu(shelf.Id);
             menu.Items.Add(arcade);
         }
         else
@@ -296,10 +297,11 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             MenuFlyoutItem update = new() { Text = "Update to the current search", IsEnabled = writable };
             update.Click += (_, _) =>
             {
-                // When Store returns false, the shelf is left as it was and no status is shown.
-                if (_library is not null && LibraryShelves.Store(LibraryShelf.FromUser(shelf), out string? query, out IReadOnlyList<FacetSelection> facets))
+                // With nothing searched, the shelf is left as it was and no status is shown.
+                if (_library is not null && CanSaveShelf())
                 {
-                    _library.UpdateSearchShelf(shelf.Id, query, facets);
+                    var (query, facets) = CurrentSearch();
+                    _library.ReplaceShelfSearch(shelf.Id, query, facets);
                     StatusText.Text = $"Updated the shelf \"{shelf.Name}\" to the current search.";
                 }
             };
@@ -334,7 +336,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         // gets saved.
         var (query, facets) = CurrentSearch();
         // The status appears only when the prompt returns a name.
-        if (await AskShelfNameAsync("Save as shelf", string.Empty, "Save", name => library.CreateSearchShelf(name, query, facets)) is { } created)
+        if (await PromptForNameAsync("Save as shelf", "Save", string.Empty, name => library.CreateSearchShelf(name, query, facets)) is { } created)
             StatusText.Text = $"Saved the shelf \"{created}\". It updates itself as machines come and go.";
     }
 }

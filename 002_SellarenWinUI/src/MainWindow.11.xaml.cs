@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         var create = new MenuFlyoutItem { Text = "New shelf..." };
         // The callback returns null to accept the name or a message to refuse it. A shelf made
         // here takes this card at once.
-        create.Click += (_, _) => AskShelfNameAsync("New shelf", string.Empty, "Make shelf", name =>
+        create.Click += (_, _) => PromptForNameAsync("New shelf", "Make shelf", string.Empty, name =>
         {
             var (failure, id) = library.CreateListShelf(name);
             if (failure is null)

@@ -6,25 +6,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Sellaren.Layout.Attract;
-using Sellaren.Layout.Behaviours;
-using Sellaren.Layout.Bezel;
-using Sellaren.Layout.App;
-using Sellaren.Layout.Appearance;
 using Sellaren.Layout.Arcade;
-using Sellaren.Layout.Cabinet;
-using Sellaren.Layout.Flyer;
-using Sellaren.Layout.Emulation;
-using Sellaren.Layout.Graphics;
-using Sellaren.Layout.Input;
-using Sellaren.Layout.Launch;
 using Sellaren.Layout.Library;
-using Sellaren.Layout.Model;
-using Sellaren.Layout.Path;
-using Sellaren.Layout.Rendering;
-using Sellaren.Layout.Serialisation;
-using Sellaren.Layout.Sound;
-using Sellaren.Layout.Splash;
 using Windows.Storage.Pickers;
 using Windows.UI;
 using WinRT.Interop;
@@ -195,7 +178,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             var name = libraryBox.SelectedItem as string;
             libraryNameBox.Text = name ?? "";
             // Delete needs a writable library, a picked shelf and a shelf that is not built in.
-            deleteLibraryButton.IsEnabled = shelvesWritable && name is not null && !BuiltInLibraries.IsBuiltIn(name);
+            deleteLibraryButton.IsEnabled = shelvesWritable && name is not null;
         };
         saveLibraryButton.Click += (_, _) =>
         {
@@ -203,36 +186,25 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             if (name.Length == 0) { SetLibraryStatus("Give the shelf a name first."); return; }
             var paths = selectedCandidates().Select(c => c.BundlePath).ToList();
             if (paths.Count == 0) { SetLibraryStatus("Select at least one machine to save."); return; }
-            var shelf = new LibraryUserShelf { Name = name, Machines = paths };
-            try
-            {
-                var current = LoadLibraryShelves();
-                int existing = current.FindIndex(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-                // A name that differs only in case overwrites the existing shelf in place. A new
-                // name goes to the front of the list.
-                if (existing >= 0) current[existing] = shelf; else current.Insert(0, shelf);
-                // _library is non-null here because Save is enabled only when shelvesWritable,
-                // which requires it.
-                _library!.Replace(_library.Attributes with { UserShelf = LibraryShelfCodec.Save(current) });
-                UpdateLibraryBox(name);
-                SetLibraryStatus($"Saved \u201c{name}\u201d ({paths.Count} machines).");
-            }
-            catch (Exception e) { SetLibraryStatus("Could not save the shelf: " + e.Message); }
+            var anchor = anchorChoice.SelectedIndex switch { 0 => ArcadeAnchor.Left, 2 => ArcadeAnchor.Right, _ => ArcadeAnchor.Centre };
+            var launch = new LibraryShelfLaunch(Math.Max(1, double.IsNaN(colsBox.Value) ? 1 : (int)colsBox.Value),
+                Math.Max(1, double.IsNaN(rowsBox.Value) ? 1 : (int)rowsBox.Value), anchor.ToString().ToLowerInvariant(),
+                georgeCheck.IsChecked == true, soundCheck.IsChecked == true, statsCheck.IsChecked == true, transparentCheck.IsChecked == true, dxOnlyCheck.IsChecked == true);
+            // A name that differs only in case replaces the list shelf of that name. _library is
+            // non-null here because Save is enabled only when shelvesWritable, which requires it.
+            if (_library!.SaveArcadeShelf(name, paths, launch, out _) is { } refused) { SetLibraryStatus(refused); return; }
+            UpdateLibraryBox(name);
+            SetLibraryStatus($"Saved \u201c{name}\u201d ({paths.Count} machines).");
         };
         deleteLibraryButton.Click += (_, _) =>
         {
             var name = libraryBox.SelectedItem as string;
-            if (name is null || BuiltInLibraries.IsBuiltIn(name)) return;
-            try
-            {
-                var current = LoadLibraryShelves();
-                // The library is rewritten only when a shelf was actually removed.
-                if (current.RemoveAll(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)) > 0)
-                    _library!.Replace(_library.Attributes with { UserShelf = LibraryShelfCodec.Save(current) });
-                UpdateLibraryBox(null);
-                SetLibraryStatus($"Deleted \u201c{name}\u201d.");
-            }
-            catch (Exception e) { SetLibraryStatus("Could not delete the shelf: " + e.Message); }
+            if (name is null) return;
+            // The library changes only when a shelf of that name is there to remove.
+            if (LoadLibraryShelves().Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)) is { } gone)
+                _library!.DeleteShelf(gone.Id);
+            UpdateLibraryBox(null);
+            SetLibraryStatus($"Deleted \u201c{name}\u201d.");
         };
 
         UpdateLibraryBox(null);
@@ -297,9 +269,8 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         List<LibraryUserShelf> LoadLibraryShelves()
         {
             if (shelves is null) return new();
-            // A shelf blob that fails to decode is reported and treated as no shelves.
-            try { return LibraryShelfCodec.Load(shelves.Attributes.UserShelf).ToList(); }
-            catch (Exception e) { SetStatus("Could not read the shelves: " + e.Message); return new(); }
+            // The arcade saves its grids as list shelves, so every list shelf can be launched.
+            return shelves.Shelves.Where(s => s.Kind == LibraryShelfKind.List).ToList();
         }
 
         void SetLibraryStatus(string message)
@@ -316,7 +287,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             var keep = select ?? libraryBox.SelectedItem as string;
             libraryBox.ItemsSource = LoadLibraryShelves().Select(s => s.Name).ToList();
             if (keep is not null) libraryBox.SelectedItem = keep;
-            deleteLibraryButton.IsEnabled = shelvesWritable && keep is not null && !BuiltInLibraries.IsBuiltIn(keep);
+            deleteLibraryButton.IsEnabled = shelvesWritable && keep is not null;
         }
     }
 }

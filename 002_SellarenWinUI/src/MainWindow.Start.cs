@@ -24,6 +24,7 @@ public sealed partial class MainWindow
         _hwnd = WindowNative.GetWindowHandle(this);
         _designer = new LayoutDesigner(this);
         ConfigureWindow();
+        if (_arcadeChild) EnterArcadeChrome();
         InitialiseLogging();
         RegisterDipOverrides();
 

@@ -383,12 +383,12 @@ internal static partial class LegacyImporter
                    + "settings only SELLAREN has keep their current values. SELLAREN's current file is "
                    + "kept aside as a dated copy, and the settings apply the next time SELLAREN "
                    + "starts.";
-        items.Add(new LegacyImportItem(Efme, LegacyImportKind.Settings, title: "Settings", detail,
+        items.Add(new LegacyImportItem(Efme, LegacyImportKind.Settings, Title: "Settings", detail,
                                        new[]
                                        {
                                            new LegacyImportFile(source, target, null),
                                        },
-                                       LeftAlone: File.Exists(target) ? 1 : 0));
+                                       AlreadyPresent: File.Exists(target) ? 1 : 0));
     }
 
     private static void AddPfmeSettings(List<LegacyImportItem> items, string pfme, LegacyImportTargets targets,
@@ -415,12 +415,12 @@ internal static partial class LegacyImporter
                    + ". SELLAREN's current file is kept aside as a dated copy, and the settings apply "
                    + "the next time SELLAREN starts." + (notCarried.Count > 0
                        ? " Not carried: " + string.Join("; ", notCarried) + "." : "");
-        items.Add(new LegacyImportItem(Pfme, LegacyImportKind.Settings, title: "Settings", detail,
+        items.Add(new LegacyImportItem(Pfme, LegacyImportKind.Settings, Title: "Settings", detail,
                                        new[]
                                        {
                                            new LegacyImportFile(source, target, null),
                                        },
-                                       LeftAlone: File.Exists(target) ? 1 : 0));
+                                       AlreadyPresent: File.Exists(target) ? 1 : 0));
     }
 
     private static void AddFiles(List<LegacyImportItem> items, string origin, LegacyImportKind kind, string title,
