@@ -207,7 +207,7 @@ namespace Sellaren.WinUI
 
             OfferUpdate(update);
             if (corrected) UpdateBar.Message += "\nLayout compatibility file updated.";
-            await PromptAndApplyUpdateAsync(corrected);
+            await ApplyOfferedUpdateAsync(corrected);
         }
     }
 }

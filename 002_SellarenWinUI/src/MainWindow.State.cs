@@ -16,6 +16,7 @@ using Sellaren.Layout.Library.Query;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Library;
 using Sellaren.WinUI.Rendering;
+using Sellaren.WinUI.Updates;
 using Windows.Foundation;
 using Windows.Graphics;
 

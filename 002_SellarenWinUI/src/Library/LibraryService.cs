@@ -7,7 +7,6 @@ using Sellaren.Layout.Library.Catalogue;
 using Sellaren.Layout.Library.Identity;
 using Sellaren.Layout.Library.Query;
 using Sellaren.Layout.Library.Scan;
-using Sellaren.Layout.Library.Sharing;
 using Sellaren.Layout.Library.Store;
 using Sellaren.Layout.Library.Transfer;
 
