@@ -5,7 +5,6 @@ using Sellaren.Layout.Boards.Scorpion5;
 using Sellaren.Layout.Boards.Mpu5;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Preview;
 
 namespace Sellaren.Layout.Boards.Adder5;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Sellaren.Core.Boards.Astra.Binding;
-using Sellaren.Core.Frames;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Import;
 

@@ -29,11 +29,11 @@ public sealed class AstraProgramLayouts : IProgramLayouts
     public string BoardKey => "astra";
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ProgramFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ProgramFilters { get; } =
         [("Astra System A1 game set (*.gam)", "*.gam")];
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Label, string Pattern)> ImageFilters { get; } =
+    public IReadOnlyList<(string Description, string Pattern)> ImageFilters { get; } =
         [("Astra System A1 program image (*.bin;*.u1)", "*.bin;*.u1")];
 
     /// <inheritdoc />
@@ -54,7 +54,7 @@ public sealed class AstraProgramLayouts : IProgramLayouts
     /// <inheritdoc />
     /// <remarks>A game in a linked group is built as a single game, then composed with its
     /// group and shown on its own player's glass.</remarks>
-    public (LayoutBundle Bundle, string Diagnostic) StarterFor(
+    public (LayoutBundle Bundle, string MachineName) StarterFor(
         string programPath, ProgramLayoutContext context)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(programPath);

@@ -3,7 +3,6 @@ using Sellaren.Core.Devices.Fitment;
 using Sellaren.Core.Boards.Mps2.Binding;
 using Sellaren.Layout.Devices;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Panels;
 
 namespace Sellaren.Layout.Boards.Mps2;
 

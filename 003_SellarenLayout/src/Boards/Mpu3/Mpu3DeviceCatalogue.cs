@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Sellaren.Core.Boards.Mpu3;
 using Sellaren.Core.Boards.Mpu3.Binding;
-using Sellaren.Core.Boards.Mpu3.Dmd;
 using Sellaren.Core.Devices.Fitment;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;

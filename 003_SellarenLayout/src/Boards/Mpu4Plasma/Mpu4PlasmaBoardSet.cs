@@ -3,7 +3,6 @@ using Sellaren.Core.Boards.Mpu4Plasma;
 using Sellaren.Core.Devices.Fitment;
 using Sellaren.Layout.Boards.Mpu4;
 using Sellaren.Layout.Bundles;
-using Sellaren.Layout.Util;
 
 namespace Sellaren.Layout.Boards.Mpu4Plasma;
 

@@ -8,7 +8,6 @@ using Sellaren.Core.Money;
 using Sellaren.Layout.Boards.Mpu4;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Internal;
 
 namespace Sellaren.Layout.Boards.Mpu4Plasma;
 

@@ -1,7 +1,6 @@
 using Sellaren.Core.Boards.Mpu5.Binding;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Machine;
 
 namespace Sellaren.Layout.Boards.Mpu5;
 

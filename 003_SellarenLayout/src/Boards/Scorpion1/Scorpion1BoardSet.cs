@@ -1,4 +1,5 @@
 using System.IO;
+using Sellaren.Core.Boards;
 using Sellaren.Core.Boards.Scorpion1;
 using Sellaren.Core.Devices;
 using Sellaren.Core.Devices.Fitment;

@@ -15,7 +15,6 @@ using Sellaren.Core.Devices.Reels;
 using Sellaren.Core.Devices.SegmentDisplays;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;
-using Sellaren.Layout.Devices.Emitters;
 
 namespace Sellaren.Layout.Boards.Scorpion4;
 

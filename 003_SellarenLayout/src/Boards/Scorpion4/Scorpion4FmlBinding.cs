@@ -2,7 +2,6 @@ using System.Globalization;
 using Sellaren.Core.Boards.Scorpion4;
 using Sellaren.Core.Money;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Import.QuickDraw;
 
 namespace Sellaren.Layout.Boards.Scorpion4;
 

@@ -9,7 +9,6 @@ using Sellaren.Core.Money;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
 using Sellaren.Layout.Import.Fml;
-using Sellaren.Layout.Io;
 using Sellaren.Layout.Library;
 
 namespace Sellaren.Layout.Boards.Scorpion4;

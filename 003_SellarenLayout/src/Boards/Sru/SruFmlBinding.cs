@@ -3,7 +3,6 @@ using Sellaren.Core.Boards.Sru.Binding;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Targets;
 
 namespace Sellaren.Layout.Boards.Sru;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Sellaren.Core.Boards.Manifest;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
 
