@@ -634,7 +634,7 @@ public sealed class LibraryScanner
                         // becomes 2500. Zero, negative or absent values fall through to the folder
                         // and name.
                         var headlineJackpotPounds = gallery.HeadlineConfig?.JackpotPounds is > 0 and var p ? p * 100 : (int?)null;
-                        var headlineStakePence = gallery.HeadlineConfig?.StakePence is > 0 and var s ? s : (int?)null;
+                        var headlineStakePence = Core.Boards.Electrocoin.MachineConfig.ParsePence(gallery.HeadlineConfig?.StakeLabel) is > 0 and var s ? s : (int?)null;
                         return entry with
                         {
                             BoardKey = gallery.Board,

@@ -89,8 +89,8 @@ public static class LinkedCabinetRoster
             // The space to the right of the template is kept to the right of the copy. Example:
             // canvas 500 and MaxX 400 give a margin of 100 and a width of max(500, 400 + 320 +
             // 100) = 820. The Max keeps the canvas from narrowing.
-            double rightMargin = Math.Max(0, manifest.CanvasWidth - bounds.MaxX);
-            canvasWidth = Math.Max(manifest.CanvasWidth, bounds.MaxX + shift + rightMargin);
+            double rightMargin = Math.Max(0, manifest.CanvasWidth - bounds.Right);
+            canvasWidth = Math.Max(manifest.CanvasWidth, bounds.Right + shift + rightMargin);
         }
 
         // Each skin keeps all its overrides and gains a duplicate, under the new id, of every
@@ -202,8 +202,8 @@ public static class LinkedCabinetRoster
             manifest.Elements.Where(element => boards.Contains(element.Board)).ToArray());
         // Margins are measured over all stations before any are removed, so the row keeps the
         // outer margins of the full cabinet. A negative MinX counts as no margin.
-        double leftMargin = Math.Max(0, bounds.MinX);
-        double rightMargin = Math.Max(0, manifest.CanvasWidth - bounds.MaxX);
+        double leftMargin = Math.Max(0, bounds.X);
+        double rightMargin = Math.Max(0, manifest.CanvasWidth - bounds.Right);
 
         var result = manifest;
         // The lowest-numbered boards are kept. When stations equals the count, nothing is removed
@@ -266,12 +266,12 @@ public static class LinkedCabinetRoster
             double targetX = originX + index * (firstBounds.Width + 20);
             // The shift is keyed by the board of the station's first placement and moves the
             // station's left edge onto its slot.
-            shifts[players[index][0].Board] = targetX - LinkedCabinetComposer.BoundsOf(players[index]).MinX;
+            shifts[players[index][0].Board] = targetX - LinkedCabinetComposer.BoundsOf(players[index]).X;
         }
         if (artwork.Length > 0)
         {
             var artworkBounds = LinkedCabinetComposer.BoundsOf(artwork);
-            double artworkX = (canvasWidth - artworkWidth) / 2 - artworkBounds.MinX;
+            double artworkX = (canvasWidth - artworkWidth) / 2 - artworkBounds.X;
             // Every artwork board gets the same shift, so artwork on different boards keeps its
             // positions relative to the other artwork.
             foreach (int board in artwork.Select(element => element.Board).Distinct())

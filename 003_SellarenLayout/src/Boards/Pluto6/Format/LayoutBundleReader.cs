@@ -6,6 +6,15 @@ namespace Sellaren.Layout.Boards.Pluto6.Format;
 /// <summary>Reads a PluTo 6 package: <c>layout.json</c> through <see cref="LayoutSchema"/>, and the entries under <c>assets/</c>.</summary>
 public static class LayoutBundleReader
 {
+    /// <summary>The manifest of the package at <paramref name="path"/>, with no corrections applied.</summary>
+    /// <exception cref="InvalidDataException">The package has no <c>layout.json</c>.</exception>
+    public static LayoutManifest ReadManifestFile(string path)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        using var stream = File.OpenRead(path);
+        return Read(stream, ContentHotfixTable.Empty).Manifest;
+    }
+
     /// <summary>The package the stream holds, with <paramref name="hotfixes"/> applied to its manifest.</summary>
     /// <exception cref="InvalidDataException">The package has no <c>layout.json</c>.</exception>
     public static LayoutBundle Read(Stream stream, ContentHotfixTable hotfixes)

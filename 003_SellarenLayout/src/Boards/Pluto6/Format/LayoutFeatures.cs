@@ -1,3 +1,4 @@
+using Sellaren.Core.Boards.Pluto6.Programs;
 using Sellaren.Layout.Boards.Pluto6.Format;
 
 namespace Sellaren.Layout;
@@ -37,6 +38,25 @@ public static partial class LayoutFeatures
         var derived = FormatDerived.Select(d => d.Feature).ToHashSet(StringComparer.Ordinal);
         var kept = manifest.RequiredFeatures.Where(f => !derived.Contains(f));
         return [.. kept.Concat(FormatDerived.Where(d => d.Uses(manifest)).Select(d => d.Feature)).Distinct(StringComparer.Ordinal)];
+    }
+
+    /// <summary>
+    /// The manifest with the features it needs once <paramref name="programs"/> travel with it: its own,
+    /// and those the records' lamp addresses, hand-entered strips, output lines and plug sets call for.
+    /// </summary>
+    public static Boards.Pluto6.Format.LayoutManifest WithProgramRecords(Boards.Pluto6.Format.LayoutManifest manifest, IEnumerable<ProgramRecord> programs)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        ArgumentNullException.ThrowIfNull(programs);
+        var records = programs.ToList();
+        string?[] carried =
+        [
+            records.Any(r => r.Lamps is { Count: > 0 }) ? "lampMatrixAddresses" : null,
+            records.Any(r => r.Strips is not null) ? "handEnteredReelStrips" : null,
+            records.Any(r => r.Leds is not null) ? "outputLineAddresses" : null,
+            records.Any(r => r.Plugs is not null) ? "gameConfiguration" : null,
+        ];
+        return manifest with { RequiredFeatures = [.. Required(manifest).Concat(carried.OfType<string>()).Distinct(StringComparer.Ordinal)] };
     }
 
     private static bool Any<T>(Boards.Pluto6.Format.LayoutManifest manifest, Func<T, bool> test)

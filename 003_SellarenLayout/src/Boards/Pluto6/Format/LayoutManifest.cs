@@ -75,6 +75,12 @@ public sealed record LayoutManifest
     /// </summary>
     private readonly double? _winLineThickness;
 
+    /// <summary>The fields behind the optional lists, null when nothing was declared.</summary>
+    private readonly IReadOnlyDictionary<string, string>? _reelTheme;
+    private readonly IReadOnlyList<CabinetSkin>? _skins;
+    private readonly IReadOnlyList<IReadOnlyList<string>>? _groups;
+    private readonly IReadOnlyList<string>? _requiredFeatures;
+
     /// <summary>The supported pay-line stroke for the renderer to draw (<see cref="DefaultWinLineThickness"/>
     /// when the layout declares none).</summary>
     [JsonIgnore]
