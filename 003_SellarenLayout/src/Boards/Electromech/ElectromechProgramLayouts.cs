@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Core.Boards.Electromech;
+using Sellaren.Core.Boards.Electromech.Netlist;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
 
