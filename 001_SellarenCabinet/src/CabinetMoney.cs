@@ -35,7 +35,7 @@ public static class CabinetMoney
     /// <c>fallback</c> when <paramref name="money"/> is <see langword="null"/> (no profile declared), otherwise a reader summing the machine's credit
     /// cells and bank cells off the rendered NVRAM.
     /// </returns>
-    public static Func<(int? Credit, int? Bank)>? Prefer(MoneyProfile? money, IBoard board, long ramBase, Func<(int? Credit, int? Bank)>? fallback)
+    public static Func<(int? Credit, int? Bank)>? Prefer(MoneyProfile? money, IBoard board, long ramBase, Func<(int? Credit, int? Bank)>? fallback = null)
     {
         // Checked before the profile test, so even the path that returns the fallback needs a
         // board.
