@@ -14,7 +14,7 @@ using Sellaren.Core.Money;
 namespace Sellaren.Core.Boards.Electrocoin;
 
 /// <summary>One Electrocoin machine: its game ROM, profile and DIP switches on a board.</summary>
-public sealed class Machine : ICoinBoard
+public sealed partial class Machine : ICoinBoard
 {
     /// <summary>The fleet's Z80 clock.</summary>
     public const long DefaultZ80ClockHz = 4_000_000;
@@ -57,6 +57,7 @@ public sealed class Machine : ICoinBoard
         TokenHopper = profile.SecondHopper is { } second
             ? new Hopper(new HopperSettings(second.CoinValuePence, 500, profile.HopperFloatCoins, 150, 120, 40, quantum, HopperBooking.BeamExit, null), 1)
             : null;
+        _cashRouter = new CashRouter(this);
         DriveLockout();
         Peripherals.Refresh();
     }

@@ -51,7 +51,33 @@ public sealed class ClubGroup : IDisposable
         Master = master ?? throw new ArgumentNullException(nameof(master));
         Arbitrated = arbitrated;
         Protocol = protocol;
+        Fabric = new ClubLinkFabric(arbitrated);
+        Fabric.Open(0);
         _scheduler.AddMachine(master);
+    }
+
+    /// <summary>The link the group's machines talk over.</summary>
+    public ClubLinkFabric Fabric { get; }
+
+    /// <summary>The windowed engine, once started on it.</summary>
+    public WindowedClubRunner? Runner { get; private set; }
+
+    /// <summary>
+    /// Starts the group, on the windowed engine where asked and the host has the cores for it;
+    /// otherwise serially, with <paramref name="reason"/> saying why.
+    /// </summary>
+    public void Start(bool windowed, out string? reason)
+    {
+        reason = null;
+        Runner = null;
+        if (!windowed) return;
+        int workers = Math.Min(_scheduler.MachineCount, Math.Max(0, Environment.ProcessorCount - 1));
+        if (workers < 2)
+        {
+            reason = "too few cores for a worker per machine";
+            return;
+        }
+        Runner = new WindowedClubRunner(_scheduler.MachineCount, workers);
     }
 
     public Machine Master { get; }
@@ -65,7 +91,9 @@ public sealed class ClubGroup : IDisposable
         ArgumentNullException.ThrowIfNull(station);
         if (!_stations.Contains(station)) _stations.Add(station);
         _scheduler.AddMachine(station);
-        return _stations.IndexOf(station) + 1;
+        int port = _stations.IndexOf(station) + 1;
+        Fabric.Open(port);
+        return port;
     }
 
     /// <summary>Runs the group for a slice.</summary>

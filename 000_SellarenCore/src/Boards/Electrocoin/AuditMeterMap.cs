@@ -24,7 +24,7 @@ public sealed record AuditMeterMap
     /// A meter's reading from RAM read through <paramref name="read"/>, or null where the map has
     /// no such meter or a byte is not BCD.
     /// </summary>
-    public static long? Read(Func<ushort, byte> read, int auditBase, int? index)
+    public static long? ReadCells(Func<ushort, byte> read, int auditBase, int? index)
     {
         ArgumentNullException.ThrowIfNull(read);
         if (index is not int i || i < 0 || auditBase <= 0)
