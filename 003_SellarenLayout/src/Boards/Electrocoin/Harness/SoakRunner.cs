@@ -50,7 +50,7 @@ public static class SoakRunner
                 driftMin = Math.Min(driftMin, drift);
                 driftMax = Math.Max(driftMax, drift);
                 if (progress is not null && meters.GamesPlayed % 200 == 0)
-                    progress(Progress(meters, config, driftMin, driftMax, started));
+                    progress(Progress(machine, meters, config, driftMin, driftMax, started));
             }
             if (!george.IsEngaged || machine.ElapsedMs - lastGameMs > StallMs)
             {
@@ -61,7 +61,7 @@ public static class SoakRunner
             }
         }
         george.Disengage();
-        progress?.Invoke(Progress(meters, config, driftMin, driftMax, started));
+        progress?.Invoke(Progress(machine, meters, config, driftMin, driftMax, started));
 
         double rtp = Rtp(meters);
         bool stuck = meters.GamesPlayed > 0 && meters.WinningsTenP == 0;
@@ -97,13 +97,14 @@ public static class SoakRunner
     /// <summary>What the target percentage should have paid less what was won, in tens of pence.</summary>
     private static long Drift(CabinetMeters meters) => meters.WageredTenP * meters.TargetPercent / 100 - meters.WinningsTenP;
 
-    private static SoakProgress Progress(CabinetMeters meters, SoakConfig config, long driftMin, long driftMax, DateTime started)
+    private static SoakProgress Progress(Machine machine, CabinetMeters meters, SoakConfig config, long driftMin, long driftMax, DateTime started)
     {
         double elapsed = (DateTime.UtcNow - started).TotalSeconds;
         return new SoakProgress
         {
             Spins = meters.GamesPlayed,
             TargetSpins = config.TargetSpins,
+            PriceLabel = machine.ResolveDipSettings().StakeLabel,
             StakePence = meters.StakePence,
             WageredTenP = meters.WageredTenP,
             WinningsTenP = meters.WinningsTenP,
