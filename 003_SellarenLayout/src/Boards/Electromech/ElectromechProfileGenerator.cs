@@ -1,68 +1,59 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 using Sellaren.Core.Boards.Electromech;
-using Sellaren.Core.Boards.Electromech.Circuit;
 using Sellaren.Core.Boards.Electromech.Netlist;
 
 namespace Sellaren.Layout.Boards.Electromech;
 
-/// <summary>
-/// Drafts an electromech profile from the circuit alone, by its parts' names: a switch named for a
-/// coin ("10p", "£1") takes that coin, a solenoid named for a payout or slide of a value pays it, a
-/// lockout solenoid of a coin's value locks that coin out, and the switch named "start" starts a game.
-/// </summary>
-public static partial class ElectromechProfileGenerator
+/// <summary>Drafts an electromech's profile from its circuit.</summary>
+public static class ElectromechProfileGenerator
 {
-    /// <summary>The profile the circuit's names give.</summary>
-    /// <exception cref="InvalidDataException">The image is not a netlist.</exception>
+    /// <summary>
+    /// A profile read off the netlist's names: a switch named for a coin ("10p", "£1") takes that
+    /// coin, a solenoid named for one pays it out, or locks it out where its name says lockout;
+    /// the switch named Start starts a game; every reel rests on stop 0.
+    /// </summary>
     public static ElectromechProfile Generate(byte[] netlist)
     {
-        ArgumentNullException.ThrowIfNull(netlist);
-        var circuit = new EmCircuit(EmNetlist.Read(netlist));
-        var switches = circuit.Switches.Select(s => s.Name).ToList();
-        var solenoids = circuit.Solenoids.Select(s => s.Name).ToList();
+        var circuit = EmNetlist.Read(netlist);
+        var switches = circuit.Walk().Where(w => w.Part.Kind == "Switch").Select(w => w.Part.Name).ToList();
+        var solenoids = circuit.Walk().Where(w => w.Part.Kind == "Solenoid").Select(w => w.Part.Name).ToList();
+        var reels = circuit.Walk().Count(w => w.Part.Kind == "Reel");
 
         var coins = new List<ElectromechCoin>();
-        for (int i = 0; i < switches.Count; i++)
-        {
-            if (Pence(switches[i]) is not int pence || coins.Any(c => c.Pence == pence)) continue;
-            int lockout = solenoids.FindIndex(s => s.Contains("lockout", StringComparison.OrdinalIgnoreCase) && Pence(s) == pence);
-            if (lockout < 0) lockout = solenoids.FindIndex(s => s.Contains("lockout", StringComparison.OrdinalIgnoreCase) && Pence(s) is null);
-            coins.Add(new ElectromechCoin(pence, i) { Lockout = lockout >= 0 ? lockout : null });
-        }
-
+        for (var i = 0; i < switches.Count; i++)
+            if (Pence(switches[i]) is { } pence && coins.All(c => c.Pence != pence))
+                coins.Add(new ElectromechCoin(i, pence));
         var payouts = new List<ElectromechPayout>();
-        for (int i = 0; i < solenoids.Count; i++)
+        for (var i = 0; i < solenoids.Count; i++)
         {
-            if (PayoutWord().IsMatch(solenoids[i]) && Pence(solenoids[i]) is int pence)
+            if (Pence(solenoids[i]) is not { } pence) continue;
+            if (solenoids[i].Contains("lockout", StringComparison.OrdinalIgnoreCase))
+            {
+                if (coins.FirstOrDefault(c => c.Pence == pence) is { } coin) coin.Lockout = i;
+            }
+            else
+            {
                 payouts.Add(new ElectromechPayout(i, pence));
+            }
         }
-
-        int start = switches.FindIndex(s => s.Contains("start", StringComparison.OrdinalIgnoreCase));
+        var start = switches.FindIndex(s => s.Equals("start", StringComparison.OrdinalIgnoreCase));
         return new ElectromechProfile
         {
             NetlistSha1 = ElectromechProfile.Sha1(netlist),
-            StartSwitch = start >= 0 ? start : null,
             Coins = coins,
             Payouts = payouts,
-            ReelStops = [.. circuit.Reels.Select(r => r.Reel.Stops)],
-            Provenance = "drafted from the circuit's part names",
+            StartSwitch = start >= 0 ? start : null,
+            ReelStops = [.. Enumerable.Repeat(0, reels)],
+            Provenance = "drafted from the circuit's names: coins and payouts from parts named for their coin, the start switch named Start",
         };
     }
 
-    /// <summary>The money a name names ("10p" is 10, "£1" is 100), or null.</summary>
+    // "10p" is 10; "£1" and "1pound" are 100; anything else names no coin.
     private static int? Pence(string name)
     {
-        var match = Money().Match(name);
-        if (!match.Success) return null;
-        return match.Groups["pounds"].Success
-            ? (int)Math.Round(decimal.Parse(match.Groups["pounds"].Value, CultureInfo.InvariantCulture) * 100m)
-            : int.Parse(match.Groups["pence"].Value, CultureInfo.InvariantCulture);
+        var digits = new string(name.SkipWhile(c => !char.IsAsciiDigit(c)).TakeWhile(char.IsAsciiDigit).ToArray());
+        if (digits.Length == 0 || !int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var value) || value <= 0) return null;
+        if (name.Contains('£') || name.Contains("pound", StringComparison.OrdinalIgnoreCase)) return value * 100;
+        return name.Contains(digits + "p", StringComparison.OrdinalIgnoreCase) ? value : null;
     }
-
-    [GeneratedRegex(@"£(?<pounds>\d+(\.\d+)?)|(?<pence>\d+)\s*p\b", RegexOptions.IgnoreCase)]
-    private static partial Regex Money();
-
-    [GeneratedRegex(@"pay|slide|tube|hopper", RegexOptions.IgnoreCase)]
-    private static partial Regex PayoutWord();
 }
