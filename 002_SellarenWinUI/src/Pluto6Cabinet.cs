@@ -15,6 +15,8 @@ using Sellaren.WinUI.Interop;
 using Sellaren.WinUI.PacDrive;
 using Sellaren.WinUI.Rendering;
 using WinRT.Interop;
+using LayoutBundle = Sellaren.Layout.LayoutBundle;
+using LayoutElement = Sellaren.Layout.LayoutElement;
 
 namespace Sellaren.WinUI;
 
