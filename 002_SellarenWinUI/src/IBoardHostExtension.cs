@@ -31,7 +31,7 @@ public interface IBoardHostExtension : IDisposable
     IPacDriveLampSource? CreatePacDriveSource();
 
     /// <summary>The visual the board draws for a layout element itself, or null to leave it to the layout.</summary>
-    IBoardVisual? CreateBoardVisual(LayoutElement element);
+    IBoardVisual? CreateBoardVisual(LayoutElement element) => null;
 
     /// <summary>The same, for an element drawn under a layout the designer may be changing.</summary>
     IBoardVisual? CreateBoardVisual(LayoutElement element, LayoutManifest? layout) => CreateBoardVisual(element);

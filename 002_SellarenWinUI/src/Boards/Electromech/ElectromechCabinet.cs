@@ -1,9 +1,7 @@
 using Microsoft.UI.Xaml;
 using Sellaren.Cabinet;
-using Sellaren.Layout;
 using Sellaren.Layout.Boards.Electromech;
 using Sellaren.WinUI.PacDrive;
-using Sellaren.WinUI.Rendering;
 
 namespace Sellaren.WinUI.Boards.Electromech;
 
@@ -56,8 +54,6 @@ internal sealed class ElectromechCabinet : IBoardHostExtension
     }
 
     public IPacDriveLampSource? CreatePacDriveSource() => null;
-
-    public IBoardVisual? CreateBoardVisual(LayoutElement element) => null;
 
     /// <summary>Opens the circuit editor, the one window an electromech board has.</summary>
     public bool TryShowBoardWindow(string viewId, Window? owner)
