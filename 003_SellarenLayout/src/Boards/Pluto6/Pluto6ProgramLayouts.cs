@@ -12,6 +12,10 @@ using Sellaren.Layout.Import;
 
 namespace Sellaren.Layout.Boards.Pluto6;
 
+using LayoutBundleWriter = Sellaren.Layout.Boards.Pluto6.Format.LayoutBundleWriter;
+using LayoutElement = Sellaren.Layout.Boards.Pluto6.Format.LayoutElement;
+using LayoutScaffold = Sellaren.Layout.Boards.Pluto6.Editing.LayoutScaffold;
+
 public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
 {
     // A starter is a whole-cabinet canvas, taller than it is wide.
@@ -271,8 +275,8 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
             new(running.Assets, StringComparer.OrdinalIgnoreCase),
             new(running.Roms, StringComparer.OrdinalIgnoreCase),
             running.ProfileJson,
-            new(running.VariantProfiles),
-            new(running.OtherEntries, StringComparer.OrdinalIgnoreCase));
+            new Dictionary<string, string>(running.VariantProfiles),
+            new Dictionary<string, byte[]>(running.OtherEntries, StringComparer.OrdinalIgnoreCase));
     }
 
     // Rebinding mines the new program, which takes seconds, so it runs off the
@@ -350,7 +354,7 @@ public sealed partial class Pluto6ProgramLayouts : IProgramLayouts
             new(source.Assets, StringComparer.OrdinalIgnoreCase),
             new(source.Roms, StringComparer.OrdinalIgnoreCase),
             store.TryGet(plan.ImageSha256, out var record) && record is not null ? ProgramRecordJson.Serialize(record) : null,
-            new(source.VariantProfiles),
+            new Dictionary<string, string>(source.VariantProfiles),
             entries);
 
         var report = Report(source.Manifest, plan, store);
