@@ -58,13 +58,6 @@ public sealed partial class MainWindow
     /// <summary>Brings the George toggles into line with the active machine after the autoplay settings changed.</summary>
     private void RefreshAutoplayStationChecks() => SyncGeorgeToggle();
 
-    /// <summary>The sound an arcade child was launched with, which outranks the setting.</summary>
-    private static bool TryGetArcadeSoundOverride(out bool sound)
-    {
-        sound = LaunchArguments.Current.Sound ?? false;
-        return LaunchArguments.Current.Sound is not null;
-    }
-
     /// <summary>Tells the player a snapshot or save state was not restored.</summary>
     private Task ShowRestoreErrorAsync(string message) => ShowErrorDialogAsync("The machine was not restored", message);
 
