@@ -66,9 +66,9 @@ internal sealed partial class LayoutDesigner
         AddSegmentDigitStreamRow(vm);
         // Hiding the outlines draws the digits as text instead.
         var asText = SegmentDisplayText.DrawsAsText(seg);
-        // The tick state comes from DrawsAsText, but a change sets HideDigitOutlines; the text
-        // rows below appear only while asText is true.
-        AddCheckEditor("Draw the digits as text in a font", asText, v => CommitIf<SegmentDisplayElement>(vm, e => e with { HideDigitOutlines = v }));
+        // The tick state comes from DrawsAsText, and a change gives or takes the font that makes
+        // it so; the text rows below appear only while asText is true.
+        AddCheckEditor("Draw the digits as text in a font", asText, v => CommitIf<SegmentDisplayElement>(vm, new SegmentUseFontEdit { v = v }.Apply));
         if (asText)
         {
             AddDoubleEditor("Digit height", SegmentDisplayText.FontSizeOf(seg), 1, v => CommitIf<SegmentDisplayElement>(vm, e => e with { FontSize = v }));

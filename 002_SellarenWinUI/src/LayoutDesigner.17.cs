@@ -71,17 +71,14 @@ public string path;
 
 internal Sellaren.Layout.LampElement Apply(Sellaren.Layout.LampElement source)
 {
-										// Makes a copy first, so assigning Overlay below changes
-										// the copy and leaves source as it was.
-										Sellaren.Layout.LampElement next = (source with {});
 										// A null or empty path removes the whole overlay, mode and
 										// opacity included. Any other path keeps the existing
 										// overlay settings, or starts from a default overlay when
 										// there is none.
-										next.Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
+										Sellaren.Layout.LampElement next = source with { Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
 										{
 											Image = path
-										}));
+										})) };
 										return next;
 }
 }
@@ -255,13 +252,10 @@ internal void SetUseFont(bool v)
 											// to 34 when the size is null, zero or negative.
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with {};
-												result.FontSize = null;
-												result.FontFamily = null;
+												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
 												return result;
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with {};
-											result2.FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0));
+											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 											return result2;
 										});
 										// The panel is refreshed only after this setter, because
@@ -285,14 +279,10 @@ internal void SetFontFamily(string f)
 {
 										designer.CommitIf<Sellaren.Layout.SegmentDisplayElement>(vm, delegate (Sellaren.Layout.SegmentDisplayElement s)
 										{
-											Sellaren.Layout.SegmentDisplayElement result = s with
-											{
-												FontFamily = f
-											};
 											// Choosing a family also makes sure there is a usable
 											// size, using the same fallback of 34 as turning the
 											// font on.
-											result.FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0));
+											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 											return result;
 										});
 }
@@ -361,13 +351,10 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with {};
-												result.FontSize = null;
-												result.FontFamily = null;
+												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
 												return result;
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with {};
-											result2.FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0));
+											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 											return result2;
 }
 }
@@ -391,11 +378,7 @@ public string f;
 
 internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisplayElement s)
 {
-											Sellaren.Layout.SegmentDisplayElement result = s with
-											{
-												FontFamily = f
-											};
-											result.FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0));
+											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 											return result;
 }
 }
@@ -624,7 +607,7 @@ internal void Populate()
 										// NamedLampList.Select takes double values, so each
 										// input's bool state becomes 1.0 when true and 0.0 when
 										// false; the search text is passed as the filter.
-										foreach (KeyValuePair<string, double> item in NamedLampList.Select((IReadOnlyDictionary<string, double>)designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter))
+										foreach (KeyValuePair<string, double> item in NamedLampList.Select((IReadOnlyDictionary<string, double>)designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter, false))
 										{
 											string name = item.Key;
 											string text;

@@ -59,7 +59,7 @@ namespace Sellaren.WinUI
                 ? await BitmapCrop.CropToPngAsync(source.Bytes, bounds)
                 : (await BitmapCrop.CropOutlineToPngAsync(source.Bytes, bounds,
                     ExtractOutline.ToCropPixels(outline, source.X, source.Y, source.Width, source.Height,
-                        source.Fit, sourceWidth, sourceHeight, cropX, cropY))).PngBytes;
+                        source.Fit, sourceWidth, sourceHeight, cropX, cropY))).Pixels;
             var assetPath = _document!.AddAsset(png, "extracted.png");
             return (assetPath, (cropX, cropY, cropWidth, cropHeight));
         }

@@ -459,7 +459,7 @@ internal sealed partial class LayoutDesigner
         AddCombo("Mask mode", Enum.GetValues<LampOverlayMode>(), overlay.Mode,
             mode => CommitIf<LampElement>(vm, element => element with { Overlay = (element.Overlay ?? new LampOverlay()) with { Mode = mode } }));
         AddSliderEditor("Mask strength", overlay.Strength, 0, 1, 0.05,
-            value => CommitIf<LampElement>(vm, element => element with { Overlay = (element.Overlay ?? new LampOverlay()) with { Strength = value } }));
+            value => CommitIf<LampElement>(vm, element => element with { Overlay = (element.Overlay ?? new LampOverlay()) with { Opacity = value } }));
         AddHint("Multiply tints or dulls the lit lamp by the picture's colours, as MFME does. Normal " +
                 "lays the picture over the lamp at its own transparency. Strength 1 is the picture as " +
                 "painted. Not drawn on a back-lit legend, a merged lamp drawn from colours, a lamp lit " +

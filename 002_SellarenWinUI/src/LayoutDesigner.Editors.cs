@@ -59,9 +59,7 @@ internal sealed partial class LayoutDesigner
                 AddCombo("Shape", Enum.GetValues<LampShape>(), lamp.Shape, v => CommitIf<LampElement>(vm, s => s with { Shape = v }));
                 AddColourEditor("On colour (#AARRGGBB)", lamp.OnColour, v => CommitIf<LampElement>(vm, s => s with { OnColour = v }));
                 AddColourEditor("Off colour (#AARRGGBB)", lamp.OffColour, v => CommitIf<LampElement>(vm, s => s with { OffColour = v }));
-                // An unticked box stores null rather than false, so the field is left unset
-                // instead of carrying an explicit false.
-                AddCheckEditor("No outline", lamp.NoOutline, v => CommitIf<LampElement>(vm, s => s with { NoOutline = v ? true : null }));
+                AddCheckEditor("No outline", lamp.NoOutline, v => CommitIf<LampElement>(vm, s => s with { NoOutline = v }));
                 AddLampLookRows(vm, lamp);
                 AddSliderEditor("Bloom radius", LampPieces.BloomRadius(lamp), 0, 40, 1,
                     // 0 is a real value here, not "no override": it is how the other
@@ -83,12 +81,10 @@ internal sealed partial class LayoutDesigner
                     AddSliderEditor("Colour fade (ms)", LampColourFade.EffectiveMs(lamp.ColourFadeMs), 0, 2000, 10,
                         // 0 is a real value here too: the other emulator's snap option. Only the
                         // colour offers to fade; an on/off lamp keeps the standard flash.
-                        v => CommitIf<LampElement>(vm, s => s with { ColourFadeMs = v }));
+                        v => CommitIf<LampElement>(vm, s => s with { ColourFadeMs = (int)Math.Round(v) }));
                     AddHint("How long the lens takes to fade from one colour to the next. 0 snaps; 300 is the default.");
                 }
-                // For a lamp, one state's copy drops the three artwork fields and the other resets
-                // Pictures. A button keeps both copies unchanged.
-                AddBothStatesExtractRow(vm, (l, _) => l with { Artwork = null, LitArtwork = null, OffArtwork = null }, (l, _) => l with { Pictures = default });
+                AddBothStatesExtractRow(vm, (l, _) => l, (l, _) => l);
                 AddLampImageRows(vm, lamp);
                 AddLitMaskRow(vm);
                 AddLampOverlayRows(vm, lamp);
