@@ -103,6 +103,12 @@ internal interface ILayoutDesignerHost
     /// <summary>The window itself, for dialogs and pickers that need an owner.</summary>
     MainWindow OwnerWindow { get; }
 
+    /// <summary>
+    /// Offers the notes that came with an import: the note to show, a title (null for the usual
+    /// one), the notes' name and whether copying them is offered. True when the user takes them.
+    /// </summary>
+    Func<string, string?, string, bool, Task<bool>> OfferManual { get; }
+
     // What the window does for the designer.
     void AddAppKey(VirtualKey key, VirtualKeyModifiers modifiers, Action action);
     void MarkDirty();

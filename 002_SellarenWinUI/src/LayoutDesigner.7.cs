@@ -218,7 +218,7 @@ internal sealed partial class LayoutDesigner
             return;
         }
         string manualDir = Path.Combine(
-            _host.Owner!.Storage!.InternalStoragePath, "manuals");
+            _host.OwnerWindow.Storage.InternalStoragePath, "manuals");
         Directory.CreateDirectory(manualDir);
         foreach (string manual in found)
         {

@@ -35,6 +35,28 @@ public sealed partial class MainWindow
 
     MainWindow ILayoutDesignerHost.OwnerWindow => this;
 
+    Func<string, string?, string, bool, Task<bool>> ILayoutDesignerHost.OfferManual => OfferManualAsync;
+
+    /// <summary>Where the notes imported with layouts are kept.</summary>
+    internal ManualStorage Storage { get; } = new();
+
+    /// <summary>The open layout's id, which its imported notes are recorded under; null with none open.</summary>
+    internal string? CurrentReferenceId => _layoutOpen && !string.IsNullOrEmpty(_workingManifest?.Id) ? _workingManifest.Id : null;
+
+    /// <summary>Shows the note that came with an import and asks whether to keep its notes.</summary>
+    private async Task<bool> OfferManualAsync(string note, string? title, string manual, bool offerCopy)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = title ?? "Notes came with this layout",
+            Content = new TextBlock { Text = note + (offerCopy ? $"\n\nKeep \"{manual}\" with this layout's notes?" : ""), TextWrapping = TextWrapping.Wrap },
+            PrimaryButtonText = offerCopy ? "Keep the notes" : "",
+            CloseButtonText = offerCopy ? "Not now" : "OK",
+            DefaultButton = offerCopy ? ContentDialogButton.Primary : ContentDialogButton.Close,
+        };
+        return await ShowDialogAsync(dialog) == ContentDialogResult.Primary;
+    }
+
     /// <summary><b>Cabinet style ▸ Import from a layout...</b></summary>
     private void OnMenuImportSkin(object sender, RoutedEventArgs e) => _designer.OnMenuImportSkin(sender, e);
 
