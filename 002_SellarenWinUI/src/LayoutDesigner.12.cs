@@ -345,7 +345,7 @@ internal sealed partial class LayoutDesigner
         _history.Clear();
         // ActiveSkinManifest reads _activeSkinId, so this has to follow the assignment above, or
         // the window would rebuild the skin it just left.
-        BuildCabinetFrom(ActiveSkinManifest(), shouldSaveRoms: true);
+        BuildCabinetFrom(ActiveSkinManifest(), wireWindowChrome: true);
 
         RebuildCabinetStyleMenu();
         UpdatePropertyPanel();

@@ -30,9 +30,6 @@ public sealed partial class MainWindow
     private const string DebugTagPrefix = "";
 #endif
 
-    /// <summary>Whether the machines gallery covers the window; editing keys stand aside then.</summary>
-    private bool MachinesOverlayOpen => GalleryOverlay.Visibility == Visibility.Visible;
-
     MainWindow ILayoutDesignerHost.OwnerWindow => this;
 
     Func<string, string?, string, bool, Task<bool>> ILayoutDesignerHost.OfferManual => OfferManualAsync;

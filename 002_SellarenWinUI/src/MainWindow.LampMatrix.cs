@@ -27,6 +27,9 @@ internal sealed record LampPickerRequest(int Board, string Label)
 /// </summary>
 public sealed partial class MainWindow
 {
+    /// <summary>The last read of which lamps the layout uses, for the matrix's unused-only choice.</summary>
+    private LayoutLampUsage? _lampUsage;
+
     /// <summary>
     /// Lists the seats whose lamps the matrix can show; a cabinet of one board lists none and
     /// hides the choice.

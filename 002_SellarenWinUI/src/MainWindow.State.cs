@@ -26,11 +26,6 @@ namespace Sellaren.WinUI;
 /// <summary>The main window's own state: what it holds between events, grouped by the job it serves.</summary>
 public sealed partial class MainWindow
 {
-    /// <summary>An undoable step of the designer's edit history.</summary>
-    internal interface IEditAction : IUndoableEdit
-    {
-    }
-
     // The window, its settings and the editor.
     private readonly IntPtr _hwnd;
     private readonly LayoutDesigner _designer;

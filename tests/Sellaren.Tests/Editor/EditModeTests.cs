@@ -1,5 +1,7 @@
 using Sellaren.Layout;
+using Sellaren.Layout.Boards.Electrocoin;
 using Sellaren.Layout.Editing;
+using Sellaren.Layout.ReelSymbols;
 using Sellaren.WinUI;
 using Xunit;
 
@@ -93,5 +95,50 @@ public class EditModeTests
         // An address is no lamp while the board names its lamps, and binds the port and bit when it does not.
         Assert.Null(LampDrop.Resolve("0x2A.3", named, _ => null));
         Assert.Equal(new LampBinding(0x2A, 3), LampDrop.Resolve("0x2A.3", new Dictionary<string, double>(), _ => null));
+    }
+
+    [Fact]
+    public void ACabinetStyleIsFoundByIdOrNameShowsItsOwnFaceAndDeletingTheDefaultFallsBackToClassic()
+    {
+        var manifest = new LayoutManifest
+        {
+            CanvasWidth = 800,
+            CanvasHeight = 600,
+            Elements = [Lamp("drawn", 0, 10)],
+            Skins =
+            [
+                new LayoutSkin { Id = "photo", Name = "Photo", CanvasWidth = 1000, Elements = [Lamp("photo-lamp", 5, 10)] },
+                new LayoutSkin { Id = "night", Name = "Night" },
+            ],
+            DefaultSkinId = "night",
+        };
+
+        Assert.Equal("photo", SkinSelection.ResolveRequested(manifest, "PHOTO"));
+        Assert.Equal(SkinSelection.DrawnSkinId, SkinSelection.ResolveRequested(manifest, "classic"));
+        var face = SkinSelection.ManifestFor(manifest, "photo");
+        Assert.Equal(("photo-lamp", 1000d, 600d), (face.Elements.Single().Id, face.CanvasWidth, face.CanvasHeight));
+
+        var left = CabinetStyleRemoval.Delete(manifest, "night");
+        Assert.Null(left.DefaultSkinId);
+        Assert.Equal(["photo"], left.Skins.Select(skin => skin.Id));
+        Assert.Equal(SkinSelection.DrawnSkinId, SkinSelection.ResolveRequested(left, null));
+        Assert.Same(left, CabinetStyleRemoval.Delete(left, "night"));
+    }
+
+    [Fact]
+    public void AReelSymbolRenamedInItsCatalogueIsListedUnderItsNewName()
+    {
+        var catalogue = ElectrocoinReelSymbols.Instance;
+        var state = new ReelSymbolState(
+            new LayoutManifest { ReelTheme = new Dictionary<int, string> { [3] = "cherry.png" } },
+            """{ "name": "Fruits" }""");
+        var group = catalogue.Groups(state).Single();
+        var row = group.Symbols.Single(r => r.Key == "3");
+
+        var renamed = catalogue.Rename(state, group, row, "  Cherry ");
+        var after = catalogue.Groups(renamed).Single().Symbols.Single(r => r.Key == "3");
+        Assert.Equal("Cherry", after.Name);
+        Assert.Equal("cherry.png", catalogue.ReplacementPath(renamed, after));
+        Assert.Throws<InvalidOperationException>(() => catalogue.Rename(renamed, group, after, " "));
     }
 }
