@@ -14,6 +14,12 @@ namespace Sellaren.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
+    /// <summary>Past this many machines the arcade dialog warns that the PC may not keep up.</summary>
+    private const int ArcadeWarnMachineCount = 12;
+
+    /// <summary>The name the arcade dialog's shelf box suggests.</summary>
+    private const string ArcadeLibraryNameExample = "Friday night";
+
     /// <summary>The machines this window launched and has not closed yet.</summary>
     private readonly List<Process> _arcadeProcesses = new();
 

@@ -1,6 +1,10 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Sellaren.Layout.Gallery;
 using Sellaren.Layout.Library;
+using Sellaren.WinUI.Rendering;
+using Windows.UI;
 
 namespace Sellaren.WinUI;
 
@@ -10,6 +14,13 @@ namespace Sellaren.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
+    /// <summary>A wall tile's size; the arcade and new-layout dialogs size their number boxes by its width.</summary>
+    private const double GalleryTileWidth = 220;
+    private const double GalleryTileHeight = 300;
+
+    /// <summary>How many recent layouts are kept, and how many lines of a long list a message names.</summary>
+    private const int MaxRecentFiles = 10;
+
     /// <summary>True while the machines wall covers the window; it keeps the keys the machine would take.</summary>
     private bool MachinesOverlayOpen => GalleryOverlay.Visibility == Visibility.Visible;
 
@@ -55,4 +66,34 @@ public sealed partial class MainWindow
         library.DeleteShelf(shelf.Id);
         StatusText.Text = $"Deleted the shelf \"{shelf.Name}\".";
     }
+
+    /// <summary>An opaque colour from its three channels.</summary>
+    private static Color Hex(byte r, byte g, byte b) => Color.FromArgb(0xFF, r, g, b);
+
+    /// <summary>A rounded chip of words on a tile.</summary>
+    private static Border Badge(string text, Color background, Color foreground) => new()
+    {
+        Background = new SolidColorBrush(background),
+        CornerRadius = new(4),
+        Padding = new(6, 2, 6, 2),
+        Child = new TextBlock { Text = text, FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(foreground) },
+    };
+
+    /// <summary>A machine's tile, in its family's colour.</summary>
+    private static FrameworkElement BuildThumbnail(GalleryMachine machine) => BuildClassicThumbnail(machine.FamilyAccent);
+
+    /// <summary>A drawn tile: <paramref name="accent"/> at the top fading to the wall's black.</summary>
+    private static FrameworkElement BuildClassicThumbnail(string accent) => new Border
+    {
+        Background = new LinearGradientBrush
+        {
+            StartPoint = new(0, 0),
+            EndPoint = new(0, 1),
+            GradientStops =
+            {
+                new GradientStop { Color = HexColor.Parse(accent, GalleryFamilyDefault), Offset = 0 },
+                new GradientStop { Color = Hex(0x0B, 0x0D, 0x12), Offset = 1 },
+            },
+        },
+    };
 }
