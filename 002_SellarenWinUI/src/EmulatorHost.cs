@@ -157,7 +157,7 @@ public abstract partial class EmulatorHost : IDisposable
     {
         get
         {
-            var line = BoardExtension?.Status ?? Wiring.StatusLine();
+            var line = _session.Task?.Status ?? BoardExtension?.Status ?? Wiring.StatusLine();
             return _notice is null ? line : line + "  -  " + _notice;
         }
     }
@@ -345,7 +345,6 @@ public abstract partial class EmulatorHost : IDisposable
     }
 
     /// <summary>One pass under the lock: the queued changes, then a slice of the machine when it is stepping.</summary>
-    /// <remarks>A machine whose slice throws stops there with the fault; the window shows it.</remarks>
     internal void RunPass(bool step = true)
     {
         lock (SyncRoot)
@@ -366,10 +365,16 @@ public abstract partial class EmulatorHost : IDisposable
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                _runFault = "The machine stopped: " + ex.Message;
-                OpenLog.Write($"host: {RomName} stopped: {ex}");
+                Stop(ex);
             }
         }
+    }
+
+    /// <summary>Stops the machine where it failed; the window shows why as its fault.</summary>
+    private void Stop(Exception ex)
+    {
+        _runFault = "The machine stopped: " + ex.Message;
+        OpenLog.Write($"host: {RomName} stopped: {ex}");
     }
 
     /// <summary>Builds the frame the window reads next, and those of the stations this machine drives.</summary>
@@ -378,10 +383,18 @@ public abstract partial class EmulatorHost : IDisposable
         CabinetFrame frame;
         lock (SyncRoot)
         {
-            frame = _session.BuildFrame(_paused);
-            if (BoardExtension is { DrivesLinkedBoards: true })
+            try
             {
-                foreach (var member in _members) member._latest = member._session.BuildFrame(_paused);
+                frame = _session.BuildFrame(_paused);
+                if (BoardExtension is { DrivesLinkedBoards: true })
+                {
+                    foreach (var member in _members) member._latest = member._session.BuildFrame(_paused);
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Stop(ex);
+                return;
             }
         }
         if (Pace.IsBehind && Pace.LastWindowRatio is { } ratio)
@@ -402,13 +415,20 @@ public abstract partial class EmulatorHost : IDisposable
     /// <summary>The board's time since power-on, in milliseconds.</summary>
     private double BoardMs() => Board.ClockHz > 0 ? Board.Cycles * 1000.0 / Board.ClockHz : 0;
 
+    /// <summary>Starts the task the machine's wiring names for a view, unless one is running.</summary>
+    public bool StartTask(string viewId)
+    {
+        lock (SyncRoot) return _session.StartTask(viewId);
+    }
+
     /// <summary>Resets the machine, as its reset line would, keeping its RAM.</summary>
     public void Reset()
     {
         lock (SyncRoot)
         {
+            var meters = CaptureMeterState();
             _session.Reset();
-            Rebase(CaptureMeterState());
+            Rebase(meters);
             _runFault = null;
         }
     }
