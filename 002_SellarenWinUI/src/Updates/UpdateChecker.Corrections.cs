@@ -15,7 +15,7 @@ public static partial class UpdateChecker
     {
         if (!Uri.TryCreate(manifest.CorrectionsUrl, UriKind.Absolute, out var address) || layoutsFolder is null || !Directory.Exists(layoutsFolder))
             return false;
-        string target = Path.Combine(layoutsFolder, Path.GetFileName(address.LocalPath));
+        string target = Path.Combine(layoutsFolder, BundleProfileHeals.FileName);
         try
         {
             byte[] table = await Http.GetByteArrayAsync(address, cancel);
