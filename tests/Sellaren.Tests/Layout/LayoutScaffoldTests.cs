@@ -1,3 +1,4 @@
+using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Core.Buttons;
 using Sellaren.Core.Money;
 using Sellaren.Layout;
@@ -37,5 +38,26 @@ public class LayoutScaffoldTests
         var back = LayoutJson.Deserialize(LayoutJson.Serialize(manifest));
         Assert.Equal(manifest.Elements.Select(e => (e.GetType(), e.Id, e.X, e.Y)), back.Elements.Select(e => (e.GetType(), e.Id, e.X, e.Y)));
         Assert.Equal(ImageButtonFit.Exact, back.ImageButtonFit);
+    }
+
+    [Fact]
+    public void StarterBindsTheRomsByHashCarriesOnlyTheFilesGivenAndSavesAsABundle()
+    {
+        byte[] game = [1, 2, 3], pageB = [4, 5];
+        var starter = CabinetLayoutBuilder.BuildStarter(new RomProfile { Name = "Test", Cabinet = Sellaren.Core.Boards.Electrocoin.Cabinet.FlatTop }, game, "game.bin",
+            soundRom: null!, soundRomFileName: null!, "s1", "Starter", new Dictionary<string, byte[]>(), new Dictionary<int, string>(), pageB, "pageb.bin");
+
+        using var stream = new MemoryStream();
+        LayoutBundleWriter.Write(starter, stream);
+        stream.Position = 0;
+        var back = LayoutBundleReader.Read(stream);
+
+        Assert.Equal([(RomRole.Game, AssetHash.Sha256Hex(game)), (RomRole.Sound, null), (RomRole.GamePageB, AssetHash.Sha256Hex(pageB))],
+            back.Manifest.Roms.Select(r => (r.Role, r.Sha256)));
+        Assert.Equal(["game.bin", "pageb.bin"], back.Roms.Keys.Order());
+        Assert.Equal(Sellaren.Core.Boards.Electrocoin.Cabinet.FlatTop, back.Manifest.Cabinet);
+        Assert.Equal(3, back.Manifest.Elements.OfType<ReelElement>().Count());
+        Assert.Equal([CoinDenomination.OnePenny, CoinDenomination.TwoPence, CoinDenomination.FivePence, CoinDenomination.TenPence],
+            back.Manifest.Elements.OfType<ButtonElement>().Where(b => b.Coin is not null).Select(b => b.Coin!.Value).Order());
     }
 }
