@@ -8,7 +8,7 @@ namespace Sellaren.Layout.Editing;
 public static class KeyChordRules
 {
 	/// <summary>A key plus the modifier mask.</summary>
-	public readonly record struct Chord(int Key, int Modifiers);
+	public readonly record struct Chord(int Key, int Modifiers = 0);
 
 	/// <summary>
 	/// What the editor holds onto before anything else sees it. One list, so the hint that says so

@@ -11,6 +11,7 @@ using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Pluto6.Format;
+using LayoutBundle = Sellaren.Layout.LayoutBundle;
 using Sellaren.Layout.Editing;
 
 namespace Sellaren.Cabinet.Boards.Pluto6;

@@ -9,6 +9,7 @@ using Sellaren.Core.Boards.Pluto6.Memory;
 using Sellaren.Core.Boards.Pluto6.Programs;
 using Sellaren.Core.Boards.Pluto6.Storage;
 using Sellaren.Layout.Boards.Pluto6.Format;
+using RomRole = Sellaren.Layout.RomRole;
 
 namespace Sellaren.Cabinet.Boards.Pluto6.Engine;
 
