@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Sellaren.Layout.Simulation.Runtime;
 
 namespace Sellaren.WinUI;
 
