@@ -242,7 +242,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
     {
         // The check is deferred at low priority, so focus is taken back only if the bar item still
         // holds it once the current input has settled.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             // With no XamlRoot there is no focus to inspect.
             if (_editMode || !_layoutOpen || RootGrid.XamlRoot == null)
@@ -523,7 +523,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         // remove it again.
         var info = SaveStateStore.Create(
             _host.BatteryPath, name, _host.RomSha, _host.RomName,
-            gamesPlayed: stats.GamesPlayed, stats: stats);
+            spinIndex: stats.GamesPlayed, stats: stats);
         byte[] blob = _host.CaptureSaveState();
         try
         {

@@ -163,5 +163,5 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
     public bool ReelPositionsRunBackwards => true;
 
     public int ReelOffset(FmlRecord record, bool reversed)
-        => FmlReelOffset.Of(record, reversed, modulo: -1);
+        => FmlReelOffset.Of(record, reversed, DrawTerm);
 }
