@@ -16,7 +16,7 @@ public static class DipBanks
     public const string Interface = "dipBank";
 
     /// One bank as a fitment.
-    public static DeviceFitment Fitted(string id, byte value)
+    public static DeviceFitment Fitted(string id, byte value = 0)
         => DeviceCatalogueSupport.ToJson(Spec(id, value), new DeviceTiming(1000000L, 1L));
 
     /// Banks dip1, dip2, ... as fitments.

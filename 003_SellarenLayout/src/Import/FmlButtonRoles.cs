@@ -58,7 +58,7 @@ public static class FmlButtonRoles
     /// <summary>
     /// The role names of the start, hold and collect inputs, by input number.
     /// </summary>
-    public static Dictionary<int, string> Of(int? start, IReadOnlyList<int> holds, int? collect)
+    public static Dictionary<int, string> Of(int? start, IReadOnlyList<int>? holds = null, int? collect = null)
     {
         var roles = new Dictionary<int, string>();
         // Negative inputs are skipped. TryAdd keeps the first role given to an input, so start

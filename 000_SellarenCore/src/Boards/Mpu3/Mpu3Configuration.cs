@@ -16,8 +16,8 @@ public sealed record Mpu3Configuration
     /// <summary>The resting switch levels, one byte a column.</summary>
     public byte[] Switches { get; init; }
 
-    public byte Dip1 { get; init; }
-    public byte Dip2 { get; init; }
+    public int Dip1 { get; init; }
+    public int Dip2 { get; init; }
     public IReadOnlyList<int> CoinInputs { get; init; } = [];
     /// <summary>The coin lines and what each coin is worth.</summary>
     public IReadOnlyList<(int Input, int Pence)> Coins { get; init; } = [];

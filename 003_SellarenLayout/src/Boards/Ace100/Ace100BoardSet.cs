@@ -162,7 +162,7 @@ public sealed class Ace100BoardSet : IBoardSet
         };
         // Counts as joined only when the high 2 KB holds any byte other than 0xFF; a padded 2 KB
         // ROM gives false.
-        var joined = Array.IndexOfAnyExcept(image.AsSpan(2048), (byte)0xFF) >= 0;
+        var joined = image.AsSpan(2048).IndexOfAnyExcept((byte)0xFF) >= 0;
         var profile = Generate(image, Identify(image, joined), BareProgram.Synthesise("ACE100", Path.GetFileName(path)).Text);
         return new Ace100BoardSet(Path.GetFileNameWithoutExtension(path), profile, image, battery: null)
             { Money = KnownMoney.Find(BoardKey, profile.ProgramRomSha1) };

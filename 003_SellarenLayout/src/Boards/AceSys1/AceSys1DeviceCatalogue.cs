@@ -68,12 +68,12 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
                         $"Latched coil drive {i + 1}: IC25 port C address {7 - 2 * (i % 3)}"
                         + (i == 3 ? " with port B bit 6 set" : null))).Append(
                 new ConnectionPoint("opto", "ic37c", ConnectionDirection.Input,
-                    "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Expandable: true)).ToArray(),
+                    "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Shared: true)).ToArray(),
             DeviceKind.Reels => AceSys1Connections.ReelUnits.Select((p, i) =>
                 new ConnectionPoint("unit", p, ConnectionDirection.Output,
                     $"Reel drive {i + 1}: step IC25 port C bit {i}, direction bit {i + 4}")).Concat([
                 new ConnectionPoint("opto", "ic37c", ConnectionDirection.Input,
-                    "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Expandable: true),
+                    "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Shared: true),
                 new ConnectionPoint("opto", "ic37b7", ConnectionDirection.Input,
                     "Opto on IC37 port B bit 7, no symbol pulses (one reel only)")]).ToArray(),
             DeviceKind.Tube =>

@@ -190,10 +190,10 @@ public sealed class Adder5BoardSet : IBoardSet
 
         // The files stay separate for the board; only BareSettings sees them joined by
         // Adder5Rom.BuildImage.
-        IReadOnlyList<byte[]> files = [.. RomImage.Load(program)];
+        IReadOnlyList<byte[]> files = [RomImage.Load(program)];
         GamFile flash = BareProgram.Synthesise("ADDER5", Path.GetFileName(program));
         Adder5Profile profile = Adder5ProfileGenerator.Generate(
-            files, flash.Text, decodedLayout: null, screenOrientation: null);
+            files, flash.Text, sections: null, screenOrientations: null);
         profile = profile with { Scorpion5 = BareSettings(profile.Scorpion5, Adder5Rom.BuildImage(files)) };
 
         string name = Path.GetFileNameWithoutExtension(program);
@@ -334,9 +334,9 @@ public sealed class Adder5BoardSet : IBoardSet
         int startInput = main.StartInput;
         var start = Scorpion5SwitchTable.Read(image).FirstOrDefault(static e => e.Name == "START");
         // Only a non-negative input that differs from the profile's replaces it.
-        if (start.Input >= 0 && start.Input != startInput)
+        if (start.Switch >= 0 && start.Switch != startInput)
         {
-            startInput = start.Input;
+            startInput = start.Switch;
             generated.Add(FormattableString.Invariant(
                 $"Start is switch {startInput}, the program's switch-name table's START"));
         }

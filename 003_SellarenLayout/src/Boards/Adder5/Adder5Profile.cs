@@ -47,7 +47,7 @@ public sealed record Adder5Profile
     /// The profile half shared with the Scorpion 5: the facts of the program ROM, which
     /// Scorpion5Profile.ToConfiguration applies.
     /// </summary>
-    public required Scorpion5Profile Scorpion5 { get; init; }
+    public required Scorpion5Profile Scorpion5 { get; set; }
 
     /// <summary>Human-readable record of how the profile was derived.</summary>
     public string? Provenance { get; init; }

@@ -22,7 +22,7 @@ public static class Adder5ProfileGenerator
     public static Adder5Profile Generate(
         IReadOnlyList<byte[]> programRom,
         string gamText,
-        FmlSections sections,
+        FmlSections? sections,
         IReadOnlyList<int>? screenOrientations)
     {
         ArgumentNullException.ThrowIfNull(programRom);

@@ -98,9 +98,9 @@ public sealed class AstraFmlBinding : IFmlBoardBinding
         // Each colour is set only when the record carries it, so a missing slot leaves the
         // element's own default.
         if (record.SpecificColour(AstraAlphaDisplay.GlowSlot) is { } glow)
-            shape.GlowColour = Opaque(glow);
+            shape = shape with { GlowColour = Opaque(glow) };
         if (record.SpecificColour(AstraAlphaDisplay.GlassSlot) is { } glass)
-            shape.GlassColour = Opaque(glass);
+            shape = shape with { GlassColour = Opaque(glass) };
         return shape;
     }
 

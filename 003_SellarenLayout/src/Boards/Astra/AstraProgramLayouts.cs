@@ -250,7 +250,7 @@ public sealed class AstraProgramLayouts : IProgramLayouts
 
         // The game's own layout, when it has one, replaces the plain starter.
         LayoutManifest built = manifest;
-        IReadOnlyDictionary<string, byte[]>? importedAssets = null;
+        Dictionary<string, byte[]>? importedAssets = null;
         // This caption note is returned with the bundle; the steps below only append to it.
         var row = bare
             ? $"A plain starter layout was built for {set.Name} from its program image; DIPs and keys are 0, " +

@@ -97,13 +97,13 @@ public sealed class BlackBoxProgramLayouts : IProgramLayouts
         {
             // The import is laid over the starter manifest, so its elements replace the plain
             // title and reels.
-            manifest = import.ApplyTo(manifest);
+            manifest = import.ApplyTo(manifest, []);
             first = import.Assets;
             // Must run after ApplyTo, because the coins are read from the imported manifest's
             // buttons.
             profile = CompleteProfile(profile, import, manifest);
         }
-        LayoutBundle bundle = new(manifest, first, roms) { ProfileJson = BlackBoxBoardSet.ProfileJson(profile, set.Name) }
+        LayoutBundle bundle = new LayoutBundle(manifest, first, roms) { ProfileJson = BlackBoxBoardSet.ProfileJson(profile, set.Name) }
             .WithOtherEntries(set.FactoryEntries());
         string note = image
             ? "A plain starter layout was built for " + set.Name + " from its program image; "

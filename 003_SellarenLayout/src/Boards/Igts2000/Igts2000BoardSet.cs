@@ -231,7 +231,7 @@ public sealed class Igts2000BoardSet : IBoardSet
         var vfd = whole.Length - programLength;
         var roms = Igts2000Roms.Split(whole, vfd >= 131072, vfd >= 131072 ? vfd - 131072 : vfd);
         var synthesised = BareProgram.Synthesise("IGTS2000", Path.GetFileName(path));
-        var profile = Igts2000ProfileGenerator.Generate(roms, synthesised.Text);
+        var profile = Igts2000ProfileGenerator.Generate(roms, synthesised.Text, controls: null);
         return new Igts2000BoardSet(Path.GetFileNameWithoutExtension(path), profile, roms, null, null) { Money = KnownMoney.Find(BoardKey, profile.GameRomSha1) };
     }
 

@@ -16,11 +16,11 @@ public static class ImpactKnownRamMaps
     /// <summary>The coin table shared by the listed builds.</summary>
     public static readonly IReadOnlyList<ImpactCoinProfile> ReelMoneyCoins =
     [
-        new ImpactCoinProfile(Pence: 1, Credits: 100),
-        new ImpactCoinProfile(Pence: 2, Credits: 50),
-        new ImpactCoinProfile(Pence: 4, Credits: 20),
-        new ImpactCoinProfile(Pence: 8, Credits: 10),
-        new ImpactCoinProfile(Pence: 32, Credits: 5),
+        new ImpactCoinProfile(Line: 1, Pence: 100),
+        new ImpactCoinProfile(Line: 2, Pence: 50),
+        new ImpactCoinProfile(Line: 4, Pence: 20),
+        new ImpactCoinProfile(Line: 8, Pence: 10),
+        new ImpactCoinProfile(Line: 32, Pence: 5),
     ];
 
     /// <summary>

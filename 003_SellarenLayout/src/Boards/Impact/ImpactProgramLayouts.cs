@@ -93,7 +93,7 @@ public sealed class ImpactProgramLayouts : IProgramLayouts
             ? SetFolder.Find(programPath, layoutName) : null;
         // A name that resolves to a file the importer does not recognise is treated as no layout.
         var layoutFile = layoutPath is not null && FmlImporter.IsLayoutFile(layoutPath) ? layoutPath : null;
-        IReadOnlyDictionary<string, byte[]>? layoutAssets = null;
+        Dictionary<string, byte[]>? layoutAssets = null;
         // This message is replaced when the import succeeds and extended when it fails.
         string message = !gam
             ? "A plain starter layout was built for " + set.Name + " from its program image; " +

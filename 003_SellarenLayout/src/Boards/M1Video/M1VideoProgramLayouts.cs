@@ -74,9 +74,9 @@ public sealed class M1VideoProgramLayouts : IProgramLayouts
                     AssetHash.Sha256Hex(r.Value)))],
                 Elements = Elements(set)
             },
-            ProfileJson: null!,
+            assets: null,
             roms,
-            RenderAssets: null!);
+            nodes: null);
         bundle.ProfileJson = M1VideoBoardSet.ProfileJson(set.Profile, set.Name);
         LayoutBundle starter = bundle.WithOtherEntries(set.FactoryEntries());
 

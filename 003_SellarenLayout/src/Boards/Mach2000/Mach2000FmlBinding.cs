@@ -25,9 +25,9 @@ public sealed class Mach2000FmlBinding : IFmlBoardBinding
     public LayoutElement? BoardElement(FmlRecord record)
     {
         ArgumentNullException.ThrowIfNull(record);
-        // Only type $10 records become elements, each read as a RAM matrix from digit 0; a null
+        // Only type $10 records become elements, each read as a RAM matrix from grid 0; a null
         // record throws before the type is read.
-        return record.Type == 0x10 ? FmlDotGrids.RamMatrix(record, digit: 0) : null;
+        return record.Type == 0x10 ? FmlDotGrids.RamMatrix(record, grid: 0) : null;
     }
 
     /// <inheritdoc />

@@ -130,7 +130,7 @@ public sealed class Mps2ProgramLayouts : IProgramLayouts
         {
             (import, note) = ImportLayout(programPath, gam);
         }
-        IReadOnlyDictionary<string, byte[]>? assets = null;
+        Dictionary<string, byte[]>? assets = null;
         Mps2Profile profile = set.Profile;
         if (import is not null)
         {
@@ -284,25 +284,24 @@ public sealed class Mps2ProgramLayouts : IProgramLayouts
     private static ButtonElement CoinButton(int pence, double x, double y, double width, double height,
         bool hidden)
     {
-        var button = new ButtonElement
+        return new ButtonElement
         {
             Id = "coin" + pence.ToString(System.Globalization.CultureInfo.InvariantCulture),
             Name = "Coin " + Mps2Panel.CoinLabel(pence),
             Caption = Mps2Panel.CoinLabel(pence),
             Coin = Mps2Panel.Denomination(pence),
+            // Pence only where no denomination names the coin; the standard key where one does.
+            CoinPence = Mps2Panel.Denomination(pence) is { } d ? null : pence,
+            Key = Mps2Panel.Denomination(pence) is { } c
+                ? new KeyChord(Import.StandardCoinKeys.For(c))
+                : null,
+            // Only HiddenCoins passes true, so the starter's own coin row stays visible.
+            HideInViewMode = hidden,
+            X = x,
+            Y = y,
+            Width = width,
+            Height = height,
         };
-        // Pence only where no denomination names the coin; the standard key where one does.
-        button.CoinPence = Mps2Panel.Denomination(pence) is { } d ? null : pence;
-        button.Key = Mps2Panel.Denomination(pence) is { } c
-            ? new KeyChord(Import.StandardCoinKeys.For(c))
-            : null;
-        // Only HiddenCoins passes true, so the starter's own coin row stays visible.
-        button.HideInViewMode = hidden;
-        button.X = x;
-        button.Y = y;
-        button.Width = width;
-        button.Height = height;
-        return button;
     }
 
     /// <summary>

@@ -98,7 +98,7 @@ public sealed class Mpu1ProgramLayouts : IProgramLayouts
             int closed = result.ClosedSwitches.Where(i => i is >= 0 and < 8).Aggregate(0, (bits, i) => bits | 1 << i);
             if (closed != 0) profile = profile! with { Switches = closed };
         }
-        LayoutBundle bundle = new(manifest, assets, images, null)
+        LayoutBundle bundle = new LayoutBundle(manifest, assets, images, null)
         {
             ProfileJson = Mpu1BoardSet.ProfileJson(profile!, name!),
         }.WithOtherEntries(set!.FactoryEntries());

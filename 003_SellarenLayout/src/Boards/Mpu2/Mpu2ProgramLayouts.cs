@@ -177,7 +177,7 @@ public sealed class Mpu2ProgramLayouts : IProgramLayouts
         ArgumentNullException.ThrowIfNull(import);
 
         // Switches that InputSwitch maps to no bank (Bank below 0) are dropped.
-        var keys = import.ClosedSwitches.Where(i => Mpu2Board.InputSwitch(i).Bank >= 0).ToArray();
+        var keys = import.ClosedSwitches.Where(i => Mpu2Board.InputSwitch(i).Byte >= 0).ToArray();
         if (keys.Length == 0)
         {
             // Nothing to close, so the profile and its provenance stay untouched.

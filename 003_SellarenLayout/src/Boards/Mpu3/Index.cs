@@ -43,7 +43,7 @@ public static class Mpu3Panel
         // text such as "-1" or " 9" fails to parse. A reference that fails to parse or names no
         // switch yields null and does not fall back.
         if (button.Input is { } reference)
-            return int.TryParse(reference, NumberStyles.None, CultureInfo.InvariantCulture, out var input) && Mpu3Board.InputSwitch(input).Switch >= 0 ? input : null;
+            return int.TryParse(reference, NumberStyles.None, CultureInfo.InvariantCulture, out var input) && Mpu3Board.InputSwitch(input).Input >= 0 ? input : null;
         return Input(button.Button, profile);
     }
 

@@ -257,7 +257,7 @@ public sealed class Mpu3ProgramLayouts : IProgramLayouts
         // never takes one of them.
         var keyFor = StandardCoinKeys.Allocator(new HashSet<int>(placed.Where(b => b.Key is not null).Select(b => b.Key!.Key)));
         double x = 4;
-        foreach (var (_, pence) in set.Profile.Coins().Where(c => !coins.Contains(c.pence)))
+        foreach (var (_, pence) in set.Profile.Coins().Where(c => !coins.Contains(c.Pence)))
         {
             // Each button is 20 tall and sits 24 above the foot, leaving a 4-unit margin. On a
             // canvas shorter than 24 it is pinned to the top. Buttons step by 44: 40 wide plus 4

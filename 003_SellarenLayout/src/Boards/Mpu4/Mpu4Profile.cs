@@ -359,4 +359,8 @@ public sealed record Mpu4Profile
     {
         return Convert.FromHexString(hex.Replace(" ", "", StringComparison.Ordinal));
     }
+
+    /// <summary>The bytes as the hex <see cref="FromHex"/> reads back: two upper-case digits a byte, a space between.</summary>
+    public static string ToHex(ReadOnlySpan<byte> bytes) =>
+        string.Join(' ', bytes.ToArray().Select(b => b.ToString("X2", System.Globalization.CultureInfo.InvariantCulture)));
 }

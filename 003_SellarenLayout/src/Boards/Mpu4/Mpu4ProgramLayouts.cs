@@ -199,7 +199,7 @@ public sealed class Mpu4ProgramLayouts : IProgramLayouts
             : ImportLayout(programPath, files, set.Profile.CoinMech);
         FmlImport? fml = imported?.Import;
         string? error = imported?.Error;
-        IReadOnlyDictionary<string, byte[]>? artwork = null;
+        Dictionary<string, byte[]>? artwork = null;
         if (fml != null)
         {
             // The artwork replaces the glass; every element the game needs and the layout lacks is

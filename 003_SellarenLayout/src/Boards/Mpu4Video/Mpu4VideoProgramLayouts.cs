@@ -284,7 +284,7 @@ public sealed class Mpu4VideoProgramLayouts : IProgramLayouts
     }
 
     private static VideoScreenElement Monitor(double x, double y, double width, double height) =>
-        new() { Id = "monitor", Name = "Monitor", Source = VideoScreenSource.Monitor, Fit = ImageFit.Fill, X = x, Y = y, Width = width, Height = height };
+        new() { Id = "monitor", Name = "Monitor", Source = VideoSource.Monitor, Fit = ImageFit.Fill, X = x, Y = y, Width = width, Height = height };
 
     /// <summary>
     /// Finds and imports the .gam's layout from the set's folder: the saved layout's glass, its images and

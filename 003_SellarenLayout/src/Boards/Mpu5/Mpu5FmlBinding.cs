@@ -41,9 +41,7 @@ public sealed class Mpu5FmlBinding : IFmlBoardBinding
         {
             // The denomination is set when the pence match one. Raw pence are kept only when they
             // match none, so 25 gives no Coin and CoinPence 25.
-            ButtonElement bound = button with { Coin = Denomination(pence) };
-            bound.CoinPence = Denomination(pence) is null ? pence : null;
-            return bound;
+            return button with { Coin = Denomination(pence), CoinPence = Denomination(pence) is null ? pence : null };
         }
 
         // NONE on every hopper row is not one of the switches.

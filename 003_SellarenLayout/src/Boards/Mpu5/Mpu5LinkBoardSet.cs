@@ -94,16 +94,15 @@ public sealed class Mpu5LinkBoardSet : IBoardSet
         }
         // The "embeddedContent" feature is added only when it is absent, so it never appears
         // twice.
-        return seatStarter.WithOtherEntries(entries) with
+        var bundle = seatStarter.WithOtherEntries(entries);
+        bundle.Manifest = seatStarter.Manifest with
         {
-            Manifest = seatStarter.Manifest with
-            {
-                Board = BoardKey,
-                RequiredFeatures = seatStarter.Manifest.RequiredFeatures.Contains("embeddedContent")
-                    ? seatStarter.Manifest.RequiredFeatures
-                    : [.. seatStarter.Manifest.RequiredFeatures, "embeddedContent"],
-            },
+            Board = BoardKey,
+            RequiredFeatures = seatStarter.Manifest.RequiredFeatures.Contains("embeddedContent")
+                ? seatStarter.Manifest.RequiredFeatures
+                : [.. seatStarter.Manifest.RequiredFeatures, "embeddedContent"],
         };
+        return bundle;
     }
 
     public Sellaren.Core.Boards.IBoard CreateBoard() => CreateLinkBoard();

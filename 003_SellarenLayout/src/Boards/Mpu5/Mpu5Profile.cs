@@ -173,8 +173,8 @@ public sealed record Mpu5Profile
     public Mpu5Profile WithLayoutReelSteps(IReadOnlyList<Import.FmlRecord> records)
     {
         ArgumentNullException.ThrowIfNull(records);
-        var reels = Import.FmlReelOptoProfile.FromRecords(records);
-        var steps = Import.FmlReelOptoProfile.StepsPerReel(reels);
+        var reels = Import.FmlReelOptoProfile.FromRecords(records, Reels);
+        var steps = Import.FmlReelOptoProfile.StepsPerReel(reels, Reels, Import.FmlLayoutDiagnostics.MachineSteps);
         if (steps is null)
         {
             return this;

@@ -190,7 +190,7 @@ public sealed class Mpu5ProgramLayouts : IProgramLayouts
         };
 
         var (import, presentation) = Import(layoutBytes, gam);
-        var assets = (IReadOnlyDictionary<string, byte[]>?)null;
+        var assets = (Dictionary<string, byte[]>?)null;
         if (import is not null)
         {
             // The £1 coin's standard key is freed for the £1 coin before the missing elements are added.

@@ -6,7 +6,7 @@ namespace Sellaren.Layout.Boards.Mpu6;
 /// </summary>
 public static class Mpu6KnownMoney
 {
-    public static (IReadOnlyList<string> Addresses, IReadOnlyList<string> Values)? For(string imageSha256)
+    public static (IReadOnlyList<string> Credit, IReadOnlyList<string> Bank)? For(string imageSha256)
     {
         ArgumentNullException.ThrowIfNull(imageSha256);
         // Case is ignored, so upper- or lower-case hex digests match; an unknown hash gives null,

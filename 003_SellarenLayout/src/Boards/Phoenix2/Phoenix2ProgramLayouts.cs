@@ -92,7 +92,7 @@ public sealed class Phoenix2ProgramLayouts : IProgramLayouts
         {
             // The import is applied over the generated manifest rather than replacing it; its
             // artwork travels as the bundle's assets beside the ROMs.
-            manifest = imported.ApplyTo(manifest);
+            manifest = imported.ApplyTo(manifest, []);
             assets = imported.Assets;
         }
         // The factory entries always ride along, whether or not a layout was imported.

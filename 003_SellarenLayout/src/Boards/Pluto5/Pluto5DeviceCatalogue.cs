@@ -72,9 +72,9 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc/>
     public DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set)
     {
-        // DIP banks never come from the profile's specs; the default is bank 0 under the id "dip".
+        // DIP banks never come from the profile's specs; the default is one bank, all off, under the id "dip".
         if (kind == DeviceKind.DipBank)
-            return DipBanks.Fitted(id: "dip", bankIndex: 0);
+            return DipBanks.Fitted("dip");
         // If a kind is absent from the profile's defaults, GenericSpec fills in, and it throws for
         // a kind outside CarriedKinds.
         return DeviceCatalogueSupport.ToJson(DefaultSpecs(set).First(kind) ?? GenericSpec(kind),

@@ -101,7 +101,7 @@ public sealed class Pluto5ProgramLayouts : IProgramLayouts
             // alpha display goes at the canvas height plus 10. For example, on a 480-high canvas
             // it sits at 490, is 60 high, and the sheet becomes 490 + 60 + 10 = 560.
             double? height = below.Length is 0 ? fmlImport.CanvasHeight : below.Max(e => e.Y + e.Height) + 10;
-            manifest = fmlImport.ApplyTo(manifest, unplaced, sheetHeight: height);
+            manifest = fmlImport.ApplyTo(manifest, unplaced, canvasHeight: height);
             // The start input comes from the profile when it is non-negative, otherwise from the
             // automatic player's start.
             manifest = FmlButtonRoles.Name(manifest, FmlButtonRoles.Of(

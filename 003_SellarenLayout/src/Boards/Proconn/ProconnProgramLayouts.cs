@@ -65,7 +65,7 @@ public sealed class ProconnProgramLayouts : IProgramLayouts
             // A synthesised set description for a bare image lets the rest of this method read
             // gam.Rom and gam.Layout the same way in both cases.
             gam = fromImage ? BareProgram.Synthesise("PROCONN", Path.GetFileName(programPath)) : GamFile.Load(programPath);
-            set = fromImage ? ProconnBoardSet.FromImage(programPath) : ProconnBoardSet.FromGam(programPath, settingsPath: null);
+            set = fromImage ? ProconnBoardSet.FromImage(programPath) : ProconnBoardSet.FromGam(programPath, ram: null);
         }
         catch (Exception e) when (e is IOException or InvalidDataException or FormatException or UnauthorizedAccessException or ArgumentException)
         {

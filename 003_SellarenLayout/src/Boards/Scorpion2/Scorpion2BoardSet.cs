@@ -150,7 +150,7 @@ public sealed class Scorpion2BoardSet : IBoardSet
         List<byte[]> program = [RomImage.Load(path)];
         // The single image is the whole program; there is no slave ROM, sound or battery.
         var gam = BareProgram.Synthesise("SCORPION2", Path.GetFileName(path));
-        var profile = Scorpion2ProfileGenerator.Generate(program, gam.Text, slaveRom: null);
+        var profile = Scorpion2ProfileGenerator.Generate(program, gam.Text);
         return new Scorpion2BoardSet(Path.GetFileNameWithoutExtension(path), profile, program, null, null)
         {
             Money = KnownMoney.Find(BoardKey, profile.ProgramRomSha1, null),

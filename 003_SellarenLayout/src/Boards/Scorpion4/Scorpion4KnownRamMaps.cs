@@ -58,11 +58,11 @@ public static class Scorpion4KnownRamMaps
             Credit = [new(128)],
             Wagered =
             [
-                new(4160, bytes: 4, units: 100), new(4176),
+                new(4160, Bytes: 4, Pence: 100), new(4176),
             ],
             Won =
             [
-                new(4192, bytes: 4, units: 100), new(4208),
+                new(4192, Bytes: 4, Pence: 100), new(4208),
             ],
             GamePercent = new Scorpion4RamCellProfile(4288),
         },

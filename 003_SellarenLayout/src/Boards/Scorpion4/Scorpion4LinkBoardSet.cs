@@ -129,8 +129,8 @@ public sealed class Scorpion4LinkBoardSet : IBoardSet
         {
             // Only the seat runs live and takes the given battery and sample rate.
             var configuration = u == SeatIndex
-                ? Units[u].Configuration(live: true, battery: seatBattery, sampleRate: sampleRate)
-                : Units[u].Configuration(live: false);
+                ? Units[u].Configuration(audio: true, battery: seatBattery, sampleRate: sampleRate)
+                : Units[u].Configuration(audio: false);
             // Each cartridge's random module is seeded apart from the others by its unit index.
             return configuration with { RandomModuleSeed = configuration.RandomModuleSeed + (ulong)u };
         }

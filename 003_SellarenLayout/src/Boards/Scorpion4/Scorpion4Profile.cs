@@ -260,4 +260,8 @@ public sealed partial record Scorpion4Profile
     /// </summary>
     public static byte[] FromHex(string hex) =>
         Convert.FromHexString(hex.Replace(" ", string.Empty, StringComparison.Ordinal));
+
+    /// <summary>The bytes as the hex <see cref="FromHex"/> reads back: two upper-case digits a byte, a space between.</summary>
+    public static string ToHex(ReadOnlySpan<byte> bytes) =>
+        string.Join(' ', bytes.ToArray().Select(b => b.ToString("X2", System.Globalization.CultureInfo.InvariantCulture)));
 }

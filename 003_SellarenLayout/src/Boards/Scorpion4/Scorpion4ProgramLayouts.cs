@@ -114,8 +114,8 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
         for (int i = 0; i < group.Units.Count; i++)
         {
             sets.Add(i == at
-                ? Scorpion4BoardSet.Load(starter, DipFactory: null)
-                : Scorpion4BoardSet.Load(SingleStarter(group.Units[i].Path).Bundle, DipFactory: null));
+                ? Scorpion4BoardSet.Load(starter)
+                : Scorpion4BoardSet.Load(SingleStarter(group.Units[i].GamPath).Bundle));
         }
 
         // Index 0 of a link group is the top box, and every other unit is a player.
@@ -137,7 +137,7 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
         // Only the linking unit at index 0 names another unit to play from (the first slave).
         // Slaves and unlinked games get null.
         return Scorpion4LinkGroup.Of(programPath) is { } group && group.IndexOf(programPath) == 0
-            ? group.Units[1].Path
+            ? group.Units[1].GamPath
             : null;
     }
 
@@ -163,7 +163,7 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
             // exception propagates unchanged.
             set = image
                 ? Scorpion4BoardSet.FromImage(programPath)
-                : Scorpion4BoardSet.FromGam(programPath, DipFactory: null);
+                : Scorpion4BoardSet.FromGam(programPath);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or FormatException
                                    or UnauthorizedAccessException or ArgumentException)
@@ -248,13 +248,13 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
             Elements = Plain(set.Name, profile),
         };
 
-        IReadOnlyDictionary<string, byte[]>? assets = null;
+        Dictionary<string, byte[]>? assets = null;
         if (imported is not null)
         {
             manifest = imported.ApplyTo(
                 manifest,
                 Unplaced(profile, imported.Elements, imported.CanvasHeight),
-                renderScale: null);
+                canvasHeight: null);
             // Start is named from the explicit start input first and the autoplay Start second.
             // Plain() uses the opposite preference.
             manifest = FmlButtonRoles.Name(manifest, FmlButtonRoles.Of(

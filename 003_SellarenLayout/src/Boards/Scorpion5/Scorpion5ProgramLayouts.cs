@@ -97,7 +97,7 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
             Elements = Plain(set.Name, profile),
         };
 
-        IReadOnlyDictionary<string, byte[]>? assets = null;
+        Dictionary<string, byte[]>? assets = null;
         if (import is not null)
         {
             // The '#' key is freed from the imported buttons.

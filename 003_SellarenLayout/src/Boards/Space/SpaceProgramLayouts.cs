@@ -76,7 +76,7 @@ public sealed class SpaceProgramLayouts : IProgramLayouts
         var imported = bare ? (null, null) : ImportLayout(programPath, description, pcp: set.ReelMcu is not null);
         FmlImport? layout = imported.Item1;
         string? layoutNote = imported.Item2;
-        IReadOnlyDictionary<string, byte[]>? assets = null;
+        Dictionary<string, byte[]>? assets = null;
         if (layout is not null)
         {
             // Coins the imported layout does not place are still added, hidden, so every accepted

@@ -20,7 +20,7 @@ public static class SplusKnownRamMaps
             "7002E0C1AF119FC509A93B006037E8E97178310A",
             new SplusAutoplayProfile
             {
-                Credit = new Cell<ushort>(0x1020),
+                Credit = [0x1020],
                 CellBytes = 4,
                 Bcd = true,
                 CreditUnitPence = 5,

@@ -171,14 +171,16 @@ public sealed class SplusProgramLayouts : IProgramLayouts
         ButtonElement button = new() { Id = "coin" + pence, Name = "Coin " + SplusPanel.CoinLabel(pence), Caption = SplusPanel.CoinLabel(pence), Coin = SplusPanel.Denomination(pence) };
         // CoinPence is kept only for values that are not a standard denomination, and only those
         // lack a key.
-        button.CoinPence = button.Coin is null ? pence : null;
-        button.Key = button.Coin is { } known ? new KeyChord(StandardCoinKeys.For(known)) : null;
-        button.HideInViewMode = hidden;
-        button.X = x;
-        button.Y = y;
-        button.Width = width;
-        button.Height = height;
-        return button;
+        return button with
+        {
+            CoinPence = button.Coin is null ? pence : null,
+            Key = button.Coin is { } known ? new KeyChord(StandardCoinKeys.For(known)) : null,
+            HideInViewMode = hidden,
+            X = x,
+            Y = y,
+            Width = width,
+            Height = height,
+        };
     }
 
     /// <summary>The credit key a layout that drew none of its own is given, hidden in its bottom corner.</summary>

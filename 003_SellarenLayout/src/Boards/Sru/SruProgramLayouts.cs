@@ -97,7 +97,7 @@ public sealed class SruProgramLayouts : IProgramLayouts
         var imported = import.Item1;
         var importNote = import.Item2;
 
-        IReadOnlyDictionary<string, byte[]>? importedAssets = null;
+        Dictionary<string, byte[]>? importedAssets = null;
         if (imported is not null)
         {
             // The imported layout replaces the starter's face. Hidden coins are added for any

@@ -123,8 +123,7 @@ public static class Sys5ProfileGenerator
     /// <summary>The reel-opto definitions as the console reports them.</summary>
     public static string Describe(IEnumerable<FmlReelOptoProfile> optos) => string.Join(", ",
         optos.Select(o => string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"reel {o.Reel} type {o.OptoType} ({o.IndexStart}, {o.IndexEnd})" +
-            (o.Inverted ? " inverted" : string.Empty) + $" {o.Steps} steps")));
+            $"reel {o.Reel} type {o.OptoType} ({o.IndexStart}, {o.IndexEnd}){(o.Inverted ? " inverted" : string.Empty)} {o.Steps} steps")));
 
     /// <param name="bits">Printable LSB-first status text, e.g. <c>"00100001"</c>.</param>
     private static int ParseDip(string bits)

@@ -79,7 +79,7 @@ public sealed class Sys5ProgramLayouts : IProgramLayouts
         // An import is only attempted when the named file is found and is recognised as an FML
         // layout. Otherwise the plain glass stays.
         var source = layout is not null && FmlImporter.IsLayoutFile(layout) ? layout : null;
-        IReadOnlyDictionary<string, byte[]>? assets = null;
+        Dictionary<string, byte[]>? assets = null;
         string provenance = bare
             ? $"A plain starter layout was built for {set.Name} from its program image; DIPs are " +
             "off and no sound ROM is fitted. Machine > Configuration sets them."

@@ -101,7 +101,7 @@ public sealed class Sys80BoardSet : IBoardSet
             program,
             gam,
             sections,
-            records is null ? null : Sellaren.Layout.Import.FmlReelOptoProfile.FromRecords(records),
+            records is null ? null : Sellaren.Layout.Import.FmlReelOptoProfile.FromRecords(records, 4),
             records is null ? null : Sellaren.Layout.Import.FmlImporter.ClosedSwitchesOf(records));
         // KnownMoney is looked up by the program's SHA-1, so Money stays null for an unlisted ROM.
         return new Sys80BoardSet(name, profile, program)
@@ -170,7 +170,7 @@ public sealed class Sys80BoardSet : IBoardSet
                 $"it is {program.Length} bytes, and a System 80 card is 1 to 65536.");
 
         Sys80Profile profile = Sys80ProfileGenerator.Generate(
-            program, BareProgram.Synthesise("SYSTEM80", Path.GetFileName(path)));
+            program, BareProgram.Synthesise("SYSTEM80", Path.GetFileName(path)), sections: null);
         return new Sys80BoardSet(Path.GetFileNameWithoutExtension(path), profile, program)
         {
             Money = KnownMoney.Find(BoardKey, profile.ProgramRomSha1),

@@ -184,7 +184,7 @@ public sealed partial class Sys85ProgramLayouts : IProgramLayouts
             bx = button == Sys85Panel.PlayerButtons[^1] ? 20 : bx + 106;
         }
         // Seeding with every panel key keeps coin keys from clashing with button keys.
-        var keyFor = StandardKey([.. Sys85Panel.PlayerButtons.Concat(Sys85Panel.ServiceButtons).Select(b => b.Key)]);
+        var keyFor = StandardKey(new HashSet<int>(Sys85Panel.PlayerButtons.Concat(Sys85Panel.ServiceButtons).Select(b => b.Key)));
         // Coins are right-aligned at a 66 px pitch: three coins start at 722 and the last ends at
         // 910.
         double cx = 920 - set.Profile.Coins.Count * 66;

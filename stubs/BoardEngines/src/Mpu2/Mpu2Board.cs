@@ -27,5 +27,5 @@ public sealed class Mpu2Board : StandInReelBoard<Mpu2Configuration>
     public IReadOnlyList<Hopper> Slides => Hoppers;
 
     /// <summary>The switch column and bit an input number closes; a negative column for an input the board lacks.</summary>
-    public static (int Bank, byte Mask) InputSwitch(int input) => input is >= 0 and < 32 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
+    public static (int Byte, byte Mask) InputSwitch(int input) => input is >= 0 and < 32 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
 }

@@ -27,7 +27,7 @@ public sealed class Mpu3Board : StandInReelBoard<Mpu3Configuration>
     public IReadOnlyList<Hopper> Slides => Hoppers;
 
     /// <summary>The switch column and bit an input number closes; a negative column for an input the board lacks.</summary>
-    public static (int Switch, byte Mask) InputSwitch(int input) => input is >= 0 and < 48 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
+    public static (int Input, byte Mask) InputSwitch(int input) => input is >= 0 and < 48 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
 
     /// <summary>The coin inputs of a game that names none.</summary>
     public static IReadOnlyList<int> DefaultCoinInputs { get; } = [24, 25, 26, 27];

@@ -12,14 +12,14 @@ public static class Mpu5Fitment
     public const int DoorPort = 10;
 
     /// <summary>The door-input code of each coin the stock mech takes.</summary>
-    public static IReadOnlyList<(byte Code, int Pence)> CoinCodes { get; } = [(0x01, 10), (0x02, 20), (0x03, 50), (0x04, 100), (0x05, 200)];
+    public static IReadOnlyList<(int Pence, byte Code)> CoinCodes { get; } = [(10, 0x01), (20, 0x02), (50, 0x03), (100, 0x04), (200, 0x05)];
 
     /// <summary>A hopper driven by <paramref name="motor"/> and counted by <paramref name="opto"/>.</summary>
     public static DeviceSpec Hopper(string id, string motor, string opto, int pence)
         => BoardDevices.Hopper(id, pence, Timing, DeviceConnection.Of("hopper", ("motor", motor), ("opto", opto)));
 
     /// <summary>The coin mech, each coin setting its code on the door inputs.</summary>
-    public static DeviceSpec CoinMech(IReadOnlyList<(byte Code, int Pence)> coins)
+    public static DeviceSpec CoinMech(IReadOnlyList<(int Pence, byte Code)> coins)
         => BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(DoorPort, c.Code), c.Pence)), Timing,
             DeviceConnection.Of("doorCodes", [.. coins.Select(c => ($"lines.{c.Pence}", Mpu5Connections.DoorPoint(c.Code)))]));
 
