@@ -217,17 +217,17 @@ public static class Mpu5ProfileGenerator
         return fitted < 0 ? null : meters.Take(fitted + 1).ToArray();
     }
 
-    private static int Key(GamFile? gam, string key, int fallback) =>
+    internal static int Key(GamFile? gam, string key, int fallback) =>
         int.TryParse(gam?.Value(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : fallback;
 
-    private static string? Dip(GamFile? gam, string bank) =>
+    internal static string? Dip(GamFile? gam, string bank) =>
         gam?.Values("DIP")
             .Select(v => v.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries))
             .Where(p => p.Length == 2 && p[0] == bank)
             .Select(p => p[1])
             .FirstOrDefault();
 
-    private static int ParseDip(string? bits)
+    internal static int ParseDip(string? bits)
     {
         if (bits is null)
             return 0;
