@@ -14,6 +14,12 @@ namespace Sellaren.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
+    /// <summary>Past this many machines the arcade dialog warns that the PC may not keep up.</summary>
+    private const int ArcadeWarnMachineCount = 12;
+
+    /// <summary>The name the arcade dialog's shelf box suggests.</summary>
+    private const string ArcadeLibraryNameExample = "Friday night";
+
     /// <summary>The machines this window launched and has not closed yet.</summary>
     private readonly List<Process> _arcadeProcesses = new();
 
@@ -139,13 +145,6 @@ public sealed partial class MainWindow
     {
         RowDefinition menuRow = RootGrid.RowDefinitions[0];
         menuRow.Height = menuRow.Height.IsAuto ? new GridLength(0) : GridLength.Auto;
-    }
-
-    /// <summary>The sound a machine of the grid was launched with, when the launch named one.</summary>
-    private static bool TryGetArcadeSoundOverride(out bool sound)
-    {
-        sound = LaunchArguments.Current.Sound.GetValueOrDefault();
-        return LaunchArguments.Current.Sound.HasValue;
     }
 
     /// <summary>Whether a machine of the grid shows its stats panel, when the launch said.</summary>
