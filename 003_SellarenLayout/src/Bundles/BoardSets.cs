@@ -189,7 +189,7 @@ public static class BoardSets
     private static readonly FrozenDictionary<string, Func<string, bool>> ImplicitAssetRules =
         new Dictionary<string, Func<string, bool>>(StringComparer.Ordinal)
         {
-            ["pluto6"] = Boards.Pluto6.Format.BundleEntries.IsSymbolArtworkName,
+            ["pluto6"] = Sellaren.Layout.Boards.Pluto6.Format.BundleEntries.IsSymbolArtworkName,
         }.ToFrozenDictionary(StringComparer.Ordinal);
 
     /// <summary>
