@@ -179,6 +179,15 @@ public sealed class StandInReel(int positionsPerRevolution, int position)
 {
     public int PositionsPerRevolution { get; } = Math.Max(1, positionsPerRevolution);
     public int Position { get; set; } = Math.Max(0, position) % Math.Max(1, positionsPerRevolution);
+
+    /// <summary>The position brought back into one turn.</summary>
+    public int WrappedPosition => (Position % PositionsPerRevolution + PositionsPerRevolution) % PositionsPerRevolution;
+
+    /// <summary>The stops on the reel's strip.</summary>
+    public int Stops { get; init; } = 20;
+
+    /// <summary>How far round the reel is, in stops.</summary>
+    public double Travel => WrappedPosition * (double)Stops / PositionsPerRevolution;
 }
 
 /// <summary>

@@ -6,7 +6,7 @@ namespace Sellaren.Core.Boards.Mpu6;
 public interface IMpu6Board : IBoard
 {
     /// <summary>The battery-backed memory on chip select 1, which the game's money lives in.</summary>
-    byte[] Cs1 { get; }
+    Span<byte> Cs1 { get; }
 
     /// <summary>The board's ccTalk buses, by number; a bus not fitted is null.</summary>
     IReadOnlyList<CcTalkBus?> CcTalkBuses { get; }

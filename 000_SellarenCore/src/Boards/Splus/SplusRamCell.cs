@@ -14,4 +14,7 @@ public sealed record SplusRamCell(int Address, int UnitPence = 1, int Bytes = 4,
         foreach (var cell in cells) total += cell.Read(ram);
         return total;
     }
+
+    /// <summary>The pence the cells hold together in <paramref name="board"/>'s memory.</summary>
+    public static int Sum(IReadOnlyList<SplusRamCell> cells, IBoard board) => Sum(cells, board.Nvram);
 }

@@ -4,6 +4,9 @@ namespace Sellaren.Core.Boards.Sru;
 public sealed record SruAutoplayMap
 {
     public required IReadOnlyList<SruRamCell> Credit { get; init; }
+
+    /// <summary>Where the game keeps its bank; none where it keeps no bank.</summary>
+    public IReadOnlyList<SruRamCell> Bank { get; init; } = [];
     public required int Start { get; init; }
     public int Collect { get; init; } = -1;
     public IReadOnlyList<int> Holds { get; init; } = [];

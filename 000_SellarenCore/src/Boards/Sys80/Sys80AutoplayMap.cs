@@ -4,6 +4,9 @@ namespace Sellaren.Core.Boards.Sys80;
 public sealed record Sys80AutoplayMap
 {
     public required IReadOnlyList<Sys80RamCell> Credit { get; init; }
+
+    /// <summary>Where the game keeps its bank; none where it keeps no bank.</summary>
+    public IReadOnlyList<Sys80RamCell> Bank { get; init; } = [];
     public required int Start { get; init; }
     public int Collect { get; init; } = -1;
     public IReadOnlyList<int> Holds { get; init; } = [];

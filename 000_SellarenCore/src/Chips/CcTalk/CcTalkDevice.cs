@@ -39,6 +39,9 @@ public abstract class CcTalkDevice
     /// <summary>Puts its memory back as it left the factory.</summary>
     public void RestoreFactoryMemory() => _factory.CopyTo(Memory, 0);
 
+    /// <summary>Resets it as the bus's reset command does: what it was doing stops; its memory stays.</summary>
+    public virtual void Reset() => CommandsHandled = 0;
+
     /// <summary>A counter kept in memory, four bytes low first from <paramref name="offset"/>.</summary>
     protected uint Counter(int offset) => BitConverter.ToUInt32(Memory, offset);
 

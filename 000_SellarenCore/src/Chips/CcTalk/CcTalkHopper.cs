@@ -30,6 +30,14 @@ public sealed class CcTalkHopper(CcTalkHopperConfiguration configuration)
     }
 
     /// <summary>Pays the next coin of a dispense; false when none is owed.</summary>
+    /// <summary>A reset drops the payout it was running.</summary>
+    public override void Reset()
+    {
+        base.Reset();
+        CoinsRemaining = 0;
+        PayoutRunning = false;
+    }
+
     public bool PayCoin()
     {
         if (CoinsRemaining == 0)

@@ -1,3 +1,4 @@
+using Sellaren.Core.Boards.Epoch;
 using Sellaren.Core.Devices.CoinMechs;
 using Sellaren.Layout;
 using Sellaren.Layout.Boards.Epoch;

@@ -12,6 +12,7 @@ using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Pluto6.Format;
 using Sellaren.Layout.Editing;
+using LayoutBundle = Sellaren.Layout.LayoutBundle;
 
 namespace Sellaren.Cabinet.Boards.Pluto6;
 

@@ -11,6 +11,7 @@ using Sellaren.Core.Boards.Pluto6.Reels;
 using Sellaren.Layout;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Pluto6.Format;
+using LayoutBundle = Sellaren.Layout.LayoutBundle;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;

@@ -27,5 +27,7 @@ public sealed class AceVideoBoard : StandInReelBoard<AceVideoConfiguration>
     public IReadOnlyList<Hopper> Tubes => Hoppers;
 
     /// <summary>The picture the video board last drew; black, since no program draws.</summary>
-    public VideoFrame CurrentFrame { get; } = VideoFrame.Black(256, 224, 0);
+    public VideoFrame CurrentFrame() => _frame;
+
+    private readonly VideoFrame _frame = VideoFrame.Black(256, 224, 0);
 }

@@ -11,7 +11,7 @@ public sealed class Igts2000Board : StandInReelBoard<Igts2000Configuration>
         {
             ClockHz = 16_000_000,
             RamBytes = 0x100000,
-            SwitchColumns = 4,
+            SwitchColumns = 16,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
@@ -21,6 +21,16 @@ public sealed class Igts2000Board : StandInReelBoard<Igts2000Configuration>
             ReelPositions = configuration.ReelPositions,
         })
     {
+    }
+
+    /// <summary>The channel the coin drop pulses.</summary>
+    public const int CoinInput = 112;
+
+    /// <summary>Drops one coin of the cabinet's size: the coin channel closes for 50 ms.</summary>
+    public bool InsertCoin()
+    {
+        PulseInput(CoinInput, ClockHz / 20);
+        return true;
     }
 
     /// <summary>The serial EEPROM's contents.</summary>

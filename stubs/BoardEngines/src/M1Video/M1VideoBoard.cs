@@ -23,7 +23,9 @@ public sealed class M1VideoBoard : StandInReelBoard<M1VideoConfiguration>
     }
 
     /// <summary>The picture the video board last drew; black, since no program draws.</summary>
-    public VideoFrame CurrentFrame { get; } = VideoFrame.Black(512, 384, 0);
+    public VideoFrame CurrentFrame() => _frame;
+
+    private readonly VideoFrame _frame = VideoFrame.Black(512, 384, 0);
 
     /// <summary>The coin input a coin of <paramref name="pence"/> is signalled on, or null for a coin the board does not take.</summary>
     public static int? CoinInput(int pence) => pence switch { 10 => 24, 20 => 25, 50 => 26, 100 => 27, 200 => 28, _ => null };

@@ -10,5 +10,7 @@ public sealed class Mpu4PlasmaBoard(Mpu4Configuration main, Mpu4PlasmaConfigurat
     public Mpu4PlasmaConfiguration Plasma { get; } = plasma ?? throw new ArgumentNullException(nameof(plasma));
 
     /// <summary>The picture the card last drew: black, since no program draws.</summary>
-    public VideoFrame CurrentFrame { get; } = VideoFrame.Black(256, 64, 0);
+    public VideoFrame CurrentFrame() => _frame;
+
+    private readonly VideoFrame _frame = VideoFrame.Black(256, 64, 0);
 }

@@ -27,7 +27,9 @@ public sealed class Mpu4VideoBoard : StandInMainBoard<Mpu4Board>
     public IReadOnlyList<StandInReel> Reels => Main.Reels;
 
     /// <summary>The picture the card last drew: black, since no program draws.</summary>
-    public VideoFrame CurrentFrame { get; } = VideoFrame.Black(512, 288, 0);
+    public VideoFrame CurrentFrame() => _frame;
+
+    private readonly VideoFrame _frame = VideoFrame.Black(512, 288, 0);
 
     public override void Run(long cycles)
     {

@@ -44,7 +44,7 @@ public sealed class Mpu6Board : IMpu6Board
     /// <summary>The battery-backed memory, writable, as a battery clears it.</summary>
     public Span<byte> Nvram => _cs1;
 
-    public byte[] Cs1 => _cs1;
+    public Span<byte> Cs1 => _cs1;
     public IReadOnlyList<CcTalkBus?> CcTalkBuses { get; }
     public Mpu6Peripherals Peripherals { get; }
     public BoardAudio Audio { get; }

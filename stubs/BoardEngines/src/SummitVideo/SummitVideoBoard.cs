@@ -23,7 +23,9 @@ public sealed class SummitVideoBoard : StandInReelBoard<SummitVideoConfiguration
     }
 
     /// <summary>The picture the video board last drew; black, since no program draws.</summary>
-    public VideoFrame CurrentFrame { get; } = VideoFrame.Black(256, 256, 0);
+    public VideoFrame CurrentFrame() => _frame;
+
+    private readonly VideoFrame _frame = VideoFrame.Black(256, 256, 0);
 
     /// <summary>Closes input <paramref name="input"/> for <paramref name="cycles"/> cycles.</summary>
     public void PulseSwitch(int input, long cycles) => PulseInput(input, cycles);
