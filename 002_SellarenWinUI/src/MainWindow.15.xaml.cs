@@ -24,7 +24,6 @@ using Windows.System;
 using Microsoft.UI;
 using Windows.UI;
 using Sellaren.Layout;
-using Sellaren.Layout.Accounting;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Fonts;
 using Sellaren.Layout.ReelSymbols;

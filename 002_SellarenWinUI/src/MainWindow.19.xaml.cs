@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Sellaren.Layout.Import;
 using Sellaren.WinUI.Controls;
-using Sellaren.WinUI.Editing;
 
 namespace Sellaren.WinUI;
 

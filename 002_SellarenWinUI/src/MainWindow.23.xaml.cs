@@ -10,8 +10,6 @@ using Sellaren.Core.Boards;
 using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Core.Boards.Electrocoin.Harness.Soak;
 using Sellaren.Core.Devices;
-using Sellaren.Core.Locale;
-using Sellaren.Core.Measurement;
 using Sellaren.Layout;
 using Sellaren.WinUI.Rendering;
 namespace Sellaren.WinUI;

@@ -1,11 +1,7 @@
 using Sellaren.Cabinet;
-using Sellaren.Cabinet.Html5;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
-using Sellaren.Layout.Resources;
-using Sellaren.Layout.Services;
 using Sellaren.Layout.Editing;
-using Sellaren.Layout.Shortcuts;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -23,7 +19,6 @@ using Microsoft.UI.Xaml.Input;
 using WinRT.Interop;
 using Microsoft.Win32;
 using Microsoft.Windows.ApplicationModel.WindowsAppRuntime;
-using Sellaren.Layout.Rendering;
 using Sellaren.Core;
 
 namespace Sellaren.WinUI

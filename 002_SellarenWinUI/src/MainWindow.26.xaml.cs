@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Sellaren.Bundle;
 using Sellaren.Cabinet;
 using Sellaren.Core;
 using Sellaren.Core.Video;
@@ -27,7 +26,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using WinUIPath = Microsoft.UI.Xaml.Shapes.Path;
-using WinUIColor = Microsoft.UI.Color;
 using WinUIStretch = Microsoft.UI.Xaml.Media.Stretch;
 
 namespace Sellaren.WinUI;

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
 using Sellaren.Cabinet;
-using Sellaren.Cabinet.Editor;
 using Sellaren.Core;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;

@@ -10,20 +10,12 @@ using Microsoft.UI.Xaml.Media;
 using Sellaren.Cabinet;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
-using Sellaren.Layout.Changes;
 using Sellaren.Layout.Editing;
-using Sellaren.Layout.Extensions;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.Output;
-using Sellaren.Layout.Preview;
-using Sellaren.Layout.Programs;
-using Sellaren.Layout.Shapes;
-using Sellaren.Layout.Validation;
 using Sellaren.WinUI.Rendering;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
-using TreeNodeSchema = Sellaren.Layout.Bundles.NodeSchema;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Sellaren.WinUI

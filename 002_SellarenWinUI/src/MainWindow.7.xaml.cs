@@ -11,16 +11,8 @@ using Microsoft.Win32;
 using Sellaren.Layout;
 using Sellaren.Cabinet;
 using Sellaren.Core;
-using Sellaren.Layout.Bindings;
-using Sellaren.Layout.Chips;
-using Sellaren.Layout.Inputs;
-using Sellaren.Layout.Outputs;
-using Sellaren.Layout.Programs;
-using Sellaren.Layout.Validation;
-using ChipCatalog = Sellaren.Layout.Chips.ChipCatalog;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;
-using Sellaren.Layout.UI;
 using Sellaren.WinUI.Migration;
 
 namespace Sellaren.WinUI

@@ -11,14 +11,12 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Windowing;
 using Windows.Graphics;
 using Windows.System;
-using Sellaren.Backglass;
 using Sellaren.Cabinet;
 using Sellaren.Core.Reels;
 using Sellaren.Layout;
 using Sellaren.Layout.Editing;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Rendering;
-using Sellaren.WinUI.ViewModels;
 using UIElement = Microsoft.UI.Xaml.UIElement;
 
 namespace Sellaren.WinUI;

@@ -19,7 +19,6 @@ using Sellaren.WinUI.Rendering;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI;
 using Sellaren.Core.WinPlan;
-using Sellaren.WinUI.Services;
 
 namespace Sellaren.WinUI;
 

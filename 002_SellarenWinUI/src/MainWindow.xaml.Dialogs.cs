@@ -9,9 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.ReelSymbols;
-using Sellaren.Layout.Simulation.Cabinets.Mpu6;
-using Sellaren.Layout.Simulation.Runtime;
-using Sellaren.Layout.Utility;
 
 namespace Sellaren.WinUI;
 

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Core.Boards.Electromech.Circuit;
-using Sellaren.Core.Boards.Electromech.Editing;
 using Sellaren.Core.Boards.Electromech.Netlist;
 using Sellaren.WinUI.Interop;
 
