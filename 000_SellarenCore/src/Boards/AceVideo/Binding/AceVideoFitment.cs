@@ -15,12 +15,12 @@ public static class AceVideoFitment
     public static DeviceSpec Tube(int tube, int pence)
         => BoardDevices.Hopper($"tube{tube}", pence, Timing, DeviceConnection.Of("motor", ("motor", AceVideoConnections.Tubes[Math.Clamp(tube, 0, 2)])));
 
-    /// <summary>The coin mech, one line a coin.</summary>
+    /// <summary>The coin mech, one line a coin; a value on several lines is wired by its first.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", AceVideoConnections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("coinLines", [.. list.DistinctBy(c => c.Pence).Select(c => ($"lines.{c.Pence}", AceVideoConnections.CoinPoint(c.Line)))]));
     }
 
     public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 32, DeviceConnection.Of("lamps", ("drive", "lamps")));
