@@ -1,4 +1,10 @@
+using Sellaren.Core.Boards.Marian;
+using Sellaren.Core.Boards.Mpu1;
 using Sellaren.Layout;
+using Sellaren.Layout.Boards.Mpu1;
+using Sellaren.Layout.Boards.Mpu4;
+using Sellaren.Layout.Boards.Proconn;
+using Sellaren.Layout.Boards.Scorpion5;
 using Sellaren.Layout.Bundles;
 using Xunit;
 
@@ -121,5 +127,75 @@ public class BoardSetLoadTests
             }
         }
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    [Fact]
+    public void ALoadRefusesAnotherRomAnotherBoardsProfileAndABrokenOne()
+    {
+        var folder = Directory.CreateTempSubdirectory("refusals").FullName;
+        var (starter, _) = ProgramLayouts.For("mpu1")!.StarterFor(Program("mpu1", folder), new ProgramLayoutContext(folder, folder));
+        Assert.IsType<Mpu1BoardSet>(BoardSets.Load(starter));
+
+        var rom = starter.Roms.Keys.Single();
+        var own = starter.Roms[rom];
+        starter.Roms[rom] = [.. own.Take(own.Length - 1), (byte)(own[^1] ^ 1)];
+        Assert.Contains("different program ROM", Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter)).Message);
+        starter.Roms[rom] = own;
+
+        var profile = starter.ProfileJson!;
+        starter.ProfileJson = profile.Replace("\"board\": \"mpu1\"", "\"board\": \"mpu2\"", StringComparison.Ordinal);
+        Assert.Contains("not mpu1", Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter)).Message);
+        starter.ProfileJson = profile[..(profile.Length / 2)];
+        Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter));
+        starter.ProfileJson = profile;
+        starter.Manifest = starter.Manifest with { Board = "mpu0" };
+        Assert.Throws<UnsupportedBoardException>(() => BoardSets.Load(starter));
+    }
+
+    [Fact]
+    public void ProgramBytesAreReadForWhatTheyHold()
+    {
+        // An MPU1 chip that boots (its reset vector points back into it) is the interpreter: it goes
+        // over the game's PROMs at the top of the cartridge, and alone it is the mask ROM.
+        byte[] prom = Filled(2048), mask = Filled(2048);
+        mask[^2] = 0xF8;
+        mask[^1] = 0x10;
+        var (cartridge, interpreted) = Mpu1Rom.Build([mask, prom]);
+        Assert.True(interpreted);
+        Assert.Equal([.. prom, .. mask], cartridge);
+        Assert.True(Mpu1Rom.IsMaskRom(mask));
+        Assert.False(Mpu1Rom.IsMaskRom(prom));
+        Assert.True(Mpu1Rom.IsKnownWholeGame(cartridge));
+
+        // The Marian's low chip is the one that starts with its reset jump; each chip fills an 8K slot.
+        byte[] ic4 = Filled(100), ic5 = [0xF3, 0xC3, 0x10, 0x00, .. Filled(60)];
+        Assert.Equal(1, MarianRom.LowIndex(["a.bin", "b.bin"], [ic4, ic5]));
+        var marian = MarianRom.Image([ic5, ic4]);
+        Assert.Equal(8192 + 100, marian.Length);
+        Assert.Equal(0xFF, marian[64]);
+        Assert.Equal(ic4[0], marian[8192]);
+
+        // A Proconn program that masks a port with $F2 reads a coded mech; an MPU4 program storing to
+        // $0882 drives the sound card, and one writing only the first reel PIA drives three reels.
+        Assert.Equal(ProconnProfile.CodedMech, ProconnProfileGenerator.CoinMechOf([0x00, 0xDB, 0x40, 0xE6, 0xF2]));
+        Assert.Equal(ProconnProfile.LineMech, ProconnProfileGenerator.CoinMechOf([0xE6, 0xF2]));
+        Assert.True(Mpu4ProfileGenerator.DrivesSoundCard([0x12, 0xF7, 0x08, 0x82]));
+        Assert.Equal((true, false), Mpu4ProfileGenerator.ReelWriters([0xB7, 0x0D, 0x02, 0xB7, 0x0E, 0x01]));
+    }
+
+    [Fact]
+    public void GeneratorsTakeTheGamsKeysDipsAndReels()
+    {
+        const string gam = "System SCORPION5\r\nROM a.bin\r\nStake 3\r\nJackpot 5\r\nPercentage 6\r\nDIP 1 10000001\r\nREEL 1 10\r\nREEL 3 20\r\nSetPercent 84\r\n";
+        var s5 = Scorpion5ProfileGenerator.Generate([Filled(256), Filled(256)], gam);
+        Assert.Equal((3, 10, 7, 0x81), (s5.StakeKey, s5.JackpotKey, s5.PercentageKey, s5.Dip1));
+        Assert.Equal([10, 0, 20], s5.ReelPositions);
+        Assert.Equal([256, 256], s5.ProgramFileLengths);
+        Assert.Equal(84, s5.SetPercent);
+
+        var mpu4 = Mpu4ProfileGenerator.Generate(Filled(0x20000), [1, 2, 3, 4], gam.Replace("ROM a.bin\r\n", "ROM a.bin\r\nSound s.bin\r\n", StringComparison.Ordinal));
+        Assert.Equal((3, 5, 6, 3), (mpu4.StakeKey, mpu4.JackpotKey, mpu4.PercentageKey, mpu4.Reels));
+        Assert.True(mpu4.SampledSound && mpu4.ExtendedPaging);
+        Assert.Equal("01 02 03 04", mpu4.Characteriser!.Recipe);
     }
 }
