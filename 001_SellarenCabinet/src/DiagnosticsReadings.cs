@@ -13,7 +13,7 @@ public sealed record DiagnosticsMeterBlock(string? Heading, IReadOnlyList<Diagno
 /// </summary>
 public sealed record DiagnosticsMeterRow(
     string Label,
-    long? Life,
+    long? Lifetime,
     long? Session,
     DiagnosticsUnit Unit,
     string? ToolTip = null);

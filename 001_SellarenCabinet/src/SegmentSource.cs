@@ -25,11 +25,13 @@ namespace Sellaren.Cabinet;
 /// <param name="LedsInCabinetOrder">
 /// The bits hold the display's characters in cabinet order.
 /// </param>
+/// <param name="Negate">The board drives the bits active-low, so each character read is inverted.</param>
 public sealed record SegmentSource(
     int Offset,
     int Count,
     Func<string, byte[]>? AlphaFont = null,
-    bool LedsInCabinetOrder = false)
+    bool LedsInCabinetOrder = false,
+    bool Negate = false)
 {
     /// <summary>
     /// The font is checked first, so a source with both AlphaFont and LedsInCabinetOrder set reads
@@ -54,9 +56,19 @@ public sealed record SegmentSource(
                 characters[index] = snapshot.Leds[Offset + index];
             }
 
-            return characters;
+            return Negated(characters);
         }
 
-        return Core.Devices.SegmentDisplays.SegmentOrder.ToCabinetOrder(snapshot.Leds, Offset, Count);
+        return Negated(Core.Devices.SegmentDisplays.SegmentOrder.ToCabinetOrder(snapshot.Leds, Offset, Count));
+    }
+
+    private byte[] Negated(byte[] characters)
+    {
+        if (Negate)
+        {
+            for (var index = 0; index < characters.Length; index++) characters[index] = (byte)~characters[index];
+        }
+
+        return characters;
     }
 }

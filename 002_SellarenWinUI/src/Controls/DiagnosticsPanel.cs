@@ -177,7 +177,7 @@ public sealed partial class DiagnosticsPanel : UserControl
             foreach (var row in block.Rows)
             {
                 var (life, session) = _boardMeterCells[cell++];
-                SetIfChanged(life, FormatMeter(row.Life, row.Unit));
+                SetIfChanged(life, FormatMeter(row.Lifetime, row.Unit));
                 SetIfChanged(session, FormatMeter(row.Session, row.Unit));
             }
     }

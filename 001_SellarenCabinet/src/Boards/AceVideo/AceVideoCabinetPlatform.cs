@@ -1,6 +1,7 @@
 using Sellaren.Core.Boards;
 using Sellaren.Core.Boards.AceVideo;
 using Sellaren.Core.Money;
+using Sellaren.Core.Reels;
 using Sellaren.Layout;
 using Sellaren.Layout.Boards.AceVideo;
 using Sellaren.Layout.Bundles;

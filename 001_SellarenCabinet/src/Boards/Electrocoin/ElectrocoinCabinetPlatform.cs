@@ -45,10 +45,10 @@ public sealed class ElectrocoinCabinetPlatform : ICabinetPlatform
     private static readonly DisplayMap FleetDisplays = new(
         new Dictionary<int, SegmentSource>
         {
-            [13] = new(0, 4, negate: true),
-            [15] = new(4, 4, negate: true),
+            [13] = new(0, 4, Negate: true),
+            [15] = new(4, 4, Negate: true),
         },
-        new SegmentSource(0, 4, negate: true));
+        new SegmentSource(0, 4, Negate: true));
 
     public IBoardReadouts Readouts { get; } = new ElectrocoinReadouts();
 

@@ -70,15 +70,15 @@ public sealed class ElectrocoinFrames
         // The stake is kept in ten-pence units, so 37 becomes 370p. A price of zero or less is
         // reported as none rather than 0p.
         return new CabinetFrame(sequence, snapshot, clockHz, new[] { frame.MechanicalMeterPulses },
-                                stakePence: frame.WageredTenP * 10L,
-                                coinAcceptedPence: frame.CoinsReturned,
-                                creditPence: frame.CreditPence,
-                                bankPence: frame.BankPence,
-                                pricePence: frame.PricePence > 0 ? frame.PricePence : null,
-                                targetPercent: frame.TargetPercent,
-                                pacePercent: frame.PacePercent,
-                                paused: paused,
-                                coinLockout: coinLockout)
+                                CoinsInPence: frame.WageredTenP * 10L,
+                                CoinsReturned: frame.CoinsReturned,
+                                CreditPence: frame.CreditPence,
+                                BankPence: frame.BankPence,
+                                StakePence: frame.PricePence > 0 ? frame.PricePence : null,
+                                TargetPercent: frame.TargetPercent,
+                                PacePercent: frame.PacePercent,
+                                Paused: paused,
+                                CoinLockout: coinLockout)
         {
             // The third tube is listed only when its coin value is positive, and it never reports
             // a running motor.

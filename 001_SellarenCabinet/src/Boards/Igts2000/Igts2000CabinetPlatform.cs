@@ -25,7 +25,7 @@ public sealed class Igts2000CabinetPlatform : ICabinetPlatform
     private static readonly DisplayMap Digits = new(
         new Dictionary<int, SegmentSource>
         {
-            [0] = new(beginAssert: 0x38)
+            [0] = new(Offset: 0x38, Count: 1)
         });
 
     public string Board => "igts2000";

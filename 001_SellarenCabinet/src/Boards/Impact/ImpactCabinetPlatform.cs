@@ -27,7 +27,7 @@ public sealed class ImpactCabinetPlatform : RamBatteryCabinetPlatform<ImpactBoar
     /// One display, index 0, read from source 0x10. The wiring below returns this same map whatever
     /// its argument.
     /// </summary>
-    public static DisplayMap Displays { get; } = new(new Dictionary<int, SegmentSource> { [0] = new(beginAssert: 0x10) });
+    public static DisplayMap Displays { get; } = new(new Dictionary<int, SegmentSource> { [0] = new(Offset: 0x10, Count: 16) });
 
     public override string Board => "impact";
     public override long MoneyRamBase => 0x400000;

@@ -36,7 +36,7 @@ public sealed class Mpu4CabinetPlatform : ICabinetPlatform
 
 	/// <summary>The MPU4's credit display: one segment source, register 0, eight digits wide.</summary>
 	public static DisplayMap Displays { get; } = new(
-		new Dictionary<int, SegmentSource> { [1] = new(Reg: 0, Width: 8) });
+		new Dictionary<int, SegmentSource> { [1] = new(Offset: 0, Count: 8) });
 
 	public IBoardReadouts Readouts { get; } = new Mpu4Readouts();
 	public string Board => "mpu4";
@@ -95,7 +95,7 @@ public sealed class Mpu4CabinetPlatform : ICabinetPlatform
 			ControlInput = static element => Mpu4Panel.TryGetInput(element, out int input) ? input : null,
 			ButtonInput = static button => Mpu4Panel.TryGetInput(button, out int input) ? input : null,
 			LatchedInputs = Latched,
-			PowerOnPresses = [new(M4PanelMap.InDoor, 0, DoorHoldCycles)],
+			PowerOnPresses = [new(M4PanelMap.InDoor, 0, DoorHoldCycles, ColdStartOnly: false)],
 			CoinPence = coin => coins.Any(c => c.Denomination == coin) ? Mpu4Panel.Pence(coin) : null,
 			InsertCoin = board.InsertCoin,
 			CoinMech = board.CoinMech, Currency = Mpu4CoinMechs.Currency(profile.CoinMech),
@@ -136,7 +136,7 @@ public sealed class Mpu4Readouts : IBoardReadouts
 	public DiagnosticsReadings Read(CabinetFrame frame)
 	{
 		ArgumentNullException.ThrowIfNull(frame);
-		return new()
+		return new DiagnosticsReadings
 		{
 			CashMeter = Meter(frame, 0),
 			CashOut = Meter(frame, 1),

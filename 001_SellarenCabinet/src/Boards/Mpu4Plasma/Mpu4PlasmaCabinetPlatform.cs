@@ -55,7 +55,7 @@ public sealed class Mpu4PlasmaCabinetPlatform : ICabinetPlatform
         Mpu4PlasmaBattery cabinetBattery = new(board, set.MeterReadings) { SetImage = set.Battery };
         // The plasma board runs on the MPU4's wiring, over its main board.
         return Sellaren.Cabinet.Boards.Mpu4.Mpu4CabinetPlatform.WireBoard(
-                set.Name, set.Profile.Mpu4, board.Main, set.MeterReadings, battery: null) with
+                set.Name, set.Profile.Mpu4, board.Main, set.MeterReadings, setRam: null) with
         {
             PowerOnPresses = Array.Empty<TimedPress>(),
             // Re-read on every call, never captured at wiring.

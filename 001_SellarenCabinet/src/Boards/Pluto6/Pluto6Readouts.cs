@@ -161,37 +161,37 @@ public sealed class Pluto6Readouts : IBoardReadouts
                 Lifetime: f.MeterGamesPlayed,
                 Session: f.SessionMeterGamesPlayed,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "The program's own settled-games meter."),
+                ToolTip: "The program's own settled-games meter."),
             new(
                 Label: "Turnover",
                 Lifetime: f.MeterTurnoverPence,
                 Session: f.SessionMeterTurnoverPence,
                 Unit: DiagnosticsUnit.Money,
-                Tip: "The program's own turnover meter: the value of the games it has settled."),
+                ToolTip: "The program's own turnover meter: the value of the games it has settled."),
             new(
                 Label: "Cash in",
                 Lifetime: f.MeterCashInPence,
                 Session: f.SessionMeterCashInPence,
                 Unit: DiagnosticsUnit.Money,
-                Tip: "The program's own cash-taken meter."),
+                ToolTip: "The program's own cash-taken meter."),
             new(
                 Label: "Won",
                 Lifetime: f.MeterWinningsPence,
                 Session: f.SessionMeterWinningsPence,
                 Unit: DiagnosticsUnit.Money,
-                Tip: "The program's own money-awarded meter."),
+                ToolTip: "The program's own money-awarded meter."),
             new(
                 Label: "Paid Out %",
                 Lifetime: Percent(f.MeterWinningsPence, f.MeterTurnoverPence),
                 Session: Percent(f.SessionMeterWinningsPence, f.SessionMeterTurnoverPence),
                 Unit: DiagnosticsUnit.Percent,
-                Tip: "(Won / Turnover) x 100."),
+                ToolTip: "(Won / Turnover) x 100."),
             new(
                 Label: "P&L",
                 Lifetime: f.MeterWinningsPence - f.MeterTurnoverPence,
                 Session: f.SessionMeterWinningsPence - f.SessionMeterTurnoverPence,
                 Unit: DiagnosticsUnit.SignedMoney,
-                Tip: "Won - Turnover, the player's side. Positive = the players are ahead."),
+                ToolTip: "Won - Turnover, the player's side. Positive = the players are ahead."),
             new(
                 Label: "Drift",
                 Lifetime: f.TargetPercent is > 0
@@ -203,13 +203,13 @@ public sealed class Pluto6Readouts : IBoardReadouts
                         f.TargetPercent.Value, f.SessionMeterTurnoverPence, f.SessionMeterWinningsPence)
                     : null,
                 Unit: DiagnosticsUnit.SignedMoney,
-                Tip: "(Turnover x Target %) - Won. Positive means the machine has paid less than its target."),
+                ToolTip: "(Turnover x Target %) - Won. Positive means the machine has paid less than its target."),
             new(
                 Label: "Feature started",
                 Lifetime: f.MeterFeatureStarted,
                 Session: null,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "The program's own feature-started meter; on a linked cabinet's top box, " +
+                ToolTip: "The program's own feature-started meter; on a linked cabinet's top box, " +
                      "whether the shared feature has ever run."),
         });
 
@@ -226,37 +226,37 @@ public sealed class Pluto6Readouts : IBoardReadouts
                 Lifetime: f.Lifetime?.GamesPlayed,
                 Session: f.GamesPlayed,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "Games the program took the price of play for, counted by the cabinet."),
+                ToolTip: "Games the program took the price of play for, counted by the cabinet."),
             new(
                 Label: "Cash in",
                 Lifetime: f.Lifetime?.CashInPence,
                 Session: f.CashInPence,
                 Unit: DiagnosticsUnit.Money,
-                Tip: "Money the validator took, read off the program's own credit rise."),
+                ToolTip: "Money the validator took, read off the program's own credit rise."),
             new(
                 Label: "Coins in",
                 Lifetime: null,
                 Session: f.CoinsAccepted,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "Coins the validator took."),
+                ToolTip: "Coins the validator took."),
             new(
                 Label: "Coins refused",
                 Lifetime: null,
                 Session: f.CoinsRefused,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "Coins the validator refused (the machine was not trading)."),
+                ToolTip: "Coins the validator refused (the machine was not trading)."),
             new(
                 Label: "Coins paid",
                 Lifetime: null,
                 Session: f.CoinsDispensed,
                 Unit: DiagnosticsUnit.Count,
-                Tip: "Coins the hopper paid out."),
+                ToolTip: "Coins the hopper paid out."),
             new(
                 Label: "Hopper paid",
                 Lifetime: null,
                 Session: f.CoinsDispensed * PoundCoinPence,
                 Unit: DiagnosticsUnit.Money,
-                Tip: "Money the hopper paid out, in £1 coins."),
+                ToolTip: "Money the hopper paid out, in £1 coins."),
         });
 
     /// <summary>

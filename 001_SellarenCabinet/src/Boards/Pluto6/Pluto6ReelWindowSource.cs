@@ -288,7 +288,7 @@ namespace Sellaren.Cabinet.Boards.Pluto6
             // Built once, on first use. Entries are matched by file name alone, ignoring case and
             // folders. When names clash, the first entry wins.
             _bundleSymbols ??= _bundle.Assets.Keys
-                .Where(BundleEntries.IsSymbolArtworkName)
+                .Where(Sellaren.Layout.Boards.Pluto6.Format.BundleEntries.IsSymbolArtworkName)
                 .GroupBy(entry => Path.GetFileName(entry), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
             return _bundleSymbols.TryGetValue(asset, out var entry) ? FromBundlePath(entry) : null;

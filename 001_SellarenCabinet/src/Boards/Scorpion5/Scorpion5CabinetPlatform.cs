@@ -51,7 +51,7 @@ public sealed class Scorpion5CabinetPlatform : ICabinetPlatform
         // The battery counts as persisted when either a saved image or the set's own battery
         // exists.
         return new CabinetBoot(scorpion.CreateScorpion5Board(audio: true, battery, sampleRate),
-            persisted: battery is not null || scorpion.Battery is not null, remark);
+            Restored: battery is not null || scorpion.Battery is not null, remark);
     }
 
     /// <summary>

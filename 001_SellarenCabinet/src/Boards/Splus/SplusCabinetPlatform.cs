@@ -80,7 +80,7 @@ public sealed class SplusCabinetPlatform : ICabinetPlatform
             RomName = set.Name,
             ModelName = set.Name,
             ReelBands = ReelBands.Placeholder(Math.Max(3, board.Reels.Count), 16, stepsPerSymbol: 6),
-            StripBands = (theme, reelCount, reel) => ReelStripTheme.BandsFor(theme, reelCount, reel, paceHz: 400),
+            StripBands = (theme, reelCount, reel) => ReelStripTheme.BandsFor(theme, reelCount, reel, stepsPerTurn: 400),
 
             ControlInput = element => SplusPanel.Input(element, profile),
             ButtonInput = button => SplusPanel.Input(button, profile),

@@ -113,7 +113,7 @@ public sealed class SruCabinetPlatform : RamBatteryCabinetPlatform<SruBoardSet, 
             // Each reel's own strip from the cabinet's theme band, where the archive carries one. The
             // placeholder strip is the fallback for an archive that carries no theme.
             ReelBands = ReelBands.Placeholder(Math.Max(3, board.Reels.Count), 20, stepsPerSymbol: 20),
-            StripBands = (theme, reelCount, reel) => ReelStripTheme.BandsFor(theme, reelCount, reel, paceHz: 400),
+            StripBands = (theme, reelCount, reel) => ReelStripTheme.BandsFor(theme, reelCount, reel, stepsPerTurn: 400),
 
             ControlInput = element => SruPanel.Input(element, profile),
             ButtonInput = button => SruPanel.Input(button, profile),

@@ -88,14 +88,15 @@ internal sealed class MachineSoundPump : IDisposable
         // Dropped coins, hopper motor state and epoch are fixed here. Paid coins come as a
         // one-element list holding the dispensed count.
         return new MachineSoundReading(
-            audible: audible,
-            coinsAccepted: coinsAccepted,
-            coinsDropped: 0,
-            coinsRejected: coinsRejected,
-            coinsPaid: [coinsDispensed],
-            hopperMotorRunning: null,
-            epoch: 0,
-            reelPositions: reelPositions);
+            Audible: audible,
+            CoinsAccepted: coinsAccepted,
+            CoinsToCashbox: 0,
+            CoinsRefused: coinsRejected,
+            HopperCoins: [coinsDispensed],
+            HopperMotor: null,
+            MeterPulses: 0,
+            ReelPositions: reelPositions,
+            Slides: null);
     }
 
     private void Run()
