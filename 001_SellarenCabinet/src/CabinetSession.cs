@@ -297,8 +297,10 @@ public sealed class CabinetSession
 
 	public bool InsertCoin(int pence)
 	{
+		var refused = CoinsRefused;
 		if (Wiring.InsertCoin(pence)) return true;
-		Refuse();
+		// A coin mech that returned the coin has counted it already.
+		if (CoinsRefused == refused) Refuse();
 		return false;
 	}
 
@@ -306,8 +308,9 @@ public sealed class CabinetSession
 	{
 		if (Wiring.InsertCoinInput is { } insert)
 		{
+			var refused = CoinsRefused;
 			if (insert(coin)) return true;
-			Refuse();
+			if (CoinsRefused == refused) Refuse();
 			return false;
 		}
 		if (Wiring.CoinPence(coin) is { } pence) return InsertCoin(pence);
