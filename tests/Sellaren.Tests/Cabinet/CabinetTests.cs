@@ -3,10 +3,12 @@ using Sellaren.Cabinet;
 using Sellaren.Cabinet.Audio;
 using Sellaren.Cabinet.Punters;
 using Sellaren.Cabinet.Render;
+using Sellaren.Cabinet.Sound;
 using Sellaren.Core.Boards.AceVideo;
 using Sellaren.Core.Boards.Mpu4;
 using Sellaren.Core.Money;
 using Sellaren.Core.Punters;
+using Sellaren.Core.Sound;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using SixLabors.ImageSharp.PixelFormats;
@@ -153,6 +155,24 @@ public sealed class CabinetTests : IDisposable
         session.RunSlice(boot.Board.ClockHz / 100);
 
         Assert.Equal(48_000 / 100, ring.Written);
+    }
+
+    [Fact]
+    public void ACoinTheSessionTakesRingsTheBanksCoinInSound()
+    {
+        var session = Seat(Mpu4()).Session!;
+        var bank = MachineSoundBank.ForRate(48_000);
+        var mixer = new MachineSoundMixer(48_000, 2, 1f, enabled: true);
+        var director = new MachineSoundDirector(mixer, bank);
+        director.Update(session.BuildFrame(), audible: true, nowTicks: 0);
+
+        session.InsertCoin(CoinDenomination.Pound);
+        director.Update(session.BuildFrame(), audible: true, nowTicks: 1);
+
+        Assert.Equal((9, 1L), (bank.LoadedCount, director.CoinInCount));
+        var output = new short[2 * 1024];
+        mixer.MixInto(output);
+        Assert.Contains(output, sample => sample != 0);
     }
 
     [Fact]
