@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Sellaren.Cabinet;
 using Sellaren.Cabinet.Audio;
+using Sellaren.Cabinet.Boards.Mpu4;
 using Sellaren.Cabinet.Punters;
 using Sellaren.Cabinet.Render;
 using Sellaren.Cabinet.Sound;
@@ -102,6 +103,33 @@ public sealed class CabinetTests : IDisposable
         Assert.Equal((100, 1L), (frame.CoinsInPence, frame.CoinsAccepted));
         Assert.Equal((1L, 1L, 1), (session.CoinsRefused, frame.CoinsReturned, refusals));
         Assert.True(frame.CoinLockout);
+    }
+
+    [Fact]
+    public void TheDoorReadsShutAtBootAndAQuickReleaseIsHeldForTheShortestPress()
+    {
+        var session = Seat(Mpu4()).Session!;
+        var clock = session.Board.ClockHz;
+        Assert.True(session.IsClosed(M4PanelMap.InDoor));
+        session.RunSlice(Mpu4CabinetPlatform.DoorHoldCycles);
+        Assert.False(session.IsClosed(M4PanelMap.InDoor));
+
+        Assert.True(session.Press(24));
+        session.Release(24);
+        session.RunSlice(clock * (CabinetSession.MinimumHoldMs - 10) / 1000);
+        Assert.True(session.IsClosed(24));
+        session.RunSlice(clock * 20 / 1000);
+        Assert.False(session.IsClosed(24));
+    }
+
+    [Fact]
+    public void ASeatThatCannotStartSaysWhy()
+    {
+        var unknown = Bundle("nosuchboard", 16, Lamp, _ => "{}");
+        var foreign = Bundle("mpu4", 16, Lamp, _ => """{"mpu4": {"programRomSha1": "00"} }""");
+
+        Assert.Contains("no board is registered for 'nosuchboard'", FloorSeats.ForBundle("a", unknown, null, new PuntersConfig()).NotSeatedReason);
+        Assert.Contains("different program ROM", FloorSeats.ForBundle("b", foreign, null, new PuntersConfig()).NotSeatedReason);
     }
 
     [Fact]
