@@ -330,6 +330,7 @@ public abstract partial class EmulatorHost : IDisposable
                 syncBoardMs = BoardMs();
                 Pace.Restart();
                 if (!stepping) Thread.Sleep(PausedSleepMs);
+                else Thread.Yield();
                 continue;
             }
             Pace.Note(now - passStart, BoardMs() - boardBefore);
