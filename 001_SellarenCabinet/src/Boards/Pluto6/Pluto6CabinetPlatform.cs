@@ -13,7 +13,6 @@ using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Pluto6.Format;
 using LayoutBundle = Sellaren.Layout.LayoutBundle;
 using Sellaren.Layout.Editing;
-using LayoutBundle = Sellaren.Layout.LayoutBundle;
 
 namespace Sellaren.Cabinet.Boards.Pluto6;
 
