@@ -1,8 +1,11 @@
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Sellaren.Core.Boards.Electrocoin;
+using Sellaren.Layout;
 using Sellaren.WinUI.Interop;
 
 namespace Sellaren.WinUI;

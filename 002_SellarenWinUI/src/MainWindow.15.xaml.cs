@@ -345,32 +345,6 @@ namespace Sellaren.WinUI
         }
 
         /// <summary>
-        /// Rename one reel symbol through its catalogue; the change is
-        /// committed by <see cref="CommitReelSymbols"/>.
-        /// </summary>
-        async Task RenameReelSymbolAsync(IReelSymbolCatalogue catalogue, ReelSymbolGroup group, ReelSymbolRow symbol)
-        {
-            // An existing name override is offered for editing. Otherwise the prompt starts from
-            // the catalogue's name.
-            string current = catalogue.PhraseOverrides(CurrentReelSymbolState()).TryGetValue(symbol.Key, out var existing)
-                ? existing
-                // A symbol with no name of its own starts from the
-                // catalogue's.
-                : catalogue.Name(symbol);
-            string next = await ReelSymbolText.PromptAsync(
-                "Rename reel symbol",
-                $"{group.Title} {symbol.Row}. Keep it short enough to fit on its button.",
-                current,
-                symbol.Row == 0 ? null : "Clear name");
-            // Null means the prompt was cancelled, so nothing is committed.
-            if (next is null)
-            {
-                return;
-            }
-            CommitReelSymbols(state => catalogue.Rename(state, symbol, next), "Renamed a reel symbol.");
-        }
-
-        /// <summary>
         /// Gives the commit one home: it builds the next state from the
         /// current one, refuses an edit the core rejects or one that
         /// changes nothing, and puts that refusal somewhere a person can

@@ -162,30 +162,4 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             return null;
         }
     }
-
-    private async Task SaveAsync()
-    {
-        if (_kioskMode) return;
-        if (IsClub)
-        {
-            await SaveAs();
-            return;
-        }
-        if (_openedProgramPath is not null) { await SaveProgramStarterAsAsync(); return; }
-
-        FileSavePicker picker = new()
-        {
-            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-            SuggestedFileName = (_baselineManifest?.Name ?? "Layout") + ".sellaren"
-        };
-        picker.FileTypeChoices.Add("SELLAREN layout", new List<string> { ".sellaren" });
-        // A desktop WinUI 3 picker needs the owning window handle before it can be shown.
-        InitializeWithWindow.Initialize(picker, _hwnd);
-        StorageFile? file = await picker.PickSaveFileAsync();
-        if (file is null) return;
-
-        // The saved copy gets a new Id, so it is a separate layout from the one it came from.
-        LayoutManifest saved = BuildCurrentManifest() with { Id = Guid.NewGuid().ToString("N") };
-        WriteBundle(saved, file.Path);
-    }
 }

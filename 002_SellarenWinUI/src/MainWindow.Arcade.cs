@@ -147,6 +147,13 @@ public sealed partial class MainWindow
         menuRow.Height = menuRow.Height.IsAuto ? new GridLength(0) : GridLength.Auto;
     }
 
+    /// <summary>The sound a machine of the grid was launched with, when the launch named one.</summary>
+    private static bool TryGetArcadeSoundOverride(out bool sound)
+    {
+        sound = LaunchArguments.Current.Sound.GetValueOrDefault();
+        return LaunchArguments.Current.Sound.HasValue;
+    }
+
     /// <summary>Whether a machine of the grid shows its stats panel, when the launch said.</summary>
     private static bool TryGetArcadeStatsOverride(out bool stats)
     {

@@ -686,36 +686,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             StatusText.Text = "Open a cabinet first — device wiring and test buttons are per-cabinet.";
             return;
         }
-        // Only one devices window exists. Later clicks reactivate it and resync it.
-        if (_devicesWindow == null)
-        {
-            var vm = new DevicesViewModel(_host);
-            var window = new DevicesWindow(vm);
-            // The handler uses the recipient argument rather than capturing this. A claim pauses
-            // background detection, and a release stops the test rig.
-            WeakReferenceMessenger.Default.Register<PortClaimRequest>(this, (recipient, msg) =>
-            {
-                if (msg.Claim) ((MainWindow)recipient).PauseBackgroundDetection();
-                else ((MainWindow)recipient).StopDeviceTestRig();
-            });
-            // On close: unregister, stop the rig, resume detection, and drop the reference so the
-            // next click builds a fresh window.
-            window.Closed += (s, args) =>
-            {
-                WeakReferenceMessenger.Default.Unregister<PortClaimRequest>(this);
-                StopDeviceTestRig();
-                ResumeBackgroundDetection();
-                _devicesWindow = null;
-                ParkKeyFocusWhileEditing();
-                FocusKeySink();
-            };
-            _devicesWindow = window;
-        }
-
-        _devicesWindow.Activate();
-        ParkKeyFocusWhileEditing();
-        // The view is resynced on every open, including when an existing window is reused.
-        await _devicesWindow.SyncView();
+        await ShowDevicesAsync();
     }
 
     [DllImport("dwmapi.dll")]

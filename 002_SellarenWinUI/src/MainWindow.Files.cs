@@ -49,12 +49,15 @@ public sealed partial class MainWindow
 
     async Task SaveAsync()
     {
+        if (_kioskMode) return;
         // A club layout saves through its own path, ahead of any file path.
         if (IsClub)
         {
             SaveClub();
             return;
         }
+        // A starter opened from a program file is saved as a new layout.
+        if (_openedProgramPath is not null) { await SaveProgramStarterAsAsync(); return; }
         // A layout never saved to a file goes through Save As.
         if (_currentFilePath == null)
         {
@@ -118,6 +121,8 @@ public sealed partial class MainWindow
     async Task SaveAsAsync()
     {
         if (!_layoutOpen) return; // the Save As accelerator also answers on the welcome page: nothing is open
+        // A club is saved as a copy of its whole file.
+        if (IsClub) { await SaveAs(); return; }
         var initial = _currentFilePath != null ? Path.GetFileNameWithoutExtension(_currentFilePath) : _activeMachineName;
         if (_layoutOpen)
         {

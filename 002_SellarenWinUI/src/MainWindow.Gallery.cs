@@ -21,6 +21,9 @@ public sealed partial class MainWindow
     /// <summary>How many recent layouts are kept, and how many lines of a long list a message names.</summary>
     private const int MaxRecentFiles = 10;
 
+    /// <summary>True while the machines wall covers the window; it keeps the keys the machine would take.</summary>
+    private bool MachinesOverlayOpen => GalleryOverlay.Visibility == Visibility.Visible;
+
     private void OnMenuBrowseMachines(object sender, RoutedEventArgs e) => ShowGallery();
 
     private void OnWelcomeGalleryClick(object sender, RoutedEventArgs e) => ShowGallery();

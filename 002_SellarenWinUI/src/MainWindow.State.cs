@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Cabinet;
@@ -15,6 +16,7 @@ using Sellaren.Layout.Library;
 using Sellaren.Layout.Library.Query;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Library;
+using Sellaren.WinUI.PacDrive;
 using Sellaren.WinUI.Rendering;
 using Sellaren.WinUI.Updates;
 using Windows.Foundation;
@@ -273,7 +275,6 @@ public sealed partial class MainWindow
     private PuntersWindow? _puntersWindow;
     private KeyMappingWindow? _keyMappingWindow;
     private ConfigurationWindow? _configurationWindow;
-    private DevicesWindow? _devicesWindow;
     private Window? _serviceSwitchesWindow;
 
     // Board tools: DIP overrides, DIP verification, the PacDrive and updates.

@@ -18,6 +18,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
+using LayoutManifest = Sellaren.Layout.LayoutManifest;
 
 namespace Sellaren.WinUI;
 

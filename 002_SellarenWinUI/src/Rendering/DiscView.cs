@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Layout;
 using Windows.Foundation;
 using Windows.UI;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Sellaren.WinUI.Rendering;
 

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
+using ReelSymbols = Sellaren.Layout.ReelSymbols;
 
 namespace Sellaren.WinUI.Rendering;
 
