@@ -53,6 +53,14 @@ internal static partial class CabinetRenderHelpers
         return false;
     }
 
+    /// <summary>A coin chute: a button with a coin, a coin value, a coin channel, or a coin button of the panel.</summary>
+    public static bool IsCoinSlot(ButtonElement element) =>
+        element.Coin is not null || element.CoinPence is not null || element.CoinChannel is not null
+        || element.Button is CabinetButton.Coin1 or CabinetButton.Coin2 or CabinetButton.Coin3;
+
+    /// <summary>A note acceptor: a button with a note or a note value.</summary>
+    public static bool IsNoteSlot(ButtonElement element) => element.Note is not null || element.NotePence is not null;
+
     /// <summary>Money-bearing slot on the cabinet front: a coin chute or note acceptor.</summary>
     public static bool IsMoneySlot(this ButtonElement element) => IsCoinSlot(element) || IsNoteSlot(element);
 

@@ -1,12 +1,15 @@
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Layout;
+using Sellaren.Layout.Editing;
 using Sellaren.WinUI.Interop;
+using Path = System.IO.Path;
 
 namespace Sellaren.WinUI;
 
@@ -82,6 +85,65 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         // the flyout is shown.
         flyout.Opened += (_, _) => searchBox.Focus(FocusState.Programmatic);
         flyout.ShowAt(anchor);
+
+        // The board's named lamps as the search and the two filters leave them, one row each.
+        void Refresh()
+        {
+            var named = BoardNamedLamps(board);
+            var rows = NamedLampList.Select(named, searchBox.Text, litCheck.IsChecked == true, _host?.Platform.LampOrder);
+            int unused = rows.Count(row => !usage.UsesName(board, row.Key));
+            if (unusedCheck.IsChecked == true) rows = rows.Where(row => !usage.UsesName(board, row.Key)).ToList();
+            list.Children.Clear();
+            dots.Clear();
+            foreach (var (name, level) in rows)
+            {
+                var dot = MakeDot(level >= NamedLampList.LitThreshold);
+                dots.Add((name, dot));
+                var line = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
+                line.Children.Add(dot);
+                line.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center });
+                var row = new Button { Content = line, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+                if (current?.Name == name) row.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
+                if (!usage.UsesName(board, name)) MarkUnusedLamp(row);
+                row.Click += (_, _) => { pick(LampBinding.Named(name)); flyout.Hide(); };
+                list.Children.Add(row);
+            }
+            legend.Text = $"Ringed: not used in the layout yet ({unused:N0} of {named.Count:N0})";
+        }
+
+        // While the picker is open the dots follow the machine's lamps.
+        Task EnsureLampCandidatesAsync()
+        {
+            var reading = DispatcherQueue.CreateTimer();
+            reading.Interval = TimeSpan.FromMilliseconds(150);
+            reading.Tick += (_, _) =>
+            {
+                var named = BoardNamedLamps(board);
+                foreach (var (name, dot) in dots)
+                    dot.Fill = named.TryGetValue(name, out var level) && level >= NamedLampList.LitThreshold ? _pickerLitFill : _pickerDimFill;
+            };
+            MachineControl.BeginReading(reading);
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>The live read of the machine's lamps behind the open lamp picker; one at a time.</summary>
+    private static class MachineControl
+    {
+        private static Microsoft.UI.Dispatching.DispatcherQueueTimer? _reading;
+
+        public static void BeginReading(Microsoft.UI.Dispatching.DispatcherQueueTimer reading)
+        {
+            EndReading();
+            _reading = reading;
+            reading.Start();
+        }
+
+        public static void EndReading()
+        {
+            _reading?.Stop();
+            _reading = null;
+        }
     }
 
     // ---- ROM → game set
@@ -186,7 +248,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             };
             run = await ShowDialogAsync(choice) == ContentDialogResult.Primary;
         }
-        var certified = await RunProfilerWithProgressAsync(fileName, romBytes, references, run);
+        var certified = await ProfileRomAsync(fileName, romBytes, references, run);
         // A missing result, draft or JSON ends the flow quietly; nothing is saved.
         if (certified?.Draft is null || certified.DraftJson is null) return null;
         // These counts feed only the summary text. Derived and Unknown are counted apart, and
@@ -238,7 +300,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         if (answer != ContentDialogResult.Primary) return null;
 
         // A from-scratch draft is never play-tested.
-        var cert = await RunProfilerWithProgressAsync(fileName, romBytes, references, runSoak: false);
+        var cert = await ProfileRomAsync(fileName, romBytes, references, runSoak: false);
         if (cert?.Draft is null || cert.DraftJson is null) return null;
         var derived = cert.Findings.Count(finding => finding.Confidence == Sellaren.Core.Profiler.FindingConfidence.Derived);
         var unresolved = cert.Findings.Count(finding => finding.Confidence == Sellaren.Core.Profiler.FindingConfidence.Unknown);

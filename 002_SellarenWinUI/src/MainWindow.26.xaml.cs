@@ -114,6 +114,22 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         await dialog.ShowAsync();
     }
 
+    /// <summary>Starts a section of the About text: a blank line, then its heading in bold.</summary>
+    private static void AddHeading(string text, ref TextBlock body)
+    {
+        body.Inlines.Add(new LineBreak());
+        body.Inlines.Add(new LineBreak());
+        body.Inlines.Add(new Run { Text = text, FontWeight = FontWeights.SemiBold });
+    }
+
+    /// <summary>Adds a paragraph under the last heading, a blank line above it.</summary>
+    private static void AddParagraph(string text, ref TextBlock body)
+    {
+        body.Inlines.Add(new LineBreak());
+        body.Inlines.Add(new LineBreak());
+        body.Inlines.Add(new Run { Text = text });
+    }
+
     private async void OnMenuMachineRestoreSetRam(object sender, RoutedEventArgs e)
     {
         // With no set RAM there is nothing to restore, so no prompt is shown.

@@ -162,4 +162,12 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             return null;
         }
     }
+
+    /// <summary>Profiles the ROM on the calling thread, showing each step it reports in <paramref name="progressText"/>.</summary>
+    private ProfilerResult RunRomProfiler(string fileName, byte[] romBytes, IReadOnlyList<ProfilerReference> references,
+        ProfilerOptions options, TextBlock progressText)
+    {
+        var progress = new Progress<string>(step => DispatcherQueue.TryEnqueue(() => progressText.Text = step));
+        return ProfilerEngine.Profile(fileName, romBytes, references, options, progress);
+    }
 }

@@ -101,6 +101,8 @@ public sealed partial class MainWindow
     private int? _startupPercentLinkIndex;
     private bool? _startupReportSelectedPercentage;
     private string? _startupLoadError;
+    private string? _startupRomVariantId;
+    private bool _suppressRomVariantSelector;
     private (string Name, LayoutReadProblem Problem)? _startupNewerLayout;
     private string? _pendingProgramOpen;
     private string? _pendingLegacyConversion;
@@ -144,6 +146,10 @@ public sealed partial class MainWindow
     private long _lastReadoutMs;
     private bool _bringupDismissed;
     private string? _engineerTextThisFrame;
+    private string? _lastEngineerText;
+    private int _engineerBlankFrames;
+    private int _engineerMissingFrames;
+    private bool _engineerDisplayAvailable;
     private readonly GcEventProbe _gcProbe = new();
     private StreamWriter? _probeLog;
     private bool _probeLogFailed;
@@ -273,6 +279,7 @@ public sealed partial class MainWindow
     private SnapshotsWindow? _snapshotsWindow;
     private SpoilersWindow? _spoilersWindow;
     private PuntersWindow? _puntersWindow;
+    private bool _puntersOpening;
     private KeyMappingWindow? _keyMappingWindow;
     private ConfigurationWindow? _configurationWindow;
     private Window? _serviceSwitchesWindow;

@@ -241,14 +241,14 @@ public sealed partial class DiagnosticsPanel : UserControl
     }
 
     /// <summary>
-    /// Percent values arrive in hundredths (8750 → "87.5%"). Pounds and Credits share the pence
+    /// Percent values arrive in hundredths (8750 → "87.5%"). Money and signed money share the pence
     /// formatter, and null shows "-".
     /// </summary>
     private string FormatMeter(
         long? value, DiagnosticsUnit unit) => (value, unit) switch
     {
         (null, _) => "-",
-        (long n, DiagnosticsUnit.Pounds or DiagnosticsUnit.Credits) => FormatPence(n),
+        (long n, DiagnosticsUnit.Money or DiagnosticsUnit.SignedMoney) => FormatPence(n),
         (long n, DiagnosticsUnit.Percent) => $"{n / 100.0:0.0}%",
         (long n, _) => n.ToString("N0", CultureInfo.CurrentCulture),
     };
