@@ -163,29 +163,11 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         }
     }
 
-    private async Task SaveAsync()
+    /// <summary>Profiles the ROM on the calling thread, showing each step it reports in <paramref name="progressText"/>.</summary>
+    private ProfilerResult RunRomProfiler(string fileName, byte[] romBytes, IReadOnlyList<ProfilerReference> references,
+        ProfilerOptions options, TextBlock progressText)
     {
-        if (_kioskMode) return;
-        if (IsClub)
-        {
-            await SaveAs();
-            return;
-        }
-        if (_openedProgramPath is not null) { await SaveProgramStarterAsAsync(); return; }
-
-        FileSavePicker picker = new()
-        {
-            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-            SuggestedFileName = (_baselineManifest?.Name ?? "Layout") + ".sellaren"
-        };
-        picker.FileTypeChoices.Add("SELLAREN layout", new List<string> { ".sellaren" });
-        // A desktop WinUI 3 picker needs the owning window handle before it can be shown.
-        InitializeWithWindow.Initialize(picker, _hwnd);
-        StorageFile? file = await picker.PickSaveFileAsync();
-        if (file is null) return;
-
-        // The saved copy gets a new Id, so it is a separate layout from the one it came from.
-        LayoutManifest saved = BuildCurrentManifest() with { Id = Guid.NewGuid().ToString("N") };
-        WriteBundle(saved, file.Path);
+        var progress = new Progress<string>(step => DispatcherQueue.TryEnqueue(() => progressText.Text = step));
+        return ProfilerEngine.Profile(fileName, romBytes, references, options, progress);
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Sellaren.Cabinet;
@@ -15,6 +16,7 @@ using Sellaren.Layout.Library;
 using Sellaren.Layout.Library.Query;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Library;
+using Sellaren.WinUI.PacDrive;
 using Sellaren.WinUI.Rendering;
 using Sellaren.WinUI.Updates;
 using Windows.Foundation;
@@ -99,6 +101,8 @@ public sealed partial class MainWindow
     private int? _startupPercentLinkIndex;
     private bool? _startupReportSelectedPercentage;
     private string? _startupLoadError;
+    private string? _startupRomVariantId;
+    private bool _suppressRomVariantSelector;
     private (string Name, LayoutReadProblem Problem)? _startupNewerLayout;
     private string? _pendingProgramOpen;
     private string? _pendingLegacyConversion;
@@ -142,6 +146,10 @@ public sealed partial class MainWindow
     private long _lastReadoutMs;
     private bool _bringupDismissed;
     private string? _engineerTextThisFrame;
+    private string? _lastEngineerText;
+    private int _engineerBlankFrames;
+    private int _engineerMissingFrames;
+    private bool _engineerDisplayAvailable;
     private readonly GcEventProbe _gcProbe = new();
     private StreamWriter? _probeLog;
     private bool _probeLogFailed;
@@ -271,9 +279,9 @@ public sealed partial class MainWindow
     private SnapshotsWindow? _snapshotsWindow;
     private SpoilersWindow? _spoilersWindow;
     private PuntersWindow? _puntersWindow;
+    private bool _puntersOpening;
     private KeyMappingWindow? _keyMappingWindow;
     private ConfigurationWindow? _configurationWindow;
-    private DevicesWindow? _devicesWindow;
     private Window? _serviceSwitchesWindow;
 
     // Board tools: DIP overrides, DIP verification, the PacDrive and updates.
