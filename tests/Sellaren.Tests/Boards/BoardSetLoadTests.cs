@@ -1,3 +1,4 @@
+using Sellaren.Cabinet;
 using Sellaren.Core.Boards.Marian;
 using Sellaren.Core.Boards.Mpu1;
 using Sellaren.Layout;
@@ -93,10 +94,10 @@ public class BoardSetLoadTests
     }
 
     // The J7 walk: every board's starter, built by the board's own program layouts from a made-up
-    // program, written and read back as a bundle, loads through BoardSets and its board runs with its
-    // battery kept over a reset. Not walked yet: electrocoin (its starter needs an installed ROM
-    // profile; ElectrocoinBoardTests loads its bundle) and pluto6 (its starter's own bundle writer
-    // meets a bundle without assets).
+    // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
+    // platform and runs, and the battery its wiring captures loads back. Not walked yet: electrocoin
+    // (its starter needs an installed ROM profile; ElectrocoinBoardTests loads its bundle) and pluto6
+    // (its starter's own bundle writer meets a bundle without assets; Pluto6BoardSetTests loads one).
     [Fact]
     public void EveryBoardsStarterLoadsAndItsBoardRunsAndKeepsItsBattery()
     {
@@ -113,13 +114,17 @@ public class BoardSetLoadTests
                 using var stream = new MemoryStream();
                 LayoutBundleWriter.Write(starter, stream);
                 stream.Position = 0;
-                var board = BoardSets.Load(LayoutBundleReader.Read(stream)).CreateBoard();
+                var set = BoardSets.Load(LayoutBundleReader.Read(stream));
+                var platform = CabinetPlatforms.For(set);
+                var board = platform.Boot(set, null!, 48_000).Board;
                 Assert.True(board.Step() > 0);
                 board.Run(1000);
                 Assert.True(board.Snapshot().Cycles > 1000);
-                var nvram = board.Nvram.ToArray();
-                board.Reset();
-                Assert.Equal(nvram, board.Nvram.ToArray());
+                // The battery the wired cabinet captures loads back into the board it came from.
+                var battery = platform.Wire(set, board).Battery;
+                var image = battery.Capture();
+                Assert.Null(battery.Restore(image));
+                Assert.Equal(image, battery.Capture());
             }
             catch (Exception e)
             {

@@ -9,7 +9,7 @@ public sealed class EpochBoard : StandInReelBoard<EpochConfiguration>
         : base(configuration, new StandInShape
         {
             ClockHz = 12_000_000,
-            RamBytes = 8192,
+            RamBytes = 0x10000,
             SwitchColumns = 4,
             Reels = configuration.Reels,
             StepsPerTurn = 96,

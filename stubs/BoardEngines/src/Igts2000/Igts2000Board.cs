@@ -34,7 +34,7 @@ public sealed class Igts2000Board : StandInReelBoard<Igts2000Configuration>
     }
 
     /// <summary>The serial EEPROM's contents.</summary>
-    public byte[] Eeprom { get; } = new byte[8192];
+    public byte[] Eeprom { get; } = new byte[2048];
 
     /// <summary>The hopper.</summary>
     public Hopper Hopper { get; } = new(new HopperSettings(100, 500, 200, 180, 120, 25, 16_000, HopperBooking.BeamExit, null));
