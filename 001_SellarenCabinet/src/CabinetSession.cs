@@ -297,8 +297,10 @@ public sealed class CabinetSession
 
 	public bool InsertCoin(int pence)
 	{
+		var refused = CoinsRefused;
 		if (Wiring.InsertCoin(pence)) return true;
-		Refuse();
+		// A coin mech that returned the coin has already counted it.
+		if (CoinsRefused == refused) Refuse();
 		return false;
 	}
 
