@@ -1106,6 +1106,44 @@ public sealed partial class DipSwitchesWindow : Window
         return panel;
     }
 
+    private UIElement BuildPriceSection(WinPlanReport report)
+    {
+        var panel = new StackPanel { Spacing = 6 };
+        panel.Children.Add(new TextBlock
+        {
+            FontWeight = FontWeights.SemiBold,
+            Text = "Price of play (measured by playing the machine)",
+        });
+
+        var prices = report.PricePenceByCost;
+        if (prices == null || !prices.Any(p => p.HasValue))
+        {
+            panel.Children.Add(Caption("Not measured - the probe could not play this ROM, so the price labels are left as set."));
+            return panel;
+        }
+
+        var grid = ThreeColumnGrid();
+        AddHeaderCell(grid, 0, 0, "DIP 1 / 2");
+        AddHeaderCell(grid, 0, 1, "Measured");
+        AddHeaderCell(grid, 0, 2, "Current label");
+
+        var current = _host.DipPlan.CostOptions;
+        for (var i = 0; i < prices.Count && i < TwoSwitchCombos.Length; i++)
+        {
+            grid.RowDefinitions.Add(new Microsoft.UI.Xaml.Controls.RowDefinition { Height = GridLength.Auto });
+            var row = i + 1;
+            var measured = prices[i] is { } pence ? FormatPrice(pence) : "-";
+            var label = i < current.Count ? current[i] : "-";
+            // Only a measured price that reads differently from its label is highlighted.
+            AddCell(grid, row, 0, TwoSwitchCombos[i]);
+            AddCell(grid, row, 1, measured, prices[i].HasValue && measured != label);
+            AddCell(grid, row, 2, label);
+        }
+
+        panel.Children.Add(grid);
+        return panel;
+    }
+
     /// <summary>
     /// Bit 2 of i is DIP 3, bit 1 is DIP 4 and bit 0 is DIP 5. For example, i = 5 (binary 101)
     /// gives "ON / OFF / ON", and i = 2 gives "OFF / ON / OFF".

@@ -25,7 +25,7 @@ internal sealed partial class LayoutDesigner
         if (path == null) return;
         string fileName = Path.GetFileName(path);
 
-        Sellaren.Layout.Import.ImportPlatforms.CppSource source;
+        LayoutBundle source;
         try
         {
             source = Sellaren.Layout.Import.ImportPlatforms.ReadFile(path);
@@ -186,12 +186,11 @@ internal sealed partial class LayoutDesigner
         {
             // A null result leaves the caller to decide; the reel theme falls back to the original
             // value.
-            string? packageRelative = source.ImportAsset(designerRelative);
-            if (packageRelative == null) return null;
+            if (!source.Assets.TryGetValue(designerRelative, out byte[]? bytes)) return null;
+            string packageRelative = designerRelative;
             if (oldToNew.TryGetValue(packageRelative, out string? existingNew)) return existingNew;
 
-            string newInternalName = LayoutDesigner.AssetExtension(packageRelative) + ".webp";
-            _document!.ProfileFiles[LayoutManifest.ModelAssetsPrefix + newInternalName] = _document.TakeAsset(packageRelative);
+            string newInternalName = _document!.AddAsset(bytes, Path.GetFileName(packageRelative));
             oldToNew[packageRelative] = newInternalName;
             return newInternalName;
         }

@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
 
     // Identity plus the saved parameters.
     private static string ShelvesKey(IReadOnlyList<LibraryUserShelf> shelves) => string.Join('\n', shelves.Select(s =>
-        string.Create(CultureInfo.InvariantCulture, $"{s.Id}|{s.Name}|{s.Kind}|{s.Query}|" + string.Join(';', s.Facets.Select(f => string.Join(',', f.Select(kv => $"{kv.Key}={string.Join('+', kv.Value)}")))))));
+        string.Create(CultureInfo.InvariantCulture, $"{s.Id}|{s.Name}|{s.Kind}|{s.Query}|{string.Join(';', s.Facets.Select(f => string.Join(',', f.Select(kv => $"{kv.Key}={string.Join('+', kv.Value)}"))))}")));
 
     private ListViewItem ShelfRow(LibraryShelf shelf)
     {

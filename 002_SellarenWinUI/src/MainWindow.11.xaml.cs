@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         LayoutBundle layout;
         // Bundles and legacy layouts are read as they are. Anything else is tried as a program
         // first.
-        if (!path.IsBundlePath() && !ImportPlatforms.IsLegacy(path))
+        if (!BundleExtensions.IsBundlePath(path) && !ImportPlatforms.IsLegacy(path))
         {
             // Not a layout: a program with a starter, else a ROM made into a
             // club node.

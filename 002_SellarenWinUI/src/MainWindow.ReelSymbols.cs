@@ -112,7 +112,7 @@ partial class MainWindow
       }
       catch (ProgramFileMissingException missing) when (!located.ContainsKey(missing.FileName))
       {
-        string? path = await LocateProgramFileAsync(missing);
+        string? path = await LocateMissingProgramFileAsync(missing);
 
         if (path is null)
         {

@@ -240,7 +240,7 @@ public sealed partial class MainWindow
     private LibraryShelf _shelf = LibraryShelves.All;
     private readonly FacetSelection _facetSelection = new();
     private bool _showAllMakers;
-    private readonly Dictionary<string, int> _shelfCounts = new();
+    private readonly Dictionary<string, TextBlock> _shelfCounts = new();
     private readonly List<LibraryShelf> _userShelves = new();
     private bool _rebuildingShelves;
     private string? _renderedShelvesKey;

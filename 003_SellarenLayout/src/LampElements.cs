@@ -128,6 +128,15 @@ public sealed record LampSegmentDisplayElement : LayoutElement
     } = Array.Empty<LampSegmentDigit>();
 
     /// <summary>
+    /// The first digit of the board's digit channel this glass shows.
+    /// </summary>
+    public int ByteOffset
+    {
+        get;
+        init;
+    }
+
+    /// <summary>
     /// The glass behind the display.
     /// </summary>
     public string GlassColour

@@ -84,6 +84,11 @@ public sealed record ReelElement : LayoutElement
     public IReadOnlyList<ReelRowLamp>? RowLights { get; init; }
 
     /// <summary>
+    /// The bulb grid a disc's row lamps are laid out in, where one is chosen.
+    /// </summary>
+    public ReelRowLampGrid? Rows { get; init; }
+
+    /// <summary>
     /// Where the effective ring's bulbs sit, in cells about the middle: the extent of
     /// <see cref="RowLights"/> where set, else that of <see cref="RowLamps"/>. Null when
     /// nothing is to be drawn.

@@ -45,4 +45,27 @@ public static class ElementAssets
             _ => element
         };
     }
+
+    /// <summary>
+    /// The line an imported face's notes are offered with: the ROM the face was made for against
+    /// the one this layout runs. A declared hash that is not a SHA-256 is reported to
+    /// <paramref name="unreadable"/> and left out.
+    /// </summary>
+    public static string ProfileCompatibilityNote(string? sourceSha, string? currentSha, Action<string> unreadable)
+    {
+        ArgumentNullException.ThrowIfNull(unreadable);
+        string Short(string? sha)
+        {
+            if (sha is null) return "an undeclared ROM";
+            if (sha.Length != 64 || !sha.All(char.IsAsciiHexDigit))
+            {
+                unreadable(sha);
+                return "an undeclared ROM";
+            }
+            return "ROM " + sha[..12].ToLowerInvariant();
+        }
+
+        return $"The imported face was made for {Short(sourceSha)}; this layout runs {Short(currentSha)}. "
+            + "Its notes may say how its bindings differ.";
+    }
 }
