@@ -18,6 +18,9 @@ internal static partial class CabinetRenderHelpers
         port >= 0 && port < lamps.Length && (lamps[port] & mask) != 0;
 
     public static int LampLevel(CabinetFrame snapshot, int port, byte mask) => snapshot.LampLevel(port, mask);
+
+    /// <summary>Whether the binding's port and bit are set in the lamp bytes.</summary>
+    public static bool Lit(this LampBinding binding, byte[] lamps) => IsLatchLit(lamps, binding.Port, binding.Mask);
     public static int LampLevel(CabinetFrame snapshot, LampBinding binding) => snapshot.LampLevel(binding);
 
     /// <summary>

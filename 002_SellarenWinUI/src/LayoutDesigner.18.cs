@@ -21,7 +21,7 @@ namespace Sellaren.WinUI;
 
 internal sealed partial class LayoutDesigner
 {
-    private async Task ImportBackgroundAsync(Microsoft.UI.Xaml.Controls.TextBlock nameLabel, Action<string> commit)
+    internal async Task ImportBackgroundAsync(Microsoft.UI.Xaml.Controls.TextBlock nameLabel, Action<string> commit)
     {
         if (_suppressPropertyPanel) return;
         var picker = new Windows.Storage.Pickers.FileOpenPicker

@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         OfferEmbeddedFonts(filePath, bundle);
         ClearSelection();
         ResetCabinet();
-        BuildCabinetFrom(ActiveSkinManifest(), animateFrames: true);
+        BuildCabinetFrom(ActiveSkinManifest(), wireWindowChrome: true);
         // History is cleared after the cabinet is rebuilt, so undo cannot reach edits made to the
         // previous layout.
         _history.Clear();
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         // Low-cash simulation is switched off on every load.
         SetSimulateLowCash(false);
         StatusText.Text = filePath != null ? $"Opened {Path.GetFileName(filePath)}" : "New layout created.";
-        AddRecentFile(filePath, recordPath: true);
+        AddRecentFile(filePath, recordPlay: true);
         // Clearing the dismissal before the refresh lets the shared id be offered again for this
         // layout.
         _sharedIdDismissedFor = null;

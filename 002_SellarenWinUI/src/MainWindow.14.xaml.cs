@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             // The window closes its content and opens a new one inside an
             // event of the old, so it waits for that event to leave.
             base.DispatcherQueue.TryEnqueue(() => CommitReelSymbols(state =>
-                catalogue.EditStrip(state, group, reel, new ReelStripChange.SetSymbol(slot, name)),
+                catalogue.EditStrip(state, group, reel, new ReelStripChange.SetSlot(slot, name)),
                 $"{name} is on view next to the reel."));
         };
 
@@ -175,19 +175,19 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             {
                 ("Up", slot > 0,
                     "Move this slot up one place (Alt+Up).", VirtualKey.Up, VirtualKeyModifiers.Menu,
-                    () => Edit(new ReelStripChange.MoveUp(slot), "moved up")),
+                    () => Edit(new ReelStripChange.Move(slot, slot - 1), "moved up")),
                 ("Down", slot < last,
                     "Move this slot down one place (Alt+Down).", VirtualKey.Down, VirtualKeyModifiers.Menu,
-                    () => Edit(new ReelStripChange.MoveDown(slot), "moved down")),
+                    () => Edit(new ReelStripChange.Move(slot, slot + 1), "moved down")),
                 ("Duplicate", card.Slots.Count < 48,
                     "Repeat this slot straight after itself (Ctrl+D).", VirtualKey.D, VirtualKeyModifiers.Control,
                     () => Edit(new ReelStripChange.Duplicate(slot), "duplicated")),
                 ("Insert", card.Slots.Count < 48,
                     "Insert a slot here, with the same symbol (Insert).", VirtualKey.Insert, VirtualKeyModifiers.None,
-                    () => Edit(new ReelStripChange.InsertAt(slot), "inserted")),
+                    () => Edit(new ReelStripChange.Insert(slot, card.Slots[slot]), "inserted")),
                 ("Delete", card.Slots.Count > 1,
                     "Remove this slot (Delete).", VirtualKey.Delete, VirtualKeyModifiers.None,
-                    () => Edit(new ReelStripChange.Remove(slot), "removed")),
+                    () => Edit(new ReelStripChange.Delete(slot), "removed")),
             })
         {
             line.Children.Add(SlotButton(label, enabled, tip, act));

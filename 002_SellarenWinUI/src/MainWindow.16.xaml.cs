@@ -482,8 +482,8 @@ namespace Sellaren.WinUI
             {
                 return;
             }
-            int[] boards = seats.Where(seat => seat.SupportsSeat)
-                                .Select(seat => seat.BoardIndex)
+            int[] boards = seats.Where(seat => seat.IsLinked)
+                                .Select(seat => seat.BoardIndex!.Value)
                                 .ToArray();
             // Outlines only matter with two or more stations that support a seat.
             if (boards.Length <= 1)
@@ -588,6 +588,31 @@ namespace Sellaren.WinUI
                 new PointerEventHandler(OnCabinetSeatPressed), true);
         }
 
+        /// <summary>
+        /// A press on a player station's box gives that station the keyboard; a press on a board
+        /// that is no player station makes it the service station.
+        /// </summary>
+        private void OnCabinetSeatPressed(object sender, PointerRoutedEventArgs e)
+        {
+            if (_editMode || _host is null || _seatFrames.Count == 0) return;
+            var point = e.GetCurrentPoint(CabinetCanvas).Position;
+            if (SeatFocus.BoardAt(_seatBoxes, _host.PlayerStations, point.X, point.Y) is int board)
+            {
+                if (board == _host.KeyboardSeat && _serviceSeat is null) return;
+                _serviceSeat = null;
+                _host.KeyboardSeat = board;
+            }
+            else if (SeatFocus.ServiceBoardAt(_seatBoxes, _host.PlayerStations, point.X, point.Y) is int service)
+            {
+                _serviceSeat = service;
+            }
+            else
+            {
+                return;
+            }
+            UpdateSeatOverlay();
+        }
+
         // Tab and Shift+Tab step the keyboard's focus between the player
         // stations; with fewer than two stations, in edit mode, in a text
         // field, or with any other modifier, the key falls through
@@ -656,8 +681,7 @@ namespace Sellaren.WinUI
                 int target = SeatFocus.ServiceTarget(_serviceSeat, ActiveHost?.KeyboardSeat, found.BoardIndex);
                 if (target != found.BoardIndex)
                 {
-                    ButtonElement retargeted = found with { };
-                    retargeted.BoardIndex = target;
+                    ButtonElement retargeted = found with { BoardIndex = target };
                     return retargeted;
                 }
                 return found;
@@ -668,8 +692,7 @@ namespace Sellaren.WinUI
             }
             if (_takenCoinKeyElements.Contains(found))
             {
-                ButtonElement moved = found with { };
-                moved.BoardIndex = seat;
+                ButtonElement moved = found with { BoardIndex = seat };
                 return moved;
             }
             // The aliased chord is what the board scan at the end matches.
@@ -684,8 +707,7 @@ namespace Sellaren.WinUI
                 // instead.
                 if (panelButton is null || panelButton.BoardIndex != seat)
                 {
-                    ButtonElement moved = found with { };
-                    moved.BoardIndex = seat;
+                    ButtonElement moved = found with { BoardIndex = seat };
                     return moved;
                 }
                 return panelButton;

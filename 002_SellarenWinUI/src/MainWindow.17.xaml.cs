@@ -210,14 +210,14 @@ namespace Sellaren.WinUI
             double pendingSepW = 0;
             foreach (var child in _toolbarCanonical)
             {
-                if (child is AppBarSeparator)
+                if (child is AppBarSeparator separator)
                 {
                     // Separators before the first strip command or after the spill are never
                     // charged. In a run of separators the last one's width counts.
                     if (!spill && anyInStrip)
                     {
                         pendingSep = true;
-                        pendingSepW = WidthOf(child, FallbackSeparatorWidth);
+                        pendingSepW = WidthOf(separator, FallbackSeparatorWidth);
                     }
                     continue;
                 }

@@ -264,7 +264,7 @@ namespace Sellaren.WinUI
             }
             // Replacing one already in the cabinet goes through a dialog — a second
             // ROM would deselect the first silently.
-            RomScanner.Result currentSlots = RomScanner.Scan(_document.Roms.Keys.ToList());
+            RomScan currentSlots = RomScanner.Scan(_document.Roms.Keys.ToList());
             string? existingSound = currentSlots.SoundFile;
             if (existingSound != null && !await ConfirmReplaceSoundRomAsync(existingSound))
             {
@@ -274,7 +274,7 @@ namespace Sellaren.WinUI
             // the game entry is never overwritten.
             string storedName = StoredSoundRomName(Path.GetFileName(path));
             // A name clash with the program ROM would replace the game instead.
-            RomScanner.Result names = RomScanner.Scan(_document.Roms.Keys.ToList());
+            RomScan names = RomScanner.Scan(_document.Roms.Keys.ToList());
             if (names.GameFile != null && string.Equals(names.GameFile, storedName, StringComparison.OrdinalIgnoreCase))
             {
                 storedName = DefaultSoundRomName;

@@ -14,6 +14,7 @@ using Sellaren.Layout;
 using Sellaren.WinUI.Controls;
 using Sellaren.WinUI.Rendering;
 using Windows.UI;
+using LayoutImage = Microsoft.UI.Xaml.Media.Imaging.BitmapImage;
 
 namespace Sellaren.WinUI;
 
@@ -207,7 +208,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             || (!isCoinSlot && (BoardButtonLamp(element.Button) is not null
                                 || (element.Button == CabinetButton.Cancel && BoardHasCancelLamp)
                                 || (element.Button == CabinetButton.Collect && BoardHasBankCollectLamp)));
-        var radius = CabinetEffects.EffectiveButtonBloomRadius(element.BloomRadius, withImage: image is not null);
+        var radius = CabinetEffects.EffectiveButtonBloomRadius(element.BloomRadius, hasOnImage: image is not null);
         // The glow is attached only when all three hold; otherwise buttonGlow stays null.
         if (isBoardButton && radius > 0 && _cabinetEffects!.IsLampBloomEnabled)
         {
@@ -315,7 +316,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                 // second board lamp; coin slots and other buttons read 0.
                 var tint = new LampTint(button, frame => boardLamp is { } b ? (frame.IsBoardLampLit(b.Item1, b.Item2) ? 1 : 0)
                                                               : second is { } s && frame.IsBoardLampLit(s.Item1, s.Item2) ? 1 : 0, lit, dim, borderLit, borderDim);
-                _pendingUpdaters!.Add(frame => tint.Update(lampBinding.Lit(frame.Lamps)));
+                _pendingUpdaters!.Add(frame => tint.Update(frame, lampBinding.Lit(frame.Lamps)));
             }
         }
 
@@ -520,7 +521,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         var (glowHex, _) = element.Style.Colours();
         // The element's lit colour wins, then the style's glow colour, then the fixed fallback.
         var colour = HexColor.Brush(element.LitColour ?? glowHex, Color.FromArgb(255, 255, 59, 30));
-        var family = SegmentDisplayText.FontFamilyOf(element);
+        var family = new FontFamily(SegmentDisplayText.FontFamilyOf(element));
         var size = SegmentDisplayText.FontSizeOf(element);
         var spacing = element.CharacterSpacing ?? 0;
         var initial = element.Placeholder ?? string.Empty;

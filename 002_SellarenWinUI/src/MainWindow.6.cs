@@ -369,7 +369,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         _workingManifest = BuildCurrentManifest();
         ClearSelection();
         ResetCabinet();
-        BuildCabinetFrom(ActiveSkinManifest(), fitWindow: true);
+        BuildCabinetFrom(ActiveSkinManifest(), wireWindowChrome: true);
         UpdatePropertyPanel();
     }
 

@@ -241,7 +241,7 @@ namespace Sellaren.WinUI
                 content.Children.Add(noneBtn);
             }
 
-            AddLampIdentifySwitch(content, flyout, elementId, hasLampBinding: current is not null);
+            AddLampIdentifySwitch(content, flyout, elementId, bound: current is not null);
 
             // The named list is filled only after the content is attached, so the first filtered
             // pass builds its rows into the live flyout.

@@ -216,6 +216,12 @@ public sealed partial class MainWindow
     private (int Port, byte Mask)? BoardButtonLamp(CabinetButton button) =>
         MapLampFor(button) is { } lamp ? (lamp.Port, lamp.Mask) : null;
 
+    /// <summary>Whether the board drives a lamp behind the Cancel button.</summary>
+    private bool BoardHasCancelLamp => ActiveLampMap?.Cancel is not null;
+
+    /// <summary>Whether the board drives a bank-collect lamp.</summary>
+    private bool BoardHasBankCollectLamp => ActiveLampMap?.BankCollect is not null;
+
     /// <summary>The bank-collect lamp when the board has one, else the Cancel lamp.</summary>
     private (int Port, byte Mask)? BoardCollectSecondLamp =>
         ActiveLampMap?.BankCollect is { } e ? (e.Port, e.Mask)

@@ -57,6 +57,11 @@ public sealed partial class MainWindow
     /// <summary><b>Cabinet style ▸ Import from a layout...</b></summary>
     private void OnMenuImportSkin(object sender, RoutedEventArgs e) => _designer.OnMenuImportSkin(sender, e);
 
+    private void DeleteAutosaveSidecar() => _designer.DeleteAutosaveSidecar();
+
+    /// <summary>Picks a picture into the layout's assets the way the designer's image rows do; the asset path goes to <paramref name="commit"/>.</summary>
+    private Task BrowseForImageAsync(TextBlock nameLabel, Action<string> commit) => _designer.ImportBackgroundAsync(nameLabel, commit);
+
     CabinetFrame? ILayoutDesignerHost.BoardFrame(int board) => BoardFrame(board);
 
     IReadOnlyDictionary<string, bool> ILayoutDesignerHost.BoardNamedInputs(int board) => BoardNamedInputs(board);

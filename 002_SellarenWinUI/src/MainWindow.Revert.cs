@@ -36,7 +36,7 @@ public sealed partial class MainWindow
         ResetCabinet();
         // Undo history is cleared so it cannot step back into the changes just thrown away.
         _history.Clear();
-        BuildCabinetFrom(ActiveSkinManifest(), buildViews: true);
+        BuildCabinetFrom(ActiveSkinManifest(), wireWindowChrome: true);
         RebuildCabinetStyleMenu(); // redetect from the reloaded layout
         _dirty = false;
         _autosaveDirty = false;

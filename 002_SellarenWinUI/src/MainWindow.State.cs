@@ -166,7 +166,7 @@ public sealed partial class MainWindow
 
     // Seats of a multi-seat cabinet: their frames, the marker on the seat the keyboard plays.
     private readonly List<(int Board, Rectangle Frame)> _seatFrames = new();
-    private Dictionary<int, SeatBounds> _seatBoxes = new();
+    private IReadOnlyDictionary<int, SeatBounds> _seatBoxes = new Dictionary<int, SeatBounds>();
     private Rectangle? _seatMarker;
     private double _seatRenderedBottom;
     private double _seatFrameThickness;

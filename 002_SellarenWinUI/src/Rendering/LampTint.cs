@@ -70,9 +70,13 @@ internal sealed class LampTint
         return new SolidColorBrush(Windows.UI.Color.FromArgb((byte)(c.A * 42 / 100), c.R, c.G, c.B));
     }
 
-    public void Apply(CabinetFrame snapshot)
+    public void Apply(CabinetFrame snapshot) => Show(snapshot, _level(snapshot));
+
+    /// <summary>Shows the element's own lamp: lit is full brightness, and unlit leaves the board's level for the frame.</summary>
+    public void Update(CabinetFrame snapshot, bool lit) => Show(snapshot, lit ? 2 : _level(snapshot));
+
+    private void Show(CabinetFrame snapshot, int now)
     {
-        var now = _level(snapshot);
         // In stepped mode, Brightness reports 1 only at level 2. Level 1 reports 0 even though the
         // glow brush is shown.
         if (snapshot.LampsScan == null || !_canFade)

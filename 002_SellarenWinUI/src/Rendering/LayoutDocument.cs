@@ -232,6 +232,25 @@ public sealed class LayoutDocument
         return relativePath;
     }
 
+    /// <summary>
+    /// Reads a picture file into the assets under assets/ by its own name, a name whose
+    /// extension is not a kept picture one gaining ".png"; an asset of that name is replaced.
+    /// </summary>
+    public string LoadArtworkFile(string path)
+    {
+        var fileName = Path.GetFileName(path);
+        var relativePath = Path.GetExtension(fileName) is ".png" or ".jpg" or ".jpeg" or ".bmp"
+            ? "assets/" + fileName : "assets/" + fileName + ".png";
+        var bytes = File.ReadAllBytes(path);
+        Assets[relativePath] = bytes;
+        var full = Path.Combine(WorkingDirectory, relativePath.Replace('/', Path.DirectorySeparatorChar));
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllBytes(full, bytes);
+        _images[relativePath] = OpenBitmap(full, bytes);
+        _bandImages.Remove(relativePath);
+        return relativePath;
+    }
+
     public void RemoveAsset(string? relativePath)
     {
         // Only paths present in Assets are removed. A failed file delete is ignored, but the
