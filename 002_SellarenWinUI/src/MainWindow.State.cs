@@ -166,7 +166,7 @@ public sealed partial class MainWindow
 
     // Seats of a multi-seat cabinet: their frames, the marker on the seat the keyboard plays.
     private readonly List<(int Board, Rectangle Frame)> _seatFrames = new();
-    private Dictionary<int, SeatBounds> _seatBoxes = new();
+    private IReadOnlyDictionary<int, SeatBounds> _seatBoxes = new Dictionary<int, SeatBounds>();
     private Rectangle? _seatMarker;
     private double _seatRenderedBottom;
     private double _seatFrameThickness;
@@ -240,7 +240,7 @@ public sealed partial class MainWindow
     private LibraryShelf _shelf = LibraryShelves.All;
     private readonly FacetSelection _facetSelection = new();
     private bool _showAllMakers;
-    private readonly Dictionary<string, int> _shelfCounts = new();
+    private readonly Dictionary<string, TextBlock> _shelfCounts = new();
     private readonly List<LibraryShelf> _userShelves = new();
     private bool _rebuildingShelves;
     private string? _renderedShelvesKey;
