@@ -299,11 +299,7 @@ public sealed class CabinetSession
 	{
 		var refused = CoinsRefused;
 		if (Wiring.InsertCoin(pence)) return true;
-<<<<<<< HEAD
 		// A coin mech that returned the coin has counted it already.
-=======
-		// A coin mech that returned the coin has already counted it.
->>>>>>> winui
 		if (CoinsRefused == refused) Refuse();
 		return false;
 	}
