@@ -2172,6 +2172,7 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
         AccumulateDispensedCoins(hopperCoins, cashOut, tokensOut);
         (int? creditPence, int? bankPence) money = ReadMoney();
 
+        PaceMonitor? pace = _host!.Pace;
         var frame = new ElectrocoinFrame(columns, strobes, lamps, reelPositions, _machine.ElapsedUs,
             holdLamps, holdLampsCopy, nudgeOffered, holdOffered, spinTrigger,
             cashIn, bank, cashOut, tokensIn, tokensOut, refills, centreSymbols, winLine, winLineNoWin,
@@ -2198,37 +2199,36 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
             HopperIsTube = _machine.PaysFromTubes,
             LiveWageredSeedPence = _liveWageredSeedPence,
             LiveWinningsSeedPence = _liveWinningsSeedPence,
+            // The active price row is the low two bits, 0 to 3. It is null when the profile has no
+            // flat-top table.
+            FlatTopActiveCostRow = _machine.Profile.FlatTopPriceTable.HasValue
+                ? _machine.ReadMemory(0x8423) & 3
+                : null,
+            ClubCreditPence = _machine.OxoCredit,
+            CreditPence = money.creditPence,
+            BankPence = money.bankPence,
+            // Pace is reported only while the emulator is behind. A ratio of 0.874 shows as 87.
+            PacePercent = pace is not null && pace.IsBehind && pace.LastWindowRatio is double ratio
+                ? (int)Math.Round(ratio * 100d)
+                : null,
+            StarburstDecodedText = starburstText,
+            StarburstSegments = starburstSegments,
+            ClubWinPence = _machine.OxoWin.HasValue ? _oxoWinShownPence : null,
+            ClubBankPence = _machine.OxoBank.HasValue ? _oxoBankShownPence : null,
+            WinBankDecimalDigit = winBankDecimalDigit,
+            // Compared by reference: when no separate full lamp array was built, the frame carries
+            // null.
+            LampsFull = lampsFull == lamps ? null : lampsFull,
+            LampsPwmPhase = lampsPhase,
+            BoxLinkExpected = _machine.OxoBoxLinkExpected,
+            BoxLinkFault = _machine.OxoBoxLinkFault,
+            StationFeatureActive = _machine.OxoStationFeatureActive,
+            FeatureRoundelGlow = IsOxoArbitratedClubStation && _machine.OxoStationFeatureActive,
+            EngineerText = _machine.OxoSerialDisplay?.Text(),
+            TurntablePosition = _machine.OxoTurntablePosition.GetValueOrDefault(),
+            TurntableTarget = _machine.OxoTurntableTarget.GetValueOrDefault(),
+            TurntableMoveProgress = _machine.OxoTurntableMoveProgress,
         };
-        // The active price row is the low two bits, 0 to 3. It is null when the profile has no
-        // flat-top table.
-        frame.FlatTopActiveCostRow = _machine.Profile.FlatTopPriceTable.HasValue
-            ? _machine.ReadMemory(0x8423) & 3
-            : null;
-        frame.ClubCreditPence = _machine.OxoCredit;
-        frame.CreditPence = money.creditPence;
-        frame.BankPence = money.bankPence;
-        PaceMonitor? pace = _host!.Pace;
-        // Pace is reported only while the emulator is behind. A ratio of 0.874 shows as 87.
-        frame.PacePercent = pace is not null && pace.IsBehind && pace.LastWindowRatio is double ratio
-            ? (int)Math.Round(ratio * 100d)
-            : null;
-        frame.StarburstDecodedText = starburstText;
-        frame.StarburstSegments = starburstSegments;
-        frame.ClubWinPence = _machine.OxoWin.HasValue ? _oxoWinShownPence : null;
-        frame.ClubBankPence = _machine.OxoBank.HasValue ? _oxoBankShownPence : null;
-        frame.WinBankDecimalDigit = winBankDecimalDigit;
-        // Compared by reference: when no separate full lamp array was built, the frame carries
-        // null.
-        frame.LampsFull = lampsFull == lamps ? null : lampsFull;
-        frame.LampsPwmPhase = lampsPhase;
-        frame.BoxLinkExpected = _machine.OxoBoxLinkExpected;
-        frame.BoxLinkFault = _machine.OxoBoxLinkFault;
-        frame.StationFeatureActive = _machine.OxoStationFeatureActive;
-        frame.FeatureRoundelGlow = IsOxoArbitratedClubStation && _machine.OxoStationFeatureActive;
-        frame.EngineerText = _machine.OxoSerialDisplay?.Text();
-        frame.TurntablePosition = _machine.OxoTurntablePosition.GetValueOrDefault();
-        frame.TurntableTarget = _machine.OxoTurntableTarget.GetValueOrDefault();
-        frame.TurntableMoveProgress = _machine.OxoTurntableMoveProgress;
 
         // The dump fires once, when the glyph first appears in the strobe row. It re-arms only
         // after 60 snapshots in a row without the glyph, and any sighting restarts that count.
@@ -2270,13 +2270,13 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
             // hopper.
             if (PayoutFromTubes)
             {
-                return ElectrocoinSlideSource.PayoutTubes;
+                return ElectrocoinSlideSource.Tubes;
             }
             if (Cabinet == Core.Boards.Electrocoin.Cabinet.Club)
             {
-                return SlideFromBankDisplay ? ElectrocoinSlideSource.BankDisplay : ElectrocoinSlideSource.CashOutMeter;
+                return SlideFromBankDisplay ? ElectrocoinSlideSource.BankDisplay : ElectrocoinSlideSource.PayoutMeters;
             }
-            return ElectrocoinSlideSource.Hopper;
+            return ElectrocoinSlideSource.None;
         }
     }
 
@@ -2584,6 +2584,29 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
     }
 
     IPacDriveLampSource IBoardHostExtension.CreatePacDriveSource() => new ElectrocoinPacDriveSource(this);
+
+    private void AttachRevMasterDiagnostics()
+    {
+        var counters = new RevMasterDiagnostics(_machine);
+        _revMasterDiagnostics = counters;
+        // As the station's: both hooks chain their previous handlers, and only M1 events of kind
+        // 'F' are counted.
+        Action<ushort, byte, char>? previous = _machine.Cpu.M1Trace;
+        _machine.Cpu.M1Trace = (pc, rAfter, kind) =>
+        {
+            previous?.Invoke(pc, rAfter, kind);
+            if (kind == 'F')
+            {
+                counters.Observe(pc);
+            }
+        };
+        Action<ushort, byte, ushort>? previousWrite = _machine.RamWriteTrace;
+        _machine.RamWriteTrace = (address, value, pc) =>
+        {
+            previousWrite?.Invoke(address, value, pc);
+            counters.ObserveWrite(address, value, pc);
+        };
+    }
 
     private void AttachRevStationDiagnostics()
     {
