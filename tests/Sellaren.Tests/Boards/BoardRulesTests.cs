@@ -5,6 +5,9 @@ using Sellaren.Core.Boards.Mpu6;
 using Sellaren.Core.Boards.Scorpion4;
 using Sellaren.Core.Boards.Sys85;
 using Sellaren.Core.Devices.Fitment;
+using Sellaren.Layout;
+using Sellaren.Layout.Boards.Mpu2;
+using Sellaren.Layout.Bundles;
 using Xunit;
 
 namespace Sellaren.Tests.Boards;
@@ -101,5 +104,21 @@ public class BoardRulesTests
         Assert.Equal(3, fitment.OfKind(DeviceKind.Reel).Count());
         Assert.Equal([20, 100], fitment.OfKind(DeviceKind.Hopper).Select(h => ((Sellaren.Core.Devices.Hoppers.HopperSettings)h.Settings).PencePerCoin));
         Assert.NotNull(fitment.First(DeviceKind.CoinMech));
+    }
+
+    [Fact]
+    public void AFitmentTheBoardCannotCarryIsRefused()
+    {
+        var devices = Mpu2DeviceCatalogue.Instance.DefaultFitment(null!).Devices;
+        var manifest = new LayoutManifest { Board = "mpu2", DevicesForJson = devices };
+        Assert.Equal(devices.Count, DeviceCatalogues.Resolve(manifest, null)!.Devices.Count);
+
+        // A display the MPU2 has no place for, a second device on a socket already taken, and
+        // devices on a board with no catalogue.
+        var display = manifest with { DevicesForJson = [.. devices.SkipLast(1), devices[^1] with { Kind = DeviceKind.SegmentDisplay }] };
+        Assert.Contains("cannot carry", Assert.Throws<InvalidDataException>(() => DeviceCatalogues.Resolve(display, null)).Message);
+        var doubled = manifest with { DevicesForJson = [.. devices, devices[0] with { Id = "again" }] };
+        Assert.Contains("already wired", Assert.Throws<InvalidDataException>(() => DeviceCatalogues.Resolve(doubled, null)).Message);
+        Assert.Throws<InvalidDataException>(() => DeviceCatalogues.Resolve(manifest with { Board = "mpu1" }, null));
     }
 }

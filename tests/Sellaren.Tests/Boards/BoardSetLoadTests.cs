@@ -1,9 +1,15 @@
 using Sellaren.Cabinet;
+using Sellaren.Core.Boards.Electrocoin;
+using Sellaren.Core.Boards.Electrocoin.Storage;
 using Sellaren.Core.Boards.Marian;
+using Sellaren.Core.Boards.Pluto6;
+using Sellaren.Core.Boards.Pluto6.State;
 using Sellaren.Core.Boards.Mpu1;
 using Sellaren.Layout;
+using Sellaren.Layout.Boards.Electrocoin;
 using Sellaren.Layout.Boards.Mpu1;
 using Sellaren.Layout.Boards.Mpu4;
+using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Proconn;
 using Sellaren.Layout.Boards.Scorpion5;
 using Sellaren.Layout.Bundles;
@@ -11,6 +17,8 @@ using Xunit;
 
 namespace Sellaren.Tests.Boards;
 
+// Moves the process-wide Pluto 6 data folder, so it runs apart from the rest of its collection.
+[Collection("Pluto 6 data folder")]
 public class BoardSetLoadTests
 {
     /// <summary>Made-up program bytes: a repeating pattern that reads as no board's program.</summary>
@@ -86,6 +94,11 @@ public class BoardSetLoadTests
                 File.WriteAllText(Path.Combine(folder, "circuit.net"), "Reel reel1\nSwitch start\nSolenoid kicker\n");
                 File.WriteAllText(Path.Combine(folder, "game.gam"), "System ELECTRO\r\nROM circuit.net\r\n");
                 return Path.Combine(folder, "game.gam");
+            case "pluto6":
+                var s19 = string.Join('\n', Pluto6.S19ImageTests.Record('3', 0x400, 0x4E, 0x71, 0x4E, 0x75), Pluto6.S19ImageTests.Record('7', 0x400));
+                File.WriteAllText(Path.Combine(folder, "game.s19"), s19);
+                return Path.Combine(folder, "game.s19");
+            case "electrocoin": return Write("game.rom", Electrocoin.ElectrocoinBoardTests.Rom(0x11));
             case "mpu5-link": return LinkedSet(folder, "MPU5", 0x10000);
             case "scorpion4-link": return LinkedSet(folder, "SCORPION4", 0x10000);
             case "astra-link": return LinkedSet(folder, "ASTRASYSA1", 0x10000);
@@ -93,28 +106,57 @@ public class BoardSetLoadTests
         }
     }
 
+    /// <summary>The profile the front end settles on for a ROM nothing installed knows, pinned to that ROM.</summary>
+    private static Task<(RomProfile, string)?> ElectrocoinProfile(string name, byte[] rom)
+    {
+        var json = Electrocoin.ElectrocoinBoardTests.ProfileJson(Electrocoin.ElectrocoinBoardTests.Sha(rom));
+        return Task.FromResult<(RomProfile, string)?>((RomProfileJson.Deserialize(json)!, json));
+    }
+
+    /// <summary>
+    /// Electrocoin and Pluto 6 cabinets run on hosts of their own: the set's own board runs, and the
+    /// battery it reports loads back into a fresh one the way that host keeps it.
+    /// </summary>
+    private static void RunsOnItsOwnHost(IBoardSet set)
+    {
+        var board = set.CreateBoard();
+        Assert.True(board.Step() > 0);
+        board.Run(1000);
+        Assert.True(board.Snapshot().Cycles > 1000);
+        var fresh = set.CreateBoard();
+        if (board is Machine machine) Assert.True(CabinetBattery.Decode(CabinetBattery.Encode(machine)!, (Machine)fresh));
+        else ((Pluto6Machine)fresh).Bus.LoadBatterySram(board.Nvram.ToArray());
+        Assert.Equal(board.Nvram.ToArray(), fresh.Nvram.ToArray());
+    }
+
     // The J7 walk: every board's starter, built by the board's own program layouts from a made-up
     // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
-    // platform and runs, and the battery its wiring captures loads back. Not walked yet: electrocoin
-    // (its starter needs an installed ROM profile; ElectrocoinBoardTests loads its bundle) and pluto6
-    // (its starter's own bundle writer meets a bundle without assets; Pluto6BoardSetTests loads one).
+    // platform and runs, and the battery its wiring captures loads back.
     [Fact]
     public void EveryBoardsStarterLoadsAndItsBoardRunsAndKeepsItsBattery()
     {
         var root = Directory.CreateTempSubdirectory("boards").FullName;
         var failures = new List<string>();
-        foreach (var key in BoardSets.Boards.Except(["electrocoin", "pluto6"]).Order())
+        // The Pluto 6 starter files the record it mines in the data folder: the walk's own here.
+        var was = Environment.GetEnvironmentVariable(Pluto6DataDirectory.Variable);
+        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, root);
+        foreach (var key in BoardSets.Boards.Order())
         {
             try
             {
                 var folder = Directory.CreateDirectory(Path.Combine(root, key)).FullName;
                 var layouts = ProgramLayouts.For(key.Replace("-link", string.Empty, StringComparison.Ordinal))!;
-                var (starter, _) = layouts.StarterFor(Program(key, folder), new ProgramLayoutContext(root, root));
+                var (starter, _) = layouts.StarterFor(Program(key, folder), new ProgramLayoutContext(root, root, ElectrocoinProfile));
                 Assert.Equal(key, starter.Manifest.Board);
                 using var stream = new MemoryStream();
                 LayoutBundleWriter.Write(starter, stream);
                 stream.Position = 0;
                 var set = BoardSets.Load(LayoutBundleReader.Read(stream));
+                if (set is ElectrocoinBoardSet or Pluto6BoardSet)
+                {
+                    RunsOnItsOwnHost(set);
+                    continue;
+                }
                 var platform = CabinetPlatforms.For(set);
                 var board = platform.Boot(set, null!, 48_000).Board;
                 Assert.True(board.Step() > 0);
@@ -131,6 +173,7 @@ public class BoardSetLoadTests
                 failures.Add($"{key}: {e.GetType().Name}: {e.Message}");
             }
         }
+        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, was);
         Assert.True(failures.Count == 0, string.Join("\n", failures));
     }
 

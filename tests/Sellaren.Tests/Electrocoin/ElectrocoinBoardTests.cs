@@ -17,7 +17,7 @@ namespace Sellaren.Tests.Electrocoin;
 public class ElectrocoinBoardTests
 {
     /// <summary>A made-up 32K program: a jump, then an identity block in its header.</summary>
-    private static byte[] Rom(byte fill)
+    internal static byte[] Rom(byte fill)
     {
         var rom = new byte[32 * 1024];
         Array.Fill(rom, fill);
@@ -26,9 +26,9 @@ public class ElectrocoinBoardTests
         return rom;
     }
 
-    private static string Sha(byte[] rom) => Convert.ToHexString(SHA256.HashData(rom)).ToLowerInvariant();
+    internal static string Sha(byte[] rom) => Convert.ToHexString(SHA256.HashData(rom)).ToLowerInvariant();
 
-    private static string ProfileJson(string? sha) => $$$"""
+    internal static string ProfileJson(string? sha) => $$$"""
         {"name":"Test Fruits","sha256":{{{(sha is null ? "null" : $"\"{sha}\"")}}},
          "reelBands":{"strips":[["0","1","2"],["1","2","0"],["2","0","1"]],"symbolsPerReel":3,"stepsPerSymbol":32},
          "coins":{"tenPence":{"port":3,"bitMask":16},"onePound":{"port":3,"bitMask":32}},

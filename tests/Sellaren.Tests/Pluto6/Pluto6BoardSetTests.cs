@@ -9,6 +9,8 @@ using Pluto6Rom = Sellaren.Layout.Boards.Pluto6.Format.RomBinding;
 
 namespace Sellaren.Tests.Pluto6;
 
+// Moves the process-wide Pluto 6 data folder, so it runs apart from the rest of its collection.
+[Collection("Pluto 6 data folder")]
 public sealed class Pluto6BoardSetTests : IDisposable
 {
     private readonly string _data = Directory.CreateTempSubdirectory("pluto6-set-").FullName;

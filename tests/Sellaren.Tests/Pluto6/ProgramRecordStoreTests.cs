@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Sellaren.Tests.Pluto6;
 
+// Moves the process-wide Pluto 6 data folder, so it runs apart from the rest of its collection.
+[Collection("Pluto 6 data folder")]
 public sealed class ProgramRecordStoreTests : IDisposable
 {
     private const string Sha = "ab12cd34ef56ab78ab12cd34ef56ab78ab12cd34ef56ab78ab12cd34ef56ab78";
