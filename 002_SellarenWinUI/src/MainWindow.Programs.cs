@@ -28,12 +28,12 @@ public sealed partial class MainWindow
             SuppliedFiles: supplied);
     }
 
-    /// <summary>A ROM's settings profile for a starter, found by profiling it against the installed ones; null when none is settled.</summary>
+    /// <summary>A ROM's settings profile for a starter and its JSON, found by profiling it against the installed ones; null when none is settled.</summary>
     private async Task<(RomProfile Profile, string Name)?> ResolveStarterProfileAsync(string fileName, byte[] rom)
     {
         var references = await Task.Run(() => ProfilerReferences.Load(LayoutsFolder(), RomsFolder()));
         return await ResolveProfileForRomAsync(fileName, rom, references) is { } resolved
-            ? (resolved.Profile, resolved.Profile.Name)
+            ? (resolved.Profile, resolved.RawJson)
             : null;
     }
 
