@@ -109,7 +109,7 @@ internal static partial class CabinetRenderHelpers
     }
 
     /// <summary>Maps an <see cref="ImageFit"/> to its WinUI <see cref="Microsoft.UI.Xaml.Media.Stretch"/> equivalent.</summary>
-    public static Microsoft.UI.Xaml.Media.Stretch ToStretch(ImageFit fit) => fit switch
+    public static Microsoft.UI.Xaml.Media.Stretch ToStretch(this ImageFit fit) => fit switch
     {
         ImageFit.Uniform => Microsoft.UI.Xaml.Media.Stretch.Uniform,
         ImageFit.UniformToFill => Microsoft.UI.Xaml.Media.Stretch.UniformToFill,

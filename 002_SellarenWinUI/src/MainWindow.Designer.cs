@@ -59,6 +59,10 @@ public sealed partial class MainWindow
 
     private void DeleteAutosaveSidecar() => _designer.DeleteAutosaveSidecar();
 
+    private void ClearGroups() => _designer.ClearGroups();
+
+    private void ResetGuideLines() => _designer.ResetGuideLines();
+
     /// <summary>Picks a picture into the layout's assets the way the designer's image rows do; the asset path goes to <paramref name="commit"/>.</summary>
     private Task BrowseForImageAsync(TextBlock nameLabel, Action<string> commit) => _designer.ImportBackgroundAsync(nameLabel, commit);
 

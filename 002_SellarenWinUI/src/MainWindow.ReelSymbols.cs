@@ -328,7 +328,7 @@ partial class MainWindow
     string where = card.Origin switch
     {
       ReelStripOrigin.Detected  => $"Detected from the machine, {card.Slots.Count} symbols.",
-      ReelStripOrigin.Entered   => $"Entered by hand, {card.Slots.Count} symbols.",
+      ReelStripOrigin.HandEntered   => $"Entered by hand, {card.Slots.Count} symbols.",
       _                         => "Not detected: the machine's band could not be read."
     };
 

@@ -145,6 +145,8 @@ public sealed partial class MainWindow
     private string? _lastFault;
     private long _lastReadoutMs;
     private bool _bringupDismissed;
+    /// <summary>What the last cabinet build could not draw, one line an element.</summary>
+    internal IReadOnlyList<string> SkippedElements { get; private set; } = [];
     private string? _engineerTextThisFrame;
     private string? _lastEngineerText;
     private int _engineerBlankFrames;

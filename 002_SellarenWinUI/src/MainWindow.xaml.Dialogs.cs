@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         List<ReelElement> windows = _editorElements
             .Select(vm => vm.Source)
             .OfType<ReelElement>()
-            .Where(window => window.Id.Board == key.Board && window.Id.Object == key.Object)
+            .Where(window => window.BoardIndex == key.Board && window.ReelIndex == key.Object)
             .ToList();
         // A cut needs three things: an open reel-symbol window, a window of this reel with a band
         // picture, and that picture's bytes in the document's assets. The first window with a band
@@ -55,7 +55,7 @@ public sealed partial class MainWindow
                 // catalogue is not null here, since a null catalogue yields no groups to loop
                 // over.
                 if (catalogue!.Strips(state, candidate).FirstOrDefault(
-                    strip => strip.Role == ReelStripRole.Rolling) is { } card)
+                    strip => strip.Reel == key.Object) is { } card)
                 {
                     group = (candidate, card);
                     break;
@@ -171,8 +171,8 @@ public sealed partial class MainWindow
                 reel.Orientation == ReelOrientation.Vertical,
                 reel.BandStart,
                 fit.IsChecked == true
-                    ? ReelBandCutMode.FitToStrip
-                    : ReelBandCutMode.OneSymbolPerStop,
+                    ? ReelBandCutMode.FitToSymbols
+                    : ReelBandCutMode.EveryStop,
                 replace.IsChecked == true,
                 double.IsNaN(stops.Value)
                     ? fullCircle
@@ -271,4 +271,8 @@ public sealed partial class MainWindow
 
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
+
+    /// <summary>Stores a cut-out picture in the layout's assets under its stem; the asset path it got.</summary>
+    private string ImageBytesToBitmapFile(byte[] bytes, string name) =>
+        _document.AddAsset(bytes, Path.HasExtension(name) ? name : name + ".png");
 }

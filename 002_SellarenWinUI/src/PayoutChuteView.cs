@@ -17,6 +17,7 @@ using Sellaren.Layout.Payout;
 using Sellaren.WinUI.Rendering;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 
 namespace Sellaren.WinUI;
 

@@ -19,6 +19,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using LayoutManifest = Sellaren.Layout.LayoutManifest;
+using ReelRowLamp = Sellaren.Layout.ReelRowLamp;
 
 namespace Sellaren.WinUI;
 

@@ -171,6 +171,17 @@ internal sealed partial class PuntersWindow : Window
         _refreshTimer.Start();
     }
 
+    /// <summary>Closing the floor stops its refresh and sends every punter home, off the UI thread.</summary>
+    private void OnWindowClosed(object sender, WindowEventArgs args)
+    {
+        _refreshTimer.Stop();
+        if (_started)
+        {
+            _started = false;
+            _ = Task.Run(_floor.Stop);
+        }
+    }
+
     /// <summary>How many machines the folder holds, into something one glance can take in.</summary>
     private static string SeatedSummary(int found, int drivable) =>
         drivable != found

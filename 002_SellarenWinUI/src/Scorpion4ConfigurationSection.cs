@@ -39,14 +39,14 @@ internal sealed class Scorpion4ConfigurationSection : IConfigurationSection
         // NeedsRelaunch and Validate.
         void Raise() => Changed?.Invoke(this, EventArgs.Empty);
 
-        _stakeBits = ConfigurationControls.Number("Stake key bits", _profile.StakeKeyBits, min: 0, max: 255, Raise);
-        _jackpot = ConfigurationControls.Number("Jackpot key", _profile.JackpotKey, min: 0, max: 255, Raise);
-        _percentage = ConfigurationControls.Number("Percentage key", _profile.PercentageKey, min: 0, max: 255, Raise);
-        _start = ConfigurationControls.OptionalNumber("Start switch", _profile.StartInput, min: 0, max: 255, Raise);
-        _setPercent = ConfigurationControls.OptionalNumber("Set percentage", _profile.SetPercent, min: 0, max: 100, Raise);
-        _reels = ConfigurationControls.Number("Reels", _profile.Reels, min: 0, max: 8, Raise);
-        var dip1 = ConfigurationControls.DipBank("DIP switch bank 1", _profile.Dip1, bits: 1, Raise, out _dip1);
-        var dip2 = ConfigurationControls.DipBank("DIP switch bank 2", _profile.Dip2, bits: 1, Raise, out _dip2);
+        _stakeBits = ConfigurationControls.Number("Stake key bits", _profile.StakeKeyBits, minimum: 0, maximum: 255, Raise);
+        _jackpot = ConfigurationControls.Number("Jackpot key", _profile.JackpotKey, minimum: 0, maximum: 255, Raise);
+        _percentage = ConfigurationControls.Number("Percentage key", _profile.PercentageKey, minimum: 0, maximum: 255, Raise);
+        _start = ConfigurationControls.OptionalNumber("Start switch", _profile.StartInput, minimum: 0, maximum: 255, Raise);
+        _setPercent = ConfigurationControls.OptionalNumber("Set percentage", _profile.SetPercent, minimum: 0, maximum: 100, Raise);
+        _reels = ConfigurationControls.Number("Reels", _profile.Reels, minimum: 0, maximum: 8, Raise);
+        var dip1 = ConfigurationControls.DipBank("DIP switch bank 1", _profile.Dip1, firstSwitch: 1, Raise, out _dip1);
+        var dip2 = ConfigurationControls.DipBank("DIP switch bank 2", _profile.Dip2, firstSwitch: 1, Raise, out _dip2);
         _noteValidator = ConfigurationControls.Toggle("Note validator", _profile.NoteValidator, Raise);
 
         View = ConfigurationControls.Stack(

@@ -13,14 +13,14 @@ internal static class LabelVisual
         WinColor fallbackColour,
         List<Action<CabinetFrame>>? updaters = null)
     {
-        var text = new Controls.TextBlock
+        var text = new Microsoft.UI.Xaml.Controls.TextBlock
         {
             Text = label.Text,
             FontSize = label.FontSize,
             FontWeight = LabelStyle.WeightOf(label) switch
             {
                 LabelStyle.LabelWeight.Bold => Microsoft.UI.Text.FontWeights.Bold,
-                LabelStyle.LabelWeight.Semibold => Microsoft.UI.Text.FontWeights.SemiBold,
+                LabelStyle.LabelWeight.SemiBold => Microsoft.UI.Text.FontWeights.SemiBold,
                 _ => Microsoft.UI.Text.FontWeights.Normal,
             },
             Foreground = HexColor.Brush(label.Colour, fallbackColour),
@@ -76,7 +76,7 @@ internal static class LabelVisual
         block.TextWrapping = label.Wrap
             ? Microsoft.UI.Xaml.TextWrapping.Wrap
             : Microsoft.UI.Xaml.TextWrapping.NoWrap;
-        return new Controls.Border
+        return new Microsoft.UI.Xaml.Controls.Border
         {
             Background = Optional(label.BackgroundColour),
             BorderBrush = Optional(label.BorderColour),

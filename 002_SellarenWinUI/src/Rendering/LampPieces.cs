@@ -848,7 +848,7 @@ namespace Sellaren.WinUI.Rendering
                 LampBlendMixer.Argb colour = default;
                 for (int i = 0; i < _lamps.Length; i++) {
                     // A led's own colour keeps the channel's alpha.
-                    LampBlendMixer.Argb lit = frame.TryLedColour(_lamps[i], ref colour) ? colour with { A = _colours[i].A } : _colours[i];
+                    LampBlendMixer.Argb lit = frame.TryLedColour(_lamps[i], out colour) ? colour with { A = _colours[i].A } : _colours[i];
                     _scratch[i] = new LampBlendMixer.Line(frame.LampBrightness(_lamps[i]), lit);
                 }
                 LampBlendMixer.Mixed mixed = LampBlendMixer.Mix(_scratch, _table);

@@ -85,7 +85,7 @@ public sealed class LayoutDocument
     /// </summary>
     public static int DecodeLimit { get; set; }
 
-    public (int Width, int Height)? AsDrawnBoxIfCapped(string? relativePath, ImageFit fit)
+    public (int width, int height)? AsDrawnBoxIfCapped(string? relativePath, ImageFit fit)
     {
         var size = PixelSize(relativePath);
         var plan = size is not { } px ? null : ArtworkDecodePlan.Fit(px.Width, px.Height, DecodeLimit);
@@ -187,7 +187,7 @@ public sealed class LayoutDocument
             element.Height,
             size?.Width ?? 0,
             size?.Height ?? 0,
-            scale: assetScale);
+            assetScale: assetScale);
     }
 
     public BitmapImage? Image(string? relativePath)
