@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
 		}
 		// This runs only after the asset was added without an exception, so path is always
 		// assigned here.
-		CommitReelBand(key, reel => reel with { Image = path }, title + " now draws with the band picture " + fileName + ". Save the layout to keep it.");
+		CommitReelBand(key, reel => reel with { BandImage = path }, title + " now draws with the band picture " + fileName + ". Save the layout to keep it.");
 	}
 
 	private async Task<string> LocateMissingProgramFileAsync(ProgramFileMissingException missing)

@@ -10,24 +10,29 @@ using Microsoft.UI.Xaml.Media;
 using Sellaren.Core.Devices;
 using Sellaren.Core.Devices.Fitment;
 using Sellaren.Layout;
+using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Devices;
 
 namespace Sellaren.WinUI;
 
 // The game's device table, GUI side: one combo per point-role family and one
 // setting editor per field, both through the fitment facade, never a byte offset.
-// The whole frame is applied back into the running machine on close.
+// Done puts the edited fitment into the layout, as one undo step.
 
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// Edits a copy of the device fitment taken from its JSON. The running machine changes only on
-    /// Done, when the frame is applied. Revert re-sets the layout from the machine, and Cancel
-    /// changes nothing.
+    /// Edits a copy of the layout's device fitment. The layout changes only on Done; Revert and
+    /// Cancel change nothing.
     /// </summary>
     private async Task ShowDevicesAsync()
     {
-        using FitmentEditor editor = new(_host.Electrocoin.Layout.DeviceFitment().ToJson());
+        if (DeviceCatalogues.For(_workingManifest.Board) is not { } catalogue)
+        {
+            StatusText.Text = "This board has no device catalogue, so there are no devices to fit.";
+            return;
+        }
+        FitmentEditor editor = new(catalogue, BuildCurrentManifest(), null);
         // The id is kept rather than the object, because each Rebuild reads the devices again. It
         // is null when there are no devices, and the page then shows a prompt.
         string? selected = editor.Devices.FirstOrDefault()?.Id;
@@ -256,15 +261,13 @@ public sealed partial class MainWindow
         // Fills the list, page and issues before the dialog opens.
         Rebuild();
         ContentDialogResult result = await dialog.ShowAsync();
-        if (result == ContentDialogResult.Primary)
+        // Done puts the edited fitment into the layout as one undo step; Revert and Cancel leave
+        // the layout's fitment as it was.
+        if (result == ContentDialogResult.Primary && editor.Changed)
         {
-            _host.ApplyDeviceFitment(editor.Frame().ToJson());
-        }
-        else if (result == ContentDialogResult.Secondary)
-        {
-            // Revert discards the editor's changes and re-sets the layout from the machine's
-            // current one.
-            _host.SetLayoutJson(_host.Electrocoin.Layout.ToJson());
+            var action = new DevicesAction(this, _workingManifest.DevicesForJson, editor.Apply(BuildCurrentManifest()).DevicesForJson);
+            action.Redo();
+            PushAction(action);
         }
     }
 }

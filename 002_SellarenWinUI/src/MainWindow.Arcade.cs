@@ -140,12 +140,19 @@ public sealed partial class MainWindow
         ApplyToolbarVisibility();
     }
 
+    /// <summary>Whether a machine of the grid shows its menu bar; Ctrl+M flips it.</summary>
+    private bool _arcadeMenuShown;
+
     /// <summary>Ctrl+M on a machine of the grid: its menu bar comes and goes.</summary>
     private void ToggleArcadeMenu()
     {
-        RowDefinition menuRow = RootGrid.RowDefinitions[0];
-        menuRow.Height = menuRow.Height.IsAuto ? new GridLength(0) : GridLength.Auto;
+        _arcadeMenuShown = !_arcadeMenuShown;
+        ApplyMenuBarVisibility();
     }
+
+    /// <summary>The menu row of a machine of the grid, as Ctrl+M last left it.</summary>
+    private void ApplyMenuBarVisibility() =>
+        RootGrid.RowDefinitions[0].Height = _arcadeMenuShown ? GridLength.Auto : new GridLength(0);
 
     /// <summary>The sound a machine of the grid was launched with, when the launch named one.</summary>
     private static bool TryGetArcadeSoundOverride(out bool sound)

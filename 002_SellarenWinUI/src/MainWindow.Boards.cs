@@ -147,6 +147,10 @@ public sealed partial class MainWindow
             ? OsrFeatureOverlay.Add(CabinetCanvas, _updatersById, board, manifest)
             : null;
 
+    /// <summary>Whether the host's board has a test switch to drive: an Electrocoin cabinet whose game wires one.</summary>
+    private static bool BoardHasTestSwitch(EmulatorHost? host) =>
+        ElectrocoinOf(host) is { } board && board.OperatorSwitches.TestMode is not null;
+
     /// <summary>
     /// Throws when the host carries no Electrocoin cabinet.
     /// </summary>

@@ -18,6 +18,7 @@ public sealed partial class MainWindow
 
     /// <summary>The id of the drawn base face, whose elements live on the manifest itself.</summary>
     private const string DrawnSkinId = SkinSelection.DrawnSkinId;
+    private const string DrawnSkinName = SkinSelection.DrawnSkinName;
 
     /// <summary>The title's edition tag: a tester or private build says so; a public build says nothing.</summary>
     private static string BuildTagPrefix =>
@@ -60,6 +61,12 @@ public sealed partial class MainWindow
     private void DeleteAutosaveSidecar() => _designer.DeleteAutosaveSidecar();
 
     private void ClearGroups() => _designer.ClearGroups();
+
+    private void GroupSelected() => _designer.GroupSelected();
+
+    private void UngroupSelected() => _designer.UngroupSelected();
+
+    private void UpdateGroupingMenuState() => _designer.UpdateGroupingMenuState();
 
     private void ResetGuideLines() => _designer.ResetGuideLines();
 

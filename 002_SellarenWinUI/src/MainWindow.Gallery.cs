@@ -24,6 +24,19 @@ public sealed partial class MainWindow
     /// <summary>True while the machines wall covers the window; it keeps the keys the machine would take.</summary>
     private bool MachinesOverlayOpen => GalleryOverlay.Visibility == Visibility.Visible;
 
+    /// <summary>The library card a layout shows under: the one holding it, else a card of its own.</summary>
+    private LibraryCard Opened(LibraryEntry layout) =>
+        _library?.Cards.FirstOrDefault(card => card.Layouts.Any(entry => string.Equals(entry.Path, layout.Path, StringComparison.OrdinalIgnoreCase)))
+        ?? new LibraryCard
+        {
+            Key = layout.Path,
+            Layouts = [layout],
+            Makers = layout.Maker is { } maker ? [maker] : [],
+            Sources = [layout.Extension],
+            TechLabels = [],
+            SearchText = layout.Title,
+        };
+
     private void OnMenuBrowseMachines(object sender, RoutedEventArgs e) => ShowGallery();
 
     private void OnWelcomeGalleryClick(object sender, RoutedEventArgs e) => ShowGallery();

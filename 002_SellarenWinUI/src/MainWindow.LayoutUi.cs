@@ -208,7 +208,7 @@ public sealed partial class MainWindow
 
         // Loading the profiler references reads the layouts and ROM folders, so it runs off the UI
         // thread.
-        var references = await Task.Run(() => ProfilerReferences.Load(this.LayoutsFolder(), this.RomsFolder()));
+        var references = await Task.Run(() => ProfilerReferences.Load(LayoutsFolder(), RomsFolder()));
         var resolved = await this.ResolveProfileForRomAsync(Path.GetFileName(romPath), romBytes, references);
         if (resolved == null)
         {
@@ -221,7 +221,7 @@ public sealed partial class MainWindow
 
         string gameSha = AssetHash.Sha256Hex(romBytes);
         var (themeAssets, themeSlots) = ReelThemeDonor.FromFolder(
-            this.LayoutsFolder(), gameProfile, gameSha);
+            LayoutsFolder(), gameProfile, gameSha);
         // Placeholder reel art is generated only when no donor supplies slots and the profile has
         // both symbols and reel bands. Otherwise the empty theme passes through.
         if (themeSlots.Count == 0 && gameProfile.Symbols != null && gameProfile.ReelBands != null)

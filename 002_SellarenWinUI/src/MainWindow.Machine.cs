@@ -80,5 +80,6 @@ public sealed partial class MainWindow
         host.AutoplayStoppedOnGameLimit += () => OnGeorgeStoppedOnSpinLimit(host, "games");
         host.AutoplayStoppedOnDrift += () => OnGeorgeStoppedOnDrift(host);
         host.BoardProgramEdited += edit => DispatcherQueue.TryEnqueue(async () => await ApplyBoardProgramEditAsync(edit));
+        host.BoardProfileEdited += edit => DispatcherQueue.TryEnqueue(() => ApplyBoardProfileEdit(edit));
     }
 }

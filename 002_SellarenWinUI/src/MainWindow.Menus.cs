@@ -96,4 +96,30 @@ public sealed partial class MainWindow
         }
         StatusText.Text = "Settings are back to their defaults.";
     }
+
+    /// <summary>
+    /// <b>File ▸ Close layout</b>: after the unsaved-changes question, a fresh window starts on the
+    /// welcome page with no layout, as the program first opens, and this one closes.
+    /// </summary>
+    private async void CloseLayoutCommand()
+    {
+        if (!_layoutOpen || _kioskMode) return;
+        if (_dirty && !await ConfirmDiscardAsync()) return;
+        if (Environment.ProcessPath is not { } exe) return;
+        _host?.ReleaseBatteryOwnership();
+        _relaunching = true;
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = exe, UseShellExecute = false });
+        if (process is not null) AllowSetForegroundWindow((uint)process.Id);
+        Close();
+    }
+
+    /// <summary>A folder picked for the window, or null.</summary>
+    private string? PickFolder(string title) => FileDialog.PickFolder(_hwnd, null, title);
+
+    /// <summary>Flips a latched switch the way a click on its control does, so the control's own state follows.</summary>
+    private static void ToggleButtonInput(Sellaren.Layout.ButtonElement element, Button control)
+    {
+        KeyLog.Write($"service switch {element.Id}: toggled from its window");
+        Invoke(control);
+    }
 }

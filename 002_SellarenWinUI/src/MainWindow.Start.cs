@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Sellaren.Cabinet;
+using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Import;

@@ -69,7 +69,7 @@ public sealed partial class MainWindow
     private bool _oneWindowClub;
     private IReadOnlyList<LayoutBundle>? _clubStationBundles;
     private string? _clubBatteryColdBootReason;
-    private int[] _clubStationNumbers = [];
+    private IReadOnlyList<int> _clubStationNumbers = [];
     private int[] _lastLinkedStationNumbers = [];
     private readonly List<EmulatorHost> _stationHosts = new();
     private readonly List<CabinetView> _stationViews = new();
@@ -250,7 +250,7 @@ public sealed partial class MainWindow
     private IReadOnlyList<LibraryCard>? _wallCards;
     private readonly Dictionary<string, GalleryMachine?> _wallMachines = new(StringComparer.OrdinalIgnoreCase);
     private string? _selectedCardKey;
-    private Border? _selectedCardElement;
+    private Grid? _selectedCardElement;
     private LibraryEditField? _libraryEditing;
     private bool _libraryChromeBuilt;
     private DispatcherQueueTimer? _librarySearchTimer;

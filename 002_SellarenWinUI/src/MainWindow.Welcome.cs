@@ -17,6 +17,22 @@ public sealed partial class MainWindow
 
     private void HideWelcome() => WelcomeOverlay.Visibility = Visibility.Collapsed;
 
+    /// <summary>
+    /// The welcome page's other commands' keys, answered while it shows: Ctrl+Shift+N a layout
+    /// from a ROM, Ctrl+B the machines wall.
+    /// </summary>
+    private void RegisterWelcomeAccelerators()
+    {
+        AddAppKey(Windows.System.VirtualKey.N, Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift, () =>
+        {
+            if (WelcomeOverlay.Visibility == Visibility.Visible) _ = NewFromRomAsync(null);
+        });
+        AddAppKey(Windows.System.VirtualKey.B, Windows.System.VirtualKeyModifiers.Control, () =>
+        {
+            if (WelcomeOverlay.Visibility == Visibility.Visible) ShowGallery();
+        });
+    }
+
     /// <summary>The recent layouts still on disk, newest first; the empty note when there are none.</summary>
     private void RefreshWelcomeRecent()
     {

@@ -751,9 +751,9 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         UpdateTitle();
         StatusText.Text = WriteIntoOpenBundle(
             path => BundleManifestNameWriter.Write(path, trimmed),
-            changed: "Machine name saved.",
-            frozen: "Machine name changed (session only - bundle is read-only).",
-            failed: "Machine name changed.");
+            saved: "Machine name saved.",
+            readOnly: "Machine name changed (session only - bundle is read-only).",
+            unsaved: "Machine name changed.");
     }
 
     private void OnJackpotInTokensChanged(bool[] flags)
@@ -764,8 +764,8 @@ public sealed partial class MainWindow : ILayoutDesignerHost
 
         StatusText.Text = WriteIntoOpenBundle(
             path => BundleProfileTokenWriter.Write(path, flags),
-            changed: "Jackpot medium saved.",
-            frozen: "Jackpot medium changed (session only - bundle is read-only).",
-            failed: "Jackpot medium changed.");
+            saved: "Jackpot medium saved.",
+            readOnly: "Jackpot medium changed (session only - bundle is read-only).",
+            unsaved: "Jackpot medium changed.");
     }
 }

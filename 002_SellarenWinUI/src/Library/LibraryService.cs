@@ -300,6 +300,34 @@ public sealed class LibraryService : IDisposable
             new IdentifyOptions { AllowHydration = true, OnlyPaths = only }, cancel));
     }
 
+    /// <summary>
+    /// Brings a version's game ROMs down from the sync client that keeps them online only; null
+    /// where the library is read-only.
+    /// </summary>
+    public Task<Sellaren.Layout.Library.Cloud.AssetSync.FetchResult?> DownloadGameRomsAsync(LibraryVersion version) =>
+        IsReadOnly
+            ? Task.FromResult<Sellaren.Layout.Library.Cloud.AssetSync.FetchResult?>(null)
+            : Task.Run<Sellaren.Layout.Library.Cloud.AssetSync.FetchResult?>(() => Sellaren.Layout.Library.Cloud.AssetSync.Fetch(
+                version.Layouts.SelectMany(layout => (layout.GameRomFiles ?? []).Select(name =>
+                    Path.Combine(Path.GetDirectoryName(layout.Path) ?? layout.RootPath, name)))));
+
+    /// <summary>
+    /// Identifies a version's layouts again now their ROMs are here; the match they carry until
+    /// that identify lands and the library redraws.
+    /// </summary>
+    public DatMatch? IdentifyAfterDownload(LibraryVersion version)
+    {
+        IdentifyOne(version.Layouts.Select(layout => layout.Path));
+        return version.Fields.Match;
+    }
+
+    /// <summary>Reads a layout's fields afresh, and redraws.</summary>
+    public void RefreshFields(LibraryEntry layout)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        Task.Run(Reload);
+    }
+
     /// <summary>Identifies every layout, now.</summary>
     public void IdentifyEverything()
     {

@@ -17,6 +17,9 @@ public sealed record LibraryVersion
 	/// </summary>
 	public required IReadOnlyList<LibraryEntry> Layouts { get; init; }
 
+	/// <summary>The version's first layout, the one it opens with.</summary>
+	public LibraryEntry Default => Layouts[0];
+
 	public required ResolvedFields Fields { get; init; }
 
 	/// <summary>
