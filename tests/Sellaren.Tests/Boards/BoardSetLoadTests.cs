@@ -1,0 +1,206 @@
+using Sellaren.Cabinet;
+using Sellaren.Core.Boards.Marian;
+using Sellaren.Core.Boards.Mpu1;
+using Sellaren.Layout;
+using Sellaren.Layout.Boards.Mpu1;
+using Sellaren.Layout.Boards.Mpu4;
+using Sellaren.Layout.Boards.Proconn;
+using Sellaren.Layout.Boards.Scorpion5;
+using Sellaren.Layout.Bundles;
+using Xunit;
+
+namespace Sellaren.Tests.Boards;
+
+public class BoardSetLoadTests
+{
+    /// <summary>Made-up program bytes: a repeating pattern that reads as no board's program.</summary>
+    private static byte[] Filled(int size)
+    {
+        var image = new byte[size];
+        for (var i = 0; i < image.Length; i++) image[i] = (byte)(i * 7);
+        return image;
+    }
+
+    /// <summary>A program opening as a 68000 one does: an even stack pointer, then a reset entry at 0x400.</summary>
+    private static byte[] M68k(int size, byte[] stack)
+    {
+        var image = Filled(size);
+        stack.CopyTo(image, 0);
+        new byte[] { 0, 0, 4, 0 }.CopyTo(image, 4);
+        return image;
+    }
+
+    /// <summary>16K of 6809 MPU4 firmware: stores to the board's seven chip pages from its reset vector.</summary>
+    private static byte[] Mpu4Firmware()
+    {
+        var rom = Filled(0x4000);
+        var at = 0;
+        for (var pass = 0; pass < 8; pass++)
+            for (var page = 0x09; page <= 0x0F; page++) { rom[at++] = 0xB7; rom[at++] = (byte)page; rom[at++] = 0; }
+        rom[at++] = 0x20;
+        rom[at] = 0xFE;
+        rom[^2] = 0xC0;
+        rom[^1] = 0x00;
+        return rom;
+    }
+
+    /// <summary>A master .gam and one player .gam linked to it, each with its own made-up program.</summary>
+    private static string LinkedSet(string folder, string system, int size)
+    {
+        File.WriteAllBytes(Path.Combine(folder, "master.bin"), Filled(size));
+        File.WriteAllBytes(Path.Combine(folder, "player.bin"), Filled(size));
+        File.WriteAllText(Path.Combine(folder, "player.gam"), $"System {system}\r\nROM player.bin\r\nLinkType 2\r\n");
+        File.WriteAllText(Path.Combine(folder, "master.gam"), $"System {system}\r\nROM master.bin\r\nLinkType 1\r\nInstance player.gam\r\n");
+        return Path.Combine(folder, "master.gam");
+    }
+
+    /// <summary>Writes the made-up program a board's starter is built from, and returns the file the starter opens.</summary>
+    private static string Program(string board, string folder)
+    {
+        string Write(string name, byte[] bytes)
+        {
+            File.WriteAllBytes(Path.Combine(folder, name), bytes);
+            return Path.Combine(folder, name);
+        }
+        switch (board)
+        {
+            case "ace100": return Write("game.bin", Filled(4096));
+            case "acevideo": return Write("game.bin", Filled(16384));
+            case "igts2000": return Write("game.bin", Filled(2621440));
+            case "mpu2": return Write("game.bin", Filled(6144));
+            case "mpu3": return Write("game.bin", Filled(32768));
+            case "sys83": return Write("game.bin", Filled(49152));
+            case "mpu4video": return Write("game.bin", [.. Mpu4Firmware(), .. M68k(0x800, [0, 0, 0x10, 0])]);
+            case "mpu4plasma": return Write("game.bin", [.. Mpu4Firmware(), .. Filled(0x2000)]);
+            case "scorpion4": return Write("game.bin", M68k(0x10000, [0, 0x80, 0, 0]));
+            case "scorpion5": return Write("game.bin", M68k(0x10000, "SC5 "u8.ToArray()));
+            case "mpu6":
+                var mpu6 = Filled(0x10000);
+                new byte[] { 0, 0x10, 4, 0 }.CopyTo(mpu6, 4);
+                "(C) Barcrest Group"u8.CopyTo(mpu6.AsSpan(0x100));
+                return Write("game.bin", mpu6);
+            case "summitvideo":
+                foreach (var name in new[] { "po41.bin", "po42.bin", "pu5.bin", "pu6.bin", "pu7.bin", "pu8.bin" }) Write(name, Filled(8192));
+                return Write("po40.bin", Filled(8192));
+            case "electromech":
+                File.WriteAllText(Path.Combine(folder, "circuit.net"), "Reel reel1\nSwitch start\nSolenoid kicker\n");
+                File.WriteAllText(Path.Combine(folder, "game.gam"), "System ELECTRO\r\nROM circuit.net\r\n");
+                return Path.Combine(folder, "game.gam");
+            case "mpu5-link": return LinkedSet(folder, "MPU5", 0x10000);
+            case "scorpion4-link": return LinkedSet(folder, "SCORPION4", 0x10000);
+            case "astra-link": return LinkedSet(folder, "ASTRASYSA1", 0x10000);
+            default: return Write("game.bin", Filled(0x10000));
+        }
+    }
+
+    // The J7 walk: every board's starter, built by the board's own program layouts from a made-up
+    // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
+    // platform and runs, and the battery its wiring captures loads back. Not walked yet: electrocoin
+    // (its starter needs an installed ROM profile; ElectrocoinBoardTests loads its bundle) and pluto6
+    // (its starter's own bundle writer meets a bundle without assets; Pluto6BoardSetTests loads one).
+    [Fact]
+    public void EveryBoardsStarterLoadsAndItsBoardRunsAndKeepsItsBattery()
+    {
+        var root = Directory.CreateTempSubdirectory("boards").FullName;
+        var failures = new List<string>();
+        foreach (var key in BoardSets.Boards.Except(["electrocoin", "pluto6"]).Order())
+        {
+            try
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(root, key)).FullName;
+                var layouts = ProgramLayouts.For(key.Replace("-link", string.Empty, StringComparison.Ordinal))!;
+                var (starter, _) = layouts.StarterFor(Program(key, folder), new ProgramLayoutContext(root, root));
+                Assert.Equal(key, starter.Manifest.Board);
+                using var stream = new MemoryStream();
+                LayoutBundleWriter.Write(starter, stream);
+                stream.Position = 0;
+                var set = BoardSets.Load(LayoutBundleReader.Read(stream));
+                var platform = CabinetPlatforms.For(set);
+                var board = platform.Boot(set, null!, 48_000).Board;
+                Assert.True(board.Step() > 0);
+                board.Run(1000);
+                Assert.True(board.Snapshot().Cycles > 1000);
+                // The battery the wired cabinet captures loads back into the board it came from.
+                var battery = platform.Wire(set, board).Battery;
+                var image = battery.Capture();
+                Assert.Null(battery.Restore(image));
+                Assert.Equal(image, battery.Capture());
+            }
+            catch (Exception e)
+            {
+                failures.Add($"{key}: {e.GetType().Name}: {e.Message}");
+            }
+        }
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    [Fact]
+    public void ALoadRefusesAnotherRomAnotherBoardsProfileAndABrokenOne()
+    {
+        var folder = Directory.CreateTempSubdirectory("refusals").FullName;
+        var (starter, _) = ProgramLayouts.For("mpu1")!.StarterFor(Program("mpu1", folder), new ProgramLayoutContext(folder, folder));
+        Assert.IsType<Mpu1BoardSet>(BoardSets.Load(starter));
+
+        var rom = starter.Roms.Keys.Single();
+        var own = starter.Roms[rom];
+        starter.Roms[rom] = [.. own.Take(own.Length - 1), (byte)(own[^1] ^ 1)];
+        Assert.Contains("different program ROM", Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter)).Message);
+        starter.Roms[rom] = own;
+
+        var profile = starter.ProfileJson!;
+        starter.ProfileJson = profile.Replace("\"board\": \"mpu1\"", "\"board\": \"mpu2\"", StringComparison.Ordinal);
+        Assert.Contains("not mpu1", Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter)).Message);
+        starter.ProfileJson = profile[..(profile.Length / 2)];
+        Assert.Throws<InvalidDataException>(() => BoardSets.Load(starter));
+        starter.ProfileJson = profile;
+        starter.Manifest = starter.Manifest with { Board = "mpu0" };
+        Assert.Throws<UnsupportedBoardException>(() => BoardSets.Load(starter));
+    }
+
+    [Fact]
+    public void ProgramBytesAreReadForWhatTheyHold()
+    {
+        // An MPU1 chip that boots (its reset vector points back into it) is the interpreter: it goes
+        // over the game's PROMs at the top of the cartridge, and alone it is the mask ROM.
+        byte[] prom = Filled(2048), mask = Filled(2048);
+        mask[^2] = 0xF8;
+        mask[^1] = 0x10;
+        var (cartridge, interpreted) = Mpu1Rom.Build([mask, prom]);
+        Assert.True(interpreted);
+        Assert.Equal([.. prom, .. mask], cartridge);
+        Assert.True(Mpu1Rom.IsMaskRom(mask));
+        Assert.False(Mpu1Rom.IsMaskRom(prom));
+        Assert.True(Mpu1Rom.IsKnownWholeGame(cartridge));
+
+        // The Marian's low chip is the one that starts with its reset jump; each chip fills an 8K slot.
+        byte[] ic4 = Filled(100), ic5 = [0xF3, 0xC3, 0x10, 0x00, .. Filled(60)];
+        Assert.Equal(1, MarianRom.LowIndex(["a.bin", "b.bin"], [ic4, ic5]));
+        var marian = MarianRom.Image([ic5, ic4]);
+        Assert.Equal(8192 + 100, marian.Length);
+        Assert.Equal(0xFF, marian[64]);
+        Assert.Equal(ic4[0], marian[8192]);
+
+        // A Proconn program that masks a port with $F2 reads a coded mech; an MPU4 program storing to
+        // $0882 drives the sound card, and one writing only the first reel PIA drives three reels.
+        Assert.Equal(ProconnProfile.CodedMech, ProconnProfileGenerator.CoinMechOf([0x00, 0xDB, 0x40, 0xE6, 0xF2]));
+        Assert.Equal(ProconnProfile.LineMech, ProconnProfileGenerator.CoinMechOf([0xE6, 0xF2]));
+        Assert.True(Mpu4ProfileGenerator.DrivesSoundCard([0x12, 0xF7, 0x08, 0x82]));
+        Assert.Equal((true, false), Mpu4ProfileGenerator.ReelWriters([0xB7, 0x0D, 0x02, 0xB7, 0x0E, 0x01]));
+    }
+
+    [Fact]
+    public void GeneratorsTakeTheGamsKeysDipsAndReels()
+    {
+        const string gam = "System SCORPION5\r\nROM a.bin\r\nStake 3\r\nJackpot 5\r\nPercentage 6\r\nDIP 1 10000001\r\nREEL 1 10\r\nREEL 3 20\r\nSetPercent 84\r\n";
+        var s5 = Scorpion5ProfileGenerator.Generate([Filled(256), Filled(256)], gam);
+        Assert.Equal((3, 10, 7, 0x81), (s5.StakeKey, s5.JackpotKey, s5.PercentageKey, s5.Dip1));
+        Assert.Equal([10, 0, 20], s5.ReelPositions);
+        Assert.Equal([256, 256], s5.ProgramFileLengths);
+        Assert.Equal(84, s5.SetPercent);
+
+        var mpu4 = Mpu4ProfileGenerator.Generate(Filled(0x20000), [1, 2, 3, 4], gam.Replace("ROM a.bin\r\n", "ROM a.bin\r\nSound s.bin\r\n", StringComparison.Ordinal));
+        Assert.Equal((3, 5, 6, 3), (mpu4.StakeKey, mpu4.JackpotKey, mpu4.PercentageKey, mpu4.Reels));
+        Assert.True(mpu4.SampledSound && mpu4.ExtendedPaging);
+        Assert.Equal("01 02 03 04", mpu4.Characteriser!.Recipe);
+    }
+}
