@@ -2,7 +2,9 @@
 // project does not rebuild, and nothing in this tree describes the netlist files the tools write.
 // This reader takes a plain text netlist - one part a line, "Kind Name argument...", a part's
 // children indented under it, "#" starting a comment, "sound on off" after a part giving its
-// effects - which is enough to name the circuit's switches, solenoids and reels.
+// effects, and "wire net colour" giving a net's wire colour; a part's quoted arguments name the
+// nets its pins are on - which is enough to name the circuit's switches, solenoids and reels, and
+// for the circuit editor to wire them (see EmCircuitEditor).
 using System.Globalization;
 using System.Text;
 
@@ -12,10 +14,11 @@ namespace Sellaren.Core.Boards.Electromech.Netlist;
 public static class EmKinds
 {
     public static IReadOnlyList<string> All { get; } =
-        ["Switch", "Solenoid", "Reel", "Cam", "Lamp", "Relay", "Motor", "Meter", "Coin", "Slide", "Group"];
+        ["Switch", "Solenoid", "Reel", "Cam", "Lamp", "Relay", "Motor", "Meter", "Coin", "Slide", "Group",
+         "Rail", "Fuse", "Contact", "Bell", "Counter", "Wiper", "ReelMech", "ReelWiper", "WiperContact"];
 
-    /// <summary>Whether a part of <paramref name="kind"/> may hold other parts.</summary>
-    public static bool MayNest(string kind) => kind is "Group" or "Reel" or "Relay";
+    /// <summary>Whether a part of <paramref name="kind"/> may be placed in the circuit on its own; a contact sits in its relay, switch or cam.</summary>
+    public static bool MayNest(string kind) => kind is not ("Contact" or "WiperContact");
 }
 
 /// <summary>One argument of a part, as written; <see cref="Quoted"/> where it was in quotes.</summary>
@@ -28,7 +31,7 @@ public sealed class EmPart(string kind, string name, IReadOnlyList<EmArgument> a
 
     public string Kind { get; } = kind;
     public string Name { get; internal set; } = name;
-    public IReadOnlyList<EmArgument> Arguments { get; } = arguments;
+    public IReadOnlyList<EmArgument> Arguments { get; internal set; } = arguments;
     public IReadOnlyList<EmPart> Children => _children;
 
     /// <summary>The sound effect the part plays when it operates and when it releases, where it has one.</summary>
@@ -39,19 +42,31 @@ public sealed class EmPart(string kind, string name, IReadOnlyList<EmArgument> a
     public string Pin(int index) => index >= 0 && index < Arguments.Count ? Arguments[index].Text : string.Empty;
 
     internal void Add(EmPart child) => _children.Add(child);
+
+    internal bool Remove(EmPart child) => _children.Remove(child);
 }
 
 /// <summary>A netlist: its parts, and the lines the reader could not place.</summary>
 public sealed class EmNetlist
 {
-    private EmNetlist(IReadOnlyList<EmPart> parts, IReadOnlyList<EmPart> unknown)
+    internal EmNetlist(List<EmPart> parts, IReadOnlyList<EmPart> unknown, Dictionary<string, int>? colours = null)
     {
-        Parts = parts;
+        _parts = parts;
         Unknown = unknown;
+        WireColours = colours ?? new Dictionary<string, int>(StringComparer.Ordinal);
     }
 
+    private readonly List<EmPart> _parts;
+
     /// <summary>The top-level parts, in the order the netlist names them.</summary>
-    public IReadOnlyList<EmPart> Parts { get; }
+    public IReadOnlyList<EmPart> Parts => _parts;
+
+    /// <summary>Each net's wire colour, where one was given.</summary>
+    public Dictionary<string, int> WireColours { get; }
+
+    internal void AddPart(EmPart part) => _parts.Add(part);
+
+    internal bool RemovePart(EmPart part) => _parts.Remove(part);
 
     /// <summary>Blocks of a kind the reader does not know, kept by name.</summary>
     public IReadOnlyList<EmPart> Unknown { get; }
@@ -84,10 +99,16 @@ public sealed class EmNetlist
         var top = new List<EmPart>();
         var unknown = new List<EmPart>();
         var open = new List<(int Indent, EmPart Part)>();
+        var colours = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var (indent, text) in Lines(Encoding.UTF8.GetString(netlist)))
         {
             var words = Words(text);
             if (words.Count < 2) throw new InvalidDataException($"The line '{text}' names no part.");
+            if (words[0].Text == "wire" && words.Count > 2 && Number(words[2].Text) is { } colour)
+            {
+                colours[words[1].Text] = colour;
+                continue;
+            }
             if (words[0].Text == "sound" && open.Count > 0)
             {
                 var part = open[^1].Part;
@@ -102,7 +123,28 @@ public sealed class EmNetlist
             else top.Add(created);
             open.Add((indent, created));
         }
-        return new EmNetlist(top, unknown);
+        return new EmNetlist(top, unknown, colours);
+    }
+
+    /// <summary>The netlist as text the reader takes back: parts indented under their owners, then the wire colours.</summary>
+    public byte[] Write()
+    {
+        var text = new StringBuilder();
+        void Line(EmPart part, int depth)
+        {
+            text.Append(' ', depth * 2).Append(part.Kind).Append(' ').Append(part.Name);
+            foreach (var argument in part.Arguments)
+                text.Append(' ').Append(argument.Quoted ? "\"" + argument.Text + "\"" : argument.Text);
+            text.Append('\n');
+            if (part.SoundOn is not null)
+                text.Append(' ', depth * 2 + 2).Append("sound ").Append(part.SoundOn.Value.ToString(CultureInfo.InvariantCulture))
+                    .Append(part.SoundOff is { } off ? " " + off.ToString(CultureInfo.InvariantCulture) : string.Empty).Append('\n');
+            foreach (var child in part.Children) Line(child, depth + 1);
+        }
+        foreach (var part in Parts.Concat(Unknown)) Line(part, 0);
+        foreach (var (net, colour) in WireColours.OrderBy(c => c.Key, StringComparer.Ordinal))
+            text.Append("wire ").Append(net).Append(' ').Append(colour.ToString(CultureInfo.InvariantCulture)).Append('\n');
+        return Encoding.UTF8.GetBytes(text.ToString());
     }
 
     private static int? Number(string text)
