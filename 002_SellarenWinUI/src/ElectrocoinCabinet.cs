@@ -2270,13 +2270,13 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
             // hopper.
             if (PayoutFromTubes)
             {
-                return ElectrocoinSlideSource.PayoutTubes;
+                return ElectrocoinSlideSource.Tubes;
             }
             if (Cabinet == Core.Boards.Electrocoin.Cabinet.Club)
             {
-                return SlideFromBankDisplay ? ElectrocoinSlideSource.BankDisplay : ElectrocoinSlideSource.CashOutMeter;
+                return SlideFromBankDisplay ? ElectrocoinSlideSource.BankDisplay : ElectrocoinSlideSource.PayoutMeters;
             }
-            return ElectrocoinSlideSource.Hopper;
+            return ElectrocoinSlideSource.None;
         }
     }
 
@@ -2584,6 +2584,28 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
     }
 
     IPacDriveLampSource IBoardHostExtension.CreatePacDriveSource() => new ElectrocoinPacDriveSource(this);
+
+    private void AttachRevMasterDiagnostics()
+    {
+        var counters = new RevMasterDiagnostics(_machine);
+        _revMasterDiagnostics = counters;
+        // The same two hooks as a station's, chained behind the handlers already there.
+        Action<ushort, byte, char>? previous = _machine.Cpu.M1Trace;
+        _machine.Cpu.M1Trace = (pc, rAfter, kind) =>
+        {
+            previous?.Invoke(pc, rAfter, kind);
+            if (kind == 'F')
+            {
+                counters.Observe(pc);
+            }
+        };
+        Action<ushort, byte, ushort>? previousWrite = _machine.RamWriteTrace;
+        _machine.RamWriteTrace = (address, value, pc) =>
+        {
+            previousWrite?.Invoke(address, value, pc);
+            counters.ObserveWrite(address, value, pc);
+        };
+    }
 
     private void AttachRevStationDiagnostics()
     {

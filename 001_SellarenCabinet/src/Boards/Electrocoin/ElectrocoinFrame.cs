@@ -69,9 +69,9 @@ public sealed record ElectrocoinFrame(
 
     public string? AlphaText { get; init; }
 
-    public int? CreditPence { get; init; }
+    public int? CreditPence { get; set; }
 
-    public int? BankPence { get; init; }
+    public int? BankPence { get; set; }
 
     public IReadOnlyDictionary<string, double>? NamedLamps { get; init; }
 
@@ -168,43 +168,43 @@ public sealed record ElectrocoinFrame(
 
     public long LiveWinningsSeedPence { get; init; }
 
-    public int? ClubCreditPence { get; init; }
+    public int? ClubCreditPence { get; set; }
 
-    public int? PacePercent { get; init; }
+    public int? PacePercent { get; set; }
 
-    public string? StarburstDecodedText { get; init; }
-    public byte[]? StarburstSegments { get; init; }
+    public string? StarburstDecodedText { get; set; }
+    public byte[]? StarburstSegments { get; set; }
 
-    public int? ClubWinPence { get; init; }
+    public int? ClubWinPence { get; set; }
 
-    public int? ClubBankPence { get; init; }
+    public int? ClubBankPence { get; set; }
 
-    public int? WinBankDecimalDigit { get; init; }
+    public int? WinBankDecimalDigit { get; set; }
 
-    public int? FlatTopActiveCostRow { get; init; }
+    public int? FlatTopActiveCostRow { get; set; }
 
     /// <summary>
     /// Null makes LampLevel test the sampled lamps twice.
     /// </summary>
-    public byte[]? LampsFull { get; init; }
+    public byte[]? LampsFull { get; set; }
 
-    public byte[]? LampsPwmPhase { get; init; }
+    public byte[]? LampsPwmPhase { get; set; }
 
-    public bool? BoxLinkExpected { get; init; }
+    public bool? BoxLinkExpected { get; set; }
 
-    public bool? BoxLinkFault { get; init; }
+    public bool? BoxLinkFault { get; set; }
 
-    public bool StationFeatureActive { get; init; }
+    public bool StationFeatureActive { get; set; }
 
-    public bool FeatureRoundelGlow { get; init; }
+    public bool FeatureRoundelGlow { get; set; }
 
-    public int TurntablePosition { get; init; }
+    public int TurntablePosition { get; set; }
 
-    public int TurntableTarget { get; init; }
+    public int TurntableTarget { get; set; }
 
-    public double TurntableMoveProgress { get; init; }
+    public double TurntableMoveProgress { get; set; }
 
-    public string? EngineerText { get; init; }
+    public string? EngineerText { get; set; }
 
     /// <summary>
     /// Live drift-life (pence) derived from the wagered and winnings seeds and the
