@@ -391,7 +391,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
     private string CoinLabel(CoinDenomination denomination) =>
         _document!.Catalogue.Coins.FirstOrDefault(c => c.Denomination == denomination)?.DisplayName ?? CoinDisplayLabel(denomination);
 
-    private static string CoinDisplayLabel(CoinDenomination denomination) => denomination == CoinDenomination.Pound5 ? "£1"
+    private static string CoinDisplayLabel(CoinDenomination denomination) => denomination == CoinDenomination.FivePence ? "£1"
         : Sellaren.Core.Money.CoinDenominations.Label(denomination);
 
     #region Segment displays

@@ -180,7 +180,7 @@ public sealed partial class MainWindow
 
         StackPanel add = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
         // Add buttons appear only for kinds that have at least one interface.
-        foreach (DeviceKind picked in new[] { DeviceKind.GenericIo, DeviceKind.Pia641, DeviceKind.Pia642, DeviceKind.SerialPort }.Where(k => editor.Interfaces(k).Count > 0))
+        foreach (DeviceKind picked in new[] { DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps }.Where(k => editor.Interfaces(k).Count > 0))
         {
             Button b = new() { Content = F("devices_add", picked) };
             b.Click += (_, _) =>

@@ -253,7 +253,7 @@ public sealed partial class MainWindow
             CabinetButton.Collect => lamps.Collect,
             CabinetButton.Cancel => lamps.Cancel,
             CabinetButton.Start => lamps.Start,
-            CabinetButton.Auto => lamps.Auto,
+            CabinetButton.Autoplay => lamps.Auto,
             _ => null
         };
     }

@@ -4,11 +4,6 @@ namespace Sellaren.Core.Buttons;
 /// A button on a cabinet's panel (or a door, key or service switch the
 /// cabinet treats as one). Each board's panel says which input it presses.
 /// </summary>
-/// <remarks>
-/// Boards name the same button in their own words - a Proconn "left spin"
-/// is its first hold, an ACE video "show panel hold" is the hold itself - so
-/// those words are kept as other names of the button they are.
-/// </remarks>
 public enum CabinetButton
 {
     /// <summary>No named button: the element presses a raw input, a coin or nothing.</summary>
@@ -99,44 +94,4 @@ public enum CabinetButton
     Escalator,
     Slam,
     StartCollect,
-
-    Auto = Autoplay,
-    Bet = BetOne,
-    MaxBet = BetMax,
-    Cashout = CashOut,
-    CashBoxDoor = CashDoor,
-    StartGame = Start,
-    Stop1 = Button1,
-    Stop2 = Button2,
-    Stop3 = Button3,
-    Stop4 = Button4,
-    LeftSpin = Hold1,
-    CenterSpin = Hold2,
-    RightSpin = Hold3,
-    KeyDoor = Spare1,
-    SoftMeter = Spare2,
-    ShowPanelStart = Start,
-    ShowPanelHold1 = Hold1,
-    ShowPanelHold2 = Hold2,
-    ShowPanelHold3 = Hold3,
-    ShowPanelHold4 = Hold4,
-    ShowPanelCollect = Collect,
-    ShowPanelCancel = Cancel,
-    ShowPanelGamble = Gamble,
-    ShowPanelNudge = Nudge,
-    ButtonStartPlay = Start,
-    ButtonHold1 = Hold1,
-    ButtonHold2 = Hold2,
-    ButtonHold3 = Hold3,
-    ButtonHold5Cancel = Cancel,
-    ButtonCollectDouble = Collect,
-    ButtonDoubleNoChange = Exchange,
-    ButtonCoin25 = BackDoor,
-    ButtonZ1 = Hold1,
-    ButtonZ2 = Hold2,
-    ButtonZ3 = Hold3,
-    ButtonZ4Red = Start,
-    GambleCmd = Hold1,
-    CancelCredit = Hold2,
-    CollectCmd = Hold3,
 }

@@ -33,7 +33,7 @@ public static class DeviceCatalogueSupport
             DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
             DeviceKind.Lamps => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
             DeviceKind.SegmentDisplay => DeviceSettingsJson.WriteSegmentDisplay(spec.SettingsAs<SegmentDisplaySettings>()),
-            DeviceKind.Switches => DeviceSettingsJson.WriteSwitchBank(spec.SettingsAs<SwitchBankSettings>()),
+            DeviceKind.DipBank => DeviceSettingsJson.WriteSwitchBank(spec.SettingsAs<SwitchBankSettings>()),
             _ => throw new ArgumentOutOfRangeException(nameof(spec), spec.Kind, "No shared settings writer for this kind yet."),
         };
 
@@ -56,7 +56,7 @@ public static class DeviceCatalogueSupport
             DeviceKind.CoinMech => DeviceSettingsJson.ReadCoinMech(device.Settings, template.SettingsAs<CoinMechSettings>(), timing),
             DeviceKind.Lamps => DeviceSettingsJson.ReadLampBank(device.Settings, template.SettingsAs<LampBankSettings>()),
             DeviceKind.SegmentDisplay => DeviceSettingsJson.ReadSegmentDisplay(device.Settings, template.SettingsAs<SegmentDisplaySettings>()),
-            DeviceKind.Switches => DeviceSettingsJson.ReadSwitchBank(device.Settings, template.SettingsAs<SwitchBankSettings>()),
+            DeviceKind.DipBank => DeviceSettingsJson.ReadSwitchBank(device.Settings, template.SettingsAs<SwitchBankSettings>()),
             _ => throw new ArgumentOutOfRangeException(nameof(device), device.Kind, "No shared settings reader for this kind yet."),
         };
     }

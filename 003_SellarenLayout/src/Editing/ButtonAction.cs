@@ -133,10 +133,10 @@ public static class ButtonActions
             });
         }
 
-        foreach (var value in Enum.GetValues<CabinetButton>().Distinct())
+        foreach (var value in Enum.GetValues<CabinetButton>())
             choices.Add(new ButtonAction($"Press {value}") { Button = value });
 
-        foreach (var value in Enum.GetValues<CoinDenomination>().Distinct())
+        foreach (var value in Enum.GetValues<CoinDenomination>())
             choices.Add(new ButtonAction($"Insert {CoinLabel(value)}") { Coin = value });
 
         // A slot pointed at a channel higher than the default count gets the offer widened up to that channel.
@@ -150,7 +150,7 @@ public static class ButtonActions
                 choices.Add(new ButtonAction($"Insert a coin on channel {index}") { CoinChannel = index });
         }
 
-        foreach (var value in Enum.GetValues<NoteDenomination>().Distinct())
+        foreach (var value in Enum.GetValues<NoteDenomination>())
             choices.Add(new ButtonAction($"Insert {NoteDenominations.Label(value)} note") { Note = value });
 
         // The £50 note is always added, so the list is never empty and Current's choices[0]

@@ -50,7 +50,7 @@ namespace Sellaren.Layout.Editing
                 new ElementTool("RGB LED", ElementDefaults.RgbLed),
                 new ElementTool("Reel", () => ElementDefaults.Reel(elements(), workingBoard())),
                 new ElementTool("Display", () => new SegmentDisplayElement { Width = 130, Height = 56, Channel = 15, Digits = 4 }),
-                new ElementTool("Coin slot", () => new ButtonElement { Width = 64, Height = 40, Coin = Sellaren.Core.Money.CoinDenomination.Ten }),
+                new ElementTool("Coin slot", () => new ButtonElement { Width = 64, Height = 40, Coin = Sellaren.Core.Money.CoinDenomination.TenPence }),
                 new ElementTool("Note slot", () => new ButtonElement { Width = 64, Height = 40, Note = Sellaren.Core.Money.NoteDenomination.Twenty }),
                 new ElementTool("Hopper", () => new HopperIndicatorElement { Width = 24, Height = 24 }),
                 new ElementTool("Payout tray", () => new PayoutChuteElement { Width = 150, Height = 220 }),

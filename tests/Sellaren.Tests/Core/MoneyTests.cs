@@ -10,11 +10,11 @@ public class MoneyTests
     [Fact]
     public void EveryNameOfACoinIsWorthTheSame()
     {
-        Assert.Equal(10, CoinDenominations.Pence(CoinDenomination.Pence10));
-        Assert.Equal(CoinDenomination.Pound, CoinDenomination.Pound1);
-        Assert.Equal(200, CoinDenominations.Pence(CoinDenomination.GetTwoPounds));
+        Assert.Equal(10, CoinDenominations.Pence(CoinDenomination.TenPence));
+        Assert.Equal(CoinDenomination.Pound, CoinDenomination.Pound);
+        Assert.Equal(200, CoinDenominations.Pence(CoinDenomination.TwoPounds));
         Assert.Equal(250, CoinDenominations.Pence(CoinDenomination.Guilder2_50));
-        Assert.Equal(2000, NoteDenominations.Pence(NoteDenomination.P2000));
+        Assert.Equal(2000, NoteDenominations.Pence(NoteDenomination.Twenty));
     }
 
     [Fact]

@@ -77,8 +77,8 @@ public sealed class HostTests : IDisposable
         {
             Assert.False(host.IsScratchSession);
             // The starter's mech takes 10p and 50p; a pound coin comes back.
-            Assert.True(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.P50 }));
-            Assert.False(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.P100 }));
+            Assert.True(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.FiftyPence }));
+            Assert.False(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.Pound }));
             host.RunPass();
             host.PublishFrame();
             Assert.True(host.TryCaptureSnapshot(out var frame));

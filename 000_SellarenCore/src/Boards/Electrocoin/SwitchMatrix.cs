@@ -42,8 +42,8 @@ public static class SwitchMatrix
         CabinetButton.Hold => new(1, 0x08),
         CabinetButton.Exchange => new(1, 0x10),
         CabinetButton.Take => new(1, 0x20),
-        CabinetButton.Auto when profile is { AutoStartOnPort7Bit6: false } => new(1, 0x40),
-        CabinetButton.Auto => AutoStartLine,
+        CabinetButton.Autoplay when profile is { AutoStartOnPort7Bit6: false } => new(1, 0x40),
+        CabinetButton.Autoplay => AutoStartLine,
         _ => SwitchLine.Unwired,
     };
 }

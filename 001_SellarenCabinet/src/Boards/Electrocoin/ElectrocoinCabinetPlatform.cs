@@ -166,7 +166,7 @@ public sealed class ElectrocoinCabinetPlatform : ICabinetPlatform
             CoinMech = machine.CoinMech,
             TakenCoins =
             [
-                .. System.Enum.GetValues<CoinDenomination>().Distinct()
+                .. System.Enum.GetValues<CoinDenomination>()
                     .Where(coin => machine.Profile.AllCoinLooms().Any(loom => loom.LightOn(coin))),
             ],
             Battery = new ElectrocoinBattery(machine),
@@ -211,10 +211,10 @@ public sealed class ElectrocoinCabinetPlatform : ICabinetPlatform
     /// </summary>
     private static CoinDenomination? CoinFor(int pence) => pence switch
     {
-        5 => CoinDenomination.FiveLineO,
+        5 => CoinDenomination.FivePence,
         10 => CoinDenomination.TenPence,
-        20 => CoinDenomination.Twenty,
-        50 => CoinDenomination.Fifty,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
         100 => CoinDenomination.Pound,
         200 => CoinDenomination.TwoPounds,
         _ => null,

@@ -17,8 +17,8 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
     /// DipBank is not listed, yet Interfaces, Default and Resolve handle it separately through
     /// DipBanks.
     /// </summary>
-    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.CoinMech, DeviceKind.Tube, DeviceKind.Reels,
-        DeviceKind.Lamps, DeviceKind.Leds, DeviceKind.DipBank];
+    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.CoinMech, DeviceKind.Hopper, DeviceKind.Reel,
+        DeviceKind.Lamps, DeviceKind.SegmentDisplay, DeviceKind.DipBank];
 
     /// <summary>
     /// Private so that Instance stays the only catalogue.
@@ -39,11 +39,11 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc />
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.Reels => ["stepDirection", "latched"],
-        DeviceKind.Tube => ["tube"],
+        DeviceKind.Reel => ["stepDirection", "latched"],
+        DeviceKind.Hopper => ["tube"],
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["strobed"],
-        DeviceKind.Leds => ["muxedDigits"],
+        DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => []
     };
@@ -62,21 +62,21 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
         // direction bit i + 4, so drive 2 is bits 1 and 5. Coin lines are inputs 0 to 6.
         return kind switch
         {
-            DeviceKind.Reels when iface == "latched" =>
+            DeviceKind.Reel when iface == "latched" =>
                 AceSys1Connections.ReelUnits.Select((p, i) =>
                     new ConnectionPoint("unit", p, ConnectionDirection.Bidirectional,
                         $"Latched coil drive {i + 1}: IC25 port C address {7 - 2 * (i % 3)}"
                         + (i == 3 ? " with port B bit 6 set" : null))).Append(
                 new ConnectionPoint("opto", "ic37c", ConnectionDirection.Input,
                     "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Shared: true)).ToArray(),
-            DeviceKind.Reels => AceSys1Connections.ReelUnits.Select((p, i) =>
+            DeviceKind.Reel => AceSys1Connections.ReelUnits.Select((p, i) =>
                 new ConnectionPoint("unit", p, ConnectionDirection.Output,
                     $"Reel drive {i + 1}: step IC25 port C bit {i}, direction bit {i + 4}")).Concat([
                 new ConnectionPoint("opto", "ic37c", ConnectionDirection.Input,
                     "Opto and symbol pulses on IC37 port C (bits 4-7 and 0-3, by drive)", Shared: true),
                 new ConnectionPoint("opto", "ic37b7", ConnectionDirection.Input,
                     "Opto on IC37 port B bit 7, no symbol pulses (one reel only)")]).ToArray(),
-            DeviceKind.Tube =>
+            DeviceKind.Hopper =>
                 AceSys1Connections.Tubes.Select((p, i) =>
                     new ConnectionPoint("motor", p, ConnectionDirection.Output,
                         $"Tube {i + 1}: IC25 port A bit {i}")).ToArray(),
@@ -89,7 +89,7 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
                 new ConnectionPoint("drives", "ic24b", ConnectionDirection.Output,
                     "IC24 port B strobed by IC24 port C, and the extenders on IC25")
             ],
-            DeviceKind.Leds =>
+            DeviceKind.SegmentDisplay =>
             [
                 new ConnectionPoint("data", "ic24a", ConnectionDirection.Output,
                     "IC24 port A strobed by IC24 port C, digit d on strobe d + 1")
@@ -218,11 +218,11 @@ public sealed class AceSys1DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.Reels => AceSys1Fitment.Reel(0, 120),
-        DeviceKind.Tube => AceSys1Fitment.Tube(),
+        DeviceKind.Reel => AceSys1Fitment.Reel(0, 120),
+        DeviceKind.Hopper => AceSys1Fitment.Tube(),
         DeviceKind.CoinMech => AceSys1Fitment.CoinMech(AceSys1KnownRamMaps.Coins.Select(c => ((byte)c.Line, c.Pence))),
         DeviceKind.Lamps => AceSys1Fitment.Lamps(),
-        DeviceKind.Leds => AceSys1Fitment.Leds(),
+        DeviceKind.SegmentDisplay => AceSys1Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The System 1 board does not carry this kind.")
     };
 }

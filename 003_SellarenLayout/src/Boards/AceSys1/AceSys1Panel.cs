@@ -51,12 +51,12 @@ public static class AceSys1Panel
     /// </summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.CoinSwitch5p,
-        10 => CoinDenomination.Coin10p,
-        20 => CoinDenomination.Coin20p,
-        50 => CoinDenomination.Coin50p,
-        100 => CoinDenomination.Coin1,
-        200 => CoinDenomination.Coin2,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null
     };
 
@@ -65,12 +65,12 @@ public static class AceSys1Panel
     /// </summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.CoinSwitch5p => 5,
-        CoinDenomination.Coin10p => 10,
-        CoinDenomination.Coin20p => 20,
-        CoinDenomination.Coin50p => 50,
-        CoinDenomination.Coin1 => 100,
-        CoinDenomination.Coin2 => 200,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0
     };
 }

@@ -15,7 +15,7 @@ namespace Sellaren.Layout.Boards.AceVideo;
 public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
 {
     /// <summary>The three kinds of device an ACE Video cabinet carries.</summary>
-    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.Motor, DeviceKind.CoinMech, DeviceKind.Lamps];
+    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps];
 
     /// <summary>
     /// The constructor is private so Instance stays the only catalogue.
@@ -36,7 +36,7 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc />
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.Motor => ["tube"],
+        DeviceKind.Hopper => ["tube"],
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["latched"],
         _ => [],
@@ -49,7 +49,7 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
         if (!Interfaces(kind).Contains(iface)) return [];
         return kind switch
         {
-            DeviceKind.Motor => [.. AceVideoConnections.Tubes.Select(
+            DeviceKind.Hopper => [.. AceVideoConnections.Tubes.Select(
                 (name, i) => new ConnectionPoint("motor", name, ConnectionDirection.Output, $"Solenoid latch $A004 bit {i}"))],
             DeviceKind.CoinMech => [.. Enumerable.Range(0, 8).Select(
                 i => new ConnectionPoint("lines", AceVideoConnections.CoinPoint(i), ConnectionDirection.Input, $"IN{i} bit 2 (input {16 + i})"))],
@@ -154,7 +154,7 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.Motor => AceVideoFitment.Tube(1, 10),
+        DeviceKind.Hopper => AceVideoFitment.Tube(1, 10),
         DeviceKind.CoinMech => AceVideoFitment.CoinMech(AceVideoKnownRamMaps.Coins.Select(c => ((byte)c.Line, c.Pence))),
         DeviceKind.Lamps => AceVideoFitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The ACE Video board does not carry this kind."),

@@ -90,8 +90,8 @@ public static class AceVideoPanel
         10 => CoinDenomination.TenPence,
         20 => CoinDenomination.TwentyPence,
         50 => CoinDenomination.FiftyPence,
-        100 => CoinDenomination.OneEuro,
-        200 => CoinDenomination.TwoEuro,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null
     };
 
@@ -104,8 +104,8 @@ public static class AceVideoPanel
         CoinDenomination.TenPence => 10,
         CoinDenomination.TwentyPence => 20,
         CoinDenomination.FiftyPence => 50,
-        CoinDenomination.OneEuro => 100,
-        CoinDenomination.TwoEuro => 200,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0
     };
 }

@@ -157,10 +157,10 @@ public bool RebindsPrograms => false;
     private static readonly string[] Panel = ["NUDGE", "SIDEWIND", "CANCEL", "GAMBLE", "COLLECT", "HOLD 1", "HOLD 2", "HOLD 3", "HOLD 4", "START"];
     private static readonly CabinetButton[] PanelButton =
     [
-        CabinetButton.ShowPanelNudge, CabinetButton.ShowPanelSidewind, CabinetButton.ShowPanelCancel,
-        CabinetButton.ShowPanelGamble, CabinetButton.ShowPanelCollect, CabinetButton.ShowPanelHold1,
-        CabinetButton.ShowPanelHold2, CabinetButton.ShowPanelHold3, CabinetButton.ShowPanelHold4,
-        CabinetButton.ShowPanelStart,
+        CabinetButton.Nudge, CabinetButton.ShowPanelSidewind, CabinetButton.Cancel,
+        CabinetButton.Gamble, CabinetButton.Collect, CabinetButton.Hold1,
+        CabinetButton.Hold2, CabinetButton.Hold3, CabinetButton.Hold4,
+        CabinetButton.Start,
     ];
     /// <summary>The operating panel's keys, in order: NUDGE<c>Q</c>, SIDEWIND<c>W</c>, CANCEL<c>E</c>,
     /// GAMBLE<c>R</c>, COLLECT<c>B</c>, HOLD 1<c>Z</c>, HOLD 2<c>X</c>, HOLD 3<c>C</c>, HOLD 4<c>V</c>,

@@ -17,7 +17,7 @@ public sealed class AstraDeviceCatalogue : IDeviceCatalogue
 {
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.MuxedCoinMech, DeviceKind.Lamps, DeviceKind.Digits,
+        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.SegmentDisplay,
         DeviceKind.DipBank,
     ];
 
@@ -42,9 +42,9 @@ public sealed class AstraDeviceCatalogue : IDeviceCatalogue
     {
         DeviceKind.Reel => ["coilPort"],
         DeviceKind.Hopper => ["parallel"],
-        DeviceKind.MuxedCoinMech => ["parallelLines"],
+        DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["fpga"],
-        DeviceKind.Digits => ["muxedDigits"],
+        DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
@@ -79,7 +79,7 @@ public sealed class AstraDeviceCatalogue : IDeviceCatalogue
                 new ConnectionPoint("opto", "in3.hopper2", ConnectionDirection.Input,
                     "Hopper 2's opto, input code 3 by the A1 Hopper Type"),
             ],
-            DeviceKind.MuxedCoinMech =>
+            DeviceKind.CoinMech =>
             [
                 .. Enumerable.Range(1, 31).Select((m) => new ConnectionPoint("lines", AstraConnections.CoinPoint((byte)m),
                     ConnectionDirection.Input, $"Coin lines ${m:X2} (switches 16-20)")),
@@ -200,9 +200,9 @@ public sealed class AstraDeviceCatalogue : IDeviceCatalogue
     {
         DeviceKind.Reel => AstraFitment.Reel(0, 6, 8, 0, 96),
         DeviceKind.Hopper => AstraFitment.Hopper("hopper1", "out5.hopper1", "in3.hopper1", 100),
-        DeviceKind.MuxedCoinMech => AstraFitment.CoinMech(AstraFitment.StandardCoins, 100),
+        DeviceKind.CoinMech => AstraFitment.CoinMech(AstraFitment.StandardCoins, 100),
         DeviceKind.Lamps => AstraFitment.Lamps(),
-        DeviceKind.Digits => AstraFitment.Digits(),
+        DeviceKind.SegmentDisplay => AstraFitment.Digits(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Astra does not carry this kind."),
     };
 }

@@ -249,11 +249,11 @@ public sealed class AstraFmlBinding : IFmlBoardBinding
     /// Pence to coin denomination, for the six standard coins.
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Five,
-        10 => CoinDenomination.Ten,
-        20 => CoinDenomination.Twenty,
-        50 => CoinDenomination.Fifty,
-        100 => CoinDenomination.Hundred,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
         200 => CoinDenomination.TwoPounds,
         _ => null
     };
@@ -263,11 +263,11 @@ public sealed class AstraFmlBinding : IFmlBoardBinding
     /// </summary>
     public static int? Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Five => 5,
-        CoinDenomination.Ten => 10,
-        CoinDenomination.Twenty => 20,
-        CoinDenomination.Fifty => 50,
-        CoinDenomination.Hundred => 100,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
         CoinDenomination.TwoPounds => 200,
         _ => null
     };

@@ -89,9 +89,9 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
     /// <summary>The coin denominations an input number or a recorded coin value may resolve to, in the order they are tried.</summary>
     static readonly CoinDenomination[] CoinsByValue =
     {
-        CoinDenomination.BEuro10, CoinDenomination.BEuro20, CoinDenomination.Pence1, CoinDenomination.Pence2,
-        CoinDenomination.Euro1, CoinDenomination.Pence5, CoinDenomination.BPound1, CoinDenomination.Pence10,
-        CoinDenomination.Euro2, CoinDenomination.Pence20,
+        CoinDenomination.TenPence, CoinDenomination.TwentyPence, CoinDenomination.OnePenny, CoinDenomination.TwoPence,
+        CoinDenomination.Pound, CoinDenomination.FivePence, CoinDenomination.Pound, CoinDenomination.TenPence,
+        CoinDenomination.TwoPounds, CoinDenomination.TwentyPence,
     };
 
     /// <summary>

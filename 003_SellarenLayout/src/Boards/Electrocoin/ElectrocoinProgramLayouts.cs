@@ -408,7 +408,7 @@ namespace Sellaren.Layout.Boards.Electrocoin
             // The layout is returned unchanged when the profile has no auto-start on that bit, or
             // when a named Auto button is already drawn.
             if (!binding.Profile.AutoStartOnPort7Bit6 ||
-                imported.Any(e => e is ButtonElement { Input: null, Coin: null, Button: CabinetButton.Auto }))
+                imported.Any(e => e is ButtonElement { Input: null, Coin: null, Button: CabinetButton.Autoplay }))
             {
                 return imported;
             }
@@ -416,14 +416,14 @@ namespace Sellaren.Layout.Boards.Electrocoin
             // Only a non-coin button whose Input string equals the Auto line's number is
             // converted. Input is cleared so the button is bound by name from then on.
             return imported.Select(e => e is ButtonElement { Coin: null } a && a.Input == fleetAuto
-                ? a with { Button = CabinetButton.Auto, Input = null }
+                ? a with { Button = CabinetButton.Autoplay, Input = null }
                 : e).ToList();
         }
 
         /// <summary>The Auto button's input number, bit for bit the count an Input: key in an MFME layout takes the line by.</summary>
         private static int FleetAutoStartInput =>
-            SwitchMatrix.LineFor(CabinetButton.Auto).Port * 8
-            + BitOperations.TrailingZeroCount(SwitchMatrix.LineFor(CabinetButton.Auto).BitMask);
+            SwitchMatrix.LineFor(CabinetButton.Autoplay).Port * 8
+            + BitOperations.TrailingZeroCount(SwitchMatrix.LineFor(CabinetButton.Autoplay).BitMask);
 
         /// <summary>
         /// The imported buttons wired to an input this board does not take by name, counted and
@@ -500,7 +500,7 @@ namespace Sellaren.Layout.Boards.Electrocoin
             // at x 92, y 576.
             double x = 4, y = Math.Max(0, canvasHeight - 24);
 
-            foreach (var coin in Enum.GetValues<CoinDenomination>().Distinct())
+            foreach (var coin in Enum.GetValues<CoinDenomination>())
             {
                 // A coin is added only when no drawn button takes it and at least one loom of the
                 // machine accepts it.

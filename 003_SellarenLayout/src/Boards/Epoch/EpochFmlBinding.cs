@@ -70,7 +70,7 @@ public sealed class EpochFmlBinding : IFmlBoardBinding
                 > 0 and 10 => CoinDenomination.TenPence,
                 > 0 and 20 => CoinDenomination.TwentyPence,
                 > 0 and 50 => CoinDenomination.FiftyPence,
-                > 0 and 100 => CoinDenomination.OnePound,
+                > 0 and 100 => CoinDenomination.Pound,
                 > 0 and 200 => CoinDenomination.TwoPounds,
                 _ => null
             };

@@ -48,7 +48,7 @@ public static class ImpactPanel
     public static bool TryGetInput(CabinetButton button, int startInput, out int input)
     {
         // A negative startInput falls through to the fixed START input, 40.
-        if (button == CabinetButton.ButtonStartPlay && startInput >= 0)
+        if (button == CabinetButton.Start && startInput >= 0)
         {
             input = startInput;
             return true;
@@ -67,22 +67,22 @@ public static class ImpactPanel
     /// take it.</summary>
     public static int? Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Pence10 => 10,
-        CoinDenomination.Pence20 => 20,
-        CoinDenomination.Pence50 => 50,
-        CoinDenomination.Pound1 => 100,
-        CoinDenomination.Pence5 => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.FivePence => 5,
         _ => null,
     };
 
     /// <summary>The coin denomination of a pence value, or null when there is none.</summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Pence5,
-        10 => CoinDenomination.Pence10,
-        20 => CoinDenomination.Pence20,
-        50 => CoinDenomination.Pence50,
-        100 => CoinDenomination.Pound1,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
         _ => null,
     };
 
@@ -104,22 +104,22 @@ public static class ImpactPanel
     /// </summary>
     public static IReadOnlyList<ImpactPanelButton> PlayerButtons { get; } =
     [
-        new("cancel", "CANCEL", 46, CabinetButton.ButtonHold5Cancel, 66, Latched: false),
-        new("hold1", "HOLD 1", 43, CabinetButton.ButtonHold1, 90),
-        new("hold2", "HOLD 2", 44, CabinetButton.ButtonHold2, 88),
-        new("hold3", "HOLD 3", 45, CabinetButton.ButtonHold3, 67),
-        new("collect", "COLLECT", 41, CabinetButton.ButtonCollectDouble, 76),
-        new("exchange", "EXCHANGE", 42, CabinetButton.ButtonDoubleNoChange, 69),
+        new("cancel", "CANCEL", 46, CabinetButton.Cancel, 66, Latched: false),
+        new("hold1", "HOLD 1", 43, CabinetButton.Hold1, 90),
+        new("hold2", "HOLD 2", 44, CabinetButton.Hold2, 88),
+        new("hold3", "HOLD 3", 45, CabinetButton.Hold3, 67),
+        new("collect", "COLLECT", 41, CabinetButton.Collect, 76),
+        new("exchange", "EXCHANGE", 42, CabinetButton.Exchange, 69),
         new("play40", "40P PLAY", 33, CabinetButton.ButtonCoin5, 81),
         new("play60", "60P PLAY", 34, CabinetButton.ButtonCoin10, 87, Latched: false),
         new("play100", "£1 PLAY", 35, CabinetButton.ButtonOptionTwo, 82),
-        new("start", "START", 40, CabinetButton.ButtonStartPlay, 32),
+        new("start", "START", 40, CabinetButton.Start, 32),
     ];
 
     /// <summary>Service switches; the back door latches.</summary>
     public static IReadOnlyList<ImpactPanelButton> ServiceButtons { get; } =
     [
-        new("backdoor", "BACK DOOR", BackDoorInput, CabinetButton.ButtonCoin25, 119, Latched: true),
+        new("backdoor", "BACK DOOR", BackDoorInput, CabinetButton.BackDoor, 119, Latched: true),
     ];
 }
 

@@ -24,7 +24,7 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static readonly DeviceKind[] CarriedKinds =
     {
-        DeviceKind.ReelStepper, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.LampBank,
+        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps,
     };
 
     private M1abDeviceCatalogue() { }
@@ -41,10 +41,10 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelStepper => new[] { "coilPort" },
+        DeviceKind.Reel => new[] { "coilPort" },
         DeviceKind.Hopper => new[] { "slide" },
         DeviceKind.CoinMech => new[] { "parallelLines" },
-        DeviceKind.LampBank => new[] { "displayRam" },
+        DeviceKind.Lamps => new[] { "displayRam" },
         _ => Array.Empty<string>(),
     };
 
@@ -59,7 +59,7 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
         return kind switch
         {
             // A reel is its coil outputs and its index inputs.
-            DeviceKind.ReelStepper => M1abConnections.ReelCoils
+            DeviceKind.Reel => M1abConnections.ReelCoils
                 .Select((p, i) => new ConnectionPoint(
                     "coils", p, ConnectionDirection.Output,
                     $"Reel {i + 1} coils, {(i < 2 ? "$2000" : i < 4 ? "$2010" : "$2020")} "
@@ -185,7 +185,7 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
             // kind.
             object settings = device.Kind switch
             {
-                DeviceKind.ReelStepper => DeviceSettingsJson.ReadReel(device.Settings, template.SettingsAs<ReelSettings>()),
+                DeviceKind.Reel => DeviceSettingsJson.ReadReel(device.Settings, template.SettingsAs<ReelSettings>()),
                 DeviceKind.Hopper => DeviceSettingsJson.ReadHopper(device.Settings,
                     template.SettingsAs<HopperSettings>(), timing),
                 DeviceKind.CoinMech => WireCoins(device, DeviceSettingsJson.ReadCoinMech(
@@ -203,10 +203,10 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelStepper => M1abFitment.Reel(0, 1, 3),
+        DeviceKind.Reel => M1abFitment.Reel(0, 1, 3),
         DeviceKind.Hopper => M1abFitment.Slide(0, 20),
         DeviceKind.CoinMech => M1abFitment.CoinMech(M1abFitment.StandardCoins),
-        DeviceKind.LampBank => M1abFitment.Lamps(),
+        DeviceKind.Lamps => M1abFitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind,
             "The M1A/B does not carry this kind."),
     };
@@ -255,7 +255,7 @@ public sealed class M1abDeviceCatalogue : IDeviceCatalogue
         var t = M1abFitment.Timing;
         var settings = spec.Kind switch
         {
-            DeviceKind.ReelStepper => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
+            DeviceKind.Reel => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
             DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), t),
             DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), t),
             _ => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),

@@ -90,7 +90,7 @@ public static class M1abPanel
         CoinDenomination.TenPence => 10,
         CoinDenomination.TwentyPence => 20,
         CoinDenomination.FiftyPence => 50,
-        CoinDenomination.OnePound => 100,
+        CoinDenomination.Pound => 100,
         _ => null
     };
 
@@ -99,7 +99,7 @@ public static class M1abPanel
             10 => CoinDenomination.TenPence,
             20 => CoinDenomination.TwentyPence,
             50 => CoinDenomination.FiftyPence,
-            100 => CoinDenomination.OnePound,
+            100 => CoinDenomination.Pound,
             _ => null
         };
 

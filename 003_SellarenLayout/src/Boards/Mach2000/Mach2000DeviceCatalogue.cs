@@ -16,11 +16,11 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
 {
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.ReelController,
-        DeviceKind.Slide,
+        DeviceKind.Reel,
+        DeviceKind.Hopper,
         DeviceKind.CoinMech,
         DeviceKind.Lamps,
-        DeviceKind.Dip,
+        DeviceKind.DipBank,
     ];
 
     private Mach2000DeviceCatalogue()
@@ -39,11 +39,11 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc />
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelController => ["reelController"],
-        DeviceKind.Slide => ["slide"],
+        DeviceKind.Reel => ["reelController"],
+        DeviceKind.Hopper => ["slide"],
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["latched"],
-        DeviceKind.Dip => ["dipBank"],
+        DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
 
@@ -60,7 +60,7 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
         // here, because Interfaces gives it no names and the check above returns first.
         return kind switch
         {
-            DeviceKind.ReelController =>
+            DeviceKind.Reel =>
             [
                 .. Mach2000Connections.ReelUnits.Select((p, i) => new ConnectionPoint(
                     "unit",
@@ -68,7 +68,7 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
                     ConnectionDirection.Output,
                     $"Reel controller output {i + 1}")),
             ],
-            DeviceKind.Slide =>
+            DeviceKind.Hopper =>
             [
                 .. Mach2000Connections.Slides.Select((p, i) => new ConnectionPoint(
                     "motor",
@@ -84,7 +84,7 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
                     ConnectionDirection.Input,
                     $"Input byte 2 bit {i} (input {16 + i})")),
             ],
-            DeviceKind.Dip => [],
+            DeviceKind.DipBank => [],
             _ => [new ConnectionPoint(
                 "drives",
                 "drives",
@@ -97,7 +97,7 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
     public DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set)
     {
         // DIP is answered first because GenericSpec throws for it.
-        if (kind == DeviceKind.Dip)
+        if (kind == DeviceKind.DipBank)
         {
             return DipBanks.Fitted("dip", 0);
         }
@@ -195,7 +195,7 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
             }
 
             // DIP banks take neither shared settings nor coin wiring.
-            if (device.Kind == DeviceKind.Dip)
+            if (device.Kind == DeviceKind.DipBank)
             {
                 specs.Add(DipBanks.Resolve(device));
                 continue;
@@ -231,8 +231,8 @@ public sealed class Mach2000DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelController => Mach2000Fitment.Reel(0, 400),
-        DeviceKind.Slide => Mach2000Fitment.Slide(0, 0),
+        DeviceKind.Reel => Mach2000Fitment.Reel(0, 400),
+        DeviceKind.Hopper => Mach2000Fitment.Slide(0, 0),
         DeviceKind.CoinMech => Mach2000Fitment.CoinMech([.. Mach2000KnownRamMaps.Coins.Select(c => ((byte)c.Line, c.Pence))], 2000000),
         DeviceKind.Lamps => Mach2000Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MACH2000A board does not carry this kind."),

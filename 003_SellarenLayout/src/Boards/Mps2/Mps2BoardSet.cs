@@ -176,7 +176,7 @@ public sealed record Mps2CoinProfile(int Input, int Pence);
 /// <summary>The devices the MPS2 CPU board carries and where each is meant to be wired.</summary>
 public sealed class Mps2DeviceCatalogue : IDeviceCatalogue {
     private static readonly DeviceKind[] CarriedKinds = [
-        DeviceKind.ReelController, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.LampDriver, DeviceKind.LedDigits, DeviceKind.DipBank,
+        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.SegmentDisplay, DeviceKind.DipBank,
     ];
 
     /// <summary>
@@ -189,11 +189,11 @@ public sealed class Mps2DeviceCatalogue : IDeviceCatalogue {
     public IReadOnlyList<DeviceKind> Kinds => CarriedKinds;
 
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch {
-        DeviceKind.ReelController => ["reelController"],
+        DeviceKind.Reel => ["reelController"],
         DeviceKind.Hopper => ["parallel"],
         DeviceKind.CoinMech => ["parallelLines"],
-        DeviceKind.LampDriver => ["strobed"],
-        DeviceKind.LedDigits => ["muxedDigits"],
+        DeviceKind.Lamps => ["strobed"],
+        DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
@@ -207,14 +207,14 @@ public sealed class Mps2DeviceCatalogue : IDeviceCatalogue {
         if (!Interfaces(kind).Contains(iface)) return [];
         // Because of the check above, the default arm is reached only by LedDigits.
         return kind switch {
-            DeviceKind.ReelController => [.. Mps2Connections.ReelUnits.Select((p, i) =>
+            DeviceKind.Reel => [.. Mps2Connections.ReelUnits.Select((p, i) =>
                 new ConnectionPoint("unit", p, ConnectionDirection.Output, $"Reel controller output {i + 1}"))],
             DeviceKind.Hopper => [
                 new("motor", "ic26.pa1", ConnectionDirection.Output, "IC26 port A bit 1 (with bit 3 low)"),
                 new("opto", "in31", ConnectionDirection.Input, "Input 31 (IC21 port A bit 7)")],
             DeviceKind.CoinMech => [.. Enumerable.Range(0, 32).Select(i =>
                 new ConnectionPoint("lines", Mps2Connections.InputPoint(i), ConnectionDirection.Input, $"Input {i}"))],
-            DeviceKind.LampDriver => [
+            DeviceKind.Lamps => [
                 new("low", "ic25.pa", ConnectionDirection.Output, "IC25 port A, drives 0 to 7"),
                 new("high", "ic25.pb", ConnectionDirection.Output, "IC25 port B, drives 8 to 15")],
             DeviceKind.DipBank => [],
@@ -297,11 +297,11 @@ public sealed class Mps2DeviceCatalogue : IDeviceCatalogue {
     /// The generic reel turns in 200 steps, the same as the FML binding's ReelStepsPerTurn.
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch {
-        DeviceKind.ReelController => Mps2Fitment.Reel(0, 200, 0),
+        DeviceKind.Reel => Mps2Fitment.Reel(0, 200, 0),
         DeviceKind.Hopper => Mps2Fitment.Hopper(100),
         DeviceKind.CoinMech => Mps2Fitment.CoinMech(Mps2KnownRamMaps.Coins.Select(c => (c.Input, c.Pence))),
-        DeviceKind.LampDriver => Mps2Fitment.Lamps(),
-        DeviceKind.LedDigits => Mps2Fitment.Leds(),
+        DeviceKind.Lamps => Mps2Fitment.Lamps(),
+        DeviceKind.SegmentDisplay => Mps2Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MPS2 does not carry this kind."),
     };
 }

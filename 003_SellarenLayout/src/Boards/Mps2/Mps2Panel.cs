@@ -41,8 +41,8 @@ public static class Mps2Panel
     public static string CoinLabel(int pence) => pence < 100 ? pence.ToString(CultureInfo.InvariantCulture) + "p" : "£" + (pence / 100.0).ToString(pence % 100 == 0 ? "0" : "0.00", CultureInfo.InvariantCulture);
 
     /// <summary>The coin for a value in pence, for the money display (null for a value that is no coin).</summary>
-    public static CoinDenomination? Denomination(int pence) => pence switch { 5 => CoinDenomination.FivePence, 10 => CoinDenomination.TenPence, 20 => CoinDenomination.TwentyPence, 50 => CoinDenomination.FiftyPence, 100 => CoinDenomination.OnePound, 200 => CoinDenomination.TwoPounds, _ => null };
+    public static CoinDenomination? Denomination(int pence) => pence switch { 5 => CoinDenomination.FivePence, 10 => CoinDenomination.TenPence, 20 => CoinDenomination.TwentyPence, 50 => CoinDenomination.FiftyPence, 100 => CoinDenomination.Pound, 200 => CoinDenomination.TwoPounds, _ => null };
 
     /// <summary>The coin value's pence count.</summary>
-    public static int Pence(CoinDenomination coin) => coin switch { CoinDenomination.FivePence => 5, CoinDenomination.TenPence => 10, CoinDenomination.TwentyPence => 20, CoinDenomination.FiftyPence => 50, CoinDenomination.OnePound => 100, CoinDenomination.TwoPounds => 200, _ => 0 };
+    public static int Pence(CoinDenomination coin) => coin switch { CoinDenomination.FivePence => 5, CoinDenomination.TenPence => 10, CoinDenomination.TwentyPence => 20, CoinDenomination.FiftyPence => 50, CoinDenomination.Pound => 100, CoinDenomination.TwoPounds => 200, _ => 0 };
 }

@@ -28,7 +28,7 @@ public sealed class Mpu2DeviceCatalogue : IDeviceCatalogue
     public string Board => "mpu2";
 
     private static readonly DeviceKind[] CarriedKinds =
-        [DeviceKind.Reel, DeviceKind.Slide, DeviceKind.CoinMech, DeviceKind.Lamps];
+        [DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps];
 
     public IReadOnlyList<DeviceKind> Kinds => CarriedKinds;
 
@@ -45,7 +45,7 @@ public sealed class Mpu2DeviceCatalogue : IDeviceCatalogue
         DeviceKind.CoinMech => ["coinLines"],
         DeviceKind.Lamps => ["relaySwitched"],
         DeviceKind.Reel => ["fourLine"],
-        DeviceKind.Slide => ["slide"],
+        DeviceKind.Hopper => ["slide"],
         _ => [],
     };
 
@@ -62,7 +62,7 @@ public sealed class Mpu2DeviceCatalogue : IDeviceCatalogue
                 .. Mpu2Connections.ReelOptos.Select((p, i) => new ConnectionPoint(
                     "index", p, ConnectionDirection.Input, $"$2004 PA{i}", false)),
             ],
-            DeviceKind.Slide => Enumerable.Range(0, 14).Select(i => new ConnectionPoint(
+            DeviceKind.Hopper => Enumerable.Range(0, 14).Select(i => new ConnectionPoint(
                 "motor", Mpu2Connections.TriacPoint(i), ConnectionDirection.Output,
                 $"Triac {i} (latch {i / 7}, $2000 PB{i % 7})", false)).ToArray(),
             DeviceKind.CoinMech => Mpu2Connections.CoinLinePoints.Select((p, i) => new ConnectionPoint(
@@ -180,7 +180,7 @@ public sealed class Mpu2DeviceCatalogue : IDeviceCatalogue
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
         DeviceKind.Reel => Mpu2Fitment.Reel(0, null, 96, 0),
-        DeviceKind.Slide => Mpu2Fitment.Slide(3, 10),
+        DeviceKind.Hopper => Mpu2Fitment.Slide(3, 10),
         DeviceKind.CoinMech => Mpu2Fitment.CoinMech(Mpu2ProfileGenerator.StandardCoins.Select(c => (c.Line, c.Pence))),
         DeviceKind.Lamps => Mpu2Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MPU2 does not carry this kind."),

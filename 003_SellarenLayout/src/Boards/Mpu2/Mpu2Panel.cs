@@ -67,11 +67,11 @@ public static class Mpu2Panel
     /// </summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.P5,
-        10 => CoinDenomination.P10,
-        20 => CoinDenomination.P20,
-        50 => CoinDenomination.P50,
-        100 => CoinDenomination.P100,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
         200 => CoinDenomination.TwoPounds,
         _ => null,
     };
@@ -79,11 +79,11 @@ public static class Mpu2Panel
     /// <summary>The pence a standard denomination is worth.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.P5 => 5,
-        CoinDenomination.P10 => 10,
-        CoinDenomination.P20 => 20,
-        CoinDenomination.P50 => 50,
-        CoinDenomination.P100 => 100,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
         CoinDenomination.TwoPounds => 200,
         _ => 0,
     };

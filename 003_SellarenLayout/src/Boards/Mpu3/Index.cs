@@ -70,24 +70,24 @@ public static class Mpu3Panel
     /// <summary>The denomination of a coin worth the given pence; <c>null</c> for none.</summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Hidden5Pence,
-        10 => CoinDenomination.Standard10Pence,
-        20 => CoinDenomination.Standard20Pence,
-        50 => CoinDenomination.Standard50Pence,
-        100 => CoinDenomination.Standard1Pound,
-        200 => CoinDenomination.Standard2Pound,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 
     /// <summary>A coin's credit value in pence; 0 for an unknown denomination.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Hidden5Pence => 5,
-        CoinDenomination.Standard10Pence => 10,
-        CoinDenomination.Standard20Pence => 20,
-        CoinDenomination.Standard50Pence => 50,
-        CoinDenomination.Standard1Pound => 100,
-        CoinDenomination.Standard2Pound => 200,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0,
     };
 }

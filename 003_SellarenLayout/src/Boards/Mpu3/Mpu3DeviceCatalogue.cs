@@ -18,8 +18,8 @@ public sealed class Mpu3DeviceCatalogue : IDeviceCatalogue
 {
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.Slide, DeviceKind.Reel, DeviceKind.CoinMechanism, DeviceKind.Lamps,
-        DeviceKind.SevenSegment, DeviceKind.DipBank,
+        DeviceKind.Hopper, DeviceKind.Reel, DeviceKind.CoinMech, DeviceKind.Lamps,
+        DeviceKind.SegmentDisplay, DeviceKind.DipBank,
     ];
 
     private Mpu3DeviceCatalogue()
@@ -35,10 +35,10 @@ public sealed class Mpu3DeviceCatalogue : IDeviceCatalogue
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
         DeviceKind.Reel => ["linePair"],
-        DeviceKind.Slide => ["slide"],
-        DeviceKind.CoinMechanism => ["parallelLines"],
+        DeviceKind.Hopper => ["slide"],
+        DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["strobed"],
-        DeviceKind.SevenSegment => ["muxedDigits"],
+        DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => []
     };
@@ -58,12 +58,12 @@ public sealed class Mpu3DeviceCatalogue : IDeviceCatalogue
                 .. Mpu3Connections.ReelOptos.Select((p, i) => new ConnectionPoint(
                     "index", p, ConnectionDirection.Input, $"IC5 PB{i}, gated by PB7")),
             ],
-            DeviceKind.Slide =>
+            DeviceKind.Hopper =>
             [
                 .. Mpu3Connections.Triacs.Select((p, i) => new ConnectionPoint(
                     "motor", p, ConnectionDirection.Output, $"Triac {i} (IC3 PB{i})")),
             ],
-            DeviceKind.CoinMechanism =>
+            DeviceKind.CoinMech =>
             [
                 .. Enumerable.Range(0, 48).Where(i => Mpu3Board.InputSwitch(i).Input >= 0)
                     .Select(i => new ConnectionPoint("lines", Mpu3Connections.InputPoint(i),
@@ -74,7 +74,7 @@ public sealed class Mpu3DeviceCatalogue : IDeviceCatalogue
                 new ConnectionPoint("drive", "ic4.pb", ConnectionDirection.Output,
                     "IC4 port B, eight lamps per strobe"),
             ],
-            DeviceKind.SevenSegment =>
+            DeviceKind.SegmentDisplay =>
             [
                 new ConnectionPoint("data", "ic4.pa", ConnectionDirection.Output,
                     "IC4 port A, the AUX connector's segments"),
@@ -185,10 +185,10 @@ public sealed class Mpu3DeviceCatalogue : IDeviceCatalogue
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
         DeviceKind.Reel => Mpu3Fitment.Reel(0),
-        DeviceKind.Slide => Mpu3Fitment.Slide(0, 10),
-        DeviceKind.CoinMechanism => Mpu3Fitment.CoinMech([(24, 20), (25, 10)]),
+        DeviceKind.Hopper => Mpu3Fitment.Slide(0, 10),
+        DeviceKind.CoinMech => Mpu3Fitment.CoinMech([(24, 20), (25, 10)]),
         DeviceKind.Lamps => Mpu3Fitment.Lamps(),
-        DeviceKind.SevenSegment => Mpu3Fitment.Leds(),
+        DeviceKind.SegmentDisplay => Mpu3Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MPU3 does not carry this kind."),
     };
 }

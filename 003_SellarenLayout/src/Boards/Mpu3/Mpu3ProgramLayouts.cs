@@ -208,10 +208,10 @@ public sealed class Mpu3ProgramLayouts : IProgramLayouts
 
         (string caption, CabinetButton role, int row)[] buttons =
         [
-            ("HOLD 1", CabinetButton.Stop1, '1'),
-            ("HOLD 2", CabinetButton.Stop2, '2'),
-            ("HOLD 3", CabinetButton.Stop3, '3'),
-            ("HOLD 4", CabinetButton.Stop4, '4'),
+            ("HOLD 1", CabinetButton.Button1, '1'),
+            ("HOLD 2", CabinetButton.Button2, '2'),
+            ("HOLD 3", CabinetButton.Button3, '3'),
+            ("HOLD 4", CabinetButton.Button4, '4'),
             ("GAMBLE", CabinetButton.Gamble1, 'G'),
             ("COLLECT", CabinetButton.Collect, 'C'),
             ("START", CabinetButton.Start, ' '),

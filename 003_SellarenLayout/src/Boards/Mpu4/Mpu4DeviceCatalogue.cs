@@ -67,7 +67,7 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 	public string Board => "mpu4";
 	/// <summary>What the card solders in, in the library's own order.</summary>
 	static readonly DeviceKind[] CarriedKinds =
-		[DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.LampBank, DeviceKind.LedDisplay];
+		[DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.SegmentDisplay];
 
 	/// <inheritdoc/>
 	public IReadOnlyList<DeviceKind> Kinds => CarriedKinds;
@@ -78,8 +78,8 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 		DeviceKind.Hopper => ["parallel"],
 		// A mech is read through AUX2, one line per coin pattern.
 		DeviceKind.CoinMech => ["parallelLines"],
-		DeviceKind.LampBank => ["strobed"],
-		DeviceKind.LedDisplay => ["muxedDigits"],
+		DeviceKind.Lamps => ["strobed"],
+		DeviceKind.SegmentDisplay => ["muxedDigits"],
 		_ => [],
 	};
 	/// <inheritdoc/>
@@ -123,7 +123,7 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 				.. Enumerable.Range(0, 8).Select(bit => new ConnectionPoint(
 					"lines", Mpu4Connections.Aux2Point((byte)(1 << bit)), ConnectionDirection.Input, $"AUX2 bit {bit}")),
 			],
-			DeviceKind.LampBank =>
+			DeviceKind.Lamps =>
 			[
 				new("low", "ic3.pa", ConnectionDirection.Output, "IC3 port A, lamps 0 to 63"),
 				new("high", "ic3.pb", ConnectionDirection.Output, "IC3 port B, lamps 64 to 127"),
@@ -288,7 +288,7 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 				DeviceKind.Hopper => DeviceSettingsJson.ReadHopper(device.Settings, fallback.SettingsAs<HopperSettings>(), timing),
 				DeviceKind.CoinMech => WireCoins(device,
 					DeviceSettingsJson.ReadCoinMech(device.Settings, fallback.SettingsAs<CoinMechSettings>(), timing), connection),
-				DeviceKind.LampBank => DeviceSettingsJson.ReadLampBank(device.Settings, fallback.SettingsAs<LampBankSettings>()),
+				DeviceKind.Lamps => DeviceSettingsJson.ReadLampBank(device.Settings, fallback.SettingsAs<LampBankSettings>()),
 				_ => DeviceSettingsJson.ReadSegmentDisplay(device.Settings, fallback.SettingsAs<SegmentDisplaySettings>()),
 			};
 
@@ -329,8 +329,8 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 		DeviceKind.Reel => Mpu4Fitment.Reel(0, 1, 3),
 		DeviceKind.Hopper => Mpu4Fitment.Hopper(default(Mpu4HopperMotor), default(Mpu4HopperTestLine)),
 		DeviceKind.CoinMech => CoinMech(null),
-		DeviceKind.LampBank => Mpu4Fitment.Lamps(),
-		DeviceKind.LedDisplay => Mpu4Fitment.Leds(),
+		DeviceKind.Lamps => Mpu4Fitment.Lamps(),
+		DeviceKind.SegmentDisplay => Mpu4Fitment.Leds(),
 		_ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MPU4 does not carry this kind."),
 	};
 	/// <summary>
@@ -383,7 +383,7 @@ public sealed class Mpu4DeviceCatalogue : IDeviceCatalogue
 			DeviceKind.Reel => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
 			DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
 			DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
-			DeviceKind.LampBank => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
+			DeviceKind.Lamps => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
 			_ => DeviceSettingsJson.WriteSegmentDisplay(spec.SettingsAs<SegmentDisplaySettings>()),
 		};
 		return DeviceFitment.Create(spec.Id, spec.Kind, settings, spec.Connection);

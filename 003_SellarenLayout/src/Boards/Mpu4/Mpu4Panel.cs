@@ -66,8 +66,8 @@ public static class Mpu4Panel
     /// </summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Penny5, 10 => CoinDenomination.TenPence, 20 => CoinDenomination.Pound2,
-        50 => CoinDenomination.FiftyPence, 100 => CoinDenomination.Pound10, 200 => CoinDenomination.Pound20,
+        5 => CoinDenomination.FivePence, 10 => CoinDenomination.TenPence, 20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence, 100 => CoinDenomination.Pound, 200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 
@@ -76,8 +76,8 @@ public static class Mpu4Panel
     /// </summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Penny5 => 5, CoinDenomination.TenPence => 10, CoinDenomination.Pound2 => 20,
-        CoinDenomination.FiftyPence => 50, CoinDenomination.Pound10 => 100, CoinDenomination.Pound20 => 200,
+        CoinDenomination.FivePence => 5, CoinDenomination.TenPence => 10, CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50, CoinDenomination.Pound => 100, CoinDenomination.TwoPounds => 200,
         _ => CoinDenominations.IsForeign(coin) ? CoinDenominations.Pence(coin) : 0,
     };
 

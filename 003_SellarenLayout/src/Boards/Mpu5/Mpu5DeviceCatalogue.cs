@@ -25,7 +25,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
     private static readonly DeviceKind[] CarriedKinds =
     [
         DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.SegmentDisplay,
-        DeviceKind.LampBank, DeviceKind.DipBank,
+        DeviceKind.Lamps, DeviceKind.DipBank,
     ];
 
     /// <summary>The shared instance.</summary>
@@ -47,7 +47,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
     {
         DeviceKind.Hopper => ["parallel"],
         DeviceKind.CoinMech => ["parallelLines"],
-        DeviceKind.LampBank => ["strobed"],
+        DeviceKind.Lamps => ["strobed"],
         DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => [],
@@ -82,7 +82,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
                 [.. Mpu5Fitment.CoinCodes.Select(c => new ConnectionPoint(
                     "lines", Mpu5Connections.DoorPoint(c.Code), ConnectionDirection.Input,
                     $"Door inputs code ${c.Code:X2}"))],
-            DeviceKind.LampBank =>
+            DeviceKind.Lamps =>
             [
                 new ConnectionPoint("asic", "asic.f1", ConnectionDirection.Output, "ASIC lamp port, lamps 0 to 63"),
                 new ConnectionPoint("nodes", "barbus.mux5", ConnectionDirection.Output,
@@ -224,7 +224,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
                 DeviceKind.CoinMech => WireCoins(device,
                     DeviceSettingsJson.ReadCoinMech(device.Settings, spec.SettingsAs<CoinMechSettings>(), timing),
                     connection),
-                DeviceKind.LampBank => DeviceSettingsJson.ReadLampBank(device.Settings,
+                DeviceKind.Lamps => DeviceSettingsJson.ReadLampBank(device.Settings,
                     spec.SettingsAs<LampBankSettings>()),
                 _ => DeviceSettingsJson.ReadSegmentDisplay(device.Settings, spec.SettingsAs<SegmentDisplaySettings>()),
             };
@@ -242,7 +242,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
     {
         DeviceKind.Hopper => Mpu5Fitment.Hopper("hopper", "duart.op0", "asic.hopper1", 100),
         DeviceKind.CoinMech => Mpu5Fitment.CoinMech(Mpu5Fitment.CoinCodes),
-        DeviceKind.LampBank => Mpu5Fitment.Lamps(),
+        DeviceKind.Lamps => Mpu5Fitment.Lamps(),
         DeviceKind.SegmentDisplay => Mpu5Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The MPU5 does not carry this kind."),
     };
@@ -293,7 +293,7 @@ public sealed class Mpu5DeviceCatalogue : IDeviceCatalogue
         {
             DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
             DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
-            DeviceKind.LampBank => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
+            DeviceKind.Lamps => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
             _ => DeviceSettingsJson.WriteSegmentDisplay(spec.SettingsAs<SegmentDisplaySettings>()),
         };
 

@@ -29,9 +29,9 @@ public sealed class Mpu5ProgramLayouts : IProgramLayouts
     /// <summary>The coins the starter offers a button for, with their captions.</summary>
     private static readonly (CoinDenomination Coin, string Caption)[] Coins =
     [
-        (CoinDenomination.Pound, "£1"), (CoinDenomination.HalfCrown, "50p"),
-        (CoinDenomination.Florin, "20p"), (CoinDenomination.NewPence, "10p"),
-        (CoinDenomination.TwoPounds, "£2"), (CoinDenomination.Penny, "5p"),
+        (CoinDenomination.Pound, "£1"), (CoinDenomination.FiftyPence, "50p"),
+        (CoinDenomination.TwentyPence, "20p"), (CoinDenomination.TenPence, "10p"),
+        (CoinDenomination.TwoPounds, "£2"), (CoinDenomination.FivePence, "5p"),
     ];
 
     public string BoardKey => "mpu5";

@@ -20,9 +20,9 @@ public sealed class PclMaxiDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.ProgrammableReelController,
+        DeviceKind.Reel,
         DeviceKind.Lamps,
-        DeviceKind.Display,
+        DeviceKind.SegmentDisplay,
     ];
 
     /// <summary>The single instance.</summary>
@@ -42,9 +42,9 @@ public sealed class PclMaxiDeviceCatalogue : IDeviceCatalogue
     /// <summary>The kind's interfaces: the coil port, the lamp rows, the two digit latches.</summary>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ProgrammableReelController => ["coilPort"],
+        DeviceKind.Reel => ["coilPort"],
         DeviceKind.Lamps => ["lampRows"],
-        DeviceKind.Display => ["bcdDigits"],                     // The units digit at $1C18, tens at $1C20.
+        DeviceKind.SegmentDisplay => ["bcdDigits"],                     // The units digit at $1C18, tens at $1C20.
         _ => Array.Empty<string>(),
     };
 
@@ -58,7 +58,7 @@ public sealed class PclMaxiDeviceCatalogue : IDeviceCatalogue
         // The last arm is reached only for Display, the only other kind with an interface.
         return kind switch
         {
-            DeviceKind.ProgrammableReelController => PclMaxiConnections.ReelPorts
+            DeviceKind.Reel => PclMaxiConnections.ReelPorts
                 .Select((p, i) => new ConnectionPoint("coils", p, ConnectionDirection.Output,
                     $"Reel {i + 1} coils at ${p}, active low")).ToArray(),
             DeviceKind.Lamps =>
@@ -139,9 +139,9 @@ public sealed class PclMaxiDeviceCatalogue : IDeviceCatalogue
     /// <summary>A card of the kind when the defaults hold none.</summary>
     static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ProgrammableReelController => PclMaxiFitment.Reel(0, 0),
+        DeviceKind.Reel => PclMaxiFitment.Reel(0, 0),
         DeviceKind.Lamps => PclMaxiFitment.Lamps(),
-        DeviceKind.Display => PclMaxiFitment.Digits(),
+        DeviceKind.SegmentDisplay => PclMaxiFitment.Digits(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The PCL Maxi board does not carry this kind."),
     };
 }

@@ -17,8 +17,8 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
     private const string InvertedRole = "inverted";
 
     private static readonly DeviceKind[] CarriedKinds = [
-        DeviceKind.ReelMechanism, DeviceKind.Hopper, DeviceKind.CoinMechanism,
-        DeviceKind.Lamps, DeviceKind.DigitalDisplay, DeviceKind.DipBank];
+        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech,
+        DeviceKind.Lamps, DeviceKind.SegmentDisplay, DeviceKind.DipBank];
 
     /// <summary>
     /// The constructor is private, so Instance is the only catalogue.
@@ -36,11 +36,11 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc/>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelMechanism => ["coilPort"],
+        DeviceKind.Reel => ["coilPort"],
         DeviceKind.Hopper => ["parallel"],
-        DeviceKind.CoinMechanism => ["coinValidator"],
+        DeviceKind.CoinMech => ["coinValidator"],
         DeviceKind.Lamps => ["multiplexed"],
-        DeviceKind.DigitalDisplay => ["muxedDigits"],
+        DeviceKind.SegmentDisplay => ["muxedDigits"],
         DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
@@ -55,15 +55,15 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
         // word: reel 1 is $40 low nibble, reel 2 is $40 high, and reel 3 is $42 low.
         return kind switch
         {
-            DeviceKind.ReelMechanism => [.. Pluto5Connections.ReelCoils.Select((p, i) =>
+            DeviceKind.Reel => [.. Pluto5Connections.ReelCoils.Select((p, i) =>
                 new ConnectionPoint("coils", p, ConnectionDirection.Output, $"Reel {i + 1} coils, output word ${0x40 + 2 * (i / 2):X2} {((i & 1) == 0 ? "low" : "high")} nibble")),
                 .. Pluto5Connections.ReelOptos.Select((p, i) =>
                     new ConnectionPoint("index", p, ConnectionDirection.Input, $"Input $40 bit {i}"))],
             DeviceKind.Hopper => [new ConnectionPoint("motor", "out4a.5", ConnectionDirection.Output, "Output $4A bit 5"),
                 new ConnectionPoint("opto", "in44.4", ConnectionDirection.Input, "Input $44 bit 4, high while the beam is clear")],
-            DeviceKind.CoinMechanism => [new ConnectionPoint("lines", "a1-a5", ConnectionDirection.Input, "Lines A1 to A5 on switches 14, 16, 17, 18 and 24")],
+            DeviceKind.CoinMech => [new ConnectionPoint("lines", "a1-a5", ConnectionDirection.Input, "Lines A1 to A5 on switches 14, 16, 17, 18 and 24")],
             DeviceKind.Lamps => [new ConnectionPoint("matrix", "fpga.80", ConnectionDirection.Output, "FPGA $80, sixteen columns of sixteen lamps")],
-            DeviceKind.DigitalDisplay => [new ConnectionPoint("data", "fpga.82", ConnectionDirection.Output, "FPGA $82, one digit a column")],
+            DeviceKind.SegmentDisplay => [new ConnectionPoint("data", "fpga.82", ConnectionDirection.Output, "FPGA $82, one digit a column")],
             DeviceKind.DipBank => [],
             _ => [],
         };
@@ -118,7 +118,7 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
         string? inverted = device.ToConnection().Point(InvertedRole);
         // bool.TryParse ignores case and surrounding white space. The flag on any kind other than
         // a reel is rejected, whatever its value.
-        if (inverted != null && (device.Kind != DeviceKind.ReelMechanism || !bool.TryParse(inverted, out _)))
+        if (inverted != null && (device.Kind != DeviceKind.Reel || !bool.TryParse(inverted, out _)))
             return new FitmentIssue(device.Id, "'inverted' is a reel's flag, true or false.");
         return null;
     }
@@ -155,11 +155,11 @@ public sealed class Pluto5DeviceCatalogue : IDeviceCatalogue
     /// <summary>A stand-in spec for a kind the defaults lack.</summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelMechanism => Pluto5Fitment.Reel(programIndex: 0, strip: 6, count: 8, inverted: false),
+        DeviceKind.Reel => Pluto5Fitment.Reel(programIndex: 0, strip: 6, count: 8, inverted: false),
         DeviceKind.Hopper => Pluto5Fitment.Hopper(coinPence: 100),
-        DeviceKind.CoinMechanism => Pluto5Fitment.CoinMech(),
+        DeviceKind.CoinMech => Pluto5Fitment.CoinMech(),
         DeviceKind.Lamps => Pluto5Fitment.Lamps(),
-        DeviceKind.DigitalDisplay => Pluto5Fitment.Leds(),
+        DeviceKind.SegmentDisplay => Pluto5Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Pluto 5 does not carry this kind.")
     };
 }

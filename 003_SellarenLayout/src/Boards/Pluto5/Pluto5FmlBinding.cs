@@ -14,7 +14,7 @@ public sealed class Pluto5FmlBinding : IFmlBoardBinding {
     /// A denomination not listed here gives LineFor a bit of 0.
     /// </summary>
     public static IReadOnlyList<(byte Bit, NoteDenomination Note)> NoteLines { get; } =
-        [(0x02, NoteDenomination.P500), (0x04, NoteDenomination.P1000), (0x08, NoteDenomination.P2000)];
+        [(0x02, NoteDenomination.Five), (0x04, NoteDenomination.Ten), (0x08, NoteDenomination.Twenty)];
 
     public string BoardKey => "pluto5";
 

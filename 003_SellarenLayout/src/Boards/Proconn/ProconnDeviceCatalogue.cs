@@ -36,7 +36,7 @@ public sealed class ProconnDeviceCatalogue : IDeviceCatalogue
 	/// </summary>
 	private static readonly DeviceKind[] CarriedKinds =
 	[
-		DeviceKind.Reels, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.DotMatrix, DeviceKind.DipBank,
+		DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.SegmentDisplay, DeviceKind.DipBank,
 	];
 
 	/// <inheritdoc/>
@@ -45,11 +45,11 @@ public sealed class ProconnDeviceCatalogue : IDeviceCatalogue
 	/// <inheritdoc/>
 	public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
 	{
-		DeviceKind.Reels => ["coils"],
+		DeviceKind.Reel => ["coils"],
 		DeviceKind.Hopper => ["parallel"],
 		DeviceKind.CoinMech => ["parallelLines"],
 		DeviceKind.Lamps => ["strobed"],
-		DeviceKind.DotMatrix => ["muxedDigits"],
+		DeviceKind.SegmentDisplay => ["muxedDigits"],
 		DeviceKind.DipBank => ["dipBank"],
 		_ => [],
 	};
@@ -71,7 +71,7 @@ public sealed class ProconnDeviceCatalogue : IDeviceCatalogue
 		// in both tables appear once, and labels are hex, so code 82 reads $52.
 		return kind switch
 		{
-			DeviceKind.Reels =>
+			DeviceKind.Reel =>
 			[
 				.. ProconnConnections.ReelDrives.Select((p, i) => new ConnectionPoint("coils", p, ConnectionDirection.Output, i < 4 ? $"Reel {i + 1}: PIO 1 port B and PIO 2 port A bits {7 - (2 * i)}-{6 - (2 * i)}" : "Reel 5: the AY-3-8910's port B bits 5, 7, 4, 6")),
 				.. ProconnConnections.ReelOptos.Select((p, i) => new ConnectionPoint("index", p, ConnectionDirection.Input, i == 5 ? "PIO 2 port B bit 0" : $"PIO 3 port A bit {(i < 4 ? i + 4 : 3)}")),
@@ -241,11 +241,11 @@ public sealed class ProconnDeviceCatalogue : IDeviceCatalogue
 	/// </summary>
 	private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
 	{
-		DeviceKind.Reels => ProconnFitment.Reel(index: 0, steps: 400, halfSteps: 398, indexStart: 2, indexEnd: 0),
+		DeviceKind.Reel => ProconnFitment.Reel(index: 0, steps: 400, halfSteps: 398, indexStart: 2, indexEnd: 0),
 		DeviceKind.Hopper => ProconnFitment.Hopper(100),
 		DeviceKind.CoinMech => ProconnFitment.CoinMech(ProconnProfile.Coins()),
 		DeviceKind.Lamps => ProconnFitment.Lamps(),
-		DeviceKind.DotMatrix => ProconnFitment.Leds(),
+		DeviceKind.SegmentDisplay => ProconnFitment.Leds(),
 		_ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The PROCONN board does not carry this kind."),
 	};
 }

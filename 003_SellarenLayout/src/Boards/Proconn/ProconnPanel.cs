@@ -46,11 +46,11 @@ public static class ProconnPanel
 	public static int? Input(CabinetButton button, ProconnProfile? profile) => button switch
 	{
 		CabinetButton.Start => profile?.StartInput is { } start && start >= 0 ? start : 17,
-		CabinetButton.LeftSpin => 24,
-		CabinetButton.CenterSpin => 25,
-		CabinetButton.RightSpin => 26,
-		CabinetButton.KeyDoor => 17,
-		CabinetButton.SoftMeter => 19,
+		CabinetButton.Hold1 => 24,
+		CabinetButton.Hold2 => 25,
+		CabinetButton.Hold3 => 26,
+		CabinetButton.Spare1 => 17,
+		CabinetButton.Spare2 => 19,
 		_ => null,
 	};
 
@@ -69,10 +69,10 @@ public static class ProconnPanel
 	/// </summary>
 	public static CoinDenomination? Denomination(int pence) => pence switch
 	{
-		5 => CoinDenomination.Penny5,
-		10 => CoinDenomination.Penny10,
-		20 => CoinDenomination.Penny20,
-		50 => CoinDenomination.Penny50,
+		5 => CoinDenomination.FivePence,
+		10 => CoinDenomination.TenPence,
+		20 => CoinDenomination.TwentyPence,
+		50 => CoinDenomination.FiftyPence,
 		100 => CoinDenomination.Pound,
 		200 => CoinDenomination.TwoPounds,
 		_ => null,
@@ -81,10 +81,10 @@ public static class ProconnPanel
 	/// <summary>The pence a denomination is worth, or 0.</summary>
 	public static int Pence(CoinDenomination coin) => coin switch
 	{
-		CoinDenomination.Penny5 => 5,
-		CoinDenomination.Penny10 => 10,
-		CoinDenomination.Penny20 => 20,
-		CoinDenomination.Penny50 => 50,
+		CoinDenomination.FivePence => 5,
+		CoinDenomination.TenPence => 10,
+		CoinDenomination.TwentyPence => 20,
+		CoinDenomination.FiftyPence => 50,
 		CoinDenomination.Pound => 100,
 		CoinDenomination.TwoPounds => 200,
 		_ => 0,

@@ -23,9 +23,9 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.Slide,
-        DeviceKind.ParallelLines,
-        DeviceKind.CoilPort,
+        DeviceKind.Hopper,
+        DeviceKind.CoinMech,
+        DeviceKind.Reel,
         DeviceKind.Lamps
     ];
 
@@ -45,9 +45,9 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
 
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.CoilPort => ["coilPort"],
-        DeviceKind.Slide => ["slide"],
-        DeviceKind.ParallelLines => ["parallelLines"],
+        DeviceKind.Reel => ["coilPort"],
+        DeviceKind.Hopper => ["slide"],
+        DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["multiplexed"],
         _ => []
     };
@@ -63,7 +63,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         {
             // Each reel's coils on its coil window and nibble, then the reels'
             // optos on the multiplexer's input bits in reel order.
-            DeviceKind.CoilPort =>
+            DeviceKind.Reel =>
             [
                 .. Scorpion1Connections.ReelCoils.Select((p, i) => new ConnectionPoint(
                     "coils", p, ConnectionDirection.Output,
@@ -74,12 +74,12 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
             ],
 
             // The slide's triacs at $2800; triac n is bit n.
-            DeviceKind.Slide =>
+            DeviceKind.Hopper =>
                 [.. Scorpion1Connections.Triacs.Select((p, i) => new ConnectionPoint(
                     "motor", p, ConnectionDirection.Output, $"Triac {i} ($2800 bit {i})"))],
 
             // The coin strobe: eight inputs, one per bit.
-            DeviceKind.ParallelLines =>
+            DeviceKind.CoinMech =>
                 [.. Enumerable.Range(0, 8).Select(line => new ConnectionPoint(
                     "lines", Scorpion1Connections.CoinPoint(line),
                     ConnectionDirection.Input, $"Coin strobe bit {line}"))],
@@ -127,7 +127,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
 
         // Swaps the default coin mech row for one built from the profile's coins, keeping every
         // other row and the order.
-        return new(defaults.Devices.Select(d => d.Kind == DeviceKind.ParallelLines
+        return new(defaults.Devices.Select(d => d.Kind == DeviceKind.CoinMech
             ? Scorpion1Fitment.CoinMech(profile.Coins)
             : d).ToArray());
     }
@@ -145,7 +145,7 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         var accepted = Points(device.Kind, device.Interface);
         // The first bad point ends the check; a device with no points passes.
         foreach (var (role, point) in device.ToConnection().Points)
-            if (device.Kind == DeviceKind.ParallelLines
+            if (device.Kind == DeviceKind.CoinMech
                 ? !(role.StartsWith("lines.", StringComparison.Ordinal)
                     && Scorpion1Connections.TryParseCoin(point, out _))
                 : !accepted.Any(p => p.Role == role && p.Name == point))
@@ -175,11 +175,11 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
             // The lamp bank falls to the last arm, matching ToJson.
             object settings = device.Kind switch
             {
-                DeviceKind.CoilPort => DeviceSettingsJson.ReadReel(
+                DeviceKind.Reel => DeviceSettingsJson.ReadReel(
                     device.Settings, baseline.SettingsAs<ReelSettings>()),
-                DeviceKind.Slide => DeviceSettingsJson.ReadHopper(
+                DeviceKind.Hopper => DeviceSettingsJson.ReadHopper(
                     device.Settings, baseline.SettingsAs<HopperSettings>(), timing),
-                DeviceKind.ParallelLines => WireCoins(device, DeviceSettingsJson.ReadCoinMech(
+                DeviceKind.CoinMech => WireCoins(device, DeviceSettingsJson.ReadCoinMech(
                     device.Settings, baseline.SettingsAs<CoinMechSettings>(), timing), connection),
                 _ => DeviceSettingsJson.ReadLampBank(
                     device.Settings, baseline.SettingsAs<LampBankSettings>())
@@ -196,9 +196,9 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.CoilPort => Scorpion1Fitment.Reel(0, 1, 3),
-        DeviceKind.Slide => Scorpion1Fitment.Slide(0, 20),
-        DeviceKind.ParallelLines => Scorpion1Fitment.CoinMech(Scorpion1Fitment.StandardCoins),
+        DeviceKind.Reel => Scorpion1Fitment.Reel(0, 1, 3),
+        DeviceKind.Hopper => Scorpion1Fitment.Slide(0, 20),
+        DeviceKind.CoinMech => Scorpion1Fitment.CoinMech(Scorpion1Fitment.StandardCoins),
         DeviceKind.Lamps => Scorpion1Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Scorpion 1 does not carry this kind.")
     };
@@ -241,9 +241,9 @@ public sealed class Scorpion1DeviceCatalogue : IDeviceCatalogue
         var timing = Scorpion1Fitment.Timing;
         var settings = spec.Kind switch
         {
-            DeviceKind.CoilPort => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
-            DeviceKind.Slide => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
-            DeviceKind.ParallelLines => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
+            DeviceKind.Reel => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
+            DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
+            DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
             _ => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>())
         };
 

@@ -22,7 +22,7 @@ public static class Scorpion1Panel
     public static IReadOnlyList<Scorpion1PanelButton> ServiceButtons { get; } =
     [
         new("refill", "REFILL", 19, CabinetButton.HopperEmpty, 0x75, true),
-        new("cashbox", "CASH DOOR", 18, CabinetButton.CashBoxDoor, 0x76, true),
+        new("cashbox", "CASH DOOR", 18, CabinetButton.CashDoor, 0x76, true),
         new("backdoor", "BACK DOOR", 24, CabinetButton.BackDoor, 0x77, true)
     ];
 
@@ -63,19 +63,19 @@ public static class Scorpion1Panel
 
     public static int? Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Pence10 => 10,
-        CoinDenomination.Pence20 => 20,
-        CoinDenomination.Pence50 => 50,
-        CoinDenomination.Pound1 => 100,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
         _ => null
     };
 
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        10 => CoinDenomination.Pence10,
-        20 => CoinDenomination.Pence20,
-        50 => CoinDenomination.Pence50,
-        100 => CoinDenomination.Pound1,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
         _ => null
     };
 

@@ -23,7 +23,7 @@ public sealed class Scorpion2DeviceCatalogue : IDeviceCatalogue
     /// The four kinds this board carries. Validate rejects any device whose kind is not listed
     /// here.
     /// </summary>
-    private static readonly DeviceKind[] CarriedKinds = { DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.LampBank };
+    private static readonly DeviceKind[] CarriedKinds = { DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps };
 
     private Scorpion2DeviceCatalogue()
     {
@@ -44,7 +44,7 @@ public sealed class Scorpion2DeviceCatalogue : IDeviceCatalogue
         DeviceKind.Reel => new[] { "coilPort" },
         DeviceKind.Hopper => new[] { "slide" },
         DeviceKind.CoinMech => new[] { "parallelLines" },
-        DeviceKind.LampBank => new[] { "latched" },
+        DeviceKind.Lamps => new[] { "latched" },
         _ => Array.Empty<string>(),
     };
 
@@ -196,7 +196,7 @@ public sealed class Scorpion2DeviceCatalogue : IDeviceCatalogue
         DeviceKind.Reel => Scorpion2Fitment.Reel(0, 1, 3),
         DeviceKind.Hopper => Scorpion2Fitment.Slide(0, 100, -1),
         DeviceKind.CoinMech => Scorpion2Fitment.CoinMech(Scorpion2Fitment.StandardCoinsPence),
-        DeviceKind.LampBank => Scorpion2Fitment.Lamps(),
+        DeviceKind.Lamps => Scorpion2Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Scorpion 2 does not carry this kind."),
     };
 

@@ -46,20 +46,20 @@ public static class Scorpion2Panel
     /// The denomination's pence value, or null for a denomination with none.
     public static int? Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Pence10 => 10,
-        CoinDenomination.Pence20 => 20,
-        CoinDenomination.Pence50 => 50,
-        CoinDenomination.Pound1 => 100,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
         _ => null,
     };
 
     /// The denomination for a pence value, or null for a value with none.
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        10 => CoinDenomination.Pence10,
-        20 => CoinDenomination.Pence20,
-        50 => CoinDenomination.Pence50,
-        100 => CoinDenomination.Pound1,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
         _ => null,
     };
 

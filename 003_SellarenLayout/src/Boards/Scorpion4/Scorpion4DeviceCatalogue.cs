@@ -30,8 +30,8 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
     {
         // The coin and token path reports through the same TMP68901 that runs
         // the pulse lines, so the host never tells the two apart.
-        DeviceKind.Reels, DeviceKind.Hoppers, DeviceKind.CoinMech,
-        DeviceKind.Lamps, DeviceKind.SevenSegment, DeviceKind.DipBanks
+        DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech,
+        DeviceKind.Lamps, DeviceKind.SegmentDisplay, DeviceKind.DipBank
     };
 
     /// <summary>
@@ -64,12 +64,12 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
     {
         // A reel has its own socket and nothing else; the optos come down the
         // same plug as the coils.
-        DeviceKind.Reels    => new[] { "coilPort" },
-        DeviceKind.Hoppers  => new[] { "parallel", "ccTalk" },
+        DeviceKind.Reel    => new[] { "coilPort" },
+        DeviceKind.Hopper  => new[] { "parallel", "ccTalk" },
         DeviceKind.CoinMech => new[] { "parallelLines" },
         DeviceKind.Lamps    => new[] { "rows" },
-        DeviceKind.SevenSegment => new[] { "digitRows" },
-        DeviceKind.DipBanks => new[] { "dipBank" },
+        DeviceKind.SegmentDisplay => new[] { "digitRows" },
+        DeviceKind.DipBank => new[] { "dipBank" },
         _ => Array.Empty<string>()
     };
 
@@ -82,7 +82,7 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
         {
             // A reel offers both its coil outputs and its opto inputs, so
             // Validate accepts the optos as well as the coils.
-            DeviceKind.Reels => Scorpion4Connections.ReelCoils
+            DeviceKind.Reel => Scorpion4Connections.ReelCoils
                 .Select((p, i) => new ConnectionPoint("coils", p, ConnectionDirection.Output,
                     $"Reel {i + 1} coils, {ReelDrives[i]}"))
                 .Concat(Scorpion4Connections.ReelOptos
@@ -91,13 +91,13 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
 
             // ccTalk addresses come from a dipswitch on the Scorpion 4, not from
             // fitment; a number that did not match the dipswitch would be dead.
-            DeviceKind.Hoppers when iface == "ccTalk" => new[]
+            DeviceKind.Hopper when iface == "ccTalk" => new[]
             {
                 new ConnectionPoint("bus", "duart1.b:3", ConnectionDirection.Output, "ccTalk address 3 on DUART 1 channel B"),
                 new ConnectionPoint("bus", "duart1.b:4", ConnectionDirection.Output, "ccTalk address 4 on DUART 1 channel B")
             },
 
-            DeviceKind.Hoppers => new[]
+            DeviceKind.Hopper => new[]
             {
                 new ConnectionPoint("motor", "io300.hopper1", ConnectionDirection.Output, "Hopper 1: I/O $300 bits 0 or 2"),
                 new ConnectionPoint("motor", "io300.hopper2", ConnectionDirection.Output, "Hopper 2: I/O $300 bit 1"),
@@ -116,7 +116,7 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
             },
 
             // A dipswitch bank offers no connection points.
-            DeviceKind.DipBanks => Array.Empty<ConnectionPoint>(),
+            DeviceKind.DipBank => Array.Empty<ConnectionPoint>(),
 
             _ => new[]
             {
@@ -130,7 +130,7 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
     {
         // The default device on the interface asked for comes first; a device of
         // the same kind elsewhere, then the generic spec, are the fallbacks.
-        if (kind == DeviceKind.DipBanks) return DipBanks.Fitted("dip");
+        if (kind == DeviceKind.DipBank) return DipBanks.Fitted("dip");
 
         var match = DefaultSpecs(set).Devices
             .FirstOrDefault(d => d.Kind == kind && d.Connection.Interface == iface);
@@ -220,7 +220,7 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
             // A dipswitch bank is not a Scorpion 4 device - the board reads the
             // switches in one go at power-on, the way the FML reads the board's
             // own Port A - and a left-to-right scan of the devices assumed one.
-            if (device.Kind == DeviceKind.DipBanks)
+            if (device.Kind == DeviceKind.DipBank)
             {
                 specs.Add(DipBanks.Resolve(device));
                 continue;
@@ -239,8 +239,8 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
             // the board does not carry, and dip banks took the continue above.
             object settings = device.Kind switch
             {
-                DeviceKind.Reels => DeviceSettingsJson.ReadReel(device.Settings, template.SettingsAs<ReelSettings>()),
-                DeviceKind.Hoppers => DeviceSettingsJson.ReadHopper(device.Settings, template.SettingsAs<HopperSettings>(), timing),
+                DeviceKind.Reel => DeviceSettingsJson.ReadReel(device.Settings, template.SettingsAs<ReelSettings>()),
+                DeviceKind.Hopper => DeviceSettingsJson.ReadHopper(device.Settings, template.SettingsAs<HopperSettings>(), timing),
                 DeviceKind.CoinMech => WireCoins(device, DeviceSettingsJson.ReadCoinMech(device.Settings, template.SettingsAs<CoinMechSettings>(), timing), connection),
                 DeviceKind.Lamps => DeviceSettingsJson.ReadLampBank(device.Settings, template.SettingsAs<LampBankSettings>()),
                 _ => DeviceSettingsJson.ReadSegmentDisplay(device.Settings, template.SettingsAs<SegmentDisplaySettings>())
@@ -261,7 +261,7 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
     private static DeviceSpec Template(BoardFitment defaults, DeviceKind kind, DeviceConnection connection) =>
         defaults.Devices
             .FirstOrDefault(d => d.Kind == kind && d.Connection.Interface == connection.Interface
-                && (kind != DeviceKind.Reels || d.Connection.Point("coils") == connection.Point("coils")))
+                && (kind != DeviceKind.Reel || d.Connection.Point("coils") == connection.Point("coils")))
             ?? defaults.Devices.FirstOrDefault(d => d.Kind == kind && d.Connection.Interface == connection.Interface)
             ?? GenericSpec(kind, connection.Interface);
 
@@ -271,14 +271,14 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind, string? iface = null) => kind switch
     {
-        DeviceKind.Reels => Scorpion4Fitment.Reel(0, 6, 8, 0, 96),
-        DeviceKind.Hoppers => iface == "ccTalk"
+        DeviceKind.Reel => Scorpion4Fitment.Reel(0, 6, 8, 0, 96),
+        DeviceKind.Hopper => iface == "ccTalk"
             ? Scorpion4Fitment.PayUnit(100, false)
             : Scorpion4Fitment.Hopper(0, 100),
         DeviceKind.CoinMech => Scorpion4Fitment.CoinMech(Enumerable.Range(0, 6)
             .Select(l => (line: l, pence: Scorpion4FmlBinding.PenceOfLine(l).GetValueOrDefault()))),
         DeviceKind.Lamps => Scorpion4Fitment.Lamps(),
-        DeviceKind.SevenSegment => Scorpion4Fitment.Leds(),
+        DeviceKind.SegmentDisplay => Scorpion4Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Scorpion 4 does not carry this kind.")
     };
 
@@ -319,8 +319,8 @@ public sealed class Scorpion4DeviceCatalogue : IDeviceCatalogue
 
         var settings = spec.Kind switch
         {
-            DeviceKind.Reels => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
-            DeviceKind.Hoppers => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
+            DeviceKind.Reel => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
+            DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
             DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
             DeviceKind.Lamps => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
             _ => DeviceSettingsJson.WriteSegmentDisplay(spec.SettingsAs<SegmentDisplaySettings>())

@@ -42,24 +42,24 @@ public static class Scorpion4Panel
     /// </summary>
     public static int? Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Pound5 => 5,
+        CoinDenomination.FivePence => 5,
         CoinDenomination.TenPence => 10,
-        CoinDenomination.Pound2 => 20,
-        CoinDenomination.Pound50 => 50,
-        CoinDenomination.Pound1 => 100,
-        CoinDenomination.Pound2Coin => 200,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => null,
     };
 
     /// <summary>The coin a pence value is entered as.</summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Pound5,
+        5 => CoinDenomination.FivePence,
         10 => CoinDenomination.TenPence,
-        20 => CoinDenomination.Pound2,
-        50 => CoinDenomination.Pound50,
-        100 => CoinDenomination.Pound1,
-        200 => CoinDenomination.Pound2Coin,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 

@@ -15,16 +15,16 @@ public sealed class Scorpion5DeviceCatalogue : IDeviceCatalogue
 {
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.ElectroMechanical,
+        DeviceKind.Reel,
         DeviceKind.MiniUnderfloor,
-        DeviceKind.Games16LampBoard,
-        DeviceKind.Games16LedBoard,
+        DeviceKind.Lamps,
+        DeviceKind.SegmentDisplay,
         DeviceKind.MimicDualReel,
         DeviceKind.MimicReel,
         DeviceKind.Mechanics,
         DeviceKind.Wheels,
         DeviceKind.MimicWheels,
-        DeviceKind.Dips,
+        DeviceKind.DipBank,
     ];
 
     // The reel coil places, for the connections the UI offers.
@@ -49,10 +49,10 @@ public sealed class Scorpion5DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc/>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ElectroMechanical => ["coilPort"],
-        DeviceKind.Games16LampBoard => ["latched"],
-        DeviceKind.Games16LedBoard => ["ledRows"],
-        DeviceKind.Dips => ["dipBank"],
+        DeviceKind.Reel => ["coilPort"],
+        DeviceKind.Lamps => ["latched"],
+        DeviceKind.SegmentDisplay => ["ledRows"],
+        DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
 
@@ -70,20 +70,20 @@ public sealed class Scorpion5DeviceCatalogue : IDeviceCatalogue
         // $201F0 is 32 rows, and 256 lamps make 8 lamps a row.
         return kind switch
         {
-            DeviceKind.ElectroMechanical =>
+            DeviceKind.Reel =>
             [.. Scorpion5Connections.ReelCoils.Select((p, i) =>
                 new ConnectionPoint("coils", p, ConnectionDirection.Output, $"Reel {i + 1} coils, {CoilPlaces[i]}")),
                .. Scorpion5Connections.ReelOptos.Select((p, i) =>
                 new ConnectionPoint("index", p, ConnectionDirection.Input, $"DUART 1 IP{i}"))],
-            DeviceKind.Games16LampBoard =>
+            DeviceKind.Lamps =>
                 [new ConnectionPoint("rows", "$20000-$201F0", ConnectionDirection.Output, "The 32 lamp rows on chip select 2, 256 lamps")],
-            DeviceKind.Dips => [],
+            DeviceKind.DipBank => [],
             _ => [new ConnectionPoint("rows", "$10000-$101F0", ConnectionDirection.Output, "The 32 LED rows on chip select 2, one digit each")],
         };
     }
 
     /// <inheritdoc/>
-    public DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set) => kind == DeviceKind.Dips
+    public DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set) => kind == DeviceKind.DipBank
         ? DipBanks.Fitted("dip", 0)
         : DeviceCatalogueSupport.ToJson(DefaultSpecs(set).First(kind) ?? GenericSpec(kind), Scorpion5Fitment.Timing);
 
@@ -144,7 +144,7 @@ public sealed class Scorpion5DeviceCatalogue : IDeviceCatalogue
             {
                 throw new InvalidDataException($"{issue.DeviceId}: {issue.Message}");
             }
-            if (device.Kind == DeviceKind.Dips)
+            if (device.Kind == DeviceKind.DipBank)
             {
                 specs.Add(DipBanks.Resolve(device));
                 continue;
@@ -162,9 +162,9 @@ public sealed class Scorpion5DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ElectroMechanical => Scorpion5Fitment.Reel(0, 6, 8, 0, 96.0),
-        DeviceKind.Games16LampBoard => Scorpion5Fitment.Lamps(),
-        DeviceKind.Games16LedBoard => Scorpion5Fitment.Leds(),
+        DeviceKind.Reel => Scorpion5Fitment.Reel(0, 6, 8, 0, 96.0),
+        DeviceKind.Lamps => Scorpion5Fitment.Lamps(),
+        DeviceKind.SegmentDisplay => Scorpion5Fitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The Scorpion 5 does not carry this kind."),
     };
 }

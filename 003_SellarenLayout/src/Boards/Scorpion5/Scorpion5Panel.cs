@@ -103,7 +103,7 @@ public static class Scorpion5Panel
         CoinDenomination.TwentyPence => 20,
         CoinDenomination.FiftyPence => 50,
         CoinDenomination.Pound => 100,
-        CoinDenomination.TwoPound => 200,
+        CoinDenomination.TwoPounds => 200,
         _ => null,
     };
 
@@ -114,7 +114,7 @@ public static class Scorpion5Panel
         20 => CoinDenomination.TwentyPence,
         50 => CoinDenomination.FiftyPence,
         100 => CoinDenomination.Pound,
-        200 => CoinDenomination.TwoPound,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 

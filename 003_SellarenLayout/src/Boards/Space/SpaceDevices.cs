@@ -29,7 +29,7 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
     public string Board => SpaceBoardSet.BoardKey;
 
     private static readonly DeviceKind[] CarriedKinds =
-        [DeviceKind.CoinMechBank, DeviceKind.Lamps, DeviceKind.Reels, DeviceKind.Autoplay, DeviceKind.LedDigits, DeviceKind.Dips];
+        [DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.SegmentDisplay, DeviceKind.DipBank];
 
     private SpaceDeviceCatalogue()
     {
@@ -39,12 +39,12 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
 
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.Reels => ["reelController"],
-        DeviceKind.Autoplay => ["tube"],
-        DeviceKind.CoinMechBank => ["parallelLines"],
+        DeviceKind.Reel => ["reelController"],
+        DeviceKind.Hopper => ["tube"],
+        DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["latched"],
-        DeviceKind.LedDigits => ["ramDigits"],
-        DeviceKind.Dips => ["dipBank"],
+        DeviceKind.SegmentDisplay => ["ramDigits"],
+        DeviceKind.DipBank => ["dipBank"],
         _ => [],
     };
 
@@ -56,21 +56,21 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
         return kind switch
         {
             // One unit per reel controller output.
-            DeviceKind.Reels => SpaceConnections.ReelUnits.Select((p, i) => new ConnectionPoint("unit", p,
+            DeviceKind.Reel => SpaceConnections.ReelUnits.Select((p, i) => new ConnectionPoint("unit", p,
                 ConnectionDirection.Output, $"Reel controller output {i + 1}", false)).ToArray(),
             // One motor per tube, on output register B.
-            DeviceKind.Autoplay => SpaceConnections.Tubes.Select((p, i) => new ConnectionPoint("motor", p,
+            DeviceKind.Hopper => SpaceConnections.Tubes.Select((p, i) => new ConnectionPoint("motor", p,
                 ConnectionDirection.Output, $"Tube {i + 1}: output register B bit {i + 8}", false)).ToArray(),
             // Eight coin lines on input byte 4.
-            DeviceKind.CoinMechBank => Enumerable.Range(0, 8).Select(i => new ConnectionPoint(
+            DeviceKind.CoinMech => Enumerable.Range(0, 8).Select(i => new ConnectionPoint(
                 "lines", SpaceConnections.CoinPoint(i),
                 ConnectionDirection.Input, $"Input byte 4 bit {i} (input {32 + i})", false)).ToArray(),
             DeviceKind.Lamps => [new ConnectionPoint("drives", "drives",
                 ConnectionDirection.Output, "The lamp drives at $31 and $32, strobed by $33", false)],
-            DeviceKind.LedDigits => [new ConnectionPoint("data", "ram1fc0",
+            DeviceKind.SegmentDisplay => [new ConnectionPoint("data", "ram1fc0",
                 ConnectionDirection.Output, "RAM $1FC0-$1FDF, one byte a digit", false)],
             // The DIP banks expose no connection points.
-            DeviceKind.Dips => [],
+            DeviceKind.DipBank => [],
             _ => [],
         };
     }
@@ -80,7 +80,7 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
     /// throw.
     /// </summary>
     public DeviceFitment Default(DeviceKind kind, string iface, IBoardSet set) =>
-        kind == DeviceKind.Dips
+        kind == DeviceKind.DipBank
             ? DipBanks.Fitted("dip", 0)
             : DeviceCatalogueSupport.ToJson(DefaultSpecs(set).First(kind) ?? GenericSpec(kind),
                 SpaceFitment.Timing);
@@ -149,7 +149,7 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
             if (issue is not null) throw new InvalidDataException($"{issue.DeviceId}: {issue.Message}");
             // DIP banks carry no settings or connection to read, so they resolve on their own and
             // skip the rest of the loop.
-            if (device.Kind == DeviceKind.Dips) { specs.Add(DipBanks.Resolve(device)); continue; }
+            if (device.Kind == DeviceKind.DipBank) { specs.Add(DipBanks.Resolve(device)); continue; }
             var connection = device.ToConnection();
             object settings = DeviceCatalogueSupport.ReadSettings(device,
                 fallback.First(device.Kind) ?? GenericSpec(device.Kind), SpaceFitment.Timing);
@@ -170,12 +170,12 @@ public sealed class SpaceDeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.Reels => SpaceFitment.Reel(0, 96),
-        DeviceKind.Autoplay => SpaceFitment.Tube(0, 0),
-        DeviceKind.CoinMechBank => SpaceFitment.CoinMech(
+        DeviceKind.Reel => SpaceFitment.Reel(0, 96),
+        DeviceKind.Hopper => SpaceFitment.Tube(0, 0),
+        DeviceKind.CoinMech => SpaceFitment.CoinMech(
             SpaceKnownRamMaps.Coins.Select(c => ((byte)c.Line, c.Pence))),
         DeviceKind.Lamps => SpaceFitment.Lamps(),
-        DeviceKind.LedDigits => SpaceFitment.Leds(),
+        DeviceKind.SegmentDisplay => SpaceFitment.Leds(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The spACE board does not carry this kind."),
     };
 }

@@ -37,7 +37,7 @@ public static class SpacePanel
     /// <summary>See <see cref="Input(ButtonElement, SpaceProfile?)"/>.</summary>
     public static int? Input(CabinetButton button, SpaceProfile? profile) => button switch
     {
-        CabinetButton.StartGame => profile?.StartInput is { } n && n >= 0 ? n : 8,
+        CabinetButton.Start => profile?.StartInput is { } n && n >= 0 ? n : 8,
         CabinetButton.Hold1 => 11,
         CabinetButton.Hold2 => 12,
         CabinetButton.Hold3 => 13,
@@ -75,24 +75,24 @@ public static class SpacePanel
     /// </summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.Coin5p,
-        10 => CoinDenomination.Coin10p,
-        20 => CoinDenomination.Coin20p,
-        50 => CoinDenomination.Coin50p,
-        100 => CoinDenomination.Coin100p,
-        200 => CoinDenomination.Coin200p,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 
     /// <summary>The pence value of a coin denomination.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.Coin5p => 5,
-        CoinDenomination.Coin10p => 10,
-        CoinDenomination.Coin20p => 20,
-        CoinDenomination.Coin50p => 50,
-        CoinDenomination.Coin100p => 100,
-        CoinDenomination.Coin200p => 200,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0,
     };
 }

@@ -15,7 +15,7 @@ public sealed class SplusDeviceCatalogue : IDeviceCatalogue
     /// <summary>
     /// Kinds lists every DeviceKind. Those without an interface below get no points.
     /// </summary>
-    private static readonly DeviceKind[] CarriedKinds = Enum.GetValues<DeviceKind>().Distinct().ToArray();
+    private static readonly DeviceKind[] CarriedKinds = Enum.GetValues<DeviceKind>();
     private SplusDeviceCatalogue() { }
     public static SplusDeviceCatalogue Instance { get; } = new();
 
@@ -28,7 +28,7 @@ public sealed class SplusDeviceCatalogue : IDeviceCatalogue
         DeviceKind.Hopper => new[] { "chainHopper" },
         DeviceKind.CoinMech => new[] { "coinOptics" },
         DeviceKind.Lamps => new[] { "chainLamps" },
-        DeviceKind.Display => new[] { "digitStrobe" },
+        DeviceKind.SegmentDisplay => new[] { "digitStrobe" },
         DeviceKind.DipBank => new[] { "dipBank" },
         _ => Array.Empty<string>()
     };
@@ -54,7 +54,7 @@ public sealed class SplusDeviceCatalogue : IDeviceCatalogue
                 new ConnectionPoint("lines", "coin", ConnectionDirection.Input,
                     "The coin switch (input 0), which starts the board's coin optic sequence")
             },
-            DeviceKind.Display => SplusConnections.DigitBanks.Select((p, i) => new ConnectionPoint("strobe", p,
+            DeviceKind.SegmentDisplay => SplusConnections.DigitBanks.Select((p, i) => new ConnectionPoint("strobe", p,
                 ConnectionDirection.Output, $"Digits {16 * i} to {16 * i + 15}: port 1 bit {5 + i}")).ToArray(),
             DeviceKind.DipBank => Array.Empty<ConnectionPoint>(),
             _ => new[]
@@ -152,7 +152,7 @@ public sealed class SplusDeviceCatalogue : IDeviceCatalogue
         DeviceKind.Hopper => SplusFitment.Hopper(0),
         DeviceKind.CoinMech => SplusFitment.CoinMech(5),
         DeviceKind.Lamps => SplusFitment.Lamps(),
-        DeviceKind.Display => SplusFitment.Digits(0),
+        DeviceKind.SegmentDisplay => SplusFitment.Digits(0),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The S-Plus board does not carry this kind.")
     };
 }

@@ -42,7 +42,7 @@ public static class SplusPanel
         CabinetButton.Play => profile?.Autoplay?.Spin ?? 14,
         CabinetButton.BetOne => profile?.Autoplay?.BetOne ?? 16,
         CabinetButton.BetMax => profile?.Autoplay?.MaxBet ?? 17,
-        CabinetButton.Cashout => profile?.Autoplay?.CashOut ?? 18,
+        CabinetButton.CashOut => profile?.Autoplay?.CashOut ?? 18,
         _ => null
     };
 
@@ -55,24 +55,24 @@ public static class SplusPanel
     /// controller registers.</summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.C5p,
-        10 => CoinDenomination.C10p,
-        20 => CoinDenomination.C20p,
-        50 => CoinDenomination.C50p,
-        100 => CoinDenomination.C1,
-        200 => CoinDenomination.C2,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null
     };
 
     /// <summary>The coin value a controller unit is registered as.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.C5p => 5,
-        CoinDenomination.C10p => 10,
-        CoinDenomination.C20p => 20,
-        CoinDenomination.C50p => 50,
-        CoinDenomination.C1 => 100,
-        CoinDenomination.C2 => 200,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0
     };
 }

@@ -140,7 +140,7 @@ public sealed class SplusProgramLayouts : IProgramLayouts
 
         (string Label, CabinetButton Button, int Key)[] stations =
         [
-            ("BET ONE", CabinetButton.Bet, 0x5A), ("MAX BET", CabinetButton.MaxBet, 0x58),
+            ("BET ONE", CabinetButton.BetOne, 0x5A), ("MAX BET", CabinetButton.BetMax, 0x58),
             ("CASH OUT", CabinetButton.CashOut, 0x42), ("SPIN", CabinetButton.Play, 0x20),
         ];
         // Buttons sit 130 apart and are 120 wide, leaving a 10 gap; the four span x 20 to 530.

@@ -24,7 +24,7 @@ public sealed class SruDeviceCatalogue : IDeviceCatalogue
     /// <summary>The kinds the SRU carries.</summary>
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.CoinMech, DeviceKind.ReelOptics, DeviceKind.ReelCoils, DeviceKind.Lamps, DeviceKind.SevenSegment,
+        DeviceKind.CoinMech, DeviceKind.Reel, DeviceKind.Reel, DeviceKind.Lamps, DeviceKind.SegmentDisplay,
     ];
 
     /// <summary>The kinds this board carries.</summary>
@@ -35,10 +35,10 @@ public sealed class SruDeviceCatalogue : IDeviceCatalogue
     /// <seealso cref="DeviceKind"/>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelCoils => ["coilPort"],
+        DeviceKind.Reel => ["coilPort"],
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Lamps => ["latched"],
-        DeviceKind.SevenSegment => ["bcdDigits"],
+        DeviceKind.SegmentDisplay => ["bcdDigits"],
         _ => Array.Empty<string>(),
     };
 
@@ -46,7 +46,7 @@ public sealed class SruDeviceCatalogue : IDeviceCatalogue
     public IReadOnlyList<ConnectionPoint> Points(DeviceKind kind, string iface) =>
         !Interfaces(kind).Contains(iface) ? [] : kind switch
         {
-            DeviceKind.ReelCoils => [
+            DeviceKind.Reel => [
                 // Each reel's coils, then each reel's index opto.
                 ..SruConnections.ReelCoils.Select((p, i) => new ConnectionPoint("coils", p, ConnectionDirection.Output, $"Reel {(char)('A' + i)} coils, CRU ${i * 4:X2}-${i * 4 + 3:X2}")),
                 ..SruConnections.ReelOptos.Select((p, i) => new ConnectionPoint("index", p, ConnectionDirection.Input, $"Input {i}")),
@@ -145,10 +145,10 @@ public sealed class SruDeviceCatalogue : IDeviceCatalogue
     /// <returns>The carried specification for <paramref name="kind"/>.</returns>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelCoils => SruFitment.Reel(0, 0),
+        DeviceKind.Reel => SruFitment.Reel(0, 0),
         DeviceKind.CoinMech => SruFitment.CoinMech([(20, 5), (21, 10)]),
         DeviceKind.Lamps => SruFitment.Lamps(true),
-        DeviceKind.SevenSegment => SruFitment.Display(),
+        DeviceKind.SegmentDisplay => SruFitment.Display(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The SRU does not carry this kind."),
     };
 }

@@ -33,9 +33,9 @@ public static class SruPanel
     public static int? Input(CabinetButton button, SruProfile? profile) => button switch
     {
         CabinetButton.Start => profile?.StartInput is int i and >= 0 ? i : 14,
-        CabinetButton.GambleCmd => 8,
-        CabinetButton.CancelCredit => 9,
-        CabinetButton.CollectCmd => 10,
+        CabinetButton.Hold1 => 8,
+        CabinetButton.Hold2 => 9,
+        CabinetButton.Hold3 => 10,
         CabinetButton.ReplaySpin => 13,
         CabinetButton.Collect => 15,
         CabinetButton.NudgeUp => 16,
@@ -59,22 +59,22 @@ public static class SruPanel
     }
 
     /// <summary>The coin worth this many pence, or null for an unknown value.</summary>
-    public static CoinDenomination? Denomination(int pence) => pence == 5 ? CoinDenomination.FiveP
-        : pence == 10 ? CoinDenomination.TenP
-        : pence == 20 ? CoinDenomination.TwentyP
-        : pence == 50 ? CoinDenomination.FiftyP
-        : pence == 100 ? CoinDenomination.OnePound
+    public static CoinDenomination? Denomination(int pence) => pence == 5 ? CoinDenomination.FivePence
+        : pence == 10 ? CoinDenomination.TenPence
+        : pence == 20 ? CoinDenomination.TwentyPence
+        : pence == 50 ? CoinDenomination.FiftyPence
+        : pence == 100 ? CoinDenomination.Pound
         : pence == 200 ? CoinDenomination.TwoPounds
         : null;
 
     /// <summary>The value of a coin the game pays out, in pence.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.FiveP => 5,
-        CoinDenomination.TenP => 10,
-        CoinDenomination.TwentyP => 20,
-        CoinDenomination.FiftyP => 50,
-        CoinDenomination.OnePound => 100,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
         CoinDenomination.TwoPounds => 200,
         _ => 0,
     };

@@ -185,10 +185,10 @@ public sealed class SruProgramLayouts : IProgramLayouts
         // The holds and the start, each on the input the profile wires to its cabinet button.
         var holds = new (string Name, CabinetButton Button, int Key)[]
         {
-            ("HOLD 1", CabinetButton.ButtonZ1, 90),
-            ("HOLD 2", CabinetButton.ButtonZ2, 88),
-            ("HOLD 3", CabinetButton.ButtonZ3, 67),
-            ("START", CabinetButton.ButtonZ4Red, 32),
+            ("HOLD 1", CabinetButton.Hold1, 90),
+            ("HOLD 2", CabinetButton.Hold2, 88),
+            ("HOLD 3", CabinetButton.Hold3, 67),
+            ("START", CabinetButton.Start, 32),
         };
         // The buttons are 100 wide and 110 apart, starting at x 20.
         var top = 470;

@@ -90,7 +90,7 @@ public static class Sys5Panel
         CoinDenomination.TenPence => 10,
         CoinDenomination.TwentyPence => 20,
         CoinDenomination.FiftyPence => 50,
-        CoinDenomination.PoundCoin => 100,
+        CoinDenomination.Pound => 100,
         _ => null,
     };
 
@@ -100,7 +100,7 @@ public static class Sys5Panel
         10 => CoinDenomination.TenPence,
         20 => CoinDenomination.TwentyPence,
         50 => CoinDenomination.FiftyPence,
-        100 => CoinDenomination.PoundCoin,
+        100 => CoinDenomination.Pound,
         _ => null,
     };
 

@@ -30,7 +30,7 @@ public sealed class Sys80DeviceCatalogue : IDeviceCatalogue
         DeviceKind.CoinMech,
         DeviceKind.Reel,
         DeviceKind.Lamps,
-        DeviceKind.Digits,
+        DeviceKind.SegmentDisplay,
     ];
 
     public IReadOnlyList<DeviceKind> Kinds => CarriedKinds;
@@ -40,7 +40,7 @@ public sealed class Sys80DeviceCatalogue : IDeviceCatalogue
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Reel => ["coilPort"],
         DeviceKind.Lamps => ["latched"],     // the outputs the table calls lamps, on CRU
-        DeviceKind.Digits => ["digitLatches"],
+        DeviceKind.SegmentDisplay => ["digitLatches"],
         _ => [],
     };
 
@@ -163,7 +163,7 @@ public sealed class Sys80DeviceCatalogue : IDeviceCatalogue
         DeviceKind.Reel => Sys80Fitment.Reel(0, 96, 6, 8),
         DeviceKind.CoinMech => Sys80Fitment.CoinMech([(24, 10)]),
         DeviceKind.Lamps => Sys80Fitment.Lamps(),
-        DeviceKind.Digits => Sys80Fitment.Digits(),
+        DeviceKind.SegmentDisplay => Sys80Fitment.Digits(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The System 80 does not carry this kind."),
     };
 }

@@ -59,24 +59,24 @@ public static class Sys80Panel
     /// such escrow channel.</summary>
     public static CoinDenomination? Denomination(int pence) => pence switch
     {
-        5 => CoinDenomination.GetFivePence,
-        10 => CoinDenomination.GetTenPence,
-        20 => CoinDenomination.GetTwentyPence,
-        50 => CoinDenomination.GetFiftyPence,
-        100 => CoinDenomination.GetOnePound,
-        200 => CoinDenomination.GetTwoPounds,
+        5 => CoinDenomination.FivePence,
+        10 => CoinDenomination.TenPence,
+        20 => CoinDenomination.TwentyPence,
+        50 => CoinDenomination.FiftyPence,
+        100 => CoinDenomination.Pound,
+        200 => CoinDenomination.TwoPounds,
         _ => null,
     };
 
     /// <summary>Face value of a profile denomination, in pence.</summary>
     public static int Pence(CoinDenomination coin) => coin switch
     {
-        CoinDenomination.GetFivePence => 5,
-        CoinDenomination.GetTenPence => 10,
-        CoinDenomination.GetTwentyPence => 20,
-        CoinDenomination.GetFiftyPence => 50,
-        CoinDenomination.GetOnePound => 100,
-        CoinDenomination.GetTwoPounds => 200,
+        CoinDenomination.FivePence => 5,
+        CoinDenomination.TenPence => 10,
+        CoinDenomination.TwentyPence => 20,
+        CoinDenomination.FiftyPence => 50,
+        CoinDenomination.Pound => 100,
+        CoinDenomination.TwoPounds => 200,
         _ => 0,
     };
 }

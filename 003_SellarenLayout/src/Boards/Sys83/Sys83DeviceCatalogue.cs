@@ -23,11 +23,11 @@ public sealed class Sys83DeviceCatalogue : IDeviceCatalogue
     /// <summary>The kinds the System 83 can carry.</summary>
     private static readonly DeviceKind[] CarriedKinds =
     [
-        DeviceKind.Motor,
+        DeviceKind.Hopper,
         DeviceKind.CoinMech,
         DeviceKind.Reel,
         DeviceKind.Lamps,
-        DeviceKind.Digits,
+        DeviceKind.SegmentDisplay,
         DeviceKind.DipBank,
     ];
 
@@ -50,11 +50,11 @@ public sealed class Sys83DeviceCatalogue : IDeviceCatalogue
     /// <inheritdoc />
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.Motor => ["slide"],
+        DeviceKind.Hopper => ["slide"],
         DeviceKind.CoinMech => ["parallelLines"],
         DeviceKind.Reel => ["coilPort"],
         DeviceKind.Lamps => ["latches"],
-        DeviceKind.Digits => ["digitLatches"],
+        DeviceKind.SegmentDisplay => ["digitLatches"],
         DeviceKind.DipBank => ["dipBank"],
         _ => []
     };
@@ -85,7 +85,7 @@ public sealed class Sys83DeviceCatalogue : IDeviceCatalogue
                     i < 3 ? $"Input byte 4 bit {i + 4}" : "$0BC0 bit 0")),
             ],
             // The first two triacs sit on the control latch, the rest on the $1C00 latch.
-            DeviceKind.Motor =>
+            DeviceKind.Hopper =>
             [
                 .. Sys83Connections.Triacs.Select((p, i) => new ConnectionPoint(
                     "motor", p, ConnectionDirection.Output,
@@ -243,10 +243,10 @@ public sealed class Sys83DeviceCatalogue : IDeviceCatalogue
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
         DeviceKind.Reel => Sys83Fitment.Reel(0, 1, 3),
-        DeviceKind.Motor => Sys83Fitment.Slide(0, 20),
+        DeviceKind.Hopper => Sys83Fitment.Slide(0, 20),
         DeviceKind.CoinMech => Sys83Fitment.CoinMech(Sys83Fitment.StandardCoins),
         DeviceKind.Lamps => Sys83Fitment.Lamps(),
-        DeviceKind.Digits => Sys83Fitment.Digits(),
+        DeviceKind.SegmentDisplay => Sys83Fitment.Digits(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The System 83 does not carry this kind.")
     };
 }

@@ -26,7 +26,7 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
     /// <summary>
     /// Validate rejects any kind not listed here, and Kinds exposes this same array.
     /// </summary>
-    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.ReelMachine, DeviceKind.Slide, DeviceKind.CoinMech, DeviceKind.LampBank, DeviceKind.DipBank];
+    private static readonly DeviceKind[] CarriedKinds = [DeviceKind.Reel, DeviceKind.Hopper, DeviceKind.CoinMech, DeviceKind.Lamps, DeviceKind.DipBank];
 
     /// <summary>
     /// A single shared instance is used; the catalogue keeps no state of its own.
@@ -46,10 +46,10 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     public IReadOnlyList<string> Interfaces(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelMachine => new[] { "coilPort" },
-        DeviceKind.Slide => new[] { "slide" },
+        DeviceKind.Reel => new[] { "coilPort" },
+        DeviceKind.Hopper => new[] { "slide" },
         DeviceKind.CoinMech => new[] { "parallelLines" },
-        DeviceKind.LampBank => new[] { "displayRam" },
+        DeviceKind.Lamps => new[] { "displayRam" },
         DeviceKind.DipBank => new[] { "dipBank" },
         _ => []
     };
@@ -67,14 +67,14 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
         // no points, so Validate passes one only if it names no connections.
         return kind switch
         {
-            DeviceKind.ReelMachine =>
+            DeviceKind.Reel =>
                 Sys85Connections.ReelCoils.Select((p, i) => new ConnectionPoint(
                         "coils", p, ConnectionDirection.Output,
                         $"Reel {i + 1} coils, {(i < 2 ? "$2200" : i < 4 ? "$2000" : "$3404")} {(i % 2 == 0 ? "high" : "low")} nibble"))
                     .Concat(Sys85Connections.ReelOptos.Select((p, i) => new ConnectionPoint(
                         "index", p, ConnectionDirection.Input, $"8279 sensor row 5 bit {i}")))
                     .ToArray(),
-            DeviceKind.Slide => Sys85Connections.Triacs.Select((p, i) => new ConnectionPoint(
+            DeviceKind.Hopper => Sys85Connections.Triacs.Select((p, i) => new ConnectionPoint(
                     "motor", p, ConnectionDirection.Output, $"Triac {i} (AY port A bit {i})")).ToArray(),
             DeviceKind.CoinMech => Enumerable.Range(0, 8).Select(line => new ConnectionPoint(
                     "lines", Sys85Connections.CoinPoint(line), ConnectionDirection.Input,
@@ -197,8 +197,8 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
             var connection = device.ToConnection();
             object settings = device.Kind switch
             {
-                DeviceKind.ReelMachine => DeviceSettingsJson.ReadReel(device.Settings, fallback.SettingsAs<ReelSettings>()),
-                DeviceKind.Slide => DeviceSettingsJson.ReadHopper(device.Settings, fallback.SettingsAs<HopperSettings>(), timing),
+                DeviceKind.Reel => DeviceSettingsJson.ReadReel(device.Settings, fallback.SettingsAs<ReelSettings>()),
+                DeviceKind.Hopper => DeviceSettingsJson.ReadHopper(device.Settings, fallback.SettingsAs<HopperSettings>(), timing),
                 DeviceKind.CoinMech => WireCoins(device, DeviceSettingsJson.ReadCoinMech(device.Settings, fallback.SettingsAs<CoinMechSettings>(), timing), connection),
                 _ => DeviceSettingsJson.ReadLampBank(device.Settings, fallback.SettingsAs<LampBankSettings>()),
             };
@@ -214,10 +214,10 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
     /// </summary>
     private static DeviceSpec GenericSpec(DeviceKind kind) => kind switch
     {
-        DeviceKind.ReelMachine => Sys85Fitment.Reel(0, 1, 3),
-        DeviceKind.Slide => Sys85Fitment.Slide(0, 20),
+        DeviceKind.Reel => Sys85Fitment.Reel(0, 1, 3),
+        DeviceKind.Hopper => Sys85Fitment.Slide(0, 20),
         DeviceKind.CoinMech => Sys85Fitment.CoinMech(Sys85Fitment.StandardCoins),
-        DeviceKind.LampBank => Sys85Fitment.Lamps(),
+        DeviceKind.Lamps => Sys85Fitment.Lamps(),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The System 85 does not carry this kind."),
     };
 
@@ -258,8 +258,8 @@ public sealed class Sys85DeviceCatalogue : IDeviceCatalogue
         var timing = Sys85Fitment.Timing;
         var settings = spec.Kind switch
         {
-            DeviceKind.ReelMachine => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
-            DeviceKind.Slide => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
+            DeviceKind.Reel => DeviceSettingsJson.WriteReel(spec.SettingsAs<ReelSettings>()),
+            DeviceKind.Hopper => DeviceSettingsJson.WriteHopper(spec.SettingsAs<HopperSettings>(), timing),
             DeviceKind.CoinMech => DeviceSettingsJson.WriteCoinMech(spec.SettingsAs<CoinMechSettings>(), timing),
             _ => DeviceSettingsJson.WriteLampBank(spec.SettingsAs<LampBankSettings>()),
         };

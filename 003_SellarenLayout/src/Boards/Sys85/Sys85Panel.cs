@@ -113,10 +113,10 @@ public static class Sys85Panel
         // a guess.
         return coin switch
         {
-            CoinDenomination.Ten => 10,
-            CoinDenomination.Twenty => 20,
-            CoinDenomination.Fifty => 50,
-            CoinDenomination.OnePound => 100,
+            CoinDenomination.TenPence => 10,
+            CoinDenomination.TwentyPence => 20,
+            CoinDenomination.FiftyPence => 50,
+            CoinDenomination.Pound => 100,
             _ => null
         };
     }
@@ -128,10 +128,10 @@ public static class Sys85Panel
         // denomination.
         return pence switch
         {
-            10 => CoinDenomination.Ten,
-            20 => CoinDenomination.Twenty,
-            50 => CoinDenomination.Fifty,
-            100 => CoinDenomination.OnePound,
+            10 => CoinDenomination.TenPence,
+            20 => CoinDenomination.TwentyPence,
+            50 => CoinDenomination.FiftyPence,
+            100 => CoinDenomination.Pound,
             _ => null
         };
     }

@@ -545,12 +545,12 @@ public sealed class PfmeElementMapper
     /// </summary>
     private static global::Sellaren.Core.Money.CoinDenomination? CoinFor(int pence) => pence switch
     {
-        5 => global::Sellaren.Core.Money.CoinDenomination.FiveP,
-        10 => global::Sellaren.Core.Money.CoinDenomination.TenP,
-        20 => global::Sellaren.Core.Money.CoinDenomination.TwentyP,
-        50 => global::Sellaren.Core.Money.CoinDenomination.FiftyP,
-        100 => global::Sellaren.Core.Money.CoinDenomination.OnePound,
-        200 => global::Sellaren.Core.Money.CoinDenomination.TwoPound,
+        5 => global::Sellaren.Core.Money.CoinDenomination.FivePence,
+        10 => global::Sellaren.Core.Money.CoinDenomination.TenPence,
+        20 => global::Sellaren.Core.Money.CoinDenomination.TwentyPence,
+        50 => global::Sellaren.Core.Money.CoinDenomination.FiftyPence,
+        100 => global::Sellaren.Core.Money.CoinDenomination.Pound,
+        200 => global::Sellaren.Core.Money.CoinDenomination.TwoPounds,
         _ => null,
     };
 
@@ -559,9 +559,9 @@ public sealed class PfmeElementMapper
     /// </summary>
     private static global::Sellaren.Core.Money.NoteDenomination? NoteFor(int pence) => pence switch
     {
-        500 => global::Sellaren.Core.Money.NoteDenomination.FivePound,
-        1000 => global::Sellaren.Core.Money.NoteDenomination.TenPound,
-        2000 => global::Sellaren.Core.Money.NoteDenomination.TwentyPound,
+        500 => global::Sellaren.Core.Money.NoteDenomination.Five,
+        1000 => global::Sellaren.Core.Money.NoteDenomination.Ten,
+        2000 => global::Sellaren.Core.Money.NoteDenomination.Twenty,
         _ => null,
     };
 }

@@ -175,7 +175,7 @@ public static class PfmeImporter
             // denomination is taken as 10p. Two unkeyed 10p slots on board 0: the first gets the
             // key, the second stays unkeyed.
             if (elements[i] is not ButtonElement { Key: null } button) continue;
-            var coin = button.Coin ?? (button.CoinChannel is not null ? CoinDenomination.Gbp10 : null);
+            var coin = button.Coin ?? (button.CoinChannel is not null ? CoinDenomination.TenPence : null);
             if (coin is null) continue;
             if (owners.TryAdd((button.BoardIndex, StandardCoinKeys.For(coin.Value)),
                 i)) elements[i] = button with { Key = new KeyChord(StandardCoinKeys.For(coin.Value), 0) };
