@@ -45,6 +45,26 @@ public class EditModeTests
     }
 
     [Fact]
+    public void AMovedSelectionSnapsItsPlacesToTheGridKeepsItsSizesAndUndoPutsItBack()
+    {
+        List<EditorElement> selected = [new(Lamp("a", 0, 10)), new(Lamp("b", 30, 12))];
+        var before = selected.Select(vm => new MainWindow.Geom(vm.X, vm.Y, vm.Width, vm.Height, vm.Name)).ToList();
+
+        // A drag by (13, 5) released with the grid on, as the adorner's release does.
+        foreach (var vm in selected)
+        {
+            (vm.X, vm.Y) = (vm.X + 13, vm.Y + 5);
+            var b = GridSnap.SnapPosition(Frame(vm), 8);
+            (vm.X, vm.Y) = (b.X, b.Y);
+        }
+        Assert.Equal(new ElementBounds(16, 8, 10, 10), ElementBounds.Of(selected[0].ToRecord()));
+        Assert.Equal(new ElementBounds(40, 8, 12, 10), ElementBounds.Of(selected[1].ToRecord()));
+
+        for (var i = 0; i < selected.Count; i++) LayoutDesigner.ApplyGeom(selected[i], before[i]);
+        Assert.Equal(new ElementBounds(30, 0, 12, 10), ElementBounds.Of(selected[1].ToRecord()));
+    }
+
+    [Fact]
     public void AChaserStepsThroughTheSelectedLampsAndStoppingKeepsThemUnbound()
     {
         LampElement[] lamps = [Lamp("a", 0, 10), Lamp("b", 10, 10), Lamp("c", 20, 10)];
