@@ -56,6 +56,7 @@ public sealed partial class MainWindow
         StartupTimeline.Process.Mark("machine start");
         _host.Start();
         StartClubStations();
+        if (IsArcadeGeorgeRequested()) SetGeorge(true);
         CompositionTarget.Rendering += OnCompositionRendering;
         if (IsKioskRequested())
         {
