@@ -49,7 +49,14 @@ public sealed class OxoMux
     public byte FleetSegment(int column) => (uint)column < (uint)_segments.Length ? _segments[column] : (byte)0;
 
     /// <summary>Copies <paramref name="characters"/> starburst characters, two bytes each, into <paramref name="into"/>.</summary>
-    public void DrainStarburstPairs(int characters, byte[] into) => Array.Clear(into, 0, Math.Min(into.Length, characters * 2));
+    public void DrainStarburstPairs(int characters, byte[] into)
+    {
+        // The pairs are the latched segment bytes in digit order; what the latch lacks reads unlit.
+        var count = Math.Clamp(characters * 2, 0, into.Length);
+        var latched = Math.Min(count, _segments.Length);
+        _segments.AsSpan(0, latched).CopyTo(into);
+        Array.Clear(into, latched, count - latched);
+    }
 
     /// <summary>The character a pair of starburst segment bytes draws; blank for none lit.</summary>
     public char DecodeStarburstPair(byte low, byte high) => low == 0 && high == 0 ? ' ' : '?';
