@@ -29,7 +29,6 @@ public sealed class CcTalkHopper(CcTalkHopperConfiguration configuration)
         PayoutRunning = CoinsRemaining > 0;
     }
 
-    /// <summary>Pays the next coin of a dispense; false when none is owed.</summary>
     /// <summary>A reset drops the payout it was running.</summary>
     public override void Reset()
     {
@@ -38,6 +37,7 @@ public sealed class CcTalkHopper(CcTalkHopperConfiguration configuration)
         PayoutRunning = false;
     }
 
+    /// <summary>Pays the next coin of a dispense; false when none is owed.</summary>
     public bool PayCoin()
     {
         if (CoinsRemaining == 0)
