@@ -57,6 +57,8 @@ public sealed partial class MainWindow
         _host.Start();
         StartClubStations();
         if (IsArcadeGeorgeRequested()) SetGeorge(true);
+        // An arcade child launched transparent sits on the desktop; it keeps its grid cell.
+        if (IsArcadeTransparentRequested()) SetDesktopMachine(true);
         CompositionTarget.Rendering += OnCompositionRendering;
         if (IsKioskRequested())
         {
