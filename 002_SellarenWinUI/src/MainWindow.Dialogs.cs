@@ -11,7 +11,7 @@ public sealed partial class MainWindow
     /// it. A dialog popped up behind another must not fail the action that raised it, and must not try to
     /// share the single open-dialog slot.</summary>
     internal System.Threading.Tasks.Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog) =>
-        _dialogQueue.EnqueueAsync(() => dialog.ShowAsync().AsTask());
+        _dialogQueue.EnqueueAsync(() => { dialog.XamlRoot ??= RootGrid.XamlRoot; return dialog.ShowAsync().AsTask(); });
 
     /// <summary>Completes once no ContentDialog is open for this window.</summary>
     static async System.Threading.Tasks.Task WhenNoDialogOpenAsync(XamlRoot? root)
