@@ -200,7 +200,7 @@ public sealed partial class MainWindow
                                   ?? throw new InvalidOperationException(
                                       "No board builds a layout from " + Path.GetFileName(programPath) + ".");
         StartupTimeline.Process.Mark("import " + Path.GetFileName(programPath));
-        var (bundle, skipped) = BuildProgramStarter(layouts, programPath, ProgramContext(programPath));
+        var (bundle, skipped) = BuildProgramStarter(layouts, programPath, ProgramContext(programPath) with { ResolveProfile = RememberedProfile(programPath) });
         // Stored before loading, so the status line written afterwards can include it.
         _starterImportNote = skipped;
         var document = LoadBundleDocument(bundle);

@@ -24,18 +24,24 @@ public sealed partial class MainWindow
         return new ProgramLayoutContext(
             LayoutsFolder() ?? SellarenStorage.DataDirectory,
             RomsFolder() ?? LayoutsFolder() ?? SellarenStorage.DataDirectory,
-            askForProfile ? ResolveStarterProfileAsync : null,
+            askForProfile ? (name, rom) => ResolveStarterProfileAsync(programPath, name, rom) : null,
             SuppliedFiles: supplied);
     }
 
-    /// <summary>A ROM's settings profile for a starter and its JSON, found by profiling it against the installed ones; null when none is settled.</summary>
-    private async Task<(RomProfile Profile, string Name)?> ResolveStarterProfileAsync(string fileName, byte[] rom)
+    /// <summary>A ROM's settings profile for a starter and its JSON, found by profiling it against the installed ones and remembered for the program; null when none is settled.</summary>
+    private async Task<(RomProfile Profile, string Name)?> ResolveStarterProfileAsync(string? programPath, string fileName, byte[] rom)
     {
         var references = await Task.Run(() => ProfilerReferences.Load(LayoutsFolder(), RomsFolder()));
-        return await ResolveProfileForRomAsync(fileName, rom, references) is { } resolved
-            ? (resolved.Profile, resolved.RawJson)
-            : null;
+        if (await ResolveProfileForRomAsync(fileName, rom, references) is not { } resolved) return null;
+        if (programPath is not null) ProgramChoices.RememberProfile(programPath, resolved.RawJson);
+        return (resolved.Profile, resolved.RawJson);
     }
+
+    /// <summary>The profile settled for a program when its layout was made, for a build that cannot profile it again; null when none is remembered.</summary>
+    internal static Func<string, byte[], Task<(RomProfile Profile, string Name)?>>? RememberedProfile(string programPath, string? storePath = null)
+        => ProgramChoices.ProfileJson(programPath, storePath) is { } json
+            ? (_, _) => Task.FromResult<(RomProfile Profile, string Name)?>((RomProfileJson.Deserialize(json)!, json))
+            : null;
 
     /// <summary>
     /// Saves a copy of the open layout bound to another program of its board: the board rebinds the
