@@ -114,8 +114,8 @@ public sealed record LibraryCard
 
     public DateTime? AddedUtc { get; init; }
 
-    /// <summary>Whether the machine came into the library after its folder was first scanned.</summary>
-    public bool IsRecent => AddedUtc is not null;
+    /// <summary>Whether the machine has been opened, which puts it on the recently played shelf.</summary>
+    public bool IsRecent => LastOpenedUtc is not null;
 
     public bool HasArchive { get; init; }
 

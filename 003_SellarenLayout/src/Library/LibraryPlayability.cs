@@ -11,18 +11,18 @@ namespace Sellaren.Layout.Library;
 public static class LibraryPlayability
 {
     /// <summary>
-    /// Whether a game opens at all: a .gam needs a known board, anything else a board that builds starters.
+    /// Whether a game opens at all: a .gam needs a board that builds starters for its system, anything else a known board.
     /// </summary>
     public static bool Opens(LibraryEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
 
-        // A .gam with no BoardKey never opens. Other kinds need a board for their system that
-        // builds starters, and no board means false.
+        // A .gam needs a board for its system that builds starters, and no board means false.
+        // Other kinds with no BoardKey never open.
         return entry.Kind switch
         {
-            LibraryEntryKind.Gam => entry.BoardKey is { } boardKey && BoardSets.IsKnown(boardKey),
-            _ => ProgramLayouts.BoardForGamSystem(entry.System) is { BuildsStarters: true }
+            LibraryEntryKind.Gam => ProgramLayouts.BoardForGamSystem(entry.System) is { BuildsStarters: true },
+            _ => entry.BoardKey is { } boardKey && BoardSets.IsKnown(boardKey)
         };
     }
 
@@ -61,17 +61,17 @@ public static class LibraryPlayability
         _ => "Not tested"
     };
 
-    /// <summary>The board a game opens on, upper-cased: the entry's own board for a .gam, otherwise its system or the default board.</summary>
+    /// <summary>The board a game opens on, upper-cased: a .gam's system or the default board, otherwise the entry's own board.</summary>
     public static string TechLabel(LibraryEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
 
-        // A .gam without a BoardKey gives null. Other kinds with no System use the default board,
-        // or null when there is none.
+        // A .gam with no System uses the default board, or null when there is none. Other kinds
+        // without a BoardKey give null.
         return entry.Kind switch
         {
-            LibraryEntryKind.Gam => entry.BoardKey?.ToUpperInvariant(),
-            _ => entry.System?.ToUpperInvariant() ?? ProgramLayouts.BoardForGamSystem(null)?.BoardKey.ToUpperInvariant()
+            LibraryEntryKind.Gam => entry.System?.ToUpperInvariant() ?? ProgramLayouts.BoardForGamSystem(null)?.BoardKey.ToUpperInvariant(),
+            _ => entry.BoardKey?.ToUpperInvariant()
         };
     }
 }
