@@ -77,8 +77,8 @@ public sealed partial class MainWindow
             StatusText.Text = $"A linked cabinet keeps at least {linked.MinStations} stations.";
             return;
         }
-        // Seats count from the master at 0, so the last one is the station added last.
-        int seat = linked.Seats(bundle).Count - 1;
+        // Seats are numbered from the master at 1, so the last one is the station added last.
+        int seat = linked.Seats(bundle).Count;
         if (!await ConfirmDialogAsync(
             "Remove a station?",
             "The cabinet's last station is taken off. The change is written to "

@@ -128,7 +128,7 @@ public interface ILinkedLayouts
     LayoutBundle AddStation(LayoutBundle bundle);
 
     /// <summary>
-    /// seat counts from the host at 0, as in Seats and SuggestSeating. Consult CanRemoveStation
+    /// seat counts from the host at 1, as in Seats. Consult CanRemoveStation
     /// first, as AddStation is preceded by CanAddStation.
     /// </summary>
     LayoutBundle RemoveStation(LayoutBundle bundle, int seat);
