@@ -160,7 +160,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         catch { return new EditorSettings(); }
     }
 
-    private void SaveSettings()
+    private void SaveSettings(bool keepDiskPrompts = true)
     {
         // An arcade child and a pending settings import both skip the write entirely, so nothing
         // in memory reaches the file while either holds.
@@ -174,8 +174,9 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             var dir = Path.GetDirectoryName(path);
             if (dir != null) Directory.CreateDirectory(dir);
 
-            // Heal may add ids only; re-read so another window's addition survives the write.
-            var onDisk = LoadSettings();
+            // Heal may add ids only; re-read so another window's addition survives the write (a
+            // factory reset keeps none).
+            var onDisk = keepDiskPrompts ? LoadSettings() : new EditorSettings();
             // ??= gives the merge a list to add to. The union compares ids case-insensitively, so
             // an id already held in another case is not added twice. An id removed only in memory
             // comes back from disk.

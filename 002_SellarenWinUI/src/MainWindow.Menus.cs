@@ -88,7 +88,7 @@ public sealed partial class MainWindow
         };
         if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) return;
         _settings = new EditorSettings();
-        SaveSettings();
+        SaveSettings(keepDiskPrompts: false);
         if (_currentFilePath is { } path)
         {
             RelaunchWith(path);
