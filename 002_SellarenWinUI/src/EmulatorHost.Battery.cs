@@ -258,7 +258,7 @@ public abstract partial class EmulatorHost
     /// <returns>A problem to show, or null when the machine stepped back.</returns>
     public string? RewindToGame(int gamesAgo)
     {
-        lock (SyncRoot) return Wiring.States?.RewindToGame(gamesAgo) ?? "This machine keeps no games to step back to.";
+        lock (SyncRoot) return Wiring.States is { } states ? states.RewindToGame(gamesAgo) : "This machine keeps no games to step back to.";
     }
 
     #endregion

@@ -54,6 +54,7 @@ public sealed partial class MainWindow
         Closed += OnWindowClosed;
 
         StartupTimeline.Process.Mark("machine start");
+        StartPacDrive();
         _host.Start();
         StartClubStations();
         if (IsArcadeGeorgeRequested()) SetGeorge(true);

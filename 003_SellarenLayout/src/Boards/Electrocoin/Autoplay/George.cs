@@ -38,6 +38,7 @@ public sealed class George : IAutoplay
     private CabinetButton? _held;
     private long _releaseAtMs;
     private long _nextActionMs;
+    private long? _startDueMs;
     private long _lastGameMs;
     private bool _wasSpinning;
     private int _lastBank;
@@ -166,7 +167,8 @@ public sealed class George : IAutoplay
         }
         if (watch.StartPrompted || Credit > 0)
         {
-            Press(CabinetButton.Start, now + (StartJitterMaxMs > 0 ? _random.NextInt64(StartJitterMaxMs + 1) : 0), "starting a game");
+            _startDueMs ??= now + (StartJitterMaxMs > 0 ? _random.NextInt64(StartJitterMaxMs + 1) : 0);
+            Press(CabinetButton.Start, _startDueMs.Value, "starting a game");
         }
     }
 
@@ -230,6 +232,7 @@ public sealed class George : IAutoplay
             return;
         }
         _machine.PressButton(button);
+        _startDueMs = null;
         _held = button;
         _releaseAtMs = _machine.ElapsedMs + PressMs;
         _nextActionMs = _releaseAtMs + PressMs;
