@@ -80,7 +80,6 @@ public abstract partial class EmulatorHost : IDisposable
         {
             _mixer = new MachineSoundMixer(SampleRate, wiring.AudioChannels, 1f, enabled: true);
             _director = new MachineSoundDirector(_mixer, MachineSoundBank.ForRate(SampleRate));
-            CoinRefused = _director.NotifyCoinRefused;
         }
         _session = new CabinetSession(boot.Board, Heard(wiring), _audio, coldStart: !boot.Restored);
         _session.CoinRefused += () => CoinRefused?.Invoke();
@@ -100,7 +99,7 @@ public abstract partial class EmulatorHost : IDisposable
                 var count = read(buffer);
                 if (count <= 0) return count;
                 if (!_soundEnabled) buffer[..count].Clear();
-                else _mixer?.MixInto(buffer[..count]);
+                _mixer?.MixInto(buffer[..count]);
                 return count;
             },
         };
@@ -484,22 +483,6 @@ public abstract partial class EmulatorHost : IDisposable
     public bool InsertMoney(ButtonElement element)
     {
         lock (SyncRoot) return _session.InsertMoney(element);
-    }
-
-    /// <summary>Inserts the first coin the machine takes; false where it takes none.</summary>
-    public bool InsertCoin()
-    {
-        lock (SyncRoot)
-        {
-            var coins = TakenCoins ?? Enum.GetValues<CoinDenomination>().Where(coin => Wiring.CoinPence(coin) is not null).ToList();
-            return coins.Count > 0 && _session.InsertCoin(coins[0]);
-        }
-    }
-
-    /// <summary>Inserts the smallest note there is.</summary>
-    public bool InsertNote()
-    {
-        lock (SyncRoot) return _session.InsertNote(Enum.GetValues<NoteDenomination>().Min());
     }
 
     /// <summary>Rolls the trackball, where the machine has one.</summary>

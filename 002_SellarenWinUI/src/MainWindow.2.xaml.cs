@@ -164,11 +164,11 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         {
             // The final true subscribes even after the button has marked the press handled itself,
             // so the coin goes in on press rather than waiting for Click.
-            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertCoin()), true);
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertMoney(element)), true);
         }
         else if (isNoteSlot)
         {
-            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertNote()), true);
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertMoney(element)), true);
         }
         else if (element.Toggle)
         {

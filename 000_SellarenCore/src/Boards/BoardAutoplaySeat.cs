@@ -21,12 +21,15 @@ public sealed class BoardAutoplaySeat<T> : IAutoplay, IAutoplayAccountSource whe
     public string Status => Limited ? $"Stopped after {GamesPlayed} games" : Player.Status;
     public IAutoplayAccount? Account => Player as IAutoplayAccount;
 
-    private bool Limited => StopAfterGames is { } limit && GamesPlayed >= limit;
+    /// <summary>The player's games when it was last engaged; the limit counts from there.</summary>
+    private int _gamesAtEngage;
+
+    private bool Limited => StopAfterGames is { } limit && GamesPlayed - _gamesAtEngage >= limit;
 
     public void Engage()
     {
-        // A seat already at its limit stays let go.
-        if (!Limited) Player.Engage();
+        Player.Engage();
+        _gamesAtEngage = GamesPlayed;
     }
 
     public void Disengage() => Player.Disengage();
