@@ -35,9 +35,8 @@ public static class SoakRunner
         var started = DateTime.UtcNow;
         george.Engage();
 
-        while (meters.GamesPlayed < config.TargetSpins)
+        while (meters.GamesPlayed < config.TargetSpins && !ct.IsCancellationRequested)
         {
-            ct.ThrowIfCancellationRequested();
             long winningsBefore = meters.WinningsTenP;
             machine.Run(sliceCycles);
             george.Tick();
