@@ -162,17 +162,17 @@ internal sealed class ReelPainter : IElementPainter
         double fraction,
         ReelBands bands)
     {
-        bool vertical = reel.Orientation == ReelOrientation.Vertical;
+        bool horizontal = reel.Orientation == ReelOrientation.Horizontal;
 
         // SymbolsInView sets how many cells share the window along the strip's axis; each cell
         // spans the whole window across it.
         double along = Math.Max(1d, reel.SymbolsInView);
-        float width = vertical ? (float)(local.Width / along) : local.Width;
-        float height = vertical ? local.Height : (float)(local.Height / along);
-        float cell = vertical ? width : height;
+        float width = horizontal ? (float)(local.Width / along) : local.Width;
+        float height = horizontal ? local.Height : (float)(local.Height / along);
+        float cell = horizontal ? width : height;
 
         // The centre cell sits in the middle of the window along the strip's axis.
-        float shift = (((vertical ? local.Width : local.Height) - cell) / 2f);
+        float shift = (((horizontal ? local.Width : local.Height) - cell) / 2f);
 
         // Example: 3 symbols in view gives ceil(1.5) + 2 = 4 extra bands each side, so 9 cells are
         // drawn.
@@ -211,7 +211,7 @@ internal sealed class ReelPainter : IElementPainter
             // Example: a 300 px window with 100 px cells gives a shift of 100, so the centre slot
             // starts at 100 px plus the scroll.
             float offset = shift + (half - slot) * cell + shiftPx;
-            RectangleF target = vertical
+            RectangleF target = horizontal
                 ? new RectangleF(local.X + offset, local.Y, width, height)
                 : new RectangleF(local.X, local.Y + offset, width, height);
 
