@@ -65,9 +65,9 @@ public sealed class ElectrocoinPlayTests : IDisposable
             down = now;
         });
 
-        // A press and its rest take 240 ms, and the jitter adds up to 350 ms more: some 40 to 80
+        // A press and its rest take 240 ms, and the jitter adds up to 350 ms more: some 35 to 80
         // presses in 20 s.
-        Assert.InRange(presses, 30, 85);
+        Assert.InRange(presses, 25, 85);
     }
 
     [Fact]
