@@ -260,6 +260,7 @@ public sealed partial class KeyMappingWindow : Window
                     StatusText.Text = $"{KeyChordInput.DescribeChord(key, mods)} is reserved by SELLAREN.";
                     CancelCapture();
                     return;
+                case KeyChordCaptureOutcome.Conflict:
                 case KeyChordCaptureOutcome.Ready:
                     // Capture ends before the confirm dialog is awaited, so a key pressed while
                     // the dialog is open stops at the capturing check.

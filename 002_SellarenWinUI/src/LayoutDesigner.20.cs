@@ -182,11 +182,11 @@ internal sealed partial class LayoutDesigner
         var oldToNew = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var copied = new List<LayoutElement>(sourceElements.Count);
 
-        string? RemapAsset(string designerRelative)
+        string? RemapAsset(string? designerRelative)
         {
             // A null result leaves the caller to decide; the reel theme falls back to the original
-            // value.
-            if (!source.Assets.TryGetValue(designerRelative, out byte[]? bytes)) return null;
+            // value. An unset picture stays unset.
+            if (designerRelative is null || !source.Assets.TryGetValue(designerRelative, out byte[]? bytes)) return null;
             string packageRelative = designerRelative;
             if (oldToNew.TryGetValue(packageRelative, out string? existingNew)) return existingNew;
 

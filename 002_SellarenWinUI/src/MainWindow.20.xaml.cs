@@ -981,6 +981,9 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost, global::Mi
         case 246:
             target.As<MenuFlyoutItem>().Click += this.OnMenuFileExit;
             break;
+        case 247:
+            target.As<MenuFlyoutItem>().Click += this.OnMenuDevSpoilers;
+            break;
         }
         // This flag is set on every call, whether or not the id matched a case. Reaching this line
         // says nothing about which element arrived.

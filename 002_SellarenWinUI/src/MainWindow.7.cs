@@ -32,7 +32,8 @@ public sealed partial class MainWindow
             StatusText.Text = "This board has no device catalogue, so there are no devices to fit.";
             return;
         }
-        FitmentEditor editor = new(catalogue, BuildCurrentManifest(), null);
+        LayoutBundle loaded = NodeBundle(_active, null);
+        FitmentEditor editor = new(catalogue, BuildCurrentManifest(), BoardSets.HasRunnableProgram(loaded) ? BoardSets.Load(loaded) : null);
         // The id is kept rather than the object, because each Rebuild reads the devices again. It
         // is null when there are no devices, and the page then shows a prompt.
         string? selected = editor.Devices.FirstOrDefault()?.Id;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Sellaren.Cabinet;
 
@@ -74,12 +75,22 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Tells the window, on its own thread, when a node's autoplay stops itself on a limit, and
-    /// puts a program its board edited into the layout.</summary>
+    /// puts a program or a section its board edited into the layout.</summary>
     private void AttachAutoplayStops(EmulatorHost host)
     {
         host.AutoplayStoppedOnGameLimit += () => OnGeorgeStoppedOnSpinLimit(host, "games");
         host.AutoplayStoppedOnDrift += () => OnGeorgeStoppedOnDrift(host);
         host.BoardProgramEdited += edit => DispatcherQueue.TryEnqueue(async () => await ApplyBoardProgramEditAsync(edit));
         host.BoardProfileEdited += edit => DispatcherQueue.TryEnqueue(() => ApplyBoardProfileEdit(edit));
+        host.BoardSectionEdited += edit => DispatcherQueue.TryEnqueue(() => ApplyBoardSectionEdit(edit));
+    }
+
+    /// <summary>Puts a board window's section into the working layout under its key, as an undoable step.</summary>
+    private void ApplyBoardSectionEdit(BoardSectionEdit edit)
+    {
+        var before = ConfigurationSnapshot.Take(this);
+        _workingManifest = _workingManifest with { ExtensionData = new Dictionary<string, JsonElement>(
+            _workingManifest.ExtensionData ?? new Dictionary<string, JsonElement>(), StringComparer.Ordinal) { [edit.Key] = edit.Json } };
+        PushAction(new ConfigurationAction(this, before, ConfigurationSnapshot.Take(this)));
     }
 }

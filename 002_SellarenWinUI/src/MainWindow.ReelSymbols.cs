@@ -165,7 +165,7 @@ partial class MainWindow
 
     button.IsEnabled = stored;
 
-    button.Click += async (_, _) => await ImportReelBandAsync(key, title);
+    button.Click += async (_, _) => await PrepareReelSymbolsAsync(key, title);
 
     return button;
   }

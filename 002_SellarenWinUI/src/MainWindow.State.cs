@@ -51,7 +51,7 @@ public sealed partial class MainWindow
     private bool _settingsImportPending;
     private bool _windowRestoreDone;
     private bool _saveOnExitPromptOpen;
-    private bool _snapToGuides;
+    private bool _snapToGuides { get => _designer.SnapToGuides; set => _designer.SnapToGuides = value; }
     private bool _simulateLowCash;
     private double _menuBarNaturalWidth;
     private double _titleGlyphNaturalWidth;

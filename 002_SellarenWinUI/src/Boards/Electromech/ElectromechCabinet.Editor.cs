@@ -26,13 +26,12 @@ internal sealed partial class ElectromechCabinet
     /// <summary>Hands the window an edited circuit, with the profile re-addressed from the circuit it replaces.</summary>
     private bool PutIntoLayout(byte[] netlist)
     {
-        var before = _netlist ?? _set.Netlist;
         _netlist = netlist;
-        _host.RaiseBoardProgramEdited(new BoardProgramEdit(netlist, (profileJson, after) =>
+        _host.RaiseBoardProgramEdited(new BoardProgramEdit(netlist, (profileJson, displaced) =>
         {
             var profile = ElectromechBoardSet.ReadProfile(profileJson)
                 ?? throw new InvalidOperationException("The layout carries no electromech profile to re-address.");
-            return ElectromechBoardSet.ProfileJson(ElectromechProfileRebind.Rebind(profile, before, after), _set.Name);
+            return ElectromechBoardSet.ProfileJson(ElectromechProfileRebind.Rebind(profile, displaced, netlist), _set.Name);
         }, "The circuit"));
         return true;
     }
