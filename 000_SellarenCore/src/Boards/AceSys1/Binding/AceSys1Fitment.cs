@@ -10,7 +10,7 @@ public static class AceSys1Fitment
 
     /// <summary>Reel <paramref name="index"/>, of <paramref name="steps"/> steps a turn.</summary>
     public static DeviceSpec Reel(int index, int steps)
-        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("reelUnit", ("unit", AceSys1Connections.ReelUnits[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("stepDirection", ("unit", AceSys1Connections.ReelUnits[Math.Clamp(index, 0, 3)])));
 
     /// <summary>A lockout tube, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Tube(int tube = 0, int pence = 10)
@@ -21,12 +21,12 @@ public static class AceSys1Fitment
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", AceSys1Connections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", AceSys1Connections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("strobed", ("drives", "ic24b")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("muxedDigits", ("data", "ic24a")));
 
     /// <summary>What a configuration fits: its reels, its tubes, its coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(AceSys1Configuration configuration)

@@ -13,17 +13,17 @@ public static class AceVideoFitment
 
     /// <summary>Payout tube <paramref name="tube"/>, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Tube(int tube, int pence)
-        => BoardDevices.Hopper($"tube{tube}", pence, Timing, DeviceConnection.Of("motor", ("motor", AceVideoConnections.Tubes[Math.Clamp(tube, 0, 2)])));
+        => BoardDevices.Hopper($"tube{tube}", pence, Timing, DeviceConnection.Of("tube", ("motor", AceVideoConnections.Tubes[Math.Clamp(tube, 0, 2)])));
 
     /// <summary>The coin mech, one line a coin; a value on several lines is wired by its first.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.DistinctBy(c => c.Pence).Select(c => ($"lines.{c.Pence}", AceVideoConnections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("parallelLines", [.. list.DistinctBy(c => c.Pence).Select(c => ($"lines.{c.Pence}", AceVideoConnections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 32, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 32, DeviceConnection.Of("latched", ("drives", "a000")));
 
     /// <summary>What a configuration fits: its tubes, its coin mech and its lamps.</summary>
     public static BoardFitment Default(AceVideoConfiguration configuration)

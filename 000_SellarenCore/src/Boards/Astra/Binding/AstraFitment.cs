@@ -25,25 +25,25 @@ public static class AstraFitment
     public static byte CodedCoinMask(int code) => (byte)(code & 0x1F);
 
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd, int position, int steps)
-        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coilPort",
             ("coils", AstraConnections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", AstraConnections.ReelOptos[Math.Clamp(index, 0, 5)])));
 
     /// <summary>A hopper driven by <paramref name="motor"/> and counted by <paramref name="opto"/>.</summary>
     public static DeviceSpec Hopper(string id, string motor, string opto, int pence)
-        => BoardDevices.Hopper(id, pence, HopperTiming, DeviceConnection.Of("hopper", ("motor", motor), ("opto", opto)));
+        => BoardDevices.Hopper(id, pence, HopperTiming, DeviceConnection.Of("parallel", ("motor", motor), ("opto", opto)));
 
     /// <summary>The muxed coin mech, each coin setting its lines for <paramref name="pulseMs"/> milliseconds.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(int Pence, byte Lines)> coins, int pulseMs)
     {
         var spec = BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(2, c.Lines), c.Pence)), Timing,
-            DeviceConnection.Of("muxedLines", [.. coins.Select(c => ($"lines.{c.Pence}", AstraConnections.CoinPoint(c.Lines)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", AstraConnections.CoinPoint(c.Lines)))]));
         var mech = (Sellaren.Core.Devices.CoinMechs.CoinMechSettings)spec.Settings;
         return spec with { Settings = mech with { PresenceUnits = Math.Max(1, Timing.Units(pulseMs)) } };
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("fpga", ("fpga", "fpga.lamps")));
 
-    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 16, DeviceConnection.Of("digits", ("drive", "digits")));
+    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 16, DeviceConnection.Of("muxedDigits", ("data", "fpga.digits")));
 
     /// <summary>
     /// What a configuration fits: its reels, hoppers paying <paramref name="hopperPence"/> (one of

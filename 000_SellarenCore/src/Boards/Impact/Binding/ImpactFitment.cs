@@ -15,19 +15,19 @@ public static class ImpactFitment
     public static IReadOnlyList<int> HopperPence { get; } = [100, 20];
 
     public static DeviceSpec Reel(int index, int steps, int indexStart, int indexEnd, int position)
-        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coilPort",
             ("coils", ImpactConnections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", ImpactConnections.ReelOptos[Math.Clamp(index, 0, 5)])));
 
     public static DeviceSpec Hopper(int hopper, int pence)
-        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("hopper",
+        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("ppiHopper",
             ("motor", ImpactConnections.HopperMotors[Math.Clamp(hopper, 0, 1)]), ("opto", ImpactConnections.HopperOptos[Math.Clamp(hopper, 0, 1)])));
 
     /// <summary>The coin mech, one line a coin.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(int Bit, int Pence)> coins)
         => BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(2, c.Bit), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. coins.Select(c => ($"lines.{c.Pence}", ImpactConnections.CoinPoint(c.Bit)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", ImpactConnections.CoinPoint(c.Bit)))]));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("multiplexed", ("strobes", "strobes")));
 
     /// <summary>What a configuration fits: its reels, its hoppers, its coin mech and its lamps.</summary>
     public static BoardFitment Default(ImpactConfiguration configuration)

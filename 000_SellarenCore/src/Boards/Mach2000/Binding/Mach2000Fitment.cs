@@ -9,7 +9,7 @@ public static class Mach2000Fitment
     public static DeviceTiming Timing { get; } = new(4_000_000, 4_000);
 
     public static DeviceSpec Reel(int index, int steps)
-        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("reelUnit", ("unit", Mach2000Connections.ReelUnits[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("reelController", ("unit", Mach2000Connections.ReelUnits[Math.Clamp(index, 0, 3)])));
 
     public static DeviceSpec Slide(int slide, int pence)
         => BoardDevices.Hopper($"slide{slide}", pence, Timing, DeviceConnection.Of("slide", ("motor", Mach2000Connections.Slides[Math.Clamp(slide, 0, 3)])));
@@ -18,12 +18,12 @@ public static class Mach2000Fitment
     public static DeviceSpec CoinMech(IReadOnlyList<(byte Line, int Pence)> coins, long pulseCycles)
     {
         var spec = BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. coins.Select(c => ($"lines.{c.Pence}", Mach2000Connections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", Mach2000Connections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
         var mech = (Sellaren.Core.Devices.CoinMechs.CoinMechSettings)spec.Settings;
         return spec with { Settings = mech with { PresenceUnits = Math.Max(1, pulseCycles / Timing.QuantumCycles) } };
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("latched", ("drives", "drives")));
 
     /// <summary>What a configuration fits: its reels, its slides, its coin mech and its lamps.</summary>
     public static BoardFitment Default(Mach2000Configuration configuration)

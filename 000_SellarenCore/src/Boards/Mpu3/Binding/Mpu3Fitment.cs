@@ -9,7 +9,7 @@ public static class Mpu3Fitment
     public static DeviceTiming Timing { get; } = new(1_000_000, 1_000);
 
     public static DeviceSpec Reel(int index)
-        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, 0, DeviceConnection.Of("fourLine", ("coils", Mpu3Connections.ReelLines[Math.Clamp(index, 0, 3)]), ("index", Mpu3Connections.ReelOptos[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, 0, DeviceConnection.Of("linePair", ("coils", Mpu3Connections.ReelLines[Math.Clamp(index, 0, 3)]), ("index", Mpu3Connections.ReelOptos[Math.Clamp(index, 0, 3)])));
 
     public static DeviceSpec Slide(int triac, int pence)
         => BoardDevices.Hopper($"slide{triac}", pence, Timing, DeviceConnection.Of("slide", ("motor", Mpu3Connections.Triacs[Math.Clamp(triac, 0, 7)])));
@@ -19,12 +19,12 @@ public static class Mpu3Fitment
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Input(c.Input), c.Pence)), Timing,
-            DeviceConnection.Of("inputs", [.. list.Select(c => ($"lines.{c.Pence}", Mpu3Connections.InputPoint(c.Input)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Mpu3Connections.InputPoint(c.Input)))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("strobed", ("drive", "ic4.pb")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("muxedDigits", ("data", "ic4.pa")));
 
     /// <summary>What a configuration fits: its reels, its slides, its coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(Mpu3Configuration configuration)

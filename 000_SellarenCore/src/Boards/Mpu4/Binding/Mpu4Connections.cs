@@ -20,13 +20,13 @@ public static class Mpu4Connections
     }
 
     /// <summary>The point of the AUX2 lines <paramref name="lines"/> sets.</summary>
-    public static string Aux2Point(byte lines) => "aux2$" + lines.ToString("X2", CultureInfo.InvariantCulture);
+    public static string Aux2Point(byte lines) => "aux2:0x" + lines.ToString("X2", CultureInfo.InvariantCulture);
 
     /// <summary>The AUX2 lines a point names, as a mask; false for a point that is not one.</summary>
     public static bool TryParseAux2(string? point, out byte lines)
     {
         lines = 0;
-        return point is { Length: 7 } && point.StartsWith("aux2$", StringComparison.Ordinal)
-            && byte.TryParse(point.AsSpan(5), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out lines) && lines != 0;
+        return point is { Length: 9 } && point.StartsWith("aux2:0x", StringComparison.Ordinal)
+            && byte.TryParse(point.AsSpan(7), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out lines) && lines != 0;
     }
 }

@@ -12,16 +12,16 @@ public static class Mpu4Fitment
     public const int Aux2Port = 8;
 
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
-        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort",
             ("coils", Mpu4Connections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", Mpu4Connections.ReelOptos[Math.Clamp(index, 0, 5)])));
 
     /// <summary>The hopper, driven on <paramref name="motor"/> and tested on <paramref name="test"/>.</summary>
     public static DeviceSpec Hopper(Mpu4HopperMotor motor, Mpu4HopperTestLine test, int pence = 100, int? opto = null)
     {
-        var points = new List<(string, string)> { ("motor", motor.ToString().ToLowerInvariant()) };
+        var points = new List<(string, string)> { ("motor", motor switch { Mpu4HopperMotor.Meter5 => "meterLine5", Mpu4HopperMotor.Ic4Cb2 => "ic4.cb2", Mpu4HopperMotor.Meter7 => "meterLine7", _ => "triac1" }) };
         if (test != Mpu4HopperTestLine.None) points.Add(("test", test.ToString().ToLowerInvariant()));
         if (opto is { } input) points.Add(("opto", Mpu4Connections.SwitchPoint(input)));
-        return BoardDevices.Hopper("hopper", pence, Timing, DeviceConnection.Of("hopper", [.. points]));
+        return BoardDevices.Hopper("hopper", pence, Timing, DeviceConnection.Of("parallel", [.. points]));
     }
 
     /// <summary>The coin mech: each coin setting its AUX2 pattern, or, on a parallel mech, its lines one by one.</summary>
@@ -29,17 +29,14 @@ public static class Mpu4Fitment
     {
         var list = coins.Where(c => c.Pence > 0 && c.Aux2 != 0).ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (parallel ? BoardDevices.Mask(Aux2Port, c.Aux2) : new PortBit(Aux2Port, c.Aux2), c.Pence)), Timing,
-            DeviceConnection.Of(parallel ? "parallel" : "aux2", [.. list.Select(c => ($"lines.{c.Pence}", Mpu4Connections.Aux2Point(c.Aux2)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Mpu4Connections.Aux2Point(c.Aux2)))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("strobed", ("low", "ic3.pa"), ("high", "ic3.pb")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("muxedDigits", ("data", "ic4.pa")));
 
-    /// <summary>The stock coins: 10p, 20p, 50p and £1 on AUX2 bits 0 to 3.</summary>
-    public static IReadOnlyList<(int Pence, byte Aux2)> StandardCoins { get; } = [(10, 0x01), (20, 0x02), (50, 0x04), (100, 0x08)];
-
-    /// <summary>What a configuration fits: its reels, its hopper where it has one, the stock coin mech, lamps and LEDs.</summary>
+    /// <summary>What a configuration fits: its reels, its hopper where it has one, lamps and LEDs; the coin mech is the profile's, added by its catalogue.</summary>
     public static BoardFitment Default(Mpu4Configuration configuration)
     {
         ArgumentNullException.ThrowIfNull(configuration);
@@ -51,7 +48,6 @@ public static class Mpu4Fitment
         }
         if (configuration.HopperCoinPence is { } pence)
             devices.Add(Hopper(configuration.HopperMotor, configuration.HopperTestLine, pence, configuration.HopperOptoSwitch));
-        devices.Add(CoinMech(StandardCoins, false));
         devices.Add(Lamps());
         devices.Add(Leds());
         return new BoardFitment(devices);

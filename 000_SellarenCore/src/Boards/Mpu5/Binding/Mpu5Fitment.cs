@@ -16,16 +16,16 @@ public static class Mpu5Fitment
 
     /// <summary>A hopper driven by <paramref name="motor"/> and counted by <paramref name="opto"/>.</summary>
     public static DeviceSpec Hopper(string id, string motor, string opto, int pence)
-        => BoardDevices.Hopper(id, pence, Timing, DeviceConnection.Of("hopper", ("motor", motor), ("opto", opto)));
+        => BoardDevices.Hopper(id, pence, Timing, DeviceConnection.Of("parallel", ("motor", motor), ("opto", opto)));
 
     /// <summary>The coin mech, each coin setting its code on the door inputs.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(int Pence, byte Code)> coins)
         => BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(DoorPort, c.Code), c.Pence)), Timing,
-            DeviceConnection.Of("doorCodes", [.. coins.Select(c => ($"lines.{c.Pence}", Mpu5Connections.DoorPoint(c.Code)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", Mpu5Connections.DoorPoint(c.Code)))]));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("asic", ("asic", "asic.f1"), ("nodes", "barbus.mux5")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("strobed", ("asic", "asic.f1"), ("nodes", "barbus.mux5")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("muxedDigits", ("data", "asic.f3")));
 
     /// <summary>What a configuration fits: a hopper of <paramref name="hopperPence"/>, a second of <paramref name="secondHopperPence"/> on a twin, the coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(Mpu5Configuration configuration, int hopperPence, int secondHopperPence)

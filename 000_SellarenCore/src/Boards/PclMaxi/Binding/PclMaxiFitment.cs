@@ -9,11 +9,11 @@ public static class PclMaxiFitment
     public static DeviceTiming Timing { get; } = new(1_000_000, 1_000);
 
     public static DeviceSpec Reel(int index, int position)
-        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, position, DeviceConnection.Of("port", ("port", PclMaxiConnections.ReelPorts[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, position, DeviceConnection.Of("coilPort", ("coils", PclMaxiConnections.ReelPorts[Math.Clamp(index, 0, 3)])));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lampRows", ("drives", "rows")));
 
-    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("digits", ("drive", "digits")));
+    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("bcdDigits", ("latches", "units1C18tens1C20")));
 
     /// <summary>What a configuration fits: its reels, lamps and digits.</summary>
     public static BoardFitment Default(PclMaxiConfiguration configuration)

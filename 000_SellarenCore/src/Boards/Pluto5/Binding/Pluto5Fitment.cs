@@ -13,20 +13,20 @@ public static class Pluto5Fitment
 
     /// <summary>Reel <paramref name="programIndex"/>, whose opto sees <paramref name="count"/> steps from <paramref name="strip"/>.</summary>
     public static DeviceSpec Reel(int programIndex, int strip, int count, bool inverted, int position = 0)
-        => BoardDevices.Reel($"reel{programIndex + 1}", 96, strip, strip + Math.Max(1, count) - 1, position, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{programIndex + 1}", 96, strip, strip + Math.Max(1, count) - 1, position, DeviceConnection.Of("coilPort",
             ("coils", Pluto5Connections.ReelCoils[Math.Clamp(programIndex, 0, 5)]), ("index", Pluto5Connections.ReelOptos[Math.Clamp(programIndex, 0, 5)])), inverted: inverted);
 
     public static DeviceSpec Hopper(int coinPence)
-        => BoardDevices.Hopper("hopper", coinPence, Timing, DeviceConnection.Of("hopper", ("motor", "hopper")));
+        => BoardDevices.Hopper("hopper", coinPence, Timing, DeviceConnection.Of("parallel", ("motor", "out4a.5"), ("opto", "in44.4")));
 
     /// <summary>The stock coin mech, on the coin column's lines.</summary>
     public static DeviceSpec CoinMech()
         => BoardDevices.CoinMech("coins", StandardCoins.Select(c => (BoardDevices.Line(3, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. StandardCoins.Select(c => ($"lines.{c.Pence}", $"coin{c.Line}"))]));
+            DeviceConnection.Of("coinValidator", ("lines", "a1-a5")));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("multiplexed", ("matrix", "fpga.80")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("muxedDigits", ("data", "fpga.82")));
 
     /// <summary>What a configuration fits: its reels, a hopper of <paramref name="hopperCoinPence"/>, the coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(Pluto5Configuration configuration, int hopperCoinPence)

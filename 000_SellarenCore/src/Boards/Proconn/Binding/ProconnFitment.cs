@@ -14,16 +14,16 @@ public static class ProconnFitment
             ("coils", ProconnConnections.ReelDrives[Math.Clamp(index, 0, 5)]), ("index", ProconnConnections.ReelOptos[Math.Clamp(index, 0, 5)])), halfStep: halfSteps > 0);
 
     public static DeviceSpec Hopper(int pence)
-        => BoardDevices.Hopper("hopper", pence, Timing, DeviceConnection.Of("hopper", ("motor", ProconnConnections.Pio4PortA[0])));
+        => BoardDevices.Hopper("hopper", pence, Timing, DeviceConnection.Of("parallel", ("motor", ProconnConnections.Pio4PortA[0])));
 
     /// <summary>The coin mech, one code a coin, read on PIO 3 port B.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(byte Code, int Pence)> coins)
         => BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(3, c.Code), c.Pence)), Timing,
-            DeviceConnection.Of("coinCodes", [.. coins.Select(c => ($"lines.{c.Pence}", ProconnConnections.CoinPoint(c.Code)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", ProconnConnections.CoinPoint(c.Code)))]));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("strobed", ("drives", "pio5")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("muxedDigits", ("data", "pio4.pb")));
 
     /// <summary>What a configuration fits: its reels, its hopper, its coin mech, lamps and display.</summary>
     public static BoardFitment Default(ProconnConfiguration configuration)

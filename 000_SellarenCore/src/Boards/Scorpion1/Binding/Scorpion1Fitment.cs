@@ -13,7 +13,7 @@ public static class Scorpion1Fitment
 
     /// <summary>Reel <paramref name="index"/>.</summary>
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
-        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coils", ("coils", Scorpion1Connections.ReelCoils[index]), ("index", Scorpion1Connections.ReelOptos[index])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort", ("coils", Scorpion1Connections.ReelCoils[index]), ("index", Scorpion1Connections.ReelOptos[index])));
 
     /// <summary>The payout slide on triac <paramref name="triac"/>, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Slide(int triac, int pence)
@@ -24,11 +24,11 @@ public static class Scorpion1Fitment
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(0, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", Scorpion1Connections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Scorpion1Connections.CoinPoint(c.Line)))]));
     }
 
     /// <summary>The lamps.</summary>
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("multiplexed", ("muxes", "mux1+mux2")));
 
     /// <summary>What a configuration fits: its reels, its payouts, its coin mech and its lamps.</summary>
     public static BoardFitment Default(Scorpion1Configuration configuration)

@@ -12,21 +12,21 @@ public static class Scorpion2Fitment
     public static IReadOnlyList<int> StandardCoinsPence { get; } = [10, 20, 50, 100];
 
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
-        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort",
             ("coils", Scorpion2Connections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", Scorpion2Connections.ReelOptos[Math.Clamp(index, 0, 5)])));
 
     /// <summary>Payout slide <paramref name="slide"/>, with its coin sensor where it has one.</summary>
     public static DeviceSpec Slide(int slide, int pence, int sensorInput)
         => BoardDevices.Hopper($"slide{slide}", pence, Timing, sensorInput >= 0
-            ? DeviceConnection.Of("slide", ("motor", Scorpion2Connections.Slides[Math.Clamp(slide, 0, 7)]), ("sensor", Scorpion2Connections.InputPoint(sensorInput)))
+            ? DeviceConnection.Of("slide", ("motor", Scorpion2Connections.Slides[Math.Clamp(slide, 0, 7)]), ("opto", Scorpion2Connections.InputPoint(sensorInput)))
             : DeviceConnection.Of("slide", ("motor", Scorpion2Connections.Slides[Math.Clamp(slide, 0, 7)])));
 
     /// <summary>The coin mech: coin <c>n</c> on coin line <c>n</c>.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<int> coinsPence)
         => BoardDevices.CoinMech("coins", coinsPence.Select((pence, line) => (BoardDevices.Line(2, line), pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. coinsPence.Select((pence, line) => ($"lines.{pence}", Scorpion2Connections.CoinPoint(line)))]));
+            DeviceConnection.Of("parallelLines", [.. coinsPence.Select((pence, line) => ($"lines.{pence}", Scorpion2Connections.CoinPoint(line)))]));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("latched", ("latches", "$2300-$231F")));
 
     /// <summary>What a configuration fits: its reels, its slides, its coin mech and its lamps.</summary>
     public static BoardFitment Default(Scorpion2Configuration configuration)

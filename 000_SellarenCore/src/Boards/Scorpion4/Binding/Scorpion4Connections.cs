@@ -3,8 +3,8 @@ namespace Sellaren.Core.Boards.Scorpion4.Binding;
 /// <summary>The names of a Scorpion 4 board's connection points: reel coils and optos and the coin lines of I/O $240.</summary>
 public static class Scorpion4Connections
 {
-    public static IReadOnlyList<string> ReelCoils { get; } = BoardDevices.Points("reel", 8);
-    public static IReadOnlyList<string> ReelOptos { get; } = BoardDevices.Points("opto", 8);
+    public static IReadOnlyList<string> ReelCoils { get; } = BoardDevices.Points("reel", 6);
+    public static IReadOnlyList<string> ReelOptos { get; } = BoardDevices.Points("opto", 6);
 
     /// <summary>Coin line <paramref name="line"/>'s point.</summary>
     public static string CoinPoint(int line) => "coin" + line.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -12,28 +12,28 @@ public static class Scorpion4Fitment
     public const int CoinPort = 12;
 
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd, int position, int steps, bool inverted = false)
-        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coils",
-            ("coils", Scorpion4Connections.ReelCoils[Math.Clamp(index, 0, 7)]), ("index", Scorpion4Connections.ReelOptos[Math.Clamp(index, 0, 7)])), inverted: inverted);
+        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coilPort",
+            ("coils", Scorpion4Connections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", Scorpion4Connections.ReelOptos[Math.Clamp(index, 0, 5)])), inverted: inverted);
 
     /// <summary>Parallel hopper <paramref name="hopper"/>, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Hopper(int hopper, int pence)
-        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("parallel", ("motor", $"hopper{hopper + 1}")));
+        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("parallel", ("motor", $"io300.hopper{hopper + 1}"), ("opto", $"io241.bit{hopper}")));
 
     /// <summary>A ccTalk pay unit, paying coins of <paramref name="pence"/>; the second unit where <paramref name="second"/>.</summary>
     public static DeviceSpec PayUnit(int pence, bool second)
-        => BoardDevices.Hopper(second ? "payUnit2" : "payUnit", pence, Timing, DeviceConnection.Of("ccTalk", ("address", second ? "4" : "3")));
+        => BoardDevices.Hopper(second ? "payUnit2" : "payUnit", pence, Timing, DeviceConnection.Of("ccTalk", ("bus", second ? "duart1.b:4" : "duart1.b:3")));
 
     /// <summary>The coin mech: each coin on its own line of port <see cref="CoinPort"/>.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(int line, int pence)> coins)
     {
         var list = coins.Where(c => c.pence > 0).ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(CoinPort, c.line), c.pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.pence}", Scorpion4Connections.CoinPoint(c.line)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.pence}", Scorpion4Connections.CoinPoint(c.line)))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("rows", ("rows", "io.000-1f0")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 16, DeviceConnection.Of("digitRows", ("data", "io.1000-11f0")));
 
     /// <summary>What a configuration fits: its reels, its hoppers or pay units, its coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(Scorpion4Configuration configuration)

@@ -10,12 +10,12 @@ public static class Scorpion5Fitment
 
     /// <summary>Reel <paramref name="index"/>, whose opto sees the steps from <paramref name="indexStart"/> to <paramref name="indexEnd"/>, of <paramref name="steps"/> teeth a turn.</summary>
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd, int position, double steps, bool inverted = false)
-        => BoardDevices.Reel($"reel{index + 1}", (int)Math.Round(steps), indexStart, indexEnd, position, DeviceConnection.Of("coils",
-            ("coils", Scorpion5Connections.ReelCoils[Math.Clamp(index, 0, 7)]), ("index", Scorpion5Connections.ReelOptos[Math.Clamp(index, 0, 7)])), inverted: inverted);
+        => BoardDevices.Reel($"reel{index + 1}", (int)Math.Round(steps), indexStart, indexEnd, position, DeviceConnection.Of("coilPort",
+            ("coils", Scorpion5Connections.ReelCoils[Math.Clamp(index, 0, 3)]), ("index", Scorpion5Connections.ReelOptos[Math.Clamp(index, 0, 3)])), inverted: inverted);
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("games16", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("latched", ("rows", "$20000-$201F0")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 32, DeviceConnection.Of("games16", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 32, DeviceConnection.Of("ledRows", ("rows", "$10000-$101F0")));
 
     /// <summary>What a configuration fits: its reels, lamps and LEDs.</summary>
     public static BoardFitment Default(Scorpion5Configuration configuration)

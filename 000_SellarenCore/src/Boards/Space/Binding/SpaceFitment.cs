@@ -9,22 +9,22 @@ public static class SpaceFitment
     public static DeviceTiming Timing { get; } = new(4_000_000, 4_000);
 
     public static DeviceSpec Reel(int index, int steps)
-        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("unit", ("unit", SpaceConnections.ReelUnits[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, 0, DeviceConnection.Of("reelController", ("unit", SpaceConnections.ReelUnits[Math.Clamp(index, 0, 3)])));
 
     public static DeviceSpec Tube(int tube, int pence)
-        => BoardDevices.Hopper($"tube{tube}", pence, Timing, DeviceConnection.Of("motor", ("motor", SpaceConnections.Tubes[Math.Clamp(tube, 0, 3)])));
+        => BoardDevices.Hopper($"tube{tube}", pence, Timing, DeviceConnection.Of("tube", ("motor", SpaceConnections.Tubes[Math.Clamp(tube, 0, 3)])));
 
     /// <summary>The coin mech, one line a coin, on port 4.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
-        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(4, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", SpaceConnections.CoinPoint(c.Line)))]));
+        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Mask(4, c.Line), c.Pence)), Timing,
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", SpaceConnections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("latched", ("drives", "drives")));
 
-    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("leds", ("drive", "leds")));
+    public static DeviceSpec Leds() => BoardDevices.Digits("leds", 8, DeviceConnection.Of("ramDigits", ("data", "ram1fc0")));
 
     /// <summary>What a configuration fits: its reels, its tubes, its coin mech, lamps and LEDs.</summary>
     public static BoardFitment Default(SpaceConfiguration configuration)

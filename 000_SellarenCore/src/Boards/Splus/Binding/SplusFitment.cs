@@ -9,19 +9,19 @@ public static class SplusFitment
     public static DeviceTiming Timing { get; } = new(10_000_000, 10_000);
 
     public static DeviceSpec Reel(int index, int steps, int position)
-        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, position, DeviceConnection.Of("step", ("step", SplusConnections.ReelLines[Math.Clamp(index, 0, 4)])));
+        => BoardDevices.Reel($"reel{index + 1}", steps, 0, 0, position, DeviceConnection.Of("stepLine", ("step", SplusConnections.ReelLines[Math.Clamp(index, 0, 4)])));
 
     public static DeviceSpec Hopper(int hopper, int pence = 100)
-        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("hopper", ("motor", $"hopper{hopper + 1}")));
+        => BoardDevices.Hopper($"hopper{hopper + 1}", pence, Timing, DeviceConnection.Of("chainHopper", ("motor", "chain13and28"), ("opto", "in1b4")));
 
     /// <summary>The coin acceptor, taking coins of <paramref name="coinPence"/>.</summary>
     public static DeviceSpec CoinMech(int coinPence)
-        => BoardDevices.CoinMech("coins", [(new PortBit(0, 0x01), coinPence)], Timing, DeviceConnection.Of("coinIn", ("lines.coin", "coinIn")));
+        => BoardDevices.CoinMech("coins", [(new PortBit(0, 0x01), coinPence)], Timing, DeviceConnection.Of("coinOptics", ($"lines.{coinPence}", "coin")));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("chainLamps", ("drives", "chain")));
 
     public static DeviceSpec Digits(int bank)
-        => BoardDevices.Digits($"digits{bank}", 8, DeviceConnection.Of("strobe", ("strobe", SplusConnections.DigitBanks[Math.Clamp(bank, 0, 3)])));
+        => BoardDevices.Digits($"digits{bank}", 8, DeviceConnection.Of("digitStrobe", ("strobe", SplusConnections.DigitBanks[Math.Clamp(bank, 0, 3)])));
 
     /// <summary>What a configuration fits: its reels, its hopper, its coin acceptor, lamps and digits.</summary>
     public static BoardFitment Default(SplusConfiguration configuration)

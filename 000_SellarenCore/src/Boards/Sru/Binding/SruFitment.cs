@@ -9,20 +9,21 @@ public static class SruFitment
     public static DeviceTiming Timing { get; } = new(3_000_000, 3_000);
 
     public static DeviceSpec Reel(int index, int position)
-        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, position, DeviceConnection.Of("coils", ("coils", SruConnections.ReelCoils[Math.Clamp(index, 0, 2)]), ("index", SruConnections.ReelOptos[Math.Clamp(index, 0, 2)])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, 0, 2, position, DeviceConnection.Of("coilPort", ("coils", SruConnections.ReelCoils[Math.Clamp(index, 0, 2)]), ("index", SruConnections.ReelOptos[Math.Clamp(index, 0, 2)])));
 
     /// <summary>The coin mech, one input a coin.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(int Input, int Pence)> coins)
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Input(c.Input), c.Pence)), Timing,
-            DeviceConnection.Of("inputs", [.. list.Select(c => ($"lines.{c.Pence}", SruConnections.InputPoint(c.Input)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", SruConnections.InputPoint(c.Input)))]));
     }
 
     /// <summary>The lamps, with the extra bank where the game drives it.</summary>
-    public static DeviceSpec Lamps(bool extra) => BoardDevices.Lamps("lamps", extra ? 64 : 32, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps(bool extra) => BoardDevices.Lamps("lamps", extra ? 64 : 32, extra
+        ? DeviceConnection.Of("latched", ("outputs", "cru.10-37"), ("extension", "cru.40-4f")) : DeviceConnection.Of("latched", ("outputs", "cru.10-37")));
 
-    public static DeviceSpec Display() => BoardDevices.Digits("display", 6, DeviceConnection.Of("display", ("drive", "display")));
+    public static DeviceSpec Display() => BoardDevices.Digits("display", 6, DeviceConnection.Of("bcdDigits", ("data", "cru.display")));
 
     /// <summary>What a configuration fits: its reels, its coin mech, lamps and display.</summary>
     public static BoardFitment Default(SruConfiguration configuration)

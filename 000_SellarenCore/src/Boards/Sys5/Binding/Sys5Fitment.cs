@@ -15,18 +15,18 @@ public static class Sys5Fitment
     public static IReadOnlyList<int> TubePence { get; } = [20, 100];
 
     public static DeviceSpec Reel(int index, int steps, int indexStart, int indexEnd, int position)
-        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("coils",
+        => BoardDevices.Reel($"reel{index + 1}", steps, indexStart, indexEnd, position, DeviceConnection.Of("codePort",
             ("coils", Sys5Connections.ReelCoils[Math.Clamp(index, 0, 5)]), ("index", Sys5Connections.ReelOptos[Math.Clamp(index, 0, 5)])), halfStep: true);
 
     public static DeviceSpec Tube(int triac, int pence)
-        => BoardDevices.Hopper($"tube{triac}", pence, Timing, DeviceConnection.Of("hopper", ("motor", Sys5Connections.Triacs[Math.Clamp(triac, 0, 7)])));
+        => BoardDevices.Hopper($"tube{triac}", pence, Timing, DeviceConnection.Of("triac", ("motor", Sys5Connections.Triacs[Math.Clamp(triac, 0, 7)])));
 
     /// <summary>The coin mech, one line a coin.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(int Bit, int Pence)> coins)
         => BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(2, c.Bit), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. coins.Select(c => ($"lines.{c.Pence}", Sys5Connections.CoinPoint(c.Bit)))]));
+            DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", Sys5Connections.CoinPoint(c.Bit)))]));
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("multiplexed", ("mux", "mux")));
 
     /// <summary>What a configuration fits, with the stock payout tubes.</summary>
     public static BoardFitment Default(Sys5Configuration configuration) => Default(configuration, TubePence);

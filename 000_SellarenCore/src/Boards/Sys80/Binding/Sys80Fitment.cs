@@ -9,19 +9,19 @@ public static class Sys80Fitment
     public static DeviceTiming Timing { get; } = new(3_000_000, 3_000);
 
     public static DeviceSpec Reel(int index, int steps, int indexFirst, int indexLast, int position = 0)
-        => BoardDevices.Reel($"reel{index + 1}", steps, indexFirst, indexLast, position, DeviceConnection.Of("coils", ("coils", Sys80Connections.ReelCoils[Math.Clamp(index, 0, 3)]), ("index", Sys80Connections.ReelOptos[Math.Clamp(index, 0, 3)])));
+        => BoardDevices.Reel($"reel{index + 1}", steps, indexFirst, indexLast, position, DeviceConnection.Of("coilPort", ("coils", Sys80Connections.ReelCoils[Math.Clamp(index, 0, 3)]), ("index", Sys80Connections.ReelOptos[Math.Clamp(index, 0, 3)])));
 
     /// <summary>The coin mech, one input a coin.</summary>
     public static DeviceSpec CoinMech(IEnumerable<(int Input, int Pence)> coins)
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Input(c.Input), c.Pence)), Timing,
-            DeviceConnection.Of("inputs", [.. list.Select(c => ($"lines.{c.Pence}", Sys80Connections.InputPoint(c.Input)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Sys80Connections.InputPoint(c.Input)))]));
     }
 
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("latched", ("outputs", "cru.lamps")));
 
-    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("digits", ("drive", "digits")));
+    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("digitLatches", ("data", "cru.digits")));
 
     /// <summary>What a configuration fits: its reels, its coin mech, lamps and digits.</summary>
     public static BoardFitment Default(Sys80Configuration configuration)

@@ -13,7 +13,7 @@ public static class Sys83Fitment
 
     /// <summary>Reel <paramref name="index"/>.</summary>
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
-        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coils", ("coils", Sys83Connections.ReelCoils[index]), ("index", Sys83Connections.ReelOptos[index])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort", ("coils", Sys83Connections.ReelCoils[index]), ("index", Sys83Connections.ReelOptos[index])));
 
     /// <summary>The payout slide on triac <paramref name="triac"/>, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Slide(int triac, int pence)
@@ -24,14 +24,14 @@ public static class Sys83Fitment
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(0, c.Line), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", Sys83Connections.CoinPoint(c.Line)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Sys83Connections.CoinPoint(c.Line)))]));
     }
 
     /// <summary>The lamps.</summary>
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("latches", ("latches", "lampLatches")));
 
     /// <summary>The digit display.</summary>
-    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("digits", ("drive", "digits")));
+    public static DeviceSpec Digits() => BoardDevices.Digits("digits", 8, DeviceConnection.Of("digitLatches", ("data", "bcdDigits")));
 
     /// <summary>What a configuration fits: its reels, its payouts, its coin mech and its lamps.</summary>
     public static BoardFitment Default(Sys83Configuration configuration)

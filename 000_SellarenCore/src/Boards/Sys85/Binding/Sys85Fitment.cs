@@ -13,7 +13,7 @@ public static class Sys85Fitment
 
     /// <summary>Reel <paramref name="index"/>.</summary>
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
-        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coils", ("coils", Sys85Connections.ReelCoils[index]), ("index", Sys85Connections.ReelOptos[index])));
+        => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort", ("coils", Sys85Connections.ReelCoils[index]), ("index", Sys85Connections.ReelOptos[index])));
 
     /// <summary>The payout slide on triac <paramref name="triac"/>, paying coins of <paramref name="pence"/>.</summary>
     public static DeviceSpec Slide(int triac, int pence)
@@ -24,11 +24,11 @@ public static class Sys85Fitment
     {
         var list = coins.ToArray();
         return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(0, c.Input), c.Pence)), Timing,
-            DeviceConnection.Of("coinLines", [.. list.Select(c => ($"lines.{c.Pence}", Sys85Connections.CoinPoint(c.Input)))]));
+            DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", Sys85Connections.CoinPoint(c.Input)))]));
     }
 
     /// <summary>The lamps.</summary>
-    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("lamps", ("drive", "lamps")));
+    public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 64, DeviceConnection.Of("displayRam", ("display", "i8279")));
 
     /// <summary>What a configuration fits: its reels, its payouts, its coin mech and its lamps.</summary>
     public static BoardFitment Default(Sys85Configuration configuration)
