@@ -1,5 +1,7 @@
+using System.Reflection;
 using Sellaren.Cabinet;
 using Sellaren.Core.Money;
+using Sellaren.Core.Sound;
 using Sellaren.Layout;
 using Sellaren.Layout.Boards.Mpu2;
 using Sellaren.Layout.Bundles;
@@ -45,6 +47,27 @@ public sealed class HostTests : IDisposable
         File.WriteAllBytes(Battery, image);
         return image;
     }
+
+    /// <summary>A starter whose profile lets autoplay play: the battery's first byte holds the credit in
+    /// 10p units; a game is 10p, started on input 4.</summary>
+    private LayoutBundle AutoplayBundle()
+    {
+        var bundle = Bundle();
+        var set = Mpu2BoardSet.Load(bundle);
+        bundle.ProfileJson = Mpu2BoardSet.ProfileJson(set.Profile with
+        {
+            Autoplay = new Mpu2AutoplayProfile
+            {
+                Credit = [0], Bank = [], CellBytes = 1, CreditUnitPence = 10,
+                Start = 4, Holds = [], Coins = [new(1, 10)], PriceOfPlay = 10,
+            },
+        }, set.Name);
+        return bundle;
+    }
+
+    /// <summary>The mixer the host plays its mechanical noises through.</summary>
+    private static MachineSoundMixer Mixer(EmulatorHost host) =>
+        (MachineSoundMixer)typeof(EmulatorHost).GetField("_mixer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
 
     [Fact]
     public void RunsPausesResetsAndClearsRam()
@@ -120,18 +143,7 @@ public sealed class HostTests : IDisposable
     public void AutoplayPressesStartAndCountsTheGamesItsCreditBuys()
     {
         SeedBattery();
-        var bundle = Bundle();
-        var set = Mpu2BoardSet.Load(bundle);
-        // The battery's first byte holds the credit in 10p units; a game is 10p, started on input 4.
-        bundle.ProfileJson = Mpu2BoardSet.ProfileJson(set.Profile with
-        {
-            Autoplay = new Mpu2AutoplayProfile
-            {
-                Credit = [0], Bank = [], CellBytes = 1, CreditUnitPence = 10,
-                Start = 4, Holds = [], Coins = [new(1, 10)], PriceOfPlay = 10,
-            },
-        }, set.Name);
-        using var host = Open(bundle);
+        using var host = Open(AutoplayBundle());
 
         Assert.True(host.AutoplayCertified);
         host.EngageAutoplay();
@@ -146,5 +158,57 @@ public sealed class HostTests : IDisposable
         Assert.True(host.CaptureMeterState().GamesPlayed > 0);
         host.DisengageAutoplay();
         Assert.False(host.AutoplayEngaged);
+    }
+
+    [Fact]
+    public void AnAutoplaySeatStoppedOnItsLimitPlaysItsLimitAgainWhenEngagedAgain()
+    {
+        using var host = Open(AutoplayBundle());
+        ((Sellaren.Core.Boards.Mpu2.Mpu2Board)host.Board).Ram[0] = 1;
+        host.ApplyBoardSettings(new EditorSettings { StopAutoplayAfterGames = true, AutoplayGameLimit = 2 });
+
+        foreach (var session in new[] { 2, 4 })
+        {
+            host.EngageAutoplay();
+            Assert.True(host.AutoplayEngaged);
+            for (var pass = 0; pass < 500 && host.AutoplayEngaged; pass++) host.RunPass();
+            Assert.False(host.AutoplayEngaged);
+            Assert.Equal(session, host.CaptureMeterState().GamesPlayed);
+        }
+    }
+
+    [Fact]
+    public void ARefusedCoinSoundsOnce()
+    {
+        using var host = Open();
+        host.PublishFrame();
+
+        // The starter's mech takes 10p and 50p; a pound coin comes back.
+        Assert.False(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.Pound }));
+        host.RunPass();
+        host.PublishFrame();
+
+        Assert.Equal(1, Mixer(host).VoicesStarted);
+    }
+
+    [Fact]
+    public void ANoiseMovesOnWhileTheSoundIsOffAndIsNotReplayedWhenItComesBack()
+    {
+        using var host = Open();
+        host.PublishFrame();
+        Assert.True(host.InsertMoney(new ButtonElement { Coin = CoinDenomination.FiftyPence }));
+        host.RunPass();
+        host.PublishFrame();
+        var mixer = Mixer(host);
+        Assert.Equal(1, mixer.VoicesStarted);
+
+        host.SoundEnabled = false;
+        for (var pass = 0; pass < 300; pass++) host.RunPass();
+        host.SoundEnabled = true;
+        for (var pass = 0; pass < 50; pass++) host.RunPass();
+
+        // The coin's noise ran out while nothing was heard; no half of it plays afterwards.
+        Assert.True(mixer.BuffersSuppressed > 0);
+        Assert.Equal(0, mixer.BuffersMixed);
     }
 }

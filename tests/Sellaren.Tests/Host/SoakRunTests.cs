@@ -9,17 +9,23 @@ namespace Sellaren.Tests.Host;
 
 /// <summary>
 /// The soak dialog's Sniff run beneath its dispatcher: the machine BuildSoakMachine makes, played
-/// by SoakRunner, and the report pair written from the result.
+/// by SoakRunner, and the report pair written from the result; Stop hands back what it has played.
 /// </summary>
 public class SoakRunTests
 {
-    [Fact]
-    public void ShortSoakReportsItsFiguresAndWritesTheReportPair()
+    /// <summary>The machine the soak dialog builds for a made-up program, and the program's SHA.</summary>
+    private static (Machine Machine, string Sha) SoakMachine()
     {
         var rom = ElectrocoinBoardTests.Rom(0x11);
         var sha = ElectrocoinBoardTests.Sha(rom);
         var profile = RomProfileJson.Deserialize(ElectrocoinBoardTests.ProfileJson(sha))!;
-        var machine = ElectrocoinBoardSet.FromRom("Soak", rom, null, profile).CreateMachine(ElectrocoinBoardOptions.Seeded(1));
+        return (ElectrocoinBoardSet.FromRom("Soak", rom, null, profile).CreateMachine(ElectrocoinBoardOptions.Seeded(1)), sha);
+    }
+
+    [Fact]
+    public void ShortSoakReportsItsFiguresAndWritesTheReportPair()
+    {
+        var (machine, sha) = SoakMachine();
         machine.DipSwitches.LoadByte(0x08);
         var seen = new List<SoakProgress>();
 
@@ -42,5 +48,18 @@ public class SoakRunTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public void AStoppedSoakHandsBackItsPartialResult()
+    {
+        var (machine, sha) = SoakMachine();
+        using var stop = new CancellationTokenSource();
+        stop.Cancel();
+
+        var result = SoakRunner.Run(machine, sha, new SoakConfig { TargetSpins = 3, Seed = 1 }, null, stop.Token);
+
+        Assert.Equal((0, 3, sha), (result.Spins, result.TargetSpins, result.RomSha));
+        Assert.Empty(result.Failures);
     }
 }

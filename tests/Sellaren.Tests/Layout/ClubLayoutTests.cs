@@ -1,4 +1,5 @@
 using Sellaren.Layout;
+using Sellaren.Layout.Linked;
 using Xunit;
 
 namespace Sellaren.Tests.Layout;
@@ -43,5 +44,18 @@ public class ClubLayoutTests
             full = ClubAssembler.AddStation(full, assignPlayerDips: false);
         Assert.Equal(ClubAssembler.MaxPlayers, full.Nodes.Count);
         Assert.Throws<InvalidOperationException>(() => ClubAssembler.AddStation(full, false));
+    }
+
+    [Fact]
+    public void RemoveStationOnTheLastSeatTakesOffTheLastStation()
+    {
+        // The seat the window's Remove station passes: seats are numbered from the master at 1.
+        var club = ClubAssembler.Build(Cabinet("master", null), Cabinet("seat", null), playerCount: 2, assignPlayerDips: false);
+        var linked = LinkedLayouts.For(club)!;
+        var first = club.Nodes[0].Manifest.Id;
+
+        var fewer = linked.RemoveStation(club, linked.Seats(club).Count);
+
+        Assert.Equal([first], fewer.Nodes.Select(n => n.Manifest.Id));
     }
 }

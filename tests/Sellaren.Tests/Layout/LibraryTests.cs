@@ -111,4 +111,40 @@ public sealed class LibraryTests : IDisposable
         file.Position = 0;
         Assert.Throws<InvalidDataException>(() => LibraryExportFile.Read(file));
     }
+
+    [Fact]
+    public void TheRecentlyPlayedShelfHoldsTheMachineThatWasOpened()
+    {
+        var (_, bundle) = Library();
+        using var store = LibraryStore.Open(Path.Combine(_dir, "library.db"));
+        Scan(store);
+        store.RecordOpened(bundle, _now);
+        var cards = LibraryCards.Build(store.LoadEntries(), LibraryCardInputs.From(store));
+
+        var shelf = LibraryShelves.Recent;
+        var found = LibraryQuery.Parse(shelf.Query, LibraryVocabulary.From(cards), _now).Filter(cards, showArchive: false);
+        Assert.Equal(["Club Nudge \u00A3250"], LibraryShelves.Order(shelf, found).Select(c => c.Title));
+    }
+
+    [Fact]
+    public void ARomSetOpensByItsSystemAndABundleByItsBoard()
+    {
+        Library();
+        var odd = Path.Combine(Root, "Barcrest", "Odd", "odd.sellaren");
+        Directory.CreateDirectory(Path.GetDirectoryName(odd)!);
+        using (var file = File.Create(odd))
+        {
+            LayoutBundleWriter.Write(new LayoutBundle(new LayoutManifest { Id = "o", Name = "Odd", Board = "nosuchboard" }), file);
+        }
+        using var store = LibraryStore.Open(Path.Combine(_dir, "library.db"));
+        Scan(store);
+        var cards = LibraryCards.Build(store.LoadEntries(), LibraryCardInputs.From(store));
+
+        var cow = cards.Single(c => c.Title == "Cash Cow");
+        Assert.True(cow.Opens);
+        Assert.Equal(["MPU4"], cow.TechLabels);
+        var bundle = cards.Single(c => c.Title == "Odd");
+        Assert.False(bundle.Opens);
+        Assert.Equal(["NOSUCHBOARD"], bundle.TechLabels);
+    }
 }
