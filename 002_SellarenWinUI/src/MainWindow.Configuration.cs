@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Sellaren.Layout;
@@ -12,6 +13,15 @@ public sealed partial class MainWindow
         var action = new BoardProfileAction(this, edit, _document.ProfileJson ?? string.Empty);
         action.Redo();
         PushAction(action);
+    }
+
+    /// <summary>Puts a board window's section into the working layout under its key, as an undoable step.</summary>
+    private void ApplyBoardSectionEdit(BoardSectionEdit edit)
+    {
+        var before = ConfigurationSnapshot.Take(this);
+        _workingManifest = _workingManifest with { ExtensionData = new Dictionary<string, JsonElement>(
+            _workingManifest.ExtensionData ?? new Dictionary<string, JsonElement>(), StringComparer.Ordinal) { [edit.Key] = edit.Json } };
+        PushAction(new ConfigurationAction(this, before, ConfigurationSnapshot.Take(this)));
     }
 
     /// <summary>Offers to save the layout and reload it, so the machine is built from what changed; <paramref name="reason"/> says why.</summary>

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Sellaren.Cabinet;
 
@@ -83,14 +82,5 @@ public sealed partial class MainWindow
         host.BoardProgramEdited += edit => DispatcherQueue.TryEnqueue(async () => await ApplyBoardProgramEditAsync(edit));
         host.BoardProfileEdited += edit => DispatcherQueue.TryEnqueue(() => ApplyBoardProfileEdit(edit));
         host.BoardSectionEdited += edit => DispatcherQueue.TryEnqueue(() => ApplyBoardSectionEdit(edit));
-    }
-
-    /// <summary>Puts a board window's section into the working layout under its key, as an undoable step.</summary>
-    private void ApplyBoardSectionEdit(BoardSectionEdit edit)
-    {
-        var before = ConfigurationSnapshot.Take(this);
-        _workingManifest = _workingManifest with { ExtensionData = new Dictionary<string, JsonElement>(
-            _workingManifest.ExtensionData ?? new Dictionary<string, JsonElement>(), StringComparer.Ordinal) { [edit.Key] = edit.Json } };
-        PushAction(new ConfigurationAction(this, before, ConfigurationSnapshot.Take(this)));
     }
 }
