@@ -63,6 +63,10 @@ public class LaunchTests
             // The window asks about the first existing program image no board takes.
             Assert.Equal(unknown, OpenRouting.UnidentifiedProgramArgument(
                 [Path.Combine(root, "gone.bin"), layout, gam + ".txt", unknown], _ => null));
+            // MPU6 starts from its own images only; a .p1 or .hex goes on to identification.
+            Assert.Equal("mpu6", OpenRouting.StarterBoardFor(Path.Combine(root, "game.bin"))?.BoardKey);
+            Assert.NotEqual("mpu6", OpenRouting.StarterBoardFor(Path.Combine(root, "game.p1"))?.BoardKey);
+            Assert.NotEqual("mpu6", OpenRouting.StarterBoardFor(Path.Combine(root, "game.hex"))?.BoardKey);
         }
         finally
         {
