@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         return new ProgramLayoutContext(
             LayoutsFolder() ?? SellarenStorage.DataDirectory,
             RomsFolder() ?? LayoutsFolder() ?? SellarenStorage.DataDirectory,
-            askForProfile ? (name, rom) => ResolveStarterProfileAsync(programPath, name, rom) : null,
+            askForProfile ? (name, rom) => OnUiThreadAsync(() => ResolveStarterProfileAsync(programPath, name, rom)) : null,
             SuppliedFiles: supplied);
     }
 

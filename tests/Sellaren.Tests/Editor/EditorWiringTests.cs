@@ -138,4 +138,11 @@ public class EditorWiringTests
         Assert.Contains("set__workingManifest", apply);
         Assert.Contains("PushAction", apply);
     }
+
+    [Fact]
+    public void AStartersProfileQuestionsAreAskedOnTheWindowsThread()
+    {
+        // The starter build runs on the pool; the resolver ProgramContext hands it goes through OnUiThreadAsync.
+        Assert.Contains(Lambdas(typeof(MainWindow), "ProgramContext"), m => Calls(m).Contains("OnUiThreadAsync"));
+    }
 }
