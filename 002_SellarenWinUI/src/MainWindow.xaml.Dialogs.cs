@@ -168,7 +168,7 @@ public sealed partial class MainWindow
             // rounded, so 19.6 stops becomes 20.
             ReelBandCutRequest request = new(
                 bytes,
-                reel.Orientation == ReelOrientation.Vertical,
+                reel.Orientation == ReelOrientation.Horizontal,
                 reel.BandStart,
                 fit.IsChecked == true
                     ? ReelBandCutMode.FitToSymbols

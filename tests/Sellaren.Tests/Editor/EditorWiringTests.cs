@@ -145,4 +145,15 @@ public class EditorWiringTests
         // The starter build runs on the pool; the resolver ProgramContext hands it goes through OnUiThreadAsync.
         Assert.Contains(Lambdas(typeof(MainWindow), "ProgramContext"), m => Calls(m).Contains("OnUiThreadAsync"));
     }
+
+    [Fact]
+    public void TheBandCutAsksForRowsOnlyOfAHorizontalReel()
+    {
+        // PrepareReelSymbolsAsync's request takes Horizontal from reel.Orientation == ReelOrientation.Horizontal (1: ldc.i4.1).
+        var body = Nested(typeof(MainWindow)).Single(t => t.Name.Contains("<PrepareReelSymbolsAsync>")).GetMethod("MoveNext", Members)!;
+        var il = body.GetMethodBody()!.GetILAsByteArray()!;
+        var at = Enumerable.Range(0, il.Length - 5).Single(i => il[i] is 0x28 or 0x6F && il[i + 4] == 0x0A
+            && body.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1)) is { Name: "get_Orientation" });
+        Assert.Equal((int)ReelOrientation.Horizontal, il[at + 5] - 0x16);
+    }
 }
