@@ -152,10 +152,12 @@ public sealed partial class MainWindow
                 var machine = BuildSoakMachine(inputs.rom, owner._startupGamePageBRom, inputs.profile, seed, inputs.dipByte);
                 long before = seeds.Count * (long)target;
                 var label = $"seed {seed} of {AccurateSoakSeeds}";
-                seeds.Add(SoakRunner.Run(machine, inputs.sha, config, p => dq.TryEnqueue(() =>
+                var run = SoakRunner.Run(machine, inputs.sha, config, p => dq.TryEnqueue(() =>
                     UpdateAccurateRtpProgress(progress, statusText, new AccurateRtpProgress(
                         before + p.Spins, AccurateSoakSeeds * (long)target, $"{label}, {p.Spins:N0} spins, RTP {p.RtpPercent:0.0}%"))),
-                    inputs.ct));
+                    inputs.ct);
+                // A seed Stop cut short is left out: it neither counts nor reads as stalled.
+                if (run.Spins == target || !inputs.ct.IsCancellationRequested) seeds.Add(run);
             }
             var result = new AccurateRtpResult
             {
