@@ -20,7 +20,7 @@ public static class AceSys1Fitment
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
-        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
+        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Mask(0, c.Line), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", AceSys1Connections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 

@@ -19,7 +19,7 @@ public static class AceVideoFitment
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
-        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
+        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Mask(2, c.Line), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. list.DistinctBy(c => c.Pence).Select(c => ($"lines.{c.Pence}", AceVideoConnections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 

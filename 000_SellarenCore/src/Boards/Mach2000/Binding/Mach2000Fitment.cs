@@ -17,7 +17,7 @@ public static class Mach2000Fitment
     /// <summary>The coin mech, one line a coin, each coin signalled for <paramref name="pulseCycles"/> cycles.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(byte Line, int Pence)> coins, long pulseCycles)
     {
-        var spec = BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(2, c.Line), c.Pence)), Timing,
+        var spec = BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Mask(2, c.Line), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", Mach2000Connections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
         var mech = (Sellaren.Core.Devices.CoinMechs.CoinMechSettings)spec.Settings;
         return spec with { Settings = mech with { PresenceUnits = Math.Max(1, pulseCycles / Timing.QuantumCycles) } };

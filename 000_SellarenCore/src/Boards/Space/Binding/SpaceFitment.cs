@@ -18,7 +18,7 @@ public static class SpaceFitment
     public static DeviceSpec CoinMech(IEnumerable<(byte Line, int Pence)> coins)
     {
         var list = coins.ToArray();
-        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Line(4, c.Line), c.Pence)), Timing,
+        return BoardDevices.CoinMech("coins", list.Select(c => (BoardDevices.Mask(4, c.Line), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. list.Select(c => ($"lines.{c.Pence}", SpaceConnections.CoinPoint(System.Numerics.BitOperations.TrailingZeroCount(c.Line))))]));
     }
 
