@@ -52,7 +52,7 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
             DeviceKind.Hopper => [.. AceVideoConnections.Tubes.Select(
                 (name, i) => new ConnectionPoint("motor", name, ConnectionDirection.Output, $"Solenoid latch $A004 bit {i}"))],
             DeviceKind.CoinMech => [.. Enumerable.Range(0, 8).Select(
-                i => new ConnectionPoint("lines", AceVideoConnections.CoinPoint(i), ConnectionDirection.Input, $"IN{i} bit 2 (input {16 + i})"))],
+                i => new ConnectionPoint("lines", AceVideoConnections.CoinPoint(i), ConnectionDirection.Input, $"IN2 bit {i} (input {16 + i})"))],
             _ => [new ConnectionPoint("drives", "a000",
                 ConnectionDirection.Output, "The lamp latches at $A000 and $A001")],
         };
@@ -135,7 +135,7 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
             // Settings are read over the set's own default of that kind, or over the generic spec
             // when the defaults carry none.
             object settings = DeviceCatalogueSupport.ReadSettings(device, defaults.First(device.Kind) ?? GenericSpec(device.Kind), AceVideoFitment.Timing);
-            // Coin mechs are also wired point by point, each to bit 2 of the line it names.
+            // Coin mechs are also wired point by point, each to the bit of input byte 2 it names.
             if (settings is CoinMechSettings mech)
                 settings = DeviceCatalogueSupport.WireCoins(device, mech, connection, CoinLine);
             specs.Add(new DeviceSpec(device.Id, device.Kind, settings, connection));
@@ -143,10 +143,10 @@ public sealed class AceVideoDeviceCatalogue : IDeviceCatalogue
         return new BoardFitment(specs);
     }
 
-    /// <summary>The bit a coin mech's point names: bit 2 of its input line.</summary>
+    /// <summary>The bit a coin mech's point names: coin N is bit N of input byte 2 (input 16 + N).</summary>
     private static PortBit? CoinLine(string point)
         => AceVideoConnections.TryParseCoin(point, out var line)
-            ? new PortBit(line, 4)
+            ? new PortBit(2, (byte)(1 << line))
             : null;
 
     /// <summary>
