@@ -11,7 +11,7 @@ public sealed class SpaceBoard : StandInReelBoard<SpaceConfiguration>
         {
             ClockHz = 4_000_000,
             RamBytes = 8 * 1024,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
