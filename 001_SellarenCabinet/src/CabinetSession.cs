@@ -326,6 +326,8 @@ public sealed class CabinetSession
 		if (element.Coin is { } coin) return InsertCoin(coin);
 		if (element.CoinPence is { } pence) return InsertCoin(pence);
 		if (element.Note is { } note) return InsertNote(note);
+		// A coin slot with no value, such as a panel's COIN 1 to 3, is a switch: it closes its input as a press does.
+		if (element.NotePence is null && Wiring.ControlInput(element) is not null) return PressControl(element) && ReleaseControl(element);
 		// A note control with a value but no denomination counts as a refused note.
 		if (element.NotePence is not null) RefuseNote();
 		return false;
