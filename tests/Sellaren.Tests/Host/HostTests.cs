@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Sellaren.Tests.Host;
 
-/// <summary>The machine the window runs, over the starter layout the program builds for a small MPU2 program.</summary>
+/// <summary>The machine the window runs, over the starter layout the program builds for a small program (MPU2 unless a test names a board).</summary>
 public sealed class HostTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("sellaren-host-").FullName;
