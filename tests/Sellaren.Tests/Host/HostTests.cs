@@ -37,12 +37,12 @@ public sealed class HostTests : IDisposable
         return LayoutBundleReader.ReadFile(path);
     }
 
-    /// <summary>The host the window's MPU2 factory builds over a bundle.</summary>
-    private EmulatorHost Open(LayoutBundle? bundle = null)
+    /// <summary>The host the window builds over a bundle (the MPU2 starter unless given), on a battery of its board's own.</summary>
+    private BoardHost Open(LayoutBundle? bundle = null)
     {
         bundle ??= Bundle();
-        var set = Mpu2BoardSet.Load(bundle);
-        return BoardHost.Create(new CabinetHostRequest { Bundle = bundle, BatteryPath = Battery }, set, [.. set.ProgramRom.SelectMany(f => f)]);
+        return BoardHost.Create(new CabinetHostRequest { Bundle = bundle, BatteryPath = Path.Combine(_dir, $"battery-{bundle.Manifest.Board}.nvram") },
+            BoardSets.Load(bundle), bundle.Roms.Values.First());
     }
 
     /// <summary>A battery image of the board's size with every byte set, for the board to start on.</summary>
@@ -71,11 +71,6 @@ public sealed class HostTests : IDisposable
         }, set.Name);
         return bundle;
     }
-
-    /// <summary>The host the window builds over any board's bundle, on a battery of that board's own.</summary>
-    private BoardHost OpenBoard(LayoutBundle bundle) =>
-        BoardHost.Create(new CabinetHostRequest { Bundle = bundle, BatteryPath = Path.Combine(_dir, bundle.Manifest.Board + ".nvram") },
-            BoardSets.Load(bundle), bundle.Roms.Values.First());
 
     /// <summary>The inputs a board reads closed.</summary>
     private static HashSet<int> Closed(IBoard board) =>
@@ -151,7 +146,7 @@ public sealed class HostTests : IDisposable
             }
             foreach (var each in bundles)
             {
-                using var host = OpenBoard(each);
+                using var host = Open(each);
                 var coins = each.Manifest.Elements.OfType<ButtonElement>().Where(b => b.Coin is not null).ToList();
                 Assert.NotEmpty(coins);
                 foreach (var coin in coins)
@@ -181,7 +176,7 @@ public sealed class HostTests : IDisposable
     public void PclMaxisCoinSlotsCloseTheSwitchesItsPanelGivesThem()
     {
         var bundle = Bundle("pclmaxi", 0x10000);
-        using var host = OpenBoard(bundle);
+        using var host = Open(bundle);
         // Key and click both put a coin slot's money in: COIN 1-3's is the switch the panel gives it.
         var slots = bundle.Manifest.Elements.OfType<ButtonElement>().Where(CabinetRenderHelpers.IsCoinSlot).ToList();
         Assert.All(slots, slot => Assert.True(host.InsertMoney(slot), slot.Name));
