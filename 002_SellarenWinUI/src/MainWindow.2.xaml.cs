@@ -160,45 +160,39 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         }
         button.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.None;
         CabinetRenderHelpers.RememberElement(button, element);
+        var scope = new PlayerButtonScope { owner = owner, element = element, button = button, borderLit = borderLit, borderDim = borderDim, window = this };
         if (isCoinSlot)
         {
             // The final true subscribes even after the button has marked the press handled itself,
             // so the coin goes in on press rather than waiting for Click.
-            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertMoney(element)), true);
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(scope.OnSlotPressed), true);
         }
         else if (isNoteSlot)
         {
-            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.InsertMoney(element)), true);
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(scope.OnNoteSlotPressed), true);
         }
         else if (element.Toggle)
         {
-            // Toggle state lives only in this closure and starts from ClosedAtPowerOn; every click
-            // flips it and sends Press, whichever way it flips.
+            // Toggle state lives in its ToggleButtonScope and starts from ClosedAtPowerOn; every
+            // click flips it and sets the control's switch to it.
             bool on = element.ClosedAtPowerOn;
             Brush lit = HexColor.Brush(element.LitColour, DefaultLampOn);
             Brush dim = HexColor.Brush(element.DimColour, DefaultLampOff);
             button.Background = on ? lit : dim;
             button.BorderBrush = on ? borderLit : borderDim;
             button.BorderThickness = new Thickness(on ? 2 : 1);
-            button.Click += (_, _) =>
-            {
-                on = !on;
-                button.Background = on ? lit : dim;
-                button.BorderBrush = on ? borderLit : borderDim;
-                button.BorderThickness = new Thickness(on ? 2 : 1);
-                owner?.Press(element.Button);
-            };
+            button.Click += new ToggleButtonScope { on = on, lit = (SolidColorBrush)lit, dim = (SolidColorBrush)dim, parent = scope }.OnClick;
         }
         else
         {
-            button.Click += (_, _) => owner?.Press(element.Button);
-            // A plain button sends Hold on press, Release on release and Press on Click, so the
-            // machine sees both the held state and the completed press.
-            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => owner?.Hold(element.Button)), true);
-            button.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler((_, _) => owner?.Release(element.Button)), true);
+            button.Click += scope.OnClick;
+            // A plain button presses its control on pointer press and releases it on release; a
+            // Click the pointer did not make is a whole press.
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(scope.OnPressed), true);
+            button.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(scope.OnReleased), true);
             // Capture loss also releases, so a pointer that leaves without a release event does
             // not leave the button held.
-            button.PointerCaptureLost += (_, _) => owner?.Release(element.Button);
+            button.PointerCaptureLost += scope.OnCaptureLost;
         }
 
         CabinetEffects.GlowHandle? buttonGlow = null;
@@ -289,8 +283,8 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         }
         else if (!isCoinSlot && element.Button == CabinetButton.Cancel && BoardHasCancelLamp)
         {
-            var lit = HexColor.Brush(element.LitColour, DefaultLampOn);
-            var dim = HexColor.Brush(element.DimColour, DefaultLampOff);
+            Brush lit = HexColor.Brush(element.LitColour, DefaultLampOn);
+            Brush dim = HexColor.Brush(element.DimColour, DefaultLampOff);
             // Null makes the first frame always paint; later frames repaint only when the cancel
             // lamp changes.
             bool? last = null;
