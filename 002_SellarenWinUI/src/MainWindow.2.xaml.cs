@@ -283,8 +283,8 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         }
         else if (!isCoinSlot && element.Button == CabinetButton.Cancel && BoardHasCancelLamp)
         {
-            Brush lit = HexColor.Brush(element.LitColour, DefaultLampOn);
-            Brush dim = HexColor.Brush(element.DimColour, DefaultLampOff);
+            var lit = HexColor.Brush(element.LitColour, DefaultLampOn);
+            var dim = HexColor.Brush(element.DimColour, DefaultLampOff);
             // Null makes the first frame always paint; later frames repaint only when the cancel
             // lamp changes.
             bool? last = null;
