@@ -10,7 +10,7 @@ public sealed class Ace100Board : StandInReelBoard<Ace100Configuration>
         {
             ClockHz = 1_000_000,
             RamBytes = 256,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Wiring == Ace100Wiring.Five ? 3 : 4,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

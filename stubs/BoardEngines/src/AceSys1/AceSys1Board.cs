@@ -11,7 +11,7 @@ public sealed class AceSys1Board : StandInReelBoard<AceSys1Configuration>
         {
             ClockHz = 2_500_000,
             RamBytes = 2048,
-            SwitchColumns = 4,
+            SwitchColumns = 7,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

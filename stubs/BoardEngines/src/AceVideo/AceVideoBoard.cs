@@ -11,7 +11,7 @@ public sealed class AceVideoBoard : StandInReelBoard<AceVideoConfiguration>
         {
             ClockHz = 4_000_000,
             RamBytes = 256,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = 0,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -11,7 +11,7 @@ public sealed class AstraBoard : StandInReelBoard<AstraConfiguration>
         {
             ClockHz = 16_777_216,
             RamBytes = 65536,
-            SwitchColumns = 8,
+            SwitchColumns = 12,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

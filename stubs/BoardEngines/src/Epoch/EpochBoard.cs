@@ -10,7 +10,7 @@ public sealed class EpochBoard : StandInReelBoard<EpochConfiguration>
         {
             ClockHz = 12_000_000,
             RamBytes = 0x10000,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

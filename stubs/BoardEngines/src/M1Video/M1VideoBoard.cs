@@ -10,7 +10,7 @@ public sealed class M1VideoBoard : StandInReelBoard<M1VideoConfiguration>
         {
             ClockHz = 8_000_000,
             RamBytes = 131072,
-            SwitchColumns = 4,
+            SwitchColumns = 9,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -11,7 +11,7 @@ public sealed class M1abBoard : StandInReelBoard<M1abConfiguration>
         {
             ClockHz = 2_000_000,
             RamBytes = 8 << 10,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -11,7 +11,7 @@ public sealed class Mach2000Board : StandInReelBoard<Mach2000Configuration>
         {
             ClockHz = 4_000_000,
             RamBytes = 8192,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
@@ -27,5 +27,5 @@ public sealed class Mach2000Board : StandInReelBoard<Mach2000Configuration>
     public IReadOnlyList<Hopper> Slides => Hoppers;
 
     /// <summary>The switch column and bit an input number closes; a negative column for an input the board lacks.</summary>
-    public static (int Bank, byte Mask) InputSwitch(int input) => input is >= 0 and < 64 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
+    public static (int Bank, byte Mask) InputSwitch(int input) => input is >= 0 and < 40 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
 }

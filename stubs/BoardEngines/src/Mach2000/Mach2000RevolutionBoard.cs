@@ -11,7 +11,7 @@ public sealed class Mach2000RevolutionBoard : StandInReelBoard<Mach2000Revolutio
         {
             ClockHz = 4_000_000,
             RamBytes = 2368,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -13,7 +13,7 @@ public sealed class MarianBoard : StandInReelBoard<MarianConfiguration>
         {
             ClockHz = 1_000_000,
             RamBytes = 1024,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -10,7 +10,7 @@ public sealed class MmmBoard : StandInReelBoard<MmmConfiguration>
         {
             ClockHz = 1_000_000,
             RamBytes = 256,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -11,7 +11,7 @@ public sealed class Mpu3Board : StandInReelBoard<Mpu3Configuration>
         {
             ClockHz = 1_000_000,
             RamBytes = 2048,
-            SwitchColumns = 4,
+            SwitchColumns = 6,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -10,7 +10,7 @@ public sealed class PclMaxiBoard : StandInReelBoard<PclMaxiConfiguration>
         {
             ClockHz = 1_000_000,
             RamBytes = 64,
-            SwitchColumns = 4,
+            SwitchColumns = 7,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
@@ -23,7 +23,7 @@ public sealed class PclMaxiBoard : StandInReelBoard<PclMaxiConfiguration>
     }
 
     /// <summary>The switch column and bit an input number closes; a negative column for an input the board lacks.</summary>
-    public static (int Column, byte Mask) InputSwitch(int input) => input is >= 0 and < 32 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
+    public static (int Column, byte Mask) InputSwitch(int input) => input is >= 0 and < 56 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
 
     /// <summary>Puts the NVRAM back from a saved image.</summary>
     public void LoadNvram(ReadOnlySpan<byte> image) => LoadRam(image);

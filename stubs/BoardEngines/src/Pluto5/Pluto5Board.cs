@@ -11,7 +11,7 @@ public sealed class Pluto5Board : StandInReelBoard<Pluto5Configuration>
         {
             ClockHz = 16_000_000,
             RamBytes = 65536,
-            SwitchColumns = 4,
+            SwitchColumns = 12,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

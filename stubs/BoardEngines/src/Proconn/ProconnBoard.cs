@@ -11,7 +11,7 @@ public sealed class ProconnBoard : StandInReelBoard<ProconnConfiguration>
         {
             ClockHz = 4_000_000,
             RamBytes = 2048,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -10,7 +10,7 @@ public sealed class PyramidBoard : StandInReelBoard<PyramidConfiguration>
         {
             ClockHz = 4_000_000,
             RamBytes = 8192,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

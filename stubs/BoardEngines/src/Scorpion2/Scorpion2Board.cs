@@ -11,7 +11,7 @@ public sealed class Scorpion2Board : StandInReelBoard<Scorpion2Configuration>
         {
             ClockHz = 2_000_000,
             RamBytes = 8192,
-            SwitchColumns = 8,
+            SwitchColumns = 12,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -13,7 +13,7 @@ public sealed class Scorpion4Board : StandInReelBoard<Scorpion4Configuration>
         {
             ClockHz = 16_670_000,
             RamBytes = 65536,
-            SwitchColumns = 16,
+            SwitchColumns = 17,
             Reels = configuration.Reels,
             InitialRam = configuration.InitialRam,
             Switches = configuration.Switches,

@@ -11,7 +11,7 @@ public sealed class Sys5Board : StandInReelBoard<Sys5Configuration>
         {
             ClockHz = 8_000_000,
             RamBytes = 16384,
-            SwitchColumns = 4,
+            SwitchColumns = 8,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -11,7 +11,7 @@ public sealed class Sys83Board : StandInReelBoard<Sys83Configuration>
         {
             ClockHz = 2_000_000,
             RamBytes = 2048,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
@@ -27,7 +27,7 @@ public sealed class Sys83Board : StandInReelBoard<Sys83Configuration>
     public IReadOnlyList<Hopper> Slides => Hoppers;
 
     /// <summary>The switch column and bit an input number closes; a negative column for an input the board lacks.</summary>
-    public static (int Index, byte Bit) InputSwitch(int input) => input is >= 0 and < 64 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
+    public static (int Index, byte Bit) InputSwitch(int input) => input is >= 0 and < 40 ? (input / 8, (byte)(1 << (input % 8))) : (-1, (byte)0);
 
     /// <summary>The coin inputs, one a coin line.</summary>
     public static IReadOnlyList<int> CoinInputs { get; } = [24, 25, 26, 27];
