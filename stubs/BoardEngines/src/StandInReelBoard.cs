@@ -16,6 +16,8 @@ public sealed record StandInShape
     public long ClockHz { get; init; } = 1_000_000;
     public int RamBytes { get; init; } = 2048;
     public int SwitchColumns { get; init; } = 4;
+    /// <summary>How many columns past its port number a coin mech line is read on; null where the mech's port is not a switch column.</summary>
+    public int? CoinColumnOffset { get; init; } = 0;
     public int LampBytes { get; init; } = 32;
     public int Digits { get; init; } = 8;
     public int Reels { get; init; } = 3;
@@ -146,7 +148,7 @@ public abstract class StandInReelBoard<TConfiguration> : ICoinBoard
         var levels = _switches[column];
         foreach (var pulse in _pulses)
             if (pulse.Column == column && pulse.Until > Cycles) levels |= pulse.Mask;
-        if (CoinMech is { } mech) levels |= mech.Lines(column, Cycles);
+        if (CoinMech is { } mech && Shape.CoinColumnOffset is { } offset) levels |= mech.Lines(column - offset, Cycles);
         return levels;
     }
 

@@ -12,6 +12,7 @@ public sealed class ImpactBoard : StandInReelBoard<ImpactConfiguration>
             ClockHz = 4_000_000,
             RamBytes = 16 << 10,
             SwitchColumns = 10,
+            CoinColumnOffset = 9,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -38,7 +38,7 @@ public sealed class Mpu1Board : StandInReelBoard<Mpu1Configuration>
         return new BoardFitment([
             BoardDevices.Hopper("cashSlide", 10, timing, DeviceConnection.Of("slide", ("motor", "cash"))),
             BoardDevices.Hopper("tokenSlide", 20, timing, DeviceConnection.Of("slide", ("motor", "token"))),
-            BoardDevices.CoinMech("coins", [(BoardDevices.Input(0), 10), (BoardDevices.Input(1), 50)], timing, DeviceConnection.Of("coinLines")),
+            BoardDevices.CoinMech("coins", [(BoardDevices.Input(8), 5), (BoardDevices.Input(9), 10), (BoardDevices.Input(11), 50)], timing, DeviceConnection.Of("coinLines")),
         ]);
     }
 }

@@ -12,6 +12,7 @@ public sealed class Mpu2Board : StandInReelBoard<Mpu2Configuration>
             ClockHz = 1_000_000,
             RamBytes = 128,
             SwitchColumns = 4,
+            CoinColumnOffset = 2,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

@@ -12,6 +12,7 @@ public sealed class Mpu4Board : StandInReelBoard<Mpu4Configuration>
             ClockHz = 1_000_000,
             RamBytes = 2048,
             SwitchColumns = 8,
+            CoinColumnOffset = 3,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

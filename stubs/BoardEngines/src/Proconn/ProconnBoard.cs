@@ -12,6 +12,7 @@ public sealed class ProconnBoard : StandInReelBoard<ProconnConfiguration>
             ClockHz = 4_000_000,
             RamBytes = 2048,
             SwitchColumns = 8,
+            CoinColumnOffset = 6,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

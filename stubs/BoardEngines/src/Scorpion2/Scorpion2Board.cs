@@ -12,6 +12,7 @@ public sealed class Scorpion2Board : StandInReelBoard<Scorpion2Configuration>
             ClockHz = 2_000_000,
             RamBytes = 8192,
             SwitchColumns = 12,
+            CoinColumnOffset = null,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

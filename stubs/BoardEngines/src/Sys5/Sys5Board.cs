@@ -12,6 +12,7 @@ public sealed class Sys5Board : StandInReelBoard<Sys5Configuration>
             ClockHz = 8_000_000,
             RamBytes = 16384,
             SwitchColumns = 8,
+            CoinColumnOffset = 7,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,

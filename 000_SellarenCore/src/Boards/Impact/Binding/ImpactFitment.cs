@@ -24,7 +24,7 @@ public static class ImpactFitment
 
     /// <summary>The coin mech, one line a coin.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(int Bit, int Pence)> coins)
-        => BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(2, c.Bit), c.Pence)), Timing,
+        => BoardDevices.CoinMech("coins", coins.Select(c => (BoardDevices.Line(0, c.Bit), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", ImpactConnections.CoinPoint(c.Bit)))]));
 
     public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("multiplexed", ("strobes", "strobes")));

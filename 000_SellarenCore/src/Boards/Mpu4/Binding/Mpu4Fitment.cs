@@ -9,7 +9,7 @@ public static class Mpu4Fitment
     public static DeviceTiming Timing { get; } = new(1_000_000, 1_000);
 
     /// <summary>The port the AUX2 coin lines are read on.</summary>
-    public const int Aux2Port = 8;
+    public const int Aux2Port = 2;
 
     public static DeviceSpec Reel(int index, int indexStart, int indexEnd)
         => BoardDevices.Reel($"reel{index + 1}", 96, indexStart, indexEnd, 0, DeviceConnection.Of("coilPort",

@@ -18,7 +18,7 @@ public static class ProconnFitment
 
     /// <summary>The coin mech, one code a coin, read on PIO 3 port B.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<(byte Code, int Pence)> coins)
-        => BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(3, c.Code), c.Pence)), Timing,
+        => BoardDevices.CoinMech("coins", coins.Select(c => (new PortBit(0, c.Code), c.Pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. coins.Select(c => ($"lines.{c.Pence}", ProconnConnections.CoinPoint(c.Code)))]));
 
     public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 128, DeviceConnection.Of("strobed", ("drives", "pio5")));

@@ -23,7 +23,7 @@ public static class Scorpion2Fitment
 
     /// <summary>The coin mech: coin <c>n</c> on coin line <c>n</c>.</summary>
     public static DeviceSpec CoinMech(IReadOnlyList<int> coinsPence)
-        => BoardDevices.CoinMech("coins", coinsPence.Select((pence, line) => (BoardDevices.Line(2, line), pence)), Timing,
+        => BoardDevices.CoinMech("coins", coinsPence.Select((pence, line) => (BoardDevices.Line(0, line), pence)), Timing,
             DeviceConnection.Of("parallelLines", [.. coinsPence.Select((pence, line) => ($"lines.{pence}", Scorpion2Connections.CoinPoint(line)))]));
 
     public static DeviceSpec Lamps() => BoardDevices.Lamps("lamps", 256, DeviceConnection.Of("latched", ("latches", "$2300-$231F")));
