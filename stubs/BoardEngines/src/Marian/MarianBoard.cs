@@ -25,8 +25,8 @@ public sealed class MarianBoard : StandInReelBoard<MarianConfiguration>
     {
     }
 
-    /// <summary>The coin inputs and what each coin is worth.</summary>
-    public static IReadOnlyList<(int Input, int Pence)> Coins { get; } = [(24, 10), (25, 20), (26, 50), (27, 100)];
+    /// <summary>What each coin is worth and its input.</summary>
+    public static IReadOnlyList<(int Pence, int Input)> Coins { get; } = [(10, 24), (20, 25), (50, 26), (100, 27)];
 
     /// <summary>The coin slots, as the cabinet counts coins off them.</summary>
     public ICoinAcceptor? CoinSlots => CoinMech;
