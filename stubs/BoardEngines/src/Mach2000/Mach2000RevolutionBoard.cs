@@ -16,7 +16,7 @@ public sealed class Mach2000RevolutionBoard : StandInReelBoard<Mach2000Revolutio
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
             Switches = configuration.Switches,
-            Fitment = null,
+            Fitment = new([Binding.Mach2000Fitment.CoinMech(configuration.Coins, Binding.Mach2000Fitment.Timing.ClockHz / 20)]),
             SampleRate = configuration.SampleRate,
             ReelPositions = null,
         })
