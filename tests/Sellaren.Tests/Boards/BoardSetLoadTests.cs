@@ -1,18 +1,28 @@
+using System.Reflection;
 using Sellaren.Cabinet;
 using Sellaren.Core.Boards.Electrocoin;
 using Sellaren.Core.Boards.Electrocoin.Storage;
 using Sellaren.Core.Boards.Marian;
 using Sellaren.Core.Boards.Pluto6;
 using Sellaren.Core.Boards.Pluto6.State;
+using Sellaren.Core.Money;
 using Sellaren.Core.Boards.Mpu1;
 using Sellaren.Layout;
+using Sellaren.Layout.Boards.AceSys1;
+using Sellaren.Layout.Boards.AceVideo;
 using Sellaren.Layout.Boards.Electrocoin;
+using Sellaren.Layout.Boards.Impact;
+using Sellaren.Layout.Boards.Mach2000;
 using Sellaren.Layout.Boards.Mpu1;
 using Sellaren.Layout.Boards.Mpu4;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Proconn;
 using Sellaren.Layout.Boards.Scorpion5;
+using Sellaren.Layout.Boards.Space;
+using Sellaren.Layout.Boards.Sys5;
 using Sellaren.Layout.Bundles;
+using Sellaren.Layout.Devices;
+using Sellaren.WinUI;
 using Xunit;
 
 namespace Sellaren.Tests.Boards;
@@ -129,6 +139,19 @@ public class BoardSetLoadTests
         Assert.Equal(board.Nvram.ToArray(), fresh.Nvram.ToArray());
     }
 
+    /// <summary>A board's starter, built by its own program layouts from a made-up program, written and read back as a bundle.</summary>
+    private static LayoutBundle Starter(string key, string root)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(root, key)).FullName;
+        var layouts = ProgramLayouts.For(key.Replace("-link", string.Empty, StringComparison.Ordinal))!;
+        var (starter, _) = layouts.StarterFor(Program(key, folder), new ProgramLayoutContext(root, root, ElectrocoinProfile));
+        Assert.Equal(key, starter.Manifest.Board);
+        using var stream = new MemoryStream();
+        LayoutBundleWriter.Write(starter, stream);
+        stream.Position = 0;
+        return LayoutBundleReader.Read(stream);
+    }
+
     // The J7 walk: every board's starter, built by the board's own program layouts from a made-up
     // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
     // platform and runs, and the battery its wiring captures loads back.
@@ -144,14 +167,7 @@ public class BoardSetLoadTests
         {
             try
             {
-                var folder = Directory.CreateDirectory(Path.Combine(root, key)).FullName;
-                var layouts = ProgramLayouts.For(key.Replace("-link", string.Empty, StringComparison.Ordinal))!;
-                var (starter, _) = layouts.StarterFor(Program(key, folder), new ProgramLayoutContext(root, root, ElectrocoinProfile));
-                Assert.Equal(key, starter.Manifest.Board);
-                using var stream = new MemoryStream();
-                LayoutBundleWriter.Write(starter, stream);
-                stream.Position = 0;
-                var set = BoardSets.Load(LayoutBundleReader.Read(stream));
+                var set = BoardSets.Load(Starter(key, root));
                 if (set is ElectrocoinBoardSet or Pluto6BoardSet)
                 {
                     RunsOnItsOwnHost(set);
@@ -175,6 +191,107 @@ public class BoardSetLoadTests
         }
         Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, was);
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    /// <summary>
+    /// The inputs the first commit's code gives each board's coins: the pence of the coin on an
+    /// input, or 0 on a coin input whose coin that code leaves to the game's profile.
+    /// </summary>
+    private static readonly Dictionary<string, Func<int, int?>> CoinInputs = new()
+    {
+        ["acesys1"] = AceSys1Panel.CoinOnInput, ["acevideo"] = AceVideoPanel.CoinOnInput, ["space"] = SpacePanel.CoinOnInput,
+        ["mach2000"] = Mach2000Panel.CoinOnInput, ["mach2000e"] = Mach2000Panel.CoinOnInput,
+        ["sys5"] = input => input - Sys5FmlBinding.FirstCoinInput is >= 0 and < 8 ? 0 : null,
+        ["impact"] = input => input - ImpactFmlBinding.FirstCoinInput is >= 0 and < 8 ? 0 : null,
+        ["proconn"] = input => input - ProconnFmlBinding.FirstCoinLineInput is >= 0 and < 8 ? 0 : null,
+        // Mpu2FmlBinding reads coin lines 0-3 on inputs 16-19; Mpu4FmlBinding the AUX2 coin lines on inputs 40-47.
+        ["mpu2"] = input => input is >= 16 and < 20 ? 0 : null,
+        ["mpu4"] = input => input is >= 40 and < 48 ? 0 : null, ["mpu4plasma"] = input => input is >= 40 and < 48 ? 0 : null,
+        ["mpu4video"] = input => input is >= 40 and < 48 ? 0 : null,
+    };
+
+    // The J9 walk: every board's starter opened as the window opens it, with its default coin mech
+    // and with the fitment the Devices dialog saves. Each button's switch closes on its press and
+    // opens on its release (a latch stays as its press left it); each coin slot's click closes the
+    // input the slot or its board names and no button's, and the money taken is counted.
+    [Fact]
+    public void EveryBoardsStarterTakesItsButtonsAndCoinsOnTheInputsItsBoardNames()
+    {
+        var root = Directory.CreateTempSubdirectory("panels").FullName;
+        var failures = new List<string>();
+        var was = Environment.GetEnvironmentVariable(Pluto6DataDirectory.Variable);
+        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, root);
+        foreach (var key in BoardSets.Boards.Order())
+        {
+            try
+            {
+                var bundle = Starter(key, root);
+                PressesAndCoins(key, bundle, Path.Combine(root, key, "default.nvram"));
+                if (DeviceCatalogues.For(key) is not { } catalogue) continue;
+                var editor = new FitmentEditor(catalogue, bundle.Manifest, BoardSets.Load(bundle));
+                bundle.Manifest = bundle.Manifest with { DevicesForJson = [.. editor.Devices] };
+                PressesAndCoins(key, bundle, Path.Combine(root, key, "saved.nvram"));
+            }
+            catch (Exception e)
+            {
+                failures.Add($"{key}: {e.Message}");
+            }
+        }
+        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, was);
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    private static void PressesAndCoins(string key, LayoutBundle bundle, string battery)
+    {
+        var rom = bundle.GameRom();
+        using var host = CabinetHosts.Create(key, new CabinetHostRequest
+        {
+            Bundle = bundle, GameRom = rom, ProfileJson = bundle.ProfileJsonFor(), BatteryPath = battery,
+            Profile = rom is not null && BoardSets.UsesRomProfile(key) ? RomProfileJson.Deserialize(bundle.ProfileJsonFor()!) : null,
+        });
+        var wiring = (CabinetWiring)typeof(EmulatorHost).GetProperty("Wiring", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
+        var board = host.Board;
+        HashSet<int> Closed() => [.. Enumerable.Range(0, board.SwitchColumns * 8).Where(i => (board.Switches(i / 8) & 1 << i % 8) != 0)];
+
+        var buttons = bundle.Manifest.Elements.OfType<ButtonElement>().Where(b => !b.IsMoneySlot() && wiring.ControlInput(b) is not null).ToList();
+        foreach (var button in buttons)
+        {
+            var rest = host.ControlState(button);
+            var pressed = host.PressControl(button);
+            var down = host.ControlState(button);
+            Assert.True(pressed && down == (button.Toggle ? !rest : true), $"{button.Name} is not closed by its press");
+            host.ReleaseControl(button);
+            for (var pass = 0; pass < 30; pass++) host.RunPass();
+            Assert.True(host.ControlState(button) == (button.Toggle ? down : false), $"{button.Name} is not opened by its release");
+        }
+
+        var buttonInputs = buttons.Select(b => wiring.ControlInput(b)!.Value).ToHashSet();
+        var coinOn = CoinInputs.GetValueOrDefault(key);
+        var taken = 0;
+        foreach (var slot in bundle.Manifest.Elements.OfType<ButtonElement>().Where(CabinetRenderHelpers.IsCoinSlot))
+        {
+            var pence = slot.Coin is { } coin ? CoinDenominations.Pence(coin) : slot.CoinPence ?? 0;
+            var rest = Closed();
+            var accepted = host.InsertMoney(slot);
+            var seen = new HashSet<int>();
+            for (var pass = 0; pass < 30; pass++)
+            {
+                host.RunPass();
+                seen.UnionWith(Closed());
+            }
+            var closed = seen.Except(rest).ToList();
+            var what = $"{slot.Name} ({(accepted ? "taken" : "refused")}) closed [{string.Join(", ", closed)}]";
+            Assert.True(!closed.Any(buttonInputs.Contains), what);
+            if (int.TryParse(slot.Input, out var own)) Assert.True(accepted && seen.Contains(own), what);
+            if (coinOn is not null)
+                Assert.True(accepted && seen.Any(i => coinOn(i) is { } p && (p == 0 || p == pence)) && closed.All(i => coinOn(i) is { } p && (p == 0 || p == pence)), what);
+            taken += accepted && pence > 0 ? 1 : 0;
+            for (var pass = 0; pass < 100; pass++) host.RunPass();
+        }
+        host.PublishFrame();
+        Assert.True(host.TryCaptureSnapshot(out var frame));
+        // A board whose own engine takes the controls counts its coins as that engine runs.
+        if (wiring.PressControlInput is null) Assert.Equal(taken, frame.CoinsAccepted);
     }
 
     [Fact]

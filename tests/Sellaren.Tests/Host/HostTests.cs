@@ -1,23 +1,16 @@
 using System.Reflection;
 using Sellaren.Cabinet;
-using Sellaren.Core.Boards;
 using Sellaren.Core.Money;
 using Sellaren.Core.Sound;
 using Sellaren.Layout;
-using Sellaren.Layout.Boards.AceSys1;
-using Sellaren.Layout.Boards.AceVideo;
-using Sellaren.Layout.Boards.Mach2000;
 using Sellaren.Layout.Boards.Mpu2;
-using Sellaren.Layout.Boards.PclMaxi;
-using Sellaren.Layout.Boards.Space;
 using Sellaren.Layout.Bundles;
-using Sellaren.Layout.Devices;
 using Sellaren.WinUI;
 using Xunit;
 
 namespace Sellaren.Tests.Host;
 
-/// <summary>The machine the window runs, over the starter layout the program builds for a small program (MPU2 unless a test names a board).</summary>
+/// <summary>The machine the window runs, over the starter layout the program builds for a small MPU2 program.</summary>
 public sealed class HostTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("sellaren-host-").FullName;
@@ -26,12 +19,12 @@ public sealed class HostTests : IDisposable
 
     private string Battery => Path.Combine(_dir, "battery-mpu2.nvram");
 
-    /// <summary>The layout File ▸ New from ROM makes of a program (4 KB of MPU2 by default), written out and read back.</summary>
-    private LayoutBundle Bundle(string board = "mpu2", int size = 4096)
+    /// <summary>The layout File ▸ New from ROM makes of a 4 KB program, written out and read back.</summary>
+    private LayoutBundle Bundle()
     {
         var program = Path.Combine(_dir, "game.bin");
-        File.WriteAllBytes(program, [.. Enumerable.Range(0, size).Select(i => (byte)(i * 13))]);
-        var (starter, _) = ProgramLayouts.For(board)!.StarterFor(program, new ProgramLayoutContext(_dir, _dir));
+        File.WriteAllBytes(program, [.. Enumerable.Range(0, 4096).Select(i => (byte)(i * 13))]);
+        var (starter, _) = ProgramLayouts.For("mpu2")!.StarterFor(program, new ProgramLayoutContext(_dir, _dir));
         var path = Path.Combine(_dir, "game.sellaren");
         LayoutBundleWriter.WriteFile(starter, path);
         return LayoutBundleReader.ReadFile(path);
@@ -71,10 +64,6 @@ public sealed class HostTests : IDisposable
         }, set.Name);
         return bundle;
     }
-
-    /// <summary>The inputs a board reads closed.</summary>
-    private static HashSet<int> Closed(IBoard board) =>
-        [.. Enumerable.Range(0, board.SwitchColumns * 8).Where(i => (board.Switches(i / 8) & 1 << i % 8) != 0)];
 
     /// <summary>The mixer the host plays its mechanical noises through.</summary>
     private static MachineSoundMixer Mixer(EmulatorHost host) =>
@@ -124,63 +113,6 @@ public sealed class HostTests : IDisposable
         Assert.Equal(left, File.ReadAllBytes(Battery));
         using var next = Open();
         Assert.Equal(left, next.CaptureNvram().Nvram);
-    }
-
-    [Fact]
-    public void EachStartersCoinsCloseTheInputsItsPanelReadsThemOnAndAreCounted()
-    {
-        foreach (var (board, size, coinOnInput) in new (string, int, Func<int, int?>)[]
-        {
-            ("acesys1", 0x10000, AceSys1Panel.CoinOnInput), ("acevideo", 0x4000, AceVideoPanel.CoinOnInput),
-            ("mach2000", 0x10000, Mach2000Panel.CoinOnInput), ("space", 0x10000, SpacePanel.CoinOnInput),
-        })
-        {
-            var bundles = new List<LayoutBundle> { Bundle(board, size) };
-            if (board == "acevideo")
-            {
-                // The fitment the Devices dialog opens with, saved as Done keeps it.
-                var saved = Bundle(board, size);
-                var editor = new FitmentEditor(DeviceCatalogues.For(board)!, saved.Manifest, BoardSets.Load(saved));
-                saved.Manifest = saved.Manifest with { DevicesForJson = [.. editor.Devices] };
-                bundles.Add(saved);
-            }
-            foreach (var each in bundles)
-            {
-                using var host = Open(each);
-                var coins = each.Manifest.Elements.OfType<ButtonElement>().Where(b => b.Coin is not null).ToList();
-                Assert.NotEmpty(coins);
-                foreach (var coin in coins)
-                {
-                    // Both the coin's key and a click on its slot put it in through InsertMoney.
-                    var resting = Closed(host.Board);
-                    Assert.True(host.InsertMoney(coin), $"{board}: {coin.Coin}");
-                    var seen = new HashSet<int>();
-                    for (var pass = 0; pass < 30; pass++)
-                    {
-                        host.RunPass();
-                        seen.UnionWith(Closed(host.Board));
-                    }
-                    // The panel's input for the coin is closed while the coin is in, and it is the only one that closed.
-                    var pence = CoinDenominations.Pence(coin.Coin!.Value);
-                    Assert.True(seen.Any(i => coinOnInput(i) == pence) && seen.Except(resting).All(i => coinOnInput(i) == pence),
-                        $"{board}: {coin.Coin} closed [{string.Join(", ", seen.Except(resting))}]");
-                }
-                host.PublishFrame();
-                Assert.True(host.TryCaptureSnapshot(out var frame));
-                Assert.Equal(coins.Sum(c => CoinDenominations.Pence(c.Coin!.Value)), frame.CoinsInPence);
-            }
-        }
-    }
-
-    [Fact]
-    public void PclMaxisCoinSlotsCloseTheSwitchesItsPanelGivesThem()
-    {
-        var bundle = Bundle("pclmaxi", 0x10000);
-        using var host = Open(bundle);
-        // Key and click both put a coin slot's money in: COIN 1-3's is the switch the panel gives it.
-        var slots = bundle.Manifest.Elements.OfType<ButtonElement>().Where(CabinetRenderHelpers.IsCoinSlot).ToList();
-        Assert.All(slots, slot => Assert.True(host.InsertMoney(slot), slot.Name));
-        Assert.Equal(PclMaxiPanel.CoinInputs, Closed(host.Board).Order());
     }
 
     [Fact]
