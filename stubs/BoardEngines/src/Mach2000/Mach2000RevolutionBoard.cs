@@ -11,12 +11,12 @@ public sealed class Mach2000RevolutionBoard : StandInReelBoard<Mach2000Revolutio
         {
             ClockHz = 4_000_000,
             RamBytes = 2368,
-            SwitchColumns = 4,
+            SwitchColumns = 5,
             Reels = configuration.Reels,
             StepsPerTurn = 96,
             InitialRam = configuration.InitialRam,
             Switches = configuration.Switches,
-            Fitment = null,
+            Fitment = new([Binding.Mach2000Fitment.CoinMech(configuration.Coins, Binding.Mach2000Fitment.Timing.ClockHz / 20)]),
             SampleRate = configuration.SampleRate,
             ReelPositions = null,
         })
