@@ -263,6 +263,8 @@ public class BoardSetLoadTests
             host.ReleaseControl(button);
             for (var pass = 0; pass < 30; pass++) host.RunPass();
             Assert.True(host.ControlState(button) == (button.Toggle ? down : false), $"{button.Name} is not opened by its release");
+            // A toggle's click (ToggleButtonScope) sets its switch back.
+            Assert.True(!button.Toggle || host.SetControl(button, rest == true) && host.ControlState(button) == rest, $"{button.Name} is not set by its click");
         }
 
         var buttonInputs = buttons.Select(b => wiring.ControlInput(b)!.Value).ToHashSet();

@@ -1,8 +1,6 @@
 using System.Reflection;
 using System.Xml.Linq;
-using Sellaren.Core.Buttons;
 using Sellaren.Layout;
-using Sellaren.Layout.Bundles;
 using Sellaren.Layout.Editing;
 using Sellaren.WinUI;
 using Sellaren.WinUI.Controls;
@@ -160,44 +158,15 @@ public class EditorWiringTests
     }
 
     [Fact]
-    public void APlaySurfaceButtonsMousePressClosesItsOwnInputAndItsReleaseOpensIt()
+    public void APlaySurfaceButtonsMouseGoesThroughTheHandlersThatPressItsOwnInput()
     {
         // BuildButton hands a money slot's press, a plain button's press, release, capture loss and
         // Click, and a toggle's Click to PlayerButtonScope and ToggleButtonScope; a press reaches
-        // OnPlayerButtonPressed, which presses the element's own control.
+        // OnPlayerButtonPressed, which presses the element's own control. What those presses and a
+        // toggle's SetControl do on every starter is BoardSetLoadTests' J9 walk.
         var wired = Calls(typeof(MainWindow).GetMethod("BuildButton", Members)!).ToList();
         Assert.Superset(new HashSet<string> { "OnSlotPressed", "OnNoteSlotPressed", "OnPressed", "OnReleased", "OnCaptureLost" }, wired.ToHashSet());
         Assert.Equal(2, wired.Count(name => name == "OnClick"));
         Assert.Contains("PressControl", Calls(typeof(MainWindow).GetMethod("OnPlayerButtonPressed", Members)!));
-
-        // That press on each starter's buttons: MPU5's have no role, only their input (Start is 32);
-        // MPU4's HOLD 1 has its role and input 27, and its REFILL and CASH DOOR are toggles.
-        var dir = Directory.CreateTempSubdirectory("sellaren-buttons-").FullName;
-        foreach (var board in new[] { "mpu5", "mpu4" })
-        {
-            var program = Path.Combine(dir, board + ".bin");
-            File.WriteAllBytes(program, [.. Enumerable.Range(0, 0x10000).Select(i => (byte)(i * 13))]);
-            var (starter, _) = ProgramLayouts.For(board)!.StarterFor(program, new ProgramLayoutContext(dir, dir));
-            using var host = BoardHost.Create(new CabinetHostRequest { Bundle = starter, BatteryPath = Path.Combine(dir, board + ".nvram") },
-                BoardSets.Load(starter), starter.Roms.Values.First());
-            var buttons = starter.Manifest.Elements.OfType<ButtonElement>().Where(b => !CabinetRenderHelpers.IsCoinSlot(b)).ToList();
-            Assert.Contains(buttons, b => b.Button == (board == "mpu5" ? CabinetButton.None : CabinetButton.Hold1));
-            foreach (var button in buttons)
-            {
-                bool Closed() => (host.Board.Switches(int.Parse(button.Input) / 8) & 1 << int.Parse(button.Input) % 8) != 0;
-                if (button.Toggle)
-                {
-                    Assert.True(host.SetControl(button, !button.ClosedAtPowerOn));
-                    Assert.Equal(!button.ClosedAtPowerOn, Closed());
-                    continue;
-                }
-                Assert.True(host.PressControl(button), button.Name);
-                Assert.True(Closed(), button.Name);
-                host.ReleaseControl(button);
-                for (var pass = 0; pass < 5; pass++) host.RunPass();
-                Assert.False(Closed(), button.Name);
-            }
-        }
-        Directory.Delete(dir, recursive: true);
     }
 }
