@@ -287,13 +287,13 @@ public class BoardSetLoadTests
             if (int.TryParse(slot.Input, out var own)) Assert.True(accepted && seen.Contains(own), what);
             if (coinOn is not null)
                 Assert.True(accepted && seen.Any(i => coinOn(i) is { } p && (p == 0 || p == pence)) && closed.All(i => coinOn(i) is { } p && (p == 0 || p == pence)), what);
-            taken += accepted && pence > 0 ? 1 : 0;
+            taken += accepted ? pence : 0;
             for (var pass = 0; pass < 100; pass++) host.RunPass();
         }
         host.PublishFrame();
         Assert.True(host.TryCaptureSnapshot(out var frame));
         // A board whose own engine takes the controls counts its coins as that engine runs.
-        if (wiring.PressControlInput is null) Assert.Equal(taken, frame.CoinsAccepted);
+        if (wiring.PressControlInput is null) Assert.Equal(taken, frame.CoinsInPence);
     }
 
     [Fact]

@@ -12,9 +12,9 @@ public sealed class Mpu6Board : IMpu6Board
     /// <summary>The chip-select 1 window: 512K of battery-backed memory.</summary>
     public const int Cs1Bytes = 512 * 1024;
 
-    /// <summary>What each ccTalk coin code is worth on the stock coin mech.</summary>
+    /// <summary>What each ccTalk coin code is worth on the stock coin mech, as Mpu6Inputs codes the coins.</summary>
     private static readonly IReadOnlyDictionary<int, int> PenceByCode =
-        new Dictionary<int, int> { [1] = 5, [2] = 10, [3] = 20, [4] = 50, [5] = 100, [6] = 200 };
+        new Dictionary<int, int> { [1] = 100, [2] = 50, [3] = 20, [4] = 10, [6] = 200, [7] = 5 };
 
     private readonly byte[] _image;
     private readonly byte[] _switches = new byte[16];
