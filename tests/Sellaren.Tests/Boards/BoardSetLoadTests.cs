@@ -156,7 +156,28 @@ public class BoardSetLoadTests
     // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
     // platform and runs, and the battery its wiring captures loads back.
     [Fact]
-    public void EveryBoardsStarterLoadsAndItsBoardRunsAndKeepsItsBattery()
+    public void EveryBoardsStarterLoadsAndItsBoardRunsAndKeepsItsBattery() => EachBoardsStarter((key, root) =>
+    {
+        var set = BoardSets.Load(Starter(key, root));
+        if (set is ElectrocoinBoardSet or Pluto6BoardSet)
+        {
+            RunsOnItsOwnHost(set);
+            return;
+        }
+        var platform = CabinetPlatforms.For(set);
+        var board = platform.Boot(set, null!, 48_000).Board;
+        Assert.True(board.Step() > 0);
+        board.Run(1000);
+        Assert.True(board.Snapshot().Cycles > 1000);
+        // The battery the wired cabinet captures loads back into the board it came from.
+        var battery = platform.Wire(set, board).Battery;
+        var image = battery.Capture();
+        Assert.Null(battery.Restore(image));
+        Assert.Equal(image, battery.Capture());
+    });
+
+    /// <summary>Runs <paramref name="walk"/> over every board key, in one data folder, and fails with every key that failed.</summary>
+    private static void EachBoardsStarter(Action<string, string> walk)
     {
         var root = Directory.CreateTempSubdirectory("boards").FullName;
         var failures = new List<string>();
@@ -167,22 +188,7 @@ public class BoardSetLoadTests
         {
             try
             {
-                var set = BoardSets.Load(Starter(key, root));
-                if (set is ElectrocoinBoardSet or Pluto6BoardSet)
-                {
-                    RunsOnItsOwnHost(set);
-                    continue;
-                }
-                var platform = CabinetPlatforms.For(set);
-                var board = platform.Boot(set, null!, 48_000).Board;
-                Assert.True(board.Step() > 0);
-                board.Run(1000);
-                Assert.True(board.Snapshot().Cycles > 1000);
-                // The battery the wired cabinet captures loads back into the board it came from.
-                var battery = platform.Wire(set, board).Battery;
-                var image = battery.Capture();
-                Assert.Null(battery.Restore(image));
-                Assert.Equal(image, battery.Capture());
+                walk(key, root);
             }
             catch (Exception e)
             {
@@ -215,31 +221,15 @@ public class BoardSetLoadTests
     // opens on its release (a latch stays as its press left it); each coin slot's click closes the
     // input the slot or its board names and no button's, and the money taken is counted.
     [Fact]
-    public void EveryBoardsStarterTakesItsButtonsAndCoinsOnTheInputsItsBoardNames()
+    public void EveryBoardsStarterTakesItsButtonsAndCoinsOnTheInputsItsBoardNames() => EachBoardsStarter((key, root) =>
     {
-        var root = Directory.CreateTempSubdirectory("panels").FullName;
-        var failures = new List<string>();
-        var was = Environment.GetEnvironmentVariable(Pluto6DataDirectory.Variable);
-        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, root);
-        foreach (var key in BoardSets.Boards.Order())
-        {
-            try
-            {
-                var bundle = Starter(key, root);
-                PressesAndCoins(key, bundle, Path.Combine(root, key, "default.nvram"));
-                if (DeviceCatalogues.For(key) is not { } catalogue) continue;
-                var editor = new FitmentEditor(catalogue, bundle.Manifest, BoardSets.Load(bundle));
-                bundle.Manifest = bundle.Manifest with { DevicesForJson = [.. editor.Devices] };
-                PressesAndCoins(key, bundle, Path.Combine(root, key, "saved.nvram"));
-            }
-            catch (Exception e)
-            {
-                failures.Add($"{key}: {e.Message}");
-            }
-        }
-        Environment.SetEnvironmentVariable(Pluto6DataDirectory.Variable, was);
-        Assert.True(failures.Count == 0, string.Join("\n", failures));
-    }
+        var bundle = Starter(key, root);
+        PressesAndCoins(key, bundle, Path.Combine(root, key, "default.nvram"));
+        if (DeviceCatalogues.For(key) is not { } catalogue) return;
+        var editor = new FitmentEditor(catalogue, bundle.Manifest, BoardSets.Load(bundle));
+        bundle.Manifest = bundle.Manifest with { DevicesForJson = [.. editor.Devices] };
+        PressesAndCoins(key, bundle, Path.Combine(root, key, "saved.nvram"));
+    });
 
     private static void PressesAndCoins(string key, LayoutBundle bundle, string battery)
     {

@@ -41,8 +41,12 @@ public static class PlaceholderReelArt
         // The hue steps round the wheel by the golden angle, so neighbouring codes differ.
         double hue = code * 137.508 % 360;
         double value = 0.45 + 0.5 * Math.Clamp(rank, 0, topRank) / topRank;
-        var fill = FromHsv(hue, 0.65, value);
-        var frame = FromHsv(hue, 0.8, value * 0.5);
+        return FramedTile(FromHsv(hue, 0.65, value), FromHsv(hue, 0.8, value * 0.5));
+    }
+
+    /// <summary>A tile of <paramref name="fill"/> inside a three-pixel <paramref name="frame"/>, as PNG bytes.</summary>
+    internal static byte[] FramedTile(Rgba32 fill, Rgba32 frame)
+    {
         using var image = new Image<Rgba32>(Width, Height);
         for (int y = 0; y < Height; y++)
             for (int x = 0; x < Width; x++)
@@ -52,7 +56,7 @@ public static class PlaceholderReelArt
         return png.ToArray();
     }
 
-    private static Rgba32 FromHsv(double hue, double saturation, double value)
+    internal static Rgba32 FromHsv(double hue, double saturation, double value)
     {
         double c = value * saturation, x = c * (1 - Math.Abs(hue / 60 % 2 - 1)), m = value - c;
         var (r, g, b) = (int)(hue / 60) switch
