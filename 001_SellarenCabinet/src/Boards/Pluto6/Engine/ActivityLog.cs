@@ -148,7 +148,9 @@ public sealed class ActivityLog : IDisposable
                 _writer.Join(TimeSpan.FromSeconds(3)); // drain bound - never hangs teardown
         }
         catch (ThreadStateException) { /* never started */ }
-        _queue.Dispose();
+        // A writer still running after the join keeps using the queue, so it is left undisposed.
+        if (!_writer.IsAlive)
+            _queue.Dispose();
     }
 
     private void WriterLoop()
