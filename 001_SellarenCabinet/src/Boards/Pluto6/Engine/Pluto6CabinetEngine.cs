@@ -517,6 +517,7 @@ public sealed class Pluto6CabinetEngine : IDisposable
     private void ClearAllSessionAccounting()
     {
         foreach (var entry in _boardAccounting) { entry.Accounting.ClearSession(); }
+        ResetActivityTracking();
     }
 
     internal bool IsLinkedCabinet => _profile.Stations.Count > 0;
