@@ -124,8 +124,8 @@ namespace Sellaren.Cabinet.Boards.Pluto6
                 if (!ReferenceEquals(strip, catalogue)
                     && int.TryParse(symbol, NumberStyles.None, CultureInfo.InvariantCulture, out var index))
                 {
-                    // For example, board 0, reel 2, band start 3 and stop 5 give "band|0|2|3|5".
-                    var cell = FormattableString.Invariant($"band|{reel.BoardIndex}|{reel.ReelIndex}|{reel.BandStart}|{index}");
+                    // For example, board 0, reel 2, band start 3, image "a.png" and stop 5 give "band|0|2|3|a.png|5".
+                    var cell = FormattableString.Invariant($"band|{reel.BoardIndex}|{reel.ReelIndex}|{reel.BandStart}|{reel.BandImage}|{index}");
                     // band is non-null here because strip differs from catalogue only when band
                     // supplied a Strip.
                     _stops[cell] = (band!.Value, index);
