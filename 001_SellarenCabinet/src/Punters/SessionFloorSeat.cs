@@ -387,11 +387,11 @@ public sealed class SessionFloorSeat : FloorSeat
         return (pence + 99) / 100;
     }
 
-    /// <summary>Time off the machine's own clock; 0 for a board that keeps none.</summary>
+    /// <summary>Time off the machine's own clock; the host's clock for a board that keeps none.</summary>
     private static long BoardMs(CabinetSession session)
         => session.Board.ClockHz > 0
             ? session.Board.Cycles * 1_000 / session.Board.ClockHz
-            : 0;
+            : Environment.TickCount64;
 
     /// <summary>
     /// Holds the board to <paramref name="speed"/> times real time: <paramref name="time"/> is the
