@@ -16,10 +16,10 @@ internal sealed class RenderAssets : IDisposable
 {
     private readonly IReadOnlyDictionary<string, byte[]> _bytes;
     /// <summary>
-    /// Decodes are keyed case-insensitively. Byte lookups use whatever comparer the supplied
+    /// Decodes are keyed by exact spelling. Byte lookups use whatever comparer the supplied
     /// dictionary has.
     /// </summary>
-    private readonly Dictionary<string, Image<Rgba32>?> _decoded = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Image<Rgba32>?> _decoded = new(StringComparer.Ordinal);
     private readonly Dictionary<(string Path, int Width, int Height), Image<Rgba32>> _resized = new();
 
     /// <summary>
