@@ -254,7 +254,7 @@ internal sealed class StatsPanelPainter : IElementPainter
         else if (valueLamp != null)
         {
             Glow(canvas, symbolLamp, frame, at.X, at.Y, symbolBlock, unit);
-            Glow(canvas, valueLamp, frame, at.X + symbolBlock + AwardGap, at.Y, width - symbolBlock - AwardGap, unit);
+            Glow(canvas, valueLamp, frame, at.X + (symbolBlock + AwardGap) * unit, at.Y, width - symbolBlock - AwardGap, unit);
         }
         else
         {
