@@ -154,7 +154,7 @@ internal sealed class TextPainter
                 [(caption, text, render.Px(size > 0 ? size : 14d))],
                 inner,
                 button.FontFamily,
-                bold: true);
+                button.FontBold ?? true);
         }
         else
         {
