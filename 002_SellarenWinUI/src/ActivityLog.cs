@@ -190,7 +190,7 @@ public sealed class ActivityLog : IDisposable
         cmd.Parameters.AddWithValue("$ts", DateTime.UtcNow.ToString("O"));
         cmd.Parameters.AddWithValue("$ms", r.EmulatedMs);
         cmd.Parameters.AddWithValue("$v", r.Verdict);
-        cmd.Parameters.AddWithValue("$sym", r.WinSymbols);
+        cmd.Parameters.AddWithValue("$sym", (object?)r.WinSymbols ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$bank", r.Bank10p);
         cmd.Parameters.AddWithValue("$cin", r.CashIn10p);
         cmd.Parameters.AddWithValue("$cout", r.CashOut10p);
