@@ -660,7 +660,7 @@ internal sealed class CircuitEditorWindow : Window
         {
             action();
         }
-        catch (Exception ex) when (ex is InvalidOperationException or FormatException or ArgumentException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException or OverflowException or ArgumentException or IOException or UnauthorizedAccessException)
         {
             Say(ex.Message);
         }
