@@ -47,6 +47,7 @@ internal sealed class ConfigurationWindow : Window
     private string? _batteryPath;
     private string? _programPath;
     private bool _closed;
+    private bool _saving;
 
     /// <summary>Opens the window for a layout; the two callbacks do the rewriting and the reloading.</summary>
     public ConfigurationWindow(
@@ -345,10 +346,10 @@ internal sealed class ConfigurationWindow : Window
         bool changes = board || _sectionModel.HasChanges
             || !string.Equals(_name.Text.Trim(), _context.Manifest.Name, StringComparison.Ordinal)
             || _soundRomPath is not null || _batteryPath is not null || _programPath is not null;
-        _apply.IsEnabled = message is null && changes;
+        _apply.IsEnabled = !_saving && message is null && changes;
         // OK needs only a clean validation, not changes, because with nothing to do it simply
         // closes. Apply also needs something to save.
-        _ok.IsEnabled = message is null;
+        _ok.IsEnabled = !_saving && message is null;
     }
 
     /// <summary>Saves what changed, then either closes (OK) or reloads the window from the file it just wrote.</summary>
@@ -379,7 +380,9 @@ internal sealed class ConfigurationWindow : Window
             // Both buttons stay off during the await so a second click cannot send the changes
             // twice. The Load below turns them back on through the next validate.
             _apply.IsEnabled = _ok.IsEnabled = false;
+            _saving = true;
             bool saved = await _applyChanges(changes);
+            _saving = false;
             if (saved && close)
             {
                 Close();
