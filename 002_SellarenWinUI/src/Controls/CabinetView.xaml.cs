@@ -115,15 +115,16 @@ public sealed partial class CabinetView : UserControl
             ? new RectangleGeometry { Rect = new Rect(0, 0, contentMaxX - contentX, contentMaxY - contentY) }
             : null;
 
-        // One transform instance is shared by all four canvases so they stay aligned. Elements
-        // starting at (50, 20) get a shift of (-50, -20), putting the leftmost element at 0.
-        Transform? translate = contentX != 0 || contentY != 0
+        // All four canvases get an identical shift, each with its own transform instance, so they
+        // stay aligned. Elements starting at (50, 20) get a shift of (-50, -20), putting the
+        // leftmost element at 0.
+        Func<Transform?> translate = () => contentX != 0 || contentY != 0
             ? new TranslateTransform { X = -contentX, Y = -contentY }
             : null;
-        CabinetCanvas.RenderTransform = translate;
-        GlowOverlay.RenderTransform = translate;
-        EditOverlay.RenderTransform = translate;
-        PlayResizeOverlay.RenderTransform = translate;
+        CabinetCanvas.RenderTransform = translate();
+        GlowOverlay.RenderTransform = translate();
+        EditOverlay.RenderTransform = translate();
+        PlayResizeOverlay.RenderTransform = translate();
     }
 
     // ── Zoom / pan ─────────────────────────────────────────────────────────
