@@ -136,6 +136,7 @@ internal sealed class FieldTestWindow : Window
             96,
             pixels);
         await encoder.FlushAsync();
+        stream.Seek(0);
         using var file = File.Create(OutPath(name));
         await stream.AsStreamForRead().CopyToAsync(file);
     }
