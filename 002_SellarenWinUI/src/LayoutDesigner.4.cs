@@ -295,24 +295,24 @@ internal sealed partial class LayoutDesigner
             });
 
             // Name is freeform, for any element type.
-            _nameBox = new TextBox { Header = "Name", Text = vm.Name ?? string.Empty };
+            var nameBox = _nameBox = new TextBox { Header = "Name", Text = vm.Name ?? string.Empty };
             var nameOnFocus = vm.Name ?? string.Empty;
-            _nameBox.GotFocus += (_, _) => nameOnFocus = _nameBox.Text;
-            _nameBox.TextChanged += (_, e) =>
+            nameBox.GotFocus += (_, _) => nameOnFocus = nameBox.Text;
+            nameBox.TextChanged += (_, e) =>
             {
                 // Edits apply on every keystroke, but only while the box has focus, so Text set
                 // from code does not count as an edit.
-                if (!_suppressPropertyPanel && _nameBox.FocusState != FocusState.Unfocused)
+                if (!_suppressPropertyPanel && nameBox.FocusState != FocusState.Unfocused)
                 {
-                    ApplyStringPropertyChange(vm, v => v.Name = _nameBox.Text);
+                    ApplyStringPropertyChange(vm, v => v.Name = nameBox.Text);
                 }
             };
-            _nameBox.LostFocus += (_, _) =>
+            nameBox.LostFocus += (_, _) =>
             {
                 if (!_suppressPropertyPanel)
                 {
                     // Puts the stored name back in the box once editing ends.
-                    _nameBox.Text = vm.Name ?? string.Empty;
+                    nameBox.Text = vm.Name ?? string.Empty;
                     // Undo coalescing ends only if the name really changed since focus arrived.
                     // Tabbing through without typing leaves it alone.
                     if (!(vm.Name ?? string.Empty).Equals(nameOnFocus, StringComparison.CurrentCulture))
