@@ -234,15 +234,21 @@ internal sealed partial class LayoutDesigner
                 exists = info.Length == System.IO.File.ReadAllBytes(Path.Combine(sourceDir, manual + ".pdf")).Length
                     && ImportedNotesDiscovery.HashesMatch(
                         p => ImportedNotesDiscovery.HashesMatch(p, File.ReadAllBytes),
-                        manual + ".pdf", dest, File.ReadAllBytes);
+                        Path.Combine(sourceDir, manual + ".pdf"), dest, File.ReadAllBytes);
                 if (!exists)
                 {
                     string selected = importedFaceLabel;
                     string safe = SanitiseFileName(selected);
                     dest = Path.Combine(manualDir, safe + ".pdf");
+                    for (int n = 2; File.Exists(dest) && !ImportedNotesDiscovery.HashesMatch(
+                            p => ImportedNotesDiscovery.HashesMatch(p, File.ReadAllBytes),
+                            Path.Combine(sourceDir, manual + ".pdf"), dest, File.ReadAllBytes); n++)
+                    {
+                        dest = Path.Combine(manualDir, $"{safe} ({n}).pdf");
+                    }
                     if (!ImportedNotesDiscovery.HashesMatch(
                             p => ImportedNotesDiscovery.HashesMatch(p, File.ReadAllBytes),
-                            manual + ".pdf", dest, File.ReadAllBytes))
+                            Path.Combine(sourceDir, manual + ".pdf"), dest, File.ReadAllBytes))
                     {
                         File.Copy(Path.Combine(sourceDir, manual + ".pdf"), dest);
                     }
