@@ -562,13 +562,15 @@ internal sealed partial class LayoutDesigner
         _baselineManifest = _document.Manifest;
         InitialiseSkinState(_baselineManifest);
         BuildCabinetFrom(ActiveSkinManifest(), true);
-        // The restored edits exist only in memory, so the layout is marked unsaved. Autosave waits
-        // for the next edit, because the sidecar already matches.
+        // The restored edits exist only in memory, so the layout is marked unsaved. The sidecar is
+        // written again at once from the restored document, so the edits stay on disk.
         _dirty = true;
         _autosaveDirty = false;
         UpdateTitle();
         UpdatePropertyPanel();
         DeleteAutosaveSidecar();
+        _autosaveDirty = true;
+        OnAutosaveTick(_autosaveTimer!, EventArgs.Empty);
     }
 
     #endregion // Menu handlers
