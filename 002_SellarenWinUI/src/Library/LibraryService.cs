@@ -265,6 +265,8 @@ public sealed class LibraryService : IDisposable
 
             RunIdentify(IdentifyOptions.Background, cancel);
         });
+        // A job skipped by a later rescan never runs, so the caller is answered once the queue passes it.
+        _scan.ContinueWith(_ => done.TrySetResult("The catalogue import was stopped before it started."), TaskScheduler.Default);
         return done.Task;
     }
 
@@ -810,6 +812,8 @@ public sealed class LibraryService : IDisposable
                 Rescan();
             }
         });
+        // A job skipped by a later rescan never runs, so the caller is answered once the queue passes it.
+        _scan.ContinueWith(_ => done.TrySetResult("The import was stopped before it started."), TaskScheduler.Default);
         return done.Task;
     }
 
