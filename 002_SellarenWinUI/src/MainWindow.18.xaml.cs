@@ -340,7 +340,7 @@ public sealed partial class MainWindow
 
     private static bool ByteArrayEquals(byte[]? a, byte[]? b)
     {
-        if (b is null || a.Length != b.Length)
+        if (a is null || b is null || a.Length != b.Length)
         {
             return false;
         }
