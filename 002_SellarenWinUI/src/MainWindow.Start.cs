@@ -246,6 +246,6 @@ public sealed partial class MainWindow
     /// <summary>A club station's own battery file, as <see cref="BuildClubNode"/> gives it.</summary>
     private static string StationBatteryPath(LayoutBundle station) =>
         station.Manifest.UsesDefaultBatteryFile
-            ? SellarenStorage.BatteryPath("battery.nvram")
+            ? SellarenStorage.BatteryPath($"battery-{station.Manifest.Id}.nvram")
             : SellarenStorage.BatteryPath($"battery-{station.Manifest.Id}.nvram");
 }

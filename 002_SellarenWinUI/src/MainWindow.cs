@@ -201,7 +201,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
         // Each node is its own machine with its own chip, so its own battery file - two
         // stations sharing one file end up restoring each other's RAM.
         var batteryPath = nodeBundle.Manifest.UsesDefaultBatteryFile
-            ? SellarenStorage.BatteryPath("battery.nvram")
+            ? SellarenStorage.BatteryPath($"battery-{nodeBundle.Manifest.Id}.nvram")
             : SellarenStorage.BatteryPath($"battery-{nodeBundle.Manifest.Id}.nvram");
 
         byte? dipSwitches = nodeBundle.Manifest.DipSwitches;
