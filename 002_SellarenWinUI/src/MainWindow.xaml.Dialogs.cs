@@ -113,7 +113,7 @@ public sealed partial class MainWindow
                 Header = "Stops on the picture",
                 Minimum = 1,
                 Maximum = 400,
-                Value = setStrip ? perReel : fullCircle,
+                Value = fullCircle,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(28, 0, 0, 0),
