@@ -433,7 +433,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             newControl.Width = updatedRecord.Width;
             newControl.Height = updatedRecord.Height;
             newControl.IsHitTestVisible =
-                updatedRecord is ButtonElement or ReelElement;
+                updatedRecord is ButtonElement or ReelElement or PayoutChuteElement;
             if (updatedRecord is StatsPanelElement statsForGeometry
                 && statsForGeometry.Kind == StatsPanelKind.WinPlan)
             {
