@@ -65,6 +65,16 @@ internal sealed class PayoutChuteView : Canvas
 
             // Only dispensed coins are made hit-testable, one coin at a time.
             IsHitTestVisible = false;
+            HasLook = look is not null;
+        }
+
+        public bool HasLook { get; private set; }
+
+        public void SetLook(CoinLook look)
+        {
+            ((Image)Children[0]).Source = look.Disc;
+            ((Image)Children[1]).Source = look.Face;
+            HasLook = true;
         }
 
         public double Angle
@@ -558,6 +568,10 @@ internal sealed class PayoutChuteView : Canvas
 
                 _visuals[coin] = visual;
                 Children.Add(visual);
+            }
+            else if (!visual.HasLook && LookFor(coin) is { } look)
+            {
+                visual.SetLook(look);
             }
 
             SetLeft(visual, coin.X - visual.Width / 2);
