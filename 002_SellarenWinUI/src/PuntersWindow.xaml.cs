@@ -232,7 +232,21 @@ internal sealed partial class PuntersWindow : Window
         // Starting warms up every machine, so it runs off the UI thread.
         _ = Task.Run(() =>
         {
-            _floor.Start();
+            try
+            {
+                _floor.Start();
+            }
+            catch (Exception ex)
+            {
+                // The half-started floor is closed, so Start can be clicked again.
+                _floor.Stop();
+                DispatcherQueue.TryEnqueue(() =>
+                {
+                    StartButton.IsEnabled = true;
+                    StatusText.Text = "Could not start the floor: " + ex.Message;
+                });
+                return;
+            }
             // Controls are touched only on the UI thread, hence the enqueue.
             DispatcherQueue.TryEnqueue(() =>
             {
