@@ -95,6 +95,7 @@ public static class BitmapCrop
         // The PNG bytes are complete only after the flush, so the stream must not be read before
         // it.
         await encoder.FlushAsync();
+        encodeStream.Seek(0);
 
         using var buffer = new MemoryStream();
         await encodeStream.AsStreamForRead().CopyToAsync(buffer);
