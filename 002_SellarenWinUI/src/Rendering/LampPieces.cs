@@ -786,7 +786,7 @@ namespace Sellaren.WinUI.Rendering
         /// The blend reader of a lamp: the primary <c>Lamp</c> with the
         /// <see cref="LampElement.Blend"/> channels and its <see cref="LampElement.MixColours"/>
         /// table, folded through <see cref="LampBlendMixer.Mix"/>. <c>null</c> where a lamp has
-        /// no chaser, no blend channels and is no led.
+        /// no blend channels and is no led.
         /// </summary>
         internal sealed class BlendReader {
             private readonly LampBinding[] _lamps;
@@ -810,9 +810,9 @@ namespace Sellaren.WinUI.Rendering
             public bool Changed { get; private set; }
 
             public static BlendReader? For(LampElement element, Color onColour) {
-                // A reader exists only for a lamp with a chaser, blend channels or a led binding;
-                // every other lamp reads its plain level.
-                if (element.Chaser is null && element.Blend is not { Count: > 0 } && !element.Lamp.IsLed) {
+                // A reader exists only for a lamp with blend channels or a led binding; every
+                // other lamp reads its plain level, through its chaser where it has one.
+                if (element.Blend is not { Count: > 0 } && !element.Lamp.IsLed) {
                     return null;
                 }
                 IReadOnlyList<LampBlend> blend = element.Blend ?? [];
