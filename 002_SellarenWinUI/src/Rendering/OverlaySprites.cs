@@ -187,6 +187,7 @@ public static class PngPixelEdit
             Windows.Graphics.Imaging.BitmapAlphaMode.Straight, (uint)width, (uint)height,
             decoder.DpiX > 0 ? decoder.DpiX : 96, decoder.DpiY > 0 ? decoder.DpiY : 96, buffer);
         await encoder.FlushAsync();
+        output.Seek(0);
         using var ms = new System.IO.MemoryStream();
         await output.AsStreamForRead().CopyToAsync(ms);
         return ms.ToArray();
