@@ -194,7 +194,7 @@ internal sealed class ReelView
         // The last position is replayed so the strip, band and overlays take the new pitch at
         // once.
         if (_hasLastPosition)
-            Update(_lastPosition, 0, 0);
+            Update(Reversed ? -_lastPosition : _lastPosition, 0, 0);
     }
 
     /// <summary>Sets up one backlight per row lamp on the view and registers an updater that
@@ -755,7 +755,7 @@ internal sealed class ReelView
         _overlayTranslates = translates.ToArray();
         SizeOpaqueBand();
         if (_hasLastPosition)
-            Update(_lastPosition, 0, 0);
+            Update(Reversed ? -_lastPosition : _lastPosition, 0, 0);
     }
 
     void PlaceBandStrip(double fraction)
