@@ -205,6 +205,11 @@ internal static class RomProfileWriter
             }
 
             string profilesDir = Path.Combine(layouts, "profiles");
+            // Only a plain file name is mirrored; a name carrying directory parts is skipped.
+            if (string.IsNullOrEmpty(name) || Path.GetFileName(name) != name)
+            {
+                return;
+            }
             // Creates profiles on first use; an existing directory is fine.
             Directory.CreateDirectory(profilesDir);
             AtomicFile.WriteAllText(Path.Combine(profilesDir, name + ".profile.json"), json, Utf8NoBom);
