@@ -309,8 +309,8 @@ public sealed record Mpu4Profile
             HopperOptoSwitch = HopperOptoInput,
             HopperCoinPence = HopperPence,
             // A port pin reads the INVERTED line: high pin = a closed switch.
-            Aux2Inverted = (AuxInvert & 1) != 0,
-            Aux1Inverted = (AuxInvert & 2) != 0,
+            Aux1Inverted = (AuxInvert & 1) != 0,
+            Aux2Inverted = (AuxInvert & 2) != 0,
             // Only 1 to 7 lines can be selected; any other value keeps the full mask.
             MeterLineMask = MeterLines is > 0 and < 8
                 ? (byte)((1 << MeterLines) - 1) : (byte)0xFF,
