@@ -69,7 +69,11 @@ public sealed class Mpu3ProgramLayouts : IProgramLayouts
 
         // A bare image has no layout to decode, so its profile gets no layout settings.
         var decoded = fromImage ? null : Mpu3BoardSet.DecodedLayout(programPath, gam);
-        var profile = Mpu3BoardSet.Generate(programRoms, gam, decoded is null ? null : FmlSections.Read(decoded));
+        // A malformed layout gives no sections; its import below then falls back to the plain glass.
+        FmlSections? sections = null;
+        try { sections = decoded is null ? null : FmlSections.Read(decoded); }
+        catch (InvalidDataException) { }
+        var profile = Mpu3BoardSet.Generate(programRoms, gam, sections);
         // A blank or missing game name falls back to the file name.
         string name = gam.Game?.Trim() is { Length: > 0 } g ? g : Path.GetFileNameWithoutExtension(programPath);
         var (import, coins, importNote) = Import(decoded, gam, profile);

@@ -154,13 +154,13 @@ public sealed class Mpu5ProgramLayouts : IProgramLayouts
         // and takes its reel steps from it, and it is imported over the starter below.
         var layoutBytes = bareImage ? null : Mpu5BoardSet.DecodedLayout(programPath, gam);
 
-        var profile = Mpu5ProfileGenerator.Generate(files, gam.Text,
-            layoutBytes is null ? null : FmlSections.Read(layoutBytes));
+        var profile = Mpu5ProfileGenerator.Generate(files, gam.Text, null);
         if (layoutBytes is not null)
         {
             try
             {
                 var sections = FmlSections.Read(layoutBytes);
+                profile = Mpu5ProfileGenerator.Generate(files, gam.Text, sections);
                 // Form records are preferred; when they yield null, the stream after the sections
                 // is read instead. A failure here keeps the generated reel steps.
                 profile = profile.WithLayoutReelSteps(
