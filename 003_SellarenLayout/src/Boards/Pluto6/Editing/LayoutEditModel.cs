@@ -120,9 +120,13 @@ public sealed class LayoutEditModel
         // merely stale but wrong, and must go for the retheme to drag nothing.
         if (takeGroups)
         {
-            // When takeGroups is false, the existing groups stay. Members that no longer match an
-            // element are dropped on the next Groups read or ToManifest.
+            // When takeGroups is false, the existing groups are dropped instead, since the new
+            // elements may reuse the old ids.
             LoadGroups(manifest);
+        }
+        else
+        {
+            _groups.Clear();
         }
     }
 
@@ -166,6 +170,8 @@ public sealed class LayoutEditModel
                 {
                     _groups[later].UnionWith(_groups[earlier]);
                     _groups.RemoveAt(earlier);
+                    // The grown group may now overlap one already passed, so scan again from the top.
+                    earlier = _groups.Count;
                 }
             }
         }
