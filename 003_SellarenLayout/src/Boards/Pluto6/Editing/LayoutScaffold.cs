@@ -180,7 +180,7 @@ public static class LayoutScaffold
                 LedWidth,
                 LedHeight,
                 top,
-                [new LedDisplayElement { Id = ElementId.FromKey("scaffold:led:amount"), Name = "Amount display", Digits = 4 }]);
+                [new LedDisplayElement { Id = ElementId.FromKey("scaffold:led:amount"), Name = "Amount display", Digits = ledDigits }]);
         }
 
         return Flow(
