@@ -194,8 +194,9 @@ public static class CabinetSkinVisuals
                     ?? throw new JsonException("An edited base element deserialised to null.");
 
         var overrides = skin.Overrides.ToList();
-        // The existing override is found by element id alone.
-        var index = overrides.FindIndex(item => string.Equals(item.ElementId, edited.Id, StringComparison.Ordinal));
+        // The existing override is found by element id and kind, as Resolve matches it.
+        var index = overrides.FindIndex(item => string.Equals(item.ElementId, edited.Id, StringComparison.Ordinal)
+            && string.Equals(item.Kind, KindOf(edited), StringComparison.Ordinal));
         var entry = index >= 0 ? overrides[index] : new SkinElementOverride
         {
             ElementId = edited.Id,
