@@ -131,7 +131,7 @@ public sealed class Adder5BoardSet : IBoardSet
         IReadOnlyList<byte[]> program = Mpu5.Mpu5BoardSet.ProgramFiles(gamPath, flash);
         // Sound names are trimmed and matched on file name alone, ignoring case. One name with no
         // file fails the whole load.
-        var sound = flash.Sounds.Select(name => File.ReadAllBytes(
+        var sound = flash.Sounds.Select(name => RomImage.Load(
                 files.FirstOrDefault(f => string.Equals(Path.GetFileName(f), name.Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? throw new FileNotFoundException($"The .gam names {name}, which is not in {directory}.")))
             .ToList();

@@ -203,7 +203,7 @@ public sealed class Scorpion4BoardSet : IBoardSet
         var sounds = gam.Sounds
                         .Select(s => files.FirstOrDefault(f => string.Equals(Path.GetFileName(f), s.Trim(), StringComparison.OrdinalIgnoreCase)))
                         .OfType<string>()
-                        .Select(File.ReadAllBytes)
+                        .Select(f => RomImage.Decode(File.ReadAllBytes(f)))
                         .ToList();
 
         // The battery, if the set has one: given, or the copy that sits in the same folder.

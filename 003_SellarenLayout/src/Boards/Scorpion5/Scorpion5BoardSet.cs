@@ -161,7 +161,7 @@ public sealed class Scorpion5BoardSet : IBoardSet
         var files = SetFolder.Files(gamPath);
         var program = Mpu5BoardSet.ProgramFiles(gamPath, gam);
         // The .gam's sound list, resolved case-insensitively in the folder.
-        var sound = gam.Sounds.Select(name => File.ReadAllBytes(Find(files, name, directory))).ToList();
+        var sound = gam.Sounds.Select(name => RomImage.Load(Find(files, name, directory))).ToList();
 
         byte[]? battery = null;
         // A null ram looks for a 65,536-byte .ram beside the .gam. "cold", in any case, means no
