@@ -91,7 +91,7 @@ public sealed class SpaceBoardSet : IBoardSet
         return set;
     }
 
-    public static SpaceBoardSet FromGam(string gamPath, string ram = "cold")
+    public static SpaceBoardSet FromGam(string gamPath, string? ram = null)
     {
         GamFile gam = GamFile.Load(gamPath);
         byte[] program = ReadProgram(gamPath, gam);
