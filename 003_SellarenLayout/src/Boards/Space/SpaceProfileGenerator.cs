@@ -124,7 +124,7 @@ public static class SpaceProfileGenerator
         // A total over 64K starts at 0, and the loop stops once the image is full, so the rest is
         // never copied. Bytes no file covers stay zero.
         var offset = Math.Max(0, 65536 - total);
-        for (var i = files.Count - 1; i >= 0 && offset < image.Length; i--)
+        for (var i = 0; i < files.Count && offset < image.Length; i++)
         {
             var count = Math.Min(files[i].Length, image.Length - offset);
             Array.Copy(files[i], 0, image, offset, count);
