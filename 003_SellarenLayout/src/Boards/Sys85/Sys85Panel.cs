@@ -43,8 +43,8 @@ public static class Sys85Panel
     public static IReadOnlyList<Sys85PanelButton> PlayerButtons { get; } =
     [
         new("cancel", "CANCEL", 1 * 8 + 0, CabinetButton.Exit, 66),
-        new("hold1", "HOLD 1", 1 * 8 + 1, CabinetButton.Gamble, 90),
-        new("hold2", "HOLD 2", 1 * 8 + 2, CabinetButton.Respin, 88),
+        new("hold1", "HOLD 1", 1 * 8 + 1, CabinetButton.Hold1, 90),
+        new("hold2", "HOLD 2", 1 * 8 + 2, CabinetButton.Hold2, 88),
         new("hold3", "HOLD 3", 1 * 8 + 3, CabinetButton.Hold3, 67),
         new("hold4", "HOLD 4", 1 * 8 + 4, CabinetButton.Hold4, 86),
         new("collect", "COLLECT", 1 * 8 + 5, CabinetButton.CashOut, 69),
