@@ -145,12 +145,9 @@ namespace Sellaren.Layout.Devices
             foreach (var channel in settings.Channels)
             {
                 var entry = new JsonObject { ["code"] = channel.Code, ["pence"] = channel.Pence };
-                // "token" is written only when true. On read, a missing key takes the matching
-                // default channel's token.
-                if (channel.Token)
-                {
-                    entry["token"] = true;
-                }
+                // "token" is always written, so a false value is not replaced on read by the
+                // matching default channel's token.
+                entry["token"] = channel.Token;
 
                 coins.Add(entry);
             }
