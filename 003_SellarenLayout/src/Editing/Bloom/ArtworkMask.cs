@@ -4,10 +4,10 @@ namespace Sellaren.Layout.Editing.Bloom;
 /// is cleared to transparency. Screen-free so the cut is tested without a surface.</summary>
 public static class ArtworkMask
 {
-    /// <summary>A key that changes whenever the shape does: the cells' bounds when there are any,
-    /// otherwise "round" or nothing.</summary>
-    public static string Signature(IReadOnlyList<LampCell>? cells, bool round) => cells is not { Count: > 0 }
-        ? round ? "round" : string.Empty
+    /// <summary>A key that changes whenever the shape does: "round" when round is set, otherwise the
+    /// cells' bounds when there are any, or nothing.</summary>
+    public static string Signature(IReadOnlyList<LampCell>? cells, bool round) => round ? "round" : cells is not { Count: > 0 }
+        ? string.Empty
         : string.Join(";", cells.Select(cell => string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{cell.X:F4},{cell.Y:F4},{cell.Width:F4},{cell.Height:F4}")));
 
