@@ -105,6 +105,7 @@ public sealed class DfmReader
                 {
                     // An item may open with an integer index value, which is read and dropped.
                     if (Peek() is 2 or 3 or 4) Value();
+                    Byte(); // the list-begin tag that opens the item's properties
                     var item = new List<KeyValuePair<string, object?>>();
                     while (Peek() != 0) { var k = ShortString(); item.Add(new(k, Value())); }
                     _p++;
