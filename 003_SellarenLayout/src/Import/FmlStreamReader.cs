@@ -410,12 +410,16 @@ public static class FmlStreamReader
                 case Kind.U8:
                     // Every number is stored as a long so one-byte and four-byte values share one
                     // type.
+                    if (p >= end)
+                        return (end, $"property ${property:X2} runs past the record");
                     into[property] = (long)data[p];
                     p++;
                     break;
                 case Kind.U32:
                     // The value is read signed and then widened, so a stored value of 2^31 or more
                     // comes out negative.
+                    if ((long)p + 4 > end)
+                        return (end, $"property ${property:X2} runs past the record");
                     into[property] = (long)BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p));
                     // Only the common block's 56 sets the lamp count. A property 56 in a type
                     // block leaves it alone.
@@ -425,7 +429,7 @@ public static class FmlStreamReader
                     break;
                 case Kind.AnsiText:
                 {
-                    int length = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p));
+                    int length = (long)p + 4 <= end ? BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p)) : -1;
                     // The sum is widened to long so a length near int.MaxValue cannot wrap to a
                     // negative offset and pass the check.
                     if (length < 0 || (long)p + 4 + length > end)
@@ -436,7 +440,7 @@ public static class FmlStreamReader
                 }
                 case Kind.WideText:
                 {
-                    int length = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p));
+                    int length = (long)p + 4 <= end ? BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p)) : -1;
                     // The length counts UTF-16 units of 2 bytes each, so a length of 5 takes 4 +
                     // 10 bytes.
                     if (length < 0 || (long)p + 4 + 2L * length > end)
@@ -448,7 +452,7 @@ public static class FmlStreamReader
                 case Kind.Font:
                 {
                     // A length-prefixed name, then a size, a skipped byte, a colour and a final byte.
-                    int length = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p));
+                    int length = (long)p + 4 <= end ? BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(p)) : -1;
                     // The layout after the name is a 4-byte size at q, one skipped byte at q+4, a
                     // 4-byte colour at q+5 and a final byte at q+9, so 10 bytes in all. For
                     // example, a five-letter name takes 4 + 5 + 10 = 19 bytes.
@@ -513,7 +517,7 @@ public static class FmlStreamReader
                     break;
                 }
             }
-            // U8, U32 and the coin datum are read before any bounds check. A value that crosses
+            // The coin datum is read before any bounds check. A value that crosses
             // the record's end is read from the bytes beyond it and refused here.
             if (p > end)
                 return (end, $"property ${property:X2} runs past the record");
