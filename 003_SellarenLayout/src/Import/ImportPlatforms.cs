@@ -91,7 +91,7 @@ public static class ImportPlatforms
     }
 
     /// <summary>Whether <paramref name="path"/> brings its own companion (<see cref="IImportPlatform.SelfContainsOnOpen"/>).</summary>
-    public static bool SelfContainsOnOpen(string? path) => ForPath(path!)?.SelfContainsOnOpen ?? false;
+    public static bool SelfContainsOnOpen(string? path) => path is not null && (ForPath(path)?.SelfContainsOnOpen ?? false);
 
     /// <summary>Brings <paramref name="path"/>'s companion into <paramref name="bundle"/>, for the book to save with.</summary>
     public static Task<LayoutBundle> SelfContainAsync(LayoutBundle bundle, string path, IMissingFileLocator locator)
