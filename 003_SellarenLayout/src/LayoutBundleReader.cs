@@ -238,6 +238,7 @@ public static class LayoutBundleReader
             {
                 _manifest = LayoutSchema.Deserialize(Encoding.UTF8.GetString(bytes));
                 ValidateManifestId(_manifest.Id);
+                ValidateRomVariantIds(_manifest);
             }
             else if (string.Equals(innerPath, "profile.json", StringComparison.OrdinalIgnoreCase))
             {
