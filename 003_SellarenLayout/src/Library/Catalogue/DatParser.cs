@@ -59,9 +59,9 @@ public static partial class DatParser
     public static DatFile Parse(Stream stream)
     {
         ArgumentNullException.ThrowIfNull(stream);
-        // Latin1 maps every byte to a character, so no input fails to decode; with BOM detection
-        // off, a BOM is read as text.
-        using var reader = new StreamReader(stream, System.Text.Encoding.Latin1, false);
+        // Latin1 maps every byte to a character, so no input fails to decode; a byte order mark,
+        // if present, picks its own encoding and is not read as text.
+        using var reader = new StreamReader(stream, System.Text.Encoding.Latin1, true);
         string? description = null, version = null, author = null;
         var sets = new List<DatSet>();
         string? section = null, name = null;
