@@ -12,6 +12,7 @@ using Sellaren.Core.Punters;
 using Sellaren.Core.Sound;
 using Sellaren.Layout;
 using Sellaren.Layout.Bundles;
+using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
@@ -220,6 +221,30 @@ public sealed class CabinetTests : IDisposable
             Assert.Equal(new Rgba32(255, 0, 0), image[(int)(40 * scale), (int)(30 * scale)]);
             Assert.Equal(new Rgba32(0, 255, 0), image[(int)(90 * scale), (int)(55 * scale)]);
         }
+    }
+
+    [Fact]
+    public void APictureFirstAskedForInOtherLettersIsStillDrawnUnderItsOwnName()
+    {
+        using var red = new Image<Rgba32>(4, 4, new Rgba32(255, 0, 0));
+        using var png = new MemoryStream();
+        red.SaveAsPng(png);
+        var manifest = new LayoutManifest
+        {
+            Board = "mpu4", Name = "Test", CanvasWidth = 100, CanvasHeight = 60, BackgroundColour = "#FF00FF00",
+            Elements =
+            [
+                new StaticImageElement { Id = "other", Image = "Art/Red.png", X = 0, Y = 0, Width = 40, Height = 40 },
+                new StaticImageElement { Id = "own", Image = "art/red.png", X = 50, Y = 0, Width = 40, Height = 40 },
+            ],
+        };
+        // Assets handed in keep their dictionary's exact-spelling keys.
+        var bundle = new LayoutBundle(manifest, assets: new() { ["art/red.png"] = png.ToArray() });
+        var session = Seat(Mpu4()).Session!;
+
+        using var render = new CabinetRender(bundle, CabinetPlatforms.For("mpu4"), session.Wiring, new RenderOptions());
+        using var image = render.Draw(session.BuildFrame());
+        Assert.Equal((new Rgba32(0, 255, 0), new Rgba32(255, 0, 0)), (image[20, 20], image[70, 20]));
     }
 
     [Fact]
