@@ -101,4 +101,14 @@ public class EditorTests
         detent.Apply(80_000, [15], drawn);
         Assert.Equal(15.2, drawn[0]);
     }
+
+    [Fact]
+    public void AChaserLampWithoutBlendChannelsLightsOnItsChase()
+    {
+        var lamp = new LampElement { Id = "c", Lamp = new LampBinding(0, 0), Chaser = new LampChaser { Step = 1, StepMilliseconds = 1e9 } };
+        var frame = new Sellaren.Cabinet.CabinetFrame(0, new Sellaren.Core.Boards.CabinetSnapshot(0, new byte[8], [], "", 0, []),
+            1, [], 0, 0, null, null, null, null, null, false, false);
+
+        Assert.Equal(2, LampPieces.Read(lamp, frame, LampPieces.BlendReader.For(lamp, default), null!));
+    }
 }
