@@ -287,6 +287,13 @@ public class BoardSetLoadTests
     }
 
     [Fact]
+    public void TheMpu6StartersSwitchesLieOnItsCanvas()
+    {
+        var manifest = Starter("mpu6", Directory.CreateTempSubdirectory("mpu6").FullName).Manifest;
+        Assert.All(manifest.Elements.OfType<ButtonElement>(), b => Assert.True(b.X + b.Width <= manifest.CanvasWidth, b.Name));
+    }
+
+    [Fact]
     public void ALoadRefusesAnotherRomAnotherBoardsProfileAndABrokenOne()
     {
         var folder = Directory.CreateTempSubdirectory("refusals").FullName;
