@@ -88,4 +88,14 @@ public class FmlImportTests
         var stray = new Stream("x").Record(1, Block((4, 8), (3, 8)), Block()).Bytes(1, 2, 3).ToArray();
         Assert.Throws<InvalidDataException>(() => FmlImporter.ImportDecoded(stray, Board));
     }
+
+    [Fact]
+    public void AFormCollectionIsReadItemByItem()
+    {
+        // Items holds one item, opened by its list tag, with Tag = 7; Top = 5 follows it.
+        byte[] stream = [.. "TPF0\u0005TForm\u0001F\u0005Items"u8, 0x0E, 0x01, .. "\u0003Tag"u8, 0x02, 7, 0, 0, .. "\u0003Top"u8, 0x02, 5, 0, 0];
+        var form = Sellaren.Layout.Import.Dfm.DfmReader.ReadForm(stream);
+        Assert.Equal(5, form.Int("Top", 0));
+        Assert.Equal(7L, Assert.Single(Assert.IsType<List<KeyValuePair<string, object?>>>(Assert.Single(Assert.IsType<List<object?>>(form.Get("Items"))))).Value);
+    }
 }
