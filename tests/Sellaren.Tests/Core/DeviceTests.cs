@@ -29,6 +29,14 @@ public class DeviceTests
     }
 
     [Fact]
+    public void ACoinChannelSavedWithoutTokenReadsBackWithoutIt()
+    {
+        var plain = new CoinMechSettings(10, 20, 30, 40, 0, 0, 100, [new CoinChannel(10, 10, new PortBit(2, 0x40))]);
+        var tokenDefaults = plain with { Channels = [new CoinChannel(10, 10, new PortBit(2, 0x40), Token: true)] };
+        Assert.False(DeviceSettingsJson.ReadCoinMech(DeviceSettingsJson.WriteCoinMech(plain, Timing), tokenDefaults, Timing).Channels[0].Token);
+    }
+
+    [Fact]
     public void AHopperBooksItsCoinsWhenItsBookingSaysAndRunsDry()
     {
         Hopper Run(HopperBooking booking, long until)
