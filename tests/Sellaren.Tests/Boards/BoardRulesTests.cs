@@ -107,6 +107,14 @@ public class BoardRulesTests
     }
 
     [Fact]
+    public void Sys85HoldButtonsDriveTheHoldInputs()
+    {
+        Assert.True(Sellaren.Layout.Boards.Sys85.Sys85Panel.TryGetInput(Sellaren.Core.Buttons.CabinetButton.Hold1, out var hold1));
+        Assert.True(Sellaren.Layout.Boards.Sys85.Sys85Panel.TryGetInput(Sellaren.Core.Buttons.CabinetButton.Hold2, out var hold2));
+        Assert.Equal((1 * 8 + 1, 1 * 8 + 2), (hold1, hold2));
+    }
+
+    [Fact]
     public void AFitmentTheBoardCannotCarryIsRefused()
     {
         var devices = Mpu2DeviceCatalogue.Instance.DefaultFitment(null!).Devices;
