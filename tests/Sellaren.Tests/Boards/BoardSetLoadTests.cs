@@ -348,6 +348,13 @@ public class BoardSetLoadTests
     }
 
     [Fact]
+    public void ASpaceProgramsFilesLoadInGamOrderWithTheLastEndingAtTheTop()
+    {
+        var image = SpaceProfileGenerator.ProgramImage([[1, 2], [3, 4]]);
+        Assert.Equal([1, 2, 3, 4], image[^4..]);
+    }
+
+    [Fact]
     public void GeneratorsTakeTheGamsKeysDipsAndReels()
     {
         const string gam = "System SCORPION5\r\nROM a.bin\r\nStake 3\r\nJackpot 5\r\nPercentage 6\r\nDIP 1 10000001\r\nREEL 1 10\r\nREEL 3 20\r\nSetPercent 84\r\n";
