@@ -17,6 +17,7 @@ using Sellaren.Layout.Boards.Mpu1;
 using Sellaren.Layout.Boards.Mpu4;
 using Sellaren.Layout.Boards.Pluto6;
 using Sellaren.Layout.Boards.Proconn;
+using Sellaren.Layout.Boards.Scorpion4;
 using Sellaren.Layout.Boards.Scorpion5;
 using Sellaren.Layout.Boards.Space;
 using Sellaren.Layout.Boards.Sys5;
@@ -352,6 +353,20 @@ public class BoardSetLoadTests
     {
         var image = SpaceProfileGenerator.ProgramImage([[1, 2], [3, 4]]);
         Assert.Equal([1, 2, 3, 4], image[^4..]);
+    }
+
+    [Fact]
+    public void AScorpion4SetsIntelHexSoundRomIsDecodedLikeItsProgram()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllBytes(Path.Combine(folder, "game.bin"), M68k(0x10000, [0, 0x80, 0, 0]));
+            File.WriteAllText(Path.Combine(folder, "sound.hex"), ":03000000010203F7\n:00000001FF\n");
+            File.WriteAllText(Path.Combine(folder, "game.gam"), "System SCORPION4\r\nROM game.bin\r\nSound sound.hex\r\n");
+            Assert.Equal([1, 2, 3], Scorpion4BoardSet.FromGam(Path.Combine(folder, "game.gam")).SoundRom);
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
