@@ -152,7 +152,7 @@ public class BoardSetLoadTests
         return LayoutBundleReader.Read(stream);
     }
 
-    // The J7 walk: every board's starter, built by the board's own program layouts from a made-up
+    // Every board's starter, built by the board's own program layouts from a made-up
     // program, written and read back as a bundle, loads through BoardSets, boots on its cabinet
     // platform and runs, and the battery its wiring captures loads back.
     [Fact]
@@ -200,7 +200,7 @@ public class BoardSetLoadTests
     }
 
     /// <summary>
-    /// The inputs the first commit's code gives each board's coins: the pence of the coin on an
+    /// The inputs each board's own code gives its coins: the pence of the coin on an
     /// input, or 0 on a coin input whose coin that code leaves to the game's profile.
     /// </summary>
     private static readonly Dictionary<string, Func<int, int?>> CoinInputs = new()
@@ -216,7 +216,7 @@ public class BoardSetLoadTests
         ["mpu4video"] = input => input is >= 40 and < 48 ? 0 : null,
     };
 
-    // The J9 walk: every board's starter opened as the window opens it, with its default coin mech
+    // Every board's starter opened as the window opens it, with its default coin mech
     // and with the fitment the Devices dialog saves. Each button's switch closes on its press and
     // opens on its release (a latch stays as its press left it); each coin slot's click closes the
     // input the slot or its board names and no button's, and the money taken is counted.

@@ -163,7 +163,7 @@ public class EditorWiringTests
         // BuildButton hands a money slot's press, a plain button's press, release, capture loss and
         // Click, and a toggle's Click to PlayerButtonScope and ToggleButtonScope; a press reaches
         // OnPlayerButtonPressed, which presses the element's own control. What those presses and a
-        // toggle's SetControl do on every starter is BoardSetLoadTests' J9 walk.
+        // toggle's SetControl do on every starter is checked in BoardSetLoadTests.
         var wired = Calls(typeof(MainWindow).GetMethod("BuildButton", Members)!).ToList();
         Assert.Superset(new HashSet<string> { "OnSlotPressed", "OnNoteSlotPressed", "OnPressed", "OnReleased", "OnCaptureLost" }, wired.ToHashSet());
         Assert.Equal(2, wired.Count(name => name == "OnClick"));

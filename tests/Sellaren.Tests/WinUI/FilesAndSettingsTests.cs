@@ -5,10 +5,10 @@ using Xunit;
 
 namespace Sellaren.Tests.WinUI;
 
-/// <summary>Issue 17: a ROM's settled profile across the relaunch, and factory reset.</summary>
+/// <summary>A ROM's settled profile across the relaunch, and factory reset.</summary>
 public class FilesAndSettingsTests
 {
-    // J2: New from ROM settles a profile for a ROM nothing installed knows and relaunches on the
+    // New from ROM settles a profile for a ROM nothing installed knows and relaunches on the
     // ROM; the relaunched start-up build (which cannot profile) takes the one remembered for it.
     // MainWindow's start-up needs a window, so this drives ProgramChoices and the start-up context
     // through the board's own starter build.
