@@ -31,7 +31,7 @@ internal sealed partial class LayoutDesigner
     /// shows as a single edit.</summary>
     private sealed partial class ElementPanelEdits
     {
-        public LayoutDesigner ele;
+        public LayoutDesigner designer;
 
         public EditorElement vm;
 
@@ -39,34 +39,34 @@ internal sealed partial class LayoutDesigner
         /// An empty colour box clears the colour rather than storing an empty string.
         /// </summary>
         internal void CommitPrizeCardCaptionColour(string t) =>
-            ele.CommitIf<PrizeCardElement>(vm, s => s with { CaptionColour = NullIfEmpty(t) });
+            designer.CommitIf<PrizeCardElement>(vm, s => s with { CaptionColour = NullIfEmpty(t) });
 
         internal void CommitPrizeCardBorderColour(string t) =>
-            ele.CommitIf<PrizeCardElement>(vm, s => s with { BorderColour = NullIfEmpty(t) });
+            designer.CommitIf<PrizeCardElement>(vm, s => s with { BorderColour = NullIfEmpty(t) });
 
         internal void CommitPrizeCardCornerRadius(double v) =>
-            ele.CommitIf<PrizeCardElement>(vm, s => s with { CornerRadius = v });
+            designer.CommitIf<PrizeCardElement>(vm, s => s with { CornerRadius = v });
 
         /// <summary>
         /// A negative source becomes 0.
         /// </summary>
         internal void CommitVideoSource(int v) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { Source = Math.Max(0, v) });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { Source = Math.Max(0, v) });
 
         internal void CommitVideoFit(ImageFit v) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { Fit = v });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { Fit = v });
 
         internal void CommitVideoScreenColour(string t) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { ScreenColour = NullIfEmpty(t) });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { ScreenColour = NullIfEmpty(t) });
 
         internal void CommitVideoBezelColour(string t) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { BezelColour = NullIfEmpty(t) });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { BezelColour = NullIfEmpty(t) });
 
         internal void CommitVideoBezelThickness(double v) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { BezelThickness = v });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { BezelThickness = v });
 
         internal void CommitVideoCornerRadius(double v) =>
-            ele.CommitIf<VideoScreenElement>(vm, s => s with { CornerRadius = v });
+            designer.CommitIf<VideoScreenElement>(vm, s => s with { CornerRadius = v });
     }
 
     // -- Font family combo --------------------------------------------------------

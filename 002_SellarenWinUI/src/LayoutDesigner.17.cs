@@ -21,9 +21,9 @@ namespace Sellaren.WinUI;
 
 internal sealed partial class LayoutDesigner
 {
-    private sealed partial class xv
+    private sealed partial class LampOverlayEditor
 {
-public LayoutDesigner eun;
+public LayoutDesigner designer;
 
 public EditorElement vm;
 
@@ -32,7 +32,7 @@ internal void SetOverlayMode(Sellaren.Layout.LampOverlayMode mode)
 										// Mode and opacity only change an overlay that already
 										// exists; a lamp with no overlay is returned unchanged,
 										// and no overlay is created.
-										eun.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
+										designer.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
 										{
 											Sellaren.Layout.LampOverlay overlay = source.Overlay;
 											return (overlay == null) ? source : (source with {
@@ -46,7 +46,7 @@ internal void SetOverlayMode(Sellaren.Layout.LampOverlayMode mode)
 
 internal void SetOverlayOpacity(double value)
 {
-										eun.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
+										designer.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
 										{
 											Sellaren.Layout.LampOverlay overlay = source.Overlay;
 											// Opacity is kept between 0 and 1, so 1.4 is stored as
