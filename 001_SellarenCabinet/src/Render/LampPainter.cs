@@ -19,8 +19,8 @@ internal sealed class LampPainter : IElementPainter
     /// </summary>
     private readonly System.Collections.Generic.Dictionary<LampElement, LampColourFade?> _fades
         = new(System.Collections.Generic.ReferenceEqualityComparer.Instance);
-    private RenderContext rc;
-    private TextPainter rd;
+    private RenderContext _context;
+    private TextPainter _text;
     private static readonly Rgba32 Black = new(0, 0, 0);
     private static readonly Rgba32 White = new(255, 255, 255);
     private static readonly Rgba32 DimCaption = new(144, 144, 144);
@@ -33,8 +33,8 @@ internal sealed class LampPainter : IElementPainter
 
     public LampPainter(RenderContext context, TextPainter text)
     {
-        rc = context;
-        rd = text;
+        _context = context;
+        _text = text;
     }
 
     public void Paint(Image<Rgba32> canvas, Sellaren.Layout.LayoutElement element, CabinetFrame frame)
@@ -43,7 +43,7 @@ internal sealed class LampPainter : IElementPainter
         {
             return;
         }
-        var box = rc.Box(lamp);
+        var box = _context.Box(lamp);
         // A chaser disables the line path. If no line yields a picture, PaintLines returns false
         // and the lamp is painted the ordinary way below.
         if (lamp.Lines is { Count: > 0 } && lamp.Chaser == null
@@ -55,7 +55,7 @@ internal sealed class LampPainter : IElementPainter
         var off = RenderColour.Parse(lamp.OffColour, DefaultOff);
         // The picture path wins over cells and colour whenever the on image resolves to a pixel
         // size.
-        if (rc.Assets.PixelSize(lamp.OnImage) != null)
+        if (_context.Assets.PixelSize(lamp.OnImage) != null)
         {
             PaintPicture(canvas, lamp, box, frame, on, off);
             return;
@@ -71,7 +71,7 @@ internal sealed class LampPainter : IElementPainter
     private float Outline(LampElement lamp)
     {
         // Rings never get an outline. A thickness of zero means one design unit, not none.
-        return lamp.NoOutline || lamp.Shape == LampShape.Ring ? 0 : rc.Px(lamp.BorderThickness == 0 ? 1 : lamp.BorderThickness);
+        return lamp.NoOutline || lamp.Shape == LampShape.Ring ? 0 : _context.Px(lamp.BorderThickness == 0 ? 1 : lamp.BorderThickness);
     }
 
     private void PaintPicture(
@@ -87,10 +87,10 @@ internal sealed class LampPainter : IElementPainter
             var (colour, level) = Mixed(lamp, frame, on);
             var line = RenderColour.TryParse(lamp.BorderColour, out var border) ? border : level >= 1 ? BorderLit : BorderDim;
             var thickness = Outline(lamp);
-            var shape = RenderDraw.RoundedRect(box, rc.Px(lamp.CornerRadius));
+            var shape = RenderDraw.RoundedRect(box, _context.Px(lamp.CornerRadius));
             RenderDraw.Fill(canvas, shape, level >= 1 ? colour : off);
             RenderDraw.Stroke(canvas, shape, line, thickness);
-            var inset = rc.Px(3);
+            var inset = _context.Px(3);
             var inner = new RectangleF(box.X + inset, box.Y + inset, box.Width - 2 * inset, box.Height - 2 * inset);
             // Below full brightness the off image is used, falling back to the on image when no
             // off image is set.
@@ -98,14 +98,14 @@ internal sealed class LampPainter : IElementPainter
             // Level 0 gives 0.35, level 1 gives 0.35 + 0.65 / 2 = 0.675, and any other level gives
             // 1.
             var opacity = level switch { 0 => DarkLegendOpacity, 1 => DarkLegendOpacity + (1 - DarkLegendOpacity) / 2, _ => 1 };
-            RenderDraw.Picture(canvas, rc.Assets, image, inner, ImageFit.Contain, opacity);
+            RenderDraw.Picture(canvas, _context.Assets, image, inner, ImageFit.Contain, opacity);
             return;
         }
         var brightness = LampLevels.Level(lamp, frame);
         // The second picture shows only while this lamp is dark, its mate is lit at level 1 or
         // more, and the second image resolves.
         var second = brightness == 0 && lamp.SecondLamp is { } mate
-            && rc.Assets.PixelSize(lamp.SecondOnImage) != null && frame.LampLevel(mate) >= 1;
+            && _context.Assets.PixelSize(lamp.SecondOnImage) != null && frame.LampLevel(mate) >= 1;
         var secondLit = second;
         var source = brightness >= 1 ? lamp.OnImage : secondLit ? lamp.SecondOnImage : lamp.OffImage;
         var shaped = lamp.Shape == LampShape.Circle && lamp.Cells is not { Count: > 0 };
@@ -117,14 +117,14 @@ internal sealed class LampPainter : IElementPainter
         {
             return;
         }
-        RenderDraw.ShapedPicture(canvas, rc.Assets, source, box, cells, shaped, LampLevels.Opacity(brightness));
+        RenderDraw.ShapedPicture(canvas, _context.Assets, source, box, cells, shaped, LampLevels.Opacity(brightness));
     }
 
     // The top picture painted onto the lit artwork — only when overlaying, and only once
     // it is lit. A set strength on a picture with nothing to show is nothing at all.
     private Image<Rgba32>? OverlayPicture(LampElement lamp)
     {
-        return lamp.Overlay is { HasImage: true, Strength: > 0 } overlay ? rc.Assets.Picture(overlay.Image) : null;
+        return lamp.Overlay is { HasImage: true, Strength: > 0 } overlay ? _context.Assets.Picture(overlay.Image) : null;
     }
 
     private bool PaintOverlaid(
@@ -139,7 +139,7 @@ internal sealed class LampPainter : IElementPainter
     {
         // The base scales to its own space, then takes the top on top.
         var pixels = RenderDraw.ToPixels(box);
-        if (rc.Assets.Resized(path, pixels.Width, pixels.Height) is not { } underneath)
+        if (_context.Assets.Resized(path, pixels.Width, pixels.Height) is not { } underneath)
         {
             return false;
         }
@@ -180,14 +180,14 @@ internal sealed class LampPainter : IElementPainter
                     (float)(cell.Width * local.Width),
                     (float)(cell.Height * local.Height));
                 var path = lamp.Shape != LampShape.Circle
-                    ? RenderDraw.RoundedRect(rectangle, rc.Px(lamp.CornerRadius))
+                    ? RenderDraw.RoundedRect(rectangle, _context.Px(lamp.CornerRadius))
                     : new EllipsePolygon(rectangle.X + rectangle.Width / 2, rectangle.Y + rectangle.Height / 2, rectangle.Width, rectangle.Height);
                 RenderDraw.Fill(layer, path, level >= 1 ? mixed : off);
                 RenderDraw.Stroke(layer, path, level >= 1 ? BorderLit : BorderDim, thickness);
             }
             var textColour = level >= 1 ? RenderColour.Parse(lamp.OnTextColour, White) : RenderColour.Parse(lamp.OffTextColour, DimCaption);
-            rd.Text(layer, lamp.Caption, local, textColour, lamp.FontFamily,
-                rc.Px(lamp.FontSize == 0 ? 12 : lamp.FontSize), true,
+            _text.Text(layer, lamp.Caption, local, textColour, lamp.FontFamily,
+                _context.Px(lamp.FontSize == 0 ? 12 : lamp.FontSize), true,
                 HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
         });
     }
@@ -221,7 +221,7 @@ internal sealed class LampPainter : IElementPainter
         var font = lamp.FontSize == 0 ? 12 : lamp.FontSize;
         // A layer's font size counts only when positive. Otherwise the lamp's size applies, or 12
         // when that is zero.
-        var captionSize = rc.Px((layer != null && layer.FontSize > 0 ? layer.FontSize : font));
+        var captionSize = _context.Px((layer != null && layer.FontSize > 0 ? layer.FontSize : font));
         var lit = brightness >= 1;
         var bulb = lamp.Shape == LampShape.Circle;
         var figure = LampShapeOutline.IsFigure(lamp.Shape);
@@ -252,7 +252,7 @@ internal sealed class LampPainter : IElementPainter
                 RenderDraw.Stroke(layer, path, border, thickness);
                 ApplyOverlay(layer);
                 var figureColour = lit ? RenderColour.Parse(lamp.OnTextColour, Black) : RenderColour.Parse(lamp.OffTextColour, Black);
-                rd.Text(layer, caption, local, figureColour, lamp.FontFamily is { Length: > 0 } legendFace ? legendFace : "Segoe UI",
+                _text.Text(layer, caption, local, figureColour, lamp.FontFamily is { Length: > 0 } legendFace ? legendFace : "Segoe UI",
                     captionSize, bold: false, HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
                 return;
             }
@@ -261,7 +261,7 @@ internal sealed class LampPainter : IElementPainter
                 var filled = lamp.Filled || flat;
                 // Panels default to a corner radius of 4 unless one is set. A ring keeps its own
                 // radius, even zero.
-                var corners = rc.Px(lamp.CornerRadius > 0 || flat ? lamp.CornerRadius : 4);
+                var corners = _context.Px(lamp.CornerRadius > 0 || flat ? lamp.CornerRadius : 4);
                 // Insetting by half the thickness keeps the centred stroke inside the box.
                 var path = RenderDraw.RoundedRect(Inset(local, thickness / 2), corners);
                 RenderDraw.Fill(layer, path, filled ? (lit ? colour : off) : LegendPanel);
@@ -274,8 +274,8 @@ internal sealed class LampPainter : IElementPainter
                 var offColour = RenderColour.TryParse(lamp.OffTextColour, out var offText) ? offText
                     : filled ? Black : off;
                 // Unfilled panels get 2 extra units of padding inside the stroke.
-                var inner = Inset(local, thickness + rc.Px(filled ? 0 : 2));
-                rd.Text(layer, caption, inner, lit ? captionColour : offColour,
+                var inner = Inset(local, thickness + _context.Px(filled ? 0 : 2));
+                _text.Text(layer, caption, inner, lit ? captionColour : offColour,
                     lamp.FontFamily is { Length: > 0 } face ? face : "Consolas",
                     captionSize, bold: true,
                     HorizontalAlignment.Center, VerticalAlignment.Center, true, true);
@@ -314,7 +314,7 @@ internal sealed class LampPainter : IElementPainter
             {
                 // A line without its own image uses the lamp's on image.
                 var path = line.OnImage is { Length: > 0 } own ? own : lamp.OnImage;
-                if (rc.Assets.Resized(path, pixels.Width, pixels.Height) is not { } resized)
+                if (_context.Assets.Resized(path, pixels.Width, pixels.Height) is not { } resized)
                 {
                     continue;
                 }
@@ -322,7 +322,7 @@ internal sealed class LampPainter : IElementPainter
                 if (line.Mask is { Length: > 0 } maskPath)
                 {
                     // A mask that does not load skips the line rather than drawing it unmasked.
-                    if ((second = rc.Assets.Picture(maskPath)) == null)
+                    if ((second = _context.Assets.Picture(maskPath)) == null)
                     {
                         continue;
                     }
@@ -348,7 +348,7 @@ internal sealed class LampPainter : IElementPainter
             }
             // The off image is laid at full opacity under the lines. Each line is then added at
             // its own lamp's brightness, and zero weights are skipped.
-            RenderDraw.ShapedPicture(canvas, rc.Assets, lamp.OffImage, box, shape, bulb, 1);
+            RenderDraw.ShapedPicture(canvas, _context.Assets, lamp.OffImage, box, shape, bulb, 1);
             foreach (var (image, weight) in layers)
             {
                 if (weight > 0)
