@@ -26,11 +26,11 @@ public sealed class Sys5FmlBinding : IFmlBoardBinding
     /// <summary>The draw lead.</summary>
     public const int DrawLead = 8;
 
-    private readonly IReadOnlyList<(int Line, int Pence)> crs;
+    private readonly IReadOnlyList<(int Line, int Pence)> _coins;
 
     /// <summary>A System 5 bound to the cabinet's coin routing.</summary>
     /// <param name="coins">The cabinet's coin routings, as coin line and pence.</param>
-    public Sys5FmlBinding(IReadOnlyList<(int Line, int Pence)> coins) => crs = coins;
+    public Sys5FmlBinding(IReadOnlyList<(int Line, int Pence)> coins) => _coins = coins;
 
     /// <summary>The System 5 board.</summary>
     public string BoardKey => "sys5";
@@ -128,5 +128,5 @@ public sealed class Sys5FmlBinding : IFmlBoardBinding
     /// the first routing wins.
     /// </summary>
     private int? PenceOf(int line)
-        => crs.Where(c => c.Line == line).Select(c => (int?)c.Pence).FirstOrDefault();
+        => _coins.Where(c => c.Line == line).Select(c => (int?)c.Pence).FirstOrDefault();
 }
