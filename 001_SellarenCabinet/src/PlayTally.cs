@@ -135,20 +135,20 @@ public sealed class PlayTally
             _moneyAtRestart = null;
         }
 
-        if (_lastCredit is { } before2)
+        if (_lastCredit is { } lastCredit)
         {
-            if (now != before2)
+            if (now != lastCredit)
             {
                 _heldSince = cycle;
 
-                if (now > before2)
+                if (now > lastCredit)
                 {
                     // A rise ends a run of falls, so the next fall opens a new game.
                     _lastFallCycle = null;
                 }
                 else if (_started)
                 {
-                    var amount = before2 - now;
+                    var amount = lastCredit - now;
                     // Each gap is measured from the previous fall, not the first one. A run lasts
                     // as long as every gap stays under the window.
                     if (_lastFallCycle is { } last && cycle - last < (long)clockHz * StakePartsMs / 1000)

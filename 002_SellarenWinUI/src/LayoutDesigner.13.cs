@@ -341,11 +341,11 @@ internal sealed partial class LayoutDesigner
     internal void PushGeometryChange(IReadOnlyList<(EditorElement View, Geom Before)> before)
     {
         var changed = new List<(EditorElement View, Geom Before, Geom After)>();
-        foreach (var (vm, before0) in before)
+        foreach (var (vm, was) in before)
         {
             var after = Capture(vm);
             // Elements whose captured geometry equals their before snapshot are left out.
-            if (!after.Equals(before0)) changed.Add((vm, before0, after));
+            if (!after.Equals(was)) changed.Add((vm, was, after));
         }
         // Nothing changed: no action is pushed, the document is not marked dirty and no photo
         // geometry is synced.

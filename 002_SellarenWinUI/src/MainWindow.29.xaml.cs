@@ -225,15 +225,15 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
 
         // Unlike the live count, the final size is floored at 1 as well as defaulting NaN to 1.
-        var cols2 = Math.Max(1, double.IsNaN(colsBox.Value) ? 1 : (int)colsBox.Value);
-        var rows2 = Math.Max(1, double.IsNaN(rowsBox.Value) ? 1 : (int)rowsBox.Value);
+        var columnCount = Math.Max(1, double.IsNaN(colsBox.Value) ? 1 : (int)colsBox.Value);
+        var rowCount = Math.Max(1, double.IsNaN(rowsBox.Value) ? 1 : (int)rowsBox.Value);
         var anchor = anchorChoice.SelectedIndex switch { 0 => ArcadeAnchor.Left, 2 => ArcadeAnchor.Right, _ => ArcadeAnchor.Centre };
         var keepOpen = closeLauncherCheck.IsChecked == true;
         var options = new ArcadeLaunchOptions(georgeCheck.IsChecked == true, soundCheck.IsChecked == true, statsCheck.IsChecked == true, transparentCheck.IsChecked == true, dxOnlyCheck.IsChecked == true);
         // The saved last-used list comes from this expanded result, not from the raw selection.
-        var picked = ArcadeSelector.Expand(selectedCandidates(), cols2 * rows2, Random.Shared);
-        _settings.ArcadeColumns = cols2;
-        _settings.ArcadeRows = rows2;
+        var picked = ArcadeSelector.Expand(selectedCandidates(), columnCount * rowCount, Random.Shared);
+        _settings.ArcadeColumns = columnCount;
+        _settings.ArcadeRows = rowCount;
         _settings.ArcadeAnchor = anchor.ToString().ToLowerInvariant();
         _settings.ArcadeStartGeorge = options.StartGeorge;
         _settings.ArcadeSound = options.Sound;
@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         _settings.ArcadeCloseLauncher = keepOpen;
         _settings.ArcadeMachines = picked.Select(m => m.BundlePath).ToList();
         SaveSettings();
-        LaunchArcade(picked, cols2, rows2, anchor, options);
+        LaunchArcade(picked, columnCount, rowCount, anchor, options);
         // The launcher window closes only after the settings are saved and the launch has been
         // started.
         if (keepOpen) Close();

@@ -217,8 +217,8 @@ public static class ClubAssembler
 
         // Keeps the master manifest's id, so AddStation and RemoveStation leave the club id
         // unchanged.
-        var manifest2 = master.Manifest with { Nodes = nodes };
-        return new LayoutBundle(manifest2, master.Assets, master.Roms, stationBundles)
+        var clubManifest = master.Manifest with { Nodes = nodes };
+        return new LayoutBundle(clubManifest, master.Assets, master.Roms, stationBundles)
         { ProfileJson = master.ProfileJson }.WithOtherEntries(master.OtherEntries);
     }
 

@@ -63,10 +63,10 @@ public static class GlassDetector {
 		float[] edges = new float[cells];
 		for (int ey = 1; ey < workH - 1; ey++) {
 			for (int ex = 1; ex < workW - 1; ex++) {
-				int index2 = ey * workW + ex;
-				float gx = luma[index2 - workW - 1] + 2f * luma[index2 - 1] + luma[index2 + workW - 1] - luma[index2 - workW + 1] - 2f * luma[index2 + 1] - luma[index2 + workW + 1];
-				float gy = luma[index2 - workW - 1] + 2f * luma[index2 - workW] + luma[index2 - workW + 1] - luma[index2 + workW - 1] - 2f * luma[index2 + workW] - luma[index2 + workW + 1];
-				edges[index2] = ((MathF.Sqrt(gx * gx + gy * gy) > 0.22f) ? 1f : 0f);
+				int index = ey * workW + ex;
+				float gx = luma[index - workW - 1] + 2f * luma[index - 1] + luma[index + workW - 1] - luma[index - workW + 1] - 2f * luma[index + 1] - luma[index + workW + 1];
+				float gy = luma[index - workW - 1] + 2f * luma[index - workW] + luma[index - workW + 1] - luma[index + workW - 1] - 2f * luma[index + workW] - luma[index + workW + 1];
+				edges[index] = ((MathF.Sqrt(gx * gx + gy * gy) > 0.22f) ? 1f : 0f);
 			}
 		}
 		// Edge density is the share of edge cells in a (2r+1) square. For example, workW 640 gives
@@ -106,20 +106,20 @@ public static class GlassDetector {
 		foreach (List<Component> group in groups) {
 			int minX = int.MaxValue;
 			int maxX = int.MinValue;
-			int minY2 = int.MaxValue;
+			int minY = int.MaxValue;
 			int maxY = int.MinValue;
 			int detectedArea = 0;
 			foreach (Component item in group) {
 				minX = System.Math.Min(minX, item.MinX);
 				maxX = System.Math.Max(maxX, item.MaxX);
-				minY2 = System.Math.Min(minY2, item.MinY);
+				minY = System.Math.Min(minY, item.MinY);
 				maxY = System.Math.Max(maxY, item.MaxY);
 				detectedArea += item.Area;
 			}
 			// A group is rejected when its area is under 2% of the cells or its width is under 18%
 			// of workW. For example, workW 640 needs at least 116 columns.
 			if (!((double)detectedArea < 0.02 * (double)cells) && (double)(maxX - minX + 1) >= 0.18 * (double)workW) {
-				List<GlassPoint> hull = HullOfGroup(group, minY2, maxY, scale);
+				List<GlassPoint> hull = HullOfGroup(group, minY, maxY, scale);
 				if (hull.Count >= 3) {
 					// The hull is in source pixels, so dividing by scale squared brings it back to
 					// working cells, the same unit as detectedArea.

@@ -327,19 +327,19 @@ internal sealed class LampPainter : IElementPainter
                         continue;
                     }
                 }
-                var pixels1 = RenderPixels.ToBgra(resized);
+                var linePixels = RenderPixels.ToBgra(resized);
                 // The artwork shape is applied first, then either the mask picture or the spot. A
                 // mask takes precedence over a spot.
-                ArtworkMask.Apply(pixels1, resized.Width, resized.Height, shape, bulb);
+                ArtworkMask.Apply(linePixels, resized.Width, resized.Height, shape, bulb);
                 if (second != null)
                 {
-                    LineMask.ApplyMask(pixels1, resized.Width, resized.Height, RenderPixels.ToBgra(second), second.Width, second.Height);
+                    LineMask.ApplyMask(linePixels, resized.Width, resized.Height, RenderPixels.ToBgra(second), second.Width, second.Height);
                 }
                 else if (line.Spot is { IsEmpty: false } spot)
                 {
-                    LineMask.ApplySpot(pixels1, resized.Width, resized.Height, spot);
+                    LineMask.ApplySpot(linePixels, resized.Width, resized.Height, spot);
                 }
-                layers.Add((RenderPixels.FromBgra(pixels1, resized.Width, resized.Height),
+                layers.Add((RenderPixels.FromBgra(linePixels, resized.Width, resized.Height),
                     frame.LampBrightness(line.Lamp)));
             }
             if (layers.Count == 0)

@@ -191,12 +191,12 @@ internal static class ReelLayers
         if (reel.UnlitDim is not null)
         {
             // Leading edge of the first lamp row, and below it the trailing edge of the last.
-            var first1 = axes.CentreStart + (float)(first * axes.Pitch);
+            var leading = axes.CentreStart + (float)(first * axes.Pitch);
             var after = axes.CentreStart + (float)((last + 1) * axes.Pitch);
             // Lengths are floored at zero so that lamp rows running past either end of the window
             // leave nothing to shade on that side: with CentreStart 100, pitch 100 and first row
             // -1, the leading stretch is empty.
-            RenderDraw.Fill(layer, RenderDraw.Rect(Along(local, axes, 0, Math.Max(0, first1))), off);
+            RenderDraw.Fill(layer, RenderDraw.Rect(Along(local, axes, 0, Math.Max(0, leading))), off);
             RenderDraw.Fill(layer, RenderDraw.Rect(Along(local, axes, after, Math.Max(0, axes.Length - after))), off);
         }
     }

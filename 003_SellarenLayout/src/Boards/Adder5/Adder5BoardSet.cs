@@ -158,11 +158,11 @@ public sealed class Adder5BoardSet : IBoardSet
             decoded is null ? null : FmlSections.Read(decoded),
             orientation);
         // A blank or missing game name falls back to the folder's name.
-        string name2 = flash.Game?.Trim() is { Length: > 0 } g
+        string gameName = flash.Game?.Trim() is { Length: > 0 } g
             ? g
             : Path.GetFileName(directory);
         return new Adder5BoardSet(
-            name2,
+            gameName,
             profile,
             program,
             sound,

@@ -434,11 +434,11 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
             foreach (var bank in row.Banks)
                 record = ProgramReelSymbolEdit.Rename(record, bank, row.Name, name);
 
-            var state2 = state with { ProfileJson = ProgramRecordJson.Serialize(record) };
+            var renamedState = state with { ProfileJson = ProgramRecordJson.Serialize(record) };
 
             // Move the picture behind the symbol with its name, so the image keeps
             // painting under what the reel is now called rather than going blank.
-            var section = Pluto6BundleSection.Read(state2.Manifest);
+            var section = Pluto6BundleSection.Read(renamedState.Manifest);
             if (section?.ReelTheme is { Count: > 0 } theme)
             {
                 var remapped = new Dictionary<string, string>(theme, StringComparer.OrdinalIgnoreCase);
@@ -450,9 +450,9 @@ public sealed class Pluto6ReelSymbols : IReelSymbolCatalogue
                     if (remapped.Remove(oldKey, out var file))
                         remapped[ReelSymbolKey.For(programs, bank, name)] = file;
                 }
-                state2 = state2 with { Manifest = (section with { ReelTheme = remapped }).WriteTo(state2.Manifest) };
+                renamedState = renamedState with { Manifest = (section with { ReelTheme = remapped }).WriteTo(renamedState.Manifest) };
             }
-            return state2;
+            return renamedState;
         }
     }
 

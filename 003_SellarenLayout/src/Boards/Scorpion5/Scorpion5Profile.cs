@@ -157,16 +157,16 @@ public sealed record Scorpion5Profile
             return [joined];
         }
 
-        var files1 = new List<byte[]>();
+        var pieces = new List<byte[]>();
         var start = 0;
 
         foreach (var len in files)
         {
-            files1.Add(joined[start..(start + len)]);
+            pieces.Add(joined[start..(start + len)]);
             start += len;
         }
 
-        return files1;
+        return pieces;
     }
 
     public static Scorpion5Profile Parse(string json)

@@ -109,8 +109,8 @@ public sealed partial class Scorpion5ProgramLayouts : IProgramLayouts
             // Extra features start 10 below the lowest element already under the canvas. For
             // example, with canvas height 600 and the alpha added at Y 610 with height 60, they
             // start at 680. With nothing below, they start at the canvas height.
-            var below0 = below.Length == 0 ? import.CanvasHeight : below.Max(e => e.Y + e.Height) + 10;
-            manifest = import.ApplyTo(manifest, imported, below0);
+            var extrasTop = below.Length == 0 ? import.CanvasHeight : below.Max(e => e.Y + e.Height) + 10;
+            manifest = import.ApplyTo(manifest, imported, extrasTop);
             // A negative StartInput means none is set, so the autoplay's Start is named instead,
             // if there is one.
             manifest = FmlButtonRoles.Name(manifest,
