@@ -90,7 +90,7 @@ public sealed class PlayTally
         {
             // Windows are measured in clock cycles, and the cast keeps the product in long. For
             // example, a 4,000,000 Hz clock gives 4,000,000 * 2000 / 1000 = 8,000,000 cycles.
-            if (cycle - _openSince >= (long)clockHz * SettleMs / 1000)
+            if (cycle - _openSince >= clockHz * SettleMs / 1000)
                 _openStake = 0;
             else if (paidPence > _lastPaidPence)
             {
@@ -118,7 +118,7 @@ public sealed class PlayTally
         // Play has started once coins have gone in since the restart, or the credit has held still long
         // enough.
         _started |= coinsTaken > _coinsAtStart
-                 || (_heldSince >= 0 && cycle - _heldSince >= (long)clockHz * StartAfterMs / 1000);
+                 || (_heldSince >= 0 && cycle - _heldSince >= clockHz * StartAfterMs / 1000);
 
         // The baseline is taken from credit plus bank as they stood when play started.
         var money = now + bank.GetValueOrDefault();
@@ -151,7 +151,7 @@ public sealed class PlayTally
                     var amount = lastCredit - now;
                     // Each gap is measured from the previous fall, not the first one. A run lasts
                     // as long as every gap stays under the window.
-                    if (_lastFallCycle is { } last && cycle - last < (long)clockHz * StakePartsMs / 1000)
+                    if (_lastFallCycle is { } last && cycle - last < clockHz * StakePartsMs / 1000)
                     {
                         // Pieces of a run that was taken back are not counted.
                         if (_fallRunIsStake)

@@ -1927,9 +1927,9 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
         // others leave it null.
         bool zeroMissingMeters = (mechanical is not null && !mechanical.ReadingsFromAuditRam)
             || _machine.Profile.SynthesiseCashMeters || _machine.IsZ180;
-        int? tokensIn = ReadAuditMeter(auditMeters.TokensInIndex) ?? (zeroMissingMeters ? 0 : (int?)null);
-        int? tokensOut = ReadAuditMeter(auditMeters.TokensOutIndex) ?? (zeroMissingMeters ? 0 : (int?)null);
-        int? refills = ReadAuditMeter(auditMeters.RefillsIndex) ?? (zeroMissingMeters ? 0 : (int?)null);
+        int? tokensIn = ReadAuditMeter(auditMeters.TokensInIndex) ?? (zeroMissingMeters ? 0 : null);
+        int? tokensOut = ReadAuditMeter(auditMeters.TokensOutIndex) ?? (zeroMissingMeters ? 0 : null);
+        int? refills = ReadAuditMeter(auditMeters.RefillsIndex) ?? (zeroMissingMeters ? 0 : null);
         // A meter the machine keeps in tenths itself overrides the audit reading.
         tokensIn = _machine.TokenInMeterTenP ?? tokensIn;
         tokensOut = _machine.TokenOutMeterTenP ?? tokensOut;
@@ -2028,7 +2028,7 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
                 int[]? winColumns = _machine.Profile.OxoMasterWinDisplayColumns;
                 if (winColumns is { Length: > 0 })
                 {
-                    strobes = mux.FleetDigits((IReadOnlyList<int>)winColumns);
+                    strobes = mux.FleetDigits(winColumns);
                     // While the master's phase code is active, the win columns are blanked.
                     if (_machine.OxoMasterPhaseCodeActive)
                     {
@@ -2258,7 +2258,7 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
         int thirdTubeCoinPence = tubes is not null && tubes.ThirdTube.HasValue ? tubes.ThirdTubeCoinPence : 0;
         // The sequence is pre-incremented, so the first frame is 1.
         return _frameWrapper.Wrap(frame, ++_frameSequence, _machine.Cpu.Cycles, _machine.CpuClockHz, paused,
-            ((IBoard)_machine).CoinLockout, _machine.TokenHopper is not null, SlideSource, tokenCoinPence, thirdTubeCoinPence);
+            _machine.CoinLockout, _machine.TokenHopper is not null, SlideSource, tokenCoinPence, thirdTubeCoinPence);
     }
 
     private ElectrocoinSlideSource SlideSource
@@ -2345,7 +2345,7 @@ public sealed partial class ElectrocoinCabinet : IBoardHostExtension, IDisposabl
         // only when the profile has a pound hopper; else the count is null.
         long? cashCoins = tubes
             ? _machine.CashTubeCoinsPaid
-            : _machine.Profile.HasPoundHopper ? hopperCoins : (long?)null;
+            : _machine.Profile.HasPoundHopper ? hopperCoins : null;
         long? tokenCoins = tubes ? _machine.TokenTubeCoinsPaid : _machine.TokenHopper?.CoinsPaid;
         _payoutCoins.Observe(cashCoins, cashOutTenP, tokenCoins, tokensOutTenP);
     }

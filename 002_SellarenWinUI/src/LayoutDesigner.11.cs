@@ -90,7 +90,7 @@ internal sealed partial class LayoutDesigner
             RadiusY = 3,
             StrokeThickness = 1,
             Stroke = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["ControlElevationBorderBrush"],
-            Fill = (Brush)HexColor.Brush(original, black),
+            Fill = HexColor.Brush(original, black),
         };
         var button = new Button { Content = swatch, Padding = new Thickness(3), VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Bottom };
         ToolTipService.SetToolTip(button, "Pick a colour");
@@ -116,7 +116,7 @@ internal sealed partial class LayoutDesigner
             box.Text = hex;
             // A hex that yields no brush shows a transparent swatch instead of leaving the cast
             // with null.
-            swatch.Fill = (Brush)(HexColor.Brush(hex, black) ?? new SolidColorBrush(Microsoft.UI.Colors.Transparent));
+            swatch.Fill = HexColor.Brush(hex, black) ?? new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         };
         flyout.Closed += (_, _) =>
         {

@@ -294,7 +294,7 @@ internal void SetCharacterSpacing(int v)
 {
 										designer.CommitIf<Sellaren.Layout.SegmentDisplayElement>(vm, (Sellaren.Layout.SegmentDisplayElement s) => (s with {}) with
 										{
-											CharacterSpacing = ((v != 0) ? new int?(v) : ((int?)null))
+											CharacterSpacing = ((v != 0) ? new int?(v) : null)
 										});
 }
 
@@ -321,7 +321,7 @@ internal void SetCornerRadius(double? v)
 {
 										designer.CommitIf<Sellaren.Layout.SegmentDisplayElement>(vm, (Sellaren.Layout.SegmentDisplayElement s) => (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										});
 }
 }
@@ -391,7 +391,7 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 										return (s with {}) with
 										{
-											CharacterSpacing = ((v != 0) ? new int?(v) : ((int?)null))
+											CharacterSpacing = ((v != 0) ? new int?(v) : null)
 										};
 }
 }
@@ -430,7 +430,7 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 										return (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										};
 }
 }
@@ -452,7 +452,7 @@ internal void SetShowPayline(bool v)
 {
 										designer.CommitIf<Sellaren.Layout.ReelElement>(vm, (Sellaren.Layout.ReelElement s) => (s with {}) with
 										{
-											ShowPayline = (v ? ((bool?)null) : new bool?(false))
+											ShowPayline = (v ? null : new bool?(false))
 										});
 }
 
@@ -468,7 +468,7 @@ internal void SetCornerRadius(double? v)
 {
 										designer.CommitIf<Sellaren.Layout.ReelElement>(vm, (Sellaren.Layout.ReelElement s) => (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										});
 }
 
@@ -508,7 +508,7 @@ internal Sellaren.Layout.ReelElement Apply(Sellaren.Layout.ReelElement s)
 {
 										return (s with {}) with
 										{
-											ShowPayline = (v ? ((bool?)null) : new bool?(false))
+											ShowPayline = (v ? null : new bool?(false))
 										};
 }
 }
@@ -534,7 +534,7 @@ internal Sellaren.Layout.ReelElement Apply(Sellaren.Layout.ReelElement s)
 {
 										return (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										};
 }
 }
@@ -607,7 +607,7 @@ internal void Populate()
 										// NamedLampList.Select takes double values, so each
 										// input's bool state becomes 1.0 when true and 0.0 when
 										// false; the search text is passed as the filter.
-										foreach (KeyValuePair<string, double> item in NamedLampList.Select((IReadOnlyDictionary<string, double>)designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter, false))
+										foreach (KeyValuePair<string, double> item in NamedLampList.Select(designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter, false))
 										{
 											string name = item.Key;
 											string text;

@@ -64,8 +64,8 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
                         // Name it after what it does, not what it reads: a
                         // button wired to an input goes by its element name,
                         // anything else by its cabinet button.
-                        var actionName = button.Input is not null && !string.IsNullOrWhiteSpace(((LayoutElement)button).Name)
-                            ? ((LayoutElement)button).Name : FriendlyButtonName(button.Button);
+                        var actionName = button.Input is not null && !string.IsNullOrWhiteSpace(button.Name)
+                            ? button.Name : FriendlyButtonName(button.Button);
                         // The drawn caption already reads the slot correctly and
                         // says more than the action name; only fall back to the
                         // action name when nothing is drawn there — or when the

@@ -481,7 +481,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
                 long current = GetWindowLongPtr(hwnd, GwlStyle);
                 // The saved visibility bit may be stale. The current WS_VISIBLE is kept so that
                 // restoring styles neither shows nor hides the window.
-                long restored = (_dmSavedStyle & ~(long)WsVisible) | (current & WsVisible);
+                long restored = (_dmSavedStyle & ~WsVisible) | (current & WsVisible);
                 SetWindowLongPtr(hwnd, GwlStyle, (IntPtr)restored);
                 SetWindowLongPtr(hwnd, GwlExStyle, _dmSavedExStyle);
                 _dmSavedStyle = IntPtr.Zero;

@@ -181,7 +181,7 @@ internal sealed class Pluto6ReelVisual : IBoardVisual
         }
         // On a disc reel the frame is never added to the viewport, so the gesture has to attach to
         // the disc instead.
-        _grip = (FrameworkElement?)_disc?.Root ?? _frame;
+        _grip = _disc?.Root ?? _frame;
         _viewport.SizeChanged += (_, args) => Resize(args.NewSize.Width, args.NewSize.Height);
 
         if (element.ShowDiagnostics)
@@ -258,7 +258,7 @@ internal sealed class Pluto6ReelVisual : IBoardVisual
             else
             {
                 _peek.DragBy(along - _dragY, _cellPitch, reel.StepsPerSymbol,
-                    (int)reel.SymbolCount * reel.StepsPerSymbol);
+                    reel.SymbolCount * reel.StepsPerSymbol);
             }
             _dragY = along;
             _paintNeeded = true;
@@ -447,7 +447,7 @@ internal sealed class Pluto6ReelVisual : IBoardVisual
             return;
         }
         // Worked example: 20 symbols at 4 steps per symbol is a tour of 80 steps.
-        int stepsPerTour = (int)reel.SymbolCount * reel.StepsPerSymbol;
+        int stepsPerTour = reel.SymbolCount * reel.StepsPerSymbol;
         _smoother.Observe(reel.Position, stepsPerTour);
         _peek.Observe(reel.Position, stepsPerTour);
         _settle.Observe(reel.Position, stepsPerTour);

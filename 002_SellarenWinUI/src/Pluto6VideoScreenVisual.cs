@@ -61,7 +61,7 @@ internal sealed class Pluto6VideoScreenVisual : Sellaren.WinUI.Rendering.IBoardV
         // the master's. A screen on board 0 keeps the top-level surfaces.
         System.Collections.Generic.IReadOnlyList<CalypsoFrame> surface = snapshot.Video;
         // The screen's board number is read through the base layout element.
-        int board = ((LayoutElement)_element).BoardIndex;
+        int board = _element.BoardIndex;
         if (board != 0)
         {
             // If no linked board has this number, the screen falls back to the top-level surfaces.

@@ -41,7 +41,7 @@ public static class BmpEncoder
         BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(2, 4), (uint)fileSize);
         BinaryPrimitives.WriteUInt16LittleEndian(dest.Slice(6, 2), 0);
         BinaryPrimitives.WriteUInt16LittleEndian(dest.Slice(8, 2), 0);
-        BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(10, 4), (uint)BmpHeaderBytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(10, 4), BmpHeaderBytes);
         // DIB header (40 bytes, BITMAPINFOHEADER)
         BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(14, 4), 40);
         BinaryPrimitives.WriteInt32LittleEndian(dest.Slice(18, 4), width);

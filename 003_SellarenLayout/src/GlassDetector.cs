@@ -35,7 +35,7 @@ public static class GlassDetector {
 		// Integer step that makes the working image about 560 wide. For example, width 1920 gives
 		// round(3.43) = 3 and workW 640; widths under 840 give step 1. One pixel is sampled per
 		// cell, with no averaging.
-		int scale = System.Math.Max(1, (int)System.Math.Round((double)width / 560.0));
+		int scale = System.Math.Max(1, (int)System.Math.Round(width / 560.0));
 		int workW = System.Math.Max(1, width / scale);
 		int workH = System.Math.Max(1, height / scale);
 		int cells = workW * workH;
@@ -95,7 +95,7 @@ public static class GlassDetector {
 		Open(glass, workW, workH, openRadius);
 		// Fragments under 0.6% of working cells are dropped. For example, 640x480 cells gives a
 		// minimum of 1843.
-		List<Component> fragments = Components(glass, workW, workH, (int)(0.006 * (double)cells));
+		List<Component> fragments = Components(glass, workW, workH, (int)(0.006 * cells));
 		// Sorting by top row matters, because grouping assigns each fragment to the first matching
 		// group in creation order.
 		fragments.Sort(delegate(Component a, Component b) {
@@ -118,19 +118,19 @@ public static class GlassDetector {
 			}
 			// A group is rejected when its area is under 2% of the cells or its width is under 18%
 			// of workW. For example, workW 640 needs at least 116 columns.
-			if (!((double)detectedArea < 0.02 * (double)cells) && (double)(maxX - minX + 1) >= 0.18 * (double)workW) {
+			if (!(detectedArea < 0.02 * cells) && (maxX - minX + 1) >= 0.18 * workW) {
 				List<GlassPoint> hull = HullOfGroup(group, minY, maxY, scale);
 				if (hull.Count >= 3) {
 					// The hull is in source pixels, so dividing by scale squared brings it back to
 					// working cells, the same unit as detectedArea.
-					double hullArea = PolygonArea(hull) / ((double)scale * (double)scale);
+					double hullArea = PolygonArea(hull) / ((double)scale * scale);
 					// Fragments must fill at least 35% of their hull. For example, 2000 cells
 					// inside a 5000-cell hull (40%) passes.
-					if (!(hullArea <= 0.0) && !((double)detectedArea / hullArea < 0.35)) {
+					if (!(hullArea <= 0.0) && !(detectedArea / hullArea < 0.35)) {
 						// The +1 makes maxX inclusive. For example, minX 10, maxX 109 and scale 3
 						// give centre 180 and width 300.
-						double centerX = (double)(minX + maxX + 1) * 0.5 * (double)scale;
-						double panelWidth = (double)(maxX - minX + 1) * (double)scale;
+						double centerX = (minX + maxX + 1) * 0.5 * scale;
+						double panelWidth = (double)(maxX - minX + 1) * scale;
 						// The angle is a placeholder 0 here; it is set below once the panel count
 						// is known.
 						panels.Add(new GlassPanel(hull, 0.0, centerX, panelWidth));
@@ -169,7 +169,7 @@ public static class GlassDetector {
 				// joins.
 				int overlap = System.Math.Min(maxY, frag.MaxY) - System.Math.Max(minY, frag.MinY);
 				int span = System.Math.Min(maxY - minY, frag.MaxY - frag.MinY) + 1;
-				if ((double)overlap >= 0.4 * (double)span) {
+				if (overlap >= 0.4 * span) {
 					match = group;
 					break;
 				}
@@ -222,7 +222,7 @@ public static class GlassDetector {
 		List<(int, int)> hull = ConvexHull(sample);
 		List<GlassPoint> polygon = new List<GlassPoint>(hull.Count);
 		foreach (var (x2, y2) in hull) {
-			polygon.Add(new GlassPoint(((double)x2 + 0.5) * (double)scale, ((double)y2 + 0.5) * (double)scale));
+			polygon.Add(new GlassPoint((x2 + 0.5) * scale, (y2 + 0.5) * scale));
 		}
 		return polygon;
 	}
@@ -250,7 +250,7 @@ public static class GlassDetector {
 			for (int j = 0; j < w; j++) {
 				int x0 = System.Math.Max(0, j - r);
 				int x1 = System.Math.Min(w - 1, j + r);
-				tmp[row2 + j] = sum / (float)(x1 - x0 + 1);
+				tmp[row2 + j] = sum / (x1 - x0 + 1);
 				int inC = j + 1 + r;
 				int outC = j - r;
 				if (inC < w)
@@ -266,7 +266,7 @@ public static class GlassDetector {
 			for (int i = 0; i < h; i++) {
 				int y0 = System.Math.Max(0, i - r);
 				int y1 = System.Math.Min(h - 1, i + r);
-				dst[i * w + x] = sum2 / (float)(y1 - y0 + 1);
+				dst[i * w + x] = sum2 / (y1 - y0 + 1);
 				int inR = i + 1 + r;
 				int outR = i - r;
 				if (inR < h)
@@ -462,7 +462,7 @@ public static class GlassDetector {
 	/// Products are taken in long so large coordinates cannot overflow int.
 	/// </summary>
 	internal static long Cross((int, int) o, (int, int) a, (int, int) b) {
-		return (long)(a.Item1 - o.Item1) * (long)(b.Item2 - o.Item2) - (long)(a.Item2 - o.Item2) * (long)(b.Item1 - o.Item1);
+		return (long)(a.Item1 - o.Item1) * (b.Item2 - o.Item2) - (long)(a.Item2 - o.Item2) * (b.Item1 - o.Item1);
 	}
 
 	/// <summary>

@@ -80,7 +80,7 @@ public static class LayoutScaffold
         // Reels: use what the machine declares; fall back to 3 otherwise.
         var reels = catalogue.Reels.Count > 0
             ? catalogue.Reels
-            : (IReadOnlyList<CatalogReel>)
+            :
             [
                 new CatalogReel(0, "Reel 1"),
                 new CatalogReel(1, "Reel 2"),

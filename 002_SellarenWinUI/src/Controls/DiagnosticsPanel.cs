@@ -670,9 +670,9 @@ public sealed partial class DiagnosticsPanel : UserControl
         LiveMaxDriftLifeText.Text = FormatPence(_liveDrift.MaxLife);
         LiveMinDriftLifeText.Text = FormatPence(_liveDrift.MinLife);
         MaxDriftLifeText.Text = FormatPoundsSigned(
-            _meterDrift.MaxLife is { } mxdt ? (int)mxdt : (int?)null);
+            _meterDrift.MaxLife is { } mxdt ? (int)mxdt : null);
         MinDriftLifeText.Text = FormatPoundsSigned(
-            _meterDrift.MinLife is { } mndt ? (int)mndt : (int?)null);
+            _meterDrift.MinLife is { } mndt ? (int)mndt : null);
         EverLoseStreakText.Text =
             _longestLosingStreakEver.ToString("N0");
         // The cache matches the painted text, so no repaint follows.

@@ -46,7 +46,7 @@ public static class BfmSoundRom
         var limit = Math.Min(image.Length, TitleStart + LongestTitle);
         // Printable means space (0x20) through '~' (0x7E). The run stops at the first control byte
         // or byte 0x80 and above.
-        while (end < limit && image[end] is >= (byte)' ' and < (byte)0x7F)
+        while (end < limit && image[end] is >= (byte)' ' and < 0x7F)
         {
             end++;
         }

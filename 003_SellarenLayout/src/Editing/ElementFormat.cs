@@ -192,7 +192,7 @@ namespace Sellaren.Layout.Editing
             {
                 LampElement l => (l.BloomRadius, l.GlowColour, l.HaloOpacity),
                 ButtonElement b => (b.BloomRadius, b.GlowColour, b.HaloOpacity),
-                _ => ((double?)null, (string?)null, (double?)null),
+                _ => (null, null, null),
             };
             // All three values are copied as they are, nulls included, so a source with no bloom
             // settings clears the target's.

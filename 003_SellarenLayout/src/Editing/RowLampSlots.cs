@@ -66,7 +66,7 @@ public static class RowLampSlots
         {
             // Positions are tried in the order 0, -1, 1, -2, 2 and onwards, nearest the win line
             // first.
-            foreach (double position in step == 0 ? new[] { 0.0 } : [-step, (double)step])
+            foreach (double position in step == 0 ? new[] { 0.0 } : [-step, step])
             {
                 if (!taken.Contains(position)) return position;
             }

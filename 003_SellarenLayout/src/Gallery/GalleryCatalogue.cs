@@ -94,7 +94,7 @@ public sealed record GalleryCatalogue(IReadOnlyList<GalleryFamily> Families)
             // An absent DIP setting becomes the type's default value.
             var dip = manifest.DipSwitches.GetValueOrDefault();
             // Without a profile there is no config menu and no default config beyond the first.
-            var configs = profile is null ? (IReadOnlyList<MachineConfig>)[] : profile.Dip.EnumerateConfigs(dip);
+            var configs = profile is null ? [] : profile.Dip.EnumerateConfigs(dip);
             // The profile's match for the DIP setting wins, and without one the first listed
             // config is used. With no profile the list is empty, so this is the default value.
             var defaultCfg = profile?.Dip.ConfigForDip(dip) ?? configs.FirstOrDefault();

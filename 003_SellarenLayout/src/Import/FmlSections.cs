@@ -62,7 +62,7 @@ public sealed class FmlSections
             }
 
             // A word no greater than the last section's number is the length of a further value of that section.
-            if ((long)number <= last)
+            if (number <= last)
             {
                 // A length above int.MaxValue throws OverflowException, not InvalidDataException.
                 int len = checked((int)number);
@@ -97,7 +97,7 @@ public sealed class FmlSections
 
             // The comparison is done in long so a header above int.MaxValue cannot wrap; the
             // checked casts below then always fit.
-            if ((long)header > data.Length - pos - 8)
+            if (header > data.Length - pos - 8)
             {
                 if (!head)
                 {

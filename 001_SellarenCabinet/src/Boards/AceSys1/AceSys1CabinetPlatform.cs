@@ -57,7 +57,7 @@ public sealed class AceSys1CabinetPlatform : RamBatteryCabinetPlatform<AceSys1Bo
             CoinMech = board.CoinMech,
             // Read from the RAM cells the map names. No bank where the map lists none.
             Money = map == null ? null : () => (Profile: AceSys1RamCell.Sum(map.Credit, board.Ram),
-                Cabinet: map.Bank.Count == 0 ? (int?)null : AceSys1RamCell.Sum(map.Bank, board.Ram)),
+                Cabinet: map.Bank.Count == 0 ? null : AceSys1RamCell.Sum(map.Bank, board.Ram)),
             CreateAutoplay = map == null ? null : seed => AceSys1Autoplay.Seat(board, map, seed, false),
             AutoplayTickCycles = 80_000,
             ReadAudio = buffer => board.Audio.ReadAudio(buffer),

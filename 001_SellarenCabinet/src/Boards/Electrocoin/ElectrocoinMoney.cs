@@ -28,7 +28,7 @@ public static class ElectrocoinMoney
         // A CreditHi of 0 means the credit is one byte. Otherwise the low cell is 0x34 and the
         // high is 0x12, giving 0x1234 = 4660.
         int credit = machine.ReadMemory(cells.CreditLo)
-                   | (cells.CreditHi == 0 ? 0 : machine.ReadMemory((ushort)cells.CreditHi) << 8);
+                   | (cells.CreditHi == 0 ? 0 : machine.ReadMemory(cells.CreditHi) << 8);
         if (cells.CreditUnitsPerPenny > 0)
             return credit / cells.CreditUnitsPerPenny;
         // A denominated key: the stake the operator set is what a penny is, and 0 means the board

@@ -66,7 +66,7 @@ public sealed class ImpactCabinetPlatform : RamBatteryCabinetPlatform<ImpactBoar
             CoinPence = ImpactPanel.Pence,
             InsertCoin = board.InsertCoin,
             CoinMech = board.CoinMech,
-            Money = map is null ? null : () => ((int?)ImpactRamCell.Sum(map.Credit, board.Ram), (int?)ImpactRamCell.Sum(map.Bank, board.Ram)),
+            Money = map is null ? null : () => (ImpactRamCell.Sum(map.Credit, board.Ram), ImpactRamCell.Sum(map.Bank, board.Ram)),
             CreateAutoplay = map is null ? null : seed => ImpactAutoplay.Seat(board, map, seed),
             AutoplayTickCycles = ImpactAutoplay.TickCycles,
             ReadAudio = board.Audio.ReadAudio,

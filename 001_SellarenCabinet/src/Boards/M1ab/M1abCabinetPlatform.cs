@@ -59,7 +59,7 @@ public sealed class M1abCabinetPlatform : RamBatteryCabinetPlatform<M1abBoardSet
             CoinPence = M1abPanel.Pence,
             InsertCoin = board.InsertCoin,
             CoinMech = board.CoinMech,
-            Money = map is null ? null : () => ((int?)M1abRamCell.Sum(map.Credit, board.Ram), (int?)M1abRamCell.Sum(map.Bank, board.Ram)),
+            Money = map is null ? null : () => (M1abRamCell.Sum(map.Credit, board.Ram), M1abRamCell.Sum(map.Bank, board.Ram)),
             CreateAutoplay = map is null ? null : seed => M1abAutoplay.Seat(board, map, seed),
             AutoplayTickCycles = 20_000,
             ReadAudio = board.Audio.ReadAudio,

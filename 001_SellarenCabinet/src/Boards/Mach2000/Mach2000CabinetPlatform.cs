@@ -75,7 +75,7 @@ public sealed class Mach2000CabinetPlatform : RamBatteryCabinetPlatform<Mach2000
             Money = map is not null
                 ? () => (
                     Mach2000RamCell.Sum(map.Credit, board.Ram),
-                    map.Bank.Count > 0 ? Mach2000RamCell.Sum(map.Bank, board.Ram) : (int?)null)
+                    map.Bank.Count > 0 ? Mach2000RamCell.Sum(map.Bank, board.Ram) : null)
                 : null,
             // Autoplay, seated on the same RAM cells.
             CreateAutoplay = map is not null

@@ -156,6 +156,6 @@ public sealed class Mpu4Readouts : IBoardReadouts
 		int pence = frame.MeterPence is { } pitch && meter < pitch.Count && pitch[meter] > 0 ? pitch[meter] : 10;
 		// The product is taken in long and capped at int.MaxValue. For example, 250 steps at 20
 		// pence give 250 * 20 / 10 = 500.
-		return (int)Math.Min(int.MaxValue, (long)counts[meter] * pence / 10);
+		return (int)Math.Min(int.MaxValue, counts[meter] * pence / 10);
 	}
 }

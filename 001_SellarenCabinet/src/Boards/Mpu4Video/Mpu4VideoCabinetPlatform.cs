@@ -79,7 +79,7 @@ public sealed class Mpu4VideoCabinetPlatform : ICabinetPlatform
 			CoinMech = board.Main.CoinMech,
 			Currency = Mpu4CoinMechs.Currency(set.Profile.CoinMech),
 			// the credit byte in RAM times the map's credit unit
-			Money = map == null ? null : () => (board.Main.Ram[map.CreditAddress] * map.CreditUnitPence, (int?)null),
+			Money = map == null ? null : () => (board.Main.Ram[map.CreditAddress] * map.CreditUnitPence, null),
 			CreateAutoplay = map == null ? null : seed => Mpu4VideoAutoplay.Seat(board, map, seed),
 			AutoplayTickCycles = Mpu4VideoAutoplay.TickCycles,
 			ReadAudio = buffer => board.Audio.ReadAudio(buffer),

@@ -138,11 +138,11 @@ public sealed class Mpu6CabinetPlatform : ICabinetPlatform
 				? board.CcTalkBuses[3]?.NoteValidator?.InsertNote(code) ?? false : false,
 			// Read the credit and bank back from the board's RAM cells the import found.
 			Money = autoplay != null && autoplay.Credit.Count > 0
-				? () => ((int?)Mpu6RamCell.Sum(autoplay.Credit, board),
-					autoplay.Bank.Count > 0 ? Mpu6RamCell.Sum(autoplay.Bank, board) : (int?)null)
+				? () => (Mpu6RamCell.Sum(autoplay.Credit, board),
+					autoplay.Bank.Count > 0 ? Mpu6RamCell.Sum(autoplay.Bank, board) : null)
 				: settings.MoneyCredit.Count > 0
-				? () => ((int?)Mpu6RamCell.Sum(settings.MoneyCredit, board),
-					settings.MoneyBank.Count > 0 ? Mpu6RamCell.Sum(settings.MoneyBank, board) : (int?)null)
+				? () => (Mpu6RamCell.Sum(settings.MoneyCredit, board),
+					settings.MoneyBank.Count > 0 ? Mpu6RamCell.Sum(settings.MoneyBank, board) : null)
 				: null,
 			CreateAutoplay = autoplay == null ? null : seed => new Mpu6Autoplay(board, autoplay, seed),
 			FreshAutoplayEachEngagement = true,

@@ -87,7 +87,7 @@ public sealed class Pluto5CabinetPlatform : ICabinetPlatform
             // A NOTE raises a pulse on the line the note is bound to.
             InsertNoteInput = note => PulseNote(board, Pluto5FmlBinding.LineFor(note)),
             // The games' own money: credit and stake summed from the RAM cells the autoplay map names.
-            Money = map is null ? null : () => ((int?)Pluto5RamCell.Sum(map.Money, board.Ram), (int?)Pluto5RamCell.Sum(map.Play, board.Ram)),
+            Money = map is null ? null : () => (Pluto5RamCell.Sum(map.Money, board.Ram), Pluto5RamCell.Sum(map.Play, board.Ram)),
             CreateAutoplay = map is null ? null : seed => Pluto5Autoplay.Seat(board, map, seed),
             AutoplayTickCycles = 335544,
             ReadAudio = buffer => board.Audio.ReadAudio(buffer),

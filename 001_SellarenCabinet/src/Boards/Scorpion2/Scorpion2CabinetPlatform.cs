@@ -62,8 +62,8 @@ public sealed class Scorpion2CabinetPlatform : RamBatteryCabinetPlatform<Scorpio
             CoinMech = board.CoinMech,
             Money = map is not null
                 ? () => (
-                    (int?)Scorpion2RamCell.Sum(map.Credit, board.Ram),
-                    (int?)Scorpion2RamCell.Sum(map.Bank, board.Ram))
+                    Scorpion2RamCell.Sum(map.Credit, board.Ram),
+                    Scorpion2RamCell.Sum(map.Bank, board.Ram))
                 : null,
             CreateAutoplay = map is not null
                 ? seed => Scorpion2Autoplay.Seat(board, map, seed)

@@ -84,9 +84,9 @@ public sealed class Scorpion4CabinetPlatform : RamBatteryCabinetPlatform<Scorpio
             Money = map is not null
                 ? () => ((int?)Scorpion4RamCell.Sum(map.Credit, board.Ram), (int?)Scorpion4RamCell.Sum(map.Bank, board.Ram))
                 : accountingMap is { Credit.Count: > 0 }
-                    ? () => ((int?)Scorpion4RamCell.Sum(accountingMap.Credit, board.Ram), (int?)null)
+                    ? () => ((int?)Scorpion4RamCell.Sum(accountingMap.Credit, board.Ram), null)
                     : null,
-            BoardState = accounting is null ? null : (Func<object>)(() => lastReading ?? (lastReading = accounting.Observe(board.Ram))),
+            BoardState = accounting is null ? null : () => lastReading ?? (lastReading = accounting.Observe(board.Ram)),
             Stakes = accounting is null
                 ? null
                 : () =>
@@ -97,7 +97,7 @@ public sealed class Scorpion4CabinetPlatform : RamBatteryCabinetPlatform<Scorpio
                     lastReading = r;
                     return new StakeReading(r.WageredPence, r.WinningsPence, r.GamePercent);
                 },
-            TargetPercent = percent is { } value ? () => (int?)value : null,
+            TargetPercent = percent is { } value ? () => value : null,
             CreateAutoplay = map is not null ? seed => Scorpion4Autoplay.Seat(board, map, seed) : null,
             AutoplayTickCycles = 333400,
             ReadAudio = buffer => board.Audio!.ReadAudio(buffer),

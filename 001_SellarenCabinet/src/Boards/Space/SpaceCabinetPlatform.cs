@@ -61,7 +61,7 @@ public sealed class SpaceCabinetPlatform : RamBatteryCabinetPlatform<SpaceBoardS
             Money = autoplay is null
                 ? null
                 : () => (SpaceRamCell.Sum(autoplay.Credit, board.Ram),
-                        autoplay.Bank.Count == 0 ? (int?)null : SpaceRamCell.Sum(autoplay.Bank, board.Ram)),
+                        autoplay.Bank.Count == 0 ? null : SpaceRamCell.Sum(autoplay.Bank, board.Ram)),
             CreateAutoplay = autoplay is null
                 ? null
                 : seed => SpaceAutoplay.Seat(board, autoplay, seed),

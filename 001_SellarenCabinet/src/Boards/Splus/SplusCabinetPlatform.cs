@@ -94,7 +94,7 @@ public sealed class SplusCabinetPlatform : ICabinetPlatform
             InsertCoin = board.InsertCoin,
             CoinMech = board.CoinMech,
 
-            Money = map is null ? null : () => (Credit: (int)SplusRamCell.Sum(map.Credit, board), Bank: (int?)null),
+            Money = map is null ? null : () => (Credit: SplusRamCell.Sum(map.Credit, board), Bank: null),
             CreateAutoplay = map is null ? null : seed => SplusAutoplay.Seat(board, map, seed, false),
             AutoplayTickCycles = 16_666, // CPU cycles
 

@@ -34,7 +34,7 @@ public sealed class AceVideoFmlBinding : IFmlBoardBinding
             var denomination = AceVideoPanel.Denomination(value);
             // A recognised denomination sets Coin and clears CoinPence. An unrecognised value
             // keeps the raw pence. Either way the button is a coin, not a plain input.
-            return button with { Coin = denomination, CoinPence = denomination is null ? value : (int?)null, Input = null };
+            return button with { Coin = denomination, CoinPence = denomination is null ? value : null, Input = null };
         }
         if (input is not { } plain) return button;
         // Inputs 64 and above get no binding: both input and key are dropped. The invariant

@@ -345,7 +345,7 @@ public sealed class AstraFmlBinding : IFmlBoardBinding
             // A per-line own switch reports the line's own pence through
             // this index.
             if (IndexPence[idx] is { } named && LineOfPence(named) is { } perLine)
-                return ((int?)named, (byte)(1 << perLine));
+                return (named, (byte)(1 << perLine));
         }
         // When the index does not resolve, the caption's pence names the line.
         if (line is null && captioned is { } cap && LineOfPence(cap) is { } capLine)

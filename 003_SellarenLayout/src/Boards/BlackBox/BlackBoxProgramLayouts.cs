@@ -148,7 +148,7 @@ public sealed class BlackBoxProgramLayouts : IProgramLayouts
         // explicit CoinPence wins over the Coin's denomination. NumberStyles.None rejects signs
         // and spaces. The first button for each value is kept.
         List<BlackBoxCoinProfile> coins = manifest.Elements.OfType<ButtonElement>()
-            .Where(b => (b.CoinPence ?? (b.Coin is { } coin ? (int?)CoinDenominations.Pence(coin) : null)) is > 0
+            .Where(b => (b.CoinPence ?? (b.Coin is { } coin ? CoinDenominations.Pence(coin) : null)) is > 0
                 && int.TryParse(b.Input, NumberStyles.None, CultureInfo.InvariantCulture, out _))
             .Select(b => new BlackBoxCoinProfile(
                 b.CoinPence ?? CoinDenominations.Pence(b.Coin!.Value),

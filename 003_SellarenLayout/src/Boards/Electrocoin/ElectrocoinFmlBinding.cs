@@ -113,7 +113,7 @@ public sealed class ElectrocoinFmlBinding : IFmlBoardBinding
         // A denomination matches when its numeric value equals the recorded pence; no match leaves
         // the default, which the next line treats as no coin.
         var denomination = coinPence is { } pence ? CoinsByValue.FirstOrDefault(c => (int)c == pence) : default;
-        return denomination is var d && (int)d != 0 ? Coin(button, d) : button;
+        return denomination is var d && d != 0 ? Coin(button, d) : button;
     }
 
     /// <summary>

@@ -163,7 +163,7 @@ public sealed class Igts2000ProgramLayouts : IProgramLayouts
         ArgumentNullException.ThrowIfNull(set);
         var elements = new List<LayoutElement>
         {
-            (LayoutElement)new TextLabelElement
+            new TextLabelElement
             {
                 Id = "title",
                 Name = "Title",

@@ -97,7 +97,7 @@ public sealed class Mpu1BoardSet : IBoardSet
         var battery = ram is null
             ? files.FirstOrDefault(f => f.EndsWith(".ram", StringComparison.OrdinalIgnoreCase)) is { } p
                 ? File.ReadAllBytes(p)
-                : (byte[]?)null
+                : null
             : string.Equals(ram, "cold", StringComparison.OrdinalIgnoreCase) ? null : File.ReadAllBytes(ram);
         // A missing or blank game title falls back to the .gam's file name.
         var title = gam.Game?.Trim();

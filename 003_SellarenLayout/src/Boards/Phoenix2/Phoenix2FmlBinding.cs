@@ -69,7 +69,7 @@ public sealed class Phoenix2FmlBinding : IFmlBoardBinding
         // array. Inputs 32 and above fall outside the four columns.
         return mfmeInput >= 0 && column < BoardColumns.Length
             && (column != 1 || (MfmeColumn1Mask & (1 << bit)) != 0)
-                ? (int?)(BoardColumns[column] * 8 + bit)
+                ? BoardColumns[column] * 8 + bit
                 : null;
     }
 

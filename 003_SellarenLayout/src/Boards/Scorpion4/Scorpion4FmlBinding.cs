@@ -216,7 +216,7 @@ public sealed class Scorpion4FmlBinding : IFmlBoardBinding
         ? (int)record.Int(73, 0)
         : record.Common.ContainsKey(26)
             ? (int)record.Int(26, 0)
-            : (int?)null;
+            : null;
 
     /// <summary>
     /// The coin line a slot is fitted with, read from its declared denomination index.

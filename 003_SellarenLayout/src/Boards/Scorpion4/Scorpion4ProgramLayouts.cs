@@ -49,8 +49,8 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
         // The form counts types from zero and MFME ids count from one, hence the +1 below.
         int[] types = { 1, 1 };
         bool any = false;
-        if (sections.Int(HopperTypeSection) is { } h1) { types[0] = (int)h1 + 1; any = true; }
-        if (sections.Int(Hopper2TypeSection) is { } h2) { types[1] = (int)h2 + 1; any = true; }
+        if (sections.Int(HopperTypeSection) is { } h1) { types[0] = h1 + 1; any = true; }
+        if (sections.Int(Hopper2TypeSection) is { } h2) { types[1] = h2 + 1; any = true; }
         // The persisted pair is read last so it overrides sections 94 and 97. Its int32s are taken
         // as stored (no +1), in the machine's byte order. Anything shorter than two int32s (8
         // bytes) is ignored.
@@ -358,23 +358,23 @@ public sealed class Scorpion4ProgramLayouts : IProgramLayouts
         var changes = new List<string>();
         if (sections.Int(24) is { } option)
         {
-            profile = profile with { HopperOption = (int)option };
+            profile = profile with { HopperOption = option };
             changes.Add(string.Create(CultureInfo.InvariantCulture,
-                $"hopper option ${(int)option:X2} from the layout"));
+                $"hopper option ${option:X2} from the layout"));
         }
         // The random number module (`DOCUMENTATION.md`, §16.7).
         if (sections.Int(RandomModuleSection) is { } module && module != 0)
         {
-            profile = profile with { RandomModule = (int)module };
-            changes.Add(string.Create(CultureInfo.InvariantCulture, $"random number module type {(int)module}"
+            profile = profile with { RandomModule = module };
+            changes.Add(string.Create(CultureInfo.InvariantCulture, $"random number module type {module}"
                         + $" on DUART 1 channel A, as the layout sets it (section {RandomModuleSection})"));
         }
         // The drive mode, as the layout says it (`DOCUMENTATION.md`, §14.5).
         if (sections.Int(LedModeSection) is { } mode && mode is > 0 and <= 3)
         {
-            profile = profile with { LedMode = (int)mode };
+            profile = profile with { LedMode = mode };
             changes.Add(string.Create(CultureInfo.InvariantCulture,
-                $"LED digits in S4LEDS mode {(int)mode}, as the layout sets it (section {LedModeSection})"));
+                $"LED digits in S4LEDS mode {mode}, as the layout sets it (section {LedModeSection})"));
         }
         if (PayUnitTypes(sections) is { } payTypes)
         {

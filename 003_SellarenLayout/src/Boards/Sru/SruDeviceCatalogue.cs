@@ -139,7 +139,7 @@ public sealed class SruDeviceCatalogue : IDeviceCatalogue
 
     /// <summary>Line <c>n</c> as a port bit: <c>n >> 3</c> is the port and <c>1 &lt;&lt; (n &amp; 7)</c> the bit; <c>null</c> where the point names no input.</summary>
     private static PortBit? InputLine(string point) =>
-        SruConnections.TryParseInput(point, out var line) ? new PortBit(line >> 3, (byte)(1 << (line & 7))) : (PortBit?)null;
+        SruConnections.TryParseInput(point, out var line) ? new PortBit(line >> 3, (byte)(1 << (line & 7))) : null;
     /// <summary>The specification a kind keeps where the set's geometry has none.</summary>
     /// <param name="kind">The kind to assume.</param>
     /// <returns>The carried specification for <paramref name="kind"/>.</returns>

@@ -93,7 +93,7 @@ public sealed class SruProgramLayouts : IProgramLayouts
         };
 
         // A bare image has no layout to name, so only a .gam is imported.
-        var import = bare ? (null, (string?)null) : ImportLayout(programPath, gam, board);
+        var import = bare ? (null, null) : ImportLayout(programPath, gam, board);
         var imported = import.Item1;
         var importNote = import.Item2;
 

@@ -182,7 +182,7 @@ public sealed class SummitVideoProgramLayouts : IProgramLayouts
         // The monitor is centred on the canvas: (560 - 256) / 2 = 152.
         var list = new List<LayoutElement>
         {
-            (LayoutElement)new TextLabelElement { Id = "title", Name = "Title", Text = set.Name,
+            new TextLabelElement { Id = "title", Name = "Title", Text = set.Name,
                 FontSize = 24, Bold = true, Colour = "#FFFFD24A", Align = TextAlign.Center,
                 X = 20, Y = 8, Width = 520, Height = 34 },
             new VideoScreenElement { Id = "monitor", Name = "Monitor", Source = 0, Fit = ImageFit.Uniform,

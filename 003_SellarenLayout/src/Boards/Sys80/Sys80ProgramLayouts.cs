@@ -90,7 +90,7 @@ public sealed class Sys80ProgramLayouts : IProgramLayouts
 
         // A bare program image has no layout; a .gam may name one in its set's folder.
         (FmlImport? imported, string? notice) = bare
-            ? ((FmlImport?)null, (string?)null)
+            ? (null, null)
             : ImportLayout(programPath, gam, set);
         if (imported is not null)
         {

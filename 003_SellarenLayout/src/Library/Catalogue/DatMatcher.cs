@@ -84,7 +84,7 @@ public static class DatMatcher
         // set leaves the candidate standing.
         return chosen is null || all.Any(d =>
                 d.State == MatchDecisionState.Rejected && d.SetName == chosen)
-            ? ((string?)null, false)
+            ? (null, false)
             : (chosen, false);
     }
 

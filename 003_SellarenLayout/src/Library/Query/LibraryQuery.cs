@@ -199,7 +199,7 @@ public sealed partial class LibraryQuery
         var frac = fraction.Length == 2 ? int.Parse(fraction,
             System.Globalization.CultureInfo.InvariantCulture) : 0;
         // Large amounts clamp to int.MaxValue rather than wrapping negative.
-        return (int)Math.Min((long)int.MaxValue, whole * 100 + frac);
+        return (int)Math.Min(int.MaxValue, whole * 100 + frac);
     }
 
     /// <summary>

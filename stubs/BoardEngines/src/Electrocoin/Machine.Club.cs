@@ -151,7 +151,7 @@ public sealed partial class Machine
     public int[]? OxoReelStepperPositions => OxoReelPositions;
     public long[]? OxoReelStepperStepsDriven => IsZ180 ? new long[Peripherals.Reels.Count] : null;
     public long[]? OxoReelStepperNonAdjacentJumps => IsZ180 ? new long[Peripherals.Reels.Count] : null;
-    public byte? OxoReelStepperHomeMask => IsZ180 ? (byte)0 : null;
+    public byte? OxoReelStepperHomeMask => IsZ180 ? 0 : null;
 
     public int? OxoTurntablePosition => Profile.OxoTurntablePositions > 0 ? 0 : null;
     public int? OxoTurntableTarget => OxoTurntablePosition;

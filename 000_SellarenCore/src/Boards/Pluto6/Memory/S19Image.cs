@@ -107,7 +107,7 @@ public sealed class S19Image
         }
 
         var low = chunks.Min(chunk => chunk.Address);
-        var high = chunks.Max(chunk => (long)chunk.Address + chunk.Bytes.Length);
+        var high = chunks.Max(chunk => chunk.Address + chunk.Bytes.Length);
         if (high - low > MaxSpan)
         {
             throw new InvalidDataException(

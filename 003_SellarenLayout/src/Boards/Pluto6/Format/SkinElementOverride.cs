@@ -68,9 +68,9 @@ public sealed record SkinElementOverride
         builder.Append((object)Kind);
         builder.Append(", Visuals = ");
         // Dictionaries print their type name here, not their entries.
-        builder.Append((object)Visuals);
+        builder.Append(Visuals);
         builder.Append(", ExtensionData = ");
-        builder.Append((object?)ExtensionData);
+        builder.Append(ExtensionData);
         return true;
     }
 }
