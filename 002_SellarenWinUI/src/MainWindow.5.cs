@@ -288,7 +288,7 @@ public sealed partial class MainWindow
     /// </summary>
     private void CreatePlayGrip()
     {
-        SolidColorBrush fill = new(Color.FromArgb(192, 240, (byte)DesktopMachineMinSize, 41));
+        SolidColorBrush fill = new(Color.FromArgb(192, 240, 160, 41));
         SolidColorBrush stroke = new(Color.FromArgb(255, 21, 17, 11));
         _playGrip = new CursorHandle
         {

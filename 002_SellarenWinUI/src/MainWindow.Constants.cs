@@ -17,9 +17,6 @@ public sealed partial class MainWindow
     /// <summary>The smallest the stats panel is resized to in play mode.</summary>
     private const double PlayPanelMinSize = 120;
 
-    /// <summary>The smallest side of the desktop machine's window.</summary>
-    private const int DesktopMachineMinSize = 160;
-
     /// <summary>The price sticker's stake and play label sizes.</summary>
     private const double StickerCostFontSize = 20;
     private const double StickerPlayFontSize = 11;
