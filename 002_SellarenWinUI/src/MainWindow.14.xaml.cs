@@ -346,7 +346,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
             section.Children.Add(new TextBlock
             {
                 Text = (group.Heading ?? group.Title).ToUpperInvariant(),
-                FontSize = FallbackSeparatorWidth,
+                FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 CharacterSpacing = 60,
                 Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current

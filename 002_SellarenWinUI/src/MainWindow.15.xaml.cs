@@ -78,7 +78,7 @@ namespace Sellaren.WinUI
             stack.Children.Add(new TextBlock
             {
                 Text = "WHOLE BAND",
-                FontSize = FallbackSeparatorWidth,
+                FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 CharacterSpacing = 60,
                 Foreground = (Brush)Application.Current.Resources["AccentBrush"],

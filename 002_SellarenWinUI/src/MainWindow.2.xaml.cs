@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         };
         if (isMoneySlot && image is null)
         {
-            button.FontSize = FallbackSeparatorWidth;
+            button.FontSize = 12;
             button.MinWidth = 0;
             button.Padding = new Thickness(0);
         }
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         {
             Text = caption,
             TextAlignment = TextAlignment.Center,
-            FontSize = look.PrimarySize(FallbackSeparatorWidth),
+            FontSize = look.PrimarySize(12),
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
         };
         var secondary = new TextBlock

@@ -11,7 +11,7 @@ public sealed partial class MainWindow
     /// <summary>The width a toolbar zoom button is charged before it has been measured.</summary>
     private const double FallbackZoomWidth = 88;
 
-    /// <summary>The width a toolbar separator is charged before it has been measured; also the small heading size.</summary>
+    /// <summary>The width a toolbar separator is charged before it has been measured.</summary>
     private const double FallbackSeparatorWidth = 12;
 
     /// <summary>The smallest the stats panel is resized to in play mode.</summary>
