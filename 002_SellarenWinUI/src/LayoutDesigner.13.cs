@@ -388,8 +388,7 @@ internal sealed partial class LayoutDesigner
     /// anything, so an action can use the exact object it will later restore.</summary>
     internal EditorElement AddElementFromRecord(LayoutElement record)
     {
-        var vm = BuildElement(record);
-        return vm;
+        return BuildElement(record);
     }
 
     /// <summary>Record the result of an edit and rebuild the view from the new record.</summary>

@@ -75,11 +75,10 @@ internal Sellaren.Layout.LampElement Apply(Sellaren.Layout.LampElement source)
 										// opacity included. Any other path keeps the existing
 										// overlay settings, or starts from a default overlay when
 										// there is none.
-										Sellaren.Layout.LampElement next = source with { Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
+										return source with { Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
 										{
 											Image = path
 										})) };
-										return next;
 }
 }
 
@@ -252,11 +251,9 @@ internal void SetUseFont(bool v)
 											// to 34 when the size is null, zero or negative.
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
-												return result;
+												return s with { FontSize = null, FontFamily = null };
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result2;
+											return s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 										});
 										// The panel is refreshed only after this setter, because
 										// this edit can clear FontSize and FontFamily, which the
@@ -282,8 +279,7 @@ internal void SetFontFamily(string f)
 											// Choosing a family also makes sure there is a usable
 											// size, using the same fallback of 34 as turning the
 											// font on.
-											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result;
+											return s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 										});
 }
 
@@ -351,11 +347,9 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
-												return result;
+												return s with { FontSize = null, FontFamily = null };
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result2;
+											return s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 }
 }
 
@@ -378,8 +372,7 @@ public string f;
 
 internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisplayElement s)
 {
-											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result;
+											return s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 }
 }
 
