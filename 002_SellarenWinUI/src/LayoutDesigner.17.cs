@@ -21,9 +21,9 @@ namespace Sellaren.WinUI;
 
 internal sealed partial class LayoutDesigner
 {
-    private sealed partial class xv
+    private sealed partial class LampOverlayEditor
 {
-public LayoutDesigner eun;
+public LayoutDesigner designer;
 
 public EditorElement vm;
 
@@ -32,7 +32,7 @@ internal void SetOverlayMode(Sellaren.Layout.LampOverlayMode mode)
 										// Mode and opacity only change an overlay that already
 										// exists; a lamp with no overlay is returned unchanged,
 										// and no overlay is created.
-										eun.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
+										designer.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
 										{
 											Sellaren.Layout.LampOverlay overlay = source.Overlay;
 											return (overlay == null) ? source : (source with {
@@ -46,7 +46,7 @@ internal void SetOverlayMode(Sellaren.Layout.LampOverlayMode mode)
 
 internal void SetOverlayOpacity(double value)
 {
-										eun.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
+										designer.CommitIf<Sellaren.Layout.LampElement>(vm, delegate (Sellaren.Layout.LampElement source)
 										{
 											Sellaren.Layout.LampOverlay overlay = source.Overlay;
 											// Opacity is kept between 0 and 1, so 1.4 is stored as
@@ -75,11 +75,10 @@ internal Sellaren.Layout.LampElement Apply(Sellaren.Layout.LampElement source)
 										// opacity included. Any other path keeps the existing
 										// overlay settings, or starts from a default overlay when
 										// there is none.
-										Sellaren.Layout.LampElement next = source with { Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
+										return source with { Overlay = ((path == null || path.Length <= 0) ? null : ((source.Overlay ?? new Sellaren.Layout.LampOverlay()) with
 										{
 											Image = path
 										})) };
-										return next;
 }
 }
 
@@ -252,11 +251,9 @@ internal void SetUseFont(bool v)
 											// to 34 when the size is null, zero or negative.
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
-												return result;
+												return s with { FontSize = null, FontFamily = null };
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result2;
+											return s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 										});
 										// The panel is refreshed only after this setter, because
 										// this edit can clear FontSize and FontFamily, which the
@@ -282,8 +279,7 @@ internal void SetFontFamily(string f)
 											// Choosing a family also makes sure there is a usable
 											// size, using the same fallback of 34 as turning the
 											// font on.
-											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result;
+											return s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 										});
 }
 
@@ -294,7 +290,7 @@ internal void SetCharacterSpacing(int v)
 {
 										designer.CommitIf<Sellaren.Layout.SegmentDisplayElement>(vm, (Sellaren.Layout.SegmentDisplayElement s) => (s with {}) with
 										{
-											CharacterSpacing = ((v != 0) ? new int?(v) : ((int?)null))
+											CharacterSpacing = ((v != 0) ? new int?(v) : null)
 										});
 }
 
@@ -321,7 +317,7 @@ internal void SetCornerRadius(double? v)
 {
 										designer.CommitIf<Sellaren.Layout.SegmentDisplayElement>(vm, (Sellaren.Layout.SegmentDisplayElement s) => (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										});
 }
 }
@@ -351,11 +347,9 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 											if (!v)
 											{
-												Sellaren.Layout.SegmentDisplayElement result = s with { FontSize = null, FontFamily = null };
-												return result;
+												return s with { FontSize = null, FontFamily = null };
 											}
-											Sellaren.Layout.SegmentDisplayElement result2 = s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result2;
+											return s with { FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 }
 }
 
@@ -378,8 +372,7 @@ public string f;
 
 internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisplayElement s)
 {
-											Sellaren.Layout.SegmentDisplayElement result = s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
-											return result;
+											return s with { FontFamily = f, FontSize = ((s.FontSize.HasValue && s.FontSize.GetValueOrDefault() > 0.0) ? s.FontSize : new double?(34.0)) };
 }
 }
 
@@ -391,7 +384,7 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 										return (s with {}) with
 										{
-											CharacterSpacing = ((v != 0) ? new int?(v) : ((int?)null))
+											CharacterSpacing = ((v != 0) ? new int?(v) : null)
 										};
 }
 }
@@ -430,7 +423,7 @@ internal Sellaren.Layout.SegmentDisplayElement Apply(Sellaren.Layout.SegmentDisp
 {
 										return (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										};
 }
 }
@@ -452,7 +445,7 @@ internal void SetShowPayline(bool v)
 {
 										designer.CommitIf<Sellaren.Layout.ReelElement>(vm, (Sellaren.Layout.ReelElement s) => (s with {}) with
 										{
-											ShowPayline = (v ? ((bool?)null) : new bool?(false))
+											ShowPayline = (v ? null : new bool?(false))
 										});
 }
 
@@ -468,7 +461,7 @@ internal void SetCornerRadius(double? v)
 {
 										designer.CommitIf<Sellaren.Layout.ReelElement>(vm, (Sellaren.Layout.ReelElement s) => (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										});
 }
 
@@ -508,7 +501,7 @@ internal Sellaren.Layout.ReelElement Apply(Sellaren.Layout.ReelElement s)
 {
 										return (s with {}) with
 										{
-											ShowPayline = (v ? ((bool?)null) : new bool?(false))
+											ShowPayline = (v ? null : new bool?(false))
 										};
 }
 }
@@ -534,7 +527,7 @@ internal Sellaren.Layout.ReelElement Apply(Sellaren.Layout.ReelElement s)
 {
 										return (s with {}) with
 										{
-											CornerRadius = ((!v.HasValue) ? ((double?)null) : new double?(Math.Max(0.0, v.GetValueOrDefault())))
+											CornerRadius = ((!v.HasValue) ? null : new double?(Math.Max(0.0, v.GetValueOrDefault())))
 										};
 }
 }
@@ -607,7 +600,7 @@ internal void Populate()
 										// NamedLampList.Select takes double values, so each
 										// input's bool state becomes 1.0 when true and 0.0 when
 										// false; the search text is passed as the filter.
-										foreach (KeyValuePair<string, double> item in NamedLampList.Select((IReadOnlyDictionary<string, double>)designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter, false))
+										foreach (KeyValuePair<string, double> item in NamedLampList.Select(designer._host.BoardNamedInputs(board).ToDictionary<KeyValuePair<string, bool>, string, double>((KeyValuePair<string, bool> i) => i.Key, (KeyValuePair<string, bool> i) => i.Value ? 1.0 : 0.0), filter, false))
 										{
 											string name = item.Key;
 											string text;

@@ -11,14 +11,11 @@ public sealed partial class MainWindow
     /// <summary>The width a toolbar zoom button is charged before it has been measured.</summary>
     private const double FallbackZoomWidth = 88;
 
-    /// <summary>The width a toolbar separator is charged before it has been measured; also the small heading size.</summary>
+    /// <summary>The width a toolbar separator is charged before it has been measured.</summary>
     private const double FallbackSeparatorWidth = 12;
 
     /// <summary>The smallest the stats panel is resized to in play mode.</summary>
     private const double PlayPanelMinSize = 120;
-
-    /// <summary>The smallest side of the desktop machine's window.</summary>
-    private const int DesktopMachineMinSize = 160;
 
     /// <summary>The price sticker's stake and play label sizes.</summary>
     private const double StickerCostFontSize = 20;
