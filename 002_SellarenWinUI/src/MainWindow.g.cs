@@ -8,7 +8,7 @@ using WinRT;
 namespace Sellaren.WinUI;
 
 /// <summary>
-/// What the XAML compiler generates from MainWindow.xaml beside the Connect that MainWindow.20.xaml.cs
+/// What the XAML compiler generates from MainWindow.xaml beside the Connect that MainWindow.Connect.xaml.cs
 /// holds: the named elements, InitializeComponent, and the bindings of the x:Bind data templates.
 /// </summary>
 public sealed partial class MainWindow
