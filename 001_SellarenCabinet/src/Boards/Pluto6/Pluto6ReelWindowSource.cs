@@ -204,10 +204,10 @@ namespace Sellaren.Cabinet.Boards.Pluto6
 
             // The declared strip's symbol count wins over the catalogue length.
             var length = declared?.SymbolCount ?? full;
-            var built2 = ReelStripCatalog.ForBand(display.Program, name, reel.ReelIndex, length,
+            var bandStrip = ReelStripCatalog.ForBand(display.Program, name, reel.ReelIndex, length,
                 declared?.RestingStep, declared?.IndexOffset ?? 0, full, Math.Max(0, reel.BandStart));
             (ReelStripCatalog? Strip, byte[] Artwork, int Length, bool Reversed) result =
-                (built2, artwork, length, reel.Orientation == ReelOrientation.Horizontal);
+                (bandStrip, artwork, length, reel.Orientation == ReelOrientation.Horizontal);
             _bands[identity] = result;
             return result;
         }

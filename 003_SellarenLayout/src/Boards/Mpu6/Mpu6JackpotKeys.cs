@@ -88,12 +88,12 @@ public static class Mpu6JackpotKeys
     }
 
     /// <summary>
-    /// Pins 28 to 31 give one key, pins 32 to 34 the other; those and pins 35
+    /// Pins 28 to 31 give the jackpot key, pins 32 to 34 the stake key; those and pins 35
     /// to 42 together make the key matrix.
     /// </summary>
     static Mpu6JackpotKey Describe(int code, int[] pins, List<int> stakes, int jackpot)
     {
-        int address = 0, jackpotMask = 0, keyMask = 0;
+        int address = 0, stakeKey = 0, jackpotKey = 0;
         for (var index = 0; index < pins.Length; index++)
         {
             // Code comes from one byte, so only the first eight pins can be selected.
@@ -103,13 +103,13 @@ public static class Mpu6JackpotKeys
                 case >= 28 and <= 31:
                     // Pin 28 sets bit 3, pin 31 bit 0.
                     address |= 1 << (31 - pins[index]);
-                    keyMask |= 1 << 31 - pins[index];
+                    jackpotKey |= 1 << 31 - pins[index];
                     break;
                 case >= 32 and <= 34:
                     // Pins 32 to 34 take bits 6 to 4, 35 to 38 bits 11 to 8, 39 to 42 bits 12 to
                     // 15; the groups never overlap and fit 16 bits, and other pins add nothing.
                     address |= 1 << (38 - pins[index]);
-                    jackpotMask |= 1 << 34 - pins[index];
+                    stakeKey |= 1 << 34 - pins[index];
                     break;
                 case >= 35 and <= 38:
                     address |= 1 << (46 - pins[index]);
@@ -119,7 +119,7 @@ public static class Mpu6JackpotKeys
                     break;
             }
         }
-        return new(code, stakes, jackpot, jackpotMask, keyMask, (ushort)address);
+        return new(code, stakes, jackpot, stakeKey, jackpotKey, (ushort)address);
     }
 
     static int? Offset(byte[] image, uint address)

@@ -220,13 +220,13 @@ public sealed class Pluto6CabinetEngine : IDisposable
         // board order, so host 0 with stations 3 and 1 gives Top box, Station 1 (board 1), Station
         // 2 (board 3).
         var top = profile.HostBoardSeat is null ? profile.HostBoardNumber : (int?)null;
-        var crts = 0;
+        var station = 0;
         var captions = new List<(int, string)>(boards.Count);
         foreach (var board in boards)
         {
             captions.Add(board == top
                 ? (board, "Top box")
-                : (board, $"Station {++crts}"));
+                : (board, $"Station {++station}"));
         }
 
         return captions;
