@@ -483,7 +483,7 @@ internal sealed partial class LayoutDesigner
     /// </summary>
     internal void RegisterRecoveryCheck()
     {
-        ((FrameworkElement)RootGrid).Loaded += OnRootGridLoadedForRecovery;
+        RootGrid.Loaded += OnRootGridLoadedForRecovery;
     }
 
     /// <summary>
@@ -492,7 +492,7 @@ internal sealed partial class LayoutDesigner
     /// </summary>
     private async void OnRootGridLoadedForRecovery(object sender, RoutedEventArgs e)
     {
-        ((FrameworkElement)RootGrid).Loaded -= OnRootGridLoadedForRecovery;    // once: do not prompt twice
+        RootGrid.Loaded -= OnRootGridLoadedForRecovery;    // once: do not prompt twice
         // Stops a second registration from running the check again.
         if (_recoveryCheckDone) return;
         _recoveryCheckDone = true;
@@ -521,7 +521,7 @@ internal sealed partial class LayoutDesigner
             PrimaryButtonText = "Restore autosave",
             SecondaryButtonText = "Discard, keep saved",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = ((FrameworkElement)RootGrid).XamlRoot,
+            XamlRoot = RootGrid.XamlRoot,
         };
         var result = await ShowDialogAsync(dialog);
         if (result == ContentDialogResult.Primary)

@@ -229,7 +229,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
     /// </summary>
     private void LayoutClub()
     {
-        ((Panel)BodyRootGrid).Children.Remove(BodyView);
+        BodyRootGrid.Children.Remove(BodyView);
 
         var club = new Grid { Margin = new Thickness(12) };
         Grid.SetColumn(club, 2);
@@ -280,7 +280,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             InstallClubTurntable(masterFrame, club, colsPerRow);
         }
 
-        ((Panel)BodyRootGrid).Children.Add(club);
+        BodyRootGrid.Children.Add(club);
 
         BuildClubStatsDock();
 
@@ -400,7 +400,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
     // selected station's shown.
     private void BuildClubStatsDock()
     {
-        ((Panel)BodyRootGrid).Children.Remove(StatsPanel);
+        BodyRootGrid.Children.Remove(StatsPanel);
 
         var dock = new Grid { Margin = new Thickness(0, 12, 12, 12) };
         Grid.SetColumn(dock, 6);
@@ -424,7 +424,7 @@ public sealed partial class MainWindow : ILayoutDesignerHost
             dock.Children.Add(panel);
         }
 
-        ((Panel)BodyRootGrid).Children.Add(dock);
+        BodyRootGrid.Children.Add(dock);
         _clubStatsDock = dock;
     }
 

@@ -218,7 +218,7 @@ public sealed partial class MainWindow
             PrimaryButtonText = "Reload now",
             CloseButtonText = "Later",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = ((UIElement)RootGrid).XamlRoot,
+            XamlRoot = RootGrid.XamlRoot,
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
@@ -235,7 +235,7 @@ public sealed partial class MainWindow
             PrimaryButtonText = "Replace",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
-            XamlRoot = ((UIElement)RootGrid).XamlRoot,
+            XamlRoot = RootGrid.XamlRoot,
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }

@@ -459,7 +459,7 @@ namespace Sellaren.Layout.Devices
                 // An absent key keeps the default, but a present non-number such as JSON null
                 // clears the initial phase. This lets a null written by WriteReel read back as
                 // null.
-                initialPhase = ip.ValueKind == JsonValueKind.Number ? ip.GetInt32() : (int?)null;
+                initialPhase = ip.ValueKind == JsonValueKind.Number ? ip.GetInt32() : null;
             }
 
             return new ReelSettings(

@@ -474,7 +474,7 @@ public static class FmlStreamReader
                     // 56, at 4 bytes per lamp. For example, a count of 3 takes 12 bytes. Lists 57
                     // and 58 share that one count, and a list that comes before 56 in the block,
                     // or in a type block, reads as empty and takes no bytes.
-                    if (lampCount < 0 || (long)p + 4L * lampCount > end)
+                    if (lampCount < 0 || p + 4L * lampCount > end)
                         return (end, $"property ${property:X2} runs past the record");
                     var lamps = new int[lampCount];
                     for (int i = 0; i < lamps.Length; i++)

@@ -197,7 +197,7 @@ public sealed class ProconnBoardSet : IBoardSet
         // Start or Terminal records whose caption's first line is START count, and the first one
         // with an input in 0..47 wins.
         return records
-            .Where(r => r.Type is (int)FmlRecordType.Start or (int)FmlRecordType.Terminal
+            .Where(r => r.Type is FmlRecordType.Start or FmlRecordType.Terminal
                 && r.Common.ContainsKey(InputKey))
             .Where(r => string.Equals(r.Caption?.Split('\n')[0].Trim(), "START",
                 StringComparison.OrdinalIgnoreCase))
@@ -215,7 +215,7 @@ public sealed class ProconnBoardSet : IBoardSet
         // Only ADM activate records whose first specific value is 1 hold a switch closed. Inputs
         // outside 0..47 are dropped, and repeats collapse, so the result is sorted and unique.
         return records
-            .Where(r => r.Type is (int)FmlRecordType.AdmActivate && r.SpecificInt(1) == 1
+            .Where(r => r.Type is FmlRecordType.AdmActivate && r.SpecificInt(1) == 1
                 && r.Common.ContainsKey(InputKey))
             .Select(r => (int)r.Int(InputKey))
             .Where(input => input is >= 0 and < InputCount)

@@ -985,7 +985,7 @@ public sealed class Pluto6CabinetEngine : IDisposable
             drift += Sellaren.Core.Boards.Pluto6.Soak.CabinetAccountingSnapshot.CalculateDriftPence(
                 target, snapshot.StakedPence, snapshot.WinningsPence);
         }
-        return (games, driftKnown ? drift : (long?)null);
+        return (games, driftKnown ? drift : null);
     }
 
     private void StopAutoplay(Sellaren.Core.Boards.Pluto6.Autoplay.AutoplayStopReason reason, int cabinetGames, long? driftPence)
