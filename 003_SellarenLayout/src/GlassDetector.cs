@@ -243,36 +243,36 @@ public static class GlassDetector {
 		float[] tmp = new float[src.Length];
 		float[] dst = new float[src.Length];
 		for (int y = 0; y < h; y++) {
-			int row2 = y * w;
+			int row = y * w;
 			float sum = 0f;
-			for (int x2 = 0; x2 <= r && x2 < w; x2++)
-				sum += src[row2 + x2];
+			for (int x = 0; x <= r && x < w; x++)
+				sum += src[row + x];
 			for (int j = 0; j < w; j++) {
 				int x0 = System.Math.Max(0, j - r);
 				int x1 = System.Math.Min(w - 1, j + r);
-				tmp[row2 + j] = sum / (x1 - x0 + 1);
+				tmp[row + j] = sum / (x1 - x0 + 1);
 				int inC = j + 1 + r;
 				int outC = j - r;
 				if (inC < w)
-					sum += src[row2 + inC];
+					sum += src[row + inC];
 				if (outC >= 0)
-					sum -= src[row2 + outC];
+					sum -= src[row + outC];
 			}
 		}
 		for (int x = 0; x < w; x++) {
-			float sum2 = 0f;
+			float sum = 0f;
 			for (int l = 0; l <= r && l < h; l++)
-				sum2 += tmp[l * w + x];
+				sum += tmp[l * w + x];
 			for (int i = 0; i < h; i++) {
 				int y0 = System.Math.Max(0, i - r);
 				int y1 = System.Math.Min(h - 1, i + r);
-				dst[i * w + x] = sum2 / (y1 - y0 + 1);
+				dst[i * w + x] = sum / (y1 - y0 + 1);
 				int inR = i + 1 + r;
 				int outR = i - r;
 				if (inR < h)
-					sum2 += tmp[inR * w + x];
+					sum += tmp[inR * w + x];
 				if (outR >= 0)
-					sum2 -= tmp[outR * w + x];
+					sum -= tmp[outR * w + x];
 			}
 		}
 		return dst;
@@ -294,40 +294,40 @@ public static class GlassDetector {
 	private static void Morph(bool[] m, int w, int h, int r, bool dilate) {
 		bool[] src = new bool[m.Length];
 		for (int y = 0; y < h; y++) {
-			int row2 = y * w;
+			int row = y * w;
 			int sum = 0;
-			for (int x2 = 0; x2 <= r && x2 < w; x2++)
-				if (m[row2 + x2])
+			for (int x = 0; x <= r && x < w; x++)
+				if (m[row + x])
 					sum++;
 			for (int j = 0; j < w; j++) {
 				int x0 = System.Math.Max(0, j - r);
 				int x1 = System.Math.Min(w - 1, j + r);
 				int windowx = x1 - x0 + 1;
-				src[row2 + j] = (dilate ? (sum > 0) : (sum == windowx));
+				src[row + j] = (dilate ? (sum > 0) : (sum == windowx));
 				int inC = j + 1 + r;
 				int outC = j - r;
-				if (inC < w && m[row2 + inC])
+				if (inC < w && m[row + inC])
 					sum++;
-				if (outC >= 0 && m[row2 + outC])
+				if (outC >= 0 && m[row + outC])
 					sum--;
 			}
 		}
 		for (int x = 0; x < w; x++) {
-			int sum2 = 0;
+			int sum = 0;
 			for (int l = 0; l <= r && l < h; l++)
 				if (src[l * w + x])
-					sum2++;
+					sum++;
 			for (int i = 0; i < h; i++) {
 				int y0 = System.Math.Max(0, i - r);
 				int y1 = System.Math.Min(h - 1, i + r);
 				int windowy = y1 - y0 + 1;
-				m[i * w + x] = (dilate ? (sum2 > 0) : (sum2 == windowy));
+				m[i * w + x] = (dilate ? (sum > 0) : (sum == windowy));
 				int inR = i + 1 + r;
 				int outR = i - r;
 				if (inR < h && src[inR * w + x])
-					sum2++;
+					sum++;
 				if (outR >= 0 && src[outR * w + x])
-					sum2--;
+					sum--;
 			}
 		}
 	}
