@@ -48,9 +48,10 @@ namespace Sellaren.WinUI
                     _document.VariantProfiles,
                     _document.OtherEntries);
 
-                // The hidden backup belonged to the file that was opened, not to the new one.
-                DeleteAutosaveSidecar();
                 LayoutBundleWriter.WriteFile(bundle, target);
+                // The hidden backup belonged to the file that was opened, not to the new one. It
+                // goes only once the new file is written, so a failed write keeps it.
+                DeleteAutosaveSidecar();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {

@@ -385,7 +385,7 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
     private string CoinLabel(CoinDenomination denomination) =>
         _document!.Catalogue.Coins.FirstOrDefault(c => c.Denomination == denomination)?.DisplayName ?? CoinDisplayLabel(denomination);
 
-    private static string CoinDisplayLabel(CoinDenomination denomination) => denomination == CoinDenomination.FivePence ? "£1"
+    private static string CoinDisplayLabel(CoinDenomination denomination) => denomination == CoinDenomination.FivePence ? "5p"
         : Sellaren.Core.Money.CoinDenominations.Label(denomination);
 
     #region Segment displays
@@ -430,8 +430,8 @@ public sealed partial class MainWindow : Window, ILayoutDesignerHost
         {
             var io = frame.ChannelData(channel) ?? channel switch
             {
-                80 => frame.Redraws ?? frame.Starburst,
-                _ => null,
+                80 => frame.Redraws ?? frame.Starburst ?? [],
+                _ => [],
             };
             // The codes are rebuilt on the first frame, always for channel 80, and otherwise only
             // when the channel bytes differ from the last copy.

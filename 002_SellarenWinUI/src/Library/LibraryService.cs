@@ -921,7 +921,7 @@ public sealed class LibraryService : IDisposable
                     _progress = "Updating: " + Path.GetFileName(target.Folder.TrimEnd(
                         Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                     Raise();
-                    scanner.ScanFolder(target, _store, TimeProvider.System, roots, cancel);
+                    scanner.ScanFolder(target, _store, TimeProvider.System, roots, cancel, _pause);
                 }
             }
             catch (Exception exception)
@@ -1124,7 +1124,7 @@ public sealed class LibraryService : IDisposable
             _store.ForgetRootsExcept(roots.Select(r => r.Path));
             var progress = new ScanProgress(this);
             new LibraryScanner(new DiskFileSystem(), _snapshot.CatalogueMakers)
-                .Scan(roots, _store, TimeProvider.System, progress, cancel);
+                .Scan(roots, _store, TimeProvider.System, progress, cancel, _pause);
         }
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)

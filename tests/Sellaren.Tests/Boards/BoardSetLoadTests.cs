@@ -9,6 +9,7 @@ using Sellaren.Core.Money;
 using Sellaren.Core.Boards.Mpu1;
 using Sellaren.Layout;
 using Sellaren.Layout.Boards.AceSys1;
+using Sellaren.Layout.Boards.Adder5;
 using Sellaren.Layout.Boards.AceVideo;
 using Sellaren.Layout.Boards.Electrocoin;
 using Sellaren.Layout.Boards.Impact;
@@ -346,6 +347,13 @@ public class BoardSetLoadTests
         Assert.Equal(ProconnProfile.LineMech, ProconnProfileGenerator.CoinMechOf([0xE6, 0xF2]));
         Assert.True(Mpu4ProfileGenerator.DrivesSoundCard([0x12, 0xF7, 0x08, 0x82]));
         Assert.Equal((true, false), Mpu4ProfileGenerator.ReelWriters([0xB7, 0x0D, 0x02, 0xB7, 0x0E, 0x01]));
+    }
+
+    [Fact]
+    public void ABareAdder5ProgramWithNoStartInItsSwitchTableKeepsTheBoardsStartSwitch()
+    {
+        var set = (Adder5BoardSet)BoardSets.Load(Starter("adder5", Directory.CreateTempSubdirectory("adder5").FullName));
+        Assert.Equal(18, set.Profile.Scorpion5.StartInput);
     }
 
     [Fact]

@@ -64,6 +64,22 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void APausedScanReadsNothingUntilItIsResumed()
+    {
+        Library();
+        using var store = LibraryStore.Open(Path.Combine(_dir, "library.db"));
+        using var pause = new ManualResetEventSlim(initialState: false);
+
+        var scan = Task.Run(() => new LibraryScanner(new DiskFileSystem())
+            .Scan([new LibraryRoot(Root, Recursive: true)], store, TimeProvider.System, pause: pause));
+        Assert.False(scan.Wait(300));
+        Assert.Empty(store.LoadEntries());
+
+        pause.Set();
+        Assert.Equal(2, scan.Result.Read);
+    }
+
+    [Fact]
     public void CardsAnswerQueriesAndFacetsAndTheUserCurationSurvivesExportIntoAFreshStore()
     {
         var (gam, bundle) = Library();

@@ -67,8 +67,8 @@ public sealed class ElectrocoinFrames
             ? new[] { new HopperReading(frame.HopperCoinsPaid, frame.HopperMotorOn, 100),
                       new HopperReading(frame.TokenHopperCoinsPaid, frame.TokenHopperMotorOn, secondHopperCoinPence) }
             : new[] { new HopperReading(frame.HopperCoinsPaid, frame.HopperMotorOn, 100) };
-        // The stake is kept in ten-pence units, so 37 becomes 370p. A price of zero or less is
-        // reported as none rather than 0p.
+        // The wagered total is kept in ten-pence units, so 37 becomes 370p. A price of zero or
+        // less is reported as no stake rather than 0p.
         return new CabinetFrame(sequence, snapshot, clockHz, new[] { frame.MechanicalMeterPulses },
                                 CoinsInPence: frame.WageredTenP * 10L,
                                 CoinsReturned: frame.CoinsReturned,

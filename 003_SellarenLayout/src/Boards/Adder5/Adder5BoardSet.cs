@@ -333,8 +333,8 @@ public sealed class Adder5BoardSet : IBoardSet
 
         int startInput = main.StartInput;
         var start = Scorpion5SwitchTable.Read(image).FirstOrDefault(static e => e.Name == "START");
-        // Only a non-negative input that differs from the profile's replaces it.
-        if (start.Switch >= 0 && start.Switch != startInput)
+        // Only a START entry with a non-negative input that differs from the profile's replaces it.
+        if (start.Name is not null && start.Switch >= 0 && start.Switch != startInput)
         {
             startInput = start.Switch;
             generated.Add(FormattableString.Invariant(

@@ -42,6 +42,7 @@ public static class Mpu4VideoProfileGenerator
             Characteriser = characteriser is { Length: > 0 } ? Mpu4VideoProfile.TableCharacteriser : null,
             CharacteriserTable = characteriser is { Length: > 0 } ? Mpu4Profile.ToHex(characteriser) : null,
             SampledSound = sampled,
+            Trackball = Mpu4VideoKnownCabinets.HasTrackball(Mpu4VideoProfile.Sha1(video), out _),
             StakeKey = stake,
             JackpotKey = jackpot,
             PercentageKey = percentage,

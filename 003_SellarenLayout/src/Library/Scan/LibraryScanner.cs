@@ -53,12 +53,14 @@ public sealed class LibraryScanner
     /// Walk the roots and bring the catalogue up to date. A cancelled walk keeps every batch it already
     /// wrote and marks nothing missing; the next walk does not re-read what this one finished.
     /// </summary>
+    /// <param name="pause">Reading waits while it is unset. Null never waits.</param>
     public LibraryScanReport Scan(
         IReadOnlyList<LibraryRoot> roots,
         ILibraryEntryStore store,
         TimeProvider clock,
         IProgress<LibraryScanProgress>? progress = null,
-        CancellationToken cancel = default)
+        CancellationToken cancel = default,
+        ManualResetEventSlim? pause = null)
     {
         ArgumentNullException.ThrowIfNull(roots);
         ArgumentNullException.ThrowIfNull(store);
@@ -84,7 +86,7 @@ public sealed class LibraryScanner
             var starts = new List<(LibraryRoot Root, string Start)>();
             starts.AddRange(roots.Select(r => (Root: r, Start: r.Path)));
             run.Enumerate(starts, cancel);
-            run.ReadPass(store, progress, cancel);
+            run.ReadPass(store, progress, cancel, pause);
             run.HeaderPass(store, progress, cancel);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
@@ -119,12 +121,14 @@ public sealed class LibraryScanner
     /// only its folder, so only its folder is swept for absences; a cancel therefore sweeps nothing.
     /// Nothing is purged and the run is not recorded.
     /// </summary>
+    /// <param name="pause">Reading waits while it is unset. Null never waits.</param>
     public LibraryScanReport ScanFolder(
         LibraryRescanTarget target,
         ILibraryEntryStore store,
         TimeProvider clock,
         IReadOnlyList<LibraryRoot>? roots = null,
-        CancellationToken cancel = default)
+        CancellationToken cancel = default,
+        ManualResetEventSlim? pause = null)
     {
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(store);
@@ -148,7 +152,7 @@ public sealed class LibraryScanner
             // The owner function always yields a root, so no found file is dropped for lack of an
             // owner during a rescan.
             run.Enumerate([(root, folder)], cancel, path => order.FirstOrDefault(r => r.Covers(path)) ?? root);
-            run.ReadPass(store, progress: null, cancel);
+            run.ReadPass(store, progress: null, cancel, pause);
             run.HeaderPass(store, progress: null, cancel);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
@@ -276,11 +280,14 @@ public sealed class LibraryScanner
         /// inside the loop and the caller discards nothing already written, because every batch is
         /// stored on its own.
         /// </summary>
-        public void ReadPass(ILibraryEntryStore store, IProgress<LibraryScanProgress>? progress, CancellationToken cancel)
+        public void ReadPass(ILibraryEntryStore store, IProgress<LibraryScanProgress>? progress, CancellationToken cancel,
+                             ManualResetEventSlim? pause = null)
         {
             var batch = new List<LibraryEntry>(Batch);
             for (var i = 0; i < _found.Count; i++)
             {
+                // A cancel while paused throws here, like any other cancel.
+                pause?.Wait(cancel);
                 cancel.ThrowIfCancellationRequested();
                 var (root, file) = _found[i];
                 var was = _existing.GetValueOrDefault(file.Path);
