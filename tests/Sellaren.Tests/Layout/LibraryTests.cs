@@ -64,7 +64,7 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
-    public void APausedScanReadsNothingUntilItIsResumed()
+    public async Task APausedScanReadsNothingUntilItIsResumed()
     {
         Library();
         using var store = LibraryStore.Open(Path.Combine(_dir, "library.db"));
@@ -72,11 +72,11 @@ public sealed class LibraryTests : IDisposable
 
         var scan = Task.Run(() => new LibraryScanner(new DiskFileSystem())
             .Scan([new LibraryRoot(Root, Recursive: true)], store, TimeProvider.System, pause: pause));
-        Assert.False(scan.Wait(300));
+        Assert.NotSame(scan, await Task.WhenAny(scan, Task.Delay(300)));
         Assert.Empty(store.LoadEntries());
 
         pause.Set();
-        Assert.Equal(2, scan.Result.Read);
+        Assert.Equal(2, (await scan).Read);
     }
 
     [Fact]
