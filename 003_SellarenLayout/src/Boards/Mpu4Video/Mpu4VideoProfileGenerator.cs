@@ -33,16 +33,17 @@ public static class Mpu4VideoProfileGenerator
         var sampled = gam?.Sounds.Count > 0;
         if (sampled) notes.Add("sampled sound: the .gam names a sound ROM");
         notes.Add(string.Create(CultureInfo.InvariantCulture, $"firmware {firmware.Length} bytes, video program {video.Length} bytes"));
+        var videoSha1 = Mpu4VideoProfile.Sha1(video);
 
         return new Mpu4VideoProfile
         {
             ProgramRomSha1 = Mpu4VideoProfile.Sha1(firmware),
-            VideoRomSha1 = Mpu4VideoProfile.Sha1(video),
+            VideoRomSha1 = videoSha1,
             FirmwareBytes = firmware.Length,
             Characteriser = characteriser is { Length: > 0 } ? Mpu4VideoProfile.TableCharacteriser : null,
             CharacteriserTable = characteriser is { Length: > 0 } ? Mpu4Profile.ToHex(characteriser) : null,
             SampledSound = sampled,
-            Trackball = Mpu4VideoKnownCabinets.HasTrackball(Mpu4VideoProfile.Sha1(video), out _),
+            Trackball = Mpu4VideoKnownCabinets.HasTrackball(videoSha1, out _),
             StakeKey = stake,
             JackpotKey = jackpot,
             PercentageKey = percentage,

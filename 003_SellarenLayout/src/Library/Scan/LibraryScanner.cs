@@ -281,7 +281,7 @@ public sealed class LibraryScanner
         /// stored on its own.
         /// </summary>
         public void ReadPass(ILibraryEntryStore store, IProgress<LibraryScanProgress>? progress, CancellationToken cancel,
-                             ManualResetEventSlim? pause = null)
+                             ManualResetEventSlim? pause)
         {
             var batch = new List<LibraryEntry>(Batch);
             for (var i = 0; i < _found.Count; i++)
